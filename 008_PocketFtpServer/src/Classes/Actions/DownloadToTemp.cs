@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Phone.Controls;
+using PocketFtpServer.Resources;
+using WPTcpConnections.FileSystemProviders;
+
+namespace PocketFtpServer.Classes.Actions
+{
+	/// <summary>
+	/// Downloads one file into the temporary folder of isolated storage and reports through the
+	/// returned task whether the whole file arrived.
+	/// </summary>
+	public class DownloadToTemp : IFileAction
+	{
+		bool _isCanceled = false;
+		bool _isFinished = false;
+		System.Threading.Tasks.Task pasteTask;
+		MyCustomMessageBox _messageBox;
+		System.Windows.Controls.ProgressBar _pgBar;
+		public System.Windows.Threading.Dispatcher Dispatcher
+		{
+			get { return App.RootFrame.Dispatcher; }
+		}
+		public BaseFileSystemProvider Provider
+		{
+			get { return StaticDB.Provider; }
+		}
+
+		public bool IsCanceled()
+		{
+			return _isCanceled;
+		}
+
+		public bool IsFinished()
+		{
+			return _isFinished;
+		}
+		private readonly CancellationTokenSource _cancelUpload = new CancellationTokenSource();
+
+		public Task<bool> Execute(FileItem file, DataPacket tokenItem = null)
+		{
+
+			TaskCompletionSource<bool> uploadCompl = new TaskCompletionSource<bool>();
+
+			pasteTask = new System.Threading.Tasks.Task(async () =>
+			{
+				Dispatcher.BeginInvoke(() =>
+				{
+					generateUi();
+				});
+
+				// Stays false on cancellation, a null stream or any read or write error, and
+				// becomes the task result.
+				bool isOk = false;
+				Stream fs = await file.fsItem.Owner.OpenRead(file.fsItem);
+
+				try
+				{
+
+					if (fs != null)
+					{
+						using (var tfile = IsolatedStorageFile.GetUserStoreForApplication())
+						{
+							if (!tfile.DirectoryExists(StaticDB.tmpFolderName))
+							{
+								tfile.CreateDirectory(StaticDB.tmpFolderName);
+							}
+
+							using (
+								var wstream = tfile.OpenFile(StaticDB.tmpFolderName + @"\" + file.Name, System.IO.FileMode.Create)
+								)
+							{
+								byte[] buffer = new byte[4098];
+
+								try
+								{
+									
+									while (true)
+									{
+										if (_cancelUpload.IsCancellationRequested)
+										{
+											break;
+										}
+
+
+										// The token also cancels a read already waiting, which
+										// then throws and is swallowed below, leaving isOk false.
+										var bytesRead = await fs.ReadAsync(buffer, 0, 4098, _cancelUpload.Token);
+
+										// Progress uses the position before this chunk is written;
+										// a zero size skips reporting to avoid dividing by zero.
+										if (file.Size > 0)
+											Report((int)Math.Truncate((decimal)wstream.Position / (decimal)file.Size * 100));
+
+										if (bytesRead == 0)
+										{
+											isOk = true;
+											break;
+										}
+
+
+
+										wstream.Write(buffer, 0, bytesRead);
+									}
+
+								}
+								catch
+								{
+
+								}
+							}
+						}
+					}
+
+					// Set after the write stream is disposed, so a true result means the whole
+					// file is on disk and closed.
+					uploadCompl.SetResult(isOk);
+
+					Dispatcher.BeginInvoke(() =>
+					{
+						_messageBox.Dismiss();
+					});
+				}
+				finally
+				{
+
+					_isFinished = true;
+				}
+			});
+			pasteTask.Start();
+
+			return uploadCompl.Task;
+		}
+
+		public void Report(int value)
+		{
+			Dispatcher.BeginInvoke(() =>
+			{
+				_pgBar.Value = value;
+			});
+		}
+
+
+		void generateUi()
+		{
+			_pgBar = new System.Windows.Controls.ProgressBar();
+			_pgBar.Margin = new System.Windows.Thickness(0, 15, 0, 0);
+			_messageBox = new MyCustomMessageBox()
+			{
+				Content = _pgBar,
+				LeftButtonContent = AppResources.txt_Abort,
+				IsFullScreen = false,
+				Title = AppResources.txt_Downloading,
+				Message = "",
+				DataContext = this,
+			};
+
+			_messageBox.Dismissed += (s1, e1) =>
+				{
+					switch (e1.Result)
+					{
+						case CustomMessageBoxResult.RightButton:
+
+							break;
+						// Closing the dialog without a button counts as abort, the same as the
+						// left button.
+						case CustomMessageBoxResult.None:
+						case CustomMessageBoxResult.LeftButton:
+							_cancelUpload.Cancel();
+							break;
+						default:
+							break;
+					}
+
+				};
+			_messageBox.Show(false);
+		}
+
+		public Task<bool> Execute(List<FileItem> files)
+		{
+			throw new NotImplementedException();
+		}
+
+		public Task<bool> Execute(Stream fileStream, string fileName, long streamLength)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void Abort()
+		{
+
+		}
+	}
+}

@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using WPTcpConnections.FileSystemProviders;
+using System.Windows.Threading;
+using System.Windows;
+using PocketFtpServer.Resources;
+using System.Threading.Tasks;
+using System.IO;
+using System.Windows.Controls;
+using Microsoft.Phone.Controls;
+using PocketFtpServer.Helper;
+using PocketFtpServer.Classes;
+
+namespace PocketFtpServer.Classes.Actions
+{
+    public class MoveItemAction : IFileAction
+    {
+        private bool _isCanceled;
+        private bool _isFinished;
+        private Task pasteTask;
+        private MyCustomMessageBox _messageBox;
+
+        public Dispatcher Dispatcher
+        {
+            get
+            {
+                return App.RootFrame.Dispatcher;
+            }
+        }
+
+        public BaseFileSystemProvider Provider
+        {
+            get
+            {
+                return StaticDB.Provider;
+            }
+        }
+
+
+
+        public bool IsCanceled()
+        {
+            return _isCanceled;
+        }
+
+        public bool IsFinished()
+        {
+            return _isFinished;
+        }
+
+        public Task<bool> Execute(FileItem file, DataPacket tokenItem = null)
+        {
+            throw new NotImplementedException();
+        }
+        void generateUi()
+        {
+            _messageBox = new MyCustomMessageBox()
+            {
+                IsFullScreen = false,
+                Title = AppResources.txt_Moving,
+                Message = "",
+                DataContext = this
+            };
+
+            _messageBox.Dismissed += (s1, e1) =>
+            {
+                switch (e1.Result)
+                {
+                    case CustomMessageBoxResult.None:
+
+
+                        break;
+                    case CustomMessageBoxResult.LeftButton:
+                        break;
+                    case CustomMessageBoxResult.RightButton:
+                        break;
+                }
+            };
+            _messageBox.Show(false);
+        }
+        /// <summary>
+        /// The confirmation prompt comes first; a Yes moves every item in order, and any other
+        /// answer reports false without moving anything.
+        /// </summary>
+        public Task<bool> Execute(List<FileItem> files)
+        {
+            var uploadCompl = new TaskCompletionSource<bool>();
+
+            // As an async void Action, this Task finishes at the await; uploadCompl carries the
+            // result instead.
+            pasteTask = new Task(async () =>
+            {
+                var result = await MBStatic.ShowAskMessage(AppResources.txt_confirmation, AppResources.txt_MoveItemsHere, AppResources.txt_yes, AppResources.txt_no, true);
+                try
+                {
+                    // LeftButton is the "yes" button passed to ShowAskMessage.
+                    if (result == CustomMessageBoxResult.LeftButton)
+                    {
+                        // The dialog is only queued here, so it may appear after the moves have
+                        // already started.
+                        Dispatcher.BeginInvoke(new Action(() => generateUi()));
+                        foreach (var fileItem in files)
+                        {
+                            // A throwing move skips the remaining items, and uploadCompl is then
+                            // never set, so the returned task never completes.
+                            Provider.MoveItem(fileItem.fsItem, fileItem.Name);
+                        }
+
+                        // The result is set before the dismiss is queued, so a caller may go on
+                        // while the dialog is still showing.
+                        uploadCompl.SetResult(true);
+
+                        Dispatcher.BeginInvoke(() => _messageBox.Dismiss()); // after load is completed just dismiss the message box (dismiss without completing the message box!)
+
+                    }
+                    else
+                    {
+                        uploadCompl.SetResult(false);
+                    }
+                }
+                finally
+                {
+                    // This is set whether the move was confirmed or refused.
+                    _isFinished = true;
+                }
+
+
+            });
+
+            pasteTask.Start();
+            return uploadCompl.Task;
+        }
+
+        public Task<bool> Execute(Stream fileStream, string fileName, long streamLength)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Abort()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,378 @@
+using Microsoft.Phone.Controls;
+using PocketFtpServer.Resources;
+using SharpCompress.Archive;
+using SharpCompress.Archive.GZip;
+using SharpCompress.Archive.Rar;
+using SharpCompress.Archive.SevenZip;
+using SharpCompress.Archive.Tar;
+using SharpCompress.Archive.Zip;
+using SharpCompress.Common;
+using SharpCompress.Reader;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using WPTcpConnections;
+using WPTcpConnections.FileSystemProviders;
+using WPTcpConnections.Utils;
+
+namespace PocketFtpServer.Classes.Actions
+{
+    /// <summary>
+    /// Unpacks an archive into a new sibling folder named after the file, with a progress dialog
+    /// and cancel.
+    /// </summary>
+    public class UnpackFileAction : IFileAction
+    {
+        bool _isCanceled = false;
+        CancellationTokenSource _cancelCompress = new CancellationTokenSource();
+
+        ProgressBar _pgBar = null;
+        MyCustomMessageBox _messageBox = null;
+        Task compress = null; //marks the decompression running
+
+        public Dispatcher Dispatcher
+        {
+            get { return App.RootFrame.Dispatcher;}
+        }
+
+        public bool IsCanceled()
+        {
+            return _isCanceled;
+        }
+
+        public Task<bool> Execute(FileItem file, DataPacket tokenItem = null)
+        {
+            TaskCompletionSource<bool> success = new TaskCompletionSource<bool>();
+            // Building and showing the dialog here, not in the task, requires Execute to be called
+            // on the UI thread.
+            this.createDecompressUI();
+            this._messageBox.Show(false);
+            // unpackArchive catches its own errors, so success is true even when unpacking failed;
+            // only the failure of setup outside its try reaches the false branch.
+            compress = new Task( () =>
+            {
+				try
+				{
+					this.unpackArchive(file);
+                    success.SetResult(true);
+				}
+				catch
+				{
+                    success.SetResult(false);
+				}
+
+                // Set on the worker thread after the result; a caller resumed by the task may
+                // still see false briefly.
+                _isFinished = true;
+
+
+           }, _cancelCompress.Token);
+            compress.Start();
+
+            return success.Task;
+        }
+
+        private void unpackArchive(FileItem r)
+        {
+            //Get file parameters
+
+            String currPath = r.Name;
+
+            // One 64 KB buffer is reused for every entry.
+            byte[] buffer = new byte[65536];
+
+            try
+            {
+                using (Stream fs = Provider.OpenFile(currPath, FileMode.Open, FileAccess.Read))
+                {
+                    //Generate archive new folder
+                    string fileName = Path.GetFileNameWithoutExtension(currPath);
+                    string newFile = fileName;
+                    int j = 1;
+                    // Picks a free folder name: for "a.zip", "a", then "a (1)", "a (2)" and so on.
+                    while (this.Provider.DirectoryExists(newFile))
+                    {
+                        newFile = fileName + " (" + j.ToString() + ")";
+                        j++;
+                    }
+
+                    fileName = newFile;
+                    this.Provider.CreateFolder(fileName);
+
+                    using(var item = this.getProperUnpacker(fs, r.Name))
+                    {
+                        foreach (var entry in item.Entries)
+                        {
+                            // Directory entries are skipped; needed folders are created from each
+                            // file's path instead.
+                            if (!entry.IsDirectory)
+                            {
+                                this.uncompressShowName(entry.FilePath);
+                                // Entry paths use '/' inside archives; converting and stripping
+                                // leading separators keeps them relative to the new folder.
+                                string entryName = entry.FilePath.Replace('/', '\\');
+                                while (entryName.StartsWith("\\"))
+                                {
+                                    entryName = entryName.Remove(0, 1);
+                                }
+                                // Entries that would escape the target folder or name a drive are
+                                // skipped rather than written.
+                                entryName = normalizeEntryPath(entryName);
+                                if (entryName == null)
+                                {
+                                    continue;
+                                }
+                                // For a top-level entry GetDirectoryName is empty, so entryDir is
+                                // the new folder plus a trailing separator, which already exists.
+                                string entryDir = fileName + "\\" + Path.GetDirectoryName(entryName);
+                                if(entryDir.Length>0 && !this.Provider.DirectoryExists(entryDir))
+                                {
+                                    this.Provider.CreateFolder(entryDir);
+                                }
+                                using (var outputStream = this.Provider.OpenFile(fileName + "\\" + entryName, FileMode.Create, FileAccess.Write))
+                                {
+                                    using (Stream es = entry.OpenEntryStream())
+                                    {
+                                        while (true)
+                                        {
+                                            int dataSize = es.Read(buffer, 0, 65536);
+                                            if (dataSize == 0) break;
+                                            outputStream.Write(buffer, 0, dataSize);
+                                            // Percent of the current entry only, e.g. 32768 of
+                                            // 131072 bytes written gives 25; an entry of size 0
+                                            // gives a non-number here.
+                                            this.uncompressShowProgress((((double)outputStream.Position / (double)entry.Size)) * 100);
+                                            if (_cancelCompress.IsCancellationRequested)
+                                            {
+                                                _isCanceled = true;
+                                                break;
+                                            }
+                                        }
+                                    }
+                                }
+                                // Leaves the entry loop after cancel; the partly written file is
+                                // kept.
+                                if (_cancelCompress.IsCancellationRequested) break;
+                            }
+                        }
+                    }
+
+                }
+            }
+            catch (Exception ex)
+            {
+                // Errors are only logged, so the caller cannot tell a failed unpack from a
+                // complete one.
+                Debugger.Log(0, "", ex.ToString());
+            }
+            finally
+            {
+                // After cancel the user already dismissed the box, so it is only closed here on
+                // normal completion or error.
+                if (!_cancelCompress.IsCancellationRequested && !_messageBox.IsDismissed)
+                {
+                    App.RootFrame.Dispatcher.BeginInvoke(() =>
+                    {
+                        _messageBox.Dismiss();
+                    });
+                }
+            }
+        }
+
+        private void createDecompressUI()
+        {
+            _pgBar = new ProgressBar();
+            _pgBar.Margin = new Thickness(0, 15, 0, 0);
+            _messageBox = new MyCustomMessageBox()
+                {
+                    Content = _pgBar,
+                    LeftButtonContent = AppResources.txt_Abort,
+                    IsFullScreen = false,
+                    Title = AppResources.txt_Decompressing,
+                    Message = "",
+                    DataContext = this
+                };
+
+            _messageBox.Dismissed += (s1, e1) =>
+            {
+                switch (e1.Result)
+                {
+                    case CustomMessageBoxResult.LeftButton:
+                        // Abort and back-key dismissal both request cancellation, which the copy
+                        // loop checks after each block.
+                        _cancelCompress.Cancel();
+                        break;
+                    case CustomMessageBoxResult.RightButton:
+                        break;
+                    case CustomMessageBoxResult.None:
+                        _cancelCompress.Cancel();
+                        break;
+                    default:
+                        break;
+                }
+            };
+
+        }
+
+        /// <summary>
+        /// Not called from the shown code; the OK button here cancels, like Abort.
+        /// </summary>
+        private void createGetPassword()
+        {
+
+            TextBox txtPassword = new TextBox();
+            _messageBox = new MyCustomMessageBox()
+            {
+                Content = _pgBar,
+                LeftButtonContent = AppResources.txt_ok,
+                RightButtonContent = AppResources.txt_cancel,
+                IsFullScreen = false,
+                Title = AppResources.txt_Password,
+                Message = "",
+                DataContext = this
+            };
+
+            _messageBox.Dismissed += (s1, e1) =>
+            {
+                switch (e1.Result)
+                {
+                    case CustomMessageBoxResult.LeftButton:
+                        _cancelCompress.Cancel();
+                        break;
+                    case CustomMessageBoxResult.RightButton:
+                        break;
+                    case CustomMessageBoxResult.None:
+                        _cancelCompress.Cancel();
+                        break;
+                    default:
+                        break;
+                }
+            };
+
+        }
+        bool _isFinished = false;
+        public bool IsFinished()
+        {
+            return _isFinished;
+        }
+
+
+
+
+        /// <summary>
+        /// Resolves "." and ".." segments, e.g. "a\\.\\b\\..\\c.txt" becomes "a\\c.txt"; returns
+        /// null for a path that climbs above the root, contains ':' or ends up empty.
+        /// </summary>
+        private static string normalizeEntryPath(string entryName)
+        {
+            List<string> parts = new List<string>();
+            foreach (string part in entryName.Split('\\'))
+            {
+                if (part.Length == 0 || part == ".") continue;
+                if (part.Contains(":")) return null;
+                if (part == "..")
+                {
+                    if (parts.Count == 0) return null;
+                    parts.RemoveAt(parts.Count - 1);
+                }
+                else
+                {
+                    parts.Add(part);
+                }
+            }
+            return parts.Count == 0 ? null : string.Join("\\", parts.ToArray());
+        }
+
+        private IArchive getProperUnpacker(Stream fs, string fileName)
+        {
+            // Chosen by extension only; a ".tar.gz" file goes to GZipArchive, which yields the
+            // inner tar as a single entry.
+            string ext = Path.GetExtension(fileName).ToLower();
+            if (ext == ".zip")
+            {
+                var overview = ZipArchive.Open(fs); return overview;
+            }
+            else if (ext == ".tar")
+            {
+                return TarArchive.Open(fs);
+            }
+            else if (ext == ".gz")
+            {
+                return GZipArchive.Open(fs);
+            }
+            else if (ext == ".rar")
+            {
+                return RarArchive.Open(fs);
+            }
+            else if (ext == ".7z")
+            {
+                return SevenZipArchive.Open(fs);
+            }
+            else
+            {
+                // Thrown inside unpackArchive's try, so it is logged and the empty folder created
+                // before stays.
+                throw new Exception(AppResources.txt_UnsupportedArchiveType);
+            }
+        }
+
+        private void uncompressShowProgress(double p)
+        {
+            App.RootFrame.Dispatcher.BeginInvoke(() =>
+            {
+				// Exceptions while setting the bar are swallowed, so a bad value cannot break the
+				// dispatcher.
+				try
+				{
+					_pgBar.Value = p;
+				}
+				catch
+				{
+				}
+            });
+        }
+
+        private void uncompressShowName(string p)
+        {
+            App.RootFrame.Dispatcher.BeginInvoke(() =>
+            {
+                // Each new entry shows its path and resets the bar, since progress is per entry.
+                _messageBox.Message = p;
+                _pgBar.Value = 0;
+            });
+
+        }
+
+
+        public Task<bool> Execute(System.Collections.Generic.List<FileItem> files)
+        {
+            throw new NotImplementedException();
+        }
+
+        public WPTcpConnections.FileSystemProviders.BaseFileSystemProvider Provider
+        {
+            get { return StaticDB.Provider; }
+        }
+
+
+        public Task<bool> Execute(System.IO.Stream fileStream, string fileName, long streamLength)
+        {
+            throw new NotImplementedException();
+        }
+
+
+        /// <summary>
+        /// Same effect as pressing Abort; the copy loop stops after its current block.
+        /// </summary>
+        public void Abort()
+        {
+            _cancelCompress.Cancel();
+        }
+    }
+}

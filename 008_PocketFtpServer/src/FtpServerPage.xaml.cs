@@ -1,0 +1,192 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Navigation;
+using Microsoft.Phone.Controls;
+using System.Windows.Threading;
+using System.Net.NetworkInformation;
+using System.Text;
+using System.Collections.ObjectModel;
+using System.Threading.Tasks;
+using WPTcpConnections.Ftp;
+using PocketFtpServer.Resources;
+using WPTcpConnections;
+
+namespace PocketFtpServer
+{
+    public partial class FtpServerPage : PhoneApplicationPage
+    {
+        /// <summary>
+        /// Null until a server is started and again after StopServer has finished; UpdateTotal
+        /// reads it without a check.
+        /// </summary>
+        private WPTcpConnections.Ftp.FtpServer server;
+        /// <summary>
+        /// Bound to txtLog in the constructor, so it must only be changed on the UI thread;
+        /// addToLog marshals every change through the Dispatcher.
+        /// </summary>
+        private ObservableCollection<string> log = new ObservableCollection<string>();
+        
+        public FtpServerPage()
+        {
+            InitializeComponent();
+
+            TranslateMenu();
+
+            txtLog.ItemsSource = log;
+        }
+                
+        /// <summary>
+        /// Safe to call from any thread: the entry is timestamped and appended on the UI thread,
+        /// and only the newest 25 entries are kept. The time is taken when the UI thread runs the
+        /// action, not when the call is made.
+        /// </summary>
+        private void addToLog(string s)
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                StringBuilder sb = new StringBuilder();
+                sb.Append(DateTime.Now.ToString("HH:mm:ss - "));
+                sb.Append(s);
+
+                log.Add(sb.ToString());
+                while (log.Count > 25) log.RemoveAt(0);
+            });
+        }
+
+
+        
+
+        /// <summary>
+        /// Maps each server event to a localized message. An event not listed here still logs an
+        /// empty message and refreshes the count.
+        /// </summary>
+        private void server_OnServerEvent(object sender, FtpServerEventArgs e)
+        {
+        	string evmsg = "";
+        	if (e.CurrentEvent == FtpServerEvents.ClientConnected) {
+        		// The message formats take the file or folder in slot 0 and the remote address in
+        		// slot 1; the connect message has only the address.
+        		evmsg = string.Format(AppResources.txt_ftp_ClientConnected, e.RemoteAddress);
+        	}
+        	if (e.CurrentEvent == FtpServerEvents.ClientDisconnected) {
+        		evmsg = string.Format(AppResources.txt_ftp_ClientDisconnected);
+        	}
+        	if (e.CurrentEvent == FtpServerEvents.FileUploaded) {
+        		evmsg = string.Format(AppResources.txt_ftp_FileUpload, e.ActionData, e.RemoteAddress);
+        	}
+        	if (e.CurrentEvent == FtpServerEvents.FileDownloaded) {
+        		evmsg = string.Format(AppResources.txt_ftp_FileDownload, e.ActionData, e.RemoteAddress);
+        	}
+        	if (e.CurrentEvent == FtpServerEvents.FileDeleted) {
+        		evmsg = string.Format(AppResources.txt_ftp_FileDelete, e.ActionData, e.RemoteAddress);
+        	}
+        	if (e.CurrentEvent == FtpServerEvents.FolderDeleted) {
+        		evmsg = string.Format(AppResources.txt_ftp_FolderDelete, e.ActionData, e.RemoteAddress);
+        	}
+        	if (e.CurrentEvent == FtpServerEvents.DirectoryCreated) {
+        		evmsg = string.Format(AppResources.txt_ftp_FolderMake, e.ActionData, e.RemoteAddress);
+        	}
+        	if (e.CurrentEvent == FtpServerEvents.ItemRenamed) {
+        		evmsg = string.Format(AppResources.txt_ftp_Rename, e.ActionData, e.RemoteAddress);
+        	}
+            
+            addToLog(evmsg);
+            UpdateTotal();
+        }
+        
+                
+        /// <summary>
+        /// Dispatcher.BeginInvoke runs later, so server is read when the action runs, not when
+        /// UpdateTotal is called; if StopServer has cleared it by then, the read throws.
+        /// </summary>
+        private void UpdateTotal()
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                txtConnections.Text = server.ConnectionsCount.ToString();
+            });
+        }
+        
+        
+        
+        private void server_DataReceived(object sender, WPTcpConnections.Ftp.FtpDataReceivedEventArgs e)
+        {
+        }
+        
+        
+        
+        
+        
+        
+
+        /// <summary>
+        /// Shutdown button: logs first so the request appears before the closed message that
+        /// StopServer adds.
+        /// </summary>
+        private void ApplicationBarIconButton_Click_2(object sender, EventArgs e)
+        {
+            addToLog(AppResources.txt_ftp_ShutdownInitiated);
+            StopServer();
+        }
+        
+                
+        /// <summary>
+        /// Runs on a worker task so Stop and Dispose do not block the UI thread. Calling it when no
+        /// server exists does nothing.
+        /// </summary>
+        private void StopServer()
+        {
+            Task.Factory.StartNew(() => { 
+                if (server != null) {
+                    server.Stop();
+                    server.Dispose();
+                    // Cleared after Dispose so a second StopServer call, for example from
+                    // OnNavigatedFrom after the button, skips the block.
+                    server = null; 
+                    addToLog(AppResources.txt_ftp_ServerClosed);
+                    Dispatcher.BeginInvoke(() => { });
+                }
+            });
+        }
+        
+        /// <summary>
+        /// Leaving the page always shuts the server down, so it never runs without this page
+        /// showing its log.
+        /// </summary>
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
+        {
+            StopServer();
+        }
+
+
+
+
+        protected override void OnNavigatedTo(NavigationEventArgs e)
+        {
+            base.OnNavigatedTo(e);
+            RotateLogo.Begin();
+
+            // Only a fresh navigation checks for a voice command, so coming back to the page does
+            // not start the action again.
+            if (e.NavigationMode == NavigationMode.New)
+            {
+                var NavContext = this.NavigationContext.QueryString;
+                if (NavContext.ContainsKey("voiceCommandName"))
+                {
+                    // Deferred so the start handler runs after navigation has finished.
+                    Dispatcher.BeginInvoke(() =>
+                    {
+                        ApplicationBarIconButton_Click_1(null, null);
+                    });
+                }
+            }
+        }
+
+
+        private void PhoneApplicationPage_Loaded_1(object sender, RoutedEventArgs e)
+        {
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Navigation;
+using Microsoft.Phone.Controls;
+
+namespace PocketFtpServer.Helps
+{
+    public partial class HelpForm_it : PhoneApplicationPage
+    {
+        public HelpForm_it()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Starts the logo animation each time the page is shown.
+        /// </summary>
+        protected override void OnNavigatedTo(NavigationEventArgs e)
+        {
+            base.OnNavigatedTo(e);
+            RotateLogo.Begin();
+        }
+
+        private void RichTextBox_ContentChanged_1(object sender, ContentChangedEventArgs e)
+        {
+
+        }
+
+        private void RichTextBox_ContentChanged(object sender, ContentChangedEventArgs e)
+        {
+
+        }
+    }
+}

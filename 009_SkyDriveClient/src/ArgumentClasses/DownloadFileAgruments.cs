@@ -1,0 +1,13 @@
+using System.Net;
+
+namespace SkyDriveClient.ArgumentClasses
+{
+   /// <summary>
+   /// Pairs the web request for one file download with the caller's state.
+   /// </summary>
+   public class DownloadFileAgruments
+    {
+        public HttpWebRequest Request { get; set; }
+        public object State { get; set; }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using SkyDriveClient.ObjectClasses;
+namespace SkyDriveClient.EventArgClasses
+{
+    public class GetFilesEventArgs:EventArgs
+    {
+        public OperationResult Result;
+        public List<SkyDriveFileItem> Files;
+        public object State;
+        public string ErrorString;
+        public GetFilesEventArgs(OperationResult result, List<SkyDriveFileItem> files, object state, string error)
+        {
+            Result = result;
+            // This stores the caller's list reference without copying it, so later changes to that
+            // list show here.
+            Files = files;
+            State = state;
+            ErrorString = error;
+        }
+    }
+}

@@ -1,0 +1,26 @@
+namespace WPTcpConnections.FileSystemProviders {
+    /// <summary>
+    /// Values are positional, so new back ends go at the end. Inserting one in the middle would
+    /// shift the values after it.
+    /// </summary>
+    public enum AllProviders { BaseProvider, // Abstract
+        MultiStorageProvder, // Logical combination of Provider like Recent, Favorites, Folders
+        IsoStorage, // Phone's isolated storage
+        PhotoStorage, // Phone's photos and camera
+        WindowsProvider, // Win8.\Phone 8 native storage
+        SkyDrive, // MS cloud
+        Dropbox, // ... and dropbox
+        Box, // ... and box
+        YandexDisk, // ... and Yandex
+        SDCardProvider, // SD card support
+        GoogleDrive,    // Google Drive
+        CopyCom,         // Copy.com
+        FullSDCard // All mimetypes on sd card
+    }
+
+    /// <summary>
+    /// fsi and fst prefixes keep these values distinct from similarly named members elsewhere.
+    /// </summary>
+    public enum FileSystemItemType { fsiFolder, fsiFile}
+    public enum FileSystemStorageTypes { fstVirtual, fstPhysical, fstNetwork }
+}
