@@ -229,9 +229,9 @@ namespace ZalneNor
 
         private string updatePath(string p)
         {
-            // Turns a URI path into a Windows path, e.g. "Music/My%20Song.mp3" becomes "Music\My
-            // Song.mp3", to compare with stored FilePath values.
-            return Uri.UnescapeDataString(p).Replace("/", "\\");
+            // Turns a URI path into a file path of this system, e.g. "Music/My%20Song.mp3" becomes
+            // "Music\My Song.mp3" on the phone, to compare with stored FilePath values.
+            return Uri.UnescapeDataString(p).Replace('/', System.IO.Path.DirectorySeparatorChar);
         }
 
         private AudioTrack GetPreviousTrack()
