@@ -212,9 +212,8 @@ namespace WPTcpConnections.FtpClient
             {
                 var res = new FTClientCmd();
 
-                // Sends "CMD argument" followed by Environment.NewLine, e.g. "USER anonymous" plus
-                // the newline.
-                res.CMD = cmd + " " + additional + Environment.NewLine;
+                // Sends "CMD argument" followed by CRLF, e.g. "USER anonymous" plus the line end.
+                res.CMD = cmd + " " + additional + "\r\n";
 
                 try
                 {
@@ -245,6 +244,7 @@ namespace WPTcpConnections.FtpClient
                     logResult(response);
 
                     res.Response = response;
+                    res.ResponseCode = extractResultCode(response);
                     res.Result = FTPClientCmdResult.crOk;
 
                     _compl.SetResult(res);

@@ -1,6 +1,11 @@
-// Stand-in for Windows.Storage.ApplicationData of Windows Phone 8: the app's local folder, which is the
-// same folder that IsolatedStorageFile.GetUserStoreForApplication() opens.
+// Stand-in for Windows.Storage.ApplicationData and StorageFolder of Windows Phone 8: the app's local folder,
+// which is the same folder that IsolatedStorageFile.GetUserStoreForApplication() opens, and the phone's
+// drives (c:\Data\..., the SD card d:\), each a folder of this machine named by the environment variable
+// PHONE_DRIVE_<LETTER> (default: <local application data>/PhoneDrives/<letter>).
+using System;
+using System.IO;
 using System.IO.IsolatedStorage;
+using System.Threading.Tasks;
 using System.Reflection;
 
 namespace Windows.Storage
@@ -28,5 +33,16 @@ namespace Windows.Storage
         internal StorageFolder(string path) { Path = path; }
 
         public string Path { get; }
+
+        /// <summary>The folder of this machine that stands for the phone path (e.g. d:\Music); throws if it is missing.</summary>
+        public static Task<StorageFolder> GetFolderFromPathAsync(string path)
+        {
+            string drive = Environment.GetEnvironmentVariable("PHONE_DRIVE_" + char.ToUpperInvariant(path[0]))
+                ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PhoneDrives", char.ToLowerInvariant(path[0]).ToString());
+            string local = System.IO.Path.Combine(drive, path.Substring(2).Replace('\\', '/').Trim('/'));
+            if (!Directory.Exists(local))
+                return Task.FromException<StorageFolder>(new FileNotFoundException("No such folder: " + path));
+            return Task.FromResult(new StorageFolder(local.TrimEnd('/')));
+        }
     }
 }
