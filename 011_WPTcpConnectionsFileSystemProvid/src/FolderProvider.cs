@@ -218,9 +218,9 @@ namespace WPTcpConnections.FileSystemProviders {
         public override bool RenameFile(FileSystemItem file, string toName) { return Rename(file.FullPath, file.Path + "\\" + toName); }
 
         /// <summary>
-        /// toName is the folder the item goes to.
+        /// Moves the item into the current folder as toName (MoveItemAction passes the item's own name).
         /// </summary>
-        public override bool MoveItem(FileSystemItem file, string toName) { return Rename(file.FullPath, toName + "\\" + file.Name); }
+        public override bool MoveItem(FileSystemItem file, string toName) { return Rename(file.FullPath, toName); }
 
         public override bool CopyItem(FileSystemItem file, string toName) {
             var to = Local(toName + "\\" + file.Name);

@@ -55,7 +55,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
 
         public override AllProviders TypeID
         {
-            get { return AllProviders.MultiStorage;}
+            get { return AllProviders.MultiStorageProvder;}
         }
 
         public override void Unlink()
@@ -176,7 +176,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
         {
             // Returns the first writable normal storage, or null if there is none; Dictionary
             // order decides which one is first.
-            return _providers.Values.Where(x => x.StorageType == FileSystemStorageTypes.Normal && x.CanCreateFiles).FirstOrDefault();
+            return _providers.Values.Where(x => x.StorageType == FileSystemStorageTypes.fstPhysical && x.CanCreateFiles).FirstOrDefault();
         }
 
         public bool HasProvider(string name)
@@ -227,7 +227,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                         {
                             foreach (BaseFileSystemProvider prov in _providers.Values.OrderBy(x => x.Name).Select(x => x))
                             {
-                                FileSystemItem d = new FileSystemItem(this, FileSystemItemType.Folder, prov.Name, "");
+                                FileSystemItem d = new FileSystemItem(this, FileSystemItemType.fsiFolder, prov.Name, "");
                                 fileSystemItems.Add(d);
                             }
 
@@ -245,7 +245,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                         {
                             if (fileSystemItems.Where(x => x.Name == "..").Count() == 0)
                             {
-                                fileSystemItems.Add(new FileSystemItem(this, FileSystemItemType.Folder, "..", _currentProvider.Name));
+                                fileSystemItems.Add(new FileSystemItem(this, FileSystemItemType.fsiFolder, "..", _currentProvider.Name));
                             }
                         }
                     }
@@ -263,9 +263,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
 
                         if (_currentProvider != null)
                         {
-                            // The whole folderName, still including the provider segment, is
-                            // passed on unchanged, not the inner path from splitPath.
-                            fileSystemItems = await _currentProvider.GetItems(folderName, isRefresh);
+                            fileSystemItems = await _currentProvider.GetItems(path.Item2, isRefresh);
                         }
                     }
                 }
@@ -1034,7 +1032,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                 if (_currentProvider != null)
                     return _currentProvider.StorageType;
 
-                return FileSystemStorageTypes.None;
+                return FileSystemStorageTypes.fstVirtual;
             }
         }
 
@@ -1071,9 +1069,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             }
             else
             {
-                // This Task is created but not started, so awaiting it does not complete until
-                // someone calls Start. The same holds for the other new Task<...> fallbacks below.
-                return new Task<bool>(() =>
+                return Task.Run<bool>(() =>
                     {
                         return false;
                     });
@@ -1089,21 +1085,17 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
         }
 
 
-        /// <summary>
-        /// Without a selected provider this returns a null Task rather than a finished one, so
-        /// awaiting it throws.
-        /// </summary>
-        public override Task<Stream> OpenRead(WPTcpConnections.FileSystemItem file)
+        public override Task<Stream> OpenRead(FileSystemItem file)
         {
             if (_currentProvider != null)
             {
                 return _currentProvider.OpenRead(file);
             }
 
-            return null;
+            return Task.FromResult<Stream>(null);
         }
 
-        public override bool RenameFile(WPTcpConnections.FileSystemItem file, string toName)
+        public override bool RenameFile(FileSystemItem file, string toName)
         {
             return _currentProvider != null? _currentProvider.RenameFile(file, toName) : false;
         }
@@ -1116,7 +1108,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             }
             else
             {
-                return new Task<bool>(() =>
+                return Task.Run<bool>(() =>
                     {
                         return false;
                     });
@@ -1131,7 +1123,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             }
             else
             {
-                return new Task<List<FileSystemItem>>(() =>
+                return Task.Run<List<FileSystemItem>>(() =>
                 {
                     return new List<FileSystemItem>();
                 });
@@ -1146,14 +1138,14 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             }
             else
             {
-                return new Task<bool>(() =>
+                return Task.Run<bool>(() =>
                 {
                     return false;
                 });
             }
         }
 
-        public override Task<bool> IsSameFolder(WPTcpConnections.FileSystemItem file)
+        public override Task<bool> IsSameFolder(FileSystemItem file)
         {
             if (_currentProvider != null)
             {
@@ -1161,7 +1153,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             }
             else
             {
-                return new Task<bool>(() =>
+                return Task.Run<bool>(() =>
                 {
                     return false;
                 });
@@ -1173,12 +1165,12 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             get { return _currentProvider != null ? _currentProvider.CanMove : false; }
         }
 
-        public override bool MoveItem(WPTcpConnections.FileSystemItem file, string toName)
+        public override bool MoveItem(FileSystemItem file, string toName)
         {
             return _currentProvider != null ? _currentProvider.MoveItem(file, toName) : false;
         }
 
-        public override bool CopyItem(WPTcpConnections.FileSystemItem file, string toName)
+        public override bool CopyItem(FileSystemItem file, string toName)
         {
             return _currentProvider != null ? _currentProvider.CopyItem(file, toName) : false;
         }
@@ -1211,12 +1203,12 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             throw new NotImplementedException();
         }
 
-        public override Task<Stream> OpenThumbnail(WPTcpConnections.FileSystemItem file)
+        public override Task<Stream> OpenThumbnail(FileSystemItem file)
         {
             throw new NotImplementedException();
         }
 
-        public override Task<Stream> OpenFullImage(WPTcpConnections.FileSystemItem file)
+        public override Task<Stream> OpenFullImage(FileSystemItem file)
         {
             throw new NotImplementedException();
         }
@@ -1249,7 +1241,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             get { return _currentProvider != null ? _currentProvider.CanGetDirectLink : false; }
         }
 
-        public override Task<string> GetDirectLink(WPTcpConnections.FileSystemItem file)
+        public override Task<string> GetDirectLink(FileSystemItem file)
         {
             if (_currentProvider != null)
             {
@@ -1257,8 +1249,6 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             }
             else
             {
-                // Unlike the unstarted fallbacks, this one is already running and gives an empty
-                // string.
                 return Task.Run<string>(() =>
                     {
                         return "";
