@@ -71,7 +71,8 @@ namespace WPTcpConnections.FileSystemProviders {
                 if (!_showHidden && (info.Attributes & FileAttributes.Hidden) != 0)
                     continue;
                 var item = Item(folder, info);
-                item.EnumRelativePath = folder.Substring(Math.Min(folder.Length, relativeTo.Length)).TrimStart('\\');
+                if (recursive)
+                    item.EnumRelativePath = folder.Substring(relativeTo.Length).TrimStart('\\') + "\\";
                 res.Add(item);
                 if (recursive && item.Type == FileSystemItemType.fsiFolder)
                     res.AddRange(List(Relative("\\" + folder + "\\" + info.Name), relativeTo, true, cancel));
@@ -89,7 +90,7 @@ namespace WPTcpConnections.FileSystemProviders {
 
         public override Task<List<FileSystemItem>> EnumerateAllItems(FileSystemItem folderName, CancellationTokenSource _cancelProcess) {
             var folder = Relative(folderName.FullPath);
-            return Task.Run(() => List(folder, folder, true, _cancelProcess != null ? _cancelProcess.Token : CancellationToken.None));
+            return Task.Run(() => List(folder, folder.Substring(0, Math.Max(0, folder.LastIndexOf('\\'))), true, _cancelProcess != null ? _cancelProcess.Token : CancellationToken.None));
         }
 
         public override bool ChangeFolder(string toFolder) {

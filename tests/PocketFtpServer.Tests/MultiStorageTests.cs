@@ -95,26 +95,41 @@ namespace PocketFtpServer.Tests
             Assert.Equal(new[] { "Local Storage", "SD Card" }, await Names());
         }
 
+        /// <summary>As PasteFileAction: the copied folder and every file under it, by stream, into the current folder.</summary>
+        async Task Paste(FileSystemItem folder)
+        {
+            var all = new List<FileSystemItem> { folder };
+            all.AddRange(await folder.Owner.EnumerateAllItems(folder, new CancellationTokenSource()));
+            foreach (var item in all.OrderBy(x => x.Type))
+                if (item.Type == FileSystemItemType.fsiFolder)
+                    Assert.True(_multi.CreateFolder(item.EnumRelativePath + item.Name, ""));
+                else if (_multi.CanCreateFiles)
+                    using (var from = await item.Owner.OpenRead(item))
+                    using (var to = _multi.OpenFile(item.EnumRelativePath + Path.GetFileName(item.Name), FileMode.Create, FileAccess.Write))
+                        from.CopyTo(to);
+                else
+                    Assert.True(await _multi.UploadFileStream(item.EnumRelativePath + Path.GetFileName(item.Name), await item.Owner.OpenRead(item), item.FileSize, null, new CancellationTokenSource()));
+        }
+
         [Fact]
         public async Task CopiesAndCutsBetweenStorages()
         {
-            File.WriteAllText(Path.Combine(_drive, "a.txt"), "from the card");
+            Directory.CreateDirectory(Path.Combine(_drive, "Docs", "Sub"));
+            File.WriteAllText(Path.Combine(_drive, "Docs", "a.txt"), "from the card");
+            File.WriteAllText(Path.Combine(_drive, "Docs", "Sub", "c.txt"), "deeper");
             Assert.True(_multi.ChangeFolder("SD Card"));
-            var file = await Item("a.txt");
+            var docs = await Item("Docs");
 
-            // Paste of a copied file into the other storage: the source's stream into a file of the current one.
             Assert.True(_multi.ChangeFolder(@"\Local Storage"));
-            using (var from = await file.Owner.OpenRead(file))
-            using (var to = _multi.OpenFile(file.Name, FileMode.Create, FileAccess.Write))
-                from.CopyTo(to);
-            Assert.Equal("from the card", File.ReadAllText(Path.Combine(_isoLocal, "a.txt")));
+            await Paste(docs);
+            Assert.Equal("from the card", File.ReadAllText(Path.Combine(_isoLocal, "Docs", "a.txt")));
+            Assert.Equal("deeper", File.ReadAllText(Path.Combine(_isoLocal, "Docs", "Sub", "c.txt")));
 
-            // A cut: the name moves from one storage to the other.
-            Directory.CreateDirectory(Path.Combine(_drive, "Docs"));
-            Assert.True(_multi.Rename(@"\Local Storage\a.txt", @"\SD Card\Docs\b.txt"));
-            Assert.False(File.Exists(Path.Combine(_isoLocal, "a.txt")));
-            Assert.Equal(new[] { "b.txt" }, (await _multi.GetItems(@"\SD Card\Docs", false)).Select(i => i.Name));
-            Assert.Equal("from the card", File.ReadAllText(Path.Combine(_drive, "Docs", "b.txt")));
+            // A cut by name from one storage to the other.
+            Assert.True(_multi.Rename(@"\Local Storage\Docs\a.txt", @"\SD Card\b.txt"));
+            Assert.False(File.Exists(Path.Combine(_isoLocal, "Docs", "a.txt")));
+            Assert.Equal("from the card", File.ReadAllText(Path.Combine(_drive, "b.txt")));
+            Assert.Equal(new[] { "Sub", "a.txt" }, (await _multi.GetItems(@"\SD Card\Docs", false)).Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
         }
 
         [Fact]
