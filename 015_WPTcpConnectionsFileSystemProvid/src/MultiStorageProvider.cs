@@ -418,7 +418,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                     // _currentProvider may already be left null.
                     _currentProvider = _providers[pathParts.Item1];
 
-                    if (_currentProvider.ChangeFolder(NormalizePath(pathParts.Item2, _currentProvider)))
+                    if (enterPath(_currentProvider, pathParts.Item2))
                     {
                         // From here on the provider's own folder is the source of truth;
                         // _currentFolder is rebuilt from it instead of from toFolder.
@@ -482,10 +482,10 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                     }
 
                     // make uri
-                    Uri tmpProdileFolder = new Uri("file:///" + currentFolderParsed);
+                    Uri tmpProdileFolder = new Uri("file:///" + currentFolderParsed.Replace(@"\", "/"));
 
                     // add the relative uri
-                    string wpPath = System.Uri.UnescapeDataString(new Uri(tmpProdileFolder, toFolder).AbsolutePath).Replace("/", @"\");
+                    string wpPath = System.Uri.UnescapeDataString(new Uri(tmpProdileFolder, toFolder.Replace(@"\", "/")).AbsolutePath).Replace("/", @"\");
 
                     // split the path parts
                     Tuple<string, string> pathParts = splitPath(wpPath);
@@ -495,7 +495,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                         BaseFileSystemProvider oldProv = _currentProvider;
                         _currentProvider = _providers[pathParts.Item1];
 
-                        if (_currentProvider.ChangeFolder(pathParts.Item2 == "" ? @"\" : pathParts.Item2))
+                        if (enterPath(_currentProvider, pathParts.Item2))
                         {
                             _currentFolder = _currentProvider.Name + @"\" + _currentProvider.CurrentFolder;
                             return true;
@@ -532,9 +532,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                             {
                                 _currentProvider = _providers[pathParts.Item1];
 
-                                // Here the inner path goes on as splitPath built it. It is not run
-                                // through NormalizePath as it is in the leading-separator branch.
-                                if (_currentProvider.ChangeFolder(pathParts.Item2))
+                                if (enterPath(_currentProvider, pathParts.Item2))
                                 {
                                     _currentFolder = _currentProvider.Name + @"\" + _currentProvider.CurrentFolder;
                                     return true;
@@ -589,6 +587,25 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             }
 
             return b;
+        }
+
+        /// <summary>
+        /// Enters a path inside prov from its root one folder name at a time, each after a listing:
+        /// the form every provider's ChangeFolder takes (cloud providers match bare names or ids).
+        /// </summary>
+        private bool enterPath(BaseFileSystemProvider prov, string path)
+        {
+            if (!prov.ChangeFolder(@"\"))
+                return false;
+
+            foreach (string name in path.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                prov.GetItems(false).Wait();
+                if (!prov.ChangeFolder(name))
+                    return false;
+            }
+
+            return true;
         }
 
         /// <summary>

@@ -124,6 +124,11 @@ namespace PocketFtpServer.Tests
             await Paste(docs);
             Assert.Equal("from the card", File.ReadAllText(Path.Combine(_isoLocal, "Docs", "a.txt")));
             Assert.Equal("deeper", File.ReadAllText(Path.Combine(_isoLocal, "Docs", "Sub", "c.txt")));
+            Assert.True(_multi.ChangeFolder(@"\Local Storage\Docs\Sub"));
+            Assert.Equal(new[] { "c.txt" }, await Names());
+            Assert.True(_multi.ChangeFolder(@"..\..\..\SD Card\Docs"));
+            Assert.Equal(@"SD Card\Docs", _multi.CurrentFolder);
+            Assert.False(_multi.ChangeFolder(@"\SD Card\Nowhere"));
 
             // A cut by name from one storage to the other.
             Assert.True(_multi.Rename(@"\Local Storage\Docs\a.txt", @"\SD Card\b.txt"));
@@ -146,6 +151,18 @@ namespace PocketFtpServer.Tests
             Assert.Empty(await _multi.EnumerateAllItems(storage, null));
             Assert.False(await _multi.UploadFileStream("a.txt", new MemoryStream(), 0, null, null));
             Assert.Null(await _multi.OpenRead(storage));
+            Assert.Contains(_multi.GetFirstPhysicalStorage(), new[] { _multi.GetProvider("Local Storage"), _multi.GetProvider("SD Card") });
+
+            // A second storage under a taken name is not added; removing the open storage goes back to the root.
+            var iso = _multi.GetProvider("Local Storage");
+            _multi.AddProvider(new IsoStorageProvider(_isoRoot + "x", @"\", Guid.NewGuid()));
+            Assert.Same(iso, _multi.GetProvider("Local Storage"));
+            Directory.Delete(_isoLocal + "x");
+            Assert.True(_multi.ChangeFolder("Local Storage"));
+            _multi.RemoveProvider("Local Storage");
+            Assert.True(_multi.IsRootFolder);
+            Assert.Null(_multi.CurrentProvider);
+            Assert.Equal(new[] { "SD Card" }, await Names());
         }
     }
 }
