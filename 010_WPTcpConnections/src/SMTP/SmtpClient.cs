@@ -180,7 +180,7 @@ namespace WPTcpConnections.SMTP
                           builder.Append("\r\n");
                           await SendString(_cmdClient, builder.ToString());
                           builder.Clear();
-                          byte[] buff = new byte[0x5A];
+                          byte[] buff = new byte[0x39];
                           int offs = 0;
                           while (true)
                           {
@@ -197,7 +197,7 @@ namespace WPTcpConnections.SMTP
                               {
                                   string output = Convert.ToBase64String(buff, 0, offs);
                                 
-                                  builder.Append(output);
+                                  builder.Append(output + "\r\n");
                                   if (builder.Length > 1000)
                                   {
                                       await SendString(_cmdClient, builder.ToString());

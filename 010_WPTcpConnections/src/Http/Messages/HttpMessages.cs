@@ -133,7 +133,7 @@ namespace WPTcpConnections.Http.Messages
                     SetHeader("Range", p); break;
                 case HttpRequestHeader.Referer:
                     SetHeader("Referer", p); break;
-                case HttpRequestHeader.TE:
+                case HttpRequestHeader.Te:
                     SetHeader("TE", p); break;
                 case HttpRequestHeader.Trailer:
                     SetHeader("Trailer", p); break;
@@ -219,13 +219,12 @@ namespace WPTcpConnections.Http.Messages
         public override String GetMessageAsString()
         {
             StringBuilder sb = new StringBuilder();
-            // AppendLine ends each line with Environment.NewLine, which is CRLF on this platform,
-            // as HTTP needs.
-            sb.AppendLine(_httpFirstLine);
+            // Each line ends with CRLF, as HTTP needs.
+            sb.Append(_httpFirstLine + "\r\n");
             foreach (HttpHeader h in Headers)
-                sb.AppendLine(h.GetHeader());
+                sb.Append(h.GetHeader() + "\r\n");
 
-            sb.AppendLine();
+            sb.Append("\r\n");
             // The body is followed by one more newline, so the bytes sent run two past
             // Content-Length.
             sb.AppendLine(_body);
@@ -256,10 +255,10 @@ namespace WPTcpConnections.Http.Messages
         public override String GetMessageAsString()
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine(_httpFirstLine);
+            sb.Append(_httpFirstLine + "\r\n");
             foreach (HttpHeader h in Headers)
-                sb.AppendLine(h.GetHeader());
-            sb.AppendLine();
+                sb.Append(h.GetHeader() + "\r\n");
+            sb.Append("\r\n");
             sb.AppendLine(Body);
             return sb.ToString();
         }
@@ -291,16 +290,17 @@ namespace WPTcpConnections.Http.Messages
             FileStream = value;
             SetHeader("Content-Disposition", String.Format("attachment; filename=\"{0}\"", fileName));
             // Needs a stream that supports Length; a stream that cannot seek throws here.
+            ContentLength = value.Length;
             SetHeader("Content-Length", value.Length.ToString());
         }
 
         public override String GetMessageAsString()
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine(_httpFirstLine);
+            sb.Append(_httpFirstLine + "\r\n");
             foreach (HttpHeader h in Headers)
-                sb.AppendLine(h.GetHeader());
-            sb.AppendLine();
+                sb.Append(h.GetHeader() + "\r\n");
+            sb.Append("\r\n");
             return sb.ToString();
         }
 
@@ -360,6 +360,7 @@ namespace WPTcpConnections.Http.Messages
         public void SetFileStream(Stream value, String contentType)
         {
             FileStream = value;
+            ContentLength = value.Length;
             SetHeader("Content-Length", value.Length.ToString());
             SetContentType(contentType);
         }
@@ -410,10 +411,10 @@ namespace WPTcpConnections.Http.Messages
         public override String GetMessageAsString()
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine("HTTP/" + _httpFirstLine);
+            sb.Append("HTTP/" + _httpFirstLine + "\r\n");
             foreach (HttpHeader h in Headers)
-                sb.AppendLine(h.GetHeader());
-            sb.AppendLine();
+                sb.Append(h.GetHeader() + "\r\n");
+            sb.Append("\r\n");
             return sb.ToString();
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Web;
 
 namespace WPTcpConnections.Http.Messages
 {
@@ -253,9 +254,9 @@ namespace WPTcpConnections.Http.Messages
                             break;
 
                         case RState.BODY:
-                            // Copies chars into a byte array; Array.Copy throws when the types do
-                            // not match, and the catch below swallows it.
-                            Array.Copy(request.ToCharArray(), ci, BodyData, pBody, len - ci);
+                            // Each char of the body is one byte (the server decodes a request as
+                            // Latin-1).
+                            Array.Copy(Array.ConvertAll(request.ToCharArray(), c => (byte)c), ci, BodyData, pBody, len - ci);
                             pBody += len - ci;
                             ci = len;
                             // When fewer bytes have come than Content-Length says, the state stays
