@@ -110,6 +110,32 @@ namespace HTTPCacher
         }
 
         /// <summary>
+        /// The cached body stored for this URL as a stream, or null when there is none.
+        /// </summary>
+        public Stream GetResponse(string url)
+        {
+            string key = GetKeyForURL(url);
+            string body = key == null ? null : GetCachedItem(url, key);
+            return body == null ? null : new MemoryStream(System.Text.Encoding.UTF8.GetBytes(body));
+        }
+
+        /// <summary>
+        /// Empties this store: every body and the index.
+        /// </summary>
+        public void ClearResponses()
+        {
+            using (var store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                foreach (HttpCacheItem it in GetCacheList())
+                {
+                    if (store.FileExists(filesCacheFolder + "\\" + it.GUID))
+                        store.DeleteFile(filesCacheFolder + "\\" + it.GUID);
+                }
+            }
+            SaveCache(new List<HttpCacheItem>());
+        }
+
+        /// <summary>
         /// Reads records one at a time and stops at the first path match, so it avoids loading the
         /// whole list. The path comparison ignores case. A damaged record ends the scan and returns
         /// null, while GetCacheList skips such records.

@@ -244,7 +244,7 @@ namespace SkyDriveClient
                     string encodedArg = HttpUtility.UrlEncode(arg.Value);
                     formBody.AppendFormat("{0}={1}", arg.Key, encodedArg);
                 }
-                string url = "https://oauth.live.com/token?" + formBody.ToString();
+                string url = ServiceUrl.Of("https://oauth.live.com/token?" + formBody.ToString());
                 var request = HttpWebRequest.CreateHttp(url);
                 RenewTokenArguments requestArgs = new RenewTokenArguments();
                 requestArgs.Request = request;
@@ -472,7 +472,7 @@ namespace SkyDriveClient
                 _isFirst = false;
                 _shadowBorder.Visibility = System.Windows.Visibility.Collapsed;
             }
-            if (e.Uri.AbsoluteUri.ToLower().Contains("https://oauth.live.com/desktop?code"))
+            if (e.Uri.AbsoluteUri.ToLower().Contains(ServiceUrl.Of("https://oauth.live.com/desktop?code")))
             {
                 string d = e.Uri.AbsoluteUri.Remove(0, e.Uri.AbsoluteUri.IndexOf('?') + 1);
                 string[] param = d.Split('=');
@@ -482,7 +482,7 @@ namespace SkyDriveClient
                     // Exchanges the authorization code for tokens. The redirect_uri must match the
                     // one in LoginUrl exactly, or the exchange is refused.
                     string completeUrl = "client_id=" + AppID + "&redirect_uri=https%3A%2F%2Foauth.live.com%2Fdesktop&client_secret=" + SecretID + "&code=" + this.TokenCode + "&grant_type=authorization_code";
-                    string requestURL = "https://oauth.live.com/token?" + completeUrl;
+                    string requestURL = ServiceUrl.Of("https://oauth.live.com/token?" + completeUrl);
                     var _currentRequest = (HttpWebRequest)HttpWebRequest.Create(requestURL);
                     _currentRequest.BeginGetResponse(new AsyncCallback((result) =>
                     {
@@ -521,7 +521,7 @@ namespace SkyDriveClient
                     _currentProcessType = CurrentProcessType.Idle;
                 }
             }
-            else if (e.Uri.AbsoluteUri.ToLower().Contains("https://oauth.live.com/desktop"))
+            else if (e.Uri.AbsoluteUri.ToLower().Contains(ServiceUrl.Of("https://oauth.live.com/desktop")))
             {
                 string decodedUrl = HttpUtility.HtmlDecode(e.Uri.Fragment).TrimStart('#');
                 string error = "";
@@ -619,7 +619,7 @@ namespace SkyDriveClient
         }
         private string GenerateLoginUrl()
         {
-            string finalUrl = string.Format(LoginUrl, AppID, Scope);
+            string finalUrl = ServiceUrl.Of(string.Format(LoginUrl, AppID, Scope));
 
             return finalUrl;
         }
@@ -656,7 +656,7 @@ namespace SkyDriveClient
                             // The cache lookup uses a fixed access_token value instead of the
                             // user's token, so the lookup URL stays the same whichever token is
                             // current.
-                            var filesInfo = manager.GetResponse("https://apis.live.net/v5.0/" + folder +"/?pretty=false&access_token=bogus");
+                            var filesInfo = manager.GetResponse(ServiceUrl.Of("https://apis.live.net/v5.0/") + folder +"/?pretty=false&access_token=bogus");
                             string response = null;
                             if (filesInfo != null)
                             {
@@ -714,15 +714,15 @@ namespace SkyDriveClient
                 files2.data = new List<SkyDriveFileItem>();
                 try
                 {
-                    string address = "https://apis.live.net/v5.0/";
+                    string address = ServiceUrl.Of("https://apis.live.net/v5.0/");
                     string serverFolder = "";
                     if (!isSearch)
                         serverFolder = folder;
                     else
-                        serverFolder = "search?q=" + folder + "&limit=30";
+                        serverFolder = "me/skydrive/search?q=" + HttpUtility.UrlEncode(folder) + "&limit=30";
 
                     address += serverFolder;
-                    address += "/?access_token=" + UserToken.Token;
+                    address += (isSearch ? "&" : "/?") + "access_token=" + UserToken.Token;
                     var request = (HttpWebRequest)HttpWebRequest.Create(address);
                     request.Method = "GET";
                     var respTask = Task<WebResponse>.Factory.FromAsync(request.BeginGetResponse, request.EndGetResponse, request);
@@ -914,7 +914,7 @@ namespace SkyDriveClient
 
         private string GenerateGetFilesUrl(string folder)
         {
-            string url = "https://apis.live.net/v5.0/" + folder + "/?pretty=false&access_token=" + UserToken.Token;
+            string url = ServiceUrl.Of("https://apis.live.net/v5.0/") + folder + "/?pretty=false&access_token=" + UserToken.Token;
             return url;
         }
 
@@ -1143,7 +1143,7 @@ namespace SkyDriveClient
             string fileName = uploadFileArguments.FileName;
             // Only the file name is URL-encoded. folder is inserted as given.
             // downsize_photo_uploads=false asks the server to keep photos at full size.
-            string url = "https://apis.live.net/v5.0/" + folderName + "/files/" + HttpUtility.UrlEncode(fileName) +
+            string url = ServiceUrl.Of("https://apis.live.net/v5.0/") + folderName + "/files/" + HttpUtility.UrlEncode(fileName) +
                          "?downsize_photo_uploads=false&access_token=" + UserToken.Token;
             return url;
         }
@@ -1167,7 +1167,7 @@ namespace SkyDriveClient
         /// </summary>
         private string GenerateCreateFolderUrl(string folder, string newFolder)
         {
-            string url = "https://apis.live.net/v5.0/" + folder + "?access_token=" + UserToken.Token;
+            string url = ServiceUrl.Of("https://apis.live.net/v5.0/") + folder + "?access_token=" + UserToken.Token;
             return url;
         }
 
@@ -1331,7 +1331,7 @@ namespace SkyDriveClient
 
         private string GenerateDownloadFilesUrl(string fileName)
         {
-            string url = "https://apis.live.net/v5.0/" + fileName + "/content/?access_token=" + UserToken.Token;
+            string url = ServiceUrl.Of("https://apis.live.net/v5.0/") + fileName + "/content/?access_token=" + UserToken.Token;
             return url;
         }
 
@@ -1489,7 +1489,7 @@ namespace SkyDriveClient
                 {
                     try
                     {
-                        HttpWebRequest _currentRequest = (HttpWebRequest)HttpWebRequest.Create(string.Format("https://apis.live.net/v5.0/{0}/picture?type={2}&access_token={1}",photo_id,UserToken.Token, size));
+                        HttpWebRequest _currentRequest = (HttpWebRequest)HttpWebRequest.Create(string.Format(ServiceUrl.Of("https://apis.live.net/v5.0/") + "{0}/picture?type={2}&access_token={1}",photo_id,UserToken.Token, size));
                         _currentRequest.AllowReadStreamBuffering = useBuffering;
                         _currentRequest.Method = "GET";
 
@@ -1521,7 +1521,7 @@ namespace SkyDriveClient
         /// </summary>
         private string GenerateUpdateUrl(string file)
         {
-            string url = "https://apis.live.net/v5.0/" + HttpUtility.UrlEncode(file) + "?access_token=" + UserToken.Token;
+            string url = ServiceUrl.Of("https://apis.live.net/v5.0/") + HttpUtility.UrlEncode(file) + "?access_token=" + UserToken.Token;
             return url;
         }
 
@@ -1797,13 +1797,13 @@ namespace SkyDriveClient
         /// </summary>
         private string GenerateShareLink(string file)
         {
-            string url = "https://apis.live.net/v5.0/" + HttpUtility.UrlEncode(file) + "/shared_read_link?access_token=" + UserToken.Token;
+            string url = ServiceUrl.Of("https://apis.live.net/v5.0/") + HttpUtility.UrlEncode(file) + "/shared_read_link?access_token=" + UserToken.Token;
             return url;
         }
 
         private string GenerateFileUrl(string file)
         {
-            string url = "https://apis.live.net/v5.0/" + HttpUtility.UrlEncode(file) + "?access_token=" + UserToken.Token;
+            string url = ServiceUrl.Of("https://apis.live.net/v5.0/") + HttpUtility.UrlEncode(file) + "?access_token=" + UserToken.Token;
             return url;
         }
 

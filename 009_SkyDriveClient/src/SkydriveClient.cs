@@ -1380,7 +1380,7 @@ namespace SkyDriveClient
                         // If ExpiresIn does not parse as a number, the old expiry time is kept.
                         if (Int32.TryParse(authCode.ExpiresIn, out expireDays))
                         {
-                            UserToken.ExpiresIn = DateTime.Now.AddHours(expireDays - 20);
+                            UserToken.ExpiresIn = DateTime.Now.AddSeconds(expireDays - 20);
                         }
                         _currentProcessType = CurrentProcessType.Idle;
 

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using WPTcpConnections.Utils;
 
 namespace WPTcpConnections.FileSystemProviders
 {
@@ -32,7 +33,7 @@ namespace WPTcpConnections.FileSystemProviders
         public override AllProviders TypeID
         {
             get {
-                return AllProviders.SkydriveProvider;
+                return AllProviders.SkyDrive;
             }
         }
 
@@ -82,7 +83,7 @@ namespace WPTcpConnections.FileSystemProviders
 
         public async void Login()
         {
-            LoginResultEventArgs result = await _client.LoginAsync(SkyDriveClient.Themes.Default);
+            LoginResultEventArgs result = await _client.LoginAsync(SkyDriveClient.Themes.dark);
             LastError = result.ErrorString;
         }
 
@@ -132,15 +133,15 @@ namespace WPTcpConnections.FileSystemProviders
                 // not complete, an empty list is returned, not an error.
                 if ( _client.UserToken == null)
                 {
-                    LoginResultEventArgs loginResult = _client.LoginAsync(Themes.Default).Result;
-                    if (loginResult.result != LoginResult.Completed)
+                    LoginResultEventArgs loginResult = _client.LoginAsync(Themes.dark).Result;
+                    if (loginResult.result != LoginResult.Logged)
                     {
                         return result;
                     }
                 }
                
                 GetFilesEventArgs getFilesResult = _client.GetFilesAsync(folderName, false, isRefresh).Result;
-                if (getFilesResult.Result == OperationResult.OK)
+                if (getFilesResult.Result == OperationResult.Done)
                 {
                     // The raw listing is kept because ChangeFolder, CreateFolder, upload and the
                     // exists checks resolve names against it.
@@ -153,7 +154,7 @@ namespace WPTcpConnections.FileSystemProviders
                         if (item.type == "file" || item.type == "photo" || item.type == "audio"
                             || item.type == "video" || item.type == "notebook")
                         {
-                            newItem = new FileSystemItem(this, FileSystemItemType.File, item.name, _currentFolder);
+                            newItem = new FileSystemItem(this, FileSystemItemType.fsiFile, item.name, _currentFolder);
                             if (item.thumbnail != null)
                             {
                                 newItem.Thumbnail = item.thumbnail;
@@ -164,7 +165,7 @@ namespace WPTcpConnections.FileSystemProviders
                         }
                         else
                         {
-                            newItem= new FileSystemItem(this, FileSystemItemType.Folder, item.name, _currentFolder);
+                            newItem= new FileSystemItem(this, FileSystemItemType.fsiFolder, item.name, _currentFolder);
                         }
                         
                         // An item counts as shared only when the service reports an access value
@@ -186,7 +187,7 @@ namespace WPTcpConnections.FileSystemProviders
                 // id. ChangeFolder recognises it by name, not by that id.
                 if (_currentFolderID != "me/skydrive")
                 {
-                    FileSystemItem newItem = new FileSystemItem(this, FileSystemItemType.Folder, "..", _currentFolderID);
+                    FileSystemItem newItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, "..", _currentFolderID);
                     newItem.NativeID = _currentFolderID;
                     newItem.NativeType = "folder";
                     newItem.CreateTime = DateTime.Now;
@@ -221,8 +222,8 @@ namespace WPTcpConnections.FileSystemProviders
                     // under the root, so the state resets to "me/skydrive".
                     if (System.Linq.Enumerable.Contains(_parentId, '!'))
                     {
-                        var specialResult = _client.GetFilesAsync(_parentId, true, false).Result;
-                        if (specialResult.Result == OperationResult.OK && specialResult.Files.Count > 0)
+                        var specialResult = _client.GetFilesAsync(_parentId, false, false).Result;
+                        if (specialResult.Result == OperationResult.Done && specialResult.Files.Count > 0)
                         {
                             // GetDirectoryName drops the last segment of the display path, for
                             // example "Docs\Photos" becomes "Docs".
@@ -295,8 +296,8 @@ namespace WPTcpConnections.FileSystemProviders
                 var folder = _currentList.Where(x => x.path == fullPath).FirstOrDefault();
                 if (folder != null)
                 {
-                    var folderFiles = _client.GetFilesAsync(folder.id + @"\files?filter=folders,albums", true, false).Result;
-                    if (folderFiles.Result == OperationResult.OK)
+                    var folderFiles = _client.GetFilesAsync(folder.id + "/files", false, false).Result;
+                    if (folderFiles.Result == OperationResult.Done)
                     {
                         // If the folder already exists under the parent, it is added to the cache
                         // with its full path and false is returned, so an existing folder is never
@@ -333,14 +334,14 @@ namespace WPTcpConnections.FileSystemProviders
             }
 
             CreateFolderEventArgs createFolderResult = _client.CreateFolderAsync(pathToCreate, newName, createFolder, null).Result;
-            if (createFolderResult.Result == OperationResult.OK && createFolderResult.newFolder!= null)
+            if (createFolderResult.Result == OperationResult.Done && createFolderResult.newFolder!= null)
             {
                 // The new folder gets the path used for lookups, so later nested creates and
                 // uploads can find it as a parent.
                 createFolderResult.newFolder.path = newPath;
                 _currentList.Add(createFolderResult.newFolder);
             }
-            return (createFolderResult.Result == OperationResult.OK);
+            return (createFolderResult.Result == OperationResult.Done);
         }
 
         public override bool DirectoryExists(string folderName)
@@ -360,20 +361,20 @@ namespace WPTcpConnections.FileSystemProviders
         public override FileSystemItem GetFile(string fileName)
         {
             // The argument is passed straight to the client as an item id, not as a path.
-            GetFilesEventArgs getFilesResult = _client.GetFilesAsync(fileName, true, false).Result;
+            GetFilesEventArgs getFilesResult = _client.GetFilesAsync(fileName, false, false).Result;
             FileSystemItem newItem = null;
-            if (getFilesResult.Result == OperationResult.OK && getFilesResult.Files.Count > 0)
+            if (getFilesResult.Result == OperationResult.Done && getFilesResult.Files.Count > 0)
             {
                 SkyDriveFileItem item  = getFilesResult.Files[0];
                 if (item.type == "file" || item.type == "photo" || item.type == "audio"
                 || item.type == "video" || item.type == "notebook")
                 {
                     // Here the parent id, not a display path, is used as the item's folder.
-                    newItem = new FileSystemItem(this, FileSystemItemType.File, item.name, item.parent_id);
+                    newItem = new FileSystemItem(this, FileSystemItemType.fsiFile, item.name, item.parent_id);
                 }
                 else
                 {
-                    newItem = new FileSystemItem(this, FileSystemItemType.Folder, item.name, item.parent_id);
+                    newItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, item.name, item.parent_id);
                 }
                 newItem.NativeType = item.type;
                 newItem.NativeID = item.id;
@@ -397,7 +398,7 @@ namespace WPTcpConnections.FileSystemProviders
         public override System.IO.Stream OpenFile(string fileName, System.IO.FileMode mode, System.IO.FileAccess access)
         {
             var downloadResult = _client.DownloadFilesAsync(fileName, null, false).Result;
-            if (downloadResult.Result == OperationResult.OK)
+            if (downloadResult.Result == OperationResult.Done)
             {
                 return downloadResult.FileContent;
             }
@@ -420,7 +421,7 @@ namespace WPTcpConnections.FileSystemProviders
         {
             var deleteResult = _client.DeleteFileAsync(fileName).Result;
 
-            return (deleteResult.Result == OperationResult.OK);
+            return (deleteResult.Result == OperationResult.Done);
         }
 
         public override bool Rename(string fromName, string toName)
@@ -430,7 +431,7 @@ namespace WPTcpConnections.FileSystemProviders
                 // The new name is spliced into a JSON body as given, so a quote or backslash in
                 // toName changes the request. Any exception is reported as false.
                 var updateResult = _client.UpdateFilePropertryAsync(null, fromName, "{ \"name\":\"" + toName + "\" }").Result;
-                return (updateResult.Result == OperationResult.OK);
+                return (updateResult.Result == OperationResult.Done);
             }
             catch
             {
@@ -484,7 +485,7 @@ namespace WPTcpConnections.FileSystemProviders
         public override FileSystemStorageTypes StorageType
         {
             get {
-                return FileSystemStorageTypes.CloudServer;
+                return FileSystemStorageTypes.fstNetwork;
             }
         }
 
@@ -545,7 +546,7 @@ namespace WPTcpConnections.FileSystemProviders
 
                     // The returned task finishes only through this completion source, with false
                     // for any exception instead of a fault.
-                    compl.SetResult(uploadResult.Result == OperationResult.OK);
+                    compl.SetResult(uploadResult.Result == OperationResult.Done);
 
                 }
                 catch
@@ -598,7 +599,7 @@ namespace WPTcpConnections.FileSystemProviders
 
 
                     var x = await _client.GetFilesAsync(folderName.NativeID, false, false);
-                    if (x.Result == OperationResult.OK)
+                    if (x.Result == OperationResult.Done)
                     {
                         foreach (var item in x.Files)
                         {
@@ -611,7 +612,7 @@ namespace WPTcpConnections.FileSystemProviders
                             if (item.type == "file" || item.type == "photo" || item.type == "audio"
                             || item.type == "video" || item.type == "notebook")
                             {
-                                var _fileSystemItem = new FileSystemItem(this, FileSystemItemType.File, item.name, item.parent_id);
+                                var _fileSystemItem = new FileSystemItem(this, FileSystemItemType.fsiFile, item.name, item.parent_id);
                                 _fileSystemItem.NativeType = item.type;
                                 _fileSystemItem.NativeID = item.id;
                                 _fileSystemItem.CreateTime = item.updated_time;
@@ -624,7 +625,7 @@ namespace WPTcpConnections.FileSystemProviders
                             }
                             else
                             {
-                                var _fileSystemItem = new FileSystemItem(this, FileSystemItemType.Folder, item.name, item.parent_id);
+                                var _fileSystemItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, item.name, item.parent_id);
                                 _fileSystemItem.NativeType = item.type;
                                 _fileSystemItem.NativeID = item.id;
                                 _fileSystemItem.CreateTime = item.updated_time;
@@ -672,7 +673,7 @@ namespace WPTcpConnections.FileSystemProviders
                         if (item.type == "file" || item.type == "photo" || item.type == "audio"
                         || item.type == "video" || item.type == "notebook")
                         {
-                            var _fileSystemItem = new FileSystemItem(this, FileSystemItemType.File, item.name, item.parent_id);
+                            var _fileSystemItem = new FileSystemItem(this, FileSystemItemType.fsiFile, item.name, item.parent_id);
                             _fileSystemItem.NativeType = item.type;
                             _fileSystemItem.NativeID = item.id;
                             _fileSystemItem.CreateTime = item.updated_time;
@@ -682,7 +683,7 @@ namespace WPTcpConnections.FileSystemProviders
                         }
                         else
                         {
-                            var _fileSystemItem = new FileSystemItem(this, FileSystemItemType.Folder, item.name, item.parent_id);
+                            var _fileSystemItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, item.name, item.parent_id);
                             _fileSystemItem.NativeType = item.type;
                             _fileSystemItem.NativeID = item.id;
                             _fileSystemItem.CreateTime = item.updated_time;
@@ -738,14 +739,14 @@ namespace WPTcpConnections.FileSystemProviders
         {
             // The move or copy always goes into the currently open folder. toName is not used.
             var result = _client.MoveItemAsync(file.NativeID, _currentFolderID, false).Result;
-            return (result.Result == OperationResult.OK);
+            return (result.Result == OperationResult.Done);
         }
 
         public override bool CopyItem(FileSystemItem file, string toName)
         {
             // The same client call with the copy flag set.
             var result = _client.MoveItemAsync(file.NativeID, _currentFolderID, true).Result;
-            return (result.Result == OperationResult.OK);
+            return (result.Result == OperationResult.Done);
         }
 
         public override bool CanCopy
@@ -758,7 +759,7 @@ namespace WPTcpConnections.FileSystemProviders
         public override bool CanCopyItem(FileSystemItem file)
         {
             // Only files may be copied, so folders get no copy option.
-            return file.Type == FileSystemItemType.File;
+            return file.Type == FileSystemItemType.fsiFile;
         }
 
         public override bool CanShare
@@ -775,7 +776,7 @@ namespace WPTcpConnections.FileSystemProviders
             {
                 string link = null;
                 var result = await _client.ShareLinkPropertryAsync(file.NativeID);
-                if (result.Result == OperationResult.OK)
+                if (result.Result == OperationResult.Done)
                 {
                     link = result.Link;
                 }

@@ -8,6 +8,7 @@ using System.Threading;
 using System.IO.IsolatedStorage;
 using YandexDiskClient;
 using YandexDiskClient.Classes;
+using WPTcpConnections.Utils;
 
 namespace WPTcpConnections.FileSystemProviders.Yandex
 {
@@ -78,7 +79,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
                 if (_client.UserToken == null)
                 {
                     var logData = _client.LoginAsync().Result;
-                    if (logData.Result != OperationResult.Success)
+                    if (logData.Result != OperationResult.Done)
                     {
                         return res;
                     }
@@ -88,21 +89,21 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
                 
                 loadFolder = NormalizeFilename(loadFolder);
                 var items = _client.GetItemsAsync(loadFolder, isRefresh).Result;
-                if (items.Result == OperationResult.Success)
+                if (items.Result == OperationResult.Done)
                 {
                     foreach (var yaItem in items.Files)
                     {
                         FileSystemItem cItem = new FileSystemItem(this,
-                            yaItem.ItemType == ItemType.Folder
-                                ? FileSystemItemType.Folder
-                                : FileSystemItemType.File, yaItem.Name, loadFolder, yaItem.ModificationDate);
+                            yaItem.ItemType == ItemType.itDirectory
+                                ? FileSystemItemType.fsiFolder
+                                : FileSystemItemType.fsiFile, yaItem.Name, loadFolder, yaItem.ModificationDate);
                             cItem.FileSize = yaItem.Size;
                        
                         cItem.ChangeTime = yaItem.ModificationDate;
                         cItem.CreateTime = yaItem.CreationDate;
-                        if (cItem.Type == FileSystemItemType.File)
+                        if (cItem.Type == FileSystemItemType.fsiFile)
                         {
-                            cItem.SourceUrl = "https://webdav.yandex.ru/" + cItem.FullPath;
+                            cItem.SourceUrl = ServiceUrl.Of("https://webdav.yandex.ru/") + cItem.FullPath.Replace("\\", "/");
                             var ls = cItem.Name.ToLower();
                             // This is a substring test, so a name like "x.png.txt" also counts as
                             // a picture.
@@ -123,7 +124,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
                 // whose path is the current folder.
                 if (loadFolder != "")
                 {
-                    FileSystemItem pItem = new FileSystemItem(this, FileSystemItemType.Folder, "..", _currentFolder);
+                    FileSystemItem pItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, "..", _currentFolder);
                     pItem.CreateTime = DateTime.Now;
                     res.Add(pItem);
                 }
@@ -189,16 +190,16 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
                     try
                     {
                         var res = await _client.GetItemsAsync(folderName.FullPath.Replace("\\","/"), true);
-                        if (res.Result == OperationResult.Success)
+                        if (res.Result == OperationResult.Done)
                         {
                             foreach (var obui in res.Files)
                             {
                                 // Cancellation stops adding entries at the current level, and the
                                 // items gathered so far are still returned.
                                 if(_cancelProcess.IsCancellationRequested)break;
-                                if (obui.ItemType != ItemType.Folder)
+                                if (obui.ItemType != ItemType.itDirectory)
                                 {
-                                    FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.File ,obui.Name, obui.Path);
+                                    FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFile ,obui.Name, obui.Path);
                                     cItem.CreateTime = obui.ModificationDate;
                                     cItem.FileSize = obui.Size;
                                     // EnumRelativePath is the chain of folder names from the
@@ -210,7 +211,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
                                 }
                                 else
                                 {
-                                    FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.Folder, obui.Name, obui.Path);
+                                    FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, obui.Name, obui.Path);
                                     cItem.CreateTime = obui.ModificationDate;
                                     cItem.FileSize = obui.Size;
                                     cItem.EnumRelativePath = folderName.Name + "\\";
@@ -245,16 +246,16 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             {
                 var temp = _client.GetItemsAsync(folderName.Replace("\\","/"), true);
                 var items = temp.Result;
-                if (items.Result == OperationResult.Success)
+                if (items.Result == OperationResult.Done)
                 {
                     foreach (var obui in items.Files)
                     {
                         if (_cancelProcess.IsCancellationRequested)break;
                         // Only File items are treated as files here. Every other item type goes
                         // down the folder branch and is scanned.
-                        if (obui.ItemType == ItemType.File)
+                        if (obui.ItemType == ItemType.itFile)
                         {
-                            FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.File, obui.Name, obui.Path);
+                            FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFile, obui.Name, obui.Path);
                             cItem.CreateTime = obui.ModificationDate;
                             cItem.FileSize = obui.Size;
                             cItem.EnumRelativePath = enumFolderName + "\\";
@@ -262,7 +263,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
                         }
                         else
                         {
-                            FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.Folder, obui.Name, obui.Path);
+                            FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, obui.Name, obui.Path);
                             cItem.CreateTime = obui.ModificationDate;
                             cItem.FileSize = obui.Size;
                             cItem.EnumRelativePath = enumFolderName + "\\";
@@ -323,7 +324,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             try
             {
                 var yaItem = _client.DeleteItem(folderName.Replace("\\", "/")).Result;
-                res = yaItem.Result == OperationResult.Success;
+                res = yaItem.Result == OperationResult.Done;
             }
             catch
             {
@@ -359,6 +360,41 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             return _currentList != null && _currentList.Where(x => x.Name == fileName).Count() > 0;
         }
 
+        public override FileSystemItem GetFile(string fileName)
+        {
+            // A PROPFIND of the file itself; null when it is missing.
+            string path = NormalizeFilename(fileName);
+            var yaItem = _client.GetItemAsync(path).Result;
+            if (yaItem == null)
+                return null;
+            int cut = path.LastIndexOf('/');
+            FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFile, yaItem.Name, cut < 0 ? "" : path.Substring(0, cut), yaItem.CreationDate);
+            cItem.FileSize = yaItem.Size;
+            cItem.ChangeTime = yaItem.ModificationDate;
+            return cItem;
+        }
+
+        public override FileSystemItem GetFolder(string folderName)
+        {
+            // A folder is found by name in its parent's listing.
+            string path = NormalizeFilename(folderName);
+            int cut = path.LastIndexOf('/');
+            var items = _client.GetItemsAsync(cut < 0 ? "" : path.Substring(0, cut), true).Result;
+            if (items.Result != OperationResult.Done)
+                return null;
+            var yaItem = items.Files.Where(x => x.ItemType == ItemType.itDirectory && x.Name == path.Substring(cut + 1)).FirstOrDefault();
+            if (yaItem == null)
+                return null;
+            FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, yaItem.Name, yaItem.Path, yaItem.CreationDate);
+            cItem.ChangeTime = yaItem.ModificationDate;
+            return cItem;
+        }
+
+        public override Stream CreateFile(string fileName)
+        {
+            throw new NotImplementedException();
+        }
+
         public override Task<bool> UploadFileStream(string fileName, Stream fileStream, long streamLenght, IProgress<int> progressReporter,
           CancellationTokenSource _cancelProcess)
         {
@@ -366,10 +402,8 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             {
 
                 var loadFolder = NormalizeFilename(fileName);
-                // Success means the client returned a result object. Its OperationResult is not
-                // inspected.
                 var yaItem = await _client.UploadStreamAsync(loadFolder, fileStream, streamLenght, progressReporter, _cancelProcess);
-                bool success = yaItem != null;
+                bool success = yaItem.Result == OperationResult.Done;
                 return success;
 
 
@@ -381,7 +415,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             // Blocks until the download is ready. On failure it returns null instead of throwing.
             var yaItem = _client.DownloadFileAsync(fileName.Replace("\\","/"), false);
 
-            if (yaItem.Result.Result == OperationResult.Success)
+            if (yaItem.Result.Result == OperationResult.Done)
             {
                 return yaItem.Result.FileStream;
             }
@@ -401,7 +435,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             try
             {
                 var yaItem = _client.DeleteItem(fileName.Replace("\\", "/")).Result;
-                res = yaItem.Result == OperationResult.Success;
+                res = yaItem.Result == OperationResult.Done;
             }
             catch
             {
@@ -449,7 +483,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
 
         public override bool Rename(string fromName, string toName)
         {
-            var res = _client.MoveItem(fromName, toName);
+            var res = _client.MoveItem(fromName.Replace("\\", "/"), toName.Replace("\\", "/"));
             return res.Result;
         }
 
@@ -531,7 +565,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
 
         public override FileSystemStorageTypes StorageType
         {
-            get { return FileSystemStorageTypes.CloudStorage; }
+            get { return FileSystemStorageTypes.fstNetwork; }
         }
 
         public override BaseFileSystemProvider Clone()
@@ -551,6 +585,16 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             get { return false; }
         }
 
+        public override Task<string> ShareItem(FileSystemItem file)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override Task<bool> StopShareItem(FileSystemItem file)
+        {
+            throw new NotImplementedException();
+        }
+
         public override bool CanGetDirectLink
         {
             get { return true; }
@@ -562,7 +606,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             {
                 var yaItem = await _client.DownloadThumbAsync(file.FullPath.Replace("\\", "/"), false);
 
-                if (yaItem.Result == OperationResult.Success)
+                if (yaItem.Result == OperationResult.Done)
                 {
                     // Uses the full file's size as the stream length, not the thumbnail's.
                     return new ReadOnlyStream(yaItem.FileStream,file.FileSize);
@@ -618,7 +662,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
         {
             return Task.Run(() =>
                 {
-                    return _client.GetDirectLink(file.FullPath);
+                    return _client.GetDirectLink(file.FullPath.Replace("\\", "/"));
                 });
         }
 

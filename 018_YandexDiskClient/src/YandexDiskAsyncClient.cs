@@ -257,7 +257,7 @@ namespace YandexDiskClient
         /// <returns></returns>
         string GenerateLoginUrl()
         {
-            return String.Format("https://oauth.yandex.com/authorize?response_type=token&client_id={0}", _appId);
+            return ServiceUrl.Of(String.Format("https://oauth.yandex.com/authorize?response_type=token&client_id={0}", _appId));
         }
 
         void wb_NavigationFailed(object sender, NavigationFailedEventArgs e)
@@ -337,7 +337,7 @@ namespace YandexDiskClient
             }
 
             // URL contains redirect_uri GET variable
-            if (e.Uri.AbsoluteUri.ToLower().Contains("http://www.redirect-site.example/wp/"))
+            if (e.Uri.AbsoluteUri.ToLower().Contains(ServiceUrl.Of("http://www.redirect-site.example/wp/")))
             {
                 try
                 {
@@ -398,7 +398,7 @@ namespace YandexDiskClient
                 {
                     try
                     {
-                        var req = HttpWebRequest.CreateHttp("https://webdav.yandex.ru/" + fileItem);
+                        var req = HttpWebRequest.CreateHttp(ServiceUrl.Of("https://webdav.yandex.ru/") + fileItem);
                         req.Method = "PROPFIND";
                         req.Headers["Authorization"] = getAuthHeader();
                         // Depth 1 makes PROPFIND return the target plus its direct children. This
@@ -501,7 +501,7 @@ namespace YandexDiskClient
 
         public string GetDirectLink(string filePath)
         {
-            return "https://webdav.yandex.ru/" + filePath;
+            return ServiceUrl.Of("https://webdav.yandex.ru/") + filePath;
         }
 
         #region DownloadFile
@@ -516,7 +516,7 @@ namespace YandexDiskClient
 
                     try
                     {
-                        var req = HttpWebRequest.CreateHttp("https://webdav.yandex.ru/" + filePath);
+                        var req = HttpWebRequest.CreateHttp(ServiceUrl.Of("https://webdav.yandex.ru/") + filePath);
                         req.Method = "GET";
                         req.Headers["Authorization"] = getAuthHeader();
                         req.AllowReadStreamBuffering = useBuffering;
@@ -572,7 +572,7 @@ namespace YandexDiskClient
                     {
                         // The "preview&size=XS" query asks WebDAV for a small preview image and
                         // not the file itself.
-                        var req = HttpWebRequest.CreateHttp("https://webdav.yandex.ru/" + filePath + "?preview&size=XS");
+                        var req = HttpWebRequest.CreateHttp(ServiceUrl.Of("https://webdav.yandex.ru/") + filePath + "?preview&size=XS");
                         req.Method = "GET";
                         req.Headers["Authorization"] = getAuthHeader();
                         req.AllowReadStreamBuffering = useBuffering;
@@ -631,7 +631,7 @@ namespace YandexDiskClient
                     ItemOperationEventAgrs result = new ItemOperationEventAgrs();
                     try
                     {
-                        var req = HttpWebRequest.CreateHttp("https://webdav.yandex.ru/" + filePath);
+                        var req = HttpWebRequest.CreateHttp(ServiceUrl.Of("https://webdav.yandex.ru/") + filePath);
                         req.Method = "PUT";
                         req.Headers["Authorization"] = getAuthHeader();
                         req.ContentType = "application/binary";
@@ -785,7 +785,7 @@ namespace YandexDiskClient
                     result.Result = OperationResult.Error;
                     try
                     {
-                        var req = HttpWebRequest.CreateHttp("https://webdav.yandex.ru/" + path);
+                        var req = HttpWebRequest.CreateHttp(ServiceUrl.Of("https://webdav.yandex.ru/") + path);
                         req.Method = "DELETE";
                         req.Headers["Authorization"] = getAuthHeader();
                         req.Accept = "*/*";
@@ -837,7 +837,7 @@ namespace YandexDiskClient
                 {
                     try
                     {
-                        var req = HttpWebRequest.CreateHttp("https://webdav.yandex.ru/" + fromName);
+                        var req = HttpWebRequest.CreateHttp(ServiceUrl.Of("https://webdav.yandex.ru/") + fromName);
                         req.Method = "COPY";
                         req.Headers["Authorization"] = getAuthHeader();
                         // The Destination header takes the server-side path with a leading slash.
@@ -890,7 +890,7 @@ namespace YandexDiskClient
                 {
                     try
                     {
-                        var req = HttpWebRequest.CreateHttp("https://webdav.yandex.ru/" + fromName);
+                        var req = HttpWebRequest.CreateHttp(ServiceUrl.Of("https://webdav.yandex.ru/") + fromName);
 
                         req.Method = "MOVE";
                         req.Headers["Authorization"] = getAuthHeader();
@@ -938,7 +938,7 @@ namespace YandexDiskClient
                 {
                     try
                     {
-                        var req = HttpWebRequest.CreateHttp("https://webdav.yandex.ru/" + folder);
+                        var req = HttpWebRequest.CreateHttp(ServiceUrl.Of("https://webdav.yandex.ru/") + folder);
                         req.Method = "MKCOL";
                         req.Headers["Authorization"] = getAuthHeader();
                         req.Accept = "*/*";
@@ -992,7 +992,7 @@ namespace YandexDiskClient
                     // The new folder path is built from the parent and name. After 201 Created its
                     // metadata is read back, but that read uses the single-item parser, which
                     // fails for folders, so File can be null even when the result is Done.
-                    var req = HttpWebRequest.CreateHttp("https://webdav.yandex.ru/" + inFolder + "/" + folder);
+                    var req = HttpWebRequest.CreateHttp(ServiceUrl.Of("https://webdav.yandex.ru/") + inFolder + "/" + folder);
                     req.Method = "MKCOL";
                     req.Headers["Authorization"] = getAuthHeader();
                     req.Accept = "*/*";
@@ -1043,7 +1043,7 @@ namespace YandexDiskClient
                     try
                     {
                         string ret = null;
-                        string path = "https://webdav.yandex.ru/" + folder;
+                        string path = ServiceUrl.Of("https://webdav.yandex.ru/") + folder;
                         HttpWebRequest req = null;
                         HttpWebResponse resp = null;
 

@@ -9,6 +9,7 @@ namespace SkyDriveClient.EventArgClasses
         public List<SkyDriveFileItem> Files;
         public object State;
         public string ErrorString;
+        public string Folder;
         public GetFilesEventArgs(OperationResult result, List<SkyDriveFileItem> files, object state, string error)
         {
             Result = result;
@@ -17,6 +18,15 @@ namespace SkyDriveClient.EventArgClasses
             Files = files;
             State = state;
             ErrorString = error;
+        }
+
+        /// <summary>
+        /// A listing of folder: Files are the listing's items (null when there is none).
+        /// </summary>
+        public GetFilesEventArgs(OperationResult result, SkyDriveFiles files, object state, string error, string folder)
+            : this(result, files == null ? null : files.data, state, error)
+        {
+            Folder = folder;
         }
     }
 }
