@@ -783,8 +783,8 @@ namespace SkyDriveClient
                                         bool ff = this._cancelProcess.Token.IsCancellationRequested;
                                         if (ff)
                                         {
-                                            GetFilesEventArgs result1 = new GetFilesEventArgs(OperationResult.Canceled, null, null, "Canceled", folder);
-                                            this.getFilesCompletionSource.SetResult(result1);
+                                            GetFilesEventArgs canceled = new GetFilesEventArgs(OperationResult.Canceled, null, null, "Canceled", folder);
+                                            this.getFilesCompletionSource.SetResult(canceled);
                                             resetOperation();
                                             return;
                                         }

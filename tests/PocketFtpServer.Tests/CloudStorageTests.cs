@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using CloudServices;
+using Microsoft.Phone.Controls;
+using WPTcpConnections.FileSystemProviders;
+using WPTcpConnections.FileSystemProviders.Yandex;
+using Xunit;
+
+namespace PocketFtpServer.Tests
+{
+    /// <summary>The phone's UI: an app whose frame shows a page, its dispatcher loop on a thread of its own.</summary>
+    static class PhoneUi
+    {
+        static bool _started;
+
+        public static void Start()
+        {
+            lock (typeof(PhoneUi))
+            {
+                if (_started) return;
+                _started = true;
+                var app = Application.Current ?? new Application();
+                app.RootVisual = new PhoneApplicationFrame { Width = 480, Height = 800, Content = new PhoneApplicationPage() };
+                new Thread(() => Deployment.Current.Dispatcher.Run()) { IsBackground = true }.Start();
+            }
+        }
+    }
+
+    /// <summary>The cloud services replacement on 127.0.0.1 over a temp folder, and the setting that points the clients at it.</summary>
+    public sealed class CloudFixture : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
+        public readonly CloudServer Server;
+
+        public CloudFixture()
+        {
+            Server = new CloudServer(Root);
+            Server.Start();
+            Environment.SetEnvironmentVariable("CLOUD_SERVICES_URL", Server.BaseUrl);
+            PhoneUi.Start();
+        }
+
+        /// <summary>A fresh account folder: Docs/a.txt and b.txt.</summary>
+        public string NewAccount(string service)
+        {
+            Server.Account = "u" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string dir = Path.Combine(Root, service, Server.Account);
+            Directory.CreateDirectory(Path.Combine(dir, "Docs"));
+            File.WriteAllText(Path.Combine(dir, "Docs", "a.txt"), "alpha");
+            File.WriteAllText(Path.Combine(dir, "b.txt"), "bravo");
+            return dir;
+        }
+
+        public void Dispose()
+        {
+            Server.Stop();
+            Environment.SetEnvironmentVariable("CLOUD_SERVICES_URL", null);
+            Directory.Delete(Root, true);
+        }
+    }
+
+    public class CloudStorageTests : IClassFixture<CloudFixture>
+    {
+        readonly CloudFixture _cloud;
+
+        public CloudStorageTests(CloudFixture cloud) { _cloud = cloud; }
+
+        static SkydriveProvider NewSkyDrive() =>
+            new SkydriveProvider("app", "secret", new[] { "wl.signin", "wl.skydrive_update" }, "", "", "me", Guid.NewGuid());
+
+        static YandexProvider NewYandex() => new YandexProvider("app", "pass", "Signing in", "me", Guid.NewGuid());
+
+        static async Task<string> Read(Stream s)
+        {
+            using (var r = new StreamReader(s)) return await r.ReadToEndAsync();
+        }
+
+        static Stream Text(string s) => new MemoryStream(System.Text.Encoding.UTF8.GetBytes(s));
+
+        static FileSystemItem Named(List<FileSystemItem> items, string name) => items.Single(x => x.Name == name);
+
+        [Fact]
+        public async Task SkyDrive_SignsInThroughTheBrowserAndListsFolders()
+        {
+            _cloud.NewAccount("skydrive");
+            var sky = NewSkyDrive();
+            var root = await sky.GetItems(true);
+            Assert.True(sky.IsConnected());
+            Assert.Equal(new[] { "Docs", "b.txt" }, root.Select(x => x.Name).OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Equal(FileSystemItemType.fsiFolder, Named(root, "Docs").Type);
+
+            Assert.True(sky.ChangeFolder("Docs"));
+            var docs = await sky.GetItems(true);
+            Assert.Equal(new[] { "a.txt", ".." }, docs.Select(x => x.Name));
+            Assert.Equal(5, Named(docs, "a.txt").FileSize);
+            Assert.True(sky.ChangeFolder(".."));
+            Assert.True(sky.IsRootFolder);
+        }
+
+        [Fact]
+        public async Task SkyDrive_UploadDownloadRenameShareDelete()
+        {
+            string dir = _cloud.NewAccount("skydrive");
+            var sky = NewSkyDrive();
+            await sky.GetItems(true);
+            Assert.True(await sky.UploadFileStream("new.txt", Text("fresh"), 5, null, new CancellationTokenSource()));
+            Assert.Equal("fresh", File.ReadAllText(Path.Combine(dir, "new.txt")));
+
+            var uploaded = Named(await sky.GetItems(true), "new.txt");
+            Assert.Equal("fresh", await Read(await sky.OpenRead(uploaded)));
+
+            Assert.True(sky.RenameFile(uploaded, "renamed.txt"));
+            var renamed = Named(await sky.GetItems(true), "renamed.txt");
+            Assert.False(File.Exists(Path.Combine(dir, "new.txt")));
+
+            string link = await sky.ShareItem(renamed);
+            using (var http = new HttpClient())
+                Assert.Equal("fresh", await http.GetStringAsync(link));
+            Assert.True(Named(await sky.GetItems(true), "renamed.txt").IsShared);
+
+            Assert.True(await sky.DeleteFileItem(renamed));
+            Assert.False(File.Exists(Path.Combine(dir, "renamed.txt")));
+        }
+
+        [Fact]
+        public async Task SkyDrive_CreateFolderMoveCopy()
+        {
+            string dir = _cloud.NewAccount("skydrive");
+            var sky = NewSkyDrive();
+            var root = await sky.GetItems(true);
+            Assert.True(sky.CreateFolder("New", null));
+            Assert.True(Directory.Exists(Path.Combine(dir, "New")));
+            // An upload by relative path finds its folder from the one just made (as pasting a folder tree does).
+            Assert.True(await sky.UploadFileStream(@"New\c.txt", Text("charlie"), 7, null, new CancellationTokenSource()));
+            Assert.Equal("charlie", File.ReadAllText(Path.Combine(dir, "New", "c.txt")));
+
+            Assert.True(sky.ChangeFolder("Docs"));
+            var docs = await sky.GetItems(true);
+            Assert.True(sky.MoveItem(Named(root, "b.txt"), "b.txt"));
+            Assert.True(File.Exists(Path.Combine(dir, "Docs", "b.txt")));
+            Assert.True(sky.ChangeFolder("/"));
+            Assert.True(sky.CopyItem(Named(docs, "a.txt"), "a.txt"));
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(dir, "a.txt")));
+            Assert.True(File.Exists(Path.Combine(dir, "Docs", "a.txt")));
+        }
+
+        [Fact]
+        public async Task SkyDrive_ExpiredTokenIsRenewed_RefusedTokenFails()
+        {
+            string dir = _cloud.NewAccount("skydrive");
+            var signedIn = NewSkyDrive();
+            var b = Named(await signedIn.GetItems(true), "b.txt");
+            var saved = new MemoryStream();
+            signedIn.SaveToStream(saved);
+            saved.Position = 0;
+            var reader = new BinaryReader(saved);
+            string account = reader.ReadString(), code = reader.ReadString();
+            reader.ReadInt64();
+            string refresh = reader.ReadString();
+
+            Stream Token(string refreshToken)
+            {
+                var s = new MemoryStream();
+                var w = new BinaryWriter(s);
+                w.Write(account); w.Write(code); w.Write(DateTime.Now.AddMinutes(-1).ToBinary()); w.Write(refreshToken); w.Write("stale");
+                s.Position = 0;
+                return s;
+            }
+
+            // A refused token: the listing comes back empty, and a change cannot renew it.
+            var refused = NewSkyDrive();
+            refused.LoadFromStream(Token("bogus"));
+            Assert.Empty(await refused.GetItems(true));
+            Assert.False(refused.DeleteFile(b.NativeID));
+            Assert.True(File.Exists(Path.Combine(dir, "b.txt")));
+
+            // An expired token with a good refresh token is renewed before the change.
+            var expired = NewSkyDrive();
+            expired.LoadFromStream(Token(refresh));
+            Assert.True(expired.DeleteFile(b.NativeID));
+            Assert.False(File.Exists(Path.Combine(dir, "b.txt")));
+        }
+
+        [Fact]
+        public async Task Yandex_SignsInThroughTheBrowserAndListsFolders()
+        {
+            _cloud.NewAccount("yandex");
+            var ya = NewYandex();
+            var root = await ya.GetItems(true);
+            Assert.True(ya.IsConnected());
+            Assert.Equal(new[] { "Docs", "b.txt" }, root.Select(x => x.Name).OrderBy(x => x, StringComparer.Ordinal));
+
+            Assert.True(ya.ChangeFolder("Docs"));
+            var docs = await ya.GetItems(true);
+            Assert.Equal(new[] { "a.txt", ".." }, docs.Select(x => x.Name));
+            Assert.Equal(5, Named(docs, "a.txt").FileSize);
+            Assert.Equal("alpha", await Read(await ya.OpenRead(Named(docs, "a.txt"))));
+            Assert.EndsWith("/webdav.yandex.ru/Docs/a.txt", await ya.GetDirectLink(Named(docs, "a.txt")));
+        }
+
+        [Fact]
+        public async Task Yandex_UploadRenameDeleteInAFolder()
+        {
+            string dir = _cloud.NewAccount("yandex");
+            var ya = NewYandex();
+            await ya.GetItems(true);
+            Assert.True(ya.ChangeFolder("Docs"));
+            Assert.True(await ya.UploadFileStream("new.txt", Text("fresh"), 5, null, new CancellationTokenSource()));
+            Assert.Equal("fresh", File.ReadAllText(Path.Combine(dir, "Docs", "new.txt")));
+
+            var uploaded = Named(await ya.GetItems(true), "new.txt");
+            Assert.True(ya.RenameFile(uploaded, "renamed.txt"));
+            Assert.True(File.Exists(Path.Combine(dir, "Docs", "renamed.txt")));
+            Assert.Equal("renamed.txt", ya.GetFile("renamed.txt").Name);
+
+            Assert.True(await ya.DeleteFileItem(Named(await ya.GetItems(true), "renamed.txt")));
+            Assert.False(File.Exists(Path.Combine(dir, "Docs", "renamed.txt")));
+        }
+
+        [Fact]
+        public async Task Yandex_CreateFolderMoveCopy()
+        {
+            string dir = _cloud.NewAccount("yandex");
+            var ya = NewYandex();
+            var root = await ya.GetItems(true);
+            Assert.True(ya.CreateFolder("New", null));
+            Assert.True(Directory.Exists(Path.Combine(dir, "New")));
+            Assert.Equal("New", ya.GetFolder("New").Name);
+
+            Assert.True(ya.CopyItem(Named(root, "b.txt"), "New"));
+            Assert.Equal("bravo", File.ReadAllText(Path.Combine(dir, "New", "b.txt")));
+            Assert.True(ya.ChangeFolder("Docs"));
+            Assert.True(ya.MoveItem(Named(root, "b.txt"), "b.txt"));
+            Assert.True(File.Exists(Path.Combine(dir, "Docs", "b.txt")));
+            Assert.False(File.Exists(Path.Combine(dir, "b.txt")));
+        }
+
+        [Fact]
+        public async Task Yandex_RefusedTokenGivesEmptyListingAndFailedUpload()
+        {
+            string dir = _cloud.NewAccount("yandex");
+            var ya = NewYandex();
+            var s = new MemoryStream();
+            var w = new BinaryWriter(s);
+            w.Write("me"); w.Write("bogus");
+            s.Position = 0;
+            ya.LoadFromStream(s);
+            Assert.Empty(await ya.GetItems(true));
+            Assert.False(await ya.UploadFileStream("x.txt", Text("x"), 1, null, new CancellationTokenSource()));
+            Assert.False(File.Exists(Path.Combine(dir, "x.txt")));
+        }
+    }
+}
