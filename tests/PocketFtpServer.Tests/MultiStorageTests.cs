@@ -9,23 +9,26 @@ using WPTcpConnections.FileSystemProviders;
 using WPTcpConnections.FileSystemProviders.IsoStorage;
 using WPTcpConnections.FileSystemProviders.MultiStorage;
 using WPTcpConnections.FileSystemProviders.Windows;
+using WPTcpConnections.FileSystemProviders.Yandex;
 using Xunit;
 
 namespace PocketFtpServer.Tests
 {
     /// <summary>
-    /// The app's one tree over every storage (StaticDB.Provider): the isolated store and the SD card d:\ (a temp
-    /// folder here), called as MainPage and its actions call it.
+    /// The app's one tree over every storage (StaticDB.Provider): the isolated store, the SD card d:\ (a temp
+    /// folder here) and a Yandex.Disk account on the local replacement, called as MainPage and its actions call it.
     /// </summary>
-    public class MultiStorageTests : IDisposable
+    public class MultiStorageTests : IDisposable, IClassFixture<CloudFixture>
     {
+        readonly CloudFixture _cloud;
         readonly string _isoRoot = "m" + Guid.NewGuid().ToString("N");
         readonly string _drive = Path.Combine(Path.GetTempPath(), "d" + Guid.NewGuid().ToString("N"));
         readonly string _isoLocal;
         readonly MultiStorageProvider _multi = new MultiStorageProvider(Guid.NewGuid());
 
-        public MultiStorageTests()
+        public MultiStorageTests(CloudFixture cloud)
         {
+            _cloud = cloud;
             Directory.CreateDirectory(_drive);
             Environment.SetEnvironmentVariable("PHONE_DRIVE_D", _drive);
             _isoLocal = Path.Combine(Windows.Storage.ApplicationData.Current.LocalFolder.Path, _isoRoot);
@@ -135,6 +138,45 @@ namespace PocketFtpServer.Tests
             Assert.False(File.Exists(Path.Combine(_isoLocal, "Docs", "a.txt")));
             Assert.Equal("from the card", File.ReadAllText(Path.Combine(_drive, "b.txt")));
             Assert.Equal(new[] { "Sub", "a.txt" }, (await _multi.GetItems(@"\SD Card\Docs", false)).Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public async Task BrowsesACloudAccountBesideThePhoneStorages()
+        {
+            string account = _cloud.NewAccount("yandex");
+            Directory.CreateDirectory(Path.Combine(_drive, "Card", "Sub"));
+            File.WriteAllText(Path.Combine(_drive, "Card", "Sub", "c.txt"), "charlie");
+            _multi.AddProvider(new YandexProvider("app", "pass", "Signing in", "me", Guid.NewGuid()));
+            Assert.Equal(new[] { "Local Storage", "SD Card", "Yandex.disk (me)" }, await Names());
+
+            Assert.True(_multi.ChangeFolder("Yandex.disk (me)"));
+            Assert.Equal(new[] { "..", "Docs", "b.txt" }, await Names());
+            Assert.False(_multi.CanCreateFiles);
+            Assert.Null(_multi.OpenFile("x.txt", FileMode.Create, FileAccess.Write));
+            Assert.False(_multi.Rename(@"\SD Card\Card\Sub\c.txt", @"\Yandex.disk (me)\c.txt"));
+            Assert.True(File.Exists(Path.Combine(_drive, "Card", "Sub", "c.txt")));
+
+            // Copy a folder of the card into the account (CreateFolder and UploadFileStream), then the account's Docs onto the card.
+            Assert.True(_multi.ChangeFolder(@"\SD Card"));
+            var card = await Item("Card");
+            Assert.True(_multi.ChangeFolder(@"\Yandex.disk (me)\Docs"));
+            Assert.Equal(@"Yandex.disk (me)\Docs", _multi.CurrentFolder);
+            await Paste(card);
+            Assert.Equal("charlie", File.ReadAllText(Path.Combine(account, "Docs", "Card", "Sub", "c.txt")));
+            var a = await Item("a.txt");
+            Assert.Equal("alpha", Read(await _multi.OpenRead(a)));
+            Assert.True(await _multi.IsSameFolder(a));
+            Assert.True(await _multi.DeleteFileItem(await Item("Card")));
+            Assert.False(Directory.Exists(Path.Combine(account, "Docs", "Card")));
+            Assert.True(_multi.ChangeFolder(".."));
+            var docs = await Item("Docs");
+            Assert.True(_multi.ChangeFolder(@"..\SD Card"));
+            await Paste(docs);
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(_drive, "Docs", "a.txt")));
+
+            Assert.True(_multi.ChangeFolder(@"\Yandex.disk (me)"));
+            Assert.True(_multi.ChangeFolder(".."));
+            Assert.True(_multi.IsRootFolder);
         }
 
         [Fact]
