@@ -735,6 +735,7 @@ namespace SkyDriveClient
                     {
                         GetFilesEventArgs result1 = new GetFilesEventArgs(OperationResult.Timeout, null, null, "", folder);
                         this.UserToken = null;
+                        this._currentProcessType = CurrentProcessType.Idle;
                         this.getFilesCompletionSource.SetResult(result1);
                         return;
                     }
@@ -765,6 +766,7 @@ namespace SkyDriveClient
                                         }
                                         
                                         GetFilesEventArgs result1 = new GetFilesEventArgs(OperationResult.Done, files2, null, "", folder);
+                                        this._currentProcessType = CurrentProcessType.Idle;
                                         this.getFilesCompletionSource.SetResult(result1);
                                     }
                                 }
@@ -784,6 +786,7 @@ namespace SkyDriveClient
                                         if (ff)
                                         {
                                             GetFilesEventArgs canceled = new GetFilesEventArgs(OperationResult.Canceled, null, null, "Canceled", folder);
+                                            this._currentProcessType = CurrentProcessType.Idle;
                                             this.getFilesCompletionSource.SetResult(canceled);
                                             resetOperation();
                                             return;
@@ -799,6 +802,7 @@ namespace SkyDriveClient
                                         }
                                         
                                         GetFilesEventArgs result1 = new GetFilesEventArgs(OperationResult.Done, files2, null, "", folder);
+                                        this._currentProcessType = CurrentProcessType.Idle;
                                         this.getFilesCompletionSource.SetResult(result1);
                                     }
                                 }
@@ -815,6 +819,7 @@ namespace SkyDriveClient
                         if (wex.Status == WebExceptionStatus.RequestCanceled)
                         {
                             GetFilesEventArgs result1 = new GetFilesEventArgs(OperationResult.Canceled, null, null, "Canceled", folder);
+                            this._currentProcessType = CurrentProcessType.Idle;
                             this.getFilesCompletionSource.SetResult(result1);
                         }
                         else
@@ -832,12 +837,14 @@ namespace SkyDriveClient
                                     //Token Expired
                                     var result = await this.RenewToken(null);
                                     GetFilesEventArgs result1 = new GetFilesEventArgs(OperationResult.TokenExpired, null, null, description, folder);
+                                    this._currentProcessType = CurrentProcessType.Idle;
                                     this.getFilesCompletionSource.SetResult(result1);
                                     return;
                                 }
                                 else
                                 {
                                     GetFilesEventArgs result1 = new GetFilesEventArgs(OperationResult.Error, null, null, ex.Message, folder);
+                                    this._currentProcessType = CurrentProcessType.Idle;
                                     this.getFilesCompletionSource.SetResult(result1);
                                 }
                             }
@@ -846,6 +853,7 @@ namespace SkyDriveClient
                     else
                     {
                         GetFilesEventArgs result1 = new GetFilesEventArgs(OperationResult.Error, null, null, ex.Message, folder);
+                        this._currentProcessType = CurrentProcessType.Idle;
                         this.getFilesCompletionSource.SetResult(result1);
                     }
 
@@ -1127,10 +1135,10 @@ namespace SkyDriveClient
                     }
                 }
 
-                // The result is set before the state returns to Idle. A caller that starts a new
-                // operation right away from a continuation can still find the state Uploading.
-                uploadFileCompletionSource.SetResult(res);
+                // The state returns to Idle before the result is set, so a caller can start a new
+                // operation right away from its continuation.
                 _currentProcessType = CurrentProcessType.Idle;
+                uploadFileCompletionSource.SetResult(res);
             }, _cancelProcess.Token);
 
             task.Start();
