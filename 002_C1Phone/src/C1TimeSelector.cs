@@ -75,7 +75,7 @@ namespace C1.Phone
 						// failing.
 						result = new CultureInfo(c1Culture.IetfLanguageTag);
 					}
-					catch (InvalidOperationException)
+					catch (ArgumentException)
 					{
 						result = new CultureInfo("en-us");
 					}
@@ -235,7 +235,7 @@ namespace C1.Phone
 			// Upper-casing lets H/h, M/m and T/t match one letter each when ordering the columns
 			// by their position in the pattern.
 			string upperedText = _timeFormat.ToUpperInvariant();
-			foreach (var element in C1DateSelector.GetSelectorsOrderedByCulturePattern(upperedText, new[] {'H', 'M', 'T'}, _elementHoursList, _elementMinutesList, _elementAMPMList))
+			foreach (var element in C1DateSelector.GetSelectorsOrderedByCulturePattern(upperedText, new[] {'H', 'M', 'T'}, new FrameworkElement[] { _elementHoursList, _elementMinutesList, _elementAMPMList }))
 			{
 				// Columns are numbered by the order the hour, minute and AM/PM parts appear in the
 				// culture pattern, e.g. "tt h:mm" puts AM/PM in column 0.

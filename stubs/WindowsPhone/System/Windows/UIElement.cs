@@ -1,6 +1,6 @@
 // Stand-in for System.Windows.UIElement, FrameworkElement, RoutedEventArgs and ResourceDictionary of
 // Silverlight for Windows Phone. Elements form a logical tree (Parent, LogicalChildren) through which
-// DataContext is inherited and FindName looks up x:Name; touches the device makes raise Tap/Hold/mouse
+// DataContext and Language are inherited and FindName looks up x:Name; touches the device makes raise Tap/Hold/mouse
 // events that bubble up to the parents; Loaded/Unloaded are raised when a tree enters or leaves the
 // frame or an open popup. No layout: ActualWidth/ActualHeight/RenderSize are the set Width/Height.
 using System.Collections.Generic;
@@ -94,7 +94,14 @@ namespace System.Windows
         public static readonly DependencyProperty DataContextProperty =
             DependencyProperty.Register("DataContext", typeof(object), typeof(FrameworkElement), new PropertyMetadata(null));
 
-        static FrameworkElement() { DataContextProperty.Inherits = true; }
+        public static readonly DependencyProperty LanguageProperty =
+            DependencyProperty.Register("Language", typeof(XmlLanguage), typeof(FrameworkElement), new PropertyMetadata(XmlLanguage.GetLanguage("en-US")));
+
+        static FrameworkElement()
+        {
+            DataContextProperty.Inherits = true;
+            LanguageProperty.Inherits = true;
+        }
 
         Dictionary<string, object> _names;
         List<KeyValuePair<Reflection.PropertyInfo, Binding>> _bindings;
@@ -116,7 +123,12 @@ namespace System.Windows
         public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
         public FlowDirection FlowDirection { get; set; }
-        public XmlLanguage Language { get; set; }
+        public XmlLanguage Language
+        {
+            get { return (XmlLanguage)GetValue(LanguageProperty); }
+            set { SetValue(LanguageProperty, value); }
+        }
+
         public Style Style { get; set; }
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
 

@@ -15,7 +15,7 @@ namespace System.Windows.Controls
     public enum Orientation { Vertical, Horizontal }
     public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
 
-    public class Control : FrameworkElement
+    public partial class Control : FrameworkElement
     {
         public static readonly DependencyProperty IsEnabledProperty =
             DependencyProperty.Register("IsEnabled", typeof(bool), typeof(Control), new PropertyMetadata(true));
@@ -56,8 +56,8 @@ namespace System.Windows.Controls
 
     public delegate void DependencyPropertyChangedEventHandler(object sender, DependencyPropertyChangedEventArgs e);
 
-    /// <summary>Look-only: a control template is not applied.</summary>
-    public class ControlTemplate : DependencyObject { }
+    /// <summary>A control's template (see ControlTemplating.cs).</summary>
+    public partial class ControlTemplate : DependencyObject { }
 
     [ContentProperty("Content")]
     public class ContentControl : Control

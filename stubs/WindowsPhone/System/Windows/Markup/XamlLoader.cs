@@ -448,6 +448,9 @@ namespace System.Windows.Markup
         /// <summary>A loader for a template: the same component and the resources in reach where the template is.</summary>
         XamlLoader ForTemplate() => new XamlLoader(_component, _assembly, _file, new List<ResourceDictionary>(_resources));
 
+        /// <summary>A loader for XAML read outside LoadComponent (a control's default template in Themes/generic.xaml).</summary>
+        internal static XamlLoader For(object component, Assembly assembly, string file) => new XamlLoader(component, assembly, file, new List<ResourceDictionary>());
+
         /// <summary>A DataTemplate's content: a new tree whose handlers are the same component's.</summary>
         internal object LoadTemplate(XElement content)
         {
