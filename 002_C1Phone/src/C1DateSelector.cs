@@ -139,6 +139,7 @@ namespace C1.Phone
             if (_isLoaded && !Culture.Equals(_lastCulture) && Visibility == Visibility.Visible)
             {
                 _lastCulture = Culture;
+                _dateFormat = _lastCulture.DateTimeFormat.ShortDatePattern;
 
                 OnAfterApplyTemplate();
                 UpdateMonthNames();
@@ -392,8 +393,7 @@ namespace C1.Phone
         {
             if (_elementMonthsList != null)
             {
-                _lastCulture = Culture;
-                var dtfi = _lastCulture.DateTimeFormat;
+                var dtfi = Culture.DateTimeFormat;
                 foreach (MonthItem month in _elementMonthsList.Items)
                 {
                     month.UpdateMonthName(dtfi);

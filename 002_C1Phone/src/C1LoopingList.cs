@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -68,19 +67,13 @@ namespace C1.Phone
         }
 
         /// <summary>
-        /// Gets or sets the index of the selected item; -1 when none is selected.
+        /// Gets or sets the index of the selected item; -1 when none is selected. An index outside the
+        /// items selects none (the owner may fit the items after it has set the index).
         /// </summary>
         public int SelectedIndex
         {
             get { return _selectedItem == null ? -1 : _items.IndexOf(_selectedItem); }
-            set
-            {
-                if (value < -1 || value >= _items.Count)
-                {
-                    throw new ArgumentOutOfRangeException("value");
-                }
-                Select(value < 0 ? null : _items[value]);
-            }
+            set { Select(value < 0 || value >= _items.Count ? null : _items[value]); }
         }
 
         /// <summary>
@@ -103,10 +96,16 @@ namespace C1.Phone
         }
 
         /// <summary>
-        /// Reads the items again; a selected item that is gone leaves the list without a selection.
+        /// Takes in added items, else reads the items again; a selected item that is gone leaves the list
+        /// without a selection.
         /// </summary>
         private void OnSourceCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            if (e != null && e.Action == NotifyCollectionChangedAction.Add && e.NewStartingIndex >= 0)
+            {
+                _items.InsertRange(e.NewStartingIndex, e.NewItems.Cast<object>());
+                return;
+            }
             _items = _itemsSource == null ? new List<object>() : _itemsSource.Cast<object>().ToList();
             if (_selectedItem != null && !_items.Contains(_selectedItem))
             {

@@ -96,6 +96,10 @@ namespace C1.Phone
 			if (_isLoaded && !Culture.Equals(_lastCulture) && Visibility == System.Windows.Visibility.Visible)
 			{
 				_lastCulture = Culture;
+				_timeFormat = _lastCulture.DateTimeFormat.ShortTimePattern;
+				UpdateHours();
+				UpdateMinutes();
+				UpdateAMPM();
 				OnAfterApplyTemplate();
 			}
 		}

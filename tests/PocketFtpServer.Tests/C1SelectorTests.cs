@@ -53,8 +53,11 @@ namespace PocketFtpServer.Tests
         [Fact]
         public void DateSelector_OtherMonth_FitsTheDaysAndKeepsAValidDay()
         {
-            var date = Templated<C1DateSelector>("en-US");
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            var date = new C1DateSelector { SelectedDate = new DateTime(2023, 2, 10) };
+            date.ApplyTemplate();
             date.SelectedDate = new DateTime(2023, 1, 31);
+            Assert.Equal(new[] { "January", "31", "2023" }, Columns(date));
 
             date.Group[1].SelectedIndex = 1;
 
@@ -91,6 +94,22 @@ namespace PocketFtpServer.Tests
             Assert.Equal(new[] { "13", "45" }, Columns(german));
             german.Group[1].SelectedIndex = 5;
             Assert.Equal(new TimeSpan(13, 5, 0), german.SelectedTime);
+        }
+
+        [Fact]
+        public void Selectors_LanguageSetOnTheControl_ListsFollowIt()
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            var date = new C1DateSelector { Language = XmlLanguage.GetLanguage("de-DE") };
+            var time = new C1TimeSelector { Language = XmlLanguage.GetLanguage("de-DE") };
+            date.ApplyTemplate();
+            time.ApplyTemplate();
+
+            date.SelectedDate = new DateTime(2023, 1, 5);
+            time.SelectedTime = new TimeSpan(13, 45, 0);
+
+            Assert.Equal(new[] { "05", "Januar", "2023" }, Columns(date));
+            Assert.Equal(new[] { "13", "45" }, Columns(time));
         }
 
         [Fact]
