@@ -100,7 +100,7 @@ namespace Microsoft.Phone.Shell
     {
         public PhoneApplicationService() { Current = this; }
 
-        public static PhoneApplicationService Current { get; private set; }
+        public static PhoneApplicationService Current { get; internal set; }
 
         public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
         public IdleDetectionMode ApplicationIdleDetectionMode { get; set; }

@@ -82,6 +82,7 @@ namespace System.Windows.Markup
             if (component is FrameworkElement element)
                 loader._resources.Add(element.Resources);
             loader.Fill(component, root);
+            loader.Named(root, component);
             (component as FrameworkElement)?.RefreshBindings();
         }
 
@@ -190,8 +191,11 @@ namespace System.Windows.Markup
         object Named(XElement element, object value)
         {
             string name = (string)element.Attribute(XName.Get("Name", X));
-            if (name != null)
-                _names[name] = value;
+            if (name == null)
+                return value;
+            _names[name] = value;
+            if (value is FrameworkElement fe)
+                fe.Name = name;
             return value;
         }
 

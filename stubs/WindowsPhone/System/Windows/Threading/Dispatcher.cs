@@ -12,15 +12,19 @@ namespace System.Windows.Threading
     {
         readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
         Thread _thread;
-        int _running;
+        int _pending;
         long _lastWork = DateTime.UtcNow.Ticks;
         bool _stop;
 
         public bool CheckAccess() => _thread == null || Thread.CurrentThread == _thread;
 
-        public void BeginInvoke(Action a) { _queue.Add(a); }
+        public void BeginInvoke(Action a)
+        {
+            Interlocked.Increment(ref _pending);
+            _queue.Add(a);
+        }
 
-        public void BeginInvoke(Delegate d, params object[] args) { _queue.Add(() => d.DynamicInvoke(args)); }
+        public void BeginInvoke(Delegate d, params object[] args) => BeginInvoke(() => d.DynamicInvoke(args));
 
         /// <summary>Runs queued work on the calling thread until <see cref="Stop"/>.</summary>
         public void Run()
@@ -38,14 +42,14 @@ namespace System.Windows.Threading
         /// <summary>Runs queued work inside the current work (a modal wait, e.g. MessageBox.Show) until done.</summary>
         internal void PushFrame(Func<bool> done)
         {
-            Interlocked.Decrement(ref _running);
+            Interlocked.Decrement(ref _pending);
             try
             {
                 Pump(() => done() || _stop);
             }
             finally
             {
-                Interlocked.Increment(ref _running);
+                Interlocked.Increment(ref _pending);
             }
         }
 
@@ -56,7 +60,6 @@ namespace System.Windows.Threading
                 Action work;
                 if (!_queue.TryTake(out work, 20))
                     continue;
-                Interlocked.Increment(ref _running);
                 try
                 {
                     work();
@@ -69,7 +72,7 @@ namespace System.Windows.Threading
                 }
                 finally
                 {
-                    Interlocked.Decrement(ref _running);
+                    Interlocked.Decrement(ref _pending);
                     Interlocked.Exchange(ref _lastWork, DateTime.UtcNow.Ticks);
                 }
             }
@@ -77,7 +80,7 @@ namespace System.Windows.Threading
 
         /// <summary>True when no work is queued or running (a modal wait counts as idle) and none ran for the time.</summary>
         internal bool IsIdle(TimeSpan quiet)
-            => _queue.Count == 0 && Volatile.Read(ref _running) <= 0 && DateTime.UtcNow.Ticks - Interlocked.Read(ref _lastWork) >= quiet.Ticks;
+            => Volatile.Read(ref _pending) <= 0 && DateTime.UtcNow.Ticks - Interlocked.Read(ref _lastWork) >= quiet.Ticks;
 
         /// <summary>Runs the function on the UI thread and waits for its result (the device's way in).</summary>
         internal T Invoke<T>(Func<T> f)
@@ -88,7 +91,7 @@ namespace System.Windows.Threading
             Exception error = null;
             using (var done = new ManualResetEventSlim())
             {
-                _queue.Add(() =>
+                BeginInvoke(() =>
                 {
                     try { result = f(); }
                     catch (Exception ex) { error = ex; }
@@ -106,6 +109,7 @@ namespace System.Windows.Threading
         {
             Action work;
             while (_queue.TryTake(out work)) { }
+            _pending = 0;
         }
     }
 
