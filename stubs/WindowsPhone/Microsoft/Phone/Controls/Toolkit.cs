@@ -260,3 +260,37 @@ namespace Microsoft.Phone.Controls.Primitives
         public System.Windows.Media.Brush SwitchForeground { get; set; }
     }
 }
+
+namespace Microsoft.Phone.Controls
+{
+    /// <summary>Stand-in for the toolkit's gesture listener: holds the Flick handlers the XAML wires (the device makes no flicks).</summary>
+    public class GestureListener : DependencyObject
+    {
+        public event EventHandler<FlickGestureEventArgs> Flick;
+    }
+
+    public static class GestureService
+    {
+        public static readonly DependencyProperty GestureListenerProperty =
+            DependencyProperty.RegisterAttached("GestureListener", typeof(GestureListener), typeof(GestureService), null);
+
+        public static GestureListener GetGestureListener(DependencyObject obj)
+        {
+            var listener = (GestureListener)obj.GetValue(GestureListenerProperty);
+            if (listener == null)
+                obj.SetValue(GestureListenerProperty, listener = new GestureListener());
+            return listener;
+        }
+
+        public static void SetGestureListener(DependencyObject obj, GestureListener value) => obj.SetValue(GestureListenerProperty, value);
+    }
+
+    public class FlickGestureEventArgs : EventArgs
+    {
+        public System.Windows.Controls.Orientation Direction { get; internal set; }
+        public double HorizontalVelocity { get; internal set; }
+        public double VerticalVelocity { get; internal set; }
+        public double Angle { get; internal set; }
+        public bool Handled { get; set; }
+    }
+}
