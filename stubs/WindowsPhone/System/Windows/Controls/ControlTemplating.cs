@@ -43,8 +43,7 @@ namespace System.Windows.Controls
         protected DependencyObject GetTemplateChild(string childName)
         {
             object child = null;
-            if (_templateRoot != null && !_templateRoot.NameScope.TryGetValue(childName, out child) && _templateRoot.Name == childName)
-                child = _templateRoot;
+            _templateRoot?.NameScope.TryGetValue(childName, out child);
             return child as DependencyObject;
         }
 
