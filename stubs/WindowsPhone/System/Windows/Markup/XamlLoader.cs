@@ -82,6 +82,7 @@ namespace System.Windows.Markup
             if (component is FrameworkElement element)
                 loader._resources.Add(element.Resources);
             loader.Fill(component, root);
+            loader.Named(root, component);
             (component as FrameworkElement)?.RefreshBindings();
         }
 
@@ -190,8 +191,11 @@ namespace System.Windows.Markup
         object Named(XElement element, object value)
         {
             string name = (string)element.Attribute(XName.Get("Name", X));
-            if (name != null)
-                _names[name] = value;
+            if (name == null)
+                return value;
+            _names[name] = value;
+            if (value is FrameworkElement fe)
+                fe.Name = name;
             return value;
         }
 
@@ -447,6 +451,9 @@ namespace System.Windows.Markup
 
         /// <summary>A loader for a template: the same component and the resources in reach where the template is.</summary>
         XamlLoader ForTemplate() => new XamlLoader(_component, _assembly, _file, new List<ResourceDictionary>(_resources));
+
+        /// <summary>A loader for XAML read outside LoadComponent (a control's default template in Themes/generic.xaml).</summary>
+        internal static XamlLoader For(object component, Assembly assembly, string file) => new XamlLoader(component, assembly, file, new List<ResourceDictionary>());
 
         /// <summary>A DataTemplate's content: a new tree whose handlers are the same component's.</summary>
         internal object LoadTemplate(XElement content)
