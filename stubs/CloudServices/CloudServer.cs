@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace CloudServices
 {
-    public class CloudServer
+    public partial class CloudServer
     {
         readonly string _root;
         readonly HttpListener _listener = new HttpListener();
@@ -78,6 +78,8 @@ namespace CloudServices
                     case "oauth.yandex.com": YandexOAuth(ctx); break;
                     case "www.redirect-site.example": Send(ctx, 200, "text/html", "<html><body></body></html>"); break;
                     case "webdav.yandex.ru": WebDav(ctx, rest); break;
+                    case "api.copy.com": CopyApi(ctx, rest); break;
+                    case "www.copy.com": CopyAuthorize(ctx); break;
                     default: Send(ctx, 404, "text/plain", "not found"); break;
                 }
             }
