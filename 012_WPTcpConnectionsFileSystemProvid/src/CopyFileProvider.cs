@@ -177,7 +177,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                 if (_client.UserToken == null)
                 {
                     var loginResult = this._client.LoginAsync().Result;
-                    if (loginResult.Result != OperationResult.Success)
+                    if (loginResult.Result != OperationResult.Done)
                     {
                         return res;
                     }
@@ -187,13 +187,13 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
 
                 pathname = this.NormalizeFilename(pathname);
                 GetFilesArgs args = this._client.GetFilesAsync(pathname, isRefresh).Result;
-                if (args.Result == OperationResult.Success)
+                if (args.Result == OperationResult.Done)
                 {
                     foreach (var item in args.Files)
                     {
                         var newItem = new FileSystemItem(
                             this,
-                            item.type == "dir" ? FileSystemItemType.Folder : FileSystemItemType.File,
+                            item.type == "dir" ? FileSystemItemType.fsiFolder : FileSystemItemType.fsiFile,
                             item.name,
                             pathname,
                             DateTime.Now
@@ -212,7 +212,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                 // Below the root, a ".." entry is appended so the user can go up. It is added even
                 // when the listing failed.
                 if (pathname != "")
-                    res.Add(new FileSystemItem(this, FileSystemItemType.Folder, "..", _currentFolder) { CreateTime = DateTime.Now });
+                    res.Add(new FileSystemItem(this, FileSystemItemType.fsiFolder, "..", _currentFolder) { CreateTime = DateTime.Now });
                 return res;
             });
         }
@@ -232,7 +232,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                 try
                 {
                     GetFilesArgs args = await this._client.GetFilesAsync(folderName.FullPath.Replace("\\", "/"), true);
-                    if (args.Result == OperationResult.Success)
+                    if (args.Result == OperationResult.Done)
                     {
                         foreach (var item in args.Files)
                         {
@@ -242,7 +242,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                                 break;
                             if (item.type != "dir")
                             {
-                                var newItem = new FileSystemItem(this, FileSystemItemType.File, item.name, System.IO.Path.GetDirectoryName(item.path));
+                                var newItem = new FileSystemItem(this, FileSystemItemType.fsiFile, item.name, System.IO.Path.GetDirectoryName(item.path));
                                 newItem.CreateTime = DateTime.Now;
                                 newItem.FileSize = item.size;
                                 newItem.EnumRelativePath = folderName.Name + "\\";
@@ -250,7 +250,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                             }
                             else
                             {
-                                var newItem = new FileSystemItem(this, FileSystemItemType.Folder, item.name, System.IO.Path.GetDirectoryName(item.path));
+                                var newItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, item.name, System.IO.Path.GetDirectoryName(item.path));
                                 newItem.CreateTime = DateTime.Now;
                                 newItem.FileSize = item.size;
                                 newItem.EnumRelativePath = folderName.Name + "\\";
@@ -285,7 +285,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
             try
             {
                 GetFilesArgs args = this._client.GetFilesAsync(folderName.Replace("\\", "/"), true).Result;
-                if (args.Result == OperationResult.Success)
+                if (args.Result == OperationResult.Done)
                 {
                     foreach (var item in args.Files)
                     {
@@ -293,7 +293,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                             break;
                         if (item.type != "dir")
                         {
-                            var newItem = new FileSystemItem(this, FileSystemItemType.File, item.name, System.IO.Path.GetDirectoryName(item.path));
+                            var newItem = new FileSystemItem(this, FileSystemItemType.fsiFile, item.name, System.IO.Path.GetDirectoryName(item.path));
                             newItem.CreateTime = DateTime.Now;
                             newItem.FileSize = item.size;
                             newItem.EnumRelativePath = enumFolderName + "\\";
@@ -301,7 +301,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                         }
                         else
                         {
-                            var newItem = new FileSystemItem(this, FileSystemItemType.Folder, item.name, System.IO.Path.GetDirectoryName(item.path));
+                            var newItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, item.name, System.IO.Path.GetDirectoryName(item.path));
                             newItem.CreateTime = DateTime.Now;
                             newItem.FileSize = item.size;
                             newItem.EnumRelativePath = enumFolderName + "\\";
@@ -336,7 +336,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
             {
                 // GetDirectoryName of a single-segment folder such as "Photos" gives "", which is
                 // the root.
-                foundFolder = System.IO.Path.GetDirectoryName(_currentFolder);
+                foundFolder = System.IO.Path.GetDirectoryName(_currentFolder.Replace("\\", "/"))?.Replace("/", "\\");
             }
             else
             {
@@ -380,7 +380,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
             {
                 // The folder is always created in CurrentFolder. A non-null result counts as
                 // success, and exceptions give false.
-                var op = _client.CreateFolder(createFolder, this.CurrentFolder).Result;
+                var op = _client.CreateFolder(createFolder, this.CurrentFolder.Replace("\\", "/")).Result;
                 res = op != null;
             }
             catch
@@ -388,6 +388,41 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
 
             }
             return res;
+        }
+
+        /// <summary>
+        /// Looks the item up in a listing of its parent folder; null when it is not there.
+        /// </summary>
+        FileSystemItem GetItem(string name, bool folder)
+        {
+            String path = NormalizeFilename(name);
+            int cut = path.LastIndexOf('/');
+            String parent = cut < 0 ? "" : path.Substring(0, cut);
+            GetFilesArgs args = _client.GetFilesAsync(parent, true).Result;
+            if (args.Result != OperationResult.Done)
+                return null;
+            var item = args.Files.Where(x => x.name == path.Substring(cut + 1) && (x.type == "dir") == folder).FirstOrDefault();
+            if (item == null)
+                return null;
+            var res = new FileSystemItem(this, folder ? FileSystemItemType.fsiFolder : FileSystemItemType.fsiFile, item.name, "/" + parent);
+            res.FileSize = item.size;
+            res.HasThumbnail = item.thumb != null;
+            return res;
+        }
+
+        public override FileSystemItem GetFile(string fileName)
+        {
+            return GetItem(fileName, false);
+        }
+
+        public override FileSystemItem GetFolder(string folderName)
+        {
+            return GetItem(folderName, true);
+        }
+
+        public override Stream CreateFile(string fileName)
+        {
+            throw new NotImplementedException();
         }
 
         public override bool IsConnected()
@@ -417,7 +452,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
             return Task.Run<bool>(async () =>
             {
                 bool res = await this._client.UploadFileAsync(
-                    this.CurrentFolder,
+                    this.CurrentFolder.Replace("\\", "/"),
                     fileName,
                     fileStream,
                     streamLenght,
@@ -436,7 +471,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
         {
             String path = NormalizeFilename(fileName);
             DownloadFileArgs args = _client.DownloadFileAsync(path.Replace("\\", "/"), false).Result;
-            if (args.Result == OperationResult.Success)
+            if (args.Result == OperationResult.Done)
             {
                 return args.FileStream;
             }
@@ -457,8 +492,8 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
         {
             return Task.Run<Stream>(async () =>
             {
-                DownloadFileArgs args = await _client.DownloadThumbAsync(file.FullPath, false);
-                if (args.Result == OperationResult.Success)
+                DownloadFileArgs args = await _client.DownloadThumbAsync(file.FullPath.Replace("\\", "/"), false);
+                if (args.Result == OperationResult.Done)
                 {
                     return new ReadOnlyStream(args.FileStream, args.FileSize);
                 }
@@ -494,9 +529,9 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                 bool res = false;
                 try
                 {
-                    // Unlike DeleteFile, the full path is used as given, without resolving it
-                    // against the current folder.
-                    var op = _client.DeleteFileAsyn(file.FullPath).Result;
+                    // Unlike DeleteFile, the full path is used without resolving it against the
+                    // current folder.
+                    var op = _client.DeleteFileAsyn(file.FullPath.Replace("\\", "/")).Result;
                     res = op;
                 }
                 catch
@@ -518,7 +553,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                 String currentFolder = NormalizeFilename("");
                 currentFolder = "\\" + currentFolder.Replace("/", "\\");
 
-                return currentFolder.StartsWith("\\" + file.FullPath.Replace("/", "\\"));
+                return currentFolder.StartsWith("\\" + file.FullPath.Replace("/", "\\").TrimStart('\\'));
             });
         }
 
@@ -533,26 +568,46 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                 String currentFolder = NormalizeFilename("");
                 currentFolder = "\\" + currentFolder.Replace("/", "\\");
 
-                return currentFolder == "\\" + file.Path.Replace("/", "\\");
+                return currentFolder == "\\" + file.Path.Replace("/", "\\").TrimStart('\\');
             });
         }
 
         public override Task<string> GetDirectLink(FileSystemItem file)
         {
             // The link is built from the item path only; no request is made.
-            return Task.Run(() => "https://api.copy.com/rest/files/" + file.FullPath);
+            return Task.Run(() => ServiceUrl.Of("https://api.copy.com/rest/files/") + file.FullPath.Replace("\\", "/").TrimStart('/'));
         }
 
         public override bool RenameFile(FileSystemItem file, string toName)
         {
-            var res = this._client.RenameFileAsyn(file.FullPath, toName).Result;
+            var res = this._client.RenameFileAsyn(file.FullPath.Replace("\\", "/"), toName).Result;
             return res;
         }
 
         public override bool MoveItem(FileSystemItem file, string toName)
         {
-            var res = this._client.MoveFileAsyn(file.FullPath, toName).Result;
+            var res = this._client.MoveFileAsyn(file.FullPath.Replace("\\", "/"), NormalizeFilename(toName)).Result;
             return res;
+        }
+
+        public override bool Rename(string fromName, string toName)
+        {
+            return this._client.MoveFileAsyn(NormalizeFilename(fromName), NormalizeFilename(toName)).Result;
+        }
+
+        public override bool CopyItem(FileSystemItem file, string toName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override Task<string> ShareItem(FileSystemItem file)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override Task<bool> StopShareItem(FileSystemItem file)
+        {
+            throw new NotImplementedException();
         }
 
         public override bool CanCopyItem(FileSystemItem file)
@@ -638,7 +693,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
 
         public override FileSystemStorageTypes StorageType
         {
-            get { return FileSystemStorageTypes.External; }
+            get { return FileSystemStorageTypes.fstNetwork; }
         }
 
         /// <summary>

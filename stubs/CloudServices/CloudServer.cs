@@ -80,6 +80,9 @@ namespace CloudServices
                     case "webdav.yandex.ru": WebDav(ctx, rest); break;
                     case "api.copy.com": CopyApi(ctx, rest); break;
                     case "www.copy.com": CopyAuthorize(ctx); break;
+                    case "account.box.com": BoxAuthorize(ctx); break;
+                    case "api.box.com": case "upload.box.com": BoxApi(ctx, host, rest); break;
+                    case "app.box.com": BoxShared(ctx, rest); break;
                     default: Send(ctx, 404, "text/plain", "not found"); break;
                 }
             }

@@ -3,6 +3,7 @@
 // Requests are read by their oauth_token; signatures are not checked.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -64,10 +65,10 @@ namespace CloudServices
             string method = req.HttpMethod;
             if (method == "POST" && op == "files" && (req.ContentType ?? "").StartsWith("multipart/form-data"))
             {
-                string name;
-                byte[] data = CopyFilePart(req, out name);
-                if (!dir || name == null) { SendJson(ctx, 400, "{\"error\":1000,\"message\":\"Bad upload\"}"); return; }
-                File.WriteAllBytes(Path.Combine(full, name), data);
+                KeyValuePair<string, byte[]> file;
+                string name = FormParts(req).TryGetValue("file", out file) ? file.Key : null;
+                if (!dir || string.IsNullOrEmpty(name) || name.Contains('/')) { SendJson(ctx, 400, "{\"error\":1000,\"message\":\"Bad upload\"}"); return; }
+                File.WriteAllBytes(Path.Combine(full, name), file.Value);
                 SendJson(ctx, 200, "{\"objects\":[" + CopyItemJson(ctx, dirPath, Path.Combine(rel, name), false) + "]}");
             }
             else if (method == "POST" && op == "files")
@@ -117,10 +118,10 @@ namespace CloudServices
             return sb + "}";
         }
 
-        /// <summary>The "file" part of a multipart/form-data body, with its file name.</summary>
-        static byte[] CopyFilePart(HttpListenerRequest req, out string name)
+        /// <summary>The parts of a multipart/form-data body by name: (file name or null, bytes).</summary>
+        static Dictionary<string, KeyValuePair<string, byte[]>> FormParts(HttpListenerRequest req)
         {
-            name = null;
+            var parts = new Dictionary<string, KeyValuePair<string, byte[]>>();
             var ms = new MemoryStream();
             req.InputStream.CopyTo(ms);
             byte[] body = ms.ToArray();
@@ -130,16 +131,15 @@ namespace CloudServices
             {
                 int next = text.IndexOf("\r\n" + boundary, at + boundary.Length);
                 int headEnd = text.IndexOf("\r\n\r\n", at);
-                if (next < 0 || headEnd < 0) break;
-                var fn = Regex.Match(text.Substring(at, headEnd - at), "name=\"file\"; filename=\"([^\"]*)\"");
-                if (fn.Success)
-                {
-                    name = Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(fn.Groups[1].Value));
-                    return body.Skip(headEnd + 4).Take(next - headEnd - 4).ToArray();
-                }
+                if (next < 0 || headEnd < 0 || headEnd > next) break;
+                string head = Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(text.Substring(at, headEnd - at)));
+                var name = Regex.Match(head, "; name=\"([^\"]*)\"");
+                var file = Regex.Match(head, "filename=\"([^\"]*)\"");
+                if (name.Success)
+                    parts[name.Groups[1].Value] = new KeyValuePair<string, byte[]>(file.Success ? file.Groups[1].Value : null, body.Skip(headEnd + 4).Take(next - headEnd - 4).ToArray());
                 at = next + 2;
             }
-            return null;
+            return parts;
         }
     }
 }
