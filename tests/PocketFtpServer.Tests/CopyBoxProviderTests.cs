@@ -74,6 +74,9 @@ namespace PocketFtpServer.Tests
             Assert.Equal(new[] { "..", "Sub", "a.txt" }, Names(docs));
             Assert.Equal(5, Named(docs, "a.txt").FileSize);
             Assert.True(await copy.IsSameFolder(Named(docs, "a.txt")));
+            // Pasting a folder walks it depth first, a folder before its contents.
+            var all = await copy.EnumerateAllItems(Named(root, "Docs"), new CancellationTokenSource());
+            Assert.Equal(new[] { @"Docs\Sub", @"Docs\a.txt" }, all.Select(x => x.EnumRelativePath + x.Name).OrderBy(x => x, StringComparer.Ordinal));
             Assert.True(copy.ChangeFolder("Sub"));
             Assert.True(await copy.IsSubfolder(Named(root, "Docs")));
             // ".." from "Docs\Sub" goes back to "Docs", then to the root.
@@ -153,6 +156,8 @@ namespace PocketFtpServer.Tests
             Assert.True(box.ChangeFolder("Docs"));
             var docs = await box.GetItems(true);
             Assert.Equal(new[] { "..", "a.txt" }, Names(docs));
+            var all = await box.EnumerateAllItems(Named(root, "Docs"), new CancellationTokenSource());
+            Assert.Equal(new[] { @"Docs\a.txt" }, all.Select(x => x.EnumRelativePath + x.Name));
             Assert.Equal(5, Named(docs, "a.txt").FileSize);
             Assert.True(await box.IsSubfolder(Named(root, "Docs")));
             Assert.True(box.ChangeFolder(".."));
