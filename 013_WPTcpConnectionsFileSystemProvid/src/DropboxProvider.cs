@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using WPTcpConnections.Utils;
 
 namespace WPTcpConnections.FileSystemProviders.Dropbox
 {
@@ -185,7 +186,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
 
                     foreach (var item in _currentList)
                     {
-                        var newItem = new FileSystemItem(this, item.IsDir ? FileSystemItemType.Folder : FileSystemItemType.File, item.Name, item.Path, item.modified);
+                        var newItem = new FileSystemItem(this, item.IsDir ? FileSystemItemType.fsiFolder : FileSystemItemType.fsiFile, item.Name, item.Path, item.modified);
                         newItem.ChangeTime = item.modified;
                         newItem.FileSize = item.Size;
                         newItem.HasThumbnail = item.HasThumbnail;
@@ -198,7 +199,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                     {
                         // The ".." item carries the current folder as its path, and its creation
                         // time is set to now because Dropbox provides no time for it.
-                        var parentDir = new FileSystemItem(this, FileSystemItemType.Folder, "..", this._currentFolder);
+                        var parentDir = new FileSystemItem(this, FileSystemItemType.fsiFolder, "..", this._currentFolder);
                         parentDir.CreateTime = DateTime.Now;
                         _result.Add(parentDir);
                     }
@@ -292,7 +293,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                             //provide all files/folder in sub-one
                             if (!item.IsDir)
                             {
-                                var fitem = new FileSystemItem(this, FileSystemItemType.File, item.Name, item.Path);
+                                var fitem = new FileSystemItem(this, FileSystemItemType.fsiFile, item.Name, item.Path);
                                 fitem.CreateTime = item.modified;
                                 fitem.FileSize = item.Size;
                                 // EnumRelativePath records where the item sits relative to the
@@ -303,7 +304,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                             }
                             else
                             {
-                                var fitem = new FileSystemItem(this, FileSystemItemType.Folder, item.Name, item.Path);
+                                var fitem = new FileSystemItem(this, FileSystemItemType.fsiFolder, item.Name, item.Path);
                                 fitem.CreateTime = item.modified;
                                 fitem.FileSize = item.Size;
                                 fitem.EnumRelativePath = folderName.Name + "\\";
@@ -347,7 +348,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                         //provide all files/folder in sub-one
                         if (!item.IsDir)
                         {
-                            var fitem2 = new FileSystemItem(this, FileSystemItemType.File, item.Name, item.Path);
+                            var fitem2 = new FileSystemItem(this, FileSystemItemType.fsiFile, item.Name, item.Path);
                             fitem2.CreateTime = item.modified;
                             fitem2.FileSize = item.Size;
                             fitem2.EnumRelativePath = enumFolderName + "\\";
@@ -355,7 +356,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                         }
                         else
                         {
-                            var fitem2 = new FileSystemItem(this, FileSystemItemType.Folder, item.Name, item.Path);
+                            var fitem2 = new FileSystemItem(this, FileSystemItemType.fsiFolder, item.Name, item.Path);
                             fitem2.CreateTime = item.modified;
                             fitem2.FileSize = item.Size;
                             fitem2.EnumRelativePath = enumFolderName + "\\";
@@ -403,9 +404,9 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
 
             if (toFolder == "..")
             {
-                // Path.GetDirectoryName on "Docs\Photos" gives "Docs". On a single segment such as
-                // "Docs" it gives "", which is the root.
-                resFolder = System.IO.Path.GetDirectoryName(_currentFolder);
+                // "Docs\Photos" gives "Docs". On a single segment such as "Docs" it gives "", which
+                // is the root.
+                resFolder = _currentFolder.Substring(0, Math.Max(0, _currentFolder.LastIndexOf('\\')));
             }
             else
             {
@@ -533,7 +534,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                     // The current folder with a leading backslash, for example "\Docs", is
                     // compared with the item's path.
                     var rootFolder = "\\" + NormalizeFilename("").Replace("/", "\\");
-                    return rootFolder.StartsWith(file.FullPath);
+                    return rootFolder.StartsWith(file.FullPath.Replace("/", "\\"));
                 });
         }
 
@@ -547,7 +548,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
             return Task.Run(() =>
                 {
                     var rootFolder = "\\" + NormalizeFilename("").Replace("/", "\\");
-                    return rootFolder == file.Path;
+                    return rootFolder == file.Path.Replace("/", "\\");
                 });
         }
 
@@ -751,7 +752,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
         /// <summary>
         /// Gets a type of storage
         /// </summary>
-        public override FileSystemStorageTypes StorageType { get { return FileSystemStorageTypes.Cloud; } }
+        public override FileSystemStorageTypes StorageType { get { return FileSystemStorageTypes.fstNetwork; } }
 
         /// <summary>
         /// Clone provider with same settings
@@ -951,7 +952,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
         {
             return Task.Run(() =>
                 {
-                    var res = this._client.GetDirectLink(file.FullPath);
+                    var res = this._client.GetDirectLink(file.FullPath.Replace("\\", "/"));
                     return res;
                 });
         }

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using WPTcpConnections.Utils;
 
 namespace WPTcpConnections.FileSystemProviders.GoogleDrive
 {
@@ -142,7 +143,8 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                     if (_currentList != null)
                     {
                         var fld = _currentList.Where(x => x.Name == realFolder).FirstOrDefault();
-                        realFolder = fld.InternalID;
+                        if (fld != null)
+                            realFolder = fld.InternalID;
                     }
 
                 GetFilesArgs args = _client.GetFilesAsync(realFolder, isRefresh).Result;
@@ -150,8 +152,10 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                 // _rootFolderID is null, which the root and ".." checks below and IsRootFolder
                 // compare against.
                 _rootFolderID = _client.rootFolderID;
+                if (_currentFolderID == "")
+                    _currentFolderID = _rootFolderID;
 
-                if (args.Result == OperationResult.SUCCESS)
+                if (args.Result == OperationResult.Done)
                 {
                     // Replaces the cache used by ChangeFolder, CreateFolder, UploadFileStream and
                     // the Exists checks. A failed listing leaves the previous cache in place and
@@ -163,13 +167,13 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                         if (itm.IsFolder)
                         {
                             // Item paths use the display path _currentFolder, not folder IDs.
-                            litm = new FileSystemItem(this, FileSystemItemType.FOLDER, itm.Name, _currentFolder, itm.CreationDate);
+                            litm = new FileSystemItem(this, FileSystemItemType.fsiFolder, itm.Name, _currentFolder, itm.CreationDate);
                             litm.ChangeTime = itm.CreationDate;                            
                             litm.NativeType = "folders";
                         }
                         else
                             {
-                                litm = new FileSystemItem(this,FileSystemItemType.FILE, itm.Name, _currentFolder, itm.CreationDate);
+                                litm = new FileSystemItem(this,FileSystemItemType.fsiFile, itm.Name, _currentFolder, itm.CreationDate);
                                 litm.NativeType = "files";
                                 litm.ChangeTime = itm.CreationDate;
                                 litm.SourceUrl = itm.DownloadURL;
@@ -193,7 +197,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                     // ChangeFolder through _parentId.
                     if (_currentFolderID != _rootFolderID)
                     {
-                        FileSystemItem litm = new FileSystemItem(this, FileSystemItemType.FOLDER, "..", (_currentFolderID == "" ? _rootFolderID : _currentFolderID));
+                        FileSystemItem litm = new FileSystemItem(this, FileSystemItemType.fsiFolder, "..", (_currentFolderID == "" ? _rootFolderID : _currentFolderID));
 
                         litm.NativeID = _currentFolderID;
                         litm.NativeType = "folders";
@@ -224,7 +228,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                 try
                 {
                     GetFilesArgs args = await _client.GetFilesAsync(folderName.NativeID, true);
-                    if (args.Result == OperationResult.SUCCESS)
+                    if (args.Result == OperationResult.Done)
                     {
                         foreach (GoogleDriveItem itm in args.Files)
                         {
@@ -238,7 +242,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                             FileSystemItem litm;
                             if (itm.IsFolder)
                             {
-                                litm = new FileSystemItem(this,FileSystemItemType.FOLDER, itm.Name, itm.ParentID);
+                                litm = new FileSystemItem(this,FileSystemItemType.fsiFolder, itm.Name, itm.ParentID);
                                 litm.NativeType = "folders";                                
                                 litm.NativeID = itm.InternalID;
                                 litm.CreateTime = itm.CreationDate;
@@ -252,7 +256,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                             }
                             else
                             {
-                                litm = new FileSystemItem(this,FileSystemItemType.FILE, itm.Name, itm.ParentID);
+                                litm = new FileSystemItem(this,FileSystemItemType.fsiFile, itm.Name, itm.ParentID);
                                 litm.NativeType = "files";
                                 litm.NativeID = itm.InternalID;                                
                                 litm.CreateTime = itm.CreationDate;                                
@@ -291,7 +295,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                 // background task started by EnumerateAllItems.
                 GetFilesArgs args = _client.GetFilesAsync(folderName, true).Result;
 
-                if (args.Result == OperationResult.SUCCESS)
+                if (args.Result == OperationResult.Done)
                 {
                     foreach (GoogleDriveItem itm in args.Files)
                     {
@@ -303,7 +307,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                         FileSystemItem litm;
                         if (itm.IsFolder)
                         {
-                            litm = new FileSystemItem(this,FileSystemItemType.FOLDER, itm.Name, itm.ParentID);
+                            litm = new FileSystemItem(this,FileSystemItemType.fsiFolder, itm.Name, itm.ParentID);
                             litm.NativeType = "folders";
                             litm.NativeID = itm.InternalID;
                             litm.CreateTime = itm.CreationDate;
@@ -314,7 +318,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                         }
                         else
                         {
-                            litm = new FileSystemItem(this,FileSystemItemType.FILE, itm.Name, itm.ParentID);
+                            litm = new FileSystemItem(this,FileSystemItemType.fsiFile, itm.Name, itm.ParentID);
                             litm.NativeType = "files";
                             litm.NativeID = itm.InternalID;
                             litm.CreateTime = itm.CreationDate;
@@ -366,9 +370,8 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                         GoogleDriveItem itm = _client.GetItemAsync(_parentId, false).Result;
                         if (itm != null)
                         {
-                            // GetDirectoryName("A\B") gives "A". The display path is trimmed to
-                            // match the ID change.
-                            _currentFolder = System.IO.Path.GetDirectoryName(_currentFolder);
+                            // "A\B" gives "A". The display path is trimmed to match the ID change.
+                            _currentFolder = _currentFolder.Substring(0, Math.Max(0, _currentFolder.LastIndexOf('\\')));
                             _currentFolderID = itm.InternalID;                            
                             _parentId = itm.ParentID;
                             return true;
@@ -402,7 +405,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
         public override bool DeleteFolder(string folderName)
         {
             var res = _client.DeleteItem(folderName).Result;
-            return res.Result == OperationResult.SUCCESS;
+            return res.Result == OperationResult.Done;
         }
         /// <summary>
         /// Accepts either a bare name, created in the current folder, or a backslash path whose
@@ -434,7 +437,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                 if (parent != null)
                 {
                     GetFilesArgs args = _client.GetFilesAsync(parent.InternalID,false).Result;
-                    if (args.Result == OperationResult.SUCCESS)
+                    if (args.Result == OperationResult.Done)
                     {
                         var items = args.Files;
                         var prevExists = (from x in items where x.FullPath == fullPath + "\\" + newName select x).FirstOrDefault();
@@ -550,7 +553,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
         {
             DownloadFileArgs args = _client.DownloadFileAsync(fileName,false,false).Result;
             
-            if (args.Result == OperationResult.SUCCESS)
+            if (args.Result == OperationResult.Done)
             {            
                 return args.FileStream;
             }
@@ -566,7 +569,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                 if (res != null)
                 {
                     // The stream is wrapped so readers see file.FileSize as its length.
-                    return new ReadOnlyStream(OpenFile(file.NativeID, FileMode.Open, FileAccess.Read), file.FileSize);
+                    return new ReadOnlyStream(res, file.FileSize);
                 }
                 return null;
             });
@@ -578,7 +581,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
             {
                 // file.Thumbnail is a URL. The third argument marks this as a thumbnail download.
                 DownloadFileArgs args = await _client.DownloadFileAsync(file.Thumbnail, false, true);
-                if (args.Result == OperationResult.SUCCESS)
+                if (args.Result == OperationResult.Done)
                 {
                     return new ReadOnlyStream(args.FileStream, args.FileSize);
                 }
@@ -592,14 +595,14 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
         public override bool DeleteFile(String fileName)
         {
             var res = _client.DeleteItem(fileName).Result;
-            return res.Result == OperationResult.SUCCESS;
+            return res.Result == OperationResult.Done;
         }
         public override Task<bool> DeleteFileItem(FileSystemItem file)
         {
             return Task.Run<bool>(() =>
             {
                 var res = _client.DeleteItem(file.NativeID).Result;
-                return res.Result == OperationResult.SUCCESS;
+                return res.Result == OperationResult.Done;
             });
         }
         public override Task<bool> IsSubfolder(FileSystemItem file)
@@ -627,28 +630,27 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
         }
         public override bool Rename(String fromName, String toName)
         {
-            // The MoveFile call is not awaited; the result reflects only that a task was returned.
-            Task<DefaultOperationArgs> res = _client.MoveFile(fromName, toName, _currentFolderID);            
+            DefaultOperationArgs res = _client.MoveFile(fromName, toName, _currentFolderID).Result;
 
-            return res != null;
+            return res.Result == OperationResult.Done;
         }
         public override bool RenameFile(FileSystemItem file, String toName)
         {
             DefaultOperationArgs res = _client.MoveFile(file.NativeID, toName, _currentFolderID).Result;
 
-            return res.Result == OperationResult.SUCCESS;
+            return res.Result == OperationResult.Done;
         }
         public override bool MoveItem(FileSystemItem file, String toName)
         {
             DefaultOperationArgs res = _client.MoveFile(file.NativeID, toName, _currentFolderID).Result;
 
-            return res.Result == OperationResult.SUCCESS;
+            return res.Result == OperationResult.Done;
         }
         public override bool CopyItem(FileSystemItem file, String toName)
         {
             // toName is not used: the copy keeps the source name and goes into the current folder.
             DefaultOperationArgs res = _client.CopyFile(file.NativeID, file.Name, _currentFolderID).Result;
-            return res.Result == OperationResult.SUCCESS;
+            return res.Result == OperationResult.Done;
         }
         public override bool CanCopyItem(FileSystemItem file)
         {
@@ -726,7 +728,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
 
         public override FileSystemStorageTypes StorageType
         {
-            get { return FileSystemStorageTypes.CLOUD_SHARE; }
+            get { return FileSystemStorageTypes.fstNetwork; }
         }
 
         public override BaseFileSystemProvider Clone()
@@ -743,7 +745,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
 
         public override AllProviders TypeID
         {
-            get { return AllProviders.GOOGLE_DRIVE; }
+            get { return AllProviders.GoogleDrive; }
         }
 
         public override bool CanDeleteSharedLink

@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace CloudServices
 {
-    public class CloudServer
+    public partial class CloudServer
     {
         readonly string _root;
         readonly HttpListener _listener = new HttpListener();
@@ -78,6 +78,12 @@ namespace CloudServices
                     case "oauth.yandex.com": YandexOAuth(ctx); break;
                     case "www.redirect-site.example": Send(ctx, 200, "text/html", "<html><body></body></html>"); break;
                     case "webdav.yandex.ru": WebDav(ctx, rest); break;
+                    case "www.dropbox.com": DropboxWeb(ctx, rest); break;
+                    case "api.dropboxapi.com": case "content.dropboxapi.com": DropboxApi(ctx, host, rest); break;
+                    case "accounts.google.com": GoogleAuthorize(ctx); break;
+                    case "oauth2.googleapis.com": GoogleToken(ctx); break;
+                    case "www.googleapis.com": DriveApi(ctx, rest); break;
+                    case "localhost": Send(ctx, 200, "text/html", "<html><body></body></html>"); break; // Google's loopback redirect
                     default: Send(ctx, 404, "text/plain", "not found"); break;
                 }
             }

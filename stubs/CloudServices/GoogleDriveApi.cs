@@ -1,0 +1,218 @@
+// Stand-in for Google Drive: OAuth 2 (authorize page, token endpoint with refresh tokens, the loopback
+// redirect page) and the subset of Drive API v3 the Google Drive client calls (files: get, list by parent,
+// get ?alt=media, create folder, update name and parents, copy, delete; multipart upload), over
+// FOLDER/gdrive/ACCOUNT. An item's id names its path: "0AROOT" is the root ("root" too), others "1" + hex.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace CloudServices
+{
+    public partial class CloudServer
+    {
+        /// <summary>Lifetime of a Google access token, in seconds.</summary>
+        public int GoogleTokenSeconds { get; set; } = 3600;
+
+        void GoogleAuthorize(HttpListenerContext ctx)
+        {
+            AccountFolder("gdrive", Account);
+            // The sign-in page answers at once: back to the redirect with a code.
+            Redirect(ctx, ctx.Request.QueryString["redirect_uri"] + "?code=" + Hex(Account) + "-c-" + Nonce() + "&scope=" +
+                Uri.EscapeDataString(ctx.Request.QueryString["scope"] ?? ""));
+        }
+
+        void GoogleToken(HttpListenerContext ctx)
+        {
+            string body;
+            using (var r = new StreamReader(ctx.Request.InputStream)) body = r.ReadToEnd();
+            var form = System.Web.HttpUtility.ParseQueryString(body);
+            bool refresh = form["grant_type"] == "refresh_token";
+            var parts = ((refresh ? form["refresh_token"] : form["code"]) ?? "").Split('-');
+            string account = null;
+            if ((refresh || form["grant_type"] == "authorization_code") && parts.Length == 3 && parts[1] == (refresh ? "r" : "c") &&
+                !string.IsNullOrEmpty(form["client_secret"]))
+            {
+                try { account = Unhex(parts[0]); } catch { }
+            }
+            if (account == null || !Directory.Exists(Path.Combine(_root, "gdrive", account)))
+            {
+                SendJson(ctx, 400, "{\"error\":\"invalid_grant\",\"error_description\":\"Bad Request\"}");
+                return;
+            }
+            SendJson(ctx, 200, "{\"access_token\":\"" + NewToken(account, GoogleTokenSeconds) + "\",\"expires_in\":" + GoogleTokenSeconds +
+                ",\"scope\":\"https://www.googleapis.com/auth/drive\",\"token_type\":\"Bearer\"" +
+                (refresh ? "" : ",\"refresh_token\":\"" + Hex(account) + "-r-" + Nonce() + "\"") + "}");
+        }
+
+        static string DriveId(string rel) { return rel == "" ? "0AROOT" : "1" + Hex(rel); }
+
+        /// <summary>The relative path an id names ("" the root), null when it is none.</summary>
+        static string DriveRel(string id)
+        {
+            if (id == "root" || id == "0AROOT") return "";
+            try
+            {
+                string rel = id != null && id.StartsWith("1") ? Unhex(id.Substring(1)) : null;
+                return rel == null || rel.Split('/').Contains("..") || rel.StartsWith("/") ? null : rel;
+            }
+            catch { return null; }
+        }
+
+        static string DriveFile(string dirPath, string rel)
+        {
+            string full = Path.Combine(dirPath, rel);
+            bool dir = Directory.Exists(full);
+            var info = dir ? (FileSystemInfo)new DirectoryInfo(full) : new FileInfo(full);
+            return "{\"kind\":\"drive#file\",\"id\":\"" + DriveId(rel) + "\",\"name\":" + Json(rel == "" ? "My Drive" : Path.GetFileName(rel)) +
+                ",\"mimeType\":\"" + (dir ? "application/vnd.google-apps.folder" : "application/octet-stream") + "\"" +
+                (rel == "" ? "" : ",\"parents\":[\"" + DriveId(Path.GetDirectoryName(rel) ?? "") + "\"]") +
+                (dir ? "" : ",\"size\":\"" + ((FileInfo)info).Length + "\"") + ",\"shared\":false" +
+                ",\"createdTime\":\"" + info.CreationTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") + "\"" +
+                ",\"modifiedTime\":\"" + info.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") + "\"}";
+        }
+
+        static void DriveError(HttpListenerContext ctx, int status, string message)
+        {
+            SendJson(ctx, status, "{\"error\":{\"code\":" + status + ",\"message\":" + Json(message) + "}}");
+        }
+
+        void DriveApi(HttpListenerContext ctx, string rest)
+        {
+            var req = ctx.Request;
+            string auth = req.Headers["Authorization"] ?? "";
+            bool expired;
+            string account = auth.StartsWith("Bearer ") ? CheckToken("gdrive", auth.Substring(7), out expired) : null;
+            if (account == null)
+            {
+                ctx.Response.AddHeader("WWW-Authenticate", "Bearer realm=\"https://accounts.google.com/\", error=\"invalid_token\"");
+                DriveError(ctx, 401, "Invalid Credentials");
+                return;
+            }
+            string dirPath = AccountFolder("gdrive", account);
+            bool upload = rest.StartsWith("/upload/");
+            string p = rest.Substring((upload ? "/upload" : "").Length);
+            if (!p.StartsWith("/drive/v3/files")) { DriveError(ctx, 404, "Not Found"); return; }
+            var segs = p.Substring("/drive/v3/files".Length).Split('/', StringSplitOptions.RemoveEmptyEntries);
+            string method = req.HttpMethod;
+            var q = req.QueryString;
+
+            if (segs.Length == 0 && method == "GET")
+            {
+                // The listing of one folder: q = "'ID' in parents and trashed=false".
+                var m = Regex.Match(q["q"] ?? "", @"'((?:[^'\\]|\\.)*)' in parents");
+                string folder = m.Success ? DriveRel(m.Groups[1].Value.Replace("\\'", "'")) : null;
+                if (folder == null || !Directory.Exists(Path.Combine(dirPath, folder))) { DriveError(ctx, 404, "File not found: " + m.Groups[1].Value); return; }
+                SendJson(ctx, 200, "{\"kind\":\"drive#fileList\",\"files\":[" + string.Join(",", Children(dirPath, folder).Select(c => DriveFile(dirPath, c))) + "]}");
+                return;
+            }
+            if (segs.Length == 0 && method == "POST")
+            {
+                // A new item: a folder by its metadata, or (upload) a file from a multipart/related body.
+                JsonElement meta;
+                byte[] content = null;
+                if (upload)
+                {
+                    var parts = Multipart(req);
+                    if (parts == null || parts.Length < 2) { DriveError(ctx, 400, "Bad multipart body"); return; }
+                    meta = JsonDocument.Parse(parts[0]).RootElement;
+                    content = parts[1];
+                }
+                else
+                    using (var r = new StreamReader(req.InputStream)) meta = JsonDocument.Parse(r.ReadToEnd()).RootElement;
+                string parent = meta.TryGetProperty("parents", out var ps) && ps.GetArrayLength() > 0 ? DriveRel(ps[0].GetString()) : "";
+                string name = meta.TryGetProperty("name", out var n) ? n.GetString() : null;
+                if (parent == null || !Directory.Exists(Path.Combine(dirPath, parent))) { DriveError(ctx, 404, "File not found: parent"); return; }
+                string newRel = Path.Combine(parent, name ?? "");
+                if (string.IsNullOrEmpty(name) || name.Contains('/') || name == ".." || Path.Exists(Path.Combine(dirPath, newRel)))
+                {
+                    DriveError(ctx, 409, "An item of this name exists here (the replacement keeps one name per folder)");
+                    return;
+                }
+                bool folder = meta.TryGetProperty("mimeType", out var mt) && mt.GetString() == "application/vnd.google-apps.folder";
+                if (folder) Directory.CreateDirectory(Path.Combine(dirPath, newRel));
+                else File.WriteAllBytes(Path.Combine(dirPath, newRel), content ?? new byte[0]);
+                SendJson(ctx, 200, DriveFile(dirPath, newRel));
+                return;
+            }
+            string rel = DriveRel(segs.Length > 0 ? Uri.UnescapeDataString(segs[0]) : null);
+            string full = rel == null ? null : Path.Combine(dirPath, rel);
+            if (rel == null || !Path.Exists(full)) { DriveError(ctx, 404, "File not found: " + (segs.Length > 0 ? segs[0] : "")); return; }
+            bool dir = Directory.Exists(full);
+            if (segs.Length == 1 && method == "GET")
+            {
+                if (q["alt"] == "media")
+                {
+                    if (dir) { DriveError(ctx, 403, "Only files with binary content can be downloaded."); return; }
+                    SendFile(ctx, full);
+                }
+                else SendJson(ctx, 200, DriveFile(dirPath, rel));
+            }
+            else if (segs.Length == 1 && method == "DELETE" && rel != "")
+            {
+                if (dir) Directory.Delete(full, true); else File.Delete(full);
+                ctx.Response.StatusCode = 204;
+                ctx.Response.Close();
+            }
+            else if ((segs.Length == 1 && method == "PATCH" || segs.Length == 2 && segs[1] == "copy" && method == "POST") && rel != "")
+            {
+                // Update: a new name and (addParents/removeParents) a new folder. Copy: a file into parents[0].
+                JsonElement body;
+                using (var r = new StreamReader(req.InputStream)) { string text = r.ReadToEnd(); body = JsonDocument.Parse(text == "" ? "{}" : text).RootElement; }
+                bool copy = method == "POST";
+                string folder = Path.GetDirectoryName(rel) ?? "";
+                if (copy && body.TryGetProperty("parents", out var ps) && ps.GetArrayLength() > 0) folder = DriveRel(ps[0].GetString());
+                else if (!copy && q["addParents"] != null) folder = DriveRel(q["addParents"]);
+                if (!copy && q["addParents"] != null && DriveRel(q["removeParents"]) != (Path.GetDirectoryName(rel) ?? ""))
+                {
+                    DriveError(ctx, 400, "A file keeps one parent here: removeParents must name it");
+                    return;
+                }
+                string name = body.TryGetProperty("name", out var n) ? n.GetString() : Path.GetFileName(rel);
+                string newRel = folder == null ? null : Path.Combine(folder, name ?? "");
+                if (copy && dir) { DriveError(ctx, 403, "This file cannot be copied by the user."); return; }
+                if (newRel == null || !Directory.Exists(Path.Combine(dirPath, folder)) || string.IsNullOrEmpty(name) || name.Contains('/') ||
+                    (newRel != rel && Path.Exists(Path.Combine(dirPath, newRel))) || (newRel + "/").StartsWith(rel + "/") && newRel != rel)
+                {
+                    DriveError(ctx, 409, "The name or the folder is not valid (the replacement keeps one name per folder)");
+                    return;
+                }
+                if (copy) File.Copy(full, Path.Combine(dirPath, newRel));
+                else if (newRel != rel) MoveEntry(full, Path.Combine(dirPath, newRel), dir);
+                SendJson(ctx, 200, DriveFile(dirPath, newRel));
+            }
+            else DriveError(ctx, 400, "Bad Request");
+        }
+
+        /// <summary>The parts of a multipart/related body (without their headers), or null.</summary>
+        static byte[][] Multipart(HttpListenerRequest req)
+        {
+            var m = Regex.Match(req.ContentType ?? "", "boundary=\"?([^\";]+)\"?");
+            if (!m.Success) return null;
+            byte[] body;
+            using (var ms = new MemoryStream()) { req.InputStream.CopyTo(ms); body = ms.ToArray(); }
+            byte[] delimiter = Encoding.ASCII.GetBytes("--" + m.Groups[1].Value);
+            var parts = new System.Collections.Generic.List<byte[]>();
+            int at = body.AsSpan().IndexOf(delimiter);
+            while (at >= 0)
+            {
+                int start = at + delimiter.Length;
+                if (start + 2 <= body.Length && body[start] == '-' && body[start + 1] == '-') break;
+                int next = body.AsSpan(start).IndexOf(delimiter);
+                if (next < 0) break;
+                next += start;
+                var part = body.AsSpan(start, next - start);
+                int headersEnd = part.IndexOf(Encoding.ASCII.GetBytes("\r\n\r\n"));
+                if (headersEnd < 0) return null;
+                var content = part.Slice(headersEnd + 4);
+                if (content.EndsWith(Encoding.ASCII.GetBytes("\r\n"))) content = content.Slice(0, content.Length - 2);
+                parts.Add(content.ToArray());
+                at = next;
+            }
+            return parts.ToArray();
+        }
+    }
+}
