@@ -154,11 +154,9 @@ namespace DropboxClient
             return compl.Task;
         }
 
-        /// <summary>Forgets the token and tells Dropbox to revoke it.</summary>
+        /// <summary>Forgets the token.</summary>
         public void Logout()
         {
-            if (UserToken != null && UserToken.OauthToken != "")
-                _ = Call("auth/token/revoke", null, CancellationToken.None).ContinueWith(t => t.Exception);
             UserToken = null;
         }
         #endregion

@@ -1,6 +1,6 @@
 // Stand-in for Dropbox: OAuth 2 (authorize page, token endpoint) and the subset of API v2 the Dropbox client
 // calls (files/list_folder, create_folder_v2, delete_v2, move_v2, copy_v2, get_temporary_link, download,
-// get_thumbnail, upload; sharing/create_shared_link_with_settings, list_shared_links; auth/token/revoke),
+// get_thumbnail, upload; sharing/create_shared_link_with_settings, list_shared_links),
 // over FOLDER/dropbox/ACCOUNT. Shared and temporary links open the file without sign-in.
 using System;
 using System.IO;
@@ -95,7 +95,6 @@ namespace CloudServices
                 using (var r = new StreamReader(req.InputStream)) { string body = r.ReadToEnd(); if (body != "") arg = JsonDocument.Parse(body).RootElement; }
             string Arg(string name) => arg.ValueKind == JsonValueKind.Object && arg.TryGetProperty(name, out var v) ? v.GetString() : null;
 
-            if (endpoint == "auth/token/revoke") { SendJson(ctx, 200, "null"); return; }
             string rel = DropboxRel(Arg(endpoint.EndsWith("move_v2") || endpoint.EndsWith("copy_v2") ? "from_path" : "path"));
             string full = rel == null ? null : Path.Combine(dirPath, rel);
             bool dir = full != null && Directory.Exists(full), exists = dir || (full != null && File.Exists(full));
