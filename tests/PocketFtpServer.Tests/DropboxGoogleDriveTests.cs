@@ -245,18 +245,30 @@ namespace PocketFtpServer.Tests
             reader.ReadInt32(); reader.ReadString(); reader.ReadInt64(); reader.ReadString();
             string refresh = reader.ReadString();
 
-            var drive = NewDrive();
-            var s = new MemoryStream();
-            var w = new BinaryWriter(s);
-            w.Write(1); w.Write("me"); w.Write(DateTime.UtcNow.AddHours(1).ToBinary()); w.Write("bogus"); w.Write(refresh);
-            s.Position = 0;
-            drive.LoadFromStream(s);
-            Assert.Equal(new[] { "Docs", "b.txt" }, Names(await drive.GetItems(true)));
+            GoogleDriveProvider Loaded(string refreshToken)
+            {
+                var drive = NewDrive();
+                var s = new MemoryStream();
+                var w = new BinaryWriter(s);
+                w.Write(1); w.Write("me"); w.Write(DateTime.UtcNow.AddHours(1).ToBinary()); w.Write("bogus"); w.Write(refreshToken);
+                s.Position = 0;
+                drive.LoadFromStream(s);
+                return drive;
+            }
+
+            Assert.Equal(new[] { "Docs", "b.txt" }, Names(await Loaded(refresh).GetItems(true)));
             // The refreshed token was saved, with the refresh token it came from.
             reader = SavedRecord(_ids[1]);
             reader.ReadInt32(); reader.ReadString(); reader.ReadInt64();
             Assert.NotEqual("bogus", reader.ReadString());
             Assert.Equal(refresh, reader.ReadString());
+
+            // A refused refresh token too: the browser signs in again, and the new tokens are saved.
+            Assert.Equal(new[] { "Docs", "b.txt" }, Names(await Loaded("bogus").GetItems(true)));
+            reader = SavedRecord(_ids[2]);
+            reader.ReadInt32(); reader.ReadString(); reader.ReadInt64();
+            Assert.NotEqual("bogus", reader.ReadString());
+            Assert.NotEqual("bogus", reader.ReadString());
         }
     }
 }
