@@ -36,7 +36,8 @@ namespace GoogleDriveClient
         #endregion
 
         #region Props
-        static readonly HttpClient _http = new HttpClient();
+        // No time limit: a large transfer takes as long as it takes, and CancelOperation stops it.
+        static readonly HttpClient _http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         readonly SemaphoreSlim _signIn = new SemaphoreSlim(1);
         string _clientId;
         string _clientSecret;
@@ -388,16 +389,28 @@ namespace GoogleDriveClient
         /// Uploads the stream as a new file of the folder ("" : the root), reporting 0-100 to progress.
         /// Gives the new file, or null on failure or when cancelled (by CancelOperation or globalCancel).
         /// </summary>
-        public Task<GoogleDriveItem> UploadStreamAsync(string name, string parentId, Stream stream, long streamSize, IProgress<int> progress, CancellationTokenSource globalCancel)
+        public async Task<GoogleDriveItem> UploadStreamAsync(string name, string parentId, Stream stream, long streamSize, IProgress<int> progress, CancellationTokenSource globalCancel)
         {
-            var cancel = globalCancel == null ? Operation() : CancellationTokenSource.CreateLinkedTokenSource(Operation(), globalCancel.Token).Token;
-            var meta = new Dictionary<string, object> { { "name", name } };
-            if (!string.IsNullOrEmpty(parentId))
-                meta["parents"] = new[] { parentId };
-            return ItemCall(() => new HttpRequestMessage(HttpMethod.Post, ServiceUrl.Of(UploadUrl) + "?uploadType=multipart&fields=" + Fields)
+            try
             {
-                Content = new MultipartContent("related") { Json(meta), new ProgressContent(stream, streamSize, progress, cancel) }
-            }, false, cancel);
+                var cancel = globalCancel == null ? Operation() : CancellationTokenSource.CreateLinkedTokenSource(Operation(), globalCancel.Token).Token;
+                var meta = new Dictionary<string, object> { { "name", name } };
+                if (!string.IsNullOrEmpty(parentId))
+                    meta["parents"] = new[] { parentId };
+                // A resumable upload: the metadata opens a session, whose address then takes the content.
+                string session;
+                using (var resp = await Send(() => new HttpRequestMessage(HttpMethod.Post, ServiceUrl.Of(UploadUrl) + "?uploadType=resumable&fields=" + Fields) { Content = Json(meta) }, true, cancel))
+                {
+                    if (Outcome(resp) != OperationResult.Done || resp.Headers.Location == null)
+                        return null;
+                    session = resp.Headers.Location.AbsoluteUri;
+                }
+                return await ItemCall(() => new HttpRequestMessage(HttpMethod.Put, session) { Content = new ProgressContent(stream, streamSize, progress, cancel) }, false, cancel);
+            }
+            catch
+            {
+                return null;
+            }
         }
 
         /// <summary>

@@ -35,7 +35,8 @@ namespace DropboxClient
         #endregion
 
         #region Props
-        static readonly HttpClient _http = new HttpClient();
+        // No time limit: a large transfer takes as long as it takes, and CancelProcess stops it.
+        static readonly HttpClient _http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         string _appKey;
         string _appSecret;
         string _authText;

@@ -1,12 +1,11 @@
 // Stand-in for Google Drive: OAuth 2 (authorize page, token endpoint with refresh tokens, the loopback
 // redirect page) and the subset of Drive API v3 the Google Drive client calls (files: get, list by parent,
-// get ?alt=media, create folder, update name and parents, copy, delete; multipart upload), over
+// get ?alt=media, create folder, update name and parents, copy, delete; resumable upload in one piece), over
 // FOLDER/gdrive/ACCOUNT. An item's id names its path: "0AROOT" is the root ("root" too), others "1" + hex.
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -16,6 +15,10 @@ namespace CloudServices
     {
         /// <summary>Lifetime of a Google access token, in seconds.</summary>
         public int GoogleTokenSeconds { get; set; } = 3600;
+
+        /// <summary>Resumable upload sessions: upload_id → (account, path of the new file).</summary>
+        readonly System.Collections.Concurrent.ConcurrentDictionary<string, Tuple<string, string>> _uploads =
+            new System.Collections.Concurrent.ConcurrentDictionary<string, Tuple<string, string>>();
 
         void GoogleAuthorize(HttpListenerContext ctx)
         {
@@ -109,20 +112,20 @@ namespace CloudServices
                 SendJson(ctx, 200, "{\"kind\":\"drive#fileList\",\"files\":[" + string.Join(",", Children(dirPath, folder).Select(c => DriveFile(dirPath, c))) + "]}");
                 return;
             }
+            if (segs.Length == 0 && upload && method == "PUT")
+            {
+                // The content of a resumable upload, sent in one piece to the session address.
+                Tuple<string, string> session;
+                if (!_uploads.TryRemove(q["upload_id"] ?? "", out session) || session.Item1 != account) { DriveError(ctx, 404, "No such upload session"); return; }
+                using (var f = File.Create(Path.Combine(dirPath, session.Item2))) req.InputStream.CopyTo(f);
+                SendJson(ctx, 200, DriveFile(dirPath, session.Item2));
+                return;
+            }
             if (segs.Length == 0 && method == "POST")
             {
-                // A new item: a folder by its metadata, or (upload) a file from a multipart/related body.
+                // A new item: a folder by its metadata, or (upload) a resumable upload session for a file.
                 JsonElement meta;
-                byte[] content = null;
-                if (upload)
-                {
-                    var parts = Multipart(req);
-                    if (parts == null || parts.Length < 2) { DriveError(ctx, 400, "Bad multipart body"); return; }
-                    meta = JsonDocument.Parse(parts[0]).RootElement;
-                    content = parts[1];
-                }
-                else
-                    using (var r = new StreamReader(req.InputStream)) meta = JsonDocument.Parse(r.ReadToEnd()).RootElement;
+                using (var r = new StreamReader(req.InputStream)) meta = JsonDocument.Parse(r.ReadToEnd()).RootElement;
                 string parent = meta.TryGetProperty("parents", out var ps) && ps.GetArrayLength() > 0 ? DriveRel(ps[0].GetString()) : "";
                 string name = meta.TryGetProperty("name", out var n) ? n.GetString() : null;
                 if (parent == null || !Directory.Exists(Path.Combine(dirPath, parent))) { DriveError(ctx, 404, "File not found: parent"); return; }
@@ -132,9 +135,18 @@ namespace CloudServices
                     DriveError(ctx, 409, "An item of this name exists here (the replacement keeps one name per folder)");
                     return;
                 }
+                if (upload)
+                {
+                    if (q["uploadType"] != "resumable") { DriveError(ctx, 400, "The replacement takes resumable uploads only"); return; }
+                    string id = Nonce();
+                    _uploads[id] = Tuple.Create(account, newRel);
+                    ctx.Response.AddHeader("Location", BaseOf(ctx) + "/www.googleapis.com/upload/drive/v3/files?uploadType=resumable&upload_id=" + id);
+                    Send(ctx, 200, "text/plain", "");
+                    return;
+                }
                 bool folder = meta.TryGetProperty("mimeType", out var mt) && mt.GetString() == "application/vnd.google-apps.folder";
                 if (folder) Directory.CreateDirectory(Path.Combine(dirPath, newRel));
-                else File.WriteAllBytes(Path.Combine(dirPath, newRel), content ?? new byte[0]);
+                else File.WriteAllBytes(Path.Combine(dirPath, newRel), new byte[0]);
                 SendJson(ctx, 200, DriveFile(dirPath, newRel));
                 return;
             }
@@ -185,34 +197,6 @@ namespace CloudServices
                 SendJson(ctx, 200, DriveFile(dirPath, newRel));
             }
             else DriveError(ctx, 400, "Bad Request");
-        }
-
-        /// <summary>The parts of a multipart/related body (without their headers), or null.</summary>
-        static byte[][] Multipart(HttpListenerRequest req)
-        {
-            var m = Regex.Match(req.ContentType ?? "", "boundary=\"?([^\";]+)\"?");
-            if (!m.Success) return null;
-            byte[] body;
-            using (var ms = new MemoryStream()) { req.InputStream.CopyTo(ms); body = ms.ToArray(); }
-            byte[] delimiter = Encoding.ASCII.GetBytes("--" + m.Groups[1].Value);
-            var parts = new System.Collections.Generic.List<byte[]>();
-            int at = body.AsSpan().IndexOf(delimiter);
-            while (at >= 0)
-            {
-                int start = at + delimiter.Length;
-                if (start + 2 <= body.Length && body[start] == '-' && body[start + 1] == '-') break;
-                int next = body.AsSpan(start).IndexOf(delimiter);
-                if (next < 0) break;
-                next += start;
-                var part = body.AsSpan(start, next - start);
-                int headersEnd = part.IndexOf(Encoding.ASCII.GetBytes("\r\n\r\n"));
-                if (headersEnd < 0) return null;
-                var content = part.Slice(headersEnd + 4);
-                if (content.EndsWith(Encoding.ASCII.GetBytes("\r\n"))) content = content.Slice(0, content.Length - 2);
-                parts.Add(content.ToArray());
-                at = next;
-            }
-            return parts.ToArray();
         }
     }
 }
