@@ -28,7 +28,7 @@ namespace DropboxClient
     {
         #region Consts
         const string AuthorizeUrl = "https://www.dropbox.com/oauth2/authorize";
-        const string RedirectUrl = "https://www.dropbox.com/1/oauth2/redirect_receiver";
+        const string RedirectUrl = "http://localhost/";
         const string ApiUrl = "https://api.dropboxapi.com/2/";
         const string ContentUrl = "https://content.dropboxapi.com/2/";
         static readonly string[] ThumbnailTypes = { ".jpg", ".jpeg", ".png", ".tiff", ".tif", ".gif", ".bmp", ".webp" };
@@ -115,8 +115,9 @@ namespace DropboxClient
         }
 
         /// <summary>
-        /// Opens a popup with a WebBrowser on the UI thread and waits for the page that lands on the
-        /// redirect: gives its address, or null when the person goes back or the page fails.
+        /// Opens a popup with a WebBrowser on the UI thread and waits for the redirect to the loopback
+        /// address: gives that address, or null when the person goes back or another page fails. (A phone
+        /// has no page at the loopback address, so the redirect may arrive as a failed navigation.)
         /// </summary>
         Task<string> ShowLoginPage(string url, string redirect)
         {
@@ -132,12 +133,12 @@ namespace DropboxClient
                 grid.Children.Add(new TextBlock { Text = _authText });
                 grid.Children.Add(wb);
                 EventHandler<CancelEventArgs> backKey = null;
-                Action<string> close = (address) =>
+                Action<Uri> close = (address) =>
                 {
                     if (page != null)
                         page.BackKeyPress -= backKey;
                     popup.IsOpen = false;
-                    compl.TrySetResult(address);
+                    compl.TrySetResult(address != null && address.AbsoluteUri.StartsWith(redirect, StringComparison.OrdinalIgnoreCase) ? address.AbsoluteUri : null);
                 };
                 backKey = (s, e) => { e.Cancel = true; close(null); };
                 if (page != null)
@@ -145,9 +146,9 @@ namespace DropboxClient
                 wb.Navigated += (s, e) =>
                 {
                     if (e.Uri.AbsoluteUri.StartsWith(redirect, StringComparison.OrdinalIgnoreCase))
-                        close(e.Uri.AbsoluteUri);
+                        close(e.Uri);
                 };
-                wb.NavigationFailed += (s, e) => close(null);
+                wb.NavigationFailed += (s, e) => close(e.Uri);
                 popup.Child = grid;
                 popup.IsOpen = true;
                 wb.Navigate(new Uri(url, UriKind.Absolute));

@@ -83,7 +83,7 @@ namespace CloudServices
                     case "accounts.google.com": GoogleAuthorize(ctx); break;
                     case "oauth2.googleapis.com": GoogleToken(ctx); break;
                     case "www.googleapis.com": DriveApi(ctx, rest); break;
-                    case "localhost": Send(ctx, 200, "text/html", "<html><body></body></html>"); break; // Google's loopback redirect
+                    case "localhost": Send(ctx, 200, "text/html", "<html><body></body></html>"); break; // the loopback redirect (Dropbox, Google)
                     default: Send(ctx, 404, "text/plain", "not found"); break;
                 }
             }

@@ -21,9 +21,8 @@ namespace CloudServices
                 // The sign-in page answers at once: back to the redirect with a code.
                 Redirect(ctx, q["redirect_uri"] + "?code=" + Hex(Account) + "-c-" + Nonce());
             }
-            else if (rest.StartsWith("/s/") || rest.StartsWith("/apitl/"))
+            else
                 DropboxLink(ctx, rest, rest.StartsWith("/s/"));
-            else Send(ctx, 200, "text/html", "<html><body></body></html>"); // the redirect receiver
         }
 
         void DropboxToken(HttpListenerContext ctx)
