@@ -11,7 +11,6 @@ namespace C1.Phone.PdfViewer
 	using System.Windows.Controls;
 	using System.Windows.Controls.Primitives;
 	using System.Windows.Documents;
-	using System.Windows.Ink;
 	using System.Windows.Input;
 	using System.Windows.Media;
 	using System.Windows.Shapes;

@@ -66,12 +66,12 @@ namespace PocketFtpServer
 
         private void menuFitClick(object sender, EventArgs e)
         {
-            pdfView.LastPageCommand.Execute(null);
+            pdfView.ViewMode = ViewMode.FitWidth;
         }
 
         private void menuUpClick(object sender, EventArgs e)
         {
-            pdfView.FirstPageCommand.Execute(null);
+            pdfView.IncreaseZoomCommand.Execute(0);
         }
 
         private void startSearch(object sender, MouseButtonEventArgs e)

@@ -50,6 +50,8 @@ namespace System.Windows
         }
 
         public double Opacity { get; set; } = 1;
+        public Brush OpacityMask { get; set; }
+        public Geometry Clip { get; set; }
         public bool IsHitTestVisible { get; set; } = true;
         public Transform RenderTransform { get; set; }
         public Point RenderTransformOrigin { get; set; }
@@ -103,6 +105,7 @@ namespace System.Windows
 
         public string Name { get; set; }
         public object Tag { get; set; }
+        public Input.Cursor Cursor { get; set; }
         public double Width { get; set; } = double.NaN;
         public double Height { get; set; } = double.NaN;
         public double MinWidth { get; set; }

@@ -256,6 +256,10 @@ namespace System.Windows.Controls
         public TextTrimming TextTrimming { get; set; }
         public TextAlignment TextAlignment { get; set; }
         public Thickness Padding { get; set; }
+        public Documents.InlineCollection Inlines { get; } = new Documents.InlineCollection();
+        public double LineHeight { get; set; }
+        public LineStackingStrategy LineStackingStrategy { get; set; }
+        public FontSource FontSource { get; set; }
     }
 
     public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
@@ -409,6 +413,12 @@ namespace System.Windows.Shapes
         public Brush Fill { get; set; }
         public Brush Stroke { get; set; }
         public double StrokeThickness { get; set; }
+        public DoubleCollection StrokeDashArray { get; set; } = new DoubleCollection();
+        public double StrokeDashOffset { get; set; }
+        public PenLineCap StrokeStartLineCap { get; set; }
+        public PenLineCap StrokeEndLineCap { get; set; }
+        public PenLineJoin StrokeLineJoin { get; set; }
+        public double StrokeMiterLimit { get; set; } = 10;
     }
 
     public sealed class Rectangle : Shape

@@ -1,0 +1,36 @@
+using System;
+using System.Xml.Linq;
+
+namespace C1.Phone
+{
+    /// <summary>
+    /// Platform values and helpers the C1 phone controls share.
+    /// </summary>
+    public static class PlatformIndependent
+    {
+        /// <summary>
+        /// Screen units per PDF point (96 pixels per inch over 72 points per inch).
+        /// </summary>
+        public static double DPI
+        {
+            get { return 96.0 / 72.0; }
+        }
+
+        /// <summary>
+        /// Loads a piece of XAML as an object of type T; null when the XAML can't be read.
+        /// The phone stand-in draws nothing, so a template's content is not built.
+        /// </summary>
+        public static T C1LoadXaml<T>(string xaml) where T : class, new()
+        {
+            try
+            {
+                XDocument.Parse(xaml);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+            return new T();
+        }
+    }
+}

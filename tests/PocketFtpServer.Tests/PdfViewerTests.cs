@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using C1.Phone.PdfViewer;
+using Xunit;
+
+namespace PocketFtpServer.Tests
+{
+    /// <summary>
+    /// The PDF viewer (003) as InternalPreview uses it: LoadDocument, the page, find and zoom
+    /// commands, ParsingError and RequestNavigate, over small PDFs written here.
+    /// </summary>
+    public class PdfViewerTests
+    {
+        /// <summary>
+        /// Two pages in Helvetica: the first plain with a link, the second Flate-compressed.
+        /// </summary>
+        static byte[] TwoPagePdf()
+        {
+            byte[] page2 = Encoding.ASCII.GetBytes("BT /F1 12 Tf 20 150 Td (Second page with needle) Tj ET");
+            var compressed = new MemoryStream();
+            using (var z = new ZLibStream(compressed, CompressionLevel.Optimal, true))
+                z.Write(page2, 0, page2.Length);
+            string content1 = "0 0 1 rg 10 10 50 20 re f BT /F1 12 Tf 20 150 Td (Hello page one) Tj ET";
+            return Pdf(
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 /MediaBox [0 0 200 200] >>",
+                "<< /Type /Page /Parent 2 0 R /Resources << /Font << /F1 5 0 R >> >> /Contents 6 0 R /Annots [8 0 R] >>",
+                "<< /Type /Page /Parent 2 0 R /Resources << /Font << /F1 5 0 R >> >> /Contents 7 0 R >>",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+                $"<< /Length {content1.Length} >>\nstream\n{content1}\nendstream",
+                $"<< /Length {compressed.Length} /Filter /FlateDecode >>\nstream\n{Encoding.Latin1.GetString(compressed.ToArray())}\nendstream",
+                "<< /Type /Annot /Subtype /Link /Rect [10 10 100 30] /A << /S /URI /URI (http://127.0.0.1/doc) >> >>");
+        }
+
+        /// <summary>
+        /// A PDF file of the given objects (numbered from 1) with its cross-reference table.
+        /// </summary>
+        static byte[] Pdf(params string[] objects)
+        {
+            var sb = new StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            for (int i = 0; i < objects.Length; i++)
+            {
+                offsets.Add(Encoding.Latin1.GetByteCount(sb.ToString()));
+                sb.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+            }
+            int xref = Encoding.Latin1.GetByteCount(sb.ToString());
+            sb.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+            foreach (int o in offsets)
+                sb.Append($"{o:D10} 00000 n \n");
+            sb.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+            return Encoding.Latin1.GetBytes(sb.ToString());
+        }
+
+        static C1PdfViewer Open(byte[] pdf, List<ParsingErrorEventArgs> errors = null)
+        {
+            var viewer = new C1PdfViewer();
+            viewer.ParsingError += (s, e) => errors?.Add(e);
+            viewer.ViewMode = ViewMode.FitWidth;
+            viewer.LoadDocument(new MemoryStream(pdf), null);
+            return viewer;
+        }
+
+        static IEnumerable<UIElement> Elements(Panel panel) =>
+            panel.Children.SelectMany(c => new[] { c }.Concat(c is Panel p ? Elements(p) : Enumerable.Empty<UIElement>()));
+
+        static string PageText(C1PdfViewer viewer) =>
+            string.Concat(Elements(viewer.PageElement).OfType<TextBlock>().Select(t => t.Text));
+
+        [Fact]
+        public void LoadDocument_LaysOutFirstPageTextAndPathsWhereThePdfPutsThem()
+        {
+            var errors = new List<ParsingErrorEventArgs>();
+            var viewer = Open(TwoPagePdf(), errors);
+
+            Assert.Empty(errors);
+            Assert.Equal(1, viewer.PageNumber);
+            Assert.Equal(2, viewer.PageCount);
+            Assert.Equal("Hello page one", PageText(viewer));
+
+            // The text block's baseline start lands on the Td point, at the font size.
+            var text = Elements(viewer.PageElement).OfType<TextBlock>().Single();
+            var m = ((MatrixTransform)text.RenderTransform).Matrix;
+            var baseline = new MatrixTransform { Matrix = m }.Transform(new Point(0, text.FontSize * 0.8));
+            Assert.Equal(20, baseline.X, 6);
+            Assert.Equal(150, baseline.Y, 6);
+            Assert.Equal(-12 / text.FontSize, m.M22, 6);
+
+            // The blue rectangle is a filled path with the rectangle's corners.
+            var path = Elements(viewer.PageElement).OfType<System.Windows.Shapes.Path>().Single();
+            Assert.Equal(Color.FromArgb(255, 0, 0, 255), ((SolidColorBrush)path.Fill).Color);
+            var figure = ((PathGeometry)path.Data).Figures[0];
+            Assert.Equal(new Point(10, 10), figure.StartPoint);
+            Assert.Contains(figure.Segments.Cast<LineSegment>(), s => s.Point == new Point(60, 30));
+        }
+
+        [Fact]
+        public void PageAndZoomCommands_MoveBetweenPagesOfACompressedDocument()
+        {
+            var viewer = Open(TwoPagePdf());
+
+            viewer.NextPageCommand.Execute(null);
+            Assert.Equal(2, viewer.PageNumber);
+            Assert.Equal("Second page with needle", PageText(viewer));
+
+            viewer.NextPageCommand.Execute(null);
+            Assert.Equal(2, viewer.PageNumber);
+            viewer.PreviousPageCommand.Execute(null);
+            Assert.Equal(1, viewer.PageNumber);
+            viewer.LastPageCommand.Execute(null);
+            Assert.Equal(2, viewer.PageNumber);
+            viewer.FirstPageCommand.Execute(null);
+            Assert.Equal(1, viewer.PageNumber);
+
+            viewer.IncreaseZoomCommand.Execute(0);
+            Assert.Equal(1.25, viewer.Zoom, 6);
+            viewer.DecreaseZoomCommand.Execute(0);
+            Assert.Equal(1, viewer.Zoom, 6);
+        }
+
+        [Fact]
+        public void FindCommands_LocateAWordForwardOnPageTwoAndBackward()
+        {
+            var viewer = Open(TwoPagePdf());
+
+            viewer.FindText = "NEEDLE";
+            viewer.FindNextCommand.Execute(null);
+            Assert.Equal(2, viewer.PageNumber);
+            Assert.Equal("Second page with needle", viewer.FoundTextBlock.Text);
+
+            viewer.FindText = "page";
+            viewer.FindPreviousCommand.Execute(null);
+            Assert.Equal(2, viewer.PageNumber);
+            viewer.FindPreviousCommand.Execute(null);
+            Assert.Equal(1, viewer.PageNumber);
+            Assert.Equal("Hello page one", viewer.FoundTextBlock.Text);
+        }
+
+        [Fact]
+        public void TappingALink_RaisesRequestNavigateWithItsUri()
+        {
+            var viewer = Open(TwoPagePdf());
+            Uri asked = null;
+            viewer.RequestNavigate += (s, e) => asked = e.Uri;
+
+            var link = Elements(viewer.PageElement).OfType<Rectangle>().Single(r => r.Tag != null);
+            Assert.Equal(10, Canvas.GetLeft(link));
+            Assert.Equal(90, link.Width);
+            typeof(UIElement).GetMethod("RaiseTouch", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(link, new object[] { false });
+
+            Assert.Equal(new Uri("http://127.0.0.1/doc"), asked);
+        }
+
+        [Fact]
+        public void BrokenFile_RaisesParsingErrorAndThrows()
+        {
+            var errors = new List<ParsingErrorEventArgs>();
+            var broken = TwoPagePdf().Take(300).ToArray();
+
+            Assert.ThrowsAny<Exception>(() => Open(broken, errors));
+            Assert.Single(errors);
+            Assert.NotNull(errors[0].ErrorException);
+        }
+    }
+}
