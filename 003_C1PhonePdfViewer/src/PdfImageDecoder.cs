@@ -28,7 +28,8 @@ namespace C1.Phone.PdfViewer
                 }
                 var filter = PdfObject.Dereference(image.GetValue("/Filter"));
                 var filters = filter as List<object> ?? new List<object> { filter };
-                if (filters.Contains("/DCTDecode") || filters.Contains("/DCT"))
+                // An inline image has lost its /Filter entry; JPEG data is known by its start.
+                if (filters.Contains("/DCTDecode") || filters.Contains("/DCT") || (image.ID < 0 && data.Length > 1 && data[0] == 0xFF && data[1] == 0xD8))
                 {
                     var bitmap = new BitmapImage();
                     bitmap.SetSource(new MemoryStream(data));

@@ -52,8 +52,8 @@ namespace C1.Phone.PdfViewer
             if (_mediaBox.IsEmpty)
             {
                 _mediaBox = new Rect(0, 0, 595.3, 841.9);
-                XOffset = -Util.ParseDouble(mediaBox[0]);
-                YOffset = -Util.ParseDouble(mediaBox[1]);
+                XOffset = mediaBox != null && mediaBox.Count > 1 ? -Util.ParseDouble(mediaBox[0]) : 0;
+                YOffset = mediaBox != null && mediaBox.Count > 1 ? -Util.ParseDouble(mediaBox[1]) : 0;
                 _cropBox = _mediaBox;
             }
 
@@ -65,15 +65,15 @@ namespace C1.Phone.PdfViewer
                 {
                     _rotate += 360;
                 }
-                while (_rotate > 360)
+                while (_rotate >= 360)
                 {
                     _rotate -= 360;
                 }
 
                 if ((_rotate / 90) % 2 == 1)
                 {
-                    _mediaBox = new Rect(new Point(_mediaBox.Y, _mediaBox.X), new Point(_mediaBox.Height, _mediaBox.Width));
-                    _cropBox = new Rect(new Point(_cropBox.Y, _cropBox.X), new Point(_cropBox.Height, _cropBox.Width));
+                    _mediaBox = new Rect(new Point(_mediaBox.Y, _mediaBox.X), new Point(_mediaBox.Y + _mediaBox.Height, _mediaBox.X + _mediaBox.Width));
+                    _cropBox = new Rect(new Point(_cropBox.Y, _cropBox.X), new Point(_cropBox.Y + _cropBox.Height, _cropBox.X + _cropBox.Width));
                 }
             }
 
@@ -215,10 +215,13 @@ namespace C1.Phone.PdfViewer
                                 fontObject = stackFonts.Pop();
                             }
 
-                            tc = double.Parse(tjStack.Pop().ToString(),
-                                CultureInfo.InvariantCulture);
-                            tw = double.Parse(tcStack.Pop().ToString(),
-                                CultureInfo.InvariantCulture);
+                            if (tjStack.Count > 0)
+                            {
+                                tc = double.Parse(tjStack.Pop().ToString(),
+                                    CultureInfo.InvariantCulture);
+                                tw = double.Parse(tcStack.Pop().ToString(),
+                                    CultureInfo.InvariantCulture);
+                            }
                             break;
                         case "Tf":
                             if (preToken != null)
@@ -311,23 +314,6 @@ namespace C1.Phone.PdfViewer
                                     xObject.PageParentForXObject = _preObjectParent; // for many levels of xObject
                                 }
                             }
-                            var obj_annots = PdfObject.Dereference(PdfObject.GetValue("/Annots")) as List<Object>;
-                            if (obj_annots != null)
-                            {
-                                foreach (var annot in obj_annots)
-                                {
-                                    var annotObject = annot as PdfObject;
-                                    if (annotObject != null)
-                                    {
-                                        pageText.Append(TextFromAnnotation(annotObject.Dictionary));
-                                    }
-                                    var annotDic = annot as Dictionary<string, object>;
-                                    if (annotDic != null)
-                                    {
-                                        pageText.Append(TextFromAnnotation(annotDic));
-                                    }
-                                }
-                            }
                             break;
                     }
                 }
@@ -337,6 +323,23 @@ namespace C1.Phone.PdfViewer
                 }
                 preToken = token;
                 token = obj;
+            }
+            var obj_annots = PdfObject.Dereference(PdfObject.GetValue("/Annots")) as List<Object>;
+            if (obj_annots != null)
+            {
+                foreach (var annot in obj_annots)
+                {
+                    var annotObject = annot as PdfObject;
+                    if (annotObject != null)
+                    {
+                        pageText.Append(TextFromAnnotation(annotObject.Dictionary));
+                    }
+                    var annotDic = annot as Dictionary<string, object>;
+                    if (annotDic != null)
+                    {
+                        pageText.Append(TextFromAnnotation(annotDic));
+                    }
+                }
             }
             return pageText;
         }
@@ -462,6 +465,10 @@ namespace C1.Phone.PdfViewer
                     if (colorSpace.EndsWith("RGB"))
                     {
                         components = 3;
+                    }
+                    else if (colorSpace.EndsWith("CMYK"))
+                    {
+                        components = 4;
                     }
                 }
 

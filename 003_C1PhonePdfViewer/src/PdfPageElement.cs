@@ -629,13 +629,6 @@ namespace C1.Phone.PdfViewer
 					SetHorizontalTextScaling();
 					break;
 				case PdfParser.commandSetTextLeading:
-					if (prePreToken != null)
-					{
-						// The font resource name sits two tokens before the operator: the name,
-						// then the size, then the operator.
-						fontObject = _page.GetFont(prePreToken.ToString());
-					}
-
 					SetTextLeading();
 					break;
 				case PdfParser.commandSetfontAndSize:
@@ -794,7 +787,19 @@ namespace C1.Phone.PdfViewer
 						break;
 					}
 
-					AddShadingPatterns(currentShadingG as PdfObject);
+					// sh paints the shading over the whole clip: a page-sized rectangle, with the
+					// gradient's points taken from user space to page space.
+					AddShadingPatterns(currentShadingG as PdfObject, delegate(Brush p)
+					{
+						LinearGradientBrush linearBrush = p as LinearGradientBrush;
+						if (linearBrush != null)
+						{
+							linearBrush.StartPoint = _gState.Matrix.Transform(linearBrush.StartPoint);
+							linearBrush.EndPoint = _gState.Matrix.Transform(linearBrush.EndPoint);
+						}
+
+						_gState.Canvas.Children.Add(new Rectangle { Width = _page.PageRectangle.Width, Height = _page.PageRectangle.Height, Fill = p });
+					});
 					break;
 				case PdfParser.commandInlineImage:
 
@@ -2649,7 +2654,7 @@ namespace C1.Phone.PdfViewer
 						{
 							tfs = PopDouble();
 							var fontID = _stack.Pop();
-							_tState.FontObject = _page.GetFont(fontID.ToString());
+							dicFont = _tState.FontObject = _page.GetFont(fontID.ToString());
 							// Returning false stops the operator from drawing. The appearance text
 							// is collected into the form control instead of being painted.
 							return false;
@@ -2670,7 +2675,7 @@ namespace C1.Phone.PdfViewer
 						}
 						else if (tok == PdfParser.commandShowTextArray)
 						{
-							byte[] txt = _stack.Pop() as byte[];
+							byte[] txt = (_stack.Pop() as List<object> ?? new List<object>()).OfType<byte[]>().SelectMany(b => b).ToArray();
 							if (txt != null)
 							{
 								renderString += _tState.GetString(txt);
@@ -2744,7 +2749,7 @@ namespace C1.Phone.PdfViewer
 						}
 						else if (tok == "TJ") // Show text
 						{
-							byte[] txt = _stack.Pop() as byte[];
+							byte[] txt = (_stack.Pop() as List<object> ?? new List<object>()).OfType<byte[]>().SelectMany(b => b).ToArray();
 							if (txt != null)
 							{
 								chRenderString += _tState.GetString(txt);
@@ -2822,7 +2827,8 @@ namespace C1.Phone.PdfViewer
 					{
 						if (tok == "Tj" || tok == "TJ")
 						{
-							byte[] btnTxt = _stack.Pop() as byte[];
+							object btnOperand = _stack.Pop();
+							byte[] btnTxt = btnOperand as byte[] ?? (btnOperand as List<object> ?? new List<object>()).OfType<byte[]>().SelectMany(b => b).ToArray();
 							if (btnTxt != null)
 							{
 								btnRenderString += _tState.GetString(btnTxt);

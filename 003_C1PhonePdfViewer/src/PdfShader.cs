@@ -63,6 +63,9 @@ namespace C1.Phone.PdfViewer
                 }
             }
 
+            if (shader == null)
+                throw new PdfParserException("No shading type");
+
             // add the colorspace
 
             object cs = null;
