@@ -99,7 +99,7 @@ namespace C1.Phone.PdfViewer
         public PdfParser(Stream stream, string password, Action<object, ParsingErrorEventArgs> parsingErrorAction)
         {
             ParsingErrorAction = parsingErrorAction;
-            var options = new ParsingOptions { UseLenientParsing = false };
+            var options = new ParsingOptions();
             if (password != null)
             {
                 options.Password = password;
@@ -307,6 +307,10 @@ namespace C1.Phone.PdfViewer
             return ReadRawToken(br);
         }
 
+        /// <summary>
+        /// The next object of a content stream: string (name, number, operator), byte[] (string),
+        /// List (array) or Dictionary; null at the end of the stream.
+        /// </summary>
         public object GetObject(BinaryReader br)
         {
             return ReadToken(br);
@@ -348,10 +352,6 @@ namespace C1.Phone.PdfViewer
             return sb.ToString();
         }
 
-        /// <summary>
-        /// The next object of a content stream: string (name, number, operator), byte[] (string),
-        /// List (array) or Dictionary; null at the end of the stream.
-        /// </summary>
         internal static object ReadToken(BinaryReader br)
         {
             string token = ReadRawToken(br);

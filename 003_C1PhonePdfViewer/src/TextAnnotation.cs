@@ -12,14 +12,12 @@ namespace C1.Phone.PdfViewer
     {
         private readonly Dictionary<string, object> _annot;
         private readonly Point _anchor;
-        private readonly PdfPageElement _pageElement;
 
         public TextAnnotation(Canvas canvas, Dictionary<string, object> annot, Point anchor, PdfPageElement pageElement)
         {
             Canvas = canvas;
             _annot = annot;
             _anchor = anchor;
-            _pageElement = pageElement;
         }
 
         public Canvas Canvas { get; private set; }
