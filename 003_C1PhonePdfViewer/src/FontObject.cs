@@ -17,6 +17,8 @@ namespace C1.Phone.PdfViewer
     {
         internal static readonly FontObject Default = new FontObject();
 
+        private static readonly Encoding WinAnsi = CodePagesEncodingProvider.Instance.GetEncoding(1252);
+
         private bool _loaded;
         private readonly Dictionary<int, string> _unicode = new Dictionary<int, string>();
         private readonly Dictionary<int, double> _widths = new Dictionary<int, double>();
@@ -80,8 +82,25 @@ namespace C1.Phone.PdfViewer
 
         private void ReadEncoding(PdfObject font)
         {
-            var encoding = PdfObject.Dereference(font.GetValue("/Encoding")) as Dictionary<string, object>;
-            object differences;
+            var value = PdfObject.Dereference(font.GetValue("/Encoding"));
+            var encoding = value as Dictionary<string, object>;
+            object differences = null;
+            if (encoding != null && encoding.TryGetValue("/BaseEncoding", out differences))
+            {
+                value = PdfObject.Dereference(differences);
+            }
+            if (Equals(value, "/WinAnsiEncoding"))
+            {
+                // WinAnsi is Latin-1 but for the printable characters at 0x80-0x9F.
+                for (int c = 0x80; c < 0xA0; c++)
+                {
+                    string text = WinAnsi.GetString(new[] { (byte)c });
+                    if (text != "?")
+                    {
+                        _unicode[c] = text;
+                    }
+                }
+            }
             if (encoding == null || !encoding.TryGetValue("/Differences", out differences))
             {
                 return;
@@ -130,11 +149,15 @@ namespace C1.Phone.PdfViewer
             var baseFont = font.GetString(PdfObject.title_BaseFont);
             if (baseFont != null && Standard14.IsFontInStandard14(baseFont.Substring(1)))
             {
-                foreach (var metric in Standard14.GetAdobeFontMetrics(baseFont.Substring(1)).CharacterMetrics.Values)
+                // Each code's width is that of the glyph its text is named by.
+                var metrics = Standard14.GetAdobeFontMetrics(baseFont.Substring(1)).CharacterMetrics;
+                for (int code = 0; code < 256; code++)
                 {
-                    if (metric.CharacterCode >= 0)
+                    string text = ToUnicode(code);
+                    var name = text.Length == 0 ? null : GlyphList.AdobeGlyphList.UnicodeCodePointToName(char.ConvertToUtf32(text, 0));
+                    if (name != null && metrics.TryGetValue(name, out var metric))
                     {
-                        _widths[metric.CharacterCode] = metric.Width.X;
+                        _widths[code] = metric.Width.X;
                     }
                 }
             }

@@ -163,28 +163,32 @@ namespace PocketFtpServer.Tests
         [Fact]
         public void ContentStream_TextAfterCmykInlineImageAndUnbalancedQ_IsShownAndFound()
         {
-            // A rotated page off the origin; TJ with kerning (shown as one block per string), hex and
-            // escaped strings; an unfiltered CMYK inline image (8 bytes) before the text; one Q too many.
+            // A rotated page off the origin; TJ with kerning (shown as one block per string), hex,
+            // escaped and WinAnsi strings; an unfiltered CMYK inline image (8 bytes) before the text;
+            // one Q too many.
             string content = "q BI /W 2 /H 1 /BPC 8 /CS /DeviceCMYK ID \x01\x02\x03\x04\x05\x06(( EI Q Q " +
-                "BT /F1 10 Tf 30 60 Td [(Kern) -250 <6564> ( \\(word\\))] TJ ET";
+                "BT /F1 10 Tf 30 60 Td [(Kern) -250 <6564> ( \\(word\\) \\223q\\224)] TJ ET";
             var pdf = Pdf(
                 "<< /Type /Catalog /Pages 2 0 R >>",
                 "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
                 "<< /Type /Page /Parent 2 0 R /MediaBox [10 20 210 120] /Rotate 90 /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
-                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
                 $"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
             var errors = new List<ParsingErrorEventArgs>();
             var viewer = Open(pdf, errors);
 
             Assert.Empty(errors);
-            Assert.Equal("Kerned (word)", PageText(viewer));
+            Assert.Equal("Kerned (word) \u201Cq\u201D", PageText(viewer));
+            // "ed" starts after Helvetica's "Kern" (667+556+333+556) and the kerning (250), at size 10.
+            var ed = Elements(viewer.PageElement).OfType<TextBlock>().Single(t => t.Text == "ed");
+            Assert.Equal(30 + 10 * (2.112 + 0.25), ((MatrixTransform)ed.RenderTransform).Matrix.OffsetX, 6);
             Assert.Single(Elements(viewer.PageElement).OfType<Image>());
             Assert.Equal(100 * C1.Phone.PlatformIndependent.DPI, viewer.PageElement.Width, 6);
             Assert.Equal(200 * C1.Phone.PlatformIndependent.DPI, viewer.PageElement.Height, 6);
 
             viewer.FindText = "(word)";
             viewer.FindNextCommand.Execute(null);
-            Assert.Equal(" (word)", viewer.FoundTextBlock.Text);
+            Assert.Equal(" (word) \u201Cq\u201D", viewer.FoundTextBlock.Text);
         }
 
         [Fact]
