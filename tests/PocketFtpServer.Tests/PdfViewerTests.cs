@@ -192,6 +192,25 @@ namespace PocketFtpServer.Tests
         }
 
         [Fact]
+        public void ShOperator_PaintsTheAxialShadingInPageSpace()
+        {
+            string content = "1 0 0 1 50 0 cm /Sh1 sh";
+            var pdf = Pdf(
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 /MediaBox [0 0 200 200] >>",
+                "<< /Type /Page /Parent 2 0 R /Resources << /Shading << /Sh1 4 0 R >> >> /Contents 5 0 R >>",
+                "<< /ShadingType 2 /ColorSpace /DeviceRGB /Coords [0 0 100 0] /Function << /FunctionType 2 /Domain [0 1] /C0 [1 0 0] /C1 [0 0 1] /N 1 >> >>",
+                $"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
+            var viewer = Open(pdf);
+
+            var brush = (LinearGradientBrush)Elements(viewer.PageElement).OfType<Rectangle>().Single().Fill;
+            Assert.Equal(new Point(50, 0), brush.StartPoint);
+            Assert.Equal(new Point(150, 0), brush.EndPoint);
+            Assert.Equal(Color.FromArgb(255, 255, 0, 0), brush.GradientStops.First().Color);
+            Assert.Equal(Color.FromArgb(255, 0, 0, 255), brush.GradientStops.Last().Color);
+        }
+
+        [Fact]
         public void BrokenFile_RaisesParsingErrorAndThrows()
         {
             var errors = new List<ParsingErrorEventArgs>();
