@@ -1,6 +1,6 @@
 // Stand-in for the namespaces of Silverlight for Windows Phone that the generated *.g.cs files import
-// (System.Windows.Automation, .Automation.Peers, .Automation.Provider, System.Windows.Ink,
-// System.Windows.Documents): each holds the one type that lets the namespace exist; the app uses none of them.
+// (System.Windows.Automation, .Automation.Peers, .Automation.Provider, System.Windows.Ink): each holds the one
+// type that lets the namespace exist; the app uses none of them. (System.Windows.Documents: Documents/Inlines.cs.)
 namespace System.Windows.Automation
 {
     public static class AutomationProperties { }
@@ -19,9 +19,4 @@ namespace System.Windows.Automation.Provider
 namespace System.Windows.Ink
 {
     public sealed class Stroke : DependencyObject { }
-}
-
-namespace System.Windows.Documents
-{
-    public abstract class Inline : DependencyObject { }
 }
