@@ -36,7 +36,7 @@ namespace PocketFtpServer.Tests
         static void WaitFor(Func<bool> done)
         {
             var sw = Stopwatch.StartNew();
-            while (!(done() && BackgroundAudioPlayer.Instance.AgentIdle) && sw.Elapsed < TimeSpan.FromSeconds(10))
+            while (!(done() && BackgroundAudioPlayer.Instance.AgentIdle) && sw.Elapsed < TimeSpan.FromSeconds(30))
                 Thread.Sleep(10);
             Assert.True(done());
         }

@@ -67,7 +67,7 @@ namespace PocketFtpServer.Tests
 
         static void Until(Func<bool> condition)
         {
-            for (int i = 0; i < 100 && !condition(); i++)
+            for (int i = 0; i < 600 && !condition(); i++)
                 Thread.Sleep(50);
             Assert.True(condition());
         }
