@@ -84,6 +84,11 @@ namespace CloudServices
                     case "oauth2.googleapis.com": GoogleToken(ctx); break;
                     case "www.googleapis.com": DriveApi(ctx, rest); break;
                     case "localhost": Send(ctx, 200, "text/html", "<html><body></body></html>"); break; // Google's loopback redirect
+                    case "api.copy.com": CopyApi(ctx, rest); break;
+                    case "www.copy.com": CopyAuthorize(ctx); break;
+                    case "account.box.com": BoxAuthorize(ctx); break;
+                    case "api.box.com": case "upload.box.com": BoxApi(ctx, host, rest); break;
+                    case "app.box.com": BoxShared(ctx, rest); break;
                     default: Send(ctx, 404, "text/plain", "not found"); break;
                 }
             }
