@@ -163,7 +163,7 @@ namespace PocketFtpServer
 
 		}
 
-		async void LoadFiles(bool isRefresh)
+		internal async void LoadFiles(bool isRefresh)
 		{
 			// Reentry is blocked while a load is running; a refresh requested meanwhile is
 			// dropped, not queued.
@@ -210,10 +210,12 @@ namespace PocketFtpServer
 			}
 
 			stopVisualWait();
+			ClearUI();
 
 		}
 
-		async void lstFiles_SelectionChanged(object sender, SelectionChangedEventArgs e)
+#if ISSUE12 // issue 12 (media: pictures, titled video, music) and issue 11 (downloads, temporary files, FFmpeg player): the media version's open-file handler and its helpers
+		async void lstFiles_SelectionChangedMedia(object sender, SelectionChangedEventArgs e)
 		{
 			try
 			{
@@ -527,6 +529,7 @@ namespace PocketFtpServer
 			{
 			}
 		}
+#endif
 
 		/// <summary>
 		/// The checks run in order, so the first match wins. A video or music file counts as titled
@@ -543,14 +546,14 @@ namespace PocketFtpServer
 
 			if (Settings.PictureExtensions.Contains(ext))
 			{
-				fileItem.FileType = FileTypes.ftPicture;
+				fileItem.FileType = FileTypes.ftImage;
 			}
             else if (Settings.VideoExtensions.Contains(ext) && Settings.PlayerTitle && fileItem.hasFields)
             {
                 fileItem.FileType = FileTypes.ftTitledVideo;
             }
 			else if (Settings.VideoExtensions.Contains(ext)
-				&& fileItem.fsItem.Size <= Settings.MaxPreviewFileSize)
+				&& fileItem.fsItem.FileSize <= Settings.MaxPreviewFileSize)
 			{
 				fileItem.FileType = FileTypes.ftVideo;
 			}
@@ -563,13 +566,13 @@ namespace PocketFtpServer
 				fileItem.FileType = FileTypes.ftTitledVideo;
 			}
 			else if (Settings.MusicExtensions.Contains(ext) &&
-				fileItem.fsItem.Size <= Settings.MaxPreviewFileSize)
+				fileItem.fsItem.FileSize <= Settings.MaxPreviewFileSize)
 			{
 				fileItem.FileType = FileTypes.ftMusic;
 			}
 			else if (Settings.DocumentExtensions.Contains(ext))
 			{
-				fileItem.FileType = FileTypes.ftDocument;
+				fileItem.FileType = FileTypes.ftDocs;
 			}
 			else if (Settings.EbookExtensions.Contains(ext))
 			{
@@ -607,6 +610,7 @@ namespace PocketFtpServer
 			return _all;
 		}
 
+#if ISSUE12 // issue 12 (media: pictures, titled video, music) and issue 11 (downloads, temporary files, FFmpeg player): the media version's open-file handler and its helpers
 		async void OpenTempFile(FileItem item)
 		{
 			try
@@ -697,7 +701,9 @@ namespace PocketFtpServer
 			}
 
 		}
+#endif
 
+#if ISSUE12 // issue 12 (media: pictures, titled video, music) and issue 11 (downloads, temporary files, FFmpeg player): the media version's open-file handler and its helpers
 		async Task DownloadAndOpenViaFTP(FileItem item)
 		{
 			startVisualWait();
@@ -818,7 +824,9 @@ namespace PocketFtpServer
 			}
 			stopVisualWait();
 		}
+#endif
 
+#if ISSUE12 // issue 12 (media: pictures, titled video, music) and issue 11 (downloads, temporary files, FFmpeg player): the media version's open-file handler and its helpers
 		async void OpenTempFileDownloaded(string tempFilePathToOpen, FileItem item, StorageFolder _mediaFolder = null)
 		{
 			if (_mediaFolder == null)
@@ -856,5 +864,6 @@ namespace PocketFtpServer
 			}
 
 		}
+#endif
 	}
 }

@@ -71,6 +71,7 @@ namespace PocketFtpServer
 				}
 				else
 				{
+#if ISSUE9 // issues 9, 12 and 13: opening a file (launcher, download to temporary, pictures, video, music, PDF)
 					// Local PDFs, and those on Windows or multi-storage sources, are launched
 					// straight from disk; OSFullPath is preferred when set, otherwise FullPath.
 					if (item.FileType == PocketFtpServer.Classes.FileTypes.ftPdf && (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.HDD || (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.MultiStorage && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.Windows || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorage))))
@@ -210,10 +211,12 @@ namespace PocketFtpServer
 							}
 						}
 					}
+#endif
 				}
 			}
 		}
 
+#if ISSUE9 // issues 9, 12 and 13: opening a file (launcher, download to temporary, pictures, video, music, PDF)
 		/// <summary>
 		/// Opens a file in an outside app; any exception shows one error message.
 		/// </summary>
@@ -259,6 +262,7 @@ namespace PocketFtpServer
 				await MBStatic.ShowError(AppResources.txt_UnableOpenFile, false);
 			}
 		}
+#endif
 		
 	}
 }

@@ -68,12 +68,14 @@ namespace PocketFtpServer
                 return;
             }
 
+#if ISSUE9 // issue 9: the file actions (IFileAction)
             // Leaving is blocked while an action runs, so it can finish and clear _runningAction.
             if (_runningAction != null && !_runningAction.IsFinished())
             {
                 e.Cancel = true;
                 return;
             }
+#endif
 
             // The first back press in multi-select only leaves selection mode and clears the
             // selection.
@@ -129,6 +131,7 @@ namespace PocketFtpServer
             }
         }
 
+#if ISSUE9 // issue 9: delete the selection
         private async void appBarButton_Delete_Click(object sender, EventArgs e)
         {
             if (TrialHelper._isTrial)
@@ -160,7 +163,9 @@ namespace PocketFtpServer
                 await MBStatic.ShowError(AppResources.txt_DeleteNotSupported, false);
             }
         }
+#endif
 
+#if ISSUE12 // issue 12: open the playing track's folder (music tile)
         public async void Goto(String fileToplay, bool ClearBack)
         {
             String FolderToBrowse;
@@ -205,8 +210,10 @@ namespace PocketFtpServer
                 Dispatcher.BeginInvoke(new Action(SelectFoundFile));
             }
         }
+#endif
 
 
+#if ISSUE9 // issue 9: compress the selection, take a photo into the folder
         private async void appBarButton_Compress_Click(object sender, EventArgs e)
         {
             if (IsBusy)
@@ -239,6 +246,7 @@ namespace PocketFtpServer
 
             _runningAction = null;
         }
+#endif
 
 
         public async void DoNavTopLocal()
@@ -257,6 +265,7 @@ namespace PocketFtpServer
             LoadFiles(false);
         }
 
+#if ISSUE9 // issue 9: compress the selection, take a photo into the folder
         async void ph_Completed(object sender, Microsoft.Phone.Tasks.PhotoResult e)
         {
             if (e.TaskResult == Microsoft.Phone.Tasks.TaskResult.OK)
@@ -287,7 +296,9 @@ namespace PocketFtpServer
                 LoadFiles(true);
             }
         }
+#endif
 
+#if ISSUE9 // issue 9: compress the selection, take a photo into the folder
         private async void appBarButton_TakeAPhoto_Click(object sender, EventArgs e)
         {
             if (IsBusy)
@@ -308,5 +319,6 @@ namespace PocketFtpServer
                 await MBStatic.ShowError(AppResources.txt_CannotSavePhoto, false);
             }
         }
+#endif
     }
 }

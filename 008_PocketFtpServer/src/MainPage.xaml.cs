@@ -25,8 +25,8 @@ using PocketFtpServer.EditText;
 using PocketFtpServer.MediaViewer;
 using PocketFtpServer.Classes.WindowsAudio;
 using PocketFtpServer.Classes.WindowsVideo;
-using SharpCompress.Archive;
-using SharpCompress.Archive.Zip;
+using SharpCompress.Archives;
+using SharpCompress.Archives.Zip;
 using SharpCompress.Common;
 using PocketFtpServer.Classes.Controls;
 using Windows.Storage;
@@ -74,6 +74,7 @@ namespace PocketFtpServer
         #endregion
 
         #region Single File selection menu
+#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
         #region Delete
         async void doDelete(Classes.FileItem r)
         {
@@ -286,8 +287,10 @@ namespace PocketFtpServer
             #endregion
         }
         #endregion
+#endif
 
         #region NewItem Creation
+#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
         void newitemOpened(object sender, RoutedEventArgs e)
         {
             // Items 1 to 3 of the new-item menu start collapsed and are shown only when the
@@ -307,12 +310,14 @@ namespace PocketFtpServer
                 }
             }
         }
+#endif
 
         void newMenuClick(object sender, EventArgs e)
         {
             contextMenu.IsOpen = true;
         }
 
+#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
         private async void newtxtFileClick(object sender, RoutedEventArgs e)
         {
             string orgitemName = AppResources.lbl_newfile;
@@ -346,6 +351,7 @@ namespace PocketFtpServer
                 }
             }
         }
+#endif
 
         /// <summary>
         /// Returns the first free path, for example "dir\\a.txt", then "dir\\a[1].txt",
@@ -363,6 +369,7 @@ namespace PocketFtpServer
 
             return newname;
         }
+#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
         private async void newWordClick(object sender, RoutedEventArgs e)
         {
             FtpFile fileitem = new FtpFile()
@@ -386,7 +393,9 @@ namespace PocketFtpServer
             }
             RefreshList();
         }
+#endif
 
+#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
         private async void newExcelClick(object sender, RoutedEventArgs e)
         {
             FtpFile fileitem = new FtpFile()
@@ -407,9 +416,11 @@ namespace PocketFtpServer
             }
             RefreshList();
         }
+#endif
         #endregion
 
         #region MultiFileSelection
+#if ISSUE11 // issue 11: MP3 tags of the selection (EditIDTag)
         async void multiTagEditClick(object sender, RoutedEventArgs e)
         {
             if (StaticDB.Provider.CanCreateFiles && StaticDB.Provider.CanReadFiles)
@@ -522,6 +533,7 @@ namespace PocketFtpServer
                 }
             }
         }
+#endif
 
         void mutliOperClick(object sender, EventArgs e)
         {
@@ -567,11 +579,13 @@ namespace PocketFtpServer
         #endregion
 
         #region adding providers
+#if ISSUE15 // issue 15: adding accounts
         void addProviderClick(object sender, RoutedEventArgs e)
         {
 
             addNewProvider();
         }
+#endif
         #endregion
         #endregion
         private void pathTap(object sender, System.Windows.Input.GestureEventArgs e)
@@ -584,6 +598,7 @@ namespace PocketFtpServer
             }
         }
 
+#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
         async private void menuAddToZipClicked(object sender, RoutedEventArgs e)
         {
             StaticDB.ReloadMediaMeta = true;
@@ -672,5 +687,6 @@ namespace PocketFtpServer
                 }
             }
         }
+#endif
     }
 }

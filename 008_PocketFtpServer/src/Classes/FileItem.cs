@@ -31,10 +31,15 @@ namespace PocketFtpServer.Classes
 
         public FileTypes FileType { get; set; }
 
+        /// <summary>
+        /// Set when the media file carries title fields (titled video and music).
+        /// </summary>
+        public bool hasFields { get; set; }
+
         public bool IsFolder
         {
             get{
-                return fsItem.Type == WPTcpConnections.FileSystemProviders.FileSystemItemType.Folder;
+                return fsItem.Type == WPTcpConnections.FileSystemProviders.FileSystemItemType.fsiFolder;
             }
         }
 
@@ -101,7 +106,7 @@ namespace PocketFtpServer.Classes
             {
                 _thumbnail = new BitmapImage();
 
-                if (fsItem.Type == WPTcpConnections.FileSystemProviders.FileSystemItemType.Folder)
+                if (fsItem.Type == WPTcpConnections.FileSystemProviders.FileSystemItemType.fsiFolder)
                 {
                     return null;
                 }
@@ -131,8 +136,8 @@ namespace PocketFtpServer.Classes
                         }
                     );
                 }
-                else if (fsItem.HasThumbnail && fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.DropboxStorageN ||
-                    fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.GoogleDriveStorageN)
+                else if (fsItem.HasThumbnail && (fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.Dropbox ||
+                    fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.GoogleDrive))
                 {
                     // Cloud branch: the provider stream goes straight to SetSource on the UI
                     // thread without being copied.

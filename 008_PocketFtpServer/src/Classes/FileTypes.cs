@@ -27,5 +27,10 @@ namespace PocketFtpServer.Classes
         ftExe = 17,
         ftBin = 18,
         ftGameImages = 19,
+        ftTitledVideo = 20,
+        ftEbook = 21,
+        ftMobi = 22,
+        ftRingtone = 23,
+        ftFLV = 24,
     }
 }

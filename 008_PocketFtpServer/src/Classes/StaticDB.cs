@@ -20,9 +20,13 @@ using System.IO;
 using System.Linq;
 using AudioSourcesLib;
 using Windows.Storage;
+#if ISSUE12 // issue 12: playing a folder's music (ID3 and WMA tags, background audio)
 using Id3;
+#endif
 using System.Windows.Resources;
+#if ISSUE12 // issue 12: playing a folder's music (ID3 and WMA tags, background audio)
 using PocketFtpServer.Classes.WMA;
+#endif
 using Microsoft.Phone.BackgroundAudio;
 
 namespace PocketFtpServer.Classes
@@ -222,18 +226,18 @@ namespace PocketFtpServer.Classes
                             prov = new BoxProvider("YOUR_BOX_CLIENT_ID", "YOUR_BOX_CLIENT_SECRET", AppResources.txt_Authorizing, "", Guid.Parse(id));
                         }
                         else
-                            if (newProv == AllProviders.Yandex)
+                            if (newProv == AllProviders.YandexDisk)
                             {
                                 prov = new YandexProvider("YOUR_YANDEX_CLIENT_ID", "YOUR_YANDEX_CLIENT_SECRET", AppResources.txt_Authorizing, "", Guid.Parse(id));
                             }
                             else
-                                if (newProv == AllProviders.Google)
+                                if (newProv == AllProviders.GoogleDrive)
                                 {
                                     prov = new GoogleDriveProvider("YOUR_GOOGLE_CLIENT_ID.apps.googleusercontent.com",
                                                            "YOUR_GOOGLE_CLIENT_SECRET", "", Guid.Parse(id));
                                 }
                                 else
-                                    if (newProv == AllProviders.CopyFile)
+                                    if (newProv == AllProviders.CopyCom)
                                     {
                                         prov = new CopyFileProvider("YOUR_COPY_CONSUMER_KEY", "YOUR_COPY_CONSUMER_SECRET", AppResources.txt_Authorizing, "", Guid.Parse(id));
                                     }
@@ -347,6 +351,7 @@ namespace PocketFtpServer.Classes
             }
         }
 
+#if ISSUE12 // issue 12: playing a folder's music (ID3 and WMA tags, background audio)
         public static void DoplayFile(string fileToplay)
         {
             string tmpFile = fileToplay;
@@ -373,7 +378,9 @@ namespace PocketFtpServer.Classes
                 changeFolderFromTile(tmpFile);
             }
         }
+#endif
 
+#if ISSUE12 // issue 12: playing a folder's music (ID3 and WMA tags, background audio)
         public static int prepareAndPlayFiles(FileItem item, string extPath = null)
         {
             // extPath is used only when item is null; the file itself need not exist, only its
@@ -554,7 +561,9 @@ namespace PocketFtpServer.Classes
             // Returns the number of queued tracks; zero means nothing was played.
             return toPlay.Count;
         }
+#endif
 
+#if ISSUE12 // issue 12: playing a folder's music (ID3 and WMA tags, background audio)
         internal async static void doPlayFolder(string p)
         {
             // A dummy file name is appended so GetDirectoryName yields the folder p itself.
@@ -574,6 +583,7 @@ namespace PocketFtpServer.Classes
                 }
             }
         }
+#endif
 
         /// <summary>
         /// Sums file lengths recursively; a missing folder gives 0, and an unreadable folder

@@ -1,0 +1,97 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Navigation;
+using Microsoft.Phone.Controls;
+using Microsoft.Phone.Shell;
+using PocketFtpServer.Classes;
+using PocketFtpServer.Resources;
+
+namespace PocketFtpServer
+{
+    public partial class App : Application
+    {
+        /// <summary>
+        /// The frame that hosts the app's pages.
+        /// </summary>
+        public static PhoneApplicationFrame RootFrame { get; private set; }
+
+        /// <summary>
+        /// The file the send-by-Bluetooth and send-by-HTTP pages hand out.
+        /// </summary>
+        public static WPTcpConnections.FileSystemProviders.FileSystemItem FileToSendBT { get; set; }
+
+        /// <summary>
+        /// The app's settings, kept in IsolatedStorageSettings.
+        /// </summary>
+        public AppSettings Settings { get; private set; }
+
+        public App()
+        {
+            Settings = new AppSettings();
+            InitializeComponent();
+            RootFrame = new PhoneApplicationFrame();
+            RootVisual = RootFrame;
+        }
+
+        private void Application_Launching(object sender, LaunchingEventArgs e)
+        {
+        }
+
+        private void Application_Activated(object sender, ActivatedEventArgs e)
+        {
+        }
+
+        private void Application_Deactivated(object sender, DeactivatedEventArgs e)
+        {
+            Settings.SaveSettings();
+        }
+
+        private void Application_Closing(object sender, ClosingEventArgs e)
+        {
+            Settings.SaveSettings();
+        }
+
+        /// <summary>
+        /// Asks a question; true when the person answers with the first button.
+        /// </summary>
+        public static async Task<bool> MessageDialogAsync(string message, string title, bool showCancel, bool dontTransit)
+        {
+            var result = showCancel
+                ? await MBStatic.ShowAskMessage(title, message, AppResources.txt_ok, AppResources.txt_cancel, dontTransit)
+                : await MBStatic.ShowMessage(message, title, dontTransit);
+            return result == CustomMessageBoxResult.LeftButton;
+        }
+
+        public static Task ShowMessageAsync(string message)
+        {
+            return MBStatic.ShowMessage(message, "");
+        }
+
+        /// <summary>
+        /// Asks for a text with a default value; "" when the person cancels.
+        /// </summary>
+        public static Task<string> ShowNeedMessageInputAsync(string prompt, string defaultText, PhoneApplicationPage page)
+        {
+            return MBStatic.ShowAskForText(defaultText, prompt, "", "");
+        }
+
+        /// <summary>
+        /// Runs the work off the UI thread under a wait box titled by the caption and returns its result.
+        /// </summary>
+        public static async Task<T> RunNeedProcessResult<T>(Func<T> process, object events, PhoneApplicationPage page, string caption)
+        {
+            var wait = MBStatic.ShowWait();
+            if (caption != null)
+                wait.Message = caption;
+            try
+            {
+                return await Task.Run(process);
+            }
+            finally
+            {
+                wait.Dismiss();
+            }
+        }
+    }
+}

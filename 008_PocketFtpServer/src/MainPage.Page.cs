@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.IO.IsolatedStorage;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Phone.Controls;
+using Microsoft.Phone.Shell;
+using PocketFtpServer.Classes;
+using PocketFtpServer.Resources;
+
+namespace PocketFtpServer
+{
+    /// <summary>
+    /// The main page's state and the members its pieces (MainPage.*.cs) share.
+    /// </summary>
+    public partial class MainPage : PhoneApplicationPage
+    {
+        ObservableCollection<FileItem> _allFiles = new ObservableCollection<FileItem>();
+        bool _isLoaded;
+        CancellationTokenSource _loadCancel;
+        bool _inMenu;
+        readonly ProgressIndicator _progress = new ProgressIndicator();
+
+        public ClipboardClass FileClipboard { get; set; }
+
+        public bool IsBusy { get; set; }
+
+        public bool IsInMainMenu { get; set; }
+
+        public List<SortMenuItem> SortMenuItems { get; private set; }
+
+        public bool IsMultiSelect
+        {
+            get { return (bool)GetValue(IsMultiSelectProperty); }
+            set { SetValue(IsMultiSelectProperty, value); }
+        }
+
+        AppSettings Settings
+        {
+            get { return ((App)Application.Current).Settings; }
+        }
+
+        public MainPage()
+        {
+            InitializeComponent();
+            StaticDB.mainPage = this;
+            SortMenuItems = SortMenuItem.GetSortMenu();
+            sortList.ItemsSource = SortMenuItems;
+            SystemTray.SetProgressIndicator(this, _progress);
+        }
+
+        /// <summary>
+        /// Changes the provider's folder ("..", "\\" or a name in the current folder) off the UI thread.
+        /// </summary>
+        Task<bool> doChangeFolder(string folder)
+        {
+            return Task.Run(() => StaticDB.Provider.ChangeFolder(folder));
+        }
+
+        void RefreshList()
+        {
+            LoadFiles(true);
+        }
+
+        void startTitleFade(string title)
+        {
+            txtTitle.Text = title;
+        }
+
+        void startVisualWait()
+        {
+            _progress.Text = AppResources.txt_PleaseWait;
+            _progress.IsIndeterminate = true;
+            _progress.IsVisible = true;
+        }
+
+        void stopVisualWait()
+        {
+            _progress.IsVisible = false;
+        }
+
+        /// <summary>
+        /// In multi-select a tap marks or unmarks the item instead of opening it.
+        /// </summary>
+        void DoSelect(SelectionChangedEventArgs e)
+        {
+            FileItem item = lstFiles.SelectedItem as FileItem;
+            lstFiles.SelectedItem = null;
+            if (item != null && item.FileType != FileTypes.ftUpFolder)
+                item.IsSelected = !item.IsSelected;
+        }
+
+        void DeselectAll()
+        {
+            foreach (FileItem item in _allFiles)
+                item.IsSelected = false;
+        }
+
+        /// <summary>
+        /// The back key first closes an open menu of the page: rw notes it for the back handler.
+        /// </summary>
+        void rw(CancelEventArgs e)
+        {
+            _inMenu = sortMenu.IsOpen || contextMenu.IsOpen || multiContextMenu.IsOpen;
+        }
+
+        void HideMenu()
+        {
+            sortMenu.IsOpen = false;
+            contextMenu.IsOpen = false;
+            multiContextMenu.IsOpen = false;
+            _inMenu = false;
+        }
+
+        void GenerateMainMenu()
+        {
+            lstMainMenu.ItemsSource = MainMenuItem.GenerateMainMenu();
+        }
+
+        void ShowMainMenu(bool show)
+        {
+            IsInMainMenu = show;
+            mainMenuPanel.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+            lstFiles.Visibility = show ? Visibility.Collapsed : Visibility.Visible;
+            BuildWorkIcons();
+        }
+
+        /// <summary>
+        /// The main menu's tiles: the files tile returns to the list, the others open their pages.
+        /// </summary>
+        void lstMainMenu_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            MainMenuItem item = lstMainMenu.SelectedItem as MainMenuItem;
+            if (item == null)
+                return;
+            lstMainMenu.SelectedItem = null;
+            ShowMainMenu(false);
+            switch ((MenuTags)item.Command)
+            {
+                case MenuTags.CmdSettings:
+                    NavigationService.Navigate(new Uri("/Settings.xaml", UriKind.Relative));
+                    break;
+                case MenuTags.CmdAddProvider:
+                    NavigationService.Navigate(new Uri("/AddProvider.xaml", UriKind.Relative));
+                    break;
+                case MenuTags.CmdDownloads:
+                    NavigationService.Navigate(new Uri("/DownloaderPage.xaml", UriKind.Relative));
+                    break;
+                case MenuTags.CmdHelp:
+                    NavigationService.Navigate(new Uri("/Helps/HelpForm.xaml", UriKind.Relative));
+                    break;
+                case MenuTags.CmdAbout:
+                    NavigationService.Navigate(new Uri("/AboutBox.xaml", UriKind.Relative));
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The application bar of the current mode: the main menu's, the browsing one, or the multi-select one.
+        /// </summary>
+        void BuildWorkIcons()
+        {
+            ApplicationBar bar = new ApplicationBar();
+            if (IsInMainMenu)
+            {
+                AddIcon(bar, "files", (s, e) => ShowMainMenu(false));
+            }
+            else if (IsMultiSelect)
+            {
+                AddIcon(bar, "done", (s, e) => { IsMultiSelect = false; DeselectAll(); BuildWorkIcons(); });
+            }
+            else
+            {
+                AddIcon(bar, "root", (s, e) => DoNavTopLocal());
+                AddIcon(bar, "sort", sortButtonClick);
+                AddIcon(bar, "refresh", (s, e) => RefreshList());
+                AddIcon(bar, "select", (s, e) => { IsMultiSelect = true; BuildWorkIcons(); });
+                AddIcon(bar, "menu", (s, e) => ShowMainMenu(true));
+            }
+            ApplicationBar = bar;
+        }
+
+        static void AddIcon(ApplicationBar bar, string text, EventHandler click)
+        {
+            ApplicationBarIconButton button = new ApplicationBarIconButton(new Uri("/Assets/AppBar/" + text + ".png", UriKind.Relative)) { Text = text };
+            button.Click += click;
+            bar.Buttons.Add(button);
+        }
+
+        void FileClipboard_OnClipboardChanged(object sender, EventArgs e)
+        {
+            BuildWorkIcons();
+        }
+
+        /// <summary>
+        /// The local storage's folder ("ftp" in the isolated store, the FTP server's and the browser's
+        /// Local Storage) is made when it is missing.
+        /// </summary>
+        void UpdateTestFiles()
+        {
+            using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                if (!isf.DirectoryExists("ftp"))
+                    isf.CreateDirectory("ftp");
+            }
+        }
+    }
+}
