@@ -294,6 +294,41 @@ namespace PocketFtpServer.Classes
             msge.Show(dontTransit);
             return msge;
         }
+        /// <summary>
+        /// A message box whose texts are resource keys: each shows its AppResources text, else the key
+        /// itself (the message falls back to the given text). The action runs when the answer is not the
+        /// first button.
+        /// </summary>
+        public static Task<CustomMessageBoxResult> ShowMBTranslate(string messageKey, string titleKey, string leftKey, string rightKey = null, string fallback = null, Action onDeclined = null)
+        {
+            var tcs = new TaskCompletionSource<CustomMessageBoxResult>();
+            MyCustomMessageBox msge = new MyCustomMessageBox()
+            {
+                LeftButtonContent = Translate(leftKey, leftKey),
+                RightButtonContent = rightKey == null ? null : Translate(rightKey, rightKey),
+                IsFullScreen = false,
+                Title = Translate(titleKey, titleKey),
+                Message = Translate(messageKey, fallback ?? messageKey)
+            };
+            msge.Dismissed += (a1, e1) =>
+            {
+                if (e1.Result != CustomMessageBoxResult.LeftButton && onDeclined != null)
+                {
+                    onDeclined();
+                }
+                tcs.SetResult(e1.Result);
+            };
+            msge.Show(false);
+            return tcs.Task;
+        }
+        static string Translate(string key, string fallback)
+        {
+            return PocketFtpServer.Resources.AppResources.ResourceManager.GetString(key, PocketFtpServer.Resources.AppResources.Culture) ?? fallback;
+        }
+        public static Task<CustomMessageBoxResult> ShowMB(string message)
+        {
+            return ShowMessage(message, "");
+        }
         public static bool IsFileFromMe = false;
 #if ISSUE12 // issue 12: the picture pages' lists
         public static System.Collections.ObjectModel.ObservableCollection<PreviewImage> PreviewImages = new System.Collections.ObjectModel.ObservableCollection<PreviewImage>();
