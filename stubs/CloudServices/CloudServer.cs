@@ -78,17 +78,17 @@ namespace CloudServices
                     case "oauth.yandex.com": YandexOAuth(ctx); break;
                     case "www.redirect-site.example": Send(ctx, 200, "text/html", "<html><body></body></html>"); break;
                     case "webdav.yandex.ru": WebDav(ctx, rest); break;
-                    case "www.dropbox.com": DropboxWeb(ctx, rest); break;
-                    case "api.dropboxapi.com": case "content.dropboxapi.com": DropboxApi(ctx, host, rest); break;
-                    case "accounts.google.com": GoogleAuthorize(ctx); break;
-                    case "oauth2.googleapis.com": GoogleToken(ctx); break;
-                    case "www.googleapis.com": DriveApi(ctx, rest); break;
-                    case "localhost": Send(ctx, 200, "text/html", "<html><body></body></html>"); break; // Google's loopback redirect
                     case "api.copy.com": CopyApi(ctx, rest); break;
                     case "www.copy.com": CopyAuthorize(ctx); break;
                     case "account.box.com": BoxAuthorize(ctx); break;
                     case "api.box.com": case "upload.box.com": BoxApi(ctx, host, rest); break;
                     case "app.box.com": BoxShared(ctx, rest); break;
+                    case "www.dropbox.com": DropboxWeb(ctx, rest); break;
+                    case "api.dropboxapi.com": case "content.dropboxapi.com": DropboxApi(ctx, host, rest); break;
+                    case "accounts.google.com": GoogleAuthorize(ctx); break;
+                    case "oauth2.googleapis.com": GoogleToken(ctx); break;
+                    case "www.googleapis.com": DriveApi(ctx, rest); break;
+                    case "localhost": Send(ctx, 200, "text/html", "<html><body></body></html>"); break; // the loopback redirect (Dropbox, Google)
                     default: Send(ctx, 404, "text/plain", "not found"); break;
                 }
             }

@@ -1,6 +1,6 @@
 // Stand-in for Dropbox: OAuth 2 (authorize page, token endpoint) and the subset of API v2 the Dropbox client
 // calls (files/list_folder, create_folder_v2, delete_v2, move_v2, copy_v2, get_temporary_link, download,
-// get_thumbnail, upload; sharing/create_shared_link_with_settings, list_shared_links; auth/token/revoke),
+// get_thumbnail, upload; sharing/create_shared_link_with_settings, list_shared_links),
 // over FOLDER/dropbox/ACCOUNT. Shared and temporary links open the file without sign-in.
 using System;
 using System.IO;
@@ -21,9 +21,8 @@ namespace CloudServices
                 // The sign-in page answers at once: back to the redirect with a code.
                 Redirect(ctx, q["redirect_uri"] + "?code=" + Hex(Account) + "-c-" + Nonce());
             }
-            else if (rest.StartsWith("/s/") || rest.StartsWith("/apitl/"))
+            else
                 DropboxLink(ctx, rest, rest.StartsWith("/s/"));
-            else Send(ctx, 200, "text/html", "<html><body></body></html>"); // the redirect receiver
         }
 
         void DropboxToken(HttpListenerContext ctx)
@@ -95,7 +94,6 @@ namespace CloudServices
                 using (var r = new StreamReader(req.InputStream)) { string body = r.ReadToEnd(); if (body != "") arg = JsonDocument.Parse(body).RootElement; }
             string Arg(string name) => arg.ValueKind == JsonValueKind.Object && arg.TryGetProperty(name, out var v) ? v.GetString() : null;
 
-            if (endpoint == "auth/token/revoke") { SendJson(ctx, 200, "null"); return; }
             string rel = DropboxRel(Arg(endpoint.EndsWith("move_v2") || endpoint.EndsWith("copy_v2") ? "from_path" : "path"));
             string full = rel == null ? null : Path.Combine(dirPath, rel);
             bool dir = full != null && Directory.Exists(full), exists = dir || (full != null && File.Exists(full));

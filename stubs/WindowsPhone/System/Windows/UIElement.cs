@@ -1,6 +1,6 @@
 // Stand-in for System.Windows.UIElement, FrameworkElement, RoutedEventArgs and ResourceDictionary of
 // Silverlight for Windows Phone. Elements form a logical tree (Parent, LogicalChildren) through which
-// DataContext is inherited and FindName looks up x:Name; touches the device makes raise Tap/Hold/mouse
+// DataContext and Language are inherited and FindName looks up x:Name; touches the device makes raise Tap/Hold/mouse
 // events that bubble up to the parents; Loaded/Unloaded are raised when a tree enters or leaves the
 // frame or an open popup. No layout: ActualWidth/ActualHeight/RenderSize are the set Width/Height.
 using System.Collections.Generic;
@@ -50,6 +50,8 @@ namespace System.Windows
         }
 
         public double Opacity { get; set; } = 1;
+        public Brush OpacityMask { get; set; }
+        public Geometry Clip { get; set; }
         public bool IsHitTestVisible { get; set; } = true;
         public Transform RenderTransform { get; set; }
         public Point RenderTransformOrigin { get; set; }
@@ -94,7 +96,14 @@ namespace System.Windows
         public static readonly DependencyProperty DataContextProperty =
             DependencyProperty.Register("DataContext", typeof(object), typeof(FrameworkElement), new PropertyMetadata(null));
 
-        static FrameworkElement() { DataContextProperty.Inherits = true; }
+        public static readonly DependencyProperty LanguageProperty =
+            DependencyProperty.Register("Language", typeof(XmlLanguage), typeof(FrameworkElement), new PropertyMetadata(XmlLanguage.GetLanguage("en-US")));
+
+        static FrameworkElement()
+        {
+            DataContextProperty.Inherits = true;
+            LanguageProperty.Inherits = true;
+        }
 
         Dictionary<string, object> _names;
         List<KeyValuePair<Reflection.PropertyInfo, Binding>> _bindings;
@@ -103,6 +112,7 @@ namespace System.Windows
 
         public string Name { get; set; }
         public object Tag { get; set; }
+        public Input.Cursor Cursor { get; set; }
         public double Width { get; set; } = double.NaN;
         public double Height { get; set; } = double.NaN;
         public double MinWidth { get; set; }
@@ -116,7 +126,12 @@ namespace System.Windows
         public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
         public FlowDirection FlowDirection { get; set; }
-        public XmlLanguage Language { get; set; }
+        public XmlLanguage Language
+        {
+            get { return (XmlLanguage)GetValue(LanguageProperty); }
+            set { SetValue(LanguageProperty, value); }
+        }
+
         public Style Style { get; set; }
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
 
