@@ -26,8 +26,8 @@ namespace HTTPCacher
         {
             _storeName = storeName;
 
-            dbCacheFolder = cacheFolder + "\\" + _storeName;
-            filesCacheFolder = cacheFolder + "\\" + _storeName + "\\files";
+            dbCacheFolder = Path.Combine(cacheFolder, _storeName);
+            filesCacheFolder = Path.Combine(cacheFolder, _storeName, "files");
 
 
             prepareStore();
@@ -49,9 +49,9 @@ namespace HTTPCacher
                 // stop the cleanup.
                 foreach (HttpCacheItem it in result.Where(x => ((DateTime.Now - x.CreateDate).TotalDays > 30)))
                 {
-                    if (store.FileExists(filesCacheFolder + "\\" + it.GUID))
+                    if (store.FileExists(Path.Combine(filesCacheFolder, it.GUID)))
                     {
-                        store.DeleteFile(filesCacheFolder + "\\" + it.GUID);
+                        store.DeleteFile(Path.Combine(filesCacheFolder, it.GUID));
                     }
                 }
             }
@@ -94,7 +94,7 @@ namespace HTTPCacher
                 if (item != null)
                 {
                     using (var store = IsolatedStorageFile.GetUserStoreForApplication())
-                    using (StreamReader sr = new StreamReader(store.OpenFile(filesCacheFolder + "\\" + item.GUID, FileMode.Open)))
+                    using (StreamReader sr = new StreamReader(store.OpenFile(Path.Combine(filesCacheFolder, item.GUID), FileMode.Open)))
                     {
                         result = sr.ReadToEnd();
                     }
@@ -128,8 +128,8 @@ namespace HTTPCacher
             {
                 foreach (HttpCacheItem it in GetCacheList())
                 {
-                    if (store.FileExists(filesCacheFolder + "\\" + it.GUID))
-                        store.DeleteFile(filesCacheFolder + "\\" + it.GUID);
+                    if (store.FileExists(Path.Combine(filesCacheFolder, it.GUID)))
+                        store.DeleteFile(Path.Combine(filesCacheFolder, it.GUID));
                 }
             }
             SaveCache(new List<HttpCacheItem>());
@@ -148,9 +148,9 @@ namespace HTTPCacher
                 using (var store = IsolatedStorageFile.GetUserStoreForApplication())
                 {
 
-                    if (store.FileExists(dbCacheFolder + "\\" + dbFileName))
+                    if (store.FileExists(Path.Combine(dbCacheFolder, dbFileName)))
                     {
-                        using (BinaryReader br = new BinaryReader(store.OpenFile(dbCacheFolder + "\\" + dbFileName, FileMode.Open)))
+                        using (BinaryReader br = new BinaryReader(store.OpenFile(Path.Combine(dbCacheFolder, dbFileName), FileMode.Open)))
                         {
                             int version = br.ReadInt32();
                             int count = br.ReadInt32();
@@ -184,7 +184,7 @@ namespace HTTPCacher
             prepareStore();
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                using (BinaryWriter bw = new BinaryWriter(store.OpenFile(dbCacheFolder + "\\" + dbFileName, FileMode.Create)))
+                using (BinaryWriter bw = new BinaryWriter(store.OpenFile(Path.Combine(dbCacheFolder, dbFileName), FileMode.Create)))
                 {
                     bw.Write(Version);
                     bw.Write(result.Count);
@@ -221,7 +221,7 @@ namespace HTTPCacher
             {
 
                 using (var store = IsolatedStorageFile.GetUserStoreForApplication())
-                using (StreamWriter sw = new StreamWriter(store.OpenFile(filesCacheFolder + "\\" + newItem.GUID, FileMode.Create)))
+                using (StreamWriter sw = new StreamWriter(store.OpenFile(Path.Combine(filesCacheFolder, newItem.GUID), FileMode.Create)))
                 {
                     sw.Write(Body);
                 }
@@ -247,9 +247,9 @@ namespace HTTPCacher
                 using (var store = IsolatedStorageFile.GetUserStoreForApplication())
                 {
 
-                    if (store.FileExists(dbCacheFolder + "\\" + dbFileName))
+                    if (store.FileExists(Path.Combine(dbCacheFolder, dbFileName)))
                     {
-                        using (BinaryReader br = new BinaryReader(store.OpenFile(dbCacheFolder + "\\" + dbFileName, FileMode.Open)))
+                        using (BinaryReader br = new BinaryReader(store.OpenFile(Path.Combine(dbCacheFolder, dbFileName), FileMode.Open)))
                         {
                             // The file header version is read only to move past it and does not
                             // change how records are parsed.

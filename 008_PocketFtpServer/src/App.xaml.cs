@@ -5,6 +5,7 @@ using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using PocketFtpServer.Classes;
+using PocketFtpServer.Classes.Controls;
 using PocketFtpServer.Resources;
 
 namespace PocketFtpServer
@@ -36,10 +37,34 @@ namespace PocketFtpServer
 
         private void Application_Launching(object sender, LaunchingEventArgs e)
         {
+            // The passcode is asked over the first page, once it is shown.
+            if (Settings.IsPasProtected)
+                RootFrame.Navigated += askPasswordOnStart;
+        }
+
+        void askPasswordOnStart(object sender, NavigationEventArgs e)
+        {
+            RootFrame.Navigated -= askPasswordOnStart;
+            // Once the page has loaded and built its application bar, which the keypad hides while it is open.
+            var page = (FrameworkElement)e.Content;
+            RoutedEventHandler loaded = null;
+            loaded = (s, a) => { page.Loaded -= loaded; askPassword(); };
+            page.Loaded += loaded;
         }
 
         private void Application_Activated(object sender, ActivatedEventArgs e)
         {
+            if (Settings.IsPasProtected && Settings.AskForPassWhenBack)
+                askPassword();
+        }
+
+        /// <summary>
+        /// The passcode keypad over the current page; three wrong passcodes (or the back key) close the app.
+        /// </summary>
+        async void askPassword()
+        {
+            if (!await new GetUserPass().GetPassword(Settings.AppPassword, AppResources.txt_Password, 3))
+                Terminate();
         }
 
         private void Application_Deactivated(object sender, DeactivatedEventArgs e)

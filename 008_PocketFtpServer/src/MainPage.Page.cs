@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using PocketFtpServer.Classes;
@@ -51,6 +52,18 @@ namespace PocketFtpServer
             SortMenuItems = SortMenuItem.GetSortMenu();
             sortList.ItemsSource = SortMenuItems;
             SystemTray.SetProgressIndicator(this, _progress);
+        }
+
+        /// <summary>
+        /// Back from Settings ("fromSetup") or back at the root, whose storages a page may have changed (an
+        /// account added), the list is read again.
+        /// </summary>
+        protected override void OnNavigatedTo(NavigationEventArgs e)
+        {
+            base.OnNavigatedTo(e);
+            bool fromSetup = PhoneApplicationService.Current.State.Remove("fromSetup");
+            if (_isLoaded && e.NavigationMode == NavigationMode.Back && (fromSetup || StaticDB.MultiProvider.CurrentProvider == null))
+                LoadFiles(false);
         }
 
         /// <summary>
@@ -151,7 +164,7 @@ namespace PocketFtpServer
                     NavigationService.Navigate(new Uri("/DownloaderPage.xaml", UriKind.Relative));
                     break;
                 case MenuTags.CmdHelp:
-                    NavigationService.Navigate(new Uri("/Helps/HelpForm.xaml", UriKind.Relative));
+                    NavigationService.Navigate(new Uri(HelpResolver.GetHelpForm(), UriKind.Relative));
                     break;
                 case MenuTags.CmdAbout:
                     NavigationService.Navigate(new Uri("/AboutBox.xaml", UriKind.Relative));

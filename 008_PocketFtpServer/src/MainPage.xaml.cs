@@ -579,13 +579,16 @@ namespace PocketFtpServer
         #endregion
 
         #region adding providers
-#if ISSUE15 // issue 15: adding accounts
         void addProviderClick(object sender, RoutedEventArgs e)
         {
 
             addNewProvider();
         }
-#endif
+
+        void addNewProvider()
+        {
+            NavigationService.Navigate(new Uri("/AddProvider.xaml", UriKind.Relative));
+        }
         #endregion
         #endregion
         private void pathTap(object sender, System.Windows.Input.GestureEventArgs e)

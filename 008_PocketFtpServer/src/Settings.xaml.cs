@@ -40,11 +40,11 @@ namespace PocketFtpServer
 
         private async void LoadAdditionalInfo()
         {
-            var size = await StaticDB.GetFolderSize(ApplicationData.Current.LocalFolder.Path + "\\httpCache");
+            var size = await StaticDB.GetFolderSize(Path.Combine(ApplicationData.Current.LocalFolder.Path, "httpCache"));
             // The byte count is divided by 1024 and then by 1000. For example, 2,048,000 bytes
             // shows as "2.00 Mb".
             txtCacheSize.Text = string.Format("{0:F2} Mb", size / 1024.00 / 1000.00);
-            size = await StaticDB.GetFolderSize(ApplicationData.Current.LocalFolder.Path + "\\httpCache\\img");
+            size = await StaticDB.GetFolderSize(Path.Combine(ApplicationData.Current.LocalFolder.Path, "httpCache", "img"));
             txtImageCache.Text = string.Format("{0:F2} Mb", size / 1024.00 / 1000.00);
         }
 
@@ -158,6 +158,7 @@ namespace PocketFtpServer
             settings.StartTime = startTime.Value.Value;
             settings.StopTime = stopTime.Value.Value;
             settings.ClearTempFolderOnOpen = tsbDownloadBeforeOpen.IsChecked.Value;
+            settings.FTPSDCard = tsbFTPSDCard.IsChecked.Value;
             settings.SmtpPassword = smtpPassword.Password;
             settings.SmtpPort = int.Parse(smtpPort.Text);
             settings.SmtpServer = smtpServer.Text;
@@ -271,7 +272,7 @@ namespace PocketFtpServer
                         }
                     }
                 }
-                Directory.Delete(ApplicationData.Current.LocalFolder.Path + "\\httpCache", true);
+                Directory.Delete(Path.Combine(ApplicationData.Current.LocalFolder.Path, "httpCache"), true);
                 LoadAdditionalInfo();
             }
             catch

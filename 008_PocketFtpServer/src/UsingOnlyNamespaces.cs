@@ -15,6 +15,7 @@ namespace PocketFtpServer.Classes.Actions { internal static class UsingOnlyNames
 namespace PocketFtpServer.Classes.CloudFileSystem { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.Classes.Connections { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.Classes.Popups { internal static class UsingOnlyNamespace { } }
+namespace PocketFtpServer.Classes.UIClasses { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.Classes.Upload { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.Classes.WindowsAudio { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.Classes.WindowsVideo { internal static class UsingOnlyNamespace { } }

@@ -328,7 +328,7 @@ namespace PhoneDevice
 
         // ---- finding what the person means ----
 
-        /// <summary>The visible element named so (x:Name), else a button, menu item or switch showing that text; what is open over the page comes first.</summary>
+        /// <summary>The visible element named so (x:Name), else a button, menu item or switch showing that text, else the element printed so (a text, "[text]" of a text box); what is open over the page comes first.</summary>
         FrameworkElement Find(string name)
         {
             if (name == null)
@@ -339,7 +339,8 @@ namespace PhoneDevice
             var all = roots.SelectMany(Tree).ToList();
             return all.FirstOrDefault(e => e.Name == name)
                    ?? all.FirstOrDefault(e => Same(Label(e), name))
-                   ?? all.FirstOrDefault(e => string.Equals(Label(e), name, StringComparison.OrdinalIgnoreCase));
+                   ?? all.FirstOrDefault(e => string.Equals(Label(e), name, StringComparison.OrdinalIgnoreCase))
+                   ?? all.FirstOrDefault(e => Same(Describe(e), name));
         }
 
         static bool Same(string a, string b) => a != null && b != null && string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);

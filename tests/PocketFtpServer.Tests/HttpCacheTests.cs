@@ -30,14 +30,14 @@ namespace PocketFtpServer.Tests
             new HttpCacheManager(store);
             using (var iso = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                using (var w = new BinaryWriter(iso.OpenFile("httpCache\\" + store + "\\data.db", FileMode.Create)))
+                using (var w = new BinaryWriter(iso.OpenFile(Path.Combine("httpCache", store, "data.db"), FileMode.Create)))
                 {
                     w.Write(1);
                     w.Write(2);
                     foreach (var (key, days) in new[] { ("old", 31), ("kept", 29) })
                     {
                         new HttpCacheItem { Path = "u/" + key, Key = key, GUID = key, CreateDate = DateTime.Now.AddDays(-days) }.SaveToDB(w);
-                        using (var body = new StreamWriter(iso.OpenFile("httpCache\\" + store + "\\files\\" + key, FileMode.Create)))
+                        using (var body = new StreamWriter(iso.OpenFile(Path.Combine("httpCache", store, "files", key), FileMode.Create)))
                             body.Write(key);
                     }
                 }
@@ -47,7 +47,7 @@ namespace PocketFtpServer.Tests
             Assert.Null(cache.GetKeyForURL("u/old"));
             Assert.Equal("kept", cache.GetCachedItem("u/kept", "kept"));
             using (var iso = IsolatedStorageFile.GetUserStoreForApplication())
-                Assert.False(iso.FileExists("httpCache\\" + store + "\\files\\old"));
+                Assert.False(iso.FileExists(Path.Combine("httpCache", store, "files", "old")));
         }
     }
 }

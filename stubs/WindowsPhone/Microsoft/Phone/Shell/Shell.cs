@@ -130,6 +130,9 @@ namespace Microsoft.Phone.Shell
         public static readonly DependencyProperty ProgressIndicatorProperty = DependencyProperty.RegisterAttached("ProgressIndicator", typeof(ProgressIndicator), typeof(SystemTray), null);
         public static readonly DependencyProperty OpacityProperty = DependencyProperty.RegisterAttached("Opacity", typeof(double), typeof(SystemTray), new PropertyMetadata(1.0));
 
+        /// <summary>Whether the current page shows the system tray (the phone's static property).</summary>
+        public static bool IsVisible { get; set; } = true;
+
         public static bool GetIsVisible(DependencyObject element) => (bool)element.GetValue(IsVisibleProperty);
         public static void SetIsVisible(DependencyObject element, bool isVisible) => element.SetValue(IsVisibleProperty, isVisible);
         public static ProgressIndicator GetProgressIndicator(DependencyObject element) => (ProgressIndicator)element.GetValue(ProgressIndicatorProperty);
