@@ -25,7 +25,7 @@ namespace PhoneDevice
 {
     public sealed class Device : IDisposable
     {
-        public const string Help = "commands: tap NAME [ITEM] | hold NAME [ITEM] | type NAME TEXT | select NAME ITEM | menu TEXT | answer BUTTON | back | wait SECONDS | quit";
+        public const string Help = "commands: tap NAME [ITEM] | hold NAME [ITEM] | type NAME TEXT | select NAME ITEM | menu TEXT | answer BUTTON | back | switch | wait SECONDS | quit";
 
         readonly string _app;
         System.Windows.Threading.Dispatcher _dispatcher;
@@ -96,6 +96,9 @@ namespace PhoneDevice
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(double.Parse(Arg(1) ?? "1", CultureInfo.InvariantCulture)));
                     return Settle(() => null);
+                case "switch":
+                    // The person leaves for the start screen and comes back: the app stays in memory.
+                    return Ui(() => { PhoneApplicationService.Current?.RaiseDeactivated(); PhoneApplicationService.Current?.RaiseActivated(); return null; });
                 case "quit":
                     _dispatcher.Invoke(() => { PhoneApplicationService.Current?.RaiseClosing(); return 0; });
                     Stop();

@@ -151,13 +151,14 @@ namespace PocketFtpServer.Tests
         }
 
         [Fact]
-        public void APasscodeSetIsAskedOnTheNextStartAndAWrongOneIsRefused()
+        public void APasscodeSetIsAskedOnTheNextStartAndOnComingBackAndAWrongOneIsRefused()
         {
             Start();
             Open("settings");
             Assert.Contains("txtEnterPass: Password", Run("tap lbsUsePassProtect"));
             Assert.Contains("txtEnterPass: Repeat the password", Keypad("1234"));
             Assert.Contains("Protect with password [x]", Keypad("1234"));
+            Run("tap lbsAskForPassWhenActivating");
             Run("menu save");
 
             var page = Restart();
@@ -168,6 +169,8 @@ namespace PocketFtpServer.Tests
             page = Keypad("1234");
             Assert.DoesNotContain("txtEnterPass", page);
             Assert.Contains("app bar: [root] [sort] [refresh] [select] [menu]", page);
+            Assert.Contains("txtEnterPass: Password", Run("switch"));
+            Assert.DoesNotContain("txtEnterPass", Keypad("1234"));
 
             // Turning protection off takes the passcode.
             Open("settings");

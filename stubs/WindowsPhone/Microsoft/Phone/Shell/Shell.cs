@@ -114,6 +114,8 @@ namespace Microsoft.Phone.Shell
 
         internal void RaiseLaunching() => Launching?.Invoke(this, new LaunchingEventArgs());
         internal void RaiseClosing() => Closing?.Invoke(this, new ClosingEventArgs());
+        internal void RaiseDeactivated() => Deactivated?.Invoke(this, new DeactivatedEventArgs());
+        internal void RaiseActivated() => Activated?.Invoke(this, new ActivatedEventArgs { IsApplicationInstancePreserved = true });
     }
 
     public class ProgressIndicator : DependencyObject
