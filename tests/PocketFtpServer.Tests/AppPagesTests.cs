@@ -228,12 +228,23 @@ namespace PocketFtpServer.Tests
                 Run("back");
             }
 
-            // The main page's item menu (issue 9) removes an account through StaticDB.DeleteProvider.
+            // The main page's item menu (issue 9) renames an account through StaticDB.SetName and SaveProviders and
+            // removes one through StaticDB.DeleteProvider.
+            OnUi(async () =>
+            {
+                var box = StaticDB.MultiProvider.GetProvider("Box (My Box)");
+                await StaticDB.SetName(box.Account, box);
+                StaticDB.SaveProviders();
+            });
+            Run("type \"[My Box]\" Office");
+            Run("answer ok");
             OnUi(() => typeof(StaticDB).GetMethod("DeleteProvider", BindingFlags.NonPublic | BindingFlags.Static)
                 .Invoke(null, new object[] { StaticDB.MultiProvider.GetProvider("Dropbox (My Dropbox)") }));
             Assert.DoesNotContain("Dropbox (My Dropbox)", Items(Run("menu refresh"), "lstFiles"));
             var root = Items(Restart(), "lstFiles");
             Assert.DoesNotContain("Dropbox (My Dropbox)", root);
+            Assert.DoesNotContain("Box (My Box)", root);
+            Assert.Contains("Box (Office)", root);
             Assert.Contains("Copy.com (Work)", root);
         }
 
