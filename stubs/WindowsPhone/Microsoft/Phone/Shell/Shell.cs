@@ -114,6 +114,8 @@ namespace Microsoft.Phone.Shell
 
         internal void RaiseLaunching() => Launching?.Invoke(this, new LaunchingEventArgs());
         internal void RaiseClosing() => Closing?.Invoke(this, new ClosingEventArgs());
+        internal void RaiseDeactivated() => Deactivated?.Invoke(this, new DeactivatedEventArgs());
+        internal void RaiseActivated() => Activated?.Invoke(this, new ActivatedEventArgs { IsApplicationInstancePreserved = true });
     }
 
     public class ProgressIndicator : DependencyObject
@@ -129,6 +131,9 @@ namespace Microsoft.Phone.Shell
         public static readonly DependencyProperty IsVisibleProperty = DependencyProperty.RegisterAttached("IsVisible", typeof(bool), typeof(SystemTray), new PropertyMetadata(true));
         public static readonly DependencyProperty ProgressIndicatorProperty = DependencyProperty.RegisterAttached("ProgressIndicator", typeof(ProgressIndicator), typeof(SystemTray), null);
         public static readonly DependencyProperty OpacityProperty = DependencyProperty.RegisterAttached("Opacity", typeof(double), typeof(SystemTray), new PropertyMetadata(1.0));
+
+        /// <summary>Whether the current page shows the system tray (the phone's static property).</summary>
+        public static bool IsVisible { get; set; } = true;
 
         public static bool GetIsVisible(DependencyObject element) => (bool)element.GetValue(IsVisibleProperty);
         public static void SetIsVisible(DependencyObject element, bool isVisible) => element.SetValue(IsVisibleProperty, isVisible);
