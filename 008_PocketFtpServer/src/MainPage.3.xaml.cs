@@ -71,10 +71,10 @@ namespace PocketFtpServer
 				}
 				else
 				{
-#if ISSUE9 // issues 9, 12 and 13: opening a file (launcher, download to temporary, pictures, video, music, PDF)
 					// Local PDFs, and those on Windows or multi-storage sources, are launched
 					// straight from disk; OSFullPath is preferred when set, otherwise FullPath.
-					if (item.FileType == PocketFtpServer.Classes.FileTypes.ftPdf && (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.HDD || (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.MultiStorage && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.Windows || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorage))))
+#if ISSUE13 // issue 13: PDF files
+					if (item.FileType == PocketFtpServer.Classes.FileTypes.ftPdf && (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstHDD || (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.MultiStorage && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder))))
 					{
 						string itemToOpen = string.IsNullOrEmpty(item.fsItem.OSFullPath) ? item.fsItem.FullPath : item.fsItem.OSFullPath;
 						this.Dispatcher.BeginInvoke(() =>
@@ -83,10 +83,12 @@ namespace PocketFtpServer
 						});
 					}
 					else
+#endif
 					{
 						// Other PDFs are copied to the temp folder first and previewed only if the
 						// copy succeeds.
-						if (item.FileType == PocketFtpServer.Classes.FileTypes.ftPdf && StaticDB.Provider.StorageType != WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.HDD)
+#if ISSUE13 // issue 13: PDF files
+						if (item.FileType == PocketFtpServer.Classes.FileTypes.ftPdf && StaticDB.Provider.StorageType != WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstHDD)
 						{
 							DownloadToTemp action = new DownloadToTemp();
 							if (await action.Execute(item, null))
@@ -98,7 +100,10 @@ namespace PocketFtpServer
 								this.NavigationService.Navigate(new Uri("/InternalPreview.xaml", UriKind.Relative));
 							}
 						}
-						else if (item.FileType == PocketFtpServer.Classes.FileTypes.ftImage)
+						else
+#endif
+#if ISSUE12 // issue 12: pictures, video and music
+						if (item.FileType == PocketFtpServer.Classes.FileTypes.ftImage)
 						{
 							if (StaticDB.Provider.CanReadFiles)
 							{
@@ -133,7 +138,7 @@ namespace PocketFtpServer
 						{
 							// Video plays in the built-in player only when the file is local, has
 							// a source URL or the provider can give a direct link.
-							if (StaticDB.Provider.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.HDD || item.fsItem.SourceUrl != null || StaticDB.Provider.CanGetDirectLink)
+							if (StaticDB.Provider.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstHDD || item.fsItem.SourceUrl != null || StaticDB.Provider.CanGetDirectLink)
 							{
 								if (MediaPlayer.State == MediaState.Playing)
 								{
@@ -183,20 +188,21 @@ namespace PocketFtpServer
 								}
 							}
 						}
-						else if (item.FileType == PocketFtpServer.Classes.FileTypes.ftMusic && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.Windows || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.HTTP || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorage))
+						else if (item.FileType == PocketFtpServer.Classes.FileTypes.ftMusic && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.HTTP || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder))
 						{
 							StaticDB.prepareAndPlayFiles(item, null);
 							this.NavigationService.Navigate(new Uri("/MusicPlayerForm.xaml", UriKind.Relative));
 						}
 						else
+#endif
 						{
-							if (StaticDB.Provider.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.HDD)
+							if (StaticDB.Provider.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstHDD)
 							{
 								this.openFile(item);
 							}
 							else
 							{
-								if (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.Windows || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorage)
+								if (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder)
 								{
 									StorageFile user = await StorageFile.GetFileFromPathAsync(item.fsItem.FullPath);
 									StorageFile storageFile;
@@ -211,12 +217,10 @@ namespace PocketFtpServer
 							}
 						}
 					}
-#endif
 				}
 			}
 		}
 
-#if ISSUE9 // issues 9, 12 and 13: opening a file (launcher, download to temporary, pictures, video, music, PDF)
 		/// <summary>
 		/// Opens a file in an outside app; any exception shows one error message.
 		/// </summary>
@@ -232,7 +236,7 @@ namespace PocketFtpServer
 				// of the path is removed first.
 				string localPath = clearRoot(itemToOpen.fsItem.FullPath);
 				StorageFile file = null;
-				if (itemToOpen.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.HDD)
+				if (itemToOpen.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstHDD)
 				{
 					file = await ApplicationData.Current.LocalFolder.GetFileAsync(localPath);
 					bool launched = await Launcher.LaunchFileAsync(file);
@@ -241,7 +245,7 @@ namespace PocketFtpServer
 						MBStatic.IsFileFromMe = false;
 					}
 				}
-				else if (itemToOpen.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.Windows || itemToOpen.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorage)
+				else if (itemToOpen.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider || itemToOpen.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder)
 				{
 					StorageFile storageFile = await StorageFile.GetFileFromPathAsync(itemToOpen.fsItem.FullPath);
 					await Launcher.LaunchFileAsync(storageFile);
@@ -262,7 +266,6 @@ namespace PocketFtpServer
 				await MBStatic.ShowError(AppResources.txt_UnableOpenFile, false);
 			}
 		}
-#endif
 		
 	}
 }

@@ -68,14 +68,12 @@ namespace PocketFtpServer
                 return;
             }
 
-#if ISSUE9 // issue 9: the file actions (IFileAction)
             // Leaving is blocked while an action runs, so it can finish and clear _runningAction.
             if (_runningAction != null && !_runningAction.IsFinished())
             {
                 e.Cancel = true;
                 return;
             }
-#endif
 
             // The first back press in multi-select only leaves selection mode and clears the
             // selection.
@@ -131,7 +129,6 @@ namespace PocketFtpServer
             }
         }
 
-#if ISSUE9 // issue 9: delete the selection
         private async void appBarButton_Delete_Click(object sender, EventArgs e)
         {
             if (TrialHelper._isTrial)
@@ -163,7 +160,6 @@ namespace PocketFtpServer
                 await MBStatic.ShowError(AppResources.txt_DeleteNotSupported, false);
             }
         }
-#endif
 
 #if ISSUE12 // issue 12: open the playing track's folder (music tile)
         public async void Goto(String fileToplay, bool ClearBack)
@@ -213,7 +209,6 @@ namespace PocketFtpServer
 #endif
 
 
-#if ISSUE9 // issue 9: compress the selection, take a photo into the folder
         private async void appBarButton_Compress_Click(object sender, EventArgs e)
         {
             if (IsBusy)
@@ -246,7 +241,6 @@ namespace PocketFtpServer
 
             _runningAction = null;
         }
-#endif
 
 
         public async void DoNavTopLocal()
@@ -265,20 +259,19 @@ namespace PocketFtpServer
             LoadFiles(false);
         }
 
-#if ISSUE9 // issue 9: compress the selection, take a photo into the folder
         async void ph_Completed(object sender, Microsoft.Phone.Tasks.PhotoResult e)
         {
             if (e.TaskResult == Microsoft.Phone.Tasks.TaskResult.OK)
             {
                 try
                 {
-                    string fileName = Path.GetFileName(e.OriginalFileName);
+                    string fileName = Path.GetFileName(e.OriginalFileName.Replace('\\', '/'));
 
                     // Providers that can write directly get the photo copied under its original
                     // file name; the others receive it through an upload action.
                     if (StaticDB.Provider.CanCreateFiles)
                     {
-                        using (Stream outputFile = StaticDB.Provider.OpenFile(Path.GetFileName(e.OriginalFileName), FileMode.Create, FileAccess.Write))
+                        using (Stream outputFile = StaticDB.Provider.OpenFile(fileName, FileMode.Create, FileAccess.Write))
                         {
                             e.ChosenPhoto.CopyTo(outputFile);
                         }
@@ -286,7 +279,7 @@ namespace PocketFtpServer
                     else
                     {
                         _runningAction = new UploadFileAction();
-                        bool result = await _runningAction.Execute(e.ChosenPhoto, Path.GetFileName(e.OriginalFileName), e.ChosenPhoto.Length);
+                        bool result = await _runningAction.Execute(e.ChosenPhoto, fileName, e.ChosenPhoto.Length);
 
                         _runningAction = null;
                     }
@@ -296,9 +289,7 @@ namespace PocketFtpServer
                 LoadFiles(true);
             }
         }
-#endif
 
-#if ISSUE9 // issue 9: compress the selection, take a photo into the folder
         private async void appBarButton_TakeAPhoto_Click(object sender, EventArgs e)
         {
             if (IsBusy)
@@ -319,6 +310,5 @@ namespace PocketFtpServer
                 await MBStatic.ShowError(AppResources.txt_CannotSavePhoto, false);
             }
         }
-#endif
     }
 }

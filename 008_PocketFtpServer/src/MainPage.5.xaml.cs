@@ -48,6 +48,7 @@ namespace PocketFtpServer
 			DeselectAll();
 		}
 
+#if ISSUE12 // issue 12: playing a folder's music
 		private async void StartMusicPlayer(string path, FileItem fileItem)
 		{
 			if (path == null)
@@ -73,6 +74,7 @@ namespace PocketFtpServer
 
 			Dispatcher.BeginInvoke(() => NavigationService.Navigate(new Uri("/MusicPlayerForm.xaml?clearBackStack=1", UriKind.Relative)));
 		}
+#endif
 
 		private async void OnSendClick(FileItem sendFile)
 		{
@@ -118,7 +120,7 @@ namespace PocketFtpServer
 			{
 				// Files from any provider other than the OS directory one are handed to a
 				// download-and-store action, and the library save below is skipped.
-				if (r.fsItem.Owner.TypeID != AllProviders.OSDirectoryProvider)
+				if (r.fsItem.Owner.TypeID != AllProviders.WindowsProvider)
 				{
 					await new DownloadAndStoreAction().Execute(r, null);
 					return;

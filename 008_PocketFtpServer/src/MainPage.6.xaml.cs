@@ -30,24 +30,25 @@ namespace PocketFtpServer
 
             bool ringtoneSet = true;
             string errorMessage = "";
-            string fullPath = r.fsItem.FullPath;
+            // A phone path ('\\') names its file by the part after the last '\\'.
+            string fullPath = r.fsItem.FullPath.Replace('\\', '/');
             string tempPath = null;
             Uri source = null;
             // Files from these two providers are first copied into the app's local temp folder,
             // because the ringtone task takes only an isostore URI into the app's own storage.
-            if (r.fsItem.Owner.TypeID == AllProviders.WindowsOne || r.fsItem.Owner.TypeID == AllProviders.CopyProvider)
+            if (r.fsItem.Owner.TypeID == AllProviders.WindowsProvider || r.fsItem.Owner.TypeID == AllProviders.CopyCom)
             {
                 string localFolder = ApplicationData.Current.LocalFolder.Path;
                 // The temp folder is created on first use; File.Copy would fail if the folder is
                 // missing.
-                if (!Directory.Exists(localFolder + "\\" + StaticDB.tmpFolderName))
+                if (!Directory.Exists(Path.Combine(localFolder, StaticDB.tmpFolderName.Replace('\\', '/'))))
                 {
-                    Directory.CreateDirectory(localFolder + "\\" + StaticDB.tmpFolderName);
+                    Directory.CreateDirectory(Path.Combine(localFolder, StaticDB.tmpFolderName.Replace('\\', '/')));
                 }
-                tempPath = localFolder + "\\" + StaticDB.tmpFolderName + "\\" + System.IO.Path.GetFileName(fullPath);
+                tempPath = Path.Combine(localFolder, StaticDB.tmpFolderName.Replace('\\', '/'), System.IO.Path.GetFileName(fullPath));
                 // Overwrite is on, so a file left over from an earlier ringtone with the same name
                 // is replaced.
-                System.IO.File.Copy(fullPath, tempPath, true);
+                System.IO.File.Copy(r.fsItem.OSFullPath ?? fullPath, tempPath, true);
                 source = new Uri("isostore:/" + clearRoot(StaticDB.tmpFolderName + "\\" + System.IO.Path.GetFileName(fullPath)), UriKind.RelativeOrAbsolute);
             }
             else
@@ -150,7 +151,7 @@ namespace PocketFtpServer
 
             // The up-level entry is a navigation row, not a real folder, so it is never deleted or
             // renamed.
-            if (r.IsFolder && r.FileType == FileTypes.ftFolderUpLevel)
+            if (r.IsFolder && r.FileType == FileTypes.ftUpFolder)
             {
                 return;
             }
@@ -177,7 +178,7 @@ namespace PocketFtpServer
 
             // Past this point the item is taken to be a whole file system listed at the root.
             // Built-in storages, and anything inside an opened provider, cannot be removed.
-            if (StaticDB.MultiProvider.CurrentProvider != null || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.LocalFileSystem || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.MultiStorage || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.IsoStorage)
+            if (StaticDB.MultiProvider.CurrentProvider != null || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.SDCardProvider || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.MultiStorageProvder || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.IsoStorage)
             {
                 await MBStatic.ShowError(AppResources.txt_ItemCannotBeDeleted, false);
                 return;
@@ -196,7 +197,7 @@ namespace PocketFtpServer
         {
             if (StaticDB.Provider.CanRename)
             {
-                if (r.IsFolder && r.FileType == FileTypes.ftFolderUpLevel)
+                if (r.IsFolder && r.FileType == FileTypes.ftUpFolder)
                 {
                     return;
                 }
@@ -216,7 +217,7 @@ namespace PocketFtpServer
 
             // When renaming is not supported, only a user-added root entry can be renamed, and
             // that renames its account rather than a file.
-            if (StaticDB.MultiProvider.CurrentProvider != null || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.LocalFileSystem || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.MultiStorage || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.WindowsOne || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.CopyProvider)
+            if (StaticDB.MultiProvider.CurrentProvider != null || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.SDCardProvider || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.MultiStorageProvder || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.WindowsProvider || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.CopyCom)
             {
                 await MBStatic.ShowError(AppResources.txt_ItemCannotBeRenamed, false);
                 return;

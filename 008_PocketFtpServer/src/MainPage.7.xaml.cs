@@ -33,13 +33,15 @@ namespace PocketFtpServer
                 string filename                = null;
                 string folder                  = "";
 
-                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.Windows)
+                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.WindowsProvider)
                     folder                     = StaticDB.PhoneMemoryPath + "\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
-                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.LocalFileSystem)
+                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.SDCardProvider)
                     folder                     = "D:\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
 
                 // When no provider matches, folder stays empty and the name is built with an empty
                 // folder, so the file lands wherever an empty-folder path resolves.
+                // The phone path names a folder of this machine (a Windows path with '\\' names none here).
+                folder                         = (await StorageFolder.GetFolderFromPathAsync(folder)).Path;
                 filename                       = GenerateSeqName(folder, "new text", ".txt");
                 // File.Create leaves a zero-length file; the handle is closed at once so the
                 // launched app can open the file without a sharing conflict.
@@ -73,13 +75,15 @@ namespace PocketFtpServer
                 string filename                = null;
                 string folder                  = "";
 
-                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.Windows)
+                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.WindowsProvider)
                     folder                     = StaticDB.PhoneMemoryPath + "\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
-                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.LocalFileSystem)
+                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.SDCardProvider)
                     folder                     = "D:\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
 
                 // The Word file reuses the "new document" base name; the sequence number from
                 // GenerateSeqName keeps it apart from existing names with the same extension.
+                // The phone path names a folder of this machine (a Windows path with '\\' names none here).
+                folder                         = (await StorageFolder.GetFolderFromPathAsync(folder)).Path;
                 filename                       = GenerateSeqName(folder, "new document", ".docx");
         
                 // The template ships in the app package; its bytes are copied so the new file is a
@@ -114,13 +118,15 @@ namespace PocketFtpServer
                 string filename                = null;
                 string folder                  = "";
 
-                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.Windows)
+                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.WindowsProvider)
                     folder = StaticDB.PhoneMemoryPath + "\\"  + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
-                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.LocalFileSystem)
+                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.SDCardProvider)
                     folder = "D:\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
 
                 // The spreadsheet shares the "new document" base name with Word files; only the
                 // extension tells them apart.
+                // The phone path names a folder of this machine (a Windows path with '\\' names none here).
+                folder                         = (await StorageFolder.GetFolderFromPathAsync(folder)).Path;
                 filename                       = GenerateSeqName(folder, "new document", ".xlsx");
 
                 var srcFile                    = await Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(new Uri("ms-appx:///templates/new.xlsx"));
@@ -144,6 +150,7 @@ namespace PocketFtpServer
             }
         }
 
+#if ISSUE11 // issue 11: MP3 tags of the selection (MP3 edit page)
         private async void miMp3Edit_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if(IsBusy) return;
@@ -174,6 +181,7 @@ namespace PocketFtpServer
             // event has finished.
             Dispatcher.BeginInvoke(() => { NavigationService.Navigate(new Uri("/MP3EditPage.xaml", UriKind.Relative)); });
         }
+#endif
         #endregion
 
     }

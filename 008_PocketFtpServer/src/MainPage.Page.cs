@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using PocketFtpServer.Classes;
+using PocketFtpServer.Classes.Actions;
 using PocketFtpServer.Resources;
 
 namespace PocketFtpServer
@@ -24,6 +25,8 @@ namespace PocketFtpServer
         CancellationTokenSource _loadCancel;
         bool _inMenu;
         readonly ProgressIndicator _progress = new ProgressIndicator();
+        IFileAction _runningAction;
+        FileItem _heldItem;
 
         public ClipboardClass FileClipboard { get; set; }
 
@@ -36,7 +39,7 @@ namespace PocketFtpServer
         public bool IsMultiSelect
         {
             get { return (bool)GetValue(IsMultiSelectProperty); }
-            set { SetValue(IsMultiSelectProperty, value); }
+            set { SetValue(IsMultiSelectProperty, value); BuildWorkIcons(); }
         }
 
         AppSettings Settings
@@ -93,6 +96,44 @@ namespace PocketFtpServer
             if (item != null && item.FileType != FileTypes.ftUpFolder)
                 item.IsSelected = !item.IsSelected;
         }
+
+        void UpdateMultiSelMenu()
+        {
+            BuildWorkIcons();
+        }
+
+        /// <summary>
+        /// The path without its leading separator ('\\' or '/').
+        /// </summary>
+        string clearRoot(string p)
+        {
+            string ret = p;
+            if (ret.StartsWith("\\"))
+                ret = ret.Remove(0, 1);
+            if (ret.StartsWith("/"))
+                ret = ret.Remove(0, 1);
+            return ret;
+        }
+
+        /// <summary>
+        /// A held row opens its item menu: the menu's jobs act on the item held.
+        /// </summary>
+        void lstItem_Hold(object sender, System.Windows.Input.GestureEventArgs e)
+        {
+            _heldItem = (sender as FrameworkElement).DataContext as FileItem;
+        }
+
+        void itemDelete_Click(object sender, RoutedEventArgs e) { DeleteItem(_heldItem); }
+        void itemRename_Click(object sender, RoutedEventArgs e) { RenameItem(_heldItem); }
+        void itemCut_Click(object sender, RoutedEventArgs e) { CutItem(_heldItem); }
+        void itemShare_Click(object sender, RoutedEventArgs e) { OnShareLinkClick(_heldItem); }
+        void itemStopShare_Click(object sender, RoutedEventArgs e) { OnStopShareClick(_heldItem); }
+        void itemUnpack_Click(object sender, RoutedEventArgs e) { UnpackFile(_heldItem); }
+        void itemSaveMusic_Click(object sender, RoutedEventArgs e) { onSaveMusicClick(_heldItem); }
+        void itemRingtone_Click(object sender, RoutedEventArgs e) { SetAsRingtone(_heldItem); }
+        void itemCsv_Click(object sender, RoutedEventArgs e) { ConvertCsvFile(_heldItem); }
+        void newFolder_Click(object sender, RoutedEventArgs e) { doCreateFolderTask(); }
+        void newPhoto_Click(object sender, RoutedEventArgs e) { appBarButton_TakeAPhoto_Click(sender, e); }
 
         void DeselectAll()
         {
@@ -172,6 +213,10 @@ namespace PocketFtpServer
             else if (IsMultiSelect)
             {
                 AddIcon(bar, "done", (s, e) => { IsMultiSelect = false; DeselectAll(); BuildWorkIcons(); });
+                AddIcon(bar, "delete", appBarButton_Delete_Click);
+                AddIcon(bar, "cut", (s, e) => doCutTask());
+                AddIcon(bar, "copy", (s, e) => doCopyTask());
+                AddIcon(bar, "zip", (s, e) => menuArchive_Click(s, null));
             }
             else
             {
@@ -179,6 +224,9 @@ namespace PocketFtpServer
                 AddIcon(bar, "sort", sortButtonClick);
                 AddIcon(bar, "refresh", (s, e) => RefreshList());
                 AddIcon(bar, "select", (s, e) => { IsMultiSelect = true; BuildWorkIcons(); });
+                AddIcon(bar, "new", newMenuClick);
+                if (FileClipboard != null && !FileClipboard.IsEmpty)
+                    AddIcon(bar, "paste", (s, e) => doPasteTask());
                 AddIcon(bar, "menu", (s, e) => ShowMainMenu(true));
             }
             ApplicationBar = bar;

@@ -360,10 +360,10 @@ namespace PocketFtpServer
         private string GenerateSeqName(string path, string name, string ext)
         {
             int i = 1;
-            string newname = path + "\\" + name + ext;
+            string newname = Path.Combine(path, name + ext);
             while (File.Exists(newname))
             {
-                newname = path + "\\" + name + "[" + i.ToString() + "]" + ext;
+                newname = Path.Combine(path, name + "[" + i.ToString() + "]" + ext);
                 i++;
             }
 

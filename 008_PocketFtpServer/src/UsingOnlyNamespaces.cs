@@ -22,3 +22,10 @@ namespace PocketFtpServerCore.Server.Models { internal static class UsingOnlyNam
 namespace WPTcpConnections.FileSystemProviders.TcpConnections { internal static class UsingOnlyNamespace { } }
 namespace WPTcpConnections.FileSystemProviders.FtpWindows { internal static class UsingOnlyNamespace { } }
 namespace Windows.System { internal static class UsingOnlyNamespace { } }
+namespace PocketFtpServer.Helper { internal static class UsingOnlyNamespace { } }
+namespace PocketFtpServer.Converter { internal static class UsingOnlyNamespace { } }
+namespace PocketFtpServer.Classes.ViewModel { internal static class UsingOnlyNamespace { } }
+namespace PocketFtpServer.Classes.Providers { internal static class UsingOnlyNamespace { } }
+namespace Tcp { internal static class UsingOnlyNamespace { } }
+namespace TrialMode { internal static class UsingOnlyNamespace { } }
+namespace async { internal static class UsingOnlyNamespace { } }

@@ -22,5 +22,7 @@ namespace WPTcpConnections.FileSystemProviders {
     /// fsi and fst prefixes keep these values distinct from similarly named members elsewhere.
     /// </summary>
     public enum FileSystemItemType { fsiFolder, fsiFile}
-    public enum FileSystemStorageTypes { fstVirtual, fstPhysical, fstNetwork }
+    public enum FileSystemStorageTypes { fstVirtual, fstPhysical, fstNetwork,
+        fstHDD // a desktop computer's disk, which the app opens in place; no storage of the phone is one
+    }
 }

@@ -250,7 +250,11 @@ namespace PhoneDevice
         string Type(string name, string text)
         {
             text = text ?? "";
-            switch (Find(name))
+            var found = Find(name);
+            // A panel or popup (e.g. a message box) that holds a text box without a name stands for its first one.
+            if (found != null && !(found is TextBox || found is PasswordBox || found is RangeBase || found is TimePicker))
+                found = Tree(found).FirstOrDefault(e => e is TextBox || e is PasswordBox) ?? found;
+            switch (found)
             {
                 case null: return "? no element " + name;
                 case TextBox box: box.Focus(); box.Text = text; box.SelectionStart = text.Length; return null;

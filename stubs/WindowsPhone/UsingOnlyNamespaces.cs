@@ -4,3 +4,4 @@ namespace System.Windows.Documents { internal static class UsingOnlyNamespace { 
 namespace System.Windows.Ink { internal static class UsingOnlyNamespace { } }
 namespace System.Windows.Media.Animation { internal static class UsingOnlyNamespace { } }
 namespace System.Net.Browser { internal static class UsingOnlyNamespace { } }
+namespace Microsoft.Phone.BackgroundTransfer { internal static class UsingOnlyNamespace { } }

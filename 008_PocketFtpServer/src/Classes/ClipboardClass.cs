@@ -21,6 +21,19 @@ namespace PocketFtpServer.Classes
             get { return Files.Count == 0; }
         }
 
+        public bool ContainsFolder
+        {
+            get { return Files.Exists(x => x.IsFolder); }
+        }
+
+        /// <summary>
+        /// The first folder on the clipboard (null when there is none).
+        /// </summary>
+        public WPTcpConnections.FileSystemProviders.FileSystemItem FirstFolder
+        {
+            get { FileItem folder = Files.Find(x => x.IsFolder); return folder == null ? null : folder.fsItem; }
+        }
+
         public ClipboardClass()
         {
             Files = new List<FileItem>();

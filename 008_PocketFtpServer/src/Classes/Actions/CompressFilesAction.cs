@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using WPTcpConnections;
 using WPTcpConnections.FileSystemProviders;
 using WPTcpConnections.FileSystemProviders.MultiStorage;
 
@@ -150,7 +151,7 @@ namespace PocketFtpServer.Classes.Actions
                 {
                     foreach (var item in files)
                     {
-                        if (item.Type == FileSystemItemType.File)
+                        if (item.Type == FileSystemItemType.fsiFile)
                         {
                             Dispatcher.BeginInvoke(()=>
                             {

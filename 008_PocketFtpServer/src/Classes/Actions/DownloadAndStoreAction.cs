@@ -8,6 +8,7 @@ using Microsoft.Phone.Controls;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Media.PhoneExtensions;
 using PocketFtpServer.Resources;
+using WPTcpConnections;
 using WPTcpConnections.FileSystemProviders;
 using MediaLibrary = Microsoft.Xna.Framework.Media.MediaLibrary;
 

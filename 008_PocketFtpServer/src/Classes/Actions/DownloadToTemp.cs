@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Phone.Controls;
 using PocketFtpServer.Resources;
+using WPTcpConnections;
 using WPTcpConnections.FileSystemProviders;
 
 namespace PocketFtpServer.Classes.Actions

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PocketFtpServer.Classes;
+using WPTcpConnections;
 using WPTcpConnections.FileSystemProviders;
 using System.Windows.Threading;
 using System.Windows.Controls;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using WPTcpConnections;
 using WPTcpConnections.FileSystemProviders;
 
 namespace PocketFtpServer.Classes.Actions

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using WPTcpConnections;
 using WPTcpConnections.FileSystemProviders;
 using System.Windows.Threading;
 using System.Windows;

@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using Microsoft.Phone.Shell;
 using System.IO;
+using WPTcpConnections;
 using WPTcpConnections.FileSystemProviders;
 using System.Threading;
 using Microsoft.Xna.Framework.Input;
@@ -131,12 +132,12 @@ namespace PocketFtpServer.Classes.Actions
               worked = false;
               break;
             }
-            if (innerFile.Type == FileSystemItemType.Folder)
+            if (innerFile.Type == FileSystemItemType.fsiFolder)
             {
               //если папка то создаем на ftp
               if (innerFile.Name != "..")
               {
-                Provider.CreateFolder(innerFile.EnumRelativePath + innerFile.Name);
+                Provider.CreateFolder(innerFile.EnumRelativePath + innerFile.Name, "");
               }
 
               Dispatcher.BeginInvoke(() =>

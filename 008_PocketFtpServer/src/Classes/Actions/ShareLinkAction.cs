@@ -179,7 +179,7 @@ namespace PocketFtpServer.Classes.Actions
                     {
                         // A null link means the provider could not share the item; an error is
                         // shown but the result stays true.
-                        await PocketFtpServer.MBStatic.ShowError(AppResources.txt_UnableToGenerateSharedLink);
+                        await PocketFtpServer.Classes.MBStatic.ShowError(AppResources.txt_UnableToGenerateSharedLink);
                     }
                     return true;
                 }

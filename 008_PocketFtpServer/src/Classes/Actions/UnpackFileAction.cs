@@ -1,13 +1,13 @@
 using Microsoft.Phone.Controls;
 using PocketFtpServer.Resources;
-using SharpCompress.Archive;
-using SharpCompress.Archive.GZip;
-using SharpCompress.Archive.Rar;
-using SharpCompress.Archive.SevenZip;
-using SharpCompress.Archive.Tar;
-using SharpCompress.Archive.Zip;
+using SharpCompress.Archives;
+using SharpCompress.Archives.GZip;
+using SharpCompress.Archives.Rar;
+using SharpCompress.Archives.SevenZip;
+using SharpCompress.Archives.Tar;
+using SharpCompress.Archives.Zip;
 using SharpCompress.Common;
-using SharpCompress.Reader;
+using SharpCompress.Readers;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -103,7 +103,7 @@ namespace PocketFtpServer.Classes.Actions
                     }
 
                     fileName = newFile;
-                    this.Provider.CreateFolder(fileName);
+                    this.Provider.CreateFolder(fileName, "");
 
                     using(var item = this.getProperUnpacker(fs, r.Name))
                     {
@@ -113,10 +113,10 @@ namespace PocketFtpServer.Classes.Actions
                             // file's path instead.
                             if (!entry.IsDirectory)
                             {
-                                this.uncompressShowName(entry.FilePath);
+                                this.uncompressShowName(entry.Key);
                                 // Entry paths use '/' inside archives; converting and stripping
                                 // leading separators keeps them relative to the new folder.
-                                string entryName = entry.FilePath.Replace('/', '\\');
+                                string entryName = entry.Key.Replace('/', '\\');
                                 while (entryName.StartsWith("\\"))
                                 {
                                     entryName = entryName.Remove(0, 1);
@@ -133,7 +133,7 @@ namespace PocketFtpServer.Classes.Actions
                                 string entryDir = fileName + "\\" + Path.GetDirectoryName(entryName);
                                 if(entryDir.Length>0 && !this.Provider.DirectoryExists(entryDir))
                                 {
-                                    this.Provider.CreateFolder(entryDir);
+                                    this.Provider.CreateFolder(entryDir, "");
                                 }
                                 using (var outputStream = this.Provider.OpenFile(fileName + "\\" + entryName, FileMode.Create, FileAccess.Write))
                                 {

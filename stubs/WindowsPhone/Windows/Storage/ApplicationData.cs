@@ -38,11 +38,20 @@ namespace Windows.Storage
         public static Task<StorageFolder> GetFolderFromPathAsync(string path)
         {
             string drive = Environment.GetEnvironmentVariable("PHONE_DRIVE_" + char.ToUpperInvariant(path[0]))
-                ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PhoneDrives", char.ToLowerInvariant(path[0]).ToString());
-            string local = System.IO.Path.Combine(drive, path.Substring(2).Replace('\\', '/').Trim('/'));
+                ?? global::System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PhoneDrives", char.ToLowerInvariant(path[0]).ToString());
+            string local = global::System.IO.Path.Combine(drive, path.Substring(2).Replace('\\', '/').Trim('/'));
             if (!Directory.Exists(local))
                 return Task.FromException<StorageFolder>(new FileNotFoundException("No such folder: " + path));
             return Task.FromResult(new StorageFolder(local.TrimEnd('/')));
+        }
+
+        /// <summary>The file of this folder by its name or relative path ('\' or '/'); throws if it is missing.</summary>
+        public Task<StorageFile> GetFileAsync(string name)
+        {
+            string local = global::System.IO.Path.Combine(Path, name.Replace('\\', '/'));
+            if (!File.Exists(local))
+                return Task.FromException<StorageFile>(new FileNotFoundException("No such file: " + name));
+            return Task.FromResult(new StorageFile(local, local, () => File.OpenRead(local)));
         }
     }
 }

@@ -13,9 +13,13 @@ namespace Microsoft.Phone.Controls
     {
         readonly Popup _popup = new Popup { Name = "messageBox" };
 
-        public string Caption { get; set; }
-        public string Title { get; set; }
-        public string Message { get; set; }
+        readonly TextBlock _caption = new TextBlock(), _title = new TextBlock(), _message = new TextBlock();
+
+        // The texts stay shown as they change while the box is open (progress titles, a refused name).
+        public string Caption { get { return _caption.Text; } set { _caption.Text = value; } }
+        public string Title { get { return _title.Text; } set { _title.Text = value; } }
+        public string Message { get { return _message.Text; } set { _message.Text = value; } }
+        public object DataContext { get; set; }
         public object Content { get; set; }
         public object LeftButtonContent { get; set; }
         public object RightButtonContent { get; set; }
@@ -34,9 +38,11 @@ namespace Microsoft.Phone.Controls
         public void Show(bool dontTransit)
         {
             var panel = new StackPanel();
-            foreach (var text in new[] { Caption, Title, Message })
-                if (!string.IsNullOrEmpty(text))
-                    panel.Children.Add(new TextBlock { Text = text });
+            foreach (var text in new[] { _caption, _title, _message })
+            {
+                (text.Parent as Panel)?.Children.Remove(text);
+                panel.Children.Add(text);
+            }
             if (Content is UIElement element)
                 panel.Children.Add(element);
             else if (Content != null)
