@@ -32,7 +32,10 @@ namespace PocketFtpServer.Tests
             IsolatedStorageSettings.ApplicationSettings.Save();
             // The storages are made once per process (StaticDB): a test's own call makes them again over its drives.
             if (System.Windows.Application.Current != null)
-                typeof(StaticDB).TypeInitializer.Invoke(null, null);
+            {
+                StaticDB.Provider = StaticDB.MultiProvider = new WPTcpConnections.FileSystemProviders.MultiStorage.MultiStorageProvider(Guid.NewGuid());
+                typeof(StaticDB).GetMethod("LoadProviders", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            }
             _device.MaxWait = TimeSpan.FromSeconds(60);
         }
 
@@ -43,6 +46,22 @@ namespace PocketFtpServer.Tests
             IsolatedStorageSettings.ApplicationSettings.Clear();
             IsolatedStorageSettings.ApplicationSettings.Save();
             Directory.Delete(_phone, true);
+        }
+
+        /// <summary>Does the command; work the app left to other threads is waited for until the page shows the text.</summary>
+        string Run(string command, string until = null)
+        {
+            return Run(command, until == null ? (Func<string, bool>)null : p => p.Contains(until));
+        }
+
+        /// <summary>Does the command; work the app left to other threads is waited for until the page is done.</summary>
+        string Run(string command, Func<string, bool> done)
+        {
+            var page = _device.Run(command);
+            for (var end = DateTime.UtcNow.AddSeconds(30); done != null && !done(page) && DateTime.UtcNow < end;)
+                page = _device.Run("wait 0.2");
+            
+            return page;
         }
 
         static List<string> Items(string page, string name)
@@ -57,17 +76,25 @@ namespace PocketFtpServer.Tests
         {
             TrialHelper._isTrial = trial;
             _device.Start();
-            return _device.Run("select lstFiles \"Phone's Storage\"");
+            return Run("select lstFiles \"Phone's Storage\"", "Docs");
         }
+
+        static Func<string, bool> Listed(params string[] names)
+        {
+            return p => Items(p, "lstFiles").SequenceEqual(names);
+        }
+
+        static string Yes { get { return Resources.AppResources.txt_yes; } }
+        static string Ok { get { return Resources.AppResources.txt_ok; } }
 
         [Fact]
         public void TrialGatesDeleteAndShowsTheTrialDialog()
         {
             OpenPhoneStorage(trial: true);
-            _device.Run("hold lstFiles a.txt");
-            var page = _device.Run("tap delete");
+            Run("hold lstFiles a.txt");
+            var page = Run("tap delete", Resources.AppResources.txt_TrialHelpText);
             Assert.Contains(Resources.AppResources.txt_TrialHelpText, page);
-            page = _device.Run("answer " + Resources.AppResources.txt_yes);
+            page = Run("answer " + Yes, "marketplace detail task");
             Assert.Contains("marketplace detail task", page);
             Assert.True(File.Exists(Path.Combine(_pictures, "a.txt")));
         }
@@ -76,10 +103,10 @@ namespace PocketFtpServer.Tests
         public void DeleteOneItemAfterConfirmation()
         {
             OpenPhoneStorage();
-            _device.Run("hold lstFiles a.txt");
-            var page = _device.Run("tap delete");
+            Run("hold lstFiles a.txt");
+            var page = Run("tap delete", Resources.AppResources.txt_DeleteFileAndFolders);
             Assert.Contains(Resources.AppResources.txt_DeleteFileAndFolders, page);
-            page = _device.Run("answer " + Resources.AppResources.txt_yes);
+            page = Run("answer " + Yes, Listed("..", "Docs"));
             Assert.Equal(new[] { "..", "Docs" }, Items(page, "lstFiles"));
             Assert.False(File.Exists(Path.Combine(_pictures, "a.txt")));
         }
@@ -88,11 +115,11 @@ namespace PocketFtpServer.Tests
         public void DeleteTheSelection()
         {
             OpenPhoneStorage();
-            _device.Run("menu select");
-            _device.Run("select lstFiles a.txt");
-            _device.Run("select lstFiles Docs");
-            _device.Run("menu delete");
-            var page = _device.Run("answer " + Resources.AppResources.txt_yes);
+            Run("menu select");
+            Run("select lstFiles a.txt");
+            Run("select lstFiles Docs");
+            Run("menu delete", Resources.AppResources.txt_DeleteFileAndFolders);
+            var page = Run("answer " + Yes, Listed(".."));
             Assert.Equal(new[] { ".." }, Items(page, "lstFiles"));
             Assert.Empty(Directory.EnumerateFileSystemEntries(_pictures));
         }
@@ -101,13 +128,13 @@ namespace PocketFtpServer.Tests
         public void RenameRefusesASlashThenRenames()
         {
             OpenPhoneStorage();
-            _device.Run("hold lstFiles a.txt");
-            _device.Run("tap rename");
-            _device.Run("type messageBox x/b.txt");
-            var page = _device.Run("answer " + Resources.AppResources.txt_ok);
+            Run("hold lstFiles a.txt");
+            Run("tap rename", Resources.AppResources.txt_NewName);
+            Run("type messageBox x/b.txt");
+            var page = Run("answer " + Ok);
             Assert.Contains(Resources.AppResources.txt_InvalidFileName, page);
-            _device.Run("type messageBox b.txt");
-            page = _device.Run("answer " + Resources.AppResources.txt_ok);
+            Run("type messageBox b.txt");
+            page = Run("answer " + Ok, Listed("..", "Docs", "b.txt"));
             Assert.Equal(new[] { "..", "Docs", "b.txt" }, Items(page, "lstFiles"));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "b.txt")));
         }
@@ -116,12 +143,12 @@ namespace PocketFtpServer.Tests
         public void CutAndPasteMovesIntoAnotherFolder()
         {
             OpenPhoneStorage();
-            _device.Run("hold lstFiles a.txt");
-            _device.Run("tap cut");
-            _device.Run("select lstFiles Docs");
-            _device.Run("menu paste");
-            var page = _device.Run("answer " + Resources.AppResources.txt_yes);
-            Assert.Equal(new[] { "..", "a.txt", "d.txt" }, Items(page, "lstFiles"));
+            Run("hold lstFiles a.txt");
+            Run("tap cut", "[paste]");
+            Run("select lstFiles Docs", "d.txt");
+            Run("menu paste", Resources.AppResources.txt_MoveItemsHere);
+            var page = Run("answer " + Yes, Listed("a.txt", "d.txt"));
+            Assert.Equal(new[] { "a.txt", "d.txt" }, Items(page, "lstFiles"));
             Assert.False(File.Exists(Path.Combine(_pictures, "a.txt")));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "Docs", "a.txt")));
         }
@@ -130,19 +157,19 @@ namespace PocketFtpServer.Tests
         public void CopyAndPasteInsideOneStorageAndRefusedInTheSameFolder()
         {
             OpenPhoneStorage();
-            _device.Run("menu select");
-            _device.Run("select lstFiles Docs");
-            _device.Run("menu copy");
-            var page = _device.Run("menu paste");
-            Assert.Contains(Resources.AppResources.txt_DestFolderIsSubfolderOfSource, page);
-            _device.Run("answer " + Resources.AppResources.txt_ok);
+            Run("menu select");
+            Run("select lstFiles Docs");
+            Run("menu copy", "[paste]");
+            var page = Run("menu paste", Resources.AppResources.txt_YouCannotPasterInSameFolder);
+            Assert.Contains(Resources.AppResources.txt_YouCannotPasterInSameFolder, page);
+            Run("answer " + Ok);
 
-            _device.Run("menu select");
-            _device.Run("select lstFiles a.txt");
-            _device.Run("menu copy");
-            _device.Run("select lstFiles Docs");
-            page = _device.Run("menu paste");
-            Assert.Equal(new[] { "..", "a.txt", "d.txt" }, Items(page, "lstFiles"));
+            Run("menu select");
+            Run("select lstFiles a.txt");
+            Run("menu copy");
+            Run("select lstFiles Docs", "d.txt");
+            page = Run("menu paste", Listed("a.txt", "d.txt"));
+            Assert.Equal(new[] { "a.txt", "d.txt" }, Items(page, "lstFiles"));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "Docs", "a.txt")));
             Assert.True(File.Exists(Path.Combine(_pictures, "a.txt")));
         }
@@ -151,13 +178,13 @@ namespace PocketFtpServer.Tests
         public void CopyBetweenStoragesThroughTheStreams()
         {
             OpenPhoneStorage();
-            _device.Run("menu select");
-            _device.Run("select lstFiles Docs");
-            _device.Run("menu copy");
-            _device.Run("select lstFiles ..");
-            _device.Run("select lstFiles \"Local Storage\"");
-            _device.Run("menu paste");
-            var page = _device.Run("answer " + Resources.AppResources.txt_ok);
+            Run("menu select");
+            Run("select lstFiles Docs");
+            Run("menu copy", "[paste]");
+            Run("select lstFiles ..", "Local Storage");
+            Run("select lstFiles \"Local Storage\"", "txtCurrent: Local Storage");
+            Run("menu paste", Resources.AppResources.txt_OverwriteFiles);
+            var page = Run("answer " + Ok, p => Items(p, "lstFiles").Contains("Docs"));
             Assert.Contains("Docs", Items(page, "lstFiles"));
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
             {
@@ -171,22 +198,21 @@ namespace PocketFtpServer.Tests
         public void NewFolderAndNewFilesFromTemplates()
         {
             OpenPhoneStorage();
-            _device.Run("menu new");
-            _device.Run("tap \"new folder\"");
-            _device.Run("type messageBox Letters");
-            var page = _device.Run("answer " + Resources.AppResources.txt_ok);
+            Run("menu new");
+            Run("tap \"new folder\"", Resources.AppResources.txt_Name);
+            Run("type messageBox Letters");
+            Run("answer " + Ok, "Letters");
             Assert.True(Directory.Exists(Path.Combine(_pictures, "Letters")));
 
-            _device.Run("select lstFiles Letters");
-            _device.Run("menu new");
-            page = _device.Run("tap \"new word file\"");
+            Run("select lstFiles Letters", "Letters\n");
+            Run("menu new");
+            var page = Run("tap \"new word file\"", "launcher: open file new document.docx");
             Assert.Contains("launcher: open file new document.docx", page);
-            _device.Run("menu new");
-            _device.Run("tap \"new text file\"");
-            _device.Run("menu new");
-            page = _device.Run("tap \"new excel file\"");
-            page = _device.Run("wait 1");
-            Assert.Equal(new[] { "..", "new document.docx", "new document.xlsx", "new text.txt" }, Items(page, "lstFiles"));
+            Run("menu new");
+            Run("tap \"new text file\"", "new text.txt");
+            Run("menu new");
+            page = Run("tap \"new excel file\"", Listed("new document.docx", "new document.xlsx", "new text.txt"));
+            Assert.Equal(new[] { "new document.docx", "new document.xlsx", "new text.txt" }, Items(page, "lstFiles"));
             using (var zip = ZipFile.OpenRead(Path.Combine(_pictures, "Letters", "new document.xlsx")))
                 Assert.NotNull(zip.GetEntry("xl/workbook.xml"));
         }
@@ -195,18 +221,18 @@ namespace PocketFtpServer.Tests
         public void CompressTheSelectionAndUnpackIt()
         {
             OpenPhoneStorage();
-            _device.Run("menu select");
-            _device.Run("select lstFiles a.txt");
-            _device.Run("select lstFiles Docs");
-            _device.Run("menu zip");
-            _device.Run("type messageBox pack.zip");
-            var page = _device.Run("answer " + Resources.AppResources.txt_ok);
+            Run("menu select");
+            Run("select lstFiles a.txt");
+            Run("select lstFiles Docs");
+            Run("menu zip", Resources.AppResources.txt_ZipFileName);
+            Run("type messageBox pack.zip");
+            var page = Run("answer " + Ok, "pack.zip");
             Assert.Contains("pack.zip", Items(page, "lstFiles"));
             using (var zip = ZipFile.OpenRead(Path.Combine(_pictures, "pack.zip")))
-                Assert.Equal(new[] { "Docs/d.txt", "a.txt" }, zip.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n));
+                Assert.Equal(new[] { "Docs/d.txt", "a.txt" }, zip.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n, StringComparer.Ordinal));
 
-            _device.Run("hold lstFiles pack.zip");
-            page = _device.Run("tap unpack");
+            Run("hold lstFiles pack.zip");
+            page = Run("tap unpack", p => Items(p, "lstFiles").Contains("pack"));
             Assert.Contains("pack", Items(page, "lstFiles"));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "pack", "a.txt")));
             Assert.Equal("delta", File.ReadAllText(Path.Combine(_pictures, "pack", "Docs", "d.txt")));

@@ -130,7 +130,7 @@ namespace PocketFtpServer.Classes.Actions
                                 }
                                 // For a top-level entry GetDirectoryName is empty, so entryDir is
                                 // the new folder plus a trailing separator, which already exists.
-                                string entryDir = fileName + "\\" + Path.GetDirectoryName(entryName);
+                                string entryDir = fileName + "\\" + Path.GetDirectoryName(entryName.Replace('\\', '/')).Replace('/', '\\');
                                 if(entryDir.Length>0 && !this.Provider.DirectoryExists(entryDir))
                                 {
                                     this.Provider.CreateFolder(entryDir, "");

@@ -77,9 +77,10 @@ namespace Microsoft.Phone.Controls
             Dismissing?.Invoke(this, args);
             if (args.Cancel)
                 return;
-            IsDismissed = true;
             _popup.IsOpen = false;
+            // Callers' Dismissed handlers test IsDismissed themselves (MBStatic's answer once), so it is set after them.
             Dismissed?.Invoke(this, new DismissedEventArgs(result));
+            IsDismissed = true;
         }
     }
 }
