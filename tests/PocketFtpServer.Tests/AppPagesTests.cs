@@ -45,7 +45,7 @@ namespace PocketFtpServer.Tests
         }
 
         /// <summary>No settings, no accounts (allproviders.cfg and each account's .cfg), no HTTP cache.</summary>
-        static void ClearLocalFolder()
+        internal static void ClearLocalFolder()
         {
             IsolatedStorageSettings.ApplicationSettings.Clear();
             IsolatedStorageSettings.ApplicationSettings.Save();
@@ -168,7 +168,7 @@ namespace PocketFtpServer.Tests
             Assert.Contains("txtEnterPass: Password", page);
             page = Keypad("1234");
             Assert.DoesNotContain("txtEnterPass", page);
-            Assert.Contains("app bar: [root] [sort] [refresh] [select] [menu]", page);
+            Assert.Contains("app bar: [root] [sort] [refresh] [select] [new] [menu]", page);
             Assert.Contains("txtEnterPass: Password", Run("switch"));
             Assert.DoesNotContain("txtEnterPass", Keypad("1234"));
 
@@ -272,7 +272,7 @@ namespace PocketFtpServer.Tests
             Assert.Contains("txtVersion: Version " + typeof(App).Assembly.GetName().Version, page);
             Assert.Contains("! marketplace detail task", Run("tap btnBuy"));
             Assert.Contains("! marketplace review task", Run("tap \"Rate and review\""));
-            Assert.Contains("! email compose task to wpsupport@publisher.example", Run("tap wpsupport@publisher.example"));
+            Assert.Contains("! e-mail compose task: to wpsupport@publisher.example", Run("tap wpsupport@publisher.example"));
 
             // The gated actions of the main page (issue 9) show the trial message through TrialHelper while the
             // app is a trial; its yes opens the store page.

@@ -26,9 +26,11 @@ namespace PocketFtpServer.Tests
             Directory.CreateDirectory(Path.Combine(_phone, "d", "Music"));
             Environment.SetEnvironmentVariable("PHONE_DRIVE_C", Path.Combine(_phone, "c"));
             Environment.SetEnvironmentVariable("PHONE_DRIVE_D", Path.Combine(_phone, "d"));
-            // A new user: no saved settings (sort order, start count).
-            IsolatedStorageSettings.ApplicationSettings.Clear();
-            IsolatedStorageSettings.ApplicationSettings.Save();
+            // A new user: no saved settings (sort order, start count), no accounts.
+            AppPagesTests.ClearLocalFolder();
+            // The app runs in this process: what a start of the phone makes anew (the storages) is made anew.
+            if (System.Windows.Application.Current is App)
+                typeof(PocketFtpServer.Classes.StaticDB).TypeInitializer.Invoke(null, null);
         }
 
         public void Dispose()

@@ -1,0 +1,241 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using PhoneDevice;
+using PocketFtpServer.Classes;
+using Xunit;
+
+namespace PocketFtpServer.Tests
+{
+    /// <summary>
+    /// The file operations of the main page, done on the device as a person does them (item menu, app bar,
+    /// multi-select) over phone drives the test makes; each leaves the phone's folders as it should.
+    /// </summary>
+    public class FileOperationsTests : IDisposable
+    {
+        readonly string _phone = Path.Combine(Path.GetTempPath(), "phone" + Guid.NewGuid().ToString("N"));
+        readonly string _pictures;
+        readonly Device _device = new Device("PocketFtpServer");
+
+        public FileOperationsTests()
+        {
+            _pictures = Path.Combine(_phone, "c", "Data", "Users", "Public", "Pictures");
+            Directory.CreateDirectory(Path.Combine(_pictures, "Docs"));
+            File.WriteAllText(Path.Combine(_pictures, "a.txt"), "alpha");
+            File.WriteAllText(Path.Combine(_pictures, "Docs", "d.txt"), "delta");
+            Environment.SetEnvironmentVariable("PHONE_DRIVE_C", Path.Combine(_phone, "c"));
+            Environment.SetEnvironmentVariable("PHONE_DRIVE_D", Path.Combine(_phone, "d"));
+            IsolatedStorageSettings.ApplicationSettings.Clear();
+            IsolatedStorageSettings.ApplicationSettings.Save();
+            // The storages are made once per process (StaticDB): a test's own call makes them again over its drives.
+            if (System.Windows.Application.Current != null)
+            {
+                StaticDB.Provider = StaticDB.MultiProvider = new WPTcpConnections.FileSystemProviders.MultiStorage.MultiStorageProvider(Guid.NewGuid());
+                typeof(StaticDB).GetMethod("LoadProviders", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            }
+            _device.MaxWait = TimeSpan.FromSeconds(60);
+        }
+
+        public void Dispose()
+        {
+            _device.Dispose();
+            TrialHelper._isTrial = true;
+            IsolatedStorageSettings.ApplicationSettings.Clear();
+            IsolatedStorageSettings.ApplicationSettings.Save();
+            Directory.Delete(_phone, true);
+        }
+
+        /// <summary>Does the command; work the app left to other threads is waited for until the page shows the text.</summary>
+        string Run(string command, string until = null)
+        {
+            return Run(command, until == null ? (Func<string, bool>)null : p => p.Contains(until));
+        }
+
+        /// <summary>Does the command; work the app left to other threads is waited for until the page is done.</summary>
+        string Run(string command, Func<string, bool> done)
+        {
+            var page = _device.Run(command);
+            for (var end = DateTime.UtcNow.AddSeconds(30); done != null && !done(page) && DateTime.UtcNow < end;)
+                page = _device.Run("wait 0.2");
+            
+            return page;
+        }
+
+        static List<string> Items(string page, string name)
+        {
+            return page.Split('\n').SkipWhile(l => !l.StartsWith(name + ":")).Skip(1)
+                .TakeWhile(l => l.StartsWith("  ["))
+                .Select(l => l.Substring(l.IndexOf(']') + 1).Trim()).ToList();
+        }
+
+        /// <summary>Starts the app and opens the phone's storage; the trial gate is cleared unless asked not to.</summary>
+        string OpenPhoneStorage(bool trial = false)
+        {
+            TrialHelper._isTrial = trial;
+            _device.Start();
+            return Run("select lstFiles \"Phone's Storage\"", "Docs");
+        }
+
+        static Func<string, bool> Listed(params string[] names)
+        {
+            return p => Items(p, "lstFiles").SequenceEqual(names);
+        }
+
+        static string Yes { get { return Resources.AppResources.txt_yes; } }
+        static string Ok { get { return Resources.AppResources.txt_ok; } }
+
+        [Fact]
+        public void TrialGatesDeleteAndShowsTheTrialDialog()
+        {
+            OpenPhoneStorage(trial: true);
+            Run("hold lstFiles a.txt");
+            var page = Run("tap delete", Resources.AppResources.txt_TrialHelpText);
+            Assert.Contains(Resources.AppResources.txt_TrialHelpText, page);
+            page = Run("answer " + Yes, "marketplace detail task");
+            Assert.Contains("marketplace detail task", page);
+            Assert.True(File.Exists(Path.Combine(_pictures, "a.txt")));
+        }
+
+        [Fact]
+        public void DeleteOneItemAfterConfirmation()
+        {
+            OpenPhoneStorage();
+            Run("hold lstFiles a.txt");
+            var page = Run("tap delete", Resources.AppResources.txt_DeleteFileAndFolders);
+            Assert.Contains(Resources.AppResources.txt_DeleteFileAndFolders, page);
+            page = Run("answer " + Yes, Listed("..", "Docs"));
+            Assert.Equal(new[] { "..", "Docs" }, Items(page, "lstFiles"));
+            Assert.False(File.Exists(Path.Combine(_pictures, "a.txt")));
+        }
+
+        [Fact]
+        public void DeleteTheSelection()
+        {
+            OpenPhoneStorage();
+            Run("menu select");
+            Run("select lstFiles a.txt");
+            Run("select lstFiles Docs");
+            Run("menu delete", Resources.AppResources.txt_DeleteFileAndFolders);
+            var page = Run("answer " + Yes, Listed(".."));
+            Assert.Equal(new[] { ".." }, Items(page, "lstFiles"));
+            Assert.Empty(Directory.EnumerateFileSystemEntries(_pictures));
+        }
+
+        [Fact]
+        public void RenameRefusesASlashThenRenames()
+        {
+            OpenPhoneStorage();
+            Run("hold lstFiles a.txt");
+            Run("tap rename", Resources.AppResources.txt_NewName);
+            Run("type messageBox x/b.txt");
+            var page = Run("answer " + Ok);
+            Assert.Contains(Resources.AppResources.txt_InvalidFileName, page);
+            Run("type messageBox b.txt");
+            page = Run("answer " + Ok, Listed("..", "Docs", "b.txt"));
+            Assert.Equal(new[] { "..", "Docs", "b.txt" }, Items(page, "lstFiles"));
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "b.txt")));
+        }
+
+        [Fact]
+        public void CutAndPasteMovesIntoAnotherFolder()
+        {
+            OpenPhoneStorage();
+            Run("hold lstFiles a.txt");
+            Run("tap cut", "[paste]");
+            Run("select lstFiles Docs", "d.txt");
+            Run("menu paste", Resources.AppResources.txt_MoveItemsHere);
+            var page = Run("answer " + Yes, Listed("a.txt", "d.txt"));
+            Assert.Equal(new[] { "a.txt", "d.txt" }, Items(page, "lstFiles"));
+            Assert.False(File.Exists(Path.Combine(_pictures, "a.txt")));
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "Docs", "a.txt")));
+        }
+
+        [Fact]
+        public void CopyAndPasteInsideOneStorageAndRefusedInTheSameFolder()
+        {
+            OpenPhoneStorage();
+            Run("menu select");
+            Run("select lstFiles Docs");
+            Run("menu copy", "[paste]");
+            var page = Run("menu paste", Resources.AppResources.txt_YouCannotPasterInSameFolder);
+            Assert.Contains(Resources.AppResources.txt_YouCannotPasterInSameFolder, page);
+            Run("answer " + Ok);
+
+            Run("menu select");
+            Run("select lstFiles a.txt");
+            Run("menu copy");
+            Run("select lstFiles Docs", "d.txt");
+            page = Run("menu paste", Listed("a.txt", "d.txt"));
+            Assert.Equal(new[] { "a.txt", "d.txt" }, Items(page, "lstFiles"));
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "Docs", "a.txt")));
+            Assert.True(File.Exists(Path.Combine(_pictures, "a.txt")));
+        }
+
+        [Fact]
+        public void CopyBetweenStoragesThroughTheStreams()
+        {
+            OpenPhoneStorage();
+            Run("menu select");
+            Run("select lstFiles Docs");
+            Run("menu copy", "[paste]");
+            Run("select lstFiles ..", "Local Storage");
+            Run("select lstFiles \"Local Storage\"", "txtCurrent: Local Storage");
+            Run("menu paste", Resources.AppResources.txt_OverwriteFiles);
+            var page = Run("answer " + Ok, p => Items(p, "lstFiles").Contains("Docs"));
+            Assert.Contains("Docs", Items(page, "lstFiles"));
+            using (var store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                Assert.True(store.FileExists("ftp/Docs/d.txt"));
+                store.DeleteFile("ftp/Docs/d.txt");
+                store.DeleteDirectory("ftp/Docs");
+            }
+        }
+
+        [Fact]
+        public void NewFolderAndNewFilesFromTemplates()
+        {
+            OpenPhoneStorage();
+            Run("menu new");
+            Run("tap \"new folder\"", Resources.AppResources.txt_Name);
+            Run("type messageBox Letters");
+            Run("answer " + Ok, "Letters");
+            Assert.True(Directory.Exists(Path.Combine(_pictures, "Letters")));
+
+            Run("select lstFiles Letters", "Letters\n");
+            Run("menu new");
+            var page = Run("tap \"new word file\"", "launcher: open file new document.docx");
+            Assert.Contains("launcher: open file new document.docx", page);
+            Run("menu new");
+            Run("tap \"new text file\"", "new text.txt");
+            Run("menu new");
+            page = Run("tap \"new excel file\"", Listed("new document.docx", "new document.xlsx", "new text.txt"));
+            Assert.Equal(new[] { "new document.docx", "new document.xlsx", "new text.txt" }, Items(page, "lstFiles"));
+            using (var zip = ZipFile.OpenRead(Path.Combine(_pictures, "Letters", "new document.xlsx")))
+                Assert.NotNull(zip.GetEntry("xl/workbook.xml"));
+        }
+
+        [Fact]
+        public void CompressTheSelectionAndUnpackIt()
+        {
+            OpenPhoneStorage();
+            Run("menu select");
+            Run("select lstFiles a.txt");
+            Run("select lstFiles Docs");
+            Run("menu zip", Resources.AppResources.txt_ZipFileName);
+            Run("type messageBox pack.zip");
+            var page = Run("answer " + Ok, "pack.zip");
+            Assert.Contains("pack.zip", Items(page, "lstFiles"));
+            using (var zip = ZipFile.OpenRead(Path.Combine(_pictures, "pack.zip")))
+                Assert.Equal(new[] { "Docs/d.txt", "a.txt" }, zip.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n, StringComparer.Ordinal));
+
+            Run("hold lstFiles pack.zip");
+            page = Run("tap unpack", p => Items(p, "lstFiles").Contains("pack"));
+            Assert.Contains("pack", Items(page, "lstFiles"));
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "pack", "a.txt")));
+            Assert.Equal("delta", File.ReadAllText(Path.Combine(_pictures, "pack", "Docs", "d.txt")));
+        }
+    }
+}
