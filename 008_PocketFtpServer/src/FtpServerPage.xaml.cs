@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
+using Microsoft.Phone.Shell;
 using System.Windows.Threading;
 using System.Net.NetworkInformation;
 using System.Text;
@@ -65,30 +66,30 @@ namespace PocketFtpServer
         private void server_OnServerEvent(object sender, FtpServerEventArgs e)
         {
         	string evmsg = "";
-        	if (e.CurrentEvent == FtpServerEvents.ClientConnected) {
+        	if (e.CurrentEvent == FtpServerEvents.fseClientConnected) {
         		// The message formats take the file or folder in slot 0 and the remote address in
         		// slot 1; the connect message has only the address.
         		evmsg = string.Format(AppResources.txt_ftp_ClientConnected, e.RemoteAddress);
         	}
-        	if (e.CurrentEvent == FtpServerEvents.ClientDisconnected) {
+        	if (e.CurrentEvent == FtpServerEvents.fseClientDisconnected) {
         		evmsg = string.Format(AppResources.txt_ftp_ClientDisconnected);
         	}
-        	if (e.CurrentEvent == FtpServerEvents.FileUploaded) {
+        	if (e.CurrentEvent == FtpServerEvents.fseUpload) {
         		evmsg = string.Format(AppResources.txt_ftp_FileUpload, e.ActionData, e.RemoteAddress);
         	}
-        	if (e.CurrentEvent == FtpServerEvents.FileDownloaded) {
+        	if (e.CurrentEvent == FtpServerEvents.fseDownload) {
         		evmsg = string.Format(AppResources.txt_ftp_FileDownload, e.ActionData, e.RemoteAddress);
         	}
-        	if (e.CurrentEvent == FtpServerEvents.FileDeleted) {
+        	if (e.CurrentEvent == FtpServerEvents.fseDeleteFile) {
         		evmsg = string.Format(AppResources.txt_ftp_FileDelete, e.ActionData, e.RemoteAddress);
         	}
-        	if (e.CurrentEvent == FtpServerEvents.FolderDeleted) {
+        	if (e.CurrentEvent == FtpServerEvents.fseDeleteFolder) {
         		evmsg = string.Format(AppResources.txt_ftp_FolderDelete, e.ActionData, e.RemoteAddress);
         	}
-        	if (e.CurrentEvent == FtpServerEvents.DirectoryCreated) {
+        	if (e.CurrentEvent == FtpServerEvents.fseMakeDir) {
         		evmsg = string.Format(AppResources.txt_ftp_FolderMake, e.ActionData, e.RemoteAddress);
         	}
-        	if (e.CurrentEvent == FtpServerEvents.ItemRenamed) {
+        	if (e.CurrentEvent == FtpServerEvents.fseRename) {
         		evmsg = string.Format(AppResources.txt_ftp_Rename, e.ActionData, e.RemoteAddress);
         	}
             
@@ -113,6 +114,54 @@ namespace PocketFtpServer
         
         private void server_DataReceived(object sender, WPTcpConnections.Ftp.FtpDataReceivedEventArgs e)
         {
+        }
+
+        /// <summary>
+        /// The port the server listens on, on every address of the phone.
+        /// </summary>
+        const int FtpPort = 2121;
+
+        /// <summary>
+        /// The app bar: start and stop the server.
+        /// </summary>
+        private void TranslateMenu()
+        {
+            ApplicationBar = new ApplicationBar();
+            ApplicationBarIconButton start = new ApplicationBarIconButton(new Uri("/Assets/AppBar/play.png", UriKind.Relative)) { Text = AppResources.txt_start };
+            start.Click += ApplicationBarIconButton_Click_1;
+            ApplicationBar.Buttons.Add(start);
+            ApplicationBarIconButton stop = new ApplicationBarIconButton(new Uri("/Assets/AppBar/stop.png", UriKind.Relative)) { Text = AppResources.txt_stop };
+            stop.Click += ApplicationBarIconButton_Click_2;
+            ApplicationBar.Buttons.Add(stop);
+        }
+
+        /// <summary>
+        /// Start button: serves the app's storages with the FTP settings (user and password when
+        /// authentication is on; the photos and the SD card only when the settings show them) and
+        /// shows the address clients connect to. Does nothing while a server runs.
+        /// </summary>
+        private void ApplicationBarIconButton_Click_1(object sender, EventArgs e)
+        {
+            if (server != null)
+                return;
+            PocketFtpServer.Classes.AppSettings settings = ((App)Application.Current).Settings;
+            var provider = (WPTcpConnections.FileSystemProviders.MultiStorage.MultiStorageProvider)PocketFtpServer.Classes.StaticDB.Provider.Clone();
+            if (!settings.FTPVFPhoto)
+                provider.RemoveProvider(WPTcpConnections.FileSystemProviders.Windows.WindowsProvider.StorageName);
+            if (!settings.FTPSDCard)
+                provider.RemoveProvider("SD Card");
+
+            server = new WPTcpConnections.Ftp.FtpServer(10, settings.FTPUseAuth, settings.FTPUser, settings.FTPPass, FtpEnabledCommands.AllEnabled(), provider, FtpPort);
+            server.OnServerEvent += server_OnServerEvent;
+            server.DataReceived += server_DataReceived;
+            server.Start();
+
+            var address = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+                .FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+            txtUrl.Text = "ftp://" + (address ?? System.Net.IPAddress.Loopback) + ":" + FtpPort;
+            UpdateTotal();
         }
         
         

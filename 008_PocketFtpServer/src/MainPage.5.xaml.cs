@@ -103,7 +103,7 @@ namespace PocketFtpServer
 			}
 
 			StaticDB.editItem = sendFile;
-			Dispatcher.BeginInvoke(() => NavigationService.Navigate(new Uri(@"/EmailSendForm.xaml?clearBackStack=1", UriKind.Relative)));
+			Dispatcher.BeginInvoke(() => NavigationService.Navigate(new Uri(@"/SendEmailForm.xaml?clearBackStack=1", UriKind.Relative)));
 		}
 
 		private async void onSaveMusicClick(FileItem r)

@@ -130,7 +130,7 @@ namespace PocketFtpServer
         }
 
         /// <summary>
-        /// The main menu's tiles: the files tile returns to the list, the others open their pages.
+        /// The main menu's tiles open their pages (the ftp server tile, CmdFolder, the FTP server page).
         /// </summary>
         void lstMainMenu_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -141,6 +141,9 @@ namespace PocketFtpServer
             ShowMainMenu(false);
             switch ((MenuTags)item.Command)
             {
+                case MenuTags.CmdFolder:
+                    NavigationService.Navigate(new Uri("/FtpServerPage.xaml", UriKind.Relative));
+                    break;
                 case MenuTags.CmdSettings:
                     NavigationService.Navigate(new Uri("/Settings.xaml", UriKind.Relative));
                     break;

@@ -17,6 +17,8 @@ using PocketFtpServer.Resources;
 using Microsoft.Phone.Shell;
 using TcpConnections;
 using System.Text;
+using Buffer = System.Buffer;
+using UnicodeEncoding = System.Text.UnicodeEncoding;
 
 namespace PocketFtpServer
 {
@@ -58,6 +60,7 @@ namespace PocketFtpServer
 
         private async void Search()
         {
+            PeerFinder.AlternateIdentities["Bluetooth:Paired"] = "";
             var peerFinder = PeerFinder.FindAllPeersAsync();
             var allPeers = await peerFinder;
 
@@ -292,11 +295,10 @@ namespace PocketFtpServer
             connPacket[10] = 0x00;
             connPacket[11] = 0x01;
 
-            // 0xC3 is the Length header. Only the low 16 bits of maxSize are written here; the two
-            // high bytes are always zero.
+            // 0xC3 is the Length header: maxSize as 4 big-endian bytes.
             connPacket[12] = 0xC3; // Length header 
-            connPacket[13] = 0x00;
-            connPacket[14] = 0x00;
+            connPacket[13] = (byte)((maxSize & 0xFF000000) >> 24);
+            connPacket[14] = (byte)((maxSize & 0x00FF0000) >> 16);
             connPacket[15] = (byte)((maxSize & 0xFF00) >> 8);
             connPacket[16] = (byte)(maxSize & 0x00FF);
 
@@ -531,6 +533,26 @@ namespace PocketFtpServer
         }
 
         #region Menu
+
+        private ApplicationBarIconButton sendFileMenu;
+        private ApplicationBarIconButton btSettingsMenu;
+
+        /// <summary>
+        /// The app bar: send to the selected device, search again, the phone's Bluetooth settings.
+        /// </summary>
+        private void TranslateMenu()
+        {
+            ApplicationBar = new ApplicationBar();
+            sendFileMenu = new ApplicationBarIconButton(new Uri("/Assets/AppBar/play.png", UriKind.Relative)) { Text = AppResources.txt_send };
+            sendFileMenu.Click += sendFileMenuClick;
+            ApplicationBar.Buttons.Add(sendFileMenu);
+            ApplicationBarIconButton refresh = new ApplicationBarIconButton(new Uri("/Assets/AppBar/add.png", UriKind.Relative)) { Text = AppResources.txt_refresh };
+            refresh.Click += refreshDevicesMenuClick;
+            ApplicationBar.Buttons.Add(refresh);
+            btSettingsMenu = new ApplicationBarIconButton(new Uri("/Assets/AppBar/save.png", UriKind.Relative)) { Text = AppResources.txt_settings };
+            btSettingsMenu.Click += btSettingsMenuClick;
+            ApplicationBar.Buttons.Add(btSettingsMenu);
+        }
         
         private async void sendFileMenuClick(object sender, EventArgs e)
         {

@@ -53,12 +53,11 @@ namespace PocketFtpServer
         {
             try
             {
-                // The handler is attached after Start, so a request arriving before the attach is
-                // not seen by this page. Any failure here leaves shareUrl empty and the page still
-                // appears.
+                // The handler is attached before Start, so no request arrives unseen. Any failure
+                // here leaves shareUrl empty and the page still appears.
                 server = new HttpServer(1, (uint)(1024 * 64));
-                server.Start(new System.Net.IPEndPoint(IPAddress.Any, 8080));
                 server.TextReceived += server_TextReceived;
+                server.Start(new System.Net.IPEndPoint(IPAddress.Any, 8080));
 
                 // The link shown and shared over NFC is built from the endpoint the server reports
                 // after binding.
@@ -98,7 +97,7 @@ namespace PocketFtpServer
                 var server = sender as HttpServer;
                 if (e.HttpRequest.URL == "/")
                 {
-                    var fitem = ((App)Application.Current).FileToSendBT;
+                    var fitem = App.FileToSendBT;
                     var file = await fitem.Owner.OpenRead(fitem);
                     // A null stream from the file's owner is answered with 500 instead of the
                     // file.
@@ -184,14 +183,13 @@ namespace PocketFtpServer
         {
             ((App)Application.Current).Settings.FSByNFC = false;
             ((App)Application.Current).Settings.SaveSettings();
-            this._isShareEnabled = false;
             stopShare();
+            this._isShareEnabled = false;
         }
 
         /// <summary>
         /// Detaching only when sharing was enabled avoids touching a device that was never
-        /// subscribed. Unchecking clears the flag before calling this, so that path does not detach
-        /// the handler.
+        /// subscribed. Unchecking clears the flag after calling this.
         /// </summary>
         private void stopShare()
         { 

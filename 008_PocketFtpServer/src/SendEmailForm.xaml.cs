@@ -31,6 +31,20 @@ namespace PocketFtpServer
         }
 
         /// <summary>
+        /// The app bar: send and cancel.
+        /// </summary>
+        private void localizeToolbar()
+        {
+            ApplicationBar = new ApplicationBar();
+            ApplicationBarIconButton send = new ApplicationBarIconButton(new Uri("/Assets/AppBar/save.png", UriKind.Relative)) { Text = AppResources.txt_send };
+            send.Click += sendClick;
+            ApplicationBar.Buttons.Add(send);
+            ApplicationBarIconButton cancel = new ApplicationBarIconButton(new Uri("/Assets/AppBar/stop.png", UriKind.Relative)) { Text = AppResources.txt_cancel };
+            cancel.Click += cancelClick;
+            ApplicationBar.Buttons.Add(cancel);
+        }
+
+        /// <summary>
         /// The recipient is prefilled from the last successful send attempt, stored in settings.
         /// </summary>
         private void fillData()

@@ -123,6 +123,7 @@ namespace PocketFtpServer.Resources {
         public static string txt_ReceivedFileSavedExt { get { return ResourceManager.GetString("txt_ReceivedFileSavedExt", Culture); } }
         public static string txt_ReceivedImageSaved { get { return ResourceManager.GetString("txt_ReceivedImageSaved", Culture); } }
         public static string txt_receiveownfiles { get { return ResourceManager.GetString("txt_receiveownfiles", Culture); } }
+        public static string txt_refresh { get { return ResourceManager.GetString("txt_refresh", Culture); } }
         public static string txt_RemoveSelectedFileSystem { get { return ResourceManager.GetString("txt_RemoveSelectedFileSystem", Culture); } }
         public static string txt_Rename { get { return ResourceManager.GetString("txt_Rename", Culture); } }
         public static string txt_Renaming { get { return ResourceManager.GetString("txt_Renaming", Culture); } }
@@ -132,6 +133,7 @@ namespace PocketFtpServer.Resources {
         public static string txt_save_trick { get { return ResourceManager.GetString("txt_save_trick", Culture); } }
         public static string txt_saved { get { return ResourceManager.GetString("txt_saved", Culture); } }
         public static string txt_Saving { get { return ResourceManager.GetString("txt_Saving", Culture); } }
+        public static string txt_send { get { return ResourceManager.GetString("txt_send", Culture); } }
         public static string txt_SendByEmail { get { return ResourceManager.GetString("txt_SendByEmail", Culture); } }
         public static string txt_SendingFile { get { return ResourceManager.GetString("txt_SendingFile", Culture); } }
         public static string txt_SetName { get { return ResourceManager.GetString("txt_SetName", Culture); } }
@@ -146,6 +148,8 @@ namespace PocketFtpServer.Resources {
         public static string txt_sort_modified { get { return ResourceManager.GetString("txt_sort_modified", Culture); } }
         public static string txt_sort_name { get { return ResourceManager.GetString("txt_sort_name", Culture); } }
         public static string txt_sort_size { get { return ResourceManager.GetString("txt_sort_size", Culture); } }
+        public static string txt_start { get { return ResourceManager.GetString("txt_start", Culture); } }
+        public static string txt_stop { get { return ResourceManager.GetString("txt_stop", Culture); } }
         public static string txt_StopSharing { get { return ResourceManager.GetString("txt_StopSharing", Culture); } }
         public static string txt_StopSharingThisItem { get { return ResourceManager.GetString("txt_StopSharingThisItem", Culture); } }
         public static string txt_stored { get { return ResourceManager.GetString("txt_stored", Culture); } }

@@ -21,6 +21,7 @@ namespace Microsoft.Phone.Controls
         public object RightButtonContent { get; set; }
         public bool IsFullScreen { get; set; }
         public bool IsDismissed { get; set; }
+        public object DataContext { get; set; }
 
         public event EventHandler OnShown;
         public event EventHandler<DismissingEventArgs> Dismissing;

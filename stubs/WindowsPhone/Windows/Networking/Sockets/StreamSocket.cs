@@ -1,5 +1,7 @@
 // Stand-in for Windows.Networking.Sockets.StreamSocket and SocketProtectionLevel of Windows Phone 8,
-// over a real System.Net.Sockets TCP connection (and SslStream for SSL).
+// over a real System.Net.Sockets TCP connection (and SslStream for SSL). A service name that is no port (a
+// Bluetooth service id, e.g. OBEX push {00001105-...}) is a service of a paired device: the connection goes to
+// host:port of the device's stand-in, its HostName from PeerFinder (see Proximity/PeerFinder.cs).
 using System;
 using System.IO;
 using System.Net.Security;
@@ -39,7 +41,13 @@ namespace Windows.Networking.Sockets
         public async Task ConnectAsync(HostName remoteHostName, string remoteServiceName, SocketProtectionLevel protectionLevel)
         {
             _client = new TcpClient();
-            await _client.ConnectAsync(remoteHostName.RawName, int.Parse(remoteServiceName));
+            if (int.TryParse(remoteServiceName, out int port))
+                await _client.ConnectAsync(remoteHostName.RawName, port);
+            else
+            {
+                int colon = remoteHostName.RawName.LastIndexOf(':');
+                await _client.ConnectAsync(remoteHostName.RawName.Substring(0, colon), int.Parse(remoteHostName.RawName.Substring(colon + 1)));
+            }
             _stream = _client.GetStream();
             if (protectionLevel != SocketProtectionLevel.PlainSocket)
                 await UpgradeToSslAsync(protectionLevel, remoteHostName);

@@ -1,5 +1,6 @@
 // Stand-in for Windows.Storage.Streams (IBuffer, Buffer, IInputStream, IOutputStream, InputStreamOptions,
-// DataReader, DataWriter) of Windows Phone 8: byte buffers and readers/writers over a stream.
+// DataReader, DataWriter) of Windows Phone 8: byte buffers and readers/writers over a stream (a writer without
+// one writes into a buffer).
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -105,7 +106,12 @@ namespace Windows.Storage.Streams
 
         public DataWriter(IOutputStream outputStream) { _output = outputStream; }
 
+        /// <summary>A writer into a buffer of its own, taken with DetachBuffer.</summary>
+        public DataWriter() { }
+
         public uint UnstoredBufferLength => (uint)_pending.Count;
+
+        public UnicodeEncoding UnicodeEncoding { get; set; }
 
         public void WriteBuffer(IBuffer buffer)
         {
@@ -119,7 +125,7 @@ namespace Windows.Storage.Streams
 
         public uint WriteString(string value)
         {
-            var bytes = Encoding.UTF8.GetBytes(value);
+            var bytes = (UnicodeEncoding == UnicodeEncoding.Utf16LE ? Encoding.Unicode : UnicodeEncoding == UnicodeEncoding.Utf16BE ? Encoding.BigEndianUnicode : Encoding.UTF8).GetBytes(value);
             _pending.AddRange(bytes);
             return (uint)bytes.Length;
         }
@@ -132,6 +138,13 @@ namespace Windows.Storage.Streams
         }
 
         public Task<bool> FlushAsync() => _output.FlushAsync();
+
+        public IBuffer DetachBuffer()
+        {
+            var bytes = _pending.ToArray();
+            _pending.Clear();
+            return new Buffer(bytes, (uint)bytes.Length);
+        }
 
         public IOutputStream DetachStream()
         {

@@ -1,0 +1,45 @@
+#pragma warning disable 1591
+
+namespace PocketFtpServer {
+    using System;
+    using System.Windows;
+    using System.Windows.Controls;
+    
+    
+    public partial class SendByHttp : Microsoft.Phone.Controls.PhoneApplicationPage {
+        
+        internal System.Windows.Media.Animation.Storyboard RotateLogo;
+        
+        internal System.Windows.Controls.Grid LayoutRoot;
+        
+        internal System.Windows.Controls.Border logoImage;
+        
+        internal System.Windows.Controls.Grid ContentPanel;
+        
+        internal Microsoft.Phone.Controls.ToggleSwitch tsNFC;
+        
+        internal System.Windows.Controls.TextBlock infoTextBlock;
+        
+        private bool _contentLoaded;
+        
+        /// <summary>
+        /// InitializeComponent
+        /// </summary>
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public void InitializeComponent() {
+            if (_contentLoaded) {
+                return;
+            }
+            _contentLoaded = true;
+            System.Windows.Application.LoadComponent(this, new System.Uri("/PocketFtpServer;component/SendByHttpForm.xaml", System.UriKind.Relative));
+            this.RotateLogo = ((System.Windows.Media.Animation.Storyboard)(this.FindName("RotateLogo")));
+            this.LayoutRoot = ((System.Windows.Controls.Grid)(this.FindName("LayoutRoot")));
+            this.logoImage = ((System.Windows.Controls.Border)(this.FindName("logoImage")));
+            this.ContentPanel = ((System.Windows.Controls.Grid)(this.FindName("ContentPanel")));
+            this.tsNFC = ((Microsoft.Phone.Controls.ToggleSwitch)(this.FindName("tsNFC")));
+            this.infoTextBlock = ((System.Windows.Controls.TextBlock)(this.FindName("infoTextBlock")));
+        }
+    }
+}
+
+#pragma warning restore 1591

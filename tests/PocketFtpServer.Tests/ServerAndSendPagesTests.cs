@@ -1,0 +1,255 @@
+using System;
+using System.Buffers;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using FluentFTP;
+using FluentFTP.Exceptions;
+using Microsoft.Phone.Shell;
+using PhoneDevice;
+using PocketFtpServer.Classes;
+using SmtpServer;
+using SmtpServer.Authentication;
+using SmtpServer.Protocol;
+using SmtpServer.Storage;
+using Xunit;
+
+namespace PocketFtpServer.Tests
+{
+    /// <summary>
+    /// The app on the device: the FTP server page (from the main menu), and the pages that send a file of the
+    /// local storage by HTTP, e-mail and Bluetooth (reached as the sending code reaches them: the file set in
+    /// App.FileToSendBT, StaticDB.editItem or the page state, then navigation).
+    /// </summary>
+    public class ServerAndSendPagesTests : IDisposable
+    {
+        readonly string _phone = Path.Combine(Path.GetTempPath(), "phone" + Guid.NewGuid().ToString("N"));
+        readonly string _ftp = Path.Combine(Windows.Storage.ApplicationData.Current.LocalFolder.Path, "ftp");
+        readonly string _name = "s" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".bin";
+        readonly byte[] _data = Enumerable.Range(0, 70000).Select(i => (byte)(i * 7)).ToArray();
+        readonly Device _device = new Device("PocketFtpServer");
+
+        public ServerAndSendPagesTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_phone, "c", "Data", "Users", "Public", "Pictures"));
+            Directory.CreateDirectory(Path.Combine(_phone, "d"));
+            Environment.SetEnvironmentVariable("PHONE_DRIVE_C", Path.Combine(_phone, "c"));
+            Environment.SetEnvironmentVariable("PHONE_DRIVE_D", Path.Combine(_phone, "d"));
+            Directory.CreateDirectory(_ftp);
+            File.WriteAllBytes(Path.Combine(_ftp, _name), _data);
+            IsolatedStorageSettings.ApplicationSettings.Clear();
+            IsolatedStorageSettings.ApplicationSettings.Save();
+        }
+
+        public void Dispose()
+        {
+            _device.Dispose();
+            IsolatedStorageSettings.ApplicationSettings.Clear();
+            IsolatedStorageSettings.ApplicationSettings.Save();
+            foreach (var f in Directory.GetFiles(_ftp, "s*.bin").Where(f => Path.GetFileName(f).StartsWith(_name.Substring(0, 9))))
+                File.Delete(f);
+            Directory.Delete(_phone, true);
+            Environment.SetEnvironmentVariable("PHONE_NFC_PEER", null);
+            Environment.SetEnvironmentVariable("PHONE_BLUETOOTH_PEERS", null);
+        }
+
+        static void Set(string key, object value)
+        {
+            IsolatedStorageSettings.ApplicationSettings[key] = value;
+            IsolatedStorageSettings.ApplicationSettings.Save();
+        }
+
+        /// <summary>Runs the action on the UI thread and returns the page once the app is idle again.</summary>
+        string OnUi(Action action)
+        {
+            System.Windows.Deployment.Current.Dispatcher.BeginInvoke(action);
+            return _device.Run("wait 0");
+        }
+
+        /// <summary>The file of the local storage as the main page's list holds it.</summary>
+        FileItem LocalFile() => new FileItem { fsItem = StaticDB.Provider.GetFile(@"\Local Storage\" + _name) };
+
+        /// <summary>Does the command, then waits until the pages printed since (with their notices) show what is wanted.</summary>
+        static string Until(Device device, string command, Func<string, bool> condition)
+        {
+            string pages = device.Run(command);
+            for (int i = 0; i < 100 && !condition(pages); i++)
+                pages += "\n" + device.Run("wait 0.2");
+            Assert.True(condition(pages), pages);
+            return pages;
+        }
+
+        [Fact]
+        public void FtpServerPageServesTheStorageToAClientAndRefusesAWrongPassword()
+        {
+            Set("FTPUseAuth", true);
+            Set("FTPUser", "u");
+            Set("FTPPass", "p");
+            _device.Start();
+            _device.Run("menu menu");
+            var page = _device.Run("tap lstMainMenu \"ftp server\"");
+            Assert.Contains("== FtpServerPage", page);
+            page = _device.Run("menu start");
+            Assert.Matches(@"txtUrl: ftp://[0-9.]+:2121", page);
+
+            using (var bad = new FtpClient("127.0.0.1", "u", "wrong", 2121))
+                Assert.Throws<FtpAuthenticationException>(() => bad.Connect());
+            using (var client = new FtpClient("127.0.0.1", "u", "p", 2121))
+            {
+                client.Connect();
+                Assert.Equal(new[] { "Local Storage" }, client.GetListing("/", FtpListOption.NoPath).Select(i => i.Name));
+                client.SetWorkingDirectory("/Local Storage");
+                Assert.Contains(_name, client.GetListing("", FtpListOption.NoPath).Select(i => i.Name));
+                Assert.True(client.DownloadBytes(out byte[] got, _name));
+                Assert.Equal(_data, got);
+                Assert.Equal(FtpStatus.Success, client.UploadBytes(Encoding.UTF8.GetBytes("up"), _name.Replace(".bin", "u.bin")));
+            }
+            Assert.Equal("up", File.ReadAllText(Path.Combine(_ftp, _name.Replace(".bin", "u.bin"))));
+            page = Until(_device, "wait 0", p => p.Contains("uploaded by"));
+            Assert.Matches(@"\d\d:\d\d:\d\d - Client 127\.0\.0\.1:\d+ connected", page);
+            Assert.Contains("File " + _name + " downloaded by 127.0.0.1:", page);
+
+            page = Until(_device, "menu stop", p => p.Contains("Server closed"));
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 2121).Dispose());
+        }
+
+        [Fact]
+        public async Task SendByHttpServesTheFileAndPublishesItsAddressByNfc()
+        {
+            Environment.SetEnvironmentVariable("PHONE_NFC_PEER", "phone2");
+            _device.Start();
+            var page = OnUi(() =>
+            {
+                App.FileToSendBT = LocalFile().fsItem;
+                App.RootFrame.Navigate(new Uri("/SendByHttpForm.xaml", UriKind.Relative));
+            });
+            Assert.Matches(@"infoTextBlock: http://[0-9.]+:8080", page);
+            string url = page.Split('\n').First(l => l.Contains("infoTextBlock:")).Split(' ').Last().Trim();
+
+            using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
+            {
+                var response = await http.GetAsync("http://127.0.0.1:8080/");
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal(_data, await response.Content.ReadAsByteArrayAsync());
+                Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("http://127.0.0.1:8080/other")).StatusCode);
+            }
+
+            page = Until(_device, "tap tsNFC", p => p.Contains("withdrawn"));
+            Assert.Contains("! nfc message 1: " + url, page);
+
+            _device.Run("back");
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 8080).Dispose());
+        }
+
+        /// <summary>A real SMTP server on 127.0.0.1 that wants AUTH as me@example.com / secret and keeps each message.</summary>
+        sealed class Smtp : MessageStore, IDisposable
+        {
+            public readonly List<string> Messages = new List<string>();
+            public readonly int Port;
+            readonly SmtpServer.SmtpServer _server;
+            readonly CancellationTokenSource _stop = new CancellationTokenSource();
+
+            public Smtp()
+            {
+                using (var probe = new TcpListener(IPAddress.Loopback, 0))
+                {
+                    probe.Start();
+                    Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                }
+                var options = new SmtpServerOptionsBuilder().ServerName("localhost")
+                    .Endpoint(b => b.Endpoint(new IPEndPoint(IPAddress.Loopback, Port)).AuthenticationRequired().AllowUnsecureAuthentication())
+                    .Build();
+                var services = new SmtpServer.ComponentModel.ServiceProvider();
+                services.Add(this);
+                services.Add(new DelegatingUserAuthenticator((user, password) => user == "me@example.com" && password == "secret"));
+                _server = new SmtpServer.SmtpServer(options, services);
+                _server.StartAsync(_stop.Token);
+            }
+
+            public override Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
+            {
+                lock (Messages)
+                    Messages.Add(Encoding.ASCII.GetString(buffer.ToArray()));
+                return Task.FromResult(SmtpResponse.Ok);
+            }
+
+            public void Dispose()
+            {
+                _stop.Cancel();
+                _server.ShutdownTask.Wait(5000);
+            }
+        }
+
+        [Fact]
+        public void SendEmailFormMailsTheFileAndShowsARefusedLogin()
+        {
+            using (var smtp = new Smtp())
+            {
+                Set("SmtpServer", "127.0.0.1");
+                Set("SmtpPort", smtp.Port);
+                Set("SmtpUsername", "me@example.com");
+                Set("SmtpPassword", "wrong");
+                _device.Start();
+                var page = OnUi(() =>
+                {
+                    StaticDB.editItem = LocalFile();
+                    App.RootFrame.Navigate(new Uri("/SendEmailForm.xaml", UriKind.Relative));
+                });
+                Assert.Contains("txtMessage: [Your message is ready: " + _name + "]", page);
+                _device.Run("type txtRecipient you@example.com");
+                _device.Run("type txtSubject \"the file\"");
+
+                page = Until(_device, "menu send", p => p.Contains("Sending failed : "));
+                Assert.Contains("== SendEmailForm", page);
+                _device.Run("answer ok");
+
+                OnUi(() => ((App)System.Windows.Application.Current).Settings.SmtpPassword = "secret");
+                _device.Run("menu send");
+                page = Until(_device, "wait 0", p => p.Contains("== MainPage"));
+                var message = Assert.Single(smtp.Messages);
+                Assert.Contains("Subject: the file", message);
+                Assert.Contains("you@example.com", message);
+                Assert.Contains(Convert.ToBase64String(_data).Substring(0, 60), message.Replace("\r\n", ""));
+            }
+        }
+
+        [Fact]
+        public void SendByBTPushesTheFileToThePairedDeviceOrSaysThereIsNoFile()
+        {
+            string received = Path.Combine(_phone, "peer");
+            using (var peer = new ObexPeer.ObexReceiver(received))
+            {
+                peer.Start();
+                Environment.SetEnvironmentVariable("PHONE_BLUETOOTH_PEERS", "MyPC=127.0.0.1:" + peer.Port);
+                _device.Start();
+
+                var page = OnUi(() => App.RootFrame.Navigate(new Uri("/SendByBT.xaml", UriKind.Relative)));
+                Assert.Contains("No file selected.", page);
+                page = _device.Run("answer Ok");
+                Assert.Contains("== MainPage", page);
+
+                page = OnUi(() =>
+                {
+                    PhoneApplicationService.Current.State["fileToSend"] = @"ftp\" + _name;
+                    PhoneApplicationService.Current.State["fileName"] = _name;
+                    App.RootFrame.Navigate(new Uri("/SendByBT.xaml", UriKind.Relative));
+                });
+                Assert.Contains("txtFileName: " + _name, page);
+                _device.Run("select lbDevices MyPC");
+                page = Until(_device, "menu send", p => p.Contains("txtStatus: ok"));
+                Assert.Contains("txtDevName: MyPC", page);
+
+                var file = Assert.Single(peer.Files);
+                Assert.Equal((_name, 70000L, 70000L), (file.Name, file.Length, file.ConnectLength));
+                Assert.Equal(_data, File.ReadAllBytes(Path.Combine(received, _name)));
+            }
+        }
+    }
+}
