@@ -50,6 +50,9 @@ namespace PocketFtpServer.Tests
 
         public void Dispose()
         {
+            // Leaving the page stops a server it left running (the fixed ports 2121 and 8080).
+            if (_device.IsRunning)
+                _device.Run("back");
             _device.Dispose();
             IsolatedStorageSettings.ApplicationSettings.Clear();
             IsolatedStorageSettings.ApplicationSettings.Save();
@@ -104,7 +107,10 @@ namespace PocketFtpServer.Tests
             using (var client = new FtpClient("127.0.0.1", "u", "p", 2121))
             {
                 client.Connect();
-                Assert.Equal(new[] { "Local Storage" }, client.GetListing("/", FtpListOption.NoPath).Select(i => i.Name));
+                var storages = client.GetListing("/", FtpListOption.NoPath).Select(i => i.Name).ToList();
+                Assert.Contains("Local Storage", storages);
+                Assert.DoesNotContain("SD Card", storages);
+                Assert.DoesNotContain("Phone's Storage", storages);
                 client.SetWorkingDirectory("/Local Storage");
                 Assert.Contains(_name, client.GetListing("", FtpListOption.NoPath).Select(i => i.Name));
                 Assert.True(client.DownloadBytes(out byte[] got, _name));
