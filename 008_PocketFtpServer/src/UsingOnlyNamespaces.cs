@@ -30,3 +30,4 @@ namespace PocketFtpServer.Classes.Providers { internal static class UsingOnlyNam
 namespace Tcp { internal static class UsingOnlyNamespace { } }
 namespace TrialMode { internal static class UsingOnlyNamespace { } }
 namespace async { internal static class UsingOnlyNamespace { } }
+namespace TcpConnections { internal static class UsingOnlyNamespace { } }
