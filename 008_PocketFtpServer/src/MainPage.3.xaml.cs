@@ -98,22 +98,24 @@ namespace PocketFtpServer
 								this.NavigationService.Navigate(new Uri("/InternalPreview.xaml", UriKind.Relative));
 							}
 						}
-						else if (item.FileType == PocketFtpServer.Classes.FileTypes.ftImage)
+						else
+#endif
+						if (item.FileType == PocketFtpServer.Classes.FileTypes.ftImage)
 						{
 							if (StaticDB.Provider.CanReadFiles)
 							{
-								MBStatic.PreviewImages = new ObservableCollection<PreviewImage>(this._allFiles.Where(t => t.FileType == PocketFtpServer.Classes.FileTypes.ftImage).Select(item2 => new Classes.PreviewImage { item = item2 }).ToList());
+								MBStatic.PreviewImages = new ObservableCollection<PreviewImage>(this._allFiles.Where(t => t.FileType == PocketFtpServer.Classes.FileTypes.ftImage).Select(item2 => new Classes.PreviewImage { PictureFile = item2 }).ToList());
 								// The gallery list mixes pictures and videos, while PreviewImages
 								// holds pictures only.
-								MBStatic.PreviewImages2 = new ObservableCollection<object>(this._allFiles.Where(t => t.FileType == PocketFtpServer.Classes.FileTypes.ftImage || t.FileType == PocketFtpServer.Classes.FileTypes.ftVideo).Select(item2 => new PocketFtpServer.MediaViewer.WPMediaFile(item2)).ToList());
+								MBStatic.PreviewImages2 = new ObservableCollection<object>(this._allFiles.Where(t => t.FileType == PocketFtpServer.Classes.FileTypes.ftImage || t.FileType == PocketFtpServer.Classes.FileTypes.ftVideo).Select(item2 => new PocketFtpServer.MediaViewer.WPMediaFile { PictureFile = item2 }).ToList());
 								// The clicked picture is matched by name and both paths, not by
 								// reference, because the gallery list holds new WPMediaFile
 								// wrappers. No match leaves centerImage null.
-								var itemIndex = MBStatic.PreviewImages2.Where(t => (t as WPMediaFile).item.Name == item.Name && (t as WPMediaFile).item.FullPath == item.FullPath && (t as WPMediaFile).item.fsItem.FullPath == item.fsItem.FullPath).FirstOrDefault();
+								var itemIndex = MBStatic.PreviewImages2.Where(t => (t as WPMediaFile).PictureFile.Name == item.Name && (t as WPMediaFile).PictureFile.FullPath == item.FullPath && (t as WPMediaFile).PictureFile.fsItem.FullPath == item.fsItem.FullPath).FirstOrDefault();
 								MBStatic.centerImage = itemIndex;
 								this.Dispatcher.BeginInvoke(() =>
 								{
-									this.NavigationService.Navigate(new Uri("/InternalPreview.xaml", UriKind.Relative));
+									this.NavigationService.Navigate(new Uri("/PicMediaView.xaml", UriKind.Relative));
 
 									try
 									{
@@ -133,7 +135,7 @@ namespace PocketFtpServer
 						{
 							// Video plays in the built-in player only when the file is local, has
 							// a source URL or the provider can give a direct link.
-							if (StaticDB.Provider.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.HDD || item.fsItem.SourceUrl != null || StaticDB.Provider.CanGetDirectLink)
+							if (StaticDB.Provider.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstPhysical || item.fsItem.SourceUrl != null || StaticDB.Provider.CanGetDirectLink)
 							{
 								if (MediaPlayer.State == MediaState.Playing)
 								{
@@ -150,30 +152,32 @@ namespace PocketFtpServer
 								StaticDB.editItem = item;
 								this.Dispatcher.BeginInvoke(() =>
 								{
-									this.NavigationService.Navigate(new Uri("/VideoPlayerPage.xaml", UriKind.Relative));
+									this.NavigationService.Navigate(new Uri("/VideoPlayer.xaml", UriKind.Relative));
 								});
 							}
 							else
 							{
-								if (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.MultiStorage && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorage || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.Windows))
+								if (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstVirtual && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider))
 								{
 									string s = System.IO.Path.GetExtension(item.Name).ToUpper();
 									// MKV files from Windows or multi-storage go to an outside app
 									// instead of the built-in player.
 									if (s == ".MKV")
 									{
+#if ISSUE9 // issue 9: the launcher
 										StorageFile user = await StorageFile.GetFileFromPathAsync(item.fsItem.FullPath);
 										StorageFile storageFile;
 										storageFile = user;
 										await Launcher.LaunchFileAsync(storageFile);
 
+#endif
 									}
 									else
 									{
 										StaticDB.editItem = item;
 										this.Dispatcher.BeginInvoke(() =>
 										{
-											this.NavigationService.Navigate(new Uri("/VideoPlayerPage.xaml", UriKind.Relative));
+											this.NavigationService.Navigate(new Uri("/VideoPlayer.xaml", UriKind.Relative));
 										});
 									}
 								}
@@ -183,11 +187,12 @@ namespace PocketFtpServer
 								}
 							}
 						}
-						else if (item.FileType == PocketFtpServer.Classes.FileTypes.ftMusic && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.Windows || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.HTTP || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorage))
+						else if (item.FileType == PocketFtpServer.Classes.FileTypes.ftMusic && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder))
 						{
 							StaticDB.prepareAndPlayFiles(item, null);
 							this.NavigationService.Navigate(new Uri("/MusicPlayerForm.xaml", UriKind.Relative));
 						}
+#if ISSUE9 // issue 9: launching other files
 						else
 						{
 							if (StaticDB.Provider.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.HDD)

@@ -117,7 +117,7 @@ namespace PocketFtpServer
             if (Player == null)
                 return;
 
-            imgArtist.Source = new BitmapImage(new Uri(ApplicationData.Current.LocalFolder.Path + "\\album.jpg"));
+            imgArtist.Source = new BitmapImage(new Uri(System.IO.Path.Combine(ApplicationData.Current.LocalFolder.Path, "album.jpg")));
             if (Player.Track != null)
             {
                 // Each handler unsubscribes itself when its storyboard completes, so repeated
@@ -166,7 +166,7 @@ namespace PocketFtpServer
 
             BitmapImage bi = new BitmapImage();
             bi.CreateOptions = BitmapCreateOptions.DelayCreation;
-            bi.UriSource = new Uri(ApplicationData.Current.LocalFolder.Path + "\\album.jpg");
+            bi.UriSource = new Uri(System.IO.Path.Combine(ApplicationData.Current.LocalFolder.Path, "album.jpg"));
 
             imgArtist.Source = bi;
             if (Player.Track != null)

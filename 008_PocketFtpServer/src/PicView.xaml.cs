@@ -106,8 +106,8 @@ namespace PocketFtpServer
             MoveImageStatic(img1, 0);
             MoveImageStatic(img2, this.ActualWidth + 10);
             MoveImageStatic(img3, (this.ActualWidth + 10) * -1);
-            PreviewImage dataItem = null;
-            // IndexOf on null gives -1 unless the collection holds a null entry.
+            // The picture opened from the list (MBStatic.centerImage, the gallery's wrapper of it).
+            PreviewImage dataItem = _photos.FirstOrDefault(p => p.PictureFile == (MBStatic.centerImage as PocketFtpServer.MediaViewer.WPMediaFile)?.PictureFile);
             this.index = _photos.IndexOf(dataItem);
             
             this._prevIndex = index;

@@ -22,3 +22,4 @@ namespace PocketFtpServerCore.Server.Models { internal static class UsingOnlyNam
 namespace WPTcpConnections.FileSystemProviders.TcpConnections { internal static class UsingOnlyNamespace { } }
 namespace WPTcpConnections.FileSystemProviders.FtpWindows { internal static class UsingOnlyNamespace { } }
 namespace Windows.System { internal static class UsingOnlyNamespace { } }
+namespace PocketFtpServer.Classes.Providers { internal static class UsingOnlyNamespace { } }

@@ -44,12 +44,12 @@ namespace PocketFtpServer
         {
             mediaElement1.AutoPlay = true;
                 // Library and photo items have an OS path the player can open directly.
-                if (StaticDB.editItem.fsItem.Owner.TypeID == AllProviders.MediaLibrary || StaticDB.editItem.fsItem.Owner.TypeID == AllProviders.Phone_Photos)
+                if (StaticDB.editItem.fsItem.Owner.TypeID == AllProviders.WindowsProvider || StaticDB.editItem.fsItem.Owner.TypeID == AllProviders.PhotoStorage)
                 {
                     
                     mediaElement1.Source = new Uri("file://" + StaticDB.editItem.fsItem.OSFullPath, UriKind.RelativeOrAbsolute);
                 }
-                else if (StaticDB.editItem.fsItem.Owner.StorageType == FileSystemStorageTypes.IsoStorage)
+                else if (StaticDB.editItem.fsItem.Owner.TypeID == AllProviders.IsoStorage)
                 {
                     using (IsolatedStorageFile iso = IsolatedStorageFile.GetUserStoreForApplication())
                     {
@@ -68,7 +68,7 @@ namespace PocketFtpServer
                             server.TextReceived += server_TextReceived;
                             // Listens on loopback only, so only the phone itself can reach the
                             // relay; start-up errors are swallowed.
-                            server.Start(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 8080));
+                            server.Start(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
                         }
                         catch { }
                     }

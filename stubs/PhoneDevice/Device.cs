@@ -25,7 +25,7 @@ namespace PhoneDevice
 {
     public sealed class Device : IDisposable
     {
-        public const string Help = "commands: tap NAME [ITEM] | hold NAME [ITEM] | type NAME TEXT | select NAME ITEM | menu TEXT | answer BUTTON | back | wait SECONDS | quit";
+        public const string Help = "commands: tap NAME [ITEM] | tap NAME X,Y | flick NAME left|right | pinch NAME SCALE | hold NAME [ITEM] | type NAME TEXT | select NAME ITEM | menu TEXT | answer BUTTON | back | wait SECONDS | quit";
 
         readonly string _app;
         System.Windows.Threading.Dispatcher _dispatcher;
@@ -102,6 +102,8 @@ namespace PhoneDevice
                     return "the app closed";
                 case "tap": return Ui(() => Tap(Arg(1), Arg(2), false));
                 case "hold": return Ui(() => Tap(Arg(1), Arg(2), true));
+                case "flick": return Ui(() => Touch(Arg(1), e => e.RaiseFlick(string.Equals(Arg(2), "right", StringComparison.OrdinalIgnoreCase) ? 300 : -300)));
+                case "pinch": return Ui(() => Touch(Arg(1), e => e.RaisePinch(double.Parse(Arg(2) ?? "2", CultureInfo.InvariantCulture))));
                 case "type": return Ui(() => Type(Arg(1), Rest(line, 2)));
                 case "select": return Ui(() => Select(Arg(1), Arg(2)));
                 case "menu": return Ui(() => Menu(Rest(line, 1)));
@@ -196,6 +198,19 @@ namespace PhoneDevice
             var target = Find(name);
             if (target == null)
                 return "? no element " + name;
+            var point = item == null || target is ItemsControl ? null : item.Split(',');
+            if (point != null && point.Length == 2 && double.TryParse(point[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double x)
+                && double.TryParse(point[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double y))
+            {
+                // A point in the coordinates of the canvas under the element: the last (topmost) element placed there.
+                var hit = Tree(target).LastOrDefault(e => e.ReadLocalValue(Canvas.LeftProperty) != DependencyProperty.UnsetValue
+                    && e.ReadLocalValue(Canvas.TopProperty) != DependencyProperty.UnsetValue
+                    && x >= Canvas.GetLeft(e) && x <= Canvas.GetLeft(e) + e.ActualWidth && y >= Canvas.GetTop(e) && y <= Canvas.GetTop(e) + e.ActualHeight);
+                if (hit == null)
+                    return $"? nothing of {name} at {item}";
+                hit.RaiseTouch(hold);
+                return null;
+            }
             if (item != null || target is ItemsControl && !(target is ContextMenu) && !(target is MenuItem))
             {
                 var list = target as ItemsControl;
@@ -236,6 +251,16 @@ namespace PhoneDevice
                 case Control control when control is TextBox || control is PasswordBox: control.Focus(); break;
                 default: target.RaiseTouch(false); break;
             }
+            return null;
+        }
+
+        /// <summary>A finger (or two) on the named element: flick, pinch.</summary>
+        string Touch(string name, Action<FrameworkElement> touch)
+        {
+            var target = Find(name);
+            if (target == null)
+                return "? no element " + name;
+            touch(target);
             return null;
         }
 
@@ -455,6 +480,7 @@ namespace PhoneDevice
                 case RangeBase r: return FormattableString.Invariant($"{r.Value} ({r.Minimum}..{r.Maximum})");
                 case TimePicker t: return t.ValueString;
                 case Image i: return i.Source == null ? null : "image " + i.Source;
+                case Microsoft.PlayerFramework.MediaPlayer m: return m.ToString();
                 case PivotItem p: return "pivot " + Text(p.Header) + ": " + Text(p.Content);
                 case ContentControl c when c.Content != null: return Text(c.Content);
                 default: return null;

@@ -23,7 +23,8 @@ namespace PocketFtpServer.Tests
         {
             lock (typeof(PhoneUi))
             {
-                if (_started) return;
+                // A device test stops the UI loop when it ends (CheckAccess is true from any thread then).
+                if (_started && !Deployment.Current.Dispatcher.CheckAccess()) return;
                 _started = true;
                 var app = Application.Current ?? new Application();
                 app.RootVisual = new PhoneApplicationFrame { Width = 480, Height = 800, Content = new PhoneApplicationPage() };

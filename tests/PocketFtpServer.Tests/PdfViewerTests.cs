@@ -23,7 +23,7 @@ namespace PocketFtpServer.Tests
         /// <summary>
         /// Two pages in Helvetica: the first plain with a link, the second Flate-compressed.
         /// </summary>
-        static byte[] TwoPagePdf()
+        internal static byte[] TwoPagePdf()
         {
             byte[] page2 = Encoding.ASCII.GetBytes("BT /F1 12 Tf 20 150 Td (Second page with needle) Tj ET");
             var compressed = new MemoryStream();

@@ -22,6 +22,13 @@ namespace PocketFtpServer.Classes
             }            
         }
 
+        public string FullPath
+        {
+            get {
+                return fsItem.FullPath;
+            }
+        }
+
         public long Size
         {
             get {

@@ -295,9 +295,7 @@ namespace PocketFtpServer.Classes
             return msge;
         }
         public static bool IsFileFromMe = false;
-#if ISSUE12 // issue 12: the picture pages' lists
         public static System.Collections.ObjectModel.ObservableCollection<PreviewImage> PreviewImages = new System.Collections.ObjectModel.ObservableCollection<PreviewImage>();
         public static System.Collections.ObjectModel.ObservableCollection<object> PreviewImages2 = new System.Collections.ObjectModel.ObservableCollection<object>();
-#endif
     }
 }

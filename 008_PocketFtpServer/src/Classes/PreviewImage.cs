@@ -231,9 +231,9 @@ namespace PocketFtpServer.Classes
                                     buff = null;
 
 
-                                    // Storage of type InpProccessing is read in 4096-byte chunks,
+                                    // Network storage is read in 4096-byte chunks,
                                     // and all other storage in 32768-byte chunks.
-                                    if (PictureFile.fsItem.Owner.StorageType != WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.InpProccessing)
+                                    if (PictureFile.fsItem.Owner.StorageType != WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstNetwork)
                                     {
                                         buff = new byte[32768];
                                     }

@@ -20,13 +20,9 @@ using System.IO;
 using System.Linq;
 using AudioSourcesLib;
 using Windows.Storage;
-#if ISSUE12 // issue 12: playing a folder's music (ID3 and WMA tags, background audio)
 using Id3;
-#endif
 using System.Windows.Resources;
-#if ISSUE12 // issue 12: playing a folder's music (ID3 and WMA tags, background audio)
 using PocketFtpServer.Classes.WMA;
-#endif
 using Microsoft.Phone.BackgroundAudio;
 
 namespace PocketFtpServer.Classes
@@ -351,7 +347,6 @@ namespace PocketFtpServer.Classes
             }
         }
 
-#if ISSUE12 // issue 12: playing a folder's music (ID3 and WMA tags, background audio)
         public static void DoplayFile(string fileToplay)
         {
             string tmpFile = fileToplay;
@@ -378,15 +373,13 @@ namespace PocketFtpServer.Classes
                 changeFolderFromTile(tmpFile);
             }
         }
-#endif
 
-#if ISSUE12 // issue 12: playing a folder's music (ID3 and WMA tags, background audio)
         public static int prepareAndPlayFiles(FileItem item, string extPath = null)
         {
             // extPath is used only when item is null; the file itself need not exist, only its
             // folder, since just the directory is scanned.
             string fullPath = (item == null ? extPath : item.fsItem.OSFullPath);
-            fullPath = fullPath.Replace("/", @"\");
+            fullPath = fullPath.Replace(@"\", "/");
             string path = Path.GetDirectoryName(fullPath);
 
             // Only the top level of the folder is scanned; subfolders are not included.
@@ -422,14 +415,14 @@ namespace PocketFtpServer.Classes
                             {
                                 using (Stream fs = File.Open(file, FileMode.Open, FileAccess.Read))
                                 {
-                                    Mp3Stream mp3Stream = new Mp3Stream(fs, Mp3Permissions.ReadOnly);
+                                    Mp3Stream mp3Stream = new Mp3Stream(fs, Mp3Permissions.Read);
                                     Id3Tag tag = null;
                                     if (mp3Stream.HasTags)
                                     {
-                                        tag = mp3Stream.GetTag(Id3TagFamily.Version2X);
+                                        tag = mp3Stream.GetTag(Id3TagFamily.Version2x);
                                         if (tag == null)
                                         {
-                                            tag = mp3Stream.GetTag(Id3TagFamily.Version1X);
+                                            tag = mp3Stream.GetTag(Id3TagFamily.Version1x);
                                         }
                                         if (tag != null)
                                         {
@@ -486,9 +479,9 @@ namespace PocketFtpServer.Classes
             {
                 try
                 {
-                    if (File.Exists(Path.GetDirectoryName(fullPath) + "\\folder.jpg"))
+                    if (File.Exists(Path.Combine(Path.GetDirectoryName(fullPath), "folder.jpg")))
                     {
-                        using (var imageStream = File.Open(Path.GetDirectoryName(fullPath) + "\\folder.jpg", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        using (var imageStream = File.Open(Path.Combine(Path.GetDirectoryName(fullPath), "folder.jpg"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
                             using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
                             {
@@ -561,9 +554,7 @@ namespace PocketFtpServer.Classes
             // Returns the number of queued tracks; zero means nothing was played.
             return toPlay.Count;
         }
-#endif
 
-#if ISSUE12 // issue 12: playing a folder's music (ID3 and WMA tags, background audio)
         internal async static void doPlayFolder(string p)
         {
             // A dummy file name is appended so GetDirectoryName yields the folder p itself.
@@ -583,7 +574,6 @@ namespace PocketFtpServer.Classes
                 }
             }
         }
-#endif
 
         /// <summary>
         /// Sums file lengths recursively; a missing folder gives 0, and an unreadable folder

@@ -117,7 +117,7 @@ namespace PocketFtpServer.MediaViewer
                     // Providers other than GoogleDrive and Skydrive are read through OpenFullImage
                     // and copied into memory. The two cloud providers return the OpenRead stream
                     // directly, with no copy and no cancellation checks.
-                    if (PictureFile.fsItem.Owner.TypeID != AllProviders.GoogleDrive && PictureFile.fsItem.Owner.TypeID != AllProviders.Skydrive)
+                    if (PictureFile.fsItem.Owner.TypeID != AllProviders.GoogleDrive && PictureFile.fsItem.Owner.TypeID != AllProviders.SkyDrive)
                     {
                         MemoryStream stream = new MemoryStream();
                         Task<Stream> dataStream = this.PictureFile.fsItem.Owner.OpenFullImage(this.PictureFile.fsItem);

@@ -38,7 +38,7 @@ namespace System.Windows
         public bool Contains(object key) => ContainsKey(key);
     }
 
-    public class UIElement : DependencyObject
+    public partial class UIElement : DependencyObject
     {
         public static readonly DependencyProperty VisibilityProperty =
             DependencyProperty.Register("Visibility", typeof(Visibility), typeof(UIElement), new PropertyMetadata(Visibility.Visible));

@@ -4,7 +4,8 @@
 // OnUserAction, and each change of state reaches its OnPlayStateChanged; what the agent asks is done.
 // The agent (the class the manifest names, set in AgentType by the device) runs on one agent thread,
 // one call at a time, and each call ends with its NotifyComplete or Abort. Without an agent, requests
-// are done at once.
+// are done at once. A track's Duration is read from its file (TagLibSharp); a playing track ends at its
+// duration (TrackEndReached), and PlayStateChanged is raised on the UI thread, as on the phone.
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
@@ -24,9 +25,11 @@ namespace Microsoft.Phone.BackgroundAudio
         AudioTrack _track;
         TimeSpan _position;
         DateTime _playingSince;
+        readonly Timer _endTimer;
 
         BackgroundAudioPlayer()
         {
+            _endTimer = new Timer(_ => { if (PlayerState == PlayState.Playing && Track != null && Position >= Track.Duration) TrackEndReached(); });
             var thread = new Thread(AgentLoop) { IsBackground = true, Name = "Audio agent" };
             thread.Start();
         }
@@ -42,6 +45,15 @@ namespace Microsoft.Phone.BackgroundAudio
             get { return _track; }
             set
             {
+                if (value != null && value.Duration == TimeSpan.Zero && value.Source != null && value.Source.IsFile)
+                {
+                    try
+                    {
+                        using (var file = TagLib.File.Create(value.Source.LocalPath))
+                            value.Duration = file.Properties.Duration;
+                    }
+                    catch (Exception) { }
+                }
                 lock (_lock)
                 {
                     _track = value;
@@ -68,7 +80,16 @@ namespace Microsoft.Phone.BackgroundAudio
                     _position = value;
                     _playingSince = DateTime.UtcNow;
                 }
+                ScheduleEnd();
             }
+        }
+
+        /// <summary>Sets the track to end when a playing track reaches its duration.</summary>
+        void ScheduleEnd()
+        {
+            var track = Track;
+            _endTimer.Change(PlayerState == PlayState.Playing && track != null && track.Duration > TimeSpan.Zero
+                ? TimeSpan.FromMilliseconds(Math.Max(0, (track.Duration - Position).TotalMilliseconds) + 10) : Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
         }
 
         public void Play()
@@ -150,10 +171,15 @@ namespace Microsoft.Phone.BackgroundAudio
         void SetState(PlayState state, bool tellAgent = true)
         {
             PlayerState = state;
-            PlayStateChanged?.Invoke(this, EventArgs.Empty);
+            var track = Track;
+            ScheduleEnd();
+            var ui = System.Windows.Deployment.Current.Dispatcher;
+            if (ui.CheckAccess())
+                PlayStateChanged?.Invoke(this, EventArgs.Empty);
+            else
+                ui.BeginInvoke(() => PlayStateChanged?.Invoke(this, EventArgs.Empty));
             if (tellAgent && AgentType != null)
             {
-                var track = Track;
                 CallAgent(agent => agent.CallPlayStateChanged(this, track, state));
             }
         }

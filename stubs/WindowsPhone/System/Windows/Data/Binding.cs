@@ -14,12 +14,6 @@ namespace System.Windows.Data
         object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture);
     }
 
-    public sealed class PropertyPath
-    {
-        public PropertyPath(string path) { Path = path; }
-
-        public string Path { get; }
-    }
 
     public class Binding
     {
@@ -58,5 +52,15 @@ namespace System.Windows.Data
                 // A value the property cannot take leaves the property as it was, as a failed binding does.
             }
         }
+    }
+}
+
+namespace System.Windows
+{
+    public sealed class PropertyPath
+    {
+        public PropertyPath(string path) { Path = path; }
+
+        public string Path { get; }
     }
 }

@@ -4,7 +4,7 @@
 // "Helps/HelpForm.xaml"; '\' and '/' and the letter case are not told apart). It builds the element tree
 // from stand-in and project types, sets the attribute values it can convert, attached properties, property
 // elements and content, wires event attributes to the component's handlers and registers x:Name for
-// FindName. Look-only things (styles, storyboards, templates of controls, visual states) are skipped;
+// FindName. Look-only things (styles, storyboards (a named one is kept, empty), templates of controls, visual states) are skipped;
 // {StaticResource} takes a resource the XAML or App.xaml holds (else the attribute is skipped), {Binding} is
 // kept on the element. An unknown element or property and a missing handler are errors.
 using System.Collections;
@@ -129,7 +129,10 @@ namespace System.Windows.Markup
             foreach (var child in element.Elements())
             {
                 if (IsIgnored(child.Name))
+                {
+                    NameStoryboard(child);
                     continue;
+                }
                 if (child.Name.LocalName.Contains('.'))
                     SetPropertyElement(target, child);
                 else
@@ -186,6 +189,13 @@ namespace System.Windows.Markup
                     _resources.Remove(dictionary);
             }
             return Named(element, value);
+        }
+
+        /// <summary>A named storyboard is skipped but its name is kept: the code may begin it (it completes at once).</summary>
+        void NameStoryboard(XElement element)
+        {
+            if (element.Name.LocalName == "Storyboard")
+                Named(element, new Media.Animation.Storyboard());
         }
 
         object Named(XElement element, object value)
@@ -370,6 +380,8 @@ namespace System.Windows.Markup
         {
             var parts = element.Name.LocalName.Split('.');
             var owner = ResolveType(element, element.Name.NamespaceName, parts[0]);
+            foreach (var skipped in element.Elements().Where(e => IsIgnored(e.Name)))
+                NameStoryboard(skipped);
             var values = element.Elements().Where(e => !IsIgnored(e.Name)).Select(Create).Where(v => v != null).ToList();
             var prop = owner.IsInstanceOfType(target) ? target.GetType().GetProperty(parts[1]) : null;
             if (prop != null)

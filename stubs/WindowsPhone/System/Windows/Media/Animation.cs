@@ -9,9 +9,9 @@ namespace System.Windows.Media.Animation
         internal void RaiseCompleted() => Completed?.Invoke(this, EventArgs.Empty);
     }
 
-    public sealed class Storyboard : Timeline
+    public sealed partial class Storyboard : Timeline
     {
-        public void Begin() => RaiseCompleted();
+        public void Begin() { Fill(); RaiseCompleted(); }
         public void Stop() { }
         public void Pause() { }
         public void Resume() { }

@@ -1,5 +1,5 @@
 // Stand-in for System.Windows.Media.Imaging.BitmapImage of Silverlight for Windows Phone: it keeps its
-// source (a uri or a stream's bytes); nothing is decoded or drawn.
+// source (a uri or a stream's bytes) and the picture's size from its header; nothing is drawn.
 using System.IO;
 
 namespace System.Windows.Media.Imaging
@@ -17,6 +17,12 @@ namespace System.Windows.Media.Imaging
             var copy = new MemoryStream();
             streamSource.CopyTo(copy);
             Bytes = copy.ToArray();
+            var size = ImageHeader.Read(new MemoryStream(Bytes));
+            if (size != null)
+            {
+                PixelWidth = size.Value.Width;
+                PixelHeight = size.Value.Height;
+            }
         }
 
         /// <summary>The bytes of the stream the image was set from.</summary>
@@ -36,6 +42,6 @@ namespace System.Windows.Media.Imaging
         public event EventHandler<RoutedEventArgs> ImageOpened;
         public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
 
-        public override string ToString() => UriSource?.OriginalString ?? "(image)";
+        public override string ToString() => UriSource?.OriginalString ?? (PixelWidth > 0 ? PixelWidth + "x" + PixelHeight : "(image)");
     }
 }

@@ -12,5 +12,7 @@ namespace System.Windows.Media.Imaging
         }
 
         public int[] Pixels { get; }
+
+        public override string ToString() => PixelWidth + "x" + PixelHeight;
     }
 }
