@@ -25,7 +25,7 @@ namespace PhoneDevice
 {
     public sealed class Device : IDisposable
     {
-        public const string Help = "commands: tap NAME [ITEM] | tap NAME X,Y | flick NAME left|right | pinch NAME SCALE | hold NAME [ITEM] | type NAME TEXT | select NAME ITEM | menu TEXT | answer BUTTON | back | wait SECONDS | quit";
+        public const string Help = "commands: tap NAME [ITEM] | tap NAME X,Y | flick NAME left|right | pinch NAME SCALE | hold NAME [ITEM] | type NAME TEXT | select NAME ITEM | menu TEXT | answer BUTTON | back | switch | wait SECONDS | quit";
 
         readonly string _app;
         System.Windows.Threading.Dispatcher _dispatcher;
@@ -96,6 +96,9 @@ namespace PhoneDevice
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(double.Parse(Arg(1) ?? "1", CultureInfo.InvariantCulture)));
                     return Settle(() => null);
+                case "switch":
+                    // The person leaves for the start screen and comes back: the app stays in memory.
+                    return Ui(() => { PhoneApplicationService.Current?.RaiseDeactivated(); PhoneApplicationService.Current?.RaiseActivated(); return null; });
                 case "quit":
                     _dispatcher.Invoke(() => { PhoneApplicationService.Current?.RaiseClosing(); return 0; });
                     Stop();
@@ -353,7 +356,7 @@ namespace PhoneDevice
 
         // ---- finding what the person means ----
 
-        /// <summary>The visible element named so (x:Name), else a button, menu item or switch showing that text; what is open over the page comes first.</summary>
+        /// <summary>The visible element named so (x:Name), else a button, menu item or switch showing that text, else the element printed so (a text, "[text]" of a text box); what is open over the page comes first.</summary>
         FrameworkElement Find(string name)
         {
             if (name == null)
@@ -364,7 +367,8 @@ namespace PhoneDevice
             var all = roots.SelectMany(Tree).ToList();
             return all.FirstOrDefault(e => e.Name == name)
                    ?? all.FirstOrDefault(e => Same(Label(e), name))
-                   ?? all.FirstOrDefault(e => string.Equals(Label(e), name, StringComparison.OrdinalIgnoreCase));
+                   ?? all.FirstOrDefault(e => string.Equals(Label(e), name, StringComparison.OrdinalIgnoreCase))
+                   ?? all.FirstOrDefault(e => Same(Describe(e), name));
         }
 
         static bool Same(string a, string b) => a != null && b != null && string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);

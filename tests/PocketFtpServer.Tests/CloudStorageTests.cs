@@ -23,7 +23,7 @@ namespace PocketFtpServer.Tests
         {
             lock (typeof(PhoneUi))
             {
-                // A device test stops the UI loop when it ends (CheckAccess is true from any thread then).
+                // A device test ends the UI loop when it closes the app; the loop is started again then.
                 if (_started && !Deployment.Current.Dispatcher.CheckAccess()) return;
                 _started = true;
                 var app = Application.Current ?? new Application();

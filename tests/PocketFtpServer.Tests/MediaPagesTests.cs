@@ -308,7 +308,7 @@ namespace PocketFtpServer.Tests
 
             _device.Run("menu previous");
             page = _device.Run("tap pdfView 50,20");
-            Assert.Contains("! web browser: http://127.0.0.1/doc", page);
+            Assert.Contains("! web browser task http://127.0.0.1/doc", page);
         }
 
         [Fact]

@@ -1,20 +1,13 @@
-// Stand-in for Microsoft.Phone.Tasks.WebBrowserTask of Windows Phone 8: records the address it was asked to
-// open and tells the device.
+// Stand-in for Microsoft.Phone.Tasks.WebBrowserTask (Windows Phone 8): Show tells the device the address the
+// app asked the phone's browser to open, which it prints.
 using System;
 
 namespace Microsoft.Phone.Tasks
 {
     public sealed class WebBrowserTask
     {
-        /// <summary>The address of the last task shown.</summary>
-        public static Uri LastShown { get; private set; }
-
         public Uri Uri { get; set; }
 
-        public void Show()
-        {
-            LastShown = Uri;
-            WindowsPhone.PhoneState.Notify("web browser: " + Uri);
-        }
+        public void Show() { WindowsPhone.PhoneState.Notify("web browser task " + Uri); }
     }
 }
