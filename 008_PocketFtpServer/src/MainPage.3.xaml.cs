@@ -71,7 +71,7 @@ namespace PocketFtpServer
 				}
 				else
 				{
-#if ISSUE9 // issues 9, 12 and 13: opening a file (launcher, download to temporary, pictures, video, music, PDF)
+#if ISSUE9 // issues 9 and 13: opening a PDF (launcher, download to temporary)
 					// Local PDFs, and those on Windows or multi-storage sources, are launched
 					// straight from disk; OSFullPath is preferred when set, otherwise FullPath.
 					if (item.FileType == PocketFtpServer.Classes.FileTypes.ftPdf && (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.HDD || (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.MultiStorage && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.Windows || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorage))))
