@@ -102,23 +102,22 @@ namespace PocketFtpServer
 						}
 						else
 #endif
-#if ISSUE12 // issue 12: pictures, video and music
 						if (item.FileType == PocketFtpServer.Classes.FileTypes.ftImage)
 						{
 							if (StaticDB.Provider.CanReadFiles)
 							{
-								MBStatic.PreviewImages = new ObservableCollection<PreviewImage>(this._allFiles.Where(t => t.FileType == PocketFtpServer.Classes.FileTypes.ftImage).Select(item2 => new Classes.PreviewImage { item = item2 }).ToList());
+								MBStatic.PreviewImages = new ObservableCollection<PreviewImage>(this._allFiles.Where(t => t.FileType == PocketFtpServer.Classes.FileTypes.ftImage).Select(item2 => new Classes.PreviewImage { PictureFile = item2 }).ToList());
 								// The gallery list mixes pictures and videos, while PreviewImages
 								// holds pictures only.
-								MBStatic.PreviewImages2 = new ObservableCollection<object>(this._allFiles.Where(t => t.FileType == PocketFtpServer.Classes.FileTypes.ftImage || t.FileType == PocketFtpServer.Classes.FileTypes.ftVideo).Select(item2 => new PocketFtpServer.MediaViewer.WPMediaFile(item2)).ToList());
+								MBStatic.PreviewImages2 = new ObservableCollection<object>(this._allFiles.Where(t => t.FileType == PocketFtpServer.Classes.FileTypes.ftImage || t.FileType == PocketFtpServer.Classes.FileTypes.ftVideo).Select(item2 => new PocketFtpServer.MediaViewer.WPMediaFile { PictureFile = item2 }).ToList());
 								// The clicked picture is matched by name and both paths, not by
 								// reference, because the gallery list holds new WPMediaFile
 								// wrappers. No match leaves centerImage null.
-								var itemIndex = MBStatic.PreviewImages2.Where(t => (t as WPMediaFile).item.Name == item.Name && (t as WPMediaFile).item.FullPath == item.FullPath && (t as WPMediaFile).item.fsItem.FullPath == item.fsItem.FullPath).FirstOrDefault();
+								var itemIndex = MBStatic.PreviewImages2.Where(t => (t as WPMediaFile).PictureFile.Name == item.Name && (t as WPMediaFile).PictureFile.FullPath == item.FullPath && (t as WPMediaFile).PictureFile.fsItem.FullPath == item.fsItem.FullPath).FirstOrDefault();
 								MBStatic.centerImage = itemIndex;
 								this.Dispatcher.BeginInvoke(() =>
 								{
-									this.NavigationService.Navigate(new Uri("/InternalPreview.xaml", UriKind.Relative));
+									this.NavigationService.Navigate(new Uri("/PicMediaView.xaml", UriKind.Relative));
 
 									try
 									{
@@ -138,7 +137,7 @@ namespace PocketFtpServer
 						{
 							// Video plays in the built-in player only when the file is local, has
 							// a source URL or the provider can give a direct link.
-							if (StaticDB.Provider.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstHDD || item.fsItem.SourceUrl != null || StaticDB.Provider.CanGetDirectLink)
+							if (StaticDB.Provider.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstPhysical || item.fsItem.SourceUrl != null || StaticDB.Provider.CanGetDirectLink)
 							{
 								if (MediaPlayer.State == MediaState.Playing)
 								{
@@ -155,12 +154,12 @@ namespace PocketFtpServer
 								StaticDB.editItem = item;
 								this.Dispatcher.BeginInvoke(() =>
 								{
-									this.NavigationService.Navigate(new Uri("/VideoPlayerPage.xaml", UriKind.Relative));
+									this.NavigationService.Navigate(new Uri("/VideoPlayer.xaml", UriKind.Relative));
 								});
 							}
 							else
 							{
-								if (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.MultiStorage && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorage || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.Windows))
+								if (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstVirtual && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider))
 								{
 									string s = System.IO.Path.GetExtension(item.Name).ToUpper();
 									// MKV files from Windows or multi-storage go to an outside app
@@ -178,7 +177,7 @@ namespace PocketFtpServer
 										StaticDB.editItem = item;
 										this.Dispatcher.BeginInvoke(() =>
 										{
-											this.NavigationService.Navigate(new Uri("/VideoPlayerPage.xaml", UriKind.Relative));
+											this.NavigationService.Navigate(new Uri("/VideoPlayer.xaml", UriKind.Relative));
 										});
 									}
 								}
@@ -188,13 +187,12 @@ namespace PocketFtpServer
 								}
 							}
 						}
-						else if (item.FileType == PocketFtpServer.Classes.FileTypes.ftMusic && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.HTTP || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder))
+						else if (item.FileType == PocketFtpServer.Classes.FileTypes.ftMusic && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder))
 						{
 							StaticDB.prepareAndPlayFiles(item, null);
 							this.NavigationService.Navigate(new Uri("/MusicPlayerForm.xaml", UriKind.Relative));
 						}
 						else
-#endif
 						{
 							if (StaticDB.Provider.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstHDD)
 							{

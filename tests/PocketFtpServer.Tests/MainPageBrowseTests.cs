@@ -60,7 +60,7 @@ namespace PocketFtpServer.Tests
         [Fact]
         public void StartListsStoragesEntersOneGoesBackAndSorts()
         {
-            var page = _device.Start();
+            var page = MediaPagesTests.StartOver(_device);
             Assert.Equal(new[] { "Local Storage", "Phone's Storage", "SD Card" }, ListAfter(page, "lstFiles", new[] { "Local Storage", "Phone's Storage", "SD Card" }));
 
             page = _device.Run("select lstFiles \"Phone's Storage\"");

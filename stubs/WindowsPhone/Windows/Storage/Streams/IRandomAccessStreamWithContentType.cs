@@ -1,5 +1,5 @@
 // Stand-in for Windows.Storage.Streams.IRandomAccessStreamWithContentType (what StorageFile.OpenReadAsync
-// gives) and System.IO.WindowsRuntimeStreamExtensions.AsStreamForRead, which turns it back into a Stream.
+// gives); System.IO.WindowsRuntimeStreamExtensions.AsStreamForRead turns it back into a Stream.
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -27,13 +27,3 @@ namespace Windows.Storage.Streams
     }
 }
 
-namespace System.IO
-{
-    public static class WindowsRuntimeStreamExtensions
-    {
-        public static Stream AsStreamForRead(this global::Windows.Storage.Streams.IInputStream stream)
-        {
-            return ((global::Windows.Storage.Streams.RandomAccessStream)stream).Stream;
-        }
-    }
-}
