@@ -31,6 +31,7 @@ namespace PocketFtpServer
             Settings = new AppSettings();
             InitializeComponent();
             RootFrame = new PhoneApplicationFrame();
+            RootFrame.UriMapper = new AssociationUriMapper();
             RootVisual = RootFrame;
         }
 

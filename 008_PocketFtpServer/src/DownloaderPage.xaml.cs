@@ -32,6 +32,17 @@ namespace PocketFtpServer
         {
         }
 
+        /// <summary>
+        /// The application bar's texts from the app's resources: new, start all, stop all; clear downloaded.
+        /// </summary>
+        private void TranslateMenu()
+        {
+            (ApplicationBar.Buttons[0] as Microsoft.Phone.Shell.ApplicationBarIconButton).Text = PocketFtpServer.Resources.AppResources.txt_ab_new;
+            (ApplicationBar.Buttons[1] as Microsoft.Phone.Shell.ApplicationBarIconButton).Text = PocketFtpServer.Resources.AppResources.txt_ab_startall;
+            (ApplicationBar.Buttons[2] as Microsoft.Phone.Shell.ApplicationBarIconButton).Text = PocketFtpServer.Resources.AppResources.txt_ab_stopall;
+            (ApplicationBar.MenuItems[0] as Microsoft.Phone.Shell.ApplicationBarMenuItem).Text = PocketFtpServer.Resources.AppResources.txt_ab_cleardownloaded;
+        }
+
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
@@ -55,7 +66,7 @@ namespace PocketFtpServer
 
         private async void newDownload(object sender, EventArgs e)
         {
-            var url = await MBStatic.ShowAskForText("", Resources.AppResources.txt_download_url, Resources.AppResources.txt_new_download, null);
+            var url = await MBStatic.ShowAskForText("", PocketFtpServer.Resources.AppResources.txt_download_url, PocketFtpServer.Resources.AppResources.txt_new_download, null);
             string name = "";
             // An empty answer queues nothing; any other text is passed on as typed.
             if (url != "")
@@ -64,7 +75,7 @@ namespace PocketFtpServer
                 // with an empty name.
                 if (url.Contains("youtube.com") || url.Contains("youtu.be"))
                 {
-                    if (await MBStatic.ShowAskMessage(Resources.AppResources.txt_youtube_video, Resources.AppResources.txt_youtube_help_text, Resources.AppResources.txt_yes, Resources.AppResources.txt_no, false) == CustomMessageBoxResult.LeftButton)
+                    if (await MBStatic.ShowAskMessage(PocketFtpServer.Resources.AppResources.txt_youtube_video, PocketFtpServer.Resources.AppResources.txt_youtube_help_text, PocketFtpServer.Resources.AppResources.txt_yes, PocketFtpServer.Resources.AppResources.txt_no, false) == CustomMessageBoxResult.LeftButton)
                     {
                         try
                         {
@@ -76,7 +87,7 @@ namespace PocketFtpServer
                                 name = "YoutubeVideo.mp4";
                             }
                             else
-                                await MBStatic.ShowError(Resources.AppResources.txt_unableToFindYoutubeUrl, false);
+                                await MBStatic.ShowError(PocketFtpServer.Resources.AppResources.txt_unableToFindYoutubeUrl, false);
                         }
                         catch { }
                     }
@@ -91,7 +102,7 @@ namespace PocketFtpServer
             try
             {
                 var cts = new CancellationTokenSource();
-                var source = await HttpHelper.DownloadString(string.Format("http://www.youtube.com/watch?v={0}&nomobile=1", videoId), cts);
+                var source = await HttpHelper.DownloadString(ServiceUrl.Of(string.Format("http://www.youtube.com/watch?v={0}&nomobile=1", videoId)), cts);
                 if (source == null)
                     return null;
 
@@ -212,7 +223,7 @@ namespace PocketFtpServer
 
         private async void menuDeleteClick(object sender, RoutedEventArgs e)
         {
-            if (await MBStatic.ShowAskMessage(Resources.AppResources.txt_confirmation, Resources.AppResources.txt_DeleteSelectedJob, Resources.AppResources.txt_yes, Resources.AppResources.txt_no, false) == CustomMessageBoxResult.LeftButton)
+            if (await MBStatic.ShowAskMessage(PocketFtpServer.Resources.AppResources.txt_confirmation, PocketFtpServer.Resources.AppResources.txt_DeleteSelectedJob, PocketFtpServer.Resources.AppResources.txt_yes, PocketFtpServer.Resources.AppResources.txt_no, false) == CustomMessageBoxResult.LeftButton)
             {
                 // The menu's DataContext is the item it was opened on, so exactly that job is
                 // deleted.

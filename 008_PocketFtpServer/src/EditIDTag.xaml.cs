@@ -71,6 +71,30 @@ namespace PocketFtpServer
         private Id3.Id3Tag tag = null;
 
         /// <summary>
+        /// The application bar's texts from the app's resources: save; fill from file.
+        /// </summary>
+        private void TranslateMenu()
+        {
+            (ApplicationBar.Buttons[0] as Microsoft.Phone.Shell.ApplicationBarIconButton).Text = AppResources.txt_ab_save;
+            (ApplicationBar.MenuItems[0] as Microsoft.Phone.Shell.ApplicationBarMenuItem).Text = AppResources.txt_ab_fillfromfile;
+        }
+
+        /// <summary>
+        /// Shows the files being edited and fills the form from the first one's tag. With several files the
+        /// title is left unchecked, so saving keeps each file's own title.
+        /// </summary>
+        private void LoadID3TagInformation()
+        {
+            if (StaticDB.editItems == null || StaticDB.editItems.Count == 0)
+                return;
+            IsMultiEdit = StaticDB.editItems.Count > 1;
+            txtFileName.Text = string.Join(", ", StaticDB.editItems.Select(x => x.Name));
+            menu_MenuSelected(this, new SelectedFileEventArgs(StaticDB.editItems[0]));
+            if (IsMultiEdit)
+                cbTitle.IsChecked = false;
+        }
+
+        /// <summary>
         /// Joins the entries with ';' after each one, so a trailing separator remains, e.g.
         /// {"A","B"} gives "A;B;". Save splits with RemoveEmptyEntries, so the trailing ';' adds no
         /// empty contributor.
@@ -190,7 +214,7 @@ namespace PocketFtpServer
                             if (int.TryParse(txtYear.Text, out num))
                                 tag.Year.Value = num;
                         }
-                        if (cbGenres.IsChecked.Value)
+                        if (cbGenres.IsChecked.Value && this.lstGenres.SelectedItem != null)
                         {
                             var selected = (this.lstGenres.SelectedItem as ID3GenreItem);
                             // "-1" marks the custom entry, so the free text is stored as is. Any

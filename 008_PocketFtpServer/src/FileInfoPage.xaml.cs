@@ -29,6 +29,14 @@ namespace PocketFtpServer
             translateMenu();
         }
 
+        /// <summary>
+        /// The application bar's text from the app's resources: save.
+        /// </summary>
+        private void translateMenu()
+        {
+            (ApplicationBar.Buttons[0] as Microsoft.Phone.Shell.ApplicationBarIconButton).Text = AppResources.txt_ab_save;
+        }
+
         protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
         {
 
@@ -72,7 +80,7 @@ namespace PocketFtpServer
             var fi = StaticDB.editItem.fsItem;
             // EXIF is read only for images from these two provider types. For anything else the
             // list stays empty but is still bound.
-            if ((fi.Owner.TypeID == AllProviders.MultiStorageFileProvider || fi.Owner.TypeID == AllProviders.WindowsPhoneFileProvider) && StaticDB.editItem.FileType == FileTypes.ftImage)
+            if ((fi.Owner.TypeID == AllProviders.MultiStorageProvder || fi.Owner.TypeID == AllProviders.WindowsProvider) && StaticDB.editItem.FileType == FileTypes.ftImage)
                 try
                 {
                     using (Stream stream = await fi.Owner.OpenRead(fi))

@@ -32,7 +32,7 @@ namespace PocketFtpServer
             {
                 // A file this app shared itself is only reported back, not copied again.
                 if (Classes.MBStatic.IsFileFromMe)
-                    txtResult.Text = Resources.AppResources.txt_receiveownfiles;
+                    txtResult.Text = PocketFtpServer.Resources.AppResources.txt_receiveownfiles;
                 else
                 {
                     saveReceivedFile(qs["fileToken"]);
@@ -52,23 +52,23 @@ namespace PocketFtpServer
                 // Save picture to isolated storage.
                 using (var isStore = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    if (!isStore.DirectoryExists("ftp\\Downloads"))
+                    if (!isStore.DirectoryExists("ftp/Downloads"))
                     {
-                        isStore.CreateDirectory("ftp\\Downloads");
+                        isStore.CreateDirectory("ftp/Downloads");
                     }
                     // FileMode.Create overwrites a picture with the same file name that is already
                     // in Downloads.
-                    using (var targetStream = isStore.OpenFile("ftp\\Downloads\\" + Path.GetFileName(pic.GetPath()), FileMode.Create, FileAccess.ReadWrite))
+                    using (var targetStream = isStore.OpenFile("ftp/Downloads/" + Path.GetFileName(pic.GetPath()), FileMode.Create, FileAccess.ReadWrite))
                     {
                         pictureStream.CopyTo(targetStream);
                     }
                     try
                     {
-                        txtResult.Text = string.Format(Resources.AppResources.txt_ReceivedImageSaved, Path.GetFileName(pic.GetPath()));
+                        txtResult.Text = string.Format(PocketFtpServer.Resources.AppResources.txt_ReceivedImageSaved, Path.GetFileName(pic.GetPath()));
                     }
                     catch
                     {
-                        txtResult.Text = string.Format(Resources.AppResources.txt_ReceivedImageSaved, "unknown name");
+                        txtResult.Text = string.Format(PocketFtpServer.Resources.AppResources.txt_ReceivedImageSaved, "unknown name");
                     }
                 }
                 qs.Clear();
@@ -112,14 +112,14 @@ namespace PocketFtpServer
                 if (folder != null)
                 {
                     // Removes the routing extension before saving, for example "photo.jpg.tosd"
-                    // becomes "photo.jpg." with a trailing dot.
-                    s = Path.ChangeExtension(s, "");
+                    // becomes "photo.jpg".
+                    s = Path.ChangeExtension(s, null);
                     var saved = await SharedStorageAccessManager.CopySharedFileAsync(folder, s, Windows.Storage.NameCollisionOption.GenerateUniqueName, p);
                     // The copy may finish off the UI thread, so the text is set through the
                     // dispatcher.
                     this.Dispatcher.BeginInvoke(new Action(delegate ()
                    {
-                       txtResult.Text = string.Format(Resources.AppResources.txt_ReceivedFileSavedExt, s);
+                       txtResult.Text = string.Format(PocketFtpServer.Resources.AppResources.txt_ReceivedFileSavedExt, s);
                    }));
                 }
                 else
@@ -153,7 +153,7 @@ namespace PocketFtpServer
                         var saved = await SharedStorageAccessManager.CopySharedFileAsync(folder, s, Windows.Storage.NameCollisionOption.GenerateUniqueName, p);
                         this.Dispatcher.BeginInvoke(new Action(delegate ()
                          {
-                             txtResult.Text = string.Format(Resources.AppResources.txt_ReceivedFileSaved, s);
+                             txtResult.Text = string.Format(PocketFtpServer.Resources.AppResources.txt_ReceivedFileSaved, s);
                          }));
                     }
                 }

@@ -33,6 +33,15 @@ namespace PocketFtpServer
         }
 
 
+        /// <summary>
+        /// The application bar's texts from the app's resources: save, cancel.
+        /// </summary>
+        private void TranslateMenu()
+        {
+            (ApplicationBar.Buttons[0] as Microsoft.Phone.Shell.ApplicationBarIconButton).Text = PocketFtpServer.Resources.AppResources.txt_ab_save;
+            (ApplicationBar.Buttons[1] as Microsoft.Phone.Shell.ApplicationBarIconButton).Text = PocketFtpServer.Resources.AppResources.txt_cancel;
+        }
+
         private void menuSave(object sender, EventArgs e)
         {
 

@@ -1,5 +1,5 @@
 // Stand-in for the cloud storage services the clients call: Live Connect v5 REST and OAuth (SkyDrive) and
-// Yandex.Disk WebDAV and OAuth. Each real host is served under a path prefix named after it
+// Yandex.Disk WebDAV and OAuth, YouTube's watch pages (YouTubeApi.cs). Each real host is served under a path prefix named after it
 // (/apis.live.net/, /oauth.live.com/, /webdav.yandex.ru/, /oauth.yandex.com/), so a client maps
 // "https://host/x" to CLOUD_SERVICES_URL + "/host/x". Every account is a folder of this machine:
 // FOLDER/skydrive/ACCOUNT and FOLDER/yandex/ACCOUNT. Sign-in answers at once for Account.
@@ -88,6 +88,8 @@ namespace CloudServices
                     case "accounts.google.com": GoogleAuthorize(ctx); break;
                     case "oauth2.googleapis.com": GoogleToken(ctx); break;
                     case "www.googleapis.com": DriveApi(ctx, rest); break;
+                    case "www.youtube.com": YouTubeWatch(ctx); break;
+                    case "r1.googlevideo.com": YouTubeVideo(ctx); break;
                     case "localhost": Send(ctx, 200, "text/html", "<html><body></body></html>"); break; // the loopback redirect (Dropbox, Google)
                     default: Send(ctx, 404, "text/plain", "not found"); break;
                 }

@@ -2,7 +2,8 @@
 // text. Start loads the app's assembly, reads its embedded Properties/WMAppManifest.xml (start page, audio
 // agent), creates its App (the x:Class of the embedded XAML whose root is Application), raises Launching,
 // navigates the app's frame to the start page and runs the UI loop on its own thread. Run takes one typed
-// touch and returns the page as printed after the app went idle.
+// touch and returns the page as printed after the app went idle. "share FILE" and "sharepicture FILE" do what the
+// phone does when another app or the photos hub hands this app a file: a token for it, and the app opened with it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -25,12 +26,13 @@ namespace PhoneDevice
 {
     public sealed class Device : IDisposable
     {
-        public const string Help = "commands: tap NAME [ITEM] | hold NAME [ITEM] | type NAME TEXT | select NAME ITEM | menu TEXT | answer BUTTON | back | wait SECONDS | quit";
+        public const string Help = "commands: tap NAME [ITEM] | hold NAME [ITEM] | type NAME TEXT | select NAME ITEM | menu TEXT | answer BUTTON | back | wait SECONDS | share FILE | sharepicture FILE | quit";
 
         readonly string _app;
         System.Windows.Threading.Dispatcher _dispatcher;
         Thread _uiThread;
         PhoneApplicationFrame _frame;
+        string _startPage;
 
         /// <param name="app">The app's assembly: a path to its .dll or its name (default PocketFtpServer).</param>
         public Device(string app = null) { _app = string.IsNullOrEmpty(app) ? "PocketFtpServer" : app; }
@@ -49,7 +51,7 @@ namespace PhoneDevice
             var assembly = _app.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? Assembly.LoadFrom(_app) : Assembly.Load(_app);
             var manifest = XDocument.Load(XamlLoader.OpenResource(assembly, "Properties/WMAppManifest.xml")
                                           ?? throw new InvalidOperationException(assembly.GetName().Name + " embeds no Properties/WMAppManifest.xml"));
-            string startPage = manifest.Descendants().First(e => e.Name.LocalName == "DefaultTask").Attribute("NavigationPage").Value;
+            string startPage = _startPage = manifest.Descendants().First(e => e.Name.LocalName == "DefaultTask").Attribute("NavigationPage").Value;
             var agent = manifest.Descendants().FirstOrDefault(e => e.Name.LocalName == "BackgroundServiceAgent" && (string)e.Attribute("Specifier") == "AudioPlayerAgent");
             BackgroundAudioPlayer.AgentType = agent == null ? null : Assembly.Load((string)agent.Attribute("Source")).GetType((string)agent.Attribute("Type"), true);
             var appType = assembly.GetManifestResourceNames().Where(n => n.EndsWith(".xaml", StringComparison.OrdinalIgnoreCase))
@@ -107,6 +109,8 @@ namespace PhoneDevice
                 case "menu": return Ui(() => Menu(Rest(line, 1)));
                 case "answer": return Ui(() => Answer(Rest(line, 1)));
                 case "back": return Ui(Back);
+                case "share": return Ui(() => Open("/FileTypeAssociation?fileToken=" + Windows.Phone.Storage.SharedAccess.SharedStorageAccessManager.AddFile(Rest(line, 1))));
+                case "sharepicture": return Ui(() => Open("/" + _startPage.TrimStart('/') + "?Action=ShareContent&FileId=" + Uri.EscapeDataString(Microsoft.Xna.Framework.Media.PhoneExtensions.MediaLibraryExtensions.AddPictureToken(Rest(line, 1)))));
                 default: return "? " + Help;
             }
         }
@@ -236,6 +240,13 @@ namespace PhoneDevice
                 case Control control when control is TextBox || control is PasswordBox: control.Focus(); break;
                 default: target.RaiseTouch(false); break;
             }
+            return null;
+        }
+
+        /// <summary>What the phone does when another app hands this one a file: opens the app at the address that carries its token.</summary>
+        string Open(string address)
+        {
+            _frame.Navigate(new Uri(address, UriKind.Relative));
             return null;
         }
 

@@ -28,6 +28,12 @@ namespace PocketFtpServer.Resources {
         public static string mess_entercorrectname { get { return ResourceManager.GetString("mess_entercorrectname", Culture); } }
         public static string msg_cannotcreatearchive { get { return ResourceManager.GetString("msg_cannotcreatearchive", Culture); } }
         public static string txt_Abort { get { return ResourceManager.GetString("txt_Abort", Culture); } }
+        public static string txt_ab_cleardownloaded { get { return ResourceManager.GetString("txt_ab_cleardownloaded", Culture); } }
+        public static string txt_ab_fillfromfile { get { return ResourceManager.GetString("txt_ab_fillfromfile", Culture); } }
+        public static string txt_ab_new { get { return ResourceManager.GetString("txt_ab_new", Culture); } }
+        public static string txt_ab_save { get { return ResourceManager.GetString("txt_ab_save", Culture); } }
+        public static string txt_ab_startall { get { return ResourceManager.GetString("txt_ab_startall", Culture); } }
+        public static string txt_ab_stopall { get { return ResourceManager.GetString("txt_ab_stopall", Culture); } }
         public static string txt_about { get { return ResourceManager.GetString("txt_about", Culture); } }
         public static string txt_addprovider { get { return ResourceManager.GetString("txt_addprovider", Culture); } }
         public static string txt_arc_NoDirectFileCreate { get { return ResourceManager.GetString("txt_arc_NoDirectFileCreate", Culture); } }

@@ -57,9 +57,9 @@ namespace PocketFtpServer.Classes.Downloader
             _taskName = taskName;
             using (IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                if (userStore.FileExists("jobs\\" + taskName))
+                if (userStore.FileExists("jobs/" + taskName))
                 {
-                    using (BinaryReader source = new BinaryReader(userStore.OpenFile("jobs\\" + taskName, FileMode.Open)))
+                    using (BinaryReader source = new BinaryReader(userStore.OpenFile("jobs/" + taskName, FileMode.Open)))
                     {
                         try
                         {
@@ -83,13 +83,13 @@ namespace PocketFtpServer.Classes.Downloader
                 {
                     try
                     {
-                        if (userStore.FileExists("jobs\\" + _taskName))
+                        if (userStore.FileExists("jobs/" + _taskName))
                         {
-                            userStore.DeleteFile("jobs\\" + _taskName);
+                            userStore.DeleteFile("jobs/" + _taskName);
                         }
-                        if (userStore.FileExists("downloads\\" + _fileName))
+                        if (userStore.FileExists("downloads/" + _fileName))
                         {
-                            userStore.DeleteFile("downloads\\" + _fileName);
+                            userStore.DeleteFile("downloads/" + _fileName);
                         }
                     }
                     catch { }
@@ -289,8 +289,9 @@ namespace PocketFtpServer.Classes.Downloader
         {
             get
             {
-                // Returns 0 until data arrives. For example, 5242880 of 10485760 bytes gives 50.
-                if (_downloadedSize == 0)
+                // Returns 0 until data arrives, and while the size is unknown (-1). For example,
+                // 5242880 of 10485760 bytes gives 50.
+                if (_downloadedSize == 0 || _totalSize <= 0)
                 {
                     return 0;
                 }
@@ -525,6 +526,20 @@ namespace PocketFtpServer.Classes.Downloader
                             // writeToDestination seeks to _downloadedSize, so the count must be
                             // raised only after the write.
                             DownloadedSize += readed;
+                            // Once more than a second has passed, _speed becomes the number of
+                            // bytes received since the last sample.
+                            if ((DateTime.Now - t).TotalSeconds > 1)
+                            {
+                                //notify speed changed
+                                Dispatcher.BeginInvoke(() =>
+                                {
+                                    OnPropertyChanged("Speed");
+                                });
+
+                                _speed = _downloadedSize - oldPos;
+                                oldPos = _downloadedSize;
+                                t = DateTime.Now;
+                            }
 
                             ////if we have file size
                             if (_totalSize > 0)
@@ -576,20 +591,6 @@ namespace PocketFtpServer.Classes.Downloader
                                     finishDownload();
                                     break;
                                 }
-                                // Once more than a second has passed, _speed becomes the number of
-                                // bytes received since the last sample.
-                                if ((DateTime.Now - t).TotalSeconds > 1)
-                                {
-                                    //notify speed changed
-                                    Dispatcher.BeginInvoke(() =>
-                                    {
-                                        OnPropertyChanged("Speed");
-                                    });
-
-                                    _speed = _downloadedSize - oldPos;
-                                    oldPos = _downloadedSize;
-                                    t = DateTime.Now;
-                                }
                             }
                         }
                     }
@@ -607,7 +608,7 @@ namespace PocketFtpServer.Classes.Downloader
         {
             // FileMode.Create empties an existing file. The stream closes at once and leaves a
             // zero-length file.
-            string path = "downloads\\" + _fileName;
+            string path = "downloads/" + _fileName;
             //open user store
             using (IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
@@ -683,7 +684,7 @@ namespace PocketFtpServer.Classes.Downloader
                 int index = 1;
                 // Only files already in "downloads" are checked. For "a.txt", the first clash
                 // tries "a[1].txt", then "a[2].txt".
-                while (userStore.FileExists("downloads\\" + tmpName))
+                while (userStore.FileExists("downloads/" + tmpName))
                 {
                     tmpName = Path.GetFileNameWithoutExtension(newFileName) + string.Format("[{0}]", index) + Path.GetExtension(newFileName);
                     index++;
@@ -705,9 +706,9 @@ namespace PocketFtpServer.Classes.Downloader
             using (IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 //create necessary folders
-                if (!userStore.DirectoryExists("ftp\\Downloads"))
+                if (!userStore.DirectoryExists("ftp/Downloads"))
                 {
-                    userStore.CreateDirectory("ftp\\Downloads");
+                    userStore.CreateDirectory("ftp/Downloads");
                 }
 
                 //generate name
@@ -715,7 +716,7 @@ namespace PocketFtpServer.Classes.Downloader
 
                 //fix exist
                 int i = 1;
-                while (userStore.FileExists("ftp\\Downloads\\" + tmpName))
+                while (userStore.FileExists("ftp/Downloads/" + tmpName))
                 {
                     tmpName = Path.GetFileNameWithoutExtension(_fileName) + string.Format("[{0}]", i) + Path.GetExtension(_fileName);
                     i++;
@@ -724,7 +725,7 @@ namespace PocketFtpServer.Classes.Downloader
                 Dispatcher.BeginInvoke(() => { FileName = tmpName; });
                 // The source still uses the old _fileName, because the FileName assignment above
                 // is only queued on the dispatcher.
-                userStore.MoveFile("downloads\\" + _fileName, "ftp\\Downloads\\" + tmpName);
+                userStore.MoveFile("downloads/" + _fileName, "ftp/Downloads/" + tmpName);
             }
         }
 
@@ -735,13 +736,13 @@ namespace PocketFtpServer.Classes.Downloader
         {
             // SaveTask stores the count from before this buffer, because DownloadedSize is raised
             // afterwards. A resume fetches this buffer again, and the seek overwrites it.
-            string path = ("downloads\\" + _fileName);
+            string path = ("downloads/" + _fileName);
 
             // If another job holds the same name, a new free name is picked before writing.
             if (_owner.NotMyFile(_fileName, this))
             {
                 updateFileName(_fileName);
-                path = "downloads\\" + _fileName;
+                path = "downloads/" + _fileName;
             }
 
             //
@@ -791,7 +792,7 @@ namespace PocketFtpServer.Classes.Downloader
             using (IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 // FileMode.Create replaces the whole job file on every save.
-                using (BinaryWriter output = new BinaryWriter(userStore.OpenFile("jobs\\" + _taskName, FileMode.Create)))
+                using (BinaryWriter output = new BinaryWriter(userStore.OpenFile("jobs/" + _taskName, FileMode.Create)))
                 {
                     saveToStream(output);
                 }
@@ -822,13 +823,13 @@ namespace PocketFtpServer.Classes.Downloader
             // A finished file already moved to "ftp\Downloads" is kept.
             using (IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                if (userStore.FileExists("jobs\\" + _taskName))
+                if (userStore.FileExists("jobs/" + _taskName))
                 {
-                    userStore.DeleteFile("jobs\\" + _taskName);
+                    userStore.DeleteFile("jobs/" + _taskName);
                 }
-                if (userStore.FileExists("downloads\\" + _fileName))
+                if (userStore.FileExists("downloads/" + _fileName))
                 {
-                    userStore.DeleteFile("downloads\\" + _fileName);
+                    userStore.DeleteFile("downloads/" + _fileName);
                 }
             }
         }
@@ -837,5 +838,13 @@ namespace PocketFtpServer.Classes.Downloader
         /// Set when the job file could not be read. DownloadService does not list such items.
         /// </summary>
         public bool IsDeleted { get; set; }
+
+        /// <summary>
+        /// What the download list shows of the job (its template binds the item itself).
+        /// </summary>
+        public override string ToString()
+        {
+            return string.Format("{0} {1} {2} {3}", _fileName, ProgressText, Speed, _statusText);
+        }
     }
 }

@@ -70,6 +70,8 @@ namespace PocketFtpServer.Classes.Downloader
             // Computes the initial counts for the loaded items. The handler ignores both
             // arguments.
             item_PropertyChanged(null, null);
+            if (Settings.AutoStartDownloads)
+                StartAll();
         }
 
         //scheduler timer
@@ -146,9 +148,9 @@ namespace PocketFtpServer.Classes.Downloader
                 {
                     userStore.CreateDirectory("ftp");
                 }
-                if (!userStore.DirectoryExists("ftp\\Downloads"))
+                if (!userStore.DirectoryExists("ftp/Downloads"))
                 {
-                    userStore.CreateDirectory("ftp\\Downloads");
+                    userStore.CreateDirectory("ftp/Downloads");
                 }
                 if (!userStore.DirectoryExists("jobs"))
                 {
@@ -173,7 +175,7 @@ namespace PocketFtpServer.Classes.Downloader
             {
                 // Each file name in "jobs" is a task name. Unreadable jobs are deleted by the
                 // DownloadItem constructor and left out of the list.
-                string[] fileNames = userStore.GetFileNames("jobs\\*.*");
+                string[] fileNames = userStore.GetFileNames("jobs/*.*");
                 foreach (string file in fileNames)
                 {
                     try
@@ -226,6 +228,8 @@ namespace PocketFtpServer.Classes.Downloader
             ftpItem.Url = url;
             ftpItem.PropertyChanged += item_PropertyChanged;
             AllDownloads.Add(ftpItem);
+            if (Settings.AutoStartDownloads)
+                ftpItem.StartDownloading();
         }
 
         //onpropertychanged eventhandler for binding

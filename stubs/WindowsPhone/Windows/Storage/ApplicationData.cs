@@ -44,5 +44,14 @@ namespace Windows.Storage
                 return Task.FromException<StorageFolder>(new FileNotFoundException("No such folder: " + path));
             return Task.FromResult(new StorageFolder(local.TrimEnd('/')));
         }
+
+        /// <summary>The subfolder of that name; throws if it is missing.</summary>
+        public Task<StorageFolder> GetFolderAsync(string name)
+        {
+            string local = System.IO.Path.Combine(Path, name.Replace('\\', '/'));
+            if (!Directory.Exists(local))
+                return Task.FromException<StorageFolder>(new FileNotFoundException("No such folder: " + name));
+            return Task.FromResult(new StorageFolder(local));
+        }
     }
 }

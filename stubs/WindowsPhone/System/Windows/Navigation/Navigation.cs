@@ -122,8 +122,12 @@ namespace System.Windows.Controls
         public event NavigationFailedEventHandler NavigationFailed;
         public event NavigationStoppedEventHandler NavigationStopped;
 
+        public UriMapperBase UriMapper { get; set; }
+
         public bool Navigate(Uri source)
         {
+            if (UriMapper != null)
+                source = UriMapper.MapUri(source);
             Dispatcher.BeginInvoke(() => Go(source, NavigationMode.New));
             return true;
         }
