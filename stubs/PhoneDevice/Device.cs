@@ -261,7 +261,11 @@ namespace PhoneDevice
         string Type(string name, string text)
         {
             text = text ?? "";
-            switch (Find(name))
+            var target = Find(name);
+            // A box without a name of its own (a prompt's text box) is typed into through what holds it.
+            if (target != null && !(target is TextBox || target is PasswordBox || target is RangeBase || target is TimePicker))
+                target = Tree(target).FirstOrDefault(e => e is TextBox || e is PasswordBox) ?? target;
+            switch (target)
             {
                 case null: return "? no element " + name;
                 case TextBox box: box.Focus(); box.Text = text; box.SelectionStart = text.Length; return null;

@@ -44,7 +44,7 @@ namespace Microsoft.Phone.Controls
             AddButton(panel, LeftButtonContent, CustomMessageBoxResult.LeftButton);
             AddButton(panel, RightButtonContent, CustomMessageBoxResult.RightButton);
             _popup.Child = panel;
-            IsDismissed = false;
+            IsDismissed = _closed = false;
             _popup.IsOpen = true;
             OnShown?.Invoke(this, EventArgs.Empty);
         }
@@ -63,15 +63,18 @@ namespace Microsoft.Phone.Controls
             Close(CustomMessageBoxResult.None);
         }
 
+        // Its own flag: IsDismissed is the callers' guard (MBStatic sets it in its Dismissed handlers).
+        bool _closed;
+
         void Close(CustomMessageBoxResult result)
         {
-            if (IsDismissed)
+            if (_closed)
                 return;
             var args = new DismissingEventArgs(result);
             Dismissing?.Invoke(this, args);
             if (args.Cancel)
                 return;
-            IsDismissed = true;
+            _closed = true;
             _popup.IsOpen = false;
             Dismissed?.Invoke(this, new DismissedEventArgs(result));
         }
