@@ -33,13 +33,15 @@ namespace PocketFtpServer
                 string filename                = null;
                 string folder                  = "";
 
-                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.Windows)
+                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.WindowsProvider)
                     folder                     = StaticDB.PhoneMemoryPath + "\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
-                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.LocalFileSystem)
+                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.SDCardProvider)
                     folder                     = "D:\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
 
                 // When no provider matches, folder stays empty and the name is built with an empty
                 // folder, so the file lands wherever an empty-folder path resolves.
+                // The phone path names a folder of this machine (a Windows path with '\\' names none here).
+                folder                         = (await StorageFolder.GetFolderFromPathAsync(folder)).Path;
                 filename                       = GenerateSeqName(folder, "new text", ".txt");
                 // File.Create leaves a zero-length file; the handle is closed at once so the
                 // launched app can open the file without a sharing conflict.
@@ -73,13 +75,15 @@ namespace PocketFtpServer
                 string filename                = null;
                 string folder                  = "";
 
-                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.Windows)
+                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.WindowsProvider)
                     folder                     = StaticDB.PhoneMemoryPath + "\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
-                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.LocalFileSystem)
+                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.SDCardProvider)
                     folder                     = "D:\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
 
                 // The Word file reuses the "new document" base name; the sequence number from
                 // GenerateSeqName keeps it apart from existing names with the same extension.
+                // The phone path names a folder of this machine (a Windows path with '\\' names none here).
+                folder                         = (await StorageFolder.GetFolderFromPathAsync(folder)).Path;
                 filename                       = GenerateSeqName(folder, "new document", ".docx");
         
                 // The template ships in the app package; its bytes are copied so the new file is a
@@ -114,13 +118,15 @@ namespace PocketFtpServer
                 string filename                = null;
                 string folder                  = "";
 
-                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.Windows)
+                if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.WindowsProvider)
                     folder = StaticDB.PhoneMemoryPath + "\\"  + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
-                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.LocalFileSystem)
+                else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.SDCardProvider)
                     folder = "D:\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
 
                 // The spreadsheet shares the "new document" base name with Word files; only the
                 // extension tells them apart.
+                // The phone path names a folder of this machine (a Windows path with '\\' names none here).
+                folder                         = (await StorageFolder.GetFolderFromPathAsync(folder)).Path;
                 filename                       = GenerateSeqName(folder, "new document", ".xlsx");
 
                 var srcFile                    = await Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(new Uri("ms-appx:///templates/new.xlsx"));
@@ -154,9 +160,9 @@ namespace PocketFtpServer
                 return;
             }
 
-            // Only selected entries that are files and typed as MP3 are passed on; folders and
+            // Only selected entries that are files with the .mp3 extension are passed on; folders and
             // other types are skipped without a message.
-            var mp3List = _allFiles.Where(c => c.IsSelected == true && c.isFileOrFolder == FileOrFolder.File && c.FileType == FileType.MP3).ToList();
+            var mp3List = _allFiles.Where(c => c.IsSelected == true && !c.IsFolder && System.IO.Path.GetExtension(c.Name).ToUpper() == ".MP3").ToList();
             if (mp3List.Count == 0)
             {
                 await MBStatic.ShowError(AppResources.txt_NoMp3Selected);
@@ -172,7 +178,7 @@ namespace PocketFtpServer
             DeselectAll();
             // Navigation is deferred through the dispatcher so it runs after the current click
             // event has finished.
-            Dispatcher.BeginInvoke(() => { NavigationService.Navigate(new Uri("/MP3EditPage.xaml", UriKind.Relative)); });
+            Dispatcher.BeginInvoke(() => { NavigationService.Navigate(new Uri("/EditIDTag.xaml", UriKind.Relative)); });
         }
         #endregion
 

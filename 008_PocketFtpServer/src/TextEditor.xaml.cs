@@ -6,6 +6,7 @@ using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using PocketFtpServer.Classes;
 using PocketFtpServer.Classes.Actions;
+using WPTcpConnections;
 
 namespace PocketFtpServer
 {

@@ -261,11 +261,11 @@ namespace PhoneDevice
         string Type(string name, string text)
         {
             text = text ?? "";
-            var target = Find(name);
-            // A box without a name of its own (a prompt's text box) is typed into through what holds it.
-            if (target != null && !(target is TextBox || target is PasswordBox || target is RangeBase || target is TimePicker))
-                target = Tree(target).FirstOrDefault(e => e is TextBox || e is PasswordBox) ?? target;
-            switch (target)
+            var found = Find(name);
+            // A panel or popup (e.g. a message box) that holds a text box without a name stands for its first one.
+            if (found != null && !(found is TextBox || found is PasswordBox || found is RangeBase || found is TimePicker))
+                found = Tree(found).FirstOrDefault(e => e is TextBox || e is PasswordBox) ?? found;
+            switch (found)
             {
                 case null: return "? no element " + name;
                 case TextBox box: box.Focus(); box.Text = text; box.SelectionStart = text.Length; return null;

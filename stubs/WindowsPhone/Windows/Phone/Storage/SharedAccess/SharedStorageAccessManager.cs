@@ -44,7 +44,7 @@ namespace Windows.Phone.Storage.SharedAccess
                         target = Path.Combine(destinationFolder.Path, name + " (" + i + ")" + ext);
                 }
                 File.Copy(source, target, option == NameCollisionOption.ReplaceExisting);
-                return new StorageFile(target);
+                return new StorageFile(target, target, () => File.OpenRead(target));
             });
         }
     }
