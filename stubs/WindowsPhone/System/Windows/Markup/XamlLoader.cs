@@ -370,6 +370,9 @@ namespace System.Windows.Markup
         {
             var parts = element.Name.LocalName.Split('.');
             var owner = ResolveType(element, element.Name.NamespaceName, parts[0]);
+            // A storyboard is skipped (look-only), but code begins it by its x:Name: the name gets one that runs nothing.
+            foreach (var storyboard in element.Elements().Where(e => e.Name.LocalName == "Storyboard"))
+                Named(storyboard, new System.Windows.Media.Animation.Storyboard());
             var values = element.Elements().Where(e => !IsIgnored(e.Name)).Select(Create).Where(v => v != null).ToList();
             var prop = owner.IsInstanceOfType(target) ? target.GetType().GetProperty(parts[1]) : null;
             if (prop != null)
