@@ -50,7 +50,7 @@ namespace Microsoft.Phone.Controls
             AddButton(panel, LeftButtonContent, CustomMessageBoxResult.LeftButton);
             AddButton(panel, RightButtonContent, CustomMessageBoxResult.RightButton);
             _popup.Child = panel;
-            IsDismissed = _closed = false;
+            IsDismissed = false;
             _popup.IsOpen = true;
             OnShown?.Invoke(this, EventArgs.Empty);
         }
@@ -69,20 +69,18 @@ namespace Microsoft.Phone.Controls
             Close(CustomMessageBoxResult.None);
         }
 
-        // Its own flag: IsDismissed is the callers' guard (MBStatic sets it in its Dismissed handlers).
-        bool _closed;
-
         void Close(CustomMessageBoxResult result)
         {
-            if (_closed)
+            if (IsDismissed)
                 return;
             var args = new DismissingEventArgs(result);
             Dismissing?.Invoke(this, args);
             if (args.Cancel)
                 return;
-            _closed = true;
             _popup.IsOpen = false;
+            // Callers' Dismissed handlers test IsDismissed themselves (MBStatic's answer once), so it is set after them.
             Dismissed?.Invoke(this, new DismissedEventArgs(result));
+            IsDismissed = true;
         }
     }
 }
