@@ -150,7 +150,6 @@ namespace PocketFtpServer
             }
         }
 
-#if ISSUE11 // issue 11: MP3 tags of the selection (MP3 edit page)
         private async void miMp3Edit_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if(IsBusy) return;
@@ -161,9 +160,9 @@ namespace PocketFtpServer
                 return;
             }
 
-            // Only selected entries that are files and typed as MP3 are passed on; folders and
+            // Only selected entries that are files with the .mp3 extension are passed on; folders and
             // other types are skipped without a message.
-            var mp3List = _allFiles.Where(c => c.IsSelected == true && c.isFileOrFolder == FileOrFolder.File && c.FileType == FileType.MP3).ToList();
+            var mp3List = _allFiles.Where(c => c.IsSelected == true && !c.IsFolder && System.IO.Path.GetExtension(c.Name).ToUpper() == ".MP3").ToList();
             if (mp3List.Count == 0)
             {
                 await MBStatic.ShowError(AppResources.txt_NoMp3Selected);
@@ -179,9 +178,8 @@ namespace PocketFtpServer
             DeselectAll();
             // Navigation is deferred through the dispatcher so it runs after the current click
             // event has finished.
-            Dispatcher.BeginInvoke(() => { NavigationService.Navigate(new Uri("/MP3EditPage.xaml", UriKind.Relative)); });
+            Dispatcher.BeginInvoke(() => { NavigationService.Navigate(new Uri("/EditIDTag.xaml", UriKind.Relative)); });
         }
-#endif
         #endregion
 
     }

@@ -233,6 +233,7 @@ namespace PocketFtpServer
                 AddIcon(bar, "cut", (s, e) => doCutTask());
                 AddIcon(bar, "copy", (s, e) => doCopyTask());
                 AddIcon(bar, "zip", (s, e) => menuArchive_Click(s, null));
+                AddIcon(bar, "tags", (s, e) => miMp3Edit_Click(s, null));
             }
             else
             {

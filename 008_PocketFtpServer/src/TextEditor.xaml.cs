@@ -6,6 +6,7 @@ using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using PocketFtpServer.Classes;
 using PocketFtpServer.Classes.Actions;
+using WPTcpConnections;
 
 namespace PocketFtpServer
 {
@@ -32,6 +33,15 @@ namespace PocketFtpServer
             }
         }
 
+
+        /// <summary>
+        /// The application bar's texts from the app's resources: save, cancel.
+        /// </summary>
+        private void TranslateMenu()
+        {
+            (ApplicationBar.Buttons[0] as Microsoft.Phone.Shell.ApplicationBarIconButton).Text = PocketFtpServer.Resources.AppResources.txt_ab_save;
+            (ApplicationBar.Buttons[1] as Microsoft.Phone.Shell.ApplicationBarIconButton).Text = PocketFtpServer.Resources.AppResources.txt_cancel;
+        }
 
         private void menuSave(object sender, EventArgs e)
         {

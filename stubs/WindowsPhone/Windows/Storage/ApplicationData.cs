@@ -53,5 +53,14 @@ namespace Windows.Storage
                 return Task.FromException<StorageFile>(new FileNotFoundException("No such file: " + name));
             return Task.FromResult(new StorageFile(local, local, () => File.OpenRead(local)));
         }
+
+        /// <summary>The subfolder of that name; throws if it is missing.</summary>
+        public Task<StorageFolder> GetFolderAsync(string name)
+        {
+            string local = global::System.IO.Path.Combine(Path, name.Replace('\\', '/'));
+            if (!Directory.Exists(local))
+                return Task.FromException<StorageFolder>(new FileNotFoundException("No such folder: " + name));
+            return Task.FromResult(new StorageFolder(local));
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.Xna.Framework.Media.MediaLibrary (Windows Phone 8): the phone's music library. Songs
+// Stand-in for Microsoft.Xna.Framework.Media.MediaLibrary (Windows Phone 8): the phone's music and picture library. Songs
 // saved to it (MediaLibraryExtensions.SaveSong) are copied into c:\Data\Users\Public\Music, a folder of the
 // phone drive PHONE_DRIVE_C (see Windows/Storage/ApplicationData.cs).
 using System;
