@@ -139,6 +139,13 @@ namespace PocketFtpServer
         void itemDelete_Click(object sender, RoutedEventArgs e) { DeleteItem(_heldItem); }
         void itemRename_Click(object sender, RoutedEventArgs e) { RenameItem(_heldItem); }
         void itemCut_Click(object sender, RoutedEventArgs e) { CutItem(_heldItem); }
+        void itemSendEmail_Click(object sender, RoutedEventArgs e) { OnSendClick(_heldItem); }
+        // The HTTP page serves the file the sending page leaves in App.FileToSendBT.
+        void itemSendHttp_Click(object sender, RoutedEventArgs e)
+        {
+            App.FileToSendBT = _heldItem.fsItem;
+            NavigationService.Navigate(new Uri("/SendByHttpForm.xaml", UriKind.Relative));
+        }
         void itemShare_Click(object sender, RoutedEventArgs e) { OnShareLinkClick(_heldItem); }
         void itemStopShare_Click(object sender, RoutedEventArgs e) { OnStopShareClick(_heldItem); }
         void itemUnpack_Click(object sender, RoutedEventArgs e) { UnpackFile(_heldItem); }
