@@ -31,7 +31,7 @@ namespace PocketFtpServer.Tests
             IsolatedStorageSettings.ApplicationSettings.Clear();
             IsolatedStorageSettings.ApplicationSettings.Save();
             // The storages are made once per process (StaticDB): a test's own call makes them again over its drives.
-            if (System.Windows.Application.Current != null)
+            if (System.Windows.Application.Current is PocketFtpServer.App)
             {
                 StaticDB.Provider = StaticDB.MultiProvider = new WPTcpConnections.FileSystemProviders.MultiStorage.MultiStorageProvider(Guid.NewGuid());
                 typeof(StaticDB).GetMethod("LoadProviders", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);

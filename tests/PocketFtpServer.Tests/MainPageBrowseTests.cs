@@ -29,6 +29,12 @@ namespace PocketFtpServer.Tests
             // A new user: no saved settings (sort order, start count).
             IsolatedStorageSettings.ApplicationSettings.Clear();
             IsolatedStorageSettings.ApplicationSettings.Save();
+            // The storages are made once per process (StaticDB): a test's own call makes them again over its drives.
+            if (System.Windows.Application.Current is PocketFtpServer.App)
+            {
+                PocketFtpServer.Classes.StaticDB.Provider = PocketFtpServer.Classes.StaticDB.MultiProvider = new WPTcpConnections.FileSystemProviders.MultiStorage.MultiStorageProvider(Guid.NewGuid());
+                typeof(PocketFtpServer.Classes.StaticDB).GetMethod("LoadProviders", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            }
         }
 
         public void Dispose()
