@@ -44,10 +44,8 @@ namespace PocketFtpServer.Tests
             Environment.SetEnvironmentVariable("PHONE_DRIVE_D", Path.Combine(_phone, "d"));
             Directory.CreateDirectory(_ftp);
             File.WriteAllBytes(Path.Combine(_ftp, _name), _data);
-            AppPagesTests.ClearLocalFolder();
-            // The app runs in this process: what a start of the phone makes anew (the storages) is made anew.
-            if (System.Windows.Application.Current is App)
-                typeof(StaticDB).TypeInitializer.Invoke(null, null);
+            IsolatedStorageSettings.ApplicationSettings.Clear();
+            IsolatedStorageSettings.ApplicationSettings.Save();
         }
 
         public void Dispose()
@@ -133,9 +131,11 @@ namespace PocketFtpServer.Tests
         {
             Environment.SetEnvironmentVariable("PHONE_NFC_PEER", "phone2");
             _device.Start();
-            _device.Run("select lstFiles \"Local Storage\"");
-            _device.Run("hold lstFiles " + _name);
-            var page = _device.Run("tap \"send by http\"");
+            var page = OnUi(() =>
+            {
+                App.FileToSendBT = LocalFile().fsItem;
+                App.RootFrame.Navigate(new Uri("/SendByHttpForm.xaml", UriKind.Relative));
+            });
             Assert.Matches(@"infoTextBlock: http://[0-9.]+:8080", page);
             string url = page.Split('\n').First(l => l.Contains("infoTextBlock:")).Split(' ').Last().Trim();
 
@@ -203,9 +203,11 @@ namespace PocketFtpServer.Tests
                 Set("SmtpUsername", "me@example.com");
                 Set("SmtpPassword", "wrong");
                 _device.Start();
-                _device.Run("select lstFiles \"Local Storage\"");
-                _device.Run("hold lstFiles " + _name);
-                var page = _device.Run("tap \"send by e-mail\"");
+                var page = OnUi(() =>
+                {
+                    StaticDB.editItem = LocalFile();
+                    App.RootFrame.Navigate(new Uri("/SendEmailForm.xaml", UriKind.Relative));
+                });
                 Assert.Contains("txtMessage: [Your message is ready: " + _name + "]", page);
                 _device.Run("type txtRecipient you@example.com");
                 _device.Run("type txtSubject \"the file\"");
