@@ -154,49 +154,10 @@ namespace PocketFtpServer.Tests
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 8080).Dispose());
         }
 
-        /// <summary>A real SMTP server on 127.0.0.1 that wants AUTH as me@example.com / secret and keeps each message.</summary>
-        sealed class Smtp : MessageStore, IDisposable
-        {
-            public readonly List<string> Messages = new List<string>();
-            public readonly int Port;
-            readonly SmtpServer.SmtpServer _server;
-            readonly CancellationTokenSource _stop = new CancellationTokenSource();
-
-            public Smtp()
-            {
-                using (var probe = new TcpListener(IPAddress.Loopback, 0))
-                {
-                    probe.Start();
-                    Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                }
-                var options = new SmtpServerOptionsBuilder().ServerName("localhost")
-                    .Endpoint(b => b.Endpoint(new IPEndPoint(IPAddress.Loopback, Port)).AuthenticationRequired().AllowUnsecureAuthentication())
-                    .Build();
-                var services = new SmtpServer.ComponentModel.ServiceProvider();
-                services.Add(this);
-                services.Add(new DelegatingUserAuthenticator((user, password) => user == "me@example.com" && password == "secret"));
-                _server = new SmtpServer.SmtpServer(options, services);
-                _server.StartAsync(_stop.Token);
-            }
-
-            public override Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
-            {
-                lock (Messages)
-                    Messages.Add(Encoding.ASCII.GetString(buffer.ToArray()));
-                return Task.FromResult(SmtpResponse.Ok);
-            }
-
-            public void Dispose()
-            {
-                _stop.Cancel();
-                _server.ShutdownTask.Wait(5000);
-            }
-        }
-
         [Fact]
         public void SendEmailFormMailsTheFileAndShowsARefusedLogin()
         {
-            using (var smtp = new Smtp())
+            using (var smtp = new SmtpClientTests.Server())
             {
                 Set("SmtpServer", "127.0.0.1");
                 Set("SmtpPort", smtp.Port);

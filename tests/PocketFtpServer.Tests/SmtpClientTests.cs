@@ -20,7 +20,7 @@ namespace PocketFtpServer.Tests
     public class SmtpClientTests
     {
         /// <summary>A real SMTP server on 127.0.0.1 that wants AUTH as me@example.com / secret and keeps each message.</summary>
-        sealed class Server : MessageStore, IDisposable
+        internal sealed class Server : MessageStore, IDisposable
         {
             public readonly List<string> Messages = new List<string>();
             public readonly int Port;
