@@ -570,6 +570,10 @@ namespace PocketFtpServer
 			{
 				fileItem.FileType = FileTypes.ftMusic;
 			}
+			else if (ext == "pdf")
+			{
+				fileItem.FileType = FileTypes.ftPdf;
+			}
 			else if (Settings.DocumentExtensions.Contains(ext))
 			{
 				fileItem.FileType = FileTypes.ftDocs;

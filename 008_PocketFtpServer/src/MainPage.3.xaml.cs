@@ -73,7 +73,6 @@ namespace PocketFtpServer
 				{
 					// Local PDFs, and those on Windows or multi-storage sources, are launched
 					// straight from disk; OSFullPath is preferred when set, otherwise FullPath.
-#if ISSUE13 // issue 13: PDF files
 					if (item.FileType == PocketFtpServer.Classes.FileTypes.ftPdf && (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstHDD || (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.MultiStorage && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder))))
 					{
 						string itemToOpen = string.IsNullOrEmpty(item.fsItem.OSFullPath) ? item.fsItem.FullPath : item.fsItem.OSFullPath;
@@ -83,11 +82,9 @@ namespace PocketFtpServer
 						});
 					}
 					else
-#endif
 					{
 						// Other PDFs are copied to the temp folder first and previewed only if the
 						// copy succeeds.
-#if ISSUE13 // issue 13: PDF files
 						if (item.FileType == PocketFtpServer.Classes.FileTypes.ftPdf && StaticDB.Provider.StorageType != WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstHDD)
 						{
 							DownloadToTemp action = new DownloadToTemp();
@@ -96,12 +93,11 @@ namespace PocketFtpServer
 								// The preview page reads this path, which is where DownloadToTemp
 								// is expected to have placed the file under the temp folder name
 								// and the item's name.
-								PhoneApplicationService.Current.State["fileToView"] = $"{ApplicationData.Current.LocalFolder.Path}\\{StaticDB.tmpFolderName}\\{item.Name}";
+								PhoneApplicationService.Current.State["fileToView"] = $"{ApplicationData.Current.LocalFolder.Path}\\{StaticDB.tmpFolderName}\\{item.Name}".Replace('\\', System.IO.Path.DirectorySeparatorChar);
 								this.NavigationService.Navigate(new Uri("/InternalPreview.xaml", UriKind.Relative));
 							}
 						}
 						else
-#endif
 						if (item.FileType == PocketFtpServer.Classes.FileTypes.ftImage)
 						{
 							if (StaticDB.Provider.CanReadFiles)

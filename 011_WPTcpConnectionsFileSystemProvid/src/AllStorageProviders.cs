@@ -23,6 +23,7 @@ namespace WPTcpConnections.FileSystemProviders {
     /// </summary>
     public enum FileSystemItemType { fsiFolder, fsiFile}
     public enum FileSystemStorageTypes { fstVirtual, fstPhysical, fstNetwork,
-        fstHDD // a desktop computer's disk, which the app opens in place; no storage of the phone is one
+        fstHDD, // a desktop computer's disk, which the app opens in place; no storage of the phone is one
+        MultiStorage // a combined storage whose files the app opens in place; none of the phone's storages is one
     }
 }

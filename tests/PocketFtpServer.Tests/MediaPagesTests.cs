@@ -277,26 +277,13 @@ namespace PocketFtpServer.Tests
             }
         }
     
-        /// <summary>
-        /// Opens the PDF file in InternalPreview as the main page does for a PDF (its path in the page state,
-        /// then the page).
-        /// </summary>
-        void ViewPdf(string file)
-        {
-            OnUi(() =>
-            {
-                Microsoft.Phone.Shell.PhoneApplicationService.Current.State["fileToView"] = file;
-                StaticDB.mainPage.NavigationService.Navigate(new Uri("/InternalPreview.xaml", UriKind.Relative));
-            });
-        }
-
         [Fact]
         public void Pdf_ShowsTheTextTurnsThePageFindsAWordAndOpensALink()
         {
-            string file = Path.Combine(_phone, "doc.pdf");
-            File.WriteAllBytes(file, PdfViewerTests.TwoPagePdf());
+            File.WriteAllBytes(Path.Combine(Pictures, "doc.pdf"), PdfViewerTests.TwoPagePdf());
             StartOver(_device);
-            ViewPdf(file);
+            Open(_device, "Phone's Storage");
+            Open(_device, "doc.pdf");
             var page = WaitFor(_device, "== InternalPreview");
             Assert.Equal("Hello page one", Shown(page, "pdfView"));
 
@@ -314,10 +301,10 @@ namespace PocketFtpServer.Tests
         [Fact]
         public void Pdf_ABrokenFileShowsTheMessageAndGoesBack()
         {
-            string file = Path.Combine(_phone, "broken.pdf");
-            File.WriteAllBytes(file, PdfViewerTests.TwoPagePdf().Take(300).ToArray());
+            File.WriteAllBytes(Path.Combine(Pictures, "broken.pdf"), PdfViewerTests.TwoPagePdf().Take(300).ToArray());
             StartOver(_device);
-            ViewPdf(file);
+            Open(_device, "Phone's Storage");
+            Open(_device, "broken.pdf");
             var page = WaitFor(_device, "message box:");
             Assert.Contains(PocketFtpServer.Resources.AppResources.txt_UnableOpenFile, page);
             page = _device.Run("answer ok");

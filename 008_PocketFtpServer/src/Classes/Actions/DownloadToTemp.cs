@@ -66,13 +66,13 @@ namespace PocketFtpServer.Classes.Actions
 					{
 						using (var tfile = IsolatedStorageFile.GetUserStoreForApplication())
 						{
-							if (!tfile.DirectoryExists(StaticDB.tmpFolderName))
+							if (!tfile.DirectoryExists(StaticDB.tmpFolderName.Replace('\\', '/')))
 							{
-								tfile.CreateDirectory(StaticDB.tmpFolderName);
+								tfile.CreateDirectory(StaticDB.tmpFolderName.Replace('\\', '/'));
 							}
 
 							using (
-								var wstream = tfile.OpenFile(StaticDB.tmpFolderName + @"\" + file.Name, System.IO.FileMode.Create)
+								var wstream = tfile.OpenFile((StaticDB.tmpFolderName + @"\" + file.Name).Replace('\\', '/'), System.IO.FileMode.Create)
 								)
 							{
 								byte[] buffer = new byte[4098];
