@@ -146,6 +146,17 @@ namespace PocketFtpServer
             App.FileToSendBT = _heldItem.fsItem;
             NavigationService.Navigate(new Uri("/SendByHttpForm.xaml", UriKind.Relative));
         }
+        // The Bluetooth page sends a file of the app's store: the item is copied to the temp folder first.
+        async void itemSendBT_Click(object sender, RoutedEventArgs e)
+        {
+            FileItem item = _heldItem;
+            if (await new DownloadToTemp().Execute(item, null))
+            {
+                PhoneApplicationService.Current.State["fileToSend"] = StaticDB.tmpFolderName + "\\" + item.Name;
+                PhoneApplicationService.Current.State["fileName"] = item.Name;
+                NavigationService.Navigate(new Uri("/SendByBT.xaml", UriKind.Relative));
+            }
+        }
         void itemShare_Click(object sender, RoutedEventArgs e) { OnShareLinkClick(_heldItem); }
         void itemStopShare_Click(object sender, RoutedEventArgs e) { OnStopShareClick(_heldItem); }
         void itemUnpack_Click(object sender, RoutedEventArgs e) { UnpackFile(_heldItem); }

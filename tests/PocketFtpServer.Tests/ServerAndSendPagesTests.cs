@@ -25,8 +25,7 @@ namespace PocketFtpServer.Tests
 {
     /// <summary>
     /// The app on the device: the FTP server page (from the main menu), and the pages that send a file of the
-    /// local storage by HTTP, e-mail and Bluetooth (reached as the sending code reaches them: the file set in
-    /// App.FileToSendBT, StaticDB.editItem or the page state, then navigation).
+    /// local storage by HTTP, e-mail and Bluetooth (from the file's item menu).
     /// </summary>
     public class ServerAndSendPagesTests : IDisposable
     {
@@ -76,8 +75,14 @@ namespace PocketFtpServer.Tests
             return _device.Run("wait 0");
         }
 
-        /// <summary>The file of the local storage as the main page's list holds it.</summary>
-        FileItem LocalFile() => new FileItem { fsItem = StaticDB.Provider.GetFile(@"\Local Storage\" + _name) };
+        /// <summary>Opens the local storage and taps the item menu's entry for the test's file.</summary>
+        string SendFromItemMenu(string entry)
+        {
+            MediaPagesTests.Open(_device, "Local Storage");
+            MediaPagesTests.WaitFor(_device, "] " + _name);
+            _device.Run("hold lstFiles " + _name);
+            return Until(_device, "tap \"" + entry + "\"", p => !p.Contains("== MainPage"));
+        }
 
         /// <summary>Does the command, then waits until the pages printed since (with their notices) show what is wanted.</summary>
         static string Until(Device device, string command, Func<string, bool> condition)
@@ -130,12 +135,9 @@ namespace PocketFtpServer.Tests
         public async Task SendByHttpServesTheFileAndPublishesItsAddressByNfc()
         {
             Environment.SetEnvironmentVariable("PHONE_NFC_PEER", "phone2");
-            _device.Start();
-            var page = OnUi(() =>
-            {
-                App.FileToSendBT = LocalFile().fsItem;
-                App.RootFrame.Navigate(new Uri("/SendByHttpForm.xaml", UriKind.Relative));
-            });
+            MediaPagesTests.StartOver(_device);
+            SendFromItemMenu("send by http");
+            var page = Until(_device, "wait 0", p => p.Contains("infoTextBlock: http"));
             Assert.Matches(@"infoTextBlock: http://[0-9.]+:8080", page);
             string url = page.Split('\n').First(l => l.Contains("infoTextBlock:")).Split(' ').Last().Trim();
 
@@ -163,12 +165,8 @@ namespace PocketFtpServer.Tests
                 Set("SmtpPort", smtp.Port);
                 Set("SmtpUsername", "me@example.com");
                 Set("SmtpPassword", "wrong");
-                _device.Start();
-                var page = OnUi(() =>
-                {
-                    StaticDB.editItem = LocalFile();
-                    App.RootFrame.Navigate(new Uri("/SendEmailForm.xaml", UriKind.Relative));
-                });
+                MediaPagesTests.StartOver(_device);
+                var page = SendFromItemMenu("send by e-mail");
                 Assert.Contains("txtMessage: [Your message is ready: " + _name + "]", page);
                 _device.Run("type txtRecipient you@example.com");
                 _device.Run("type txtSubject \"the file\"");
@@ -195,19 +193,14 @@ namespace PocketFtpServer.Tests
             {
                 peer.Start();
                 Environment.SetEnvironmentVariable("PHONE_BLUETOOTH_PEERS", "MyPC=127.0.0.1:" + peer.Port);
-                _device.Start();
+                MediaPagesTests.StartOver(_device);
 
                 var page = OnUi(() => App.RootFrame.Navigate(new Uri("/SendByBT.xaml", UriKind.Relative)));
                 Assert.Contains("No file selected.", page);
                 page = _device.Run("answer Ok");
                 Assert.Contains("== MainPage", page);
 
-                page = OnUi(() =>
-                {
-                    PhoneApplicationService.Current.State["fileToSend"] = @"ftp\" + _name;
-                    PhoneApplicationService.Current.State["fileName"] = _name;
-                    App.RootFrame.Navigate(new Uri("/SendByBT.xaml", UriKind.Relative));
-                });
+                page = SendFromItemMenu("send by bluetooth");
                 Assert.Contains("txtFileName: " + _name, page);
                 _device.Run("select lbDevices MyPC");
                 page = Until(_device, "menu send", p => p.Contains("txtStatus: ok"));
