@@ -48,7 +48,6 @@ namespace PocketFtpServer
 			DeselectAll();
 		}
 
-#if ISSUE12 // issue 12: playing a folder's music
 		private async void StartMusicPlayer(string path, FileItem fileItem)
 		{
 			if (path == null)
@@ -74,7 +73,6 @@ namespace PocketFtpServer
 
 			Dispatcher.BeginInvoke(() => NavigationService.Navigate(new Uri("/MusicPlayerForm.xaml?clearBackStack=1", UriKind.Relative)));
 		}
-#endif
 
 		private async void OnSendClick(FileItem sendFile)
 		{

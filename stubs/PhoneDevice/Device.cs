@@ -291,7 +291,7 @@ namespace PhoneDevice
             text = text ?? "";
             var found = Find(name);
             // A panel or popup (e.g. a message box) that holds a text box without a name stands for its first one.
-            if (found != null && !(found is TextBox || found is PasswordBox || found is RangeBase || found is TimePicker))
+            if (found != null && !(found is TextBox || found is PasswordBox || found is RangeBase || found is TimePicker || found is Microsoft.PlayerFramework.MediaPlayer))
                 found = Tree(found).FirstOrDefault(e => e is TextBox || e is PasswordBox) ?? found;
             switch (found)
             {
@@ -300,6 +300,8 @@ namespace PhoneDevice
                 case PasswordBox box: box.Focus(); box.Password = text; return null;
                 case RangeBase range: range.Value = double.Parse(text, CultureInfo.InvariantCulture); return null;
                 case TimePicker picker: picker.Value = DateTime.Parse(text, CultureInfo.InvariantCulture); return null;
+                // The player's volume control: 0 to 1.
+                case Microsoft.PlayerFramework.MediaPlayer player: player.Volume = double.Parse(text, CultureInfo.InvariantCulture); return null;
                 default: return $"? {name} takes no text";
             }
         }
@@ -498,7 +500,7 @@ namespace PhoneDevice
                 case ProgressBar p: return p.IsIndeterminate ? "progress ..." : FormattableString.Invariant($"progress {p.Value}/{p.Maximum}");
                 case RangeBase r: return FormattableString.Invariant($"{r.Value} ({r.Minimum}..{r.Maximum})");
                 case TimePicker t: return t.ValueString;
-                case Image i: return i.Source == null ? null : "image " + i.Source;
+                case Image i: return i.Source == null ? null : "image " + i.Source + (i.RenderTransform is System.Windows.Media.ScaleTransform z && z.ScaleX != 1 ? FormattableString.Invariant($" zoomed {z.ScaleX}x") : "");
                 case Microsoft.PlayerFramework.MediaPlayer m: return m.ToString();
                 case PivotItem p: return "pivot " + Text(p.Header) + ": " + Text(p.Content);
                 case ContentControl c when c.Content != null: return Text(c.Content);

@@ -161,7 +161,7 @@ namespace PocketFtpServer.Tests
         }
 
         [Fact]
-        public void Pictures_OpenOneOfTheFolderAndSwipeThroughThemInOrder()
+        public void Pictures_OpenOneOfTheFolderSwipeThroughThemInOrderAndZoom()
         {
             string album = Path.Combine(Pictures, "Album");
             Directory.CreateDirectory(album);
@@ -180,6 +180,7 @@ namespace PocketFtpServer.Tests
             _device.Run("flick mediaView right");
             _device.Run("flick mediaView right");
             WaitFor(_device, "mediaView: image 10x10");
+            Assert.Contains("mediaView: image 10x10 zoomed 2x", _device.Run("pinch mediaView 2"));
 
             var page = _device.Run("back");
             Assert.Contains("== MainPage", page);
@@ -232,7 +233,7 @@ namespace PocketFtpServer.Tests
         }
 
         [Fact]
-        public void Video_PlaysALocalFileAndACloudFileRelayedOnLoopback()
+        public void Video_PlaysALocalFileAndACloudFileRelayedOnLoopbackAtTheVolumeLastSet()
         {
             string videos = Path.Combine(Pictures, "Videos");
             Directory.CreateDirectory(videos);
@@ -257,6 +258,7 @@ namespace PocketFtpServer.Tests
                 var page = WaitFor(_device, "mediaElement1: playing");
                 Assert.StartsWith("playing file://", Shown(page, "mediaElement1"));
                 Assert.EndsWith("clip.mp4 (12345 bytes), 00:00:00, volume 0.5", Shown(page, "mediaElement1"));
+                _device.Run("type mediaElement1 0.8");
 
                 _device.Run("back");
                 _device.Run("back");
@@ -265,7 +267,7 @@ namespace PocketFtpServer.Tests
                 WaitFor(_device, "movie.mp4");
                 Open(_device, "movie.mp4");
                 page = WaitFor(_device, "mediaElement1: playing");
-                Assert.Matches(@"^playing http://127\.0\.0\.1:\d+/ \(54321 bytes\)", Shown(page, "mediaElement1"));
+                Assert.Matches(@"^playing http://127\.0\.0\.1:\d+/ \(54321 bytes\), .*, volume 0\.8$", Shown(page, "mediaElement1"));
             }
             finally
             {

@@ -3,23 +3,32 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace Microsoft.Phone.Controls
 {
     /// <summary>
     /// Shows one item of Items at a time, its image asked from the item (ThumbnailedImage) when it is
-    /// displayed; a horizontal swipe moves to the next item (to the left) or the previous one (to the right).
+    /// displayed; a horizontal swipe moves to the next item (to the left) or the previous one (to the right), a
+    /// pinch zooms the image shown (not below its size, up to MaxScale times).
     /// </summary>
     public class MediaViewer : ContentControl
     {
         private ObservableCollection<object> _items;
         private double _swipe;
+        private const double MaxScale = 5.0;
 
         public MediaViewer()
         {
             Content = new Image();
-            ManipulationDelta += (s, e) => _swipe += e.DeltaManipulation.Translation.X;
+            ManipulationDelta += (s, e) =>
+            {
+                if (e.PinchManipulation != null)
+                    Zoom(e.PinchManipulation.CumulativeScale);
+                else
+                    _swipe += e.DeltaManipulation.Translation.X;
+            };
             ManipulationCompleted += OnSwipeCompleted;
         }
 
@@ -65,6 +74,14 @@ namespace Microsoft.Phone.Controls
             e.Handled = true;
         }
 
+        private void Zoom(double scale)
+        {
+            var image = (Image)Content;
+            var current = image.RenderTransform as ScaleTransform;
+            scale = Math.Max(1, Math.Min(MaxScale, (current == null ? 1 : current.ScaleX) * scale));
+            image.RenderTransform = new ScaleTransform { ScaleX = scale, ScaleY = scale };
+        }
+
         private async void Display(int index)
         {
             if (DisplayedIndex >= 0 && DisplayedIndex < _items.Count && DisplayedIndex != index)
@@ -72,6 +89,7 @@ namespace Microsoft.Phone.Controls
             DisplayedIndex = index;
             var image = (Image)Content;
             image.Source = null;
+            image.RenderTransform = null;
             ItemDisplayed?.Invoke(this, new ItemDisplayedEventArgs(index));
             var item = _items[index] as ThumbnailedImage;
             if (item == null)
