@@ -228,18 +228,23 @@ namespace PocketFtpServer.Tests
                 Run("back");
             }
 
-            // The main page's item menu (issue 9) renames an account through StaticDB.SetName and SaveProviders and
-            // removes one through StaticDB.DeleteProvider.
-            OnUi(async () =>
-            {
-                var box = StaticDB.MultiProvider.GetProvider("Box (My Box)");
-                await StaticDB.SetName(box.Account, box);
-                StaticDB.SaveProviders();
-            });
+            // The item menu renames an account and removes one; removing is behind the trial gate, which the test
+            // clears (the store stand-in answers trial).
+            Run("hold lstFiles \"Box (My Box)\"");
+            Run("tap rename");
             Run("type \"[My Box]\" Office");
             Run("answer ok");
-            OnUi(() => typeof(StaticDB).GetMethod("DeleteProvider", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { StaticDB.MultiProvider.GetProvider("Dropbox (My Dropbox)") }));
+            TrialHelper._isTrial = false;
+            try
+            {
+                Run("hold lstFiles \"Dropbox (My Dropbox)\"");
+                Run("tap delete");
+                Run("answer " + PocketFtpServer.Resources.AppResources.txt_yes);
+            }
+            finally
+            {
+                TrialHelper._isTrial = true;
+            }
             Assert.DoesNotContain("Dropbox (My Dropbox)", Items(Run("menu refresh"), "lstFiles"));
             var root = Items(Restart(), "lstFiles");
             Assert.DoesNotContain("Dropbox (My Dropbox)", root);
@@ -274,9 +279,11 @@ namespace PocketFtpServer.Tests
             Assert.Contains("! marketplace review task", Run("tap \"Rate and review\""));
             Assert.Contains("! e-mail compose task: to wpsupport@publisher.example", Run("tap wpsupport@publisher.example"));
 
-            // The gated actions of the main page (issue 9) show the trial message through TrialHelper while the
-            // app is a trial; its yes opens the store page.
-            page = OnUi(() => { if (TrialHelper._isTrial) TrialHelper.ShowTrialDialog(); });
+            // A gated action of the main page shows the trial message while the app is a trial; its yes opens the
+            // store page.
+            Run("back");
+            Run("hold lstFiles \"Local Storage\"");
+            page = Run("tap delete");
             Assert.Contains("This feature is not available in the trial version", page);
             Assert.Contains("! marketplace detail task", Run("answer yes"));
         }
