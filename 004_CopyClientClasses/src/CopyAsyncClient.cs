@@ -56,7 +56,7 @@ namespace CopyClient
                 try
                 {
                     var request = ParseForm(await SendAsync("POST", ApiUrl + "oauth/request", null, null, "oauth_callback", ServiceUrl.Of(CallbackUrl)));
-                    string redirect = await AuthorizeInBrowser(ServiceUrl.Of(AuthorizeUrl) + Uri.EscapeDataString(request["oauth_token"]), ServiceUrl.Of(CallbackUrl));
+                    string redirect = await new BrowserSignIn(_authText).Authorize(ServiceUrl.Of(AuthorizeUrl) + Uri.EscapeDataString(request["oauth_token"]), ServiceUrl.Of(CallbackUrl));
                     string verifier;
                     if (redirect == null || !ParseForm(new Uri(redirect).Query.TrimStart('?')).TryGetValue("oauth_verifier", out verifier))
                     {

@@ -56,7 +56,7 @@ namespace BoxClient
                 try
                 {
                     string state = Guid.NewGuid().ToString("N");
-                    string redirect = await AuthorizeInBrowser(ServiceUrl.Of(AuthorizeUrl + "?response_type=code&client_id=" + Esc(_clientId) +
+                    string redirect = await new BrowserSignIn(_authText).Authorize(ServiceUrl.Of(AuthorizeUrl + "?response_type=code&client_id=" + Esc(_clientId) +
                         "&redirect_uri=" + Esc(CallbackUrl) + "&state=" + state), ServiceUrl.Of(CallbackUrl));
                     var query = redirect == null ? new Dictionary<string, string>() : ParseForm(new Uri(redirect).Query.TrimStart('?'));
                     string code;
