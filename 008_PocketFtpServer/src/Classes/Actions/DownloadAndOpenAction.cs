@@ -60,11 +60,11 @@ namespace PocketFtpServer.Classes.Actions
                         isoStorFile = IsolatedStorageFile.GetUserStoreForApplication();
                         try
                         {
-                            if (!isoStorFile.DirectoryExists(StaticDB.tmpFolderName))
-                                isoStorFile.CreateDirectory(StaticDB.tmpFolderName);
+                            if (!isoStorFile.DirectoryExists(StaticDB.tmpFolderName.Replace('\\', '/')))
+                                isoStorFile.CreateDirectory(StaticDB.tmpFolderName.Replace('\\', '/'));
                             // FileMode.Create overwrites an earlier copy with the same name in the
                             // temporary folder.
-                            outStream = isoStorFile.OpenFile(StaticDB.tmpFolderName + "\\" + file.Name, FileMode.Create);
+                            outStream = isoStorFile.OpenFile((StaticDB.tmpFolderName + "\\" + file.Name).Replace('\\', '/'), FileMode.Create);
 
                             try
                             {

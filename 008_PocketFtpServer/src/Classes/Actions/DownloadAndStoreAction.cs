@@ -70,14 +70,14 @@ namespace PocketFtpServer.Classes.Actions
           {
             using (var tfile = IsolatedStorageFile.GetUserStoreForApplication())
             {
-              if (!tfile.DirectoryExists(StaticDB.tmpFolderName))
+              if (!tfile.DirectoryExists(StaticDB.tmpFolderName.Replace('\\', '/')))
               {
-                tfile.CreateDirectory(StaticDB.tmpFolderName);
+                tfile.CreateDirectory(StaticDB.tmpFolderName.Replace('\\', '/'));
               }
 
               // FileMode.Create truncates an earlier copy with the same name, so repeated
               // downloads overwrite instead of appending.
-              using (var wstream = tfile.OpenFile(StaticDB.tmpFolderName + @"\" + file.Name, FileMode.Create))
+              using (var wstream = tfile.OpenFile((StaticDB.tmpFolderName + @"\" + file.Name).Replace('\\', '/'), FileMode.Create))
               {
                 byte[] buffer = new byte[4098];
 
