@@ -34,7 +34,7 @@ namespace PocketFtpServer
                 string folder                  = "";
 
                 if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.WindowsProvider)
-                    folder                     = StaticDB.PhoneMemoryPath + "\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
+                    folder                     = (StaticDB.MultiProvider.CurrentProvider.Name == "SD Card" ? "D:" : StaticDB.PhoneMemoryPath) + "\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
                 else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.SDCardProvider)
                     folder                     = "D:\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
 
@@ -76,7 +76,7 @@ namespace PocketFtpServer
                 string folder                  = "";
 
                 if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.WindowsProvider)
-                    folder                     = StaticDB.PhoneMemoryPath + "\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
+                    folder                     = (StaticDB.MultiProvider.CurrentProvider.Name == "SD Card" ? "D:" : StaticDB.PhoneMemoryPath) + "\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
                 else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.SDCardProvider)
                     folder                     = "D:\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
 
@@ -119,7 +119,7 @@ namespace PocketFtpServer
                 string folder                  = "";
 
                 if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.WindowsProvider)
-                    folder = StaticDB.PhoneMemoryPath + "\\"  + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
+                    folder = (StaticDB.MultiProvider.CurrentProvider.Name == "SD Card" ? "D:" : StaticDB.PhoneMemoryPath) + "\\"  + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
                 else if (StaticDB.MultiProvider.CurrentProvider != null && StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.SDCardProvider)
                     folder = "D:\\" + StaticDB.MultiProvider.CurrentProvider.CurrentFolder;
 

@@ -200,5 +200,18 @@ namespace PocketFtpServer.Tests
             Run("select photos \"Camera Roll\\pic.jpg\"", "] pic.jpg\n");
             Assert.Equal(File.ReadAllBytes(Path.Combine(_pictures, "Camera Roll", "pic.jpg")), File.ReadAllBytes(Path.Combine(_box, "pic.jpg")));
         }
+
+        [Fact]
+        public void ANewFileOnTheSdCardLandsOnTheCard()
+        {
+            Directory.CreateDirectory(Path.Combine(_phone, "d", "Music"));
+            Start();
+            Open("SD Card");
+            Open("Music", "txtCurrent: SD Card\\Music");
+            Run("menu new");
+            Run("tap \"new text file\"", "! launcher: open file new text.txt");
+            Assert.True(File.Exists(Path.Combine(_phone, "d", "Music", "new text.txt")));
+            Assert.Empty(Directory.EnumerateFileSystemEntries(_pictures));
+        }
     }
 }
