@@ -64,11 +64,8 @@ namespace PocketFtpServer.Tests
         string Start()
         {
             _device?.Dispose();
-            typeof(IsolatedStorageSettings).GetField("_applicationSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            if (Application.Current is App)
-                typeof(StaticDB).TypeInitializer.Invoke(null, null);
             _device = new Device("PocketFtpServer");
-            return _device.Start();
+            return Phone.Start(_device);
         }
 
         /// <summary>Closes the app and starts it again.</summary>

@@ -86,7 +86,7 @@ namespace PocketFtpServer.Tests
 
         string OpenDownloads()
         {
-            _device.Start();
+            Phone.Start(_device);
             _device.Run("menu menu");
             return _device.Run("tap lstMainMenu downloads");
         }

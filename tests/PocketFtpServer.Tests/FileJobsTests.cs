@@ -71,7 +71,7 @@ namespace PocketFtpServer.Tests
         void Start()
         {
             TrialHelper._isTrial = false;
-            StartOver(_device);
+            Phone.Start(_device);
             OnUi(() => StaticDB.MultiProvider.AddProvider(_account));
             Run("menu refresh", "] Box (viewer)\n");
         }

@@ -30,12 +30,6 @@ namespace PocketFtpServer.Tests
             Environment.SetEnvironmentVariable("PHONE_DRIVE_D", Path.Combine(_phone, "d"));
             IsolatedStorageSettings.ApplicationSettings.Clear();
             IsolatedStorageSettings.ApplicationSettings.Save();
-            // The storages are made once per process (StaticDB): a test's own call makes them again over its drives.
-            if (System.Windows.Application.Current is PocketFtpServer.App)
-            {
-                StaticDB.Provider = StaticDB.MultiProvider = new WPTcpConnections.FileSystemProviders.MultiStorage.MultiStorageProvider(Guid.NewGuid());
-                typeof(StaticDB).GetMethod("LoadProviders", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
-            }
             _device.MaxWait = TimeSpan.FromSeconds(60);
         }
 
@@ -75,7 +69,7 @@ namespace PocketFtpServer.Tests
         string OpenPhoneStorage(bool trial = false)
         {
             TrialHelper._isTrial = trial;
-            _device.Start();
+            Phone.Start(_device);
             return Run("select lstFiles \"Phone's Storage\"", "Docs");
         }
 

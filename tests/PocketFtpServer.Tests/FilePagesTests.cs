@@ -28,12 +28,6 @@ namespace PocketFtpServer.Tests
             Environment.SetEnvironmentVariable("PHONE_DRIVE_D", Path.Combine(_phone, "d"));
             IsolatedStorageSettings.ApplicationSettings.Clear();
             IsolatedStorageSettings.ApplicationSettings.Save();
-            // The storages are made once per process (StaticDB): a test's own call makes them again over its drives.
-            if (System.Windows.Application.Current is PocketFtpServer.App)
-            {
-                StaticDB.Provider = StaticDB.MultiProvider = new WPTcpConnections.FileSystemProviders.MultiStorage.MultiStorageProvider(Guid.NewGuid());
-                typeof(StaticDB).GetMethod("LoadProviders", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
-            }
         }
 
         public void Dispose()
@@ -64,7 +58,7 @@ namespace PocketFtpServer.Tests
 
         string OpenPhoneStorage()
         {
-            _device.Start();
+            Phone.Start(_device);
             return Run("select lstFiles \"Phone's Storage\"", p => Items(p, "lstFiles").FirstOrDefault() == "..");
         }
 
@@ -77,7 +71,7 @@ namespace PocketFtpServer.Tests
             File.WriteAllText(Path.Combine(shared, "notes.txt"), "notes");
             File.WriteAllText(Path.Combine(shared, "card.bin.tosd"), "card");
             File.WriteAllText(Path.Combine(shared, "hub.jpg"), "hub");
-            _device.Start();
+            Phone.Start(_device);
             try
             {
                 // .tops goes to the phone's Pictures without its routing extension.

@@ -28,9 +28,6 @@ namespace PocketFtpServer.Tests
             Environment.SetEnvironmentVariable("PHONE_DRIVE_D", Path.Combine(_phone, "d"));
             // A new user: no saved settings (sort order, start count), no accounts.
             AppPagesTests.ClearLocalFolder();
-            // The app runs in this process: what a start of the phone makes anew (the storages) is made anew.
-            if (System.Windows.Application.Current is App)
-                typeof(PocketFtpServer.Classes.StaticDB).TypeInitializer.Invoke(null, null);
         }
 
         public void Dispose()
@@ -60,7 +57,7 @@ namespace PocketFtpServer.Tests
         [Fact]
         public void StartListsStoragesEntersOneGoesBackAndSorts()
         {
-            var page = MediaPagesTests.StartOver(_device);
+            var page = Phone.Start(_device);
             Assert.Equal(new[] { "Local Storage", "Phone's Storage", "SD Card" }, ListAfter(page, "lstFiles", new[] { "Local Storage", "Phone's Storage", "SD Card" }));
 
             page = _device.Run("select lstFiles \"Phone's Storage\"");

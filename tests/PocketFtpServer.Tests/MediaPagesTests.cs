@@ -41,22 +41,6 @@ namespace PocketFtpServer.Tests
 
         string Pictures => Path.Combine(_phone, "c", "Data", "Users", "Public", "Pictures");
 
-        /// <summary>
-        /// Starts the app and shows the storages. The app keeps its storages (StaticDB) for the life of the
-        /// process, as the phone does: they are made again here over this test's drives.
-        /// </summary>
-        internal static string StartOver(Device device)
-        {
-            string page = device.Start();
-            OnUi(() =>
-            {
-                StaticDB.Provider = new WPTcpConnections.FileSystemProviders.MultiStorage.MultiStorageProvider(Guid.NewGuid());
-                StaticDB.MultiProvider = (WPTcpConnections.FileSystemProviders.MultiStorage.MultiStorageProvider)StaticDB.Provider;
-                typeof(StaticDB).GetMethod("LoadProviders", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
-            });
-            return device.Run("menu root");
-        }
-
         internal static void OnUi(Action action)
         {
             Exception error = null;
@@ -169,7 +153,7 @@ namespace PocketFtpServer.Tests
             File.WriteAllBytes(Path.Combine(album, "b.jpg"), Jpeg(20, 10));
             File.WriteAllBytes(Path.Combine(album, "c.jpg"), Jpeg(30, 10));
             File.WriteAllText(Path.Combine(album, "notes.txt"), "not a picture");
-            StartOver(_device);
+            Phone.Start(_device);
             Open(_device, "Phone's Storage");
             Open(_device, "Album");
 
@@ -199,7 +183,7 @@ namespace PocketFtpServer.Tests
             Mp3(Path.Combine(music, "two.mp3"), 200, "Second", "Band B", "Album B", 2);
             File.WriteAllBytes(Path.Combine(music, "three.wma"), Wma("Third", "Band C", "Album C"));
             File.WriteAllText(Path.Combine(music, "cover.txt"), "no music");
-            StartOver(_device);
+            Phone.Start(_device);
             Open(_device, "Phone's Storage");
             Open(_device, "Music");
 
@@ -249,7 +233,7 @@ namespace PocketFtpServer.Tests
                 Directory.CreateDirectory(account);
                 var movie = Enumerable.Range(0, 54321).Select(i => (byte)i).ToArray();
                 File.WriteAllBytes(Path.Combine(account, "movie.mp4"), movie);
-                StartOver(_device);
+                Phone.Start(_device);
                 OnUi(() => StaticDB.MultiProvider.AddProvider(box));
                 Open(_device, "Phone's Storage");
                 Open(_device, "Videos");
@@ -283,7 +267,7 @@ namespace PocketFtpServer.Tests
         public void Pdf_ShowsTheTextTurnsThePageFindsAWordAndOpensALink()
         {
             File.WriteAllBytes(Path.Combine(Pictures, "doc.pdf"), PdfViewerTests.TwoPagePdf());
-            StartOver(_device);
+            Phone.Start(_device);
             Open(_device, "Phone's Storage");
             Open(_device, "doc.pdf");
             var page = WaitFor(_device, "== InternalPreview");
@@ -304,7 +288,7 @@ namespace PocketFtpServer.Tests
         public void Pdf_ABrokenFileShowsTheMessageAndGoesBack()
         {
             File.WriteAllBytes(Path.Combine(Pictures, "broken.pdf"), PdfViewerTests.TwoPagePdf().Take(300).ToArray());
-            StartOver(_device);
+            Phone.Start(_device);
             Open(_device, "Phone's Storage");
             Open(_device, "broken.pdf");
             var page = WaitFor(_device, "message box:");

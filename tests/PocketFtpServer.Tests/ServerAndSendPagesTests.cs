@@ -100,7 +100,7 @@ namespace PocketFtpServer.Tests
             Set("FTPUseAuth", true);
             Set("FTPUser", "u");
             Set("FTPPass", "p");
-            _device.Start();
+            Phone.Start(_device);
             _device.Run("menu menu");
             var page = _device.Run("tap lstMainMenu \"ftp server\"");
             Assert.Contains("== FtpServerPage", page);
@@ -135,7 +135,7 @@ namespace PocketFtpServer.Tests
         public async Task SendByHttpServesTheFileAndPublishesItsAddressByNfc()
         {
             Environment.SetEnvironmentVariable("PHONE_NFC_PEER", "phone2");
-            MediaPagesTests.StartOver(_device);
+            Phone.Start(_device);
             SendFromItemMenu("send by http");
             var page = Until(_device, "wait 0", p => p.Contains("infoTextBlock: http"));
             Assert.Matches(@"infoTextBlock: http://[0-9.]+:8080", page);
@@ -165,7 +165,7 @@ namespace PocketFtpServer.Tests
                 Set("SmtpPort", smtp.Port);
                 Set("SmtpUsername", "me@example.com");
                 Set("SmtpPassword", "wrong");
-                MediaPagesTests.StartOver(_device);
+                Phone.Start(_device);
                 var page = SendFromItemMenu("send by e-mail");
                 Assert.Contains("txtMessage: [Your message is ready: " + _name + "]", page);
                 _device.Run("type txtRecipient you@example.com");
@@ -193,7 +193,7 @@ namespace PocketFtpServer.Tests
             {
                 peer.Start();
                 Environment.SetEnvironmentVariable("PHONE_BLUETOOTH_PEERS", "MyPC=127.0.0.1:" + peer.Port);
-                MediaPagesTests.StartOver(_device);
+                Phone.Start(_device);
 
                 var page = OnUi(() => App.RootFrame.Navigate(new Uri("/SendByBT.xaml", UriKind.Relative)));
                 Assert.Contains("No file selected.", page);
