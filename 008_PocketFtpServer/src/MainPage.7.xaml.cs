@@ -62,9 +62,7 @@ namespace PocketFtpServer
             }
             catch
             {
-                // Wait() blocks the UI thread until the error box returns; this is called from an
-                // async void handler, so nothing else awaits it.
-                MBStatic.ShowError(AppResources.txt_UnableToStoreFile, false).Wait();
+                await MBStatic.ShowError(AppResources.txt_UnableToStoreFile, false);
             }
         }
 
@@ -107,7 +105,7 @@ namespace PocketFtpServer
             }
             catch
             {
-                MBStatic.ShowError(AppResources.txt_UnableToStoreFile, false).Wait();
+                await MBStatic.ShowError(AppResources.txt_UnableToStoreFile, false);
             }
         }
 
@@ -146,7 +144,7 @@ namespace PocketFtpServer
             }
             catch
             {
-                MBStatic.ShowError(AppResources.txt_UnableToStoreFile, false).Wait();
+                await MBStatic.ShowError(AppResources.txt_UnableToStoreFile, false);
             }
         }
 

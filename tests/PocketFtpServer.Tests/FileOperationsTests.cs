@@ -209,6 +209,14 @@ namespace PocketFtpServer.Tests
             Assert.Equal(new[] { "new document.docx", "new document.xlsx", "new text.txt" }, Items(page, "lstFiles"));
             using (var zip = ZipFile.OpenRead(Path.Combine(_pictures, "Letters", "new document.xlsx")))
                 Assert.NotNull(zip.GetEntry("xl/workbook.xml"));
+
+            // The app's own store is no folder of the phone's disk: the file is refused with a message.
+            Run("menu root", "Local Storage");
+            Run("select lstFiles \"Local Storage\"", "..");
+            Run("menu new");
+            page = Run("tap \"new text file\"", Resources.AppResources.txt_UnableToStoreFile);
+            Assert.Contains(Resources.AppResources.txt_UnableToStoreFile, page);
+            Assert.Contains("== MainPage", Run("answer " + Ok));
         }
 
         [Fact]
