@@ -214,7 +214,7 @@ namespace PocketFtpServer
 
 		}
 
-#if ISSUE12 // issue 12 (media: pictures, titled video, music) and issue 11 (downloads, temporary files, FFmpeg player): the media version's open-file handler and its helpers
+#if MEDIA_VERSION // not built: the media version of the open-file handler and its helpers, which nothing calls; MainPage.3's lstFiles_SelectionChanged does these jobs. Its gaps (WPMediaFile as a FileItem, MediaFilesHelper, TempProvider, MultiSourceMode, IFileSystemProvider, FileSystemBasedChildItem, the four-argument DownloadToTemp, DownloadMultipartMhtAction, InternalVideoFFM) belong to another storage layer
 		async void lstFiles_SelectionChangedMedia(object sender, SelectionChangedEventArgs e)
 		{
 			try
@@ -614,7 +614,7 @@ namespace PocketFtpServer
 			return _all;
 		}
 
-#if ISSUE12 // issue 12 (media: pictures, titled video, music) and issue 11 (downloads, temporary files, FFmpeg player): the media version's open-file handler and its helpers
+#if MEDIA_VERSION // not built: the media version of the open-file handler and its helpers, which nothing calls; MainPage.3's lstFiles_SelectionChanged does these jobs. Its gaps (WPMediaFile as a FileItem, MediaFilesHelper, TempProvider, MultiSourceMode, IFileSystemProvider, FileSystemBasedChildItem, the four-argument DownloadToTemp, DownloadMultipartMhtAction, InternalVideoFFM) belong to another storage layer
 		async void OpenTempFile(FileItem item)
 		{
 			try
@@ -707,7 +707,7 @@ namespace PocketFtpServer
 		}
 #endif
 
-#if ISSUE12 // issue 12 (media: pictures, titled video, music) and issue 11 (downloads, temporary files, FFmpeg player): the media version's open-file handler and its helpers
+#if MEDIA_VERSION // not built: the media version of the open-file handler and its helpers, which nothing calls; MainPage.3's lstFiles_SelectionChanged does these jobs. Its gaps (WPMediaFile as a FileItem, MediaFilesHelper, TempProvider, MultiSourceMode, IFileSystemProvider, FileSystemBasedChildItem, the four-argument DownloadToTemp, DownloadMultipartMhtAction, InternalVideoFFM) belong to another storage layer
 		async Task DownloadAndOpenViaFTP(FileItem item)
 		{
 			startVisualWait();
@@ -830,7 +830,7 @@ namespace PocketFtpServer
 		}
 #endif
 
-#if ISSUE12 // issue 12 (media: pictures, titled video, music) and issue 11 (downloads, temporary files, FFmpeg player): the media version's open-file handler and its helpers
+#if MEDIA_VERSION // not built: the media version of the open-file handler and its helpers, which nothing calls; MainPage.3's lstFiles_SelectionChanged does these jobs. Its gaps (WPMediaFile as a FileItem, MediaFilesHelper, TempProvider, MultiSourceMode, IFileSystemProvider, FileSystemBasedChildItem, the four-argument DownloadToTemp, DownloadMultipartMhtAction, InternalVideoFFM) belong to another storage layer
 		async void OpenTempFileDownloaded(string tempFilePathToOpen, FileItem item, StorageFolder _mediaFolder = null)
 		{
 			if (_mediaFolder == null)

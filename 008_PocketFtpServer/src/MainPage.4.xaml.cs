@@ -161,7 +161,7 @@ namespace PocketFtpServer
             }
         }
 
-#if ISSUE12 // issue 12: open the playing track's folder (music tile); nothing calls Goto, and SelectFoundFile is handed no file to select
+#if MEDIA_VERSION // not built: opening the playing track's folder, which nothing calls; SelectFoundFile and ClearBackStac are missing and nothing tells them which file to select
         public async void Goto(String fileToplay, bool ClearBack)
         {
             String FolderToBrowse;

@@ -74,7 +74,7 @@ namespace PocketFtpServer
         #endregion
 
         #region Single File selection menu
-#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
+#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         #region Delete
         async void doDelete(Classes.FileItem r)
         {
@@ -290,7 +290,7 @@ namespace PocketFtpServer
 #endif
 
         #region NewItem Creation
-#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
+#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         void newitemOpened(object sender, RoutedEventArgs e)
         {
             // Items 1 to 3 of the new-item menu start collapsed and are shown only when the
@@ -317,7 +317,7 @@ namespace PocketFtpServer
             contextMenu.IsOpen = true;
         }
 
-#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
+#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         private async void newtxtFileClick(object sender, RoutedEventArgs e)
         {
             string orgitemName = AppResources.lbl_newfile;
@@ -369,7 +369,7 @@ namespace PocketFtpServer
 
             return newname;
         }
-#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
+#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         private async void newWordClick(object sender, RoutedEventArgs e)
         {
             FtpFile fileitem = new FtpFile()
@@ -395,7 +395,7 @@ namespace PocketFtpServer
         }
 #endif
 
-#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
+#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         private async void newExcelClick(object sender, RoutedEventArgs e)
         {
             FtpFile fileitem = new FtpFile()
@@ -420,7 +420,7 @@ namespace PocketFtpServer
         #endregion
 
         #region MultiFileSelection
-#if ISSUE11 // issue 11: MP3 tags of the selection (EditIDTag)
+#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         async void multiTagEditClick(object sender, RoutedEventArgs e)
         {
             if (StaticDB.Provider.CanCreateFiles && StaticDB.Provider.CanReadFiles)
@@ -601,7 +601,7 @@ namespace PocketFtpServer
             }
         }
 
-#if ISSUE9 // issue 9: the first version's file operations (delete, rename, cut, item menu, new files, zip)
+#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         async private void menuAddToZipClicked(object sender, RoutedEventArgs e)
         {
             StaticDB.ReloadMediaMeta = true;

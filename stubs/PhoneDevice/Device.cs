@@ -500,7 +500,7 @@ namespace PhoneDevice
                 case ProgressBar p: return p.IsIndeterminate ? "progress ..." : FormattableString.Invariant($"progress {p.Value}/{p.Maximum}");
                 case RangeBase r: return FormattableString.Invariant($"{r.Value} ({r.Minimum}..{r.Maximum})");
                 case TimePicker t: return t.ValueString;
-                case Image i: return i.Source == null ? null : "image " + i.Source + (i.RenderTransform is System.Windows.Media.ScaleTransform z && z.ScaleX != 1 ? FormattableString.Invariant($" zoomed {z.ScaleX}x") : "");
+                case Image i: return i.Source == null || i.Source is System.Windows.Media.Imaging.BitmapImage { UriSource: null, PixelWidth: 0 } ? null : "image " + i.Source + (i.RenderTransform is System.Windows.Media.ScaleTransform z && z.ScaleX != 1 ? FormattableString.Invariant($" zoomed {z.ScaleX}x") : "");
                 case Microsoft.PlayerFramework.MediaPlayer m: return m.ToString();
                 case PivotItem p: return "pivot " + Text(p.Header) + ": " + Text(p.Content);
                 case ContentControl c when c.Content != null: return Text(c.Content);

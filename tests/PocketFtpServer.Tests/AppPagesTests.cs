@@ -201,6 +201,8 @@ namespace PocketFtpServer.Tests
                 Directory.CreateDirectory(Path.Combine(_phone, "cloud", service, "user", "Docs"));
                 File.WriteAllText(Path.Combine(_phone, "cloud", service, "user", service + ".txt"), service);
             }
+            // Dropbox lists a picture with its thumbnail.
+            File.WriteAllBytes(Path.Combine(_phone, "cloud", "dropbox", "user", "z.jpg"), MediaPagesTests.Jpeg(16, 8));
             Start();
 
             foreach (var (tile, service, name) in services)
@@ -221,7 +223,9 @@ namespace PocketFtpServer.Tests
             foreach (var (_, service, name) in services)
             {
                 var page = RunUntil($"select lstFiles \"{name}\"", service + ".txt");
-                Assert.Equal(new[] { "..", "Docs", service + ".txt" }, Items(page, "lstFiles"));
+                Assert.Equal(new[] { "..", "Docs", service + ".txt" }, Items(page, "lstFiles").Take(3));
+                if (service == "dropbox")
+                    Assert.Equal("z.jpg | image 16x8", Items(RunUntil("wait 0", "image 16x8"), "lstFiles").Last());
                 Run("back");
             }
 

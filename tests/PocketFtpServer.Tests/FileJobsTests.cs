@@ -197,7 +197,7 @@ namespace PocketFtpServer.Tests
             Open("Box (viewer)");
             Run("menu new");
             Run("tap photo", "popup photoChooser");
-            Run("select photos \"Camera Roll\\pic.jpg\"", "] pic.jpg\n");
+            Run("select photos \"Camera Roll\\pic.jpg\"", "] pic.jpg");
             Assert.Equal(File.ReadAllBytes(Path.Combine(_pictures, "Camera Roll", "pic.jpg")), File.ReadAllBytes(Path.Combine(_box, "pic.jpg")));
         }
 
