@@ -4,8 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
-using System.Reflection;
-using System.Windows;
 using CloudServices;
 using PhoneDevice;
 using PocketFtpServer.Classes;
@@ -56,11 +54,7 @@ namespace PocketFtpServer.Tests
                 Directory.Delete(Path.Combine(local, "httpCache"), true);
         }
 
-        /// <summary>
-        /// Starts the app as the phone does. The app runs in this process, so what a start makes anew is made
-        /// anew here: the settings are read back from the local folder and StaticDB (the storages and accounts)
-        /// is built again.
-        /// </summary>
+        /// <summary>Starts the app on a new device, as the phone does (Phone.Start).</summary>
         string Start()
         {
             _device?.Dispose();
@@ -90,13 +84,6 @@ namespace PocketFtpServer.Tests
         {
             Run("menu menu");
             return Run($"tap lstMainMenu \"{tile}\"");
-        }
-
-        /// <summary>Runs code of the test on the phone's UI thread, where the app's code runs.</summary>
-        string OnUi(Action action)
-        {
-            Deployment.Current.Dispatcher.BeginInvoke(action);
-            return Run("wait 0.2");
         }
 
         string Keypad(string digits)
