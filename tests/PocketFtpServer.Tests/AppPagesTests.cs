@@ -94,14 +94,6 @@ namespace PocketFtpServer.Tests
             return page;
         }
 
-        /// <summary>The items the device prints under the list NAME.</summary>
-        static List<string> Items(string page, string name)
-        {
-            return page.Split('\n').SkipWhile(l => !l.StartsWith(name + ":")).Skip(1)
-                .TakeWhile(l => l.StartsWith("  ["))
-                .Select(l => l.Substring(l.IndexOf(']') + 1).Trim()).ToList();
-        }
-
         [Fact]
         public void SettingsSurviveARestartAndTheCacheIsCleared()
         {
@@ -203,16 +195,16 @@ namespace PocketFtpServer.Tests
                     Run("type [] Work");
                 }
                 page = RunUntil("answer ok", name);
-                Assert.Contains(name, Items(page, "lstFiles"));
+                Assert.Contains(name, Phone.Items(page, "lstFiles"));
             }
 
             Restart();
             foreach (var (_, service, name) in services)
             {
                 var page = RunUntil($"select lstFiles \"{name}\"", service + ".txt");
-                Assert.Equal(new[] { "..", "Docs", service + ".txt" }, Items(page, "lstFiles").Take(3));
+                Assert.Equal(new[] { "..", "Docs", service + ".txt" }, Phone.Items(page, "lstFiles").Take(3));
                 if (service == "dropbox")
-                    Assert.Equal("z.jpg | image 16x8", Items(RunUntil("wait 0", "image 16x8"), "lstFiles").Last());
+                    Assert.Equal("z.jpg | image 16x8", Phone.Items(RunUntil("wait 0", "image 16x8"), "lstFiles").Last());
                 Run("back");
             }
 
@@ -233,8 +225,8 @@ namespace PocketFtpServer.Tests
             {
                 TrialHelper._isTrial = true;
             }
-            Assert.DoesNotContain("Dropbox (My Dropbox)", Items(Run("menu refresh"), "lstFiles"));
-            var root = Items(Restart(), "lstFiles");
+            Assert.DoesNotContain("Dropbox (My Dropbox)", Phone.Items(Run("menu refresh"), "lstFiles"));
+            var root = Phone.Items(Restart(), "lstFiles");
             Assert.DoesNotContain("Dropbox (My Dropbox)", root);
             Assert.DoesNotContain("Box (My Box)", root);
             Assert.Contains("Box (Office)", root);

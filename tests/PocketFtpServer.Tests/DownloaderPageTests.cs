@@ -67,13 +67,6 @@ namespace PocketFtpServer.Tests
 
         static string Store(string path) => Path.Combine(Windows.Storage.ApplicationData.Current.LocalFolder.Path, path);
 
-        /// <summary>The items the device prints under the list NAME.</summary>
-        static string[] Items(string page, string name)
-        {
-            return page.Split('\n').SkipWhile(l => !l.TrimStart().StartsWith(name + ":")).Skip(1)
-                .TakeWhile(l => l.TrimStart().StartsWith("[")).Select(l => l.Substring(l.IndexOf(']') + 1).Trim()).ToArray();
-        }
-
         /// <summary>Waits on the device until the page shows what is asked.</summary>
         string WaitFor(Func<string, bool> shown)
         {
@@ -146,7 +139,7 @@ namespace PocketFtpServer.Tests
             {
                 OpenDownloads();
                 var page = AddDownload(url);
-                Assert.StartsWith("video.bin", Items(page, "lstAll").Single());
+                Assert.StartsWith("video.bin", Phone.Items(page, "lstAll").Single());
 
                 // Stopped once the first part is written, then started again: the rest comes with a Range request.
                 _device.Run("menu start all");
@@ -160,7 +153,7 @@ namespace PocketFtpServer.Tests
                 Assert.False(File.Exists(Store("ftp/Downloads/video.bin")));
 
                 _device.Run("menu start all");
-                page = WaitFor(p => Items(p, "lstAll").Single().EndsWith("Done"));
+                page = WaitFor(p => Phone.Items(p, "lstAll").Single().EndsWith("Done"));
                 Assert.Equal(new[] { "", "bytes=" + ranges.Last().Substring(6) }, ranges.ToArray());
                 Assert.InRange(long.Parse(ranges.Last().Substring(6).TrimEnd('-')), 1, stoppedAt);
                 Assert.Equal(data, File.ReadAllBytes(Store("ftp/Downloads/video.bin")));
@@ -169,10 +162,10 @@ namespace PocketFtpServer.Tests
                 // The main menu's downloads tile counts the finished job; clearing it empties the list.
                 page = _device.Run("back");
                 _device.Run("menu menu");
-                Assert.Contains("downloads | 1 | 0", Items(_device.Run("wait 0.1"), "lstMainMenu"));
+                Assert.Contains("downloads | 1 | 0", Phone.Items(_device.Run("wait 0.1"), "lstMainMenu"));
                 _device.Run("tap lstMainMenu downloads");
                 page = _device.Run("menu clear downloaded");
-                Assert.Empty(Items(page, "lstAll"));
+                Assert.Empty(Phone.Items(page, "lstAll"));
             }
         }
 
@@ -198,20 +191,20 @@ namespace PocketFtpServer.Tests
                 page = WaitFor(p => p.Contains("Unable to find the video's address."));
                 Assert.Contains("Unable to find the video's address.", page);
                 page = _device.Run("answer ok");
-                Assert.StartsWith("watch?v=missing00000", Items(page, "lstAll").Single());
+                Assert.StartsWith("watch?v=missing00000", Phone.Items(page, "lstAll").Single());
                 _device.Run("hold lstAll 0");
                 page = _device.Run("tap delete");
                 Assert.Contains("Delete the selected download?", page);
                 page = _device.Run("answer yes");
-                Assert.Empty(Items(page, "lstAll"));
+                Assert.Empty(Phone.Items(page, "lstAll"));
 
                 AddDownload("https://www.youtube.com/watch?v=dQw4w9WgXcQ&feature=share");
                 WaitFor(p => p.Contains("YouTube video"));
                 _device.Run("answer yes");
-                page = WaitFor(p => Items(p, "lstAll").Length == 1);
-                Assert.StartsWith("YoutubeVideo[1].mp4", Items(page, "lstAll").Single());
+                page = WaitFor(p => Phone.Items(p, "lstAll").Length == 1);
+                Assert.StartsWith("YoutubeVideo[1].mp4", Phone.Items(page, "lstAll").Single());
                 _device.Run("menu start all");
-                WaitFor(p => Items(p, "lstAll").Single().EndsWith("Done"));
+                WaitFor(p => Phone.Items(p, "lstAll").Single().EndsWith("Done"));
                 Assert.Equal(video, File.ReadAllBytes(Store("ftp/Downloads/YoutubeVideo[1].mp4")));
             }
             finally
@@ -225,14 +218,14 @@ namespace PocketFtpServer.Tests
         {
             OpenDownloads();
             var page = AddDownload("not a url");
-            Assert.StartsWith("UnknowName", Items(page, "lstAll").Single());
+            Assert.StartsWith("UnknowName", Phone.Items(page, "lstAll").Single());
             _device.Run("menu start all");
-            page = WaitFor(p => Items(p, "lstAll").Single().Contains("Invalid URI"));
-            Assert.Contains("Invalid URI", Items(page, "lstAll").Single());
-            Assert.Single(Items(_device.Run("menu clear downloaded"), "lstAll"));
+            page = WaitFor(p => Phone.Items(p, "lstAll").Single().Contains("Invalid URI"));
+            Assert.Contains("Invalid URI", Phone.Items(page, "lstAll").Single());
+            Assert.Single(Phone.Items(_device.Run("menu clear downloaded"), "lstAll"));
             _device.Run("hold lstAll 0");
             _device.Run("tap delete");
-            Assert.Empty(Items(_device.Run("answer yes"), "lstAll"));
+            Assert.Empty(Phone.Items(_device.Run("answer yes"), "lstAll"));
         }
     }
 }

@@ -58,13 +58,6 @@ namespace PocketFtpServer.Tests
             return page;
         }
 
-        static List<string> Items(string page, string name)
-        {
-            return page.Split('\n').SkipWhile(l => !l.StartsWith(name + ":")).Skip(1)
-                .TakeWhile(l => l.StartsWith("  ["))
-                .Select(l => l.Substring(l.IndexOf(']') + 1).Trim()).ToList();
-        }
-
         /// <summary>Starts the app and opens the phone's storage; the trial gate is cleared unless asked not to.</summary>
         string OpenPhoneStorage(bool trial = false)
         {
@@ -75,7 +68,7 @@ namespace PocketFtpServer.Tests
 
         static Func<string, bool> Listed(params string[] names)
         {
-            return p => Items(p, "lstFiles").SequenceEqual(names);
+            return p => Phone.Items(p, "lstFiles").SequenceEqual(names);
         }
 
         static string Yes { get { return Resources.AppResources.txt_yes; } }
@@ -101,7 +94,7 @@ namespace PocketFtpServer.Tests
             var page = Run("tap delete", Resources.AppResources.txt_DeleteFileAndFolders);
             Assert.Contains(Resources.AppResources.txt_DeleteFileAndFolders, page);
             page = Run("answer " + Yes, Listed("..", "Docs"));
-            Assert.Equal(new[] { "..", "Docs" }, Items(page, "lstFiles"));
+            Assert.Equal(new[] { "..", "Docs" }, Phone.Items(page, "lstFiles"));
             Assert.False(File.Exists(Path.Combine(_pictures, "a.txt")));
         }
 
@@ -114,7 +107,7 @@ namespace PocketFtpServer.Tests
             Run("select lstFiles Docs");
             Run("menu delete", Resources.AppResources.txt_DeleteFileAndFolders);
             var page = Run("answer " + Yes, Listed(".."));
-            Assert.Equal(new[] { ".." }, Items(page, "lstFiles"));
+            Assert.Equal(new[] { ".." }, Phone.Items(page, "lstFiles"));
             Assert.Empty(Directory.EnumerateFileSystemEntries(_pictures));
         }
 
@@ -129,7 +122,7 @@ namespace PocketFtpServer.Tests
             Assert.Contains(Resources.AppResources.txt_InvalidFileName, page);
             Run("type messageBox b.txt");
             page = Run("answer " + Ok, Listed("..", "Docs", "b.txt"));
-            Assert.Equal(new[] { "..", "Docs", "b.txt" }, Items(page, "lstFiles"));
+            Assert.Equal(new[] { "..", "Docs", "b.txt" }, Phone.Items(page, "lstFiles"));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "b.txt")));
         }
 
@@ -142,7 +135,7 @@ namespace PocketFtpServer.Tests
             Run("select lstFiles Docs", "d.txt");
             Run("menu paste", Resources.AppResources.txt_MoveItemsHere);
             var page = Run("answer " + Yes, Listed("a.txt", "d.txt"));
-            Assert.Equal(new[] { "a.txt", "d.txt" }, Items(page, "lstFiles"));
+            Assert.Equal(new[] { "a.txt", "d.txt" }, Phone.Items(page, "lstFiles"));
             Assert.False(File.Exists(Path.Combine(_pictures, "a.txt")));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "Docs", "a.txt")));
         }
@@ -163,7 +156,7 @@ namespace PocketFtpServer.Tests
             Run("menu copy");
             Run("select lstFiles Docs", "d.txt");
             page = Run("menu paste", Listed("a.txt", "d.txt"));
-            Assert.Equal(new[] { "a.txt", "d.txt" }, Items(page, "lstFiles"));
+            Assert.Equal(new[] { "a.txt", "d.txt" }, Phone.Items(page, "lstFiles"));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "Docs", "a.txt")));
             Assert.True(File.Exists(Path.Combine(_pictures, "a.txt")));
         }
@@ -178,8 +171,8 @@ namespace PocketFtpServer.Tests
             Run("select lstFiles ..", "Local Storage");
             Run("select lstFiles \"Local Storage\"", "txtCurrent: Local Storage");
             Run("menu paste", Resources.AppResources.txt_OverwriteFiles);
-            var page = Run("answer " + Ok, p => Items(p, "lstFiles").Contains("Docs"));
-            Assert.Contains("Docs", Items(page, "lstFiles"));
+            var page = Run("answer " + Ok, p => Phone.Items(p, "lstFiles").Contains("Docs"));
+            Assert.Contains("Docs", Phone.Items(page, "lstFiles"));
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 Assert.True(store.FileExists("ftp/Docs/d.txt"));
@@ -206,7 +199,7 @@ namespace PocketFtpServer.Tests
             Run("tap \"new text file\"", "new text.txt");
             Run("menu new");
             page = Run("tap \"new excel file\"", Listed("new document.docx", "new document.xlsx", "new text.txt"));
-            Assert.Equal(new[] { "new document.docx", "new document.xlsx", "new text.txt" }, Items(page, "lstFiles"));
+            Assert.Equal(new[] { "new document.docx", "new document.xlsx", "new text.txt" }, Phone.Items(page, "lstFiles"));
             using (var zip = ZipFile.OpenRead(Path.Combine(_pictures, "Letters", "new document.xlsx")))
                 Assert.NotNull(zip.GetEntry("xl/workbook.xml"));
 
@@ -229,13 +222,13 @@ namespace PocketFtpServer.Tests
             Run("menu zip", Resources.AppResources.txt_ZipFileName);
             Run("type messageBox pack.zip");
             var page = Run("answer " + Ok, "pack.zip");
-            Assert.Contains("pack.zip", Items(page, "lstFiles"));
+            Assert.Contains("pack.zip", Phone.Items(page, "lstFiles"));
             using (var zip = ZipFile.OpenRead(Path.Combine(_pictures, "pack.zip")))
                 Assert.Equal(new[] { "Docs/d.txt", "a.txt" }, zip.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n, StringComparer.Ordinal));
 
             Run("hold lstFiles pack.zip");
-            page = Run("tap unpack", p => Items(p, "lstFiles").Contains("pack"));
-            Assert.Contains("pack", Items(page, "lstFiles"));
+            page = Run("tap unpack", p => Phone.Items(p, "lstFiles").Contains("pack"));
+            Assert.Contains("pack", Phone.Items(page, "lstFiles"));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "pack", "a.txt")));
             Assert.Equal("delta", File.ReadAllText(Path.Combine(_pictures, "pack", "Docs", "d.txt")));
         }

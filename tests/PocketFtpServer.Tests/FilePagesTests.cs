@@ -41,12 +41,6 @@ namespace PocketFtpServer.Tests
 
         static string Store(string path) => Path.Combine(Windows.Storage.ApplicationData.Current.LocalFolder.Path, path);
 
-        static string[] Items(string page, string name)
-        {
-            return page.Split('\n').SkipWhile(l => !l.TrimStart().StartsWith(name + ":")).Skip(1)
-                .TakeWhile(l => l.TrimStart().StartsWith("[")).Select(l => l.Substring(l.IndexOf(']') + 1).Trim()).ToArray();
-        }
-
         /// <summary>Does the command, then waits on the device until the page shows what is asked.</summary>
         string Run(string command, Func<string, bool> shown)
         {
@@ -59,7 +53,7 @@ namespace PocketFtpServer.Tests
         string OpenPhoneStorage()
         {
             Phone.Start(_device);
-            return Run("select lstFiles \"Phone's Storage\"", p => Items(p, "lstFiles").FirstOrDefault() == "..");
+            return Run("select lstFiles \"Phone's Storage\"", p => Phone.Items(p, "lstFiles").FirstOrDefault() == "..");
         }
 
         [Fact]
@@ -124,10 +118,10 @@ namespace PocketFtpServer.Tests
             File.WriteAllBytes(Path.Combine(_pictures, "shot.jpg"), jpeg);
             OpenPhoneStorage();
             _device.Run("hold lstFiles shot.jpg");
-            var page = Run("tap info", p => Items(p, "additionalinfoList").Length > 0);
+            var page = Run("tap info", p => Phone.Items(p, "additionalinfoList").Length > 0);
             Assert.Contains("txtFileName: shot.jpg", page);
             Assert.Contains("txtFileSize: " + jpeg.Length.ToString("#,# b"), page);
-            var info = Items(page, "additionalinfoList");
+            var info = Phone.Items(page, "additionalinfoList");
             Assert.Contains("Exif data", info);
             Assert.Contains(Resources.AppResources.txt_Date + " | " + new DateTime(2024, 5, 6, 7, 8, 9), info);
             Assert.Contains("Width | 640 pixels", info);

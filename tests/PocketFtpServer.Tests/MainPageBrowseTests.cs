@@ -38,20 +38,12 @@ namespace PocketFtpServer.Tests
             Directory.Delete(_phone, true);
         }
 
-        /// <summary>The items the device prints under the list NAME.</summary>
-        static List<string> Items(string page, string name)
-        {
-            return page.Split('\n').SkipWhile(l => !l.StartsWith(name + ":")).Skip(1)
-                .TakeWhile(l => l.StartsWith("  ["))
-                .Select(l => l.Substring(l.IndexOf(']') + 1).Trim()).ToList();
-        }
-
         /// <summary>The list NAME once it shows the expected items (the load runs off the UI thread), within 10 s.</summary>
-        List<string> ListAfter(string page, string name, string[] expected)
+        string[] ListAfter(string page, string name, string[] expected)
         {
-            for (int i = 0; i < 50 && !Items(page, name).SequenceEqual(expected); i++)
+            for (int i = 0; i < 50 && !Phone.Items(page, name).SequenceEqual(expected); i++)
                 page = _device.Run("wait 0.2");
-            return Items(page, name);
+            return Phone.Items(page, name);
         }
 
         [Fact]

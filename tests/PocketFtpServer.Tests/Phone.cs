@@ -1,5 +1,6 @@
 using System;
 using System.IO.IsolatedStorage;
+using System.Linq;
 using System.Reflection;
 using PhoneDevice;
 using PocketFtpServer.Classes;
@@ -27,6 +28,13 @@ namespace PocketFtpServer.Tests
                 typeof(StaticDB).GetMethod("LoadProviders", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             }
             return device.Start();
+        }
+
+        /// <summary>The items the device prints under the list NAME (their shown text).</summary>
+        internal static string[] Items(string page, string name)
+        {
+            return page.Split('\n').SkipWhile(l => !l.TrimStart().StartsWith(name + ":")).Skip(1)
+                .TakeWhile(l => l.TrimStart().StartsWith("[")).Select(l => l.Substring(l.IndexOf(']') + 1).Trim()).ToArray();
         }
     }
 }
