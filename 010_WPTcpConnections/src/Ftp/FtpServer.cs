@@ -184,7 +184,8 @@ namespace WPTcpConnections.Ftp
             newConnection.OnFtpAction += newConnection_OnFtpAction;
             // Added before the session starts, so a disconnect raised by the session finds the
             // connection in the list to remove.
-            _activeConnections.Add(newConnection);
+            lock (_activeConnections)
+                _activeConnections.Add(newConnection);
 
             //prevent disposing of the e socket method, because we will handle the close of the socket in the own way
             ((AsyncUserToken)e.e.UserToken).WillHandleByClient = true; 
@@ -212,11 +213,12 @@ namespace WPTcpConnections.Ftp
 
         /// <summary>
         /// Raised from the connection's own session, so it can run on a worker thread while other
-        /// handlers touch the same list.
+        /// handlers touch the same list (hence the lock).
         /// </summary>
         void newConnection_ClientDisconnected(object sender, EventArgs e)
         {
-            _activeConnections.Remove((sender as ClientConnection));
+            lock (_activeConnections)
+                _activeConnections.Remove((sender as ClientConnection));
 
             if (OnServerEvent != null)
             {
@@ -275,8 +277,8 @@ namespace WPTcpConnections.Ftp
         }
 
         /// <summary>
-        /// Stops the listener, then disposes each client. The disconnect handler is unhooked first
-        /// so disposing does not remove items from the list while it is being iterated.
+        /// Stops the listener, then disposes each client of a copy of the list: a client that
+        /// disconnects meanwhile removes itself from the list on its own thread.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -288,7 +290,10 @@ namespace WPTcpConnections.Ftp
 
                     if (_activeConnections != null)
                     {
-                        foreach (ClientConnection conn in _activeConnections)
+                        ClientConnection[] connections;
+                        lock (_activeConnections)
+                            connections = _activeConnections.ToArray();
+                        foreach (ClientConnection conn in connections)
                         {
                             conn.ClientDisconnected -= newConnection_ClientDisconnected;//because it is already disposed
                             conn.Dispose();
