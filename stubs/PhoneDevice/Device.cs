@@ -105,12 +105,12 @@ namespace PhoneDevice
                     _dispatcher.Invoke(() => { PhoneApplicationService.Current?.RaiseClosing(); return 0; });
                     Stop();
                     return "the app closed";
-                case "tap": return Ui(() => Tap(Arg(1), Arg(2), false));
-                case "hold": return Ui(() => Tap(Arg(1), Arg(2), true));
+                case "tap": return UiOnItem(() => Tap(Arg(1), Arg(2), false));
+                case "hold": return UiOnItem(() => Tap(Arg(1), Arg(2), true));
                 case "flick": return Ui(() => Touch(Arg(1), e => e.RaiseFlick(string.Equals(Arg(2), "right", StringComparison.OrdinalIgnoreCase) ? 300 : -300)));
                 case "pinch": return Ui(() => Touch(Arg(1), e => e.RaisePinch(double.Parse(Arg(2) ?? "2", CultureInfo.InvariantCulture))));
                 case "type": return Ui(() => Type(Arg(1), Rest(line, 2)));
-                case "select": return Ui(() => Select(Arg(1), Arg(2)));
+                case "select": return UiOnItem(() => Select(Arg(1), Arg(2)));
                 case "menu": return Ui(() => Menu(Rest(line, 1)));
                 case "answer": return Ui(() => Answer(Rest(line, 1)));
                 case "back": return Ui(Back);
@@ -168,11 +168,27 @@ namespace PhoneDevice
             return Settle(() => message);
         }
 
-        /// <summary>Waits until the app is idle, then prints the page (after the message of the command, if any).</summary>
+        /// <summary>Like Ui, but an item the list does not show yet is waited for (up to MaxWait), as a person waits to see it.</summary>
+        string UiOnItem(Func<string> action)
+        {
+            var end = DateTime.UtcNow + MaxWait;
+            string page = Ui(action);
+            while (page.StartsWith("? ") && page.Split('\n')[0].Contains(" has no item ") && DateTime.UtcNow < end)
+            {
+                Thread.Sleep(100);
+                page = Ui(action);
+            }
+            return page;
+        }
+
+        /// <summary>
+        /// Waits until the app is idle, then prints the page (after the message of the command, if any). Work the app
+        /// queued for the thread pool and not yet started counts as not idle: a busy pool starts it late.
+        /// </summary>
         string Settle(Func<string> messageOf)
         {
             var end = DateTime.UtcNow + MaxWait;
-            while (DateTime.UtcNow < end && !_dispatcher.IsIdle(Quiet))
+            while (DateTime.UtcNow < end && !(_dispatcher.IsIdle(Quiet) && ThreadPool.PendingWorkItemCount == 0))
                 Thread.Sleep(10);
             var text = new StringBuilder();
             string message = _dispatcher.Invoke(messageOf);
