@@ -103,6 +103,30 @@ namespace PocketFtpServer
         }
 
         /// <summary>
+        /// Awaits started work; each event hears its start, with the caption, and its end.
+        /// </summary>
+        public static async Task RunProcess(Task process, WPTcpConnections.FileSystemProviders.PlatformID platform, IProcessEvent[] events, string caption, PhoneApplicationPage page)
+        {
+            foreach (IProcessEvent processEvent in events)
+                processEvent.Started(caption);
+            try
+            {
+                await process;
+            }
+            finally
+            {
+                foreach (IProcessEvent processEvent in events)
+                    processEvent.Finished();
+            }
+        }
+
+        public static async Task<T> RunProcess<T>(Task<T> process, WPTcpConnections.FileSystemProviders.PlatformID platform, IProcessEvent[] events, string caption, PhoneApplicationPage page)
+        {
+            await RunProcess((Task)process, platform, events, caption, page);
+            return process.Result;
+        }
+
+        /// <summary>
         /// Runs the work off the UI thread under a wait box titled by the caption and returns its result.
         /// </summary>
         public static async Task<T> RunNeedProcessResult<T>(Func<T> process, object events, PhoneApplicationPage page, string caption)

@@ -15,6 +15,8 @@ using WPTcpConnections.FileSystemProviders;
 using PocketFtpServer.Classes.Controls;
 using PocketFtpServer.Resources;
 using Id3;
+using System.Collections.ObjectModel;
+using PocketFtpServer.Classes.WindowsAudio;
 
 namespace PocketFtpServer
 {
@@ -43,9 +45,19 @@ namespace PocketFtpServer
 
         private ID3Genres Genres = new ID3Genres();
 
+        /// <summary>
+        /// The tags being edited, when a caller hands them over instead of StaticDB.editItems.
+        /// </summary>
+        public static ObservableCollection<ID3TagItemEditor> ListId3;
+        public static object ID3Tag;
+        public static int EDITSTATE; // 1 once the page is left
+        public static int EDITRESULT; // 2 once the tags were saved
+
         public EditIDTag()
         {
             InitializeComponent();
+            EDITSTATE = 0;
+            EDITRESULT = 0;
             TranslateMenu();
             this.IsMultiEdit = false;
         }
@@ -67,6 +79,13 @@ namespace PocketFtpServer
             }
 
             base.OnNavigatedTo(e);
+        }
+
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
+        {
+            if (e.NavigationMode == NavigationMode.Back)
+                EDITSTATE = 1;
+            base.OnNavigatedFrom(e);
         }
         private Id3.Id3Tag tag = null;
 
@@ -246,6 +265,7 @@ namespace PocketFtpServer
                 }
                 catch { }
             }
+            EDITRESULT = 2;
             NavigationService.GoBack();
         }
 

@@ -291,5 +291,33 @@ namespace PocketFtpServer
                     isf.CreateDirectory("ftp");
             }
         }
+
+        /// <summary>
+        /// Writes a file handed on by its provider into an archive (an FtpFile) of the current folder,
+        /// through the archive's provider.
+        /// </summary>
+        void MainPage_AddItemToArchive(string entryName, System.IO.Stream data, object archive)
+        {
+            FtpFile zip = (FtpFile)archive;
+            using (System.IO.Stream stream = zip.Owner.OpenFile(zip.Name, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite))
+                addToZip(stream, entryName, data);
+        }
+
+        /// <summary>
+        /// The same for an archive on the phone's own storage, opened at its place on the phone.
+        /// </summary>
+        void MainPage_AddItemToLocalArchive(string entryName, System.IO.Stream data, object archive)
+        {
+            FtpFile zip = (FtpFile)archive;
+            using (System.IO.Stream stream = System.IO.File.Open(zip.Owner.GetFile(zip.Name).OSFullPath, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite))
+                addToZip(stream, entryName, data);
+        }
+
+        static void addToZip(System.IO.Stream zip, string entryName, System.IO.Stream data)
+        {
+            using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Update))
+            using (System.IO.Stream entry = archive.CreateEntry(entryName).Open())
+                data.CopyTo(entry);
+        }
     }
 }

@@ -74,7 +74,6 @@ namespace PocketFtpServer
         #endregion
 
         #region Single File selection menu
-#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         #region Delete
         async void doDelete(Classes.FileItem r)
         {
@@ -178,16 +177,16 @@ namespace PocketFtpServer
                 menu.ShowMenuItem(iDownload, false);
                 menu.ShowMenuItem(iDisplShort, false);
                 menu.ShowMenuItem(iThumb, false);
-                if ((r.fsItem.Owner.TypeID == AllProviders.SkydriveMultiSource) ||
-                    (r.fsItem.Owner.TypeID == AllProviders.DropboxMultiSource) ||
-                    (r.fsItem.Owner.TypeID == AllProviders.GoogleDriveMultiSource))
+                if ((r.fsItem.Owner.TypeID == AllProviders.SkyDrive) ||
+                    (r.fsItem.Owner.TypeID == AllProviders.Dropbox) ||
+                    (r.fsItem.Owner.TypeID == AllProviders.GoogleDrive))
                 {
                     menu.ShowMenuItem(iSkydrive_Sub, true);
                     menu.ShowMenuItem(iGoogle_Sub, true);
                     menu.ShowMenuItem(iYandex_Sub, true);
                     menu.ShowMenuItem(iBox_Sub, true);
                 }
-                else if ((r.fsItem.Owner.TypeID == AllProviders.Local) && 
+                else if ((r.fsItem.Owner.TypeID == AllProviders.MultiStorageProvder) && 
                             ((r.Name == "Local Storage") || (r.Name == "Phone's Storage") || (r.Name == "SD Card")))
                 {
                     menu.ShowMenuItem(iGoogle_Sub, true); //only for external storage root folder now
@@ -200,8 +199,8 @@ namespace PocketFtpServer
                 menu.ShowMenuItem(iGoogle_Sub, true);
                 if (r.FileType == FileTypes.ftImage) //only for images now
                 {
-                    if ((r.fsItem.Owner.TypeID == AllProviders.SkydriveMultiSource) ||
-                        (r.fsItem.Owner.TypeID == AllProviders.DropboxMultiSource))
+                    if ((r.fsItem.Owner.TypeID == AllProviders.SkyDrive) ||
+                        (r.fsItem.Owner.TypeID == AllProviders.Dropbox))
                     {
                         // Files ending in "__highres.jpg" never get the thumbnail item.
                         if (!r.fsItem.Name.ToLower().EndsWith("__highres.jpg"))
@@ -212,8 +211,8 @@ namespace PocketFtpServer
                 }
                 if (r.FileType == FileTypes.ftVideo)
                 {
-                    if ((r.fsItem.Owner.TypeID == AllProviders.SkydriveMultiSource) ||
-                        (r.fsItem.Owner.TypeID == AllProviders.DropboxMultiSource))
+                    if ((r.fsItem.Owner.TypeID == AllProviders.SkyDrive) ||
+                        (r.fsItem.Owner.TypeID == AllProviders.Dropbox))
                     {
                         if (r.fsItem.Name.ToLower().EndsWith(".mp4"))
                         {
@@ -245,8 +244,8 @@ namespace PocketFtpServer
             {
                 // ID3 refresh is hidden for Dropbox and SkyDrive sources, though the playlist item
                 // can still show.
-                if ((r.fsItem.Owner.TypeID == AllProviders.DropboxMultiSource) ||
-                     (r.fsItem.Owner.TypeID == AllProviders.SkydriveMultiSource))
+                if ((r.fsItem.Owner.TypeID == AllProviders.Dropbox) ||
+                     (r.fsItem.Owner.TypeID == AllProviders.SkyDrive))
                 {
                     menu.ShowMenuItem(iRefreshId3, false);
                 }
@@ -267,9 +266,9 @@ namespace PocketFtpServer
             if ((r.FileType == FileTypes.ftMusic)
                 && (Path.GetExtension(r.Name).ToUpper() == ".MP3"))
             {
-                if ((r.fsItem.Owner.TypeID == AllProviders.DropboxMultiSource) ||
-                    (r.fsItem.Owner.TypeID == AllProviders.GoogleDriveMultiSource) ||
-                    (r.fsItem.Owner.TypeID == AllProviders.SkydriveMultiSource))
+                if ((r.fsItem.Owner.TypeID == AllProviders.Dropbox) ||
+                    (r.fsItem.Owner.TypeID == AllProviders.GoogleDrive) ||
+                    (r.fsItem.Owner.TypeID == AllProviders.SkyDrive))
                 {
                     menu.ShowMenuItem(iDropbox_Sub, true);
                 }
@@ -287,10 +286,8 @@ namespace PocketFtpServer
             #endregion
         }
         #endregion
-#endif
 
         #region NewItem Creation
-#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         void newitemOpened(object sender, RoutedEventArgs e)
         {
             // Items 1 to 3 of the new-item menu start collapsed and are shown only when the
@@ -301,8 +298,8 @@ namespace PocketFtpServer
             ((cm.Items[3] as MenuItem)).Visibility = Visibility.Collapsed;
             if (StaticDB.MultiProvider.CurrentProvider != null)
             {
-                if (StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.SkydriveMultiSource
-                    || StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.DropboxMultiSource)
+                if (StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.SkyDrive
+                    || StaticDB.MultiProvider.CurrentProvider.TypeID == AllProviders.Dropbox)
                 {
                     ((cm.Items[1] as MenuItem)).Visibility = Visibility.Visible;
                     ((cm.Items[2] as MenuItem)).Visibility = Visibility.Visible;
@@ -310,14 +307,12 @@ namespace PocketFtpServer
                 }
             }
         }
-#endif
 
         void newMenuClick(object sender, EventArgs e)
         {
             contextMenu.IsOpen = true;
         }
 
-#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         private async void newtxtFileClick(object sender, RoutedEventArgs e)
         {
             string orgitemName = AppResources.lbl_newfile;
@@ -351,7 +346,6 @@ namespace PocketFtpServer
                 }
             }
         }
-#endif
 
         /// <summary>
         /// Returns the first free path, for example "dir\\a.txt", then "dir\\a[1].txt",
@@ -369,7 +363,6 @@ namespace PocketFtpServer
 
             return newname;
         }
-#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         private async void newWordClick(object sender, RoutedEventArgs e)
         {
             FtpFile fileitem = new FtpFile()
@@ -387,15 +380,13 @@ namespace PocketFtpServer
             {
                 if (path != null)
                 {
-                    ((StorageFile)WPTcpConnections.FileSystemProviders.StaticDB.StorageProvider.Storage).CopyAndReplace(path, Path.GetFileName(fileitem.GetFullName(WPTcpConnections.FileSystemProviders.PlatformID.WinPhone)));
+                    fileitem.Create(File.ReadAllBytes(path), true, new WPTcpConnections.FileSystemProviders.PlatformID[] { WPTcpConnections.FileSystemProviders.PlatformID.WinPhone });
                     fileitem.FinishedCreating();
                 }
             }
             RefreshList();
         }
-#endif
 
-#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         private async void newExcelClick(object sender, RoutedEventArgs e)
         {
             FtpFile fileitem = new FtpFile()
@@ -410,17 +401,15 @@ namespace PocketFtpServer
             {
                 if (path != null)
                 {
-                    ((StorageFile)WPTcpConnections.FileSystemProviders.StaticDB.StorageProvider.Storage).CopyAndReplace(path, Path.GetFileName(fileitem.GetFullName(WPTcpConnections.FileSystemProviders.PlatformID.WinPhone)));
+                    fileitem.Create(File.ReadAllBytes(path), true, new WPTcpConnections.FileSystemProviders.PlatformID[] { WPTcpConnections.FileSystemProviders.PlatformID.WinPhone });
                     fileitem.FinishedCreating();
                 }
             }
             RefreshList();
         }
-#endif
         #endregion
 
         #region MultiFileSelection
-#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         async void multiTagEditClick(object sender, RoutedEventArgs e)
         {
             if (StaticDB.Provider.CanCreateFiles && StaticDB.Provider.CanReadFiles)
@@ -429,7 +418,7 @@ namespace PocketFtpServer
                 EditIDTag.ListId3 = new ObservableCollection<ID3TagItemEditor>();
 
                 ObservableCollection<FileItem> t = new ObservableCollection<FileItem>(from x in _allFiles where ((x).IsSelected) && (!x.IsFolder) && Path.GetExtension(x.Name).ToUpper() == ".MP3" select x);
-                logoRotateStop();
+                stopVisualWait();
                 //trying to determinat the system encodng lagns for correct name visualisation
                 string lang = System.Globalization.CultureInfo.CurrentUICulture.Name;
                 // Substring(0, 2) needs a culture name of at least two characters. For Russian and
@@ -533,7 +522,6 @@ namespace PocketFtpServer
                 }
             }
         }
-#endif
 
         void mutliOperClick(object sender, EventArgs e)
         {
@@ -601,7 +589,6 @@ namespace PocketFtpServer
             }
         }
 
-#if FIRST_VERSION // not built: the page's first version of these members, which nothing calls; the fuller ones (MainPage.4-7, MainPage.Page.cs) do these jobs. Its gaps (FtpFile, EditTextPage, MainMenuControl, App.RunProcess, IProcessEvent, PlatformID, StaticDB.WorkProvider, the *MultiSource providers, IFileArchiver) belong to another storage layer
         async private void menuAddToZipClicked(object sender, RoutedEventArgs e)
         {
             StaticDB.ReloadMediaMeta = true;
@@ -653,13 +640,13 @@ namespace PocketFtpServer
                         // type, so they need a separate cast; every other owner uses
                         // OnAddFileToZip. The handler choice depends on whether the archive's
                         // storage is a MetroStorageProvider.
-                        if (file1.fsItem.Owner.TypeID == AllProviders.Skydrive)
+                        if (file1.fsItem.Owner.TypeID == AllProviders.SkyDrive)
                         {
-                            (file1.fsItem.Owner as SkyDriveProvider).AddToZip += ((NewArchive.Owner as IFileArchiver).Storage is MetroStorageProvider) ? new SkyDriveProvider.OnDownloadItem(MainPage_AddItemToLocalArchive) : new SkyDriveProvider.OnDownloadItem(MainPage_AddItemToArchive);
+                            (file1.fsItem.Owner as SkydriveProvider).AddToZip += ((NewArchive.Owner as IFileArchiver).Storage is WindowsProvider) ? new SkydriveProvider.OnDownloadItem(MainPage_AddItemToLocalArchive) : new SkydriveProvider.OnDownloadItem(MainPage_AddItemToArchive);
                         }
                         else
                         {
-                            (file1.fsItem.Owner).AddToZip += ((NewArchive.Owner as IFileArchiver).Storage is MetroStorageProvider) ? new WPTcpConnections.FileSystemProviders.OnAddFileToZip(MainPage_AddItemToLocalArchive) : new WPTcpConnections.FileSystemProviders.OnAddFileToZip(MainPage_AddItemToArchive);
+                            (file1.fsItem.Owner).AddToZip += ((NewArchive.Owner as IFileArchiver).Storage is WindowsProvider) ? new WPTcpConnections.FileSystemProviders.OnAddFileToZip(MainPage_AddItemToLocalArchive) : new WPTcpConnections.FileSystemProviders.OnAddFileToZip(MainPage_AddItemToArchive);
                         }
                         // The second argument packs the entry name and source folder as
                         // "name||path//"; the AddToZip handler attached just above receives each
@@ -668,13 +655,13 @@ namespace PocketFtpServer
                         // The handler is removed with a newly built delegate; removal works
                         // because delegates compare by target and method, and the same MainPage
                         // method is chosen here by the same storage test used when subscribing.
-                        if (file1.fsItem.Owner.TypeID == AllProviders.Skydrive)
+                        if (file1.fsItem.Owner.TypeID == AllProviders.SkyDrive)
                         {
-                            (file1.fsItem.Owner as SkyDriveProvider).AddToZip -= ((NewArchive.Owner as IFileArchiver).Storage is MetroStorageProvider) ? new SkyDriveProvider.OnDownloadItem(MainPage_AddItemToLocalArchive) : new SkyDriveProvider.OnDownloadItem(MainPage_AddItemToArchive);
+                            (file1.fsItem.Owner as SkydriveProvider).AddToZip -= ((NewArchive.Owner as IFileArchiver).Storage is WindowsProvider) ? new SkydriveProvider.OnDownloadItem(MainPage_AddItemToLocalArchive) : new SkydriveProvider.OnDownloadItem(MainPage_AddItemToArchive);
                         }
                         else
                         {
-                            file1.fsItem.Owner.AddToZip -= ((NewArchive.Owner as IFileArchiver).Storage is MetroStorageProvider) ? new WPTcpConnections.FileSystemProviders.OnAddFileToZip(MainPage_AddItemToLocalArchive) : new WPTcpConnections.FileSystemProviders.OnAddFileToZip(MainPage_AddItemToArchive);
+                            file1.fsItem.Owner.AddToZip -= ((NewArchive.Owner as IFileArchiver).Storage is WindowsProvider) ? new WPTcpConnections.FileSystemProviders.OnAddFileToZip(MainPage_AddItemToLocalArchive) : new WPTcpConnections.FileSystemProviders.OnAddFileToZip(MainPage_AddItemToArchive);
 
                         }
                     }
@@ -690,6 +677,5 @@ namespace PocketFtpServer
                 }
             }
         }
-#endif
     }
 }

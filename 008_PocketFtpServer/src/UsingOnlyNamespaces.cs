@@ -4,7 +4,6 @@
 namespace PocketFtpServer.Amazon { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.Controls { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.DataBinding { internal static class UsingOnlyNamespace { } }
-namespace PocketFtpServer.EditText { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.Excel { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.FSManagers { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.FtpClients { internal static class UsingOnlyNamespace { } }
@@ -17,7 +16,6 @@ namespace PocketFtpServer.Classes.Connections { internal static class UsingOnlyN
 namespace PocketFtpServer.Classes.Popups { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.Classes.UIClasses { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.Classes.Upload { internal static class UsingOnlyNamespace { } }
-namespace PocketFtpServer.Classes.WindowsAudio { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.Classes.WindowsVideo { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServerCore.Server.Models { internal static class UsingOnlyNamespace { } }
 namespace WPTcpConnections.FileSystemProviders.TcpConnections { internal static class UsingOnlyNamespace { } }

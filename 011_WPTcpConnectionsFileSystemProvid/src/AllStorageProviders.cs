@@ -26,4 +26,22 @@ namespace WPTcpConnections.FileSystemProviders {
         fstHDD, // a desktop computer's disk, which the app opens in place; no storage of the phone is one
         MultiStorage // a combined storage whose files the app opens in place; none of the phone's storages is one
     }
+
+    /// <summary>
+    /// The system whose path rules a provider's names follow; the phone is the only one.
+    /// </summary>
+    public enum PlatformID { WinPhone }
+
+    /// <summary>
+    /// Takes one item's content for an archive, under its name in the archive.
+    /// </summary>
+    public delegate void OnAddFileToZip(string entryName, System.IO.Stream data, object archive);
+
+    /// <summary>
+    /// A provider that keeps its files on another provider's storage.
+    /// </summary>
+    public interface IFileArchiver
+    {
+        BaseFileSystemProvider Storage { get; }
+    }
 }

@@ -155,5 +155,28 @@ namespace WPTcpConnections.FileSystemProviders {
         public abstract void SetAuthHeaders(HttpWebRequest request);
 
         public abstract Boolean UpdateFileAttributes(FileSystemItem file);
+
+        public PlatformID PlatformID { get { return PlatformID.WinPhone; } } // The phone runs every provider
+        public string LocalString { get { return Name; } } // The provider's name as the person sees it
+        public string CurrentPath { get { return CurrentFolder; } }
+        public string BookmarkID { get; set; } // The bookmark the provider was opened from, if any
+        public string Address { get; set; } // Where the storage's files are reached over http, if they are
+
+        /// <summary>
+        /// Notes an action done on a bookmarked place, e.g. "addzip" with the archive's path.
+        /// </summary>
+        public Task WriteLogMessage(string action, string bookmarkID, string path, PlatformID platform) {
+            return Task.Run(() => System.Diagnostics.Trace.WriteLine(bookmarkID + " " + action + " " + path));
+        }
+
+        public event OnAddFileToZip AddToZip;
+
+        /// <summary>
+        /// Hands a file of the current folder to the AddToZip handlers, which write it into the archive.
+        /// </summary>
+        public virtual void AddItemToZip(FileSystemItem item, string entryName, object archive) {
+            using (Stream data = OpenFile(item.Name, FileMode.Open, FileAccess.Read))
+                if (AddToZip != null) AddToZip(entryName, data, archive);
+        }
     }
 }

@@ -84,5 +84,18 @@ namespace WPTcpConnections.FileSystemProviders {
             this.IsShared = false;
             this.HasThumbnail = false;
         }
+
+        /// <summary>
+        /// Deletes the item through its provider; with refresh the provider reads its folder again.
+        /// </summary>
+        public async System.Threading.Tasks.Task<Boolean> Delete(bool refresh) {
+            Boolean done = await Owner.DeleteFileItem(this);
+            if (refresh) await Owner.GetItems(true);
+            return done;
+        }
+
+        public System.Threading.Tasks.Task<Boolean> Rename(string toName, PlatformID platform) {
+            return System.Threading.Tasks.Task.Run(() => Owner.RenameFile(this, toName));
+        }
     }
 }

@@ -15,7 +15,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
     /// for relative names. _currentFolder is "\" exactly when _currentProvider is null, and
     /// otherwise "&lt;provider name&gt;\&lt;provider's own current folder&gt;".
     /// </summary>
-    public class MultiStorageProvider : BaseFileSystemProvider
+    public class MultiStorageProvider : BaseFileSystemProvider, IFileArchiver
     {
         /// <summary>
         /// The storage providers
@@ -129,6 +129,14 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
         /// </summary>
         /// <value>The current provider.</value>
         public BaseFileSystemProvider CurrentProvider
+        {
+            get { return _currentProvider; }
+        }
+
+        /// <summary>
+        /// The provider whose storage holds the files of the current folder.
+        /// </summary>
+        public BaseFileSystemProvider Storage
         {
             get { return _currentProvider; }
         }

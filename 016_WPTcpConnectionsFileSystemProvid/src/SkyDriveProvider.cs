@@ -885,6 +885,18 @@ namespace WPTcpConnections.FileSystemProviders
             return false;
         }
 
+        public delegate void OnDownloadItem(string entryName, System.IO.Stream data, object archive);
+
+        public new event OnDownloadItem AddToZip;
+
+        /// <summary>
+        /// Downloads the file and hands it to this provider's AddToZip handlers.
+        /// </summary>
+        public override void AddItemToZip(FileSystemItem item, string entryName, object archive)
+        {
+            using (System.IO.Stream data = Task.Run(() => OpenRead(item)).Result)
+                if (AddToZip != null) AddToZip(entryName, data, archive);
+        }
         
     }
     

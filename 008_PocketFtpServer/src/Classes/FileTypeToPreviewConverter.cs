@@ -26,7 +26,7 @@ namespace PocketFtpServer.Classes
             {
                 if (fs.fsItem.IsDirectThumbnail && !StaticDB.StopAll)
                 {
-                    if (fs.fsItem.Owner.TypeID == AllProviders.Phone || fs.fsItem.Owner.TypeID == AllProviders.SD || fs.fsItem.Owner.TypeID == AllProviders.Iso)
+                    if (fs.fsItem.Owner.TypeID == AllProviders.WindowsProvider || fs.fsItem.Owner.TypeID == AllProviders.SDCardProvider || fs.fsItem.Owner.TypeID == AllProviders.IsoStorage)
                     {
                         if (StaticDB.StopAll)
                         {
@@ -105,7 +105,7 @@ namespace PocketFtpServer.Classes
                         return new BitmapImage(new Uri(fs.fsItem.Thumbnail, UriKind.RelativeOrAbsolute));
                     }
                 }
-                else if (fs.fsItem.Owner.TypeID == AllProviders.MediaLibrary)
+                else if (fs.fsItem.Owner.TypeID == AllProviders.PhotoStorage)
                 {
                     Func<Task> del = null;
                     BitmapImage bmp = new BitmapImage();
@@ -218,24 +218,24 @@ namespace PocketFtpServer.Classes
         /// <summary>
         /// Builds the cache file path for a local item. Any other provider gives an empty string.
         /// </summary>
-        private string getCachePath(WPTcpConnections.FileSystemProviders.FileSystemItem fs)
+        internal static string getCachePath(WPTcpConnections.FileSystemProviders.FileSystemItem fs)
         {
             string path = "";
             string storagepath = Windows.Storage.ApplicationData.Current.LocalFolder.Path;
-            if (fs.Owner.TypeID == AllProviders.Phone)
+            if (fs.Owner.TypeID == AllProviders.WindowsProvider)
             {
                 // Strips the phone-memory root, whose length is held in
                 // StaticDB.PhoneMemoryPathLen, so only the relative part is appended.
                 path = fs.FullPath.Remove(0, StaticDB.PhoneMemoryPathLen);
                 path = storagepath + "\\httpCache\\img\\ph\\" + path;
             }
-            else if (fs.Owner.TypeID == AllProviders.SD)
+            else if (fs.Owner.TypeID == AllProviders.SDCardProvider)
             {
                 // Drops the first 3 characters of the SD path, e.g. a drive root such as "D:\".
                 path = fs.FullPath.Remove(0, 3);
                 path = storagepath + "\\httpCache\\img\\sd\\" + path;
             }
-            else if (fs.Owner.TypeID == AllProviders.Iso)
+            else if (fs.Owner.TypeID == AllProviders.IsoStorage)
             {
                 // Iso items already sit under LocalFolder, so that prefix is removed from the OS
                 // path before re-rooting under \iso\.

@@ -602,5 +602,20 @@ namespace PocketFtpServer.Classes
                      return size;
                  });
         }
+
+        /// <summary>
+        /// Keeps what the app holds beside the files of the current folder (their cached thumbnails).
+        /// </summary>
+        public static WorkProvider WorkProvider = new WorkProvider();
+
+        /// <summary>
+        /// Set once media files were changed, so their tags are read anew.
+        /// </summary>
+        public static bool ReloadMediaMeta = false;
+
+        public static void CopyCutClear()
+        {
+            mainPage.FileClipboard.Clear();
+        }
     }
 }

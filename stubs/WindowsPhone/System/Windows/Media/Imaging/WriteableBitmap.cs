@@ -11,6 +11,11 @@ namespace System.Windows.Media.Imaging
             Pixels = new int[pixelWidth * pixelHeight];
         }
 
+        /// <summary>
+        /// A bitmap of the source's size; the stand-in decodes no picture, so its pixels stay 0.
+        /// </summary>
+        public WriteableBitmap(BitmapSource source) : this(source.PixelWidth, source.PixelHeight) { }
+
         public int[] Pixels { get; }
 
         public override string ToString() => PixelWidth + "x" + PixelHeight;
