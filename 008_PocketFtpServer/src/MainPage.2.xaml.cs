@@ -214,7 +214,6 @@ namespace PocketFtpServer
 
 		}
 
-#if MEDIA_VERSION // not built: the media version of the open-file handler and its helpers, which nothing calls; MainPage.3's lstFiles_SelectionChanged does these jobs. Its gaps (WPMediaFile as a FileItem, MediaFilesHelper, TempProvider, MultiSourceMode, IFileSystemProvider, FileSystemBasedChildItem, the four-argument DownloadToTemp, DownloadMultipartMhtAction, InternalVideoFFM) belong to another storage layer
 		async void lstFiles_SelectionChangedMedia(object sender, SelectionChangedEventArgs e)
 		{
 			try
@@ -231,7 +230,7 @@ namespace PocketFtpServer
 					case FileTypes.ftFolder:
 						OpenFolder(item);
 						break;
-					case FileTypes.ftPicture:
+					case FileTypes.ftImage:
 						if (_allFiles == null || _allFiles.Count == 0) return;
 						// The cast runs on every entry of _allFiles, so the lookup expects each
 						// listed item to be a WPMediaFile with a PictureFile; any other entry
@@ -280,7 +279,7 @@ namespace PocketFtpServer
 
 							action.DownloadToTemporaryAsync(false, item.fsItem, async (result) =>
 							{
-								CustomMessageBoxResult z = CustomMessageBoxResult.No;
+								CustomMessageBoxResult z = CustomMessageBoxResult.RightButton;
 								string _tempFilePath = result;
 								StorageFile _file = null;
 								if (!String.IsNullOrWhiteSpace(_tempFilePath))
@@ -303,9 +302,9 @@ namespace PocketFtpServer
 										});
 								}
 
-								if (z == CustomMessageBoxResult.Yes && _file != null)
+								if (z == CustomMessageBoxResult.LeftButton && _file != null)
 								{
-									string typeInformation = Classes.Mime.GetMimeMapping(_file.Path);
+									string typeInformation = WPTcpConnections.SMTP.SmtpClient.GetMimeType(_file.Path);
 
 									await Windows.System.Launcher.LaunchFileAsync(_file, new Windows.System.LauncherOptions()
 									{
@@ -402,9 +401,9 @@ namespace PocketFtpServer
 											 }
 										 });
 
-									if (z == CustomMessageBoxResult.Yes && _file != null)
+									if (z == CustomMessageBoxResult.LeftButton && _file != null)
 									{
-										string typeInformation = Classes.Mime.GetMimeMapping(_file.Path);
+										string typeInformation = WPTcpConnections.SMTP.SmtpClient.GetMimeType(_file.Path);
 
 										await Windows.System.Launcher.LaunchFileAsync(_file, new Windows.System.LauncherOptions()
 										{
@@ -435,7 +434,7 @@ namespace PocketFtpServer
 								DownloadToTemp action = new DownloadToTemp(StaticDB.Provider, StaticDB.MultiProvider, StaticDB.TempProvider, StaticDB.MultiProvider.MultiSourceMode ? item.fsItem.MultiSourceName : "");
 								action.DownloadToTemporaryAsync(false, item.fsItem, async (result) =>
 								{
-									CustomMessageBoxResult z = CustomMessageBoxResult.No;
+									CustomMessageBoxResult z = CustomMessageBoxResult.RightButton;
 									string _tempFilePath = result;
 									StorageFile _file = null;
 									if (!String.IsNullOrWhiteSpace(_tempFilePath))
@@ -455,9 +454,9 @@ namespace PocketFtpServer
 											 });
 									}
 
-									if (z == CustomMessageBoxResult.Yes && _file != null)
+									if (z == CustomMessageBoxResult.LeftButton && _file != null)
 									{
-										string typeInformation = Classes.Mime.GetMimeMapping(_file.Path);
+										string typeInformation = WPTcpConnections.SMTP.SmtpClient.GetMimeType(_file.Path);
 
 										await Windows.System.Launcher.LaunchFileAsync(_file, new Windows.System.LauncherOptions()
 										{
@@ -477,7 +476,7 @@ namespace PocketFtpServer
 						break;
 					case FileTypes.ftFLV:
 						{
-							FileSystemBasedChildItem itemAct = item.fsItem as FileSystemBasedChildItem;
+							FileSystemItem itemAct = item.fsItem;
 							if (itemAct != null)
 							{
 								string _source = "";
@@ -486,11 +485,11 @@ namespace PocketFtpServer
 								// source provider rather than from the current one.
 								if (StaticDB.MultiProvider.MultiSourceMode)
 								{
-									_source = prov.Provider.Address + Utils.CombineHttpUrl(StaticDB.Provider.CurrentFolder, itemAct.DisplayName);
+									_source = prov.Provider.Address + Utils.CombineHttpUrl(StaticDB.Provider.CurrentFolder, itemAct.Name);
 								}
 								else
 								{
-									_source = StaticDB.Provider.Address + Utils.CombineHttpUrl(StaticDB.Provider.CurrentFolder, itemAct.DisplayName);
+									_source = StaticDB.Provider.Address + Utils.CombineHttpUrl(StaticDB.Provider.CurrentFolder, itemAct.Name);
 								}
 
 								// With AskForFFmpeg set, the internal player opens without a
@@ -506,7 +505,7 @@ namespace PocketFtpServer
 								{
 									CustomMessageBoxResult z = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？");
 
-									if (z == CustomMessageBoxResult.Yes)
+									if (z == CustomMessageBoxResult.LeftButton)
 									{
 										// Yes hands the stream URL to another app, with no
 										// download.
@@ -529,7 +528,6 @@ namespace PocketFtpServer
 			{
 			}
 		}
-#endif
 
 		/// <summary>
 		/// The checks run in order, so the first match wins. A video or music file counts as titled
@@ -614,7 +612,6 @@ namespace PocketFtpServer
 			return _all;
 		}
 
-#if MEDIA_VERSION // not built: the media version of the open-file handler and its helpers, which nothing calls; MainPage.3's lstFiles_SelectionChanged does these jobs. Its gaps (WPMediaFile as a FileItem, MediaFilesHelper, TempProvider, MultiSourceMode, IFileSystemProvider, FileSystemBasedChildItem, the four-argument DownloadToTemp, DownloadMultipartMhtAction, InternalVideoFFM) belong to another storage layer
 		async void OpenTempFile(FileItem item)
 		{
 			try
@@ -623,7 +620,7 @@ namespace PocketFtpServer
 
 				action.DownloadToTemporaryAsync(false, item.fsItem, async (result) =>
 				{
-					CustomMessageBoxResult z = CustomMessageBoxResult.No;
+					CustomMessageBoxResult z = CustomMessageBoxResult.RightButton;
 					string _tempFilePath = result;
 					StorageFile _file = null;
 					if (!String.IsNullOrWhiteSpace(_tempFilePath))
@@ -643,9 +640,9 @@ namespace PocketFtpServer
 							 });
 					}
 
-					if (z == CustomMessageBoxResult.Yes && _file != null)
+					if (z == CustomMessageBoxResult.LeftButton && _file != null)
 					{
-						string typeInformation = Classes.Mime.GetMimeMapping(_file.Path);
+						string typeInformation = WPTcpConnections.SMTP.SmtpClient.GetMimeType(_file.Path);
 						await Windows.System.Launcher.LaunchFileAsync(_file, new Windows.System.LauncherOptions()
 						{
 							DisplayApplicationPicker = true
@@ -705,9 +702,7 @@ namespace PocketFtpServer
 			}
 
 		}
-#endif
 
-#if MEDIA_VERSION // not built: the media version of the open-file handler and its helpers, which nothing calls; MainPage.3's lstFiles_SelectionChanged does these jobs. Its gaps (WPMediaFile as a FileItem, MediaFilesHelper, TempProvider, MultiSourceMode, IFileSystemProvider, FileSystemBasedChildItem, the four-argument DownloadToTemp, DownloadMultipartMhtAction, InternalVideoFFM) belong to another storage layer
 		async Task DownloadAndOpenViaFTP(FileItem item)
 		{
 			startVisualWait();
@@ -727,7 +722,7 @@ namespace PocketFtpServer
 			try
 			{
 				string checkCachedName = await prov.UploadHandler.GetXHash(_fullPathRealValueComposed);
-				int opener = PocketFtpServer.Classes.Extensions.Array.IndexOf(item.fsItem.Name.Split(new char[] { '.' }), "part");
+				int opener = System.Array.IndexOf(item.fsItem.Name.Split(new char[] { '.' }), "part");
 
 				string _partXHash = checkCachedName;
 				int _hashOf = -1;
@@ -805,9 +800,9 @@ namespace PocketFtpServer
 						string _pathToItem = StaticDB.MultiProvider.MultiSourceMode ? loc.Provider.Address + Utils.CombineHttpUrl(StaticDB.Provider.CurrentFolder, Utils.HttpFileName(item.fsItem.Name)) : StaticDB.Provider.Address + Utils.CombineHttpUrl(StaticDB.Provider.CurrentFolder, Utils.HttpFileName(item.fsItem.Name));
 
 						bool _isAbleToCache = false;
-						(new Runtime.WaitCursor()).Show();
+						startVisualWait();
 						// The download is not cached, because _isAbleToCache is always false here.
-						object o = await new DownloadManager(StaticDB.Provider, Settings.RealFolderTest.Path, _cacheProvider, StaticDB.MultiProvider.MultiSourceMode ? item.fsItem.MultiSourceName : "").DownloadAndCheckDownload(new DirectoryItem() { Name = item.fsItem.Name, Path = _pathToItem }, item.fsItem.Size, _isAbleToCache, null);
+						object o = await new DownloadManager(StaticDB.Provider, Settings.CustomDefaultFolder, _cacheProvider, StaticDB.MultiProvider.MultiSourceMode ? item.fsItem.MultiSourceName : "").DownloadAndCheckDownload(new DirectoryItem() { Name = item.fsItem.Name, Path = _pathToItem }, item.fsItem.Size, _isAbleToCache, null);
 
 						if (o != null)
 						{
@@ -818,7 +813,7 @@ namespace PocketFtpServer
 							OpenTempFileDownloaded(_tempFilePathToOpen, item);
 						}
 
-						(new Runtime.WaitCursor()).Hide();
+						stopVisualWait();
 					}
 				}
 			}
@@ -828,9 +823,7 @@ namespace PocketFtpServer
 			}
 			stopVisualWait();
 		}
-#endif
 
-#if MEDIA_VERSION // not built: the media version of the open-file handler and its helpers, which nothing calls; MainPage.3's lstFiles_SelectionChanged does these jobs. Its gaps (WPMediaFile as a FileItem, MediaFilesHelper, TempProvider, MultiSourceMode, IFileSystemProvider, FileSystemBasedChildItem, the four-argument DownloadToTemp, DownloadMultipartMhtAction, InternalVideoFFM) belong to another storage layer
 		async void OpenTempFileDownloaded(string tempFilePathToOpen, FileItem item, StorageFolder _mediaFolder = null)
 		{
 			if (_mediaFolder == null)
@@ -841,12 +834,12 @@ namespace PocketFtpServer
 
 			CustomMessageBoxResult _res = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？");
 
-			if (_res == CustomMessageBoxResult.Yes)
+			if (_res == CustomMessageBoxResult.LeftButton)
 			{
 				try
 				{
 
-					string typeInformation = Classes.Mime.GetMimeMapping(tempFilePathToOpen);
+					string typeInformation = WPTcpConnections.SMTP.SmtpClient.GetMimeType(tempFilePathToOpen);
 
 					StorageFile xFile = await StorageFile.GetFileFromPathAsync(tempFilePathToOpen);
 					await Windows.System.Launcher.LaunchFileAsync(xFile, new Windows.System.LauncherOptions()
@@ -868,6 +861,5 @@ namespace PocketFtpServer
 			}
 
 		}
-#endif
 	}
 }

@@ -161,7 +161,6 @@ namespace PocketFtpServer
             }
         }
 
-#if MEDIA_VERSION // not built: opening the playing track's folder, which nothing calls; SelectFoundFile and ClearBackStac are missing and nothing tells them which file to select
         public async void Goto(String fileToplay, bool ClearBack)
         {
             String FolderToBrowse;
@@ -206,7 +205,6 @@ namespace PocketFtpServer
                 Dispatcher.BeginInvoke(new Action(SelectFoundFile));
             }
         }
-#endif
 
 
         private async void appBarButton_Compress_Click(object sender, EventArgs e)

@@ -49,6 +49,11 @@ namespace WPTcpConnections.FileSystemProviders {
             }
         }
 
+        public Int64 Size { get { return FileSize; } }
+
+        // The name of the pooled provider the item comes from (its key in the multi-storage pool)
+        public String MultiSourceName { get { return Owner != null ? Owner.Name : null; } }
+
         public FileSystemItem() {
             HasFileSystemAttributes = false;
         }

@@ -125,6 +125,24 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
         }
 
         /// <summary>
+        /// True while a pooled provider is selected: the listed items then come from it, and each
+        /// names it in FileSystemItem.MultiSourceName.
+        /// </summary>
+        public bool MultiSourceMode
+        {
+            get { return _currentProvider != null; }
+        }
+
+        /// <summary>
+        /// The pooled provider of that name (as GetProvider finds it), handed out with its file
+        /// handler.
+        /// </summary>
+        public IFileSystemProvider GetObjectProviderFromSource(string source)
+        {
+            return new SourceFileHandler(GetProvider(source));
+        }
+
+        /// <summary>
         /// Gets the current provider.
         /// </summary>
         /// <value>The current provider.</value>

@@ -43,6 +43,11 @@ namespace PocketFtpServer.Classes
         /// </summary>
         public bool hasFields { get; set; }
 
+        /// <summary>
+        /// Whatever the opener of the item keeps with it (its position in the listed files).
+        /// </summary>
+        public object Tag { get; set; }
+
         public bool IsFolder
         {
             get{

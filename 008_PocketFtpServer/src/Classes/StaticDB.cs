@@ -44,6 +44,20 @@ namespace PocketFtpServer.Classes
         public static MultiStorageProvider MultiProvider { get; set; }
         public static BaseFileSystemProvider Provider { get; set; }
         public static DownloadService Downloader { get; set; }
+        // The file a download dialog or the internal video player opens, and the name its HUD shows
+        public static string FileTempPath { get; set; }
+        public static string FileTempPathForHUD { get; set; }
+        static BaseFileSystemProvider _tempProvider;
+        // The temporary folder (tmpFolderName) as a provider; made on first use
+        public static BaseFileSystemProvider TempProvider
+        {
+            get { return _tempProvider ?? (_tempProvider = new IsoStorageProvider(tmpFolderName, @"\", Guid.NewGuid())); }
+        }
+
+        public static Task<StorageFile> FileFromVirtualToStorage(string path)
+        {
+            return StorageFile.GetFileFromPathAsync(path);
+        }
 
         static StaticDB()
         {

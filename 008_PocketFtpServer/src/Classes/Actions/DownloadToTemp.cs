@@ -42,6 +42,35 @@ namespace PocketFtpServer.Classes.Actions
 		}
 		private readonly CancellationTokenSource _cancelUpload = new CancellationTokenSource();
 
+		BaseFileSystemProvider _tempProvider;
+
+		public DownloadToTemp()
+		{
+		}
+
+		/// <summary>
+		/// The item is read from its own provider (the pooled source it names), as Execute reads it; the
+		/// temporary provider must be the one over StaticDB.tmpFolderName, where Execute writes.
+		/// </summary>
+		public DownloadToTemp(BaseFileSystemProvider provider, WPTcpConnections.FileSystemProviders.MultiStorage.MultiStorageProvider multiProvider, BaseFileSystemProvider tempProvider, string sourceName)
+		{
+			_tempProvider = tempProvider;
+		}
+
+		/// <summary>
+		/// Downloads the item as Execute does (unless useCached and a copy is already there), then calls
+		/// done with the path of the temporary file, or with null when the download failed.
+		/// </summary>
+		public async Task DownloadToTemporaryAsync(bool useCached, FileSystemItem item, Func<string, Task> done)
+		{
+			FileSystemItem temp = useCached ? _tempProvider.GetFile(item.Name) : null;
+			if (temp == null && await Execute(new FileItem { fsItem = item }))
+			{
+				temp = _tempProvider.GetFile(item.Name);
+			}
+			await done(temp != null ? temp.OSFullPath : null);
+		}
+
 		public Task<bool> Execute(FileItem file, DataPacket tokenItem = null)
 		{
 

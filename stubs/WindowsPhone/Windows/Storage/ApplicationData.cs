@@ -54,6 +54,14 @@ namespace Windows.Storage
             return Task.FromResult(new StorageFile(local, local, () => File.OpenRead(local)));
         }
 
+        /// <summary>The subfolder of that name, made if it is missing (the only option is OpenIfExists).</summary>
+        public Task<StorageFolder> CreateFolderAsync(string name, CreationCollisionOption options)
+        {
+            string local = global::System.IO.Path.Combine(Path, name.Replace('\\', '/'));
+            Directory.CreateDirectory(local);
+            return Task.FromResult(new StorageFolder(local));
+        }
+
         /// <summary>The subfolder of that name; throws if it is missing.</summary>
         public Task<StorageFolder> GetFolderAsync(string name)
         {

@@ -14,9 +14,10 @@ using System.Windows;
 namespace Microsoft.Phone.Controls
 {
     /// <summary>
-    /// Source for an image that will lazily ask for thumbnails.
+    /// Source for an image that will lazily ask for thumbnails. It is a FileItem, so a media entry can
+    /// stand in the file list.
     /// </summary>
-    public class ThumbnailedImage
+    public class ThumbnailedImage : FileItem
     {
         /// <summary>
         /// Stays null until set; StopLoading does nothing while it is null.
