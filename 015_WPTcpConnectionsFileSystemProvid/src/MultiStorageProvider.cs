@@ -245,11 +245,11 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
 
                 try
                 {
-                    if (folderName == null || folderName == "")
+                    if (folderName == null || folderName == "" || folderName == @"\")
                     {
-                        // At the root the listing is made up here, one folder per provider sorted
-                        // by name; the providers' own contents are not read.
-                        if (_currentFolder == "/" || _currentFolder == "\\")
+                        // At the root (or asked for "\") the listing is made up here, one folder per
+                        // provider sorted by name; the providers' own contents are not read.
+                        if (_currentFolder == "/" || _currentFolder == "\\" || folderName == @"\")
                         {
                             foreach (BaseFileSystemProvider prov in _providers.Values.OrderBy(x => x.Name).Select(x => x))
                             {
@@ -277,7 +277,8 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                     }
                     else
                     {
-                        Tuple<string, string> path = splitPath(folderName);
+                        // At the root a relative path starts with a provider's name.
+                        Tuple<string, string> path = splitPath(_currentFolder == @"\" ? @"\" + folderName : folderName);
 
                         if (path.Item1 != "")
                         {

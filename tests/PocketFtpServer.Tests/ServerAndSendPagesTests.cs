@@ -110,8 +110,9 @@ namespace PocketFtpServer.Tests
             using (var client = new FtpClient("127.0.0.1", "u", "p", 2121))
             {
                 client.Connect();
-                var storages = client.GetListing("/", FtpListOption.NoPath).Select(i => i.Name).ToList();
+                var storages = client.GetListing("/").Select(i => i.Name).ToList();
                 Assert.Contains("Local Storage", storages);
+                Assert.Contains(_name, client.GetListing("Local Storage").Select(i => i.Name));
                 Assert.DoesNotContain("SD Card", storages);
                 Assert.DoesNotContain("Phone's Storage", storages);
                 client.SetWorkingDirectory("/Local Storage");
