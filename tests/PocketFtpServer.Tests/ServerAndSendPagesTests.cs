@@ -151,6 +151,12 @@ namespace PocketFtpServer.Tests
             page = Until(_device, "tap tsNFC", p => p.Contains("withdrawn"));
             Assert.Contains("! nfc message 1: " + url, page);
 
+            // The switch is saved on: the page opened again publishes at once.
+            _device.Run("back");
+            _device.Run("hold lstFiles " + _name);
+            page = Until(_device, "tap \"send by http\"", p => p.Contains("withdrawn"));
+            Assert.Contains("! nfc message 2: " + url, page);
+
             _device.Run("back");
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 8080).Dispose());
         }
