@@ -237,11 +237,11 @@ namespace PocketFtpServer.Tests
         public void HelpPageMatchesThePhonesCulture()
         {
             var culture = CultureInfo.DefaultThreadCurrentUICulture;
-            CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo("pt-BR");
+            CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo("ru-RU");
             try
             {
                 Start();
-                Assert.StartsWith("== HelpForm_pg_br (/Helps/HelpForm.pg-br.xaml) ==", Open("Help"));
+                Assert.StartsWith("== HelpForm_ru_ru (/Helps/HelpForm.ru-ru.xaml) ==", Open("Help"));
             }
             finally
             {
