@@ -109,8 +109,10 @@ namespace PocketFtpServer.Tests
             File.WriteAllText(Path.Combine(_box, "doc.txt"), "shared text");
             Start();
 
-            // The phone's own storage cannot take a link back.
+            // The phone's own storage can neither make a link nor take one back.
             Open("Phone's Storage");
+            Hold("a.txt", "share link", Resources.AppResources.txt_UnableToGenerateSharedLink);
+            Assert.DoesNotContain(Resources.AppResources.txt_RequestingData, Run("answer " + Resources.AppResources.txt_ok));
             Hold("a.txt", "stop sharing", Resources.AppResources.txt_NoRemoveSharedLinkText);
             Run("answer " + Resources.AppResources.txt_ok);
             Run("back");

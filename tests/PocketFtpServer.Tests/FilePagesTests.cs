@@ -204,6 +204,13 @@ namespace PocketFtpServer.Tests
             var page = Run("tap \"view text\"", p => p.Contains("second line"));
             Assert.Contains("== TextEditor", page);
             Assert.Contains("txtEditor: [first line" + Environment.NewLine + "second line" + Environment.NewLine + "]", page);
+
+            // A file gone from its folder since the list was shown: its box closes and the app goes on.
+            Run("back", p => p.Contains("== MainPage"));
+            File.Delete(Path.Combine(_pictures, "readme.txt"));
+            _device.Run("hold lstFiles readme.txt");
+            Assert.DoesNotContain("popup", Run("tap \"view text\"", p => p.Contains("== TextEditor") && !p.Contains("popup")));
+            Assert.Contains("== MainPage", _device.Run("back"));
         }
     }
 }

@@ -120,6 +120,7 @@ namespace PocketFtpServer.Classes.Actions
                 }
                 catch
                 {
+                    Dispatcher.BeginInvoke(() => _messageBox.Dismiss());
                     delAct.SetResult(false);
                 }
 

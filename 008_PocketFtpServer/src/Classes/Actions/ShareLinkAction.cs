@@ -131,8 +131,8 @@ namespace PocketFtpServer.Classes.Actions
         }
 
         /// <summary>
-        /// Returns false on any exception or when the link dialog is closed, and true otherwise,
-        /// including when no link could be generated.
+        /// Returns false on any exception (after showing an error) or when the link dialog is
+        /// closed, and true otherwise, including when no link could be generated.
         /// </summary>
         public Task<bool> Execute(FileItem file, DataPacket tokenItem = null)
         {
@@ -185,6 +185,9 @@ namespace PocketFtpServer.Classes.Actions
                 }
                 catch
                 {
+                    // A storage that cannot share throws: the box closes and the error is shown.
+                    this.Dispatcher.BeginInvoke(() => _messageBox.Dismiss());
+                    await PocketFtpServer.Classes.MBStatic.ShowError(AppResources.txt_UnableToGenerateSharedLink);
                     return false;
                 }
 
