@@ -222,12 +222,12 @@ namespace WPTcpConnections.FileSystemProviders
                     // under the root, so the state resets to "me/skydrive".
                     if (System.Linq.Enumerable.Contains(_parentId, '!'))
                     {
-                        var specialResult = _client.GetFilesAsync(_parentId, false, false).Result;
+                        var specialResult = _client.GetFilesAsync(_parentId, true, false).Result;
                         if (specialResult.Result == OperationResult.Done && specialResult.Files.Count > 0)
                         {
-                            // GetDirectoryName drops the last segment of the display path, for
-                            // example "Docs\Photos" becomes "Docs".
-                            _currentFolder = System.IO.Path.GetDirectoryName(_currentFolder);
+                            // The last segment of the display path is dropped, for example
+                            // "Docs\Photos" becomes "Docs".
+                            _currentFolder = _currentFolder.Substring(0, Math.Max(0, _currentFolder.LastIndexOf('\\')));
                             _currentFolderID = specialResult.Files[0].id;
                             // The new parent id is taken from the fetched folder so that the next
                             // ".." can climb again.

@@ -293,9 +293,9 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             string useFolder = null;
             if (toFolder == "..")
             {
-                // Path.GetDirectoryName moves one level up, so "Photos\2020" becomes "Photos" and
-                // "Photos" becomes "".
-                useFolder = Path.GetDirectoryName(_currentFolder);
+                // Dropping the last segment moves one level up, so "Photos\2020" becomes "Photos"
+                // and "Photos" becomes "".
+                useFolder = _currentFolder.Substring(0, Math.Max(0, _currentFolder.LastIndexOf('\\')));
             }
             else
             {

@@ -88,6 +88,7 @@ namespace CloudServices
                     case "accounts.google.com": GoogleAuthorize(ctx); break;
                     case "oauth2.googleapis.com": GoogleToken(ctx); break;
                     case "www.googleapis.com": DriveApi(ctx, rest); break;
+                    case "lh3.googleusercontent.com": DriveThumbnail(ctx, rest); break;
                     case "www.youtube.com": YouTubeWatch(ctx); break;
                     case "r1.googlevideo.com": YouTubeVideo(ctx); break;
                     case "localhost": Send(ctx, 200, "text/html", "<html><body></body></html>"); break; // the loopback redirect (Dropbox, Google)
@@ -246,7 +247,7 @@ namespace CloudServices
             {
                 string term = req.QueryString["q"] ?? "";
                 var found = Directory.EnumerateFileSystemEntries(full, "*", SearchOption.AllDirectories)
-                    .Where(f => Path.GetFileName(f).IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0)
+                    .Where(f => Path.GetFileName(f).IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0 || LiveId(account, Path.GetRelativePath(dirPath, f), Directory.Exists(f)) == term)
                     .Select(f => Path.GetRelativePath(dirPath, f)).Take(int.TryParse(req.QueryString["limit"], out int lim) ? lim : 100);
                 SendJson(ctx, 200, LiveList(ctx, account, dirPath, found));
             }

@@ -1,6 +1,6 @@
 // Stand-in for Google Drive: OAuth 2 (authorize page, token endpoint with refresh tokens, the loopback
 // redirect page) and the subset of Drive API v3 the Google Drive client calls (files: get, list by parent,
-// get ?alt=media, create folder, update name and parents, copy, delete; resumable upload in one piece), over
+// get ?alt=media, a picture's thumbnailLink, create folder, update name and parents, copy, delete; resumable upload in one piece), over
 // FOLDER/gdrive/ACCOUNT. An item's id names its path: "0AROOT" is the root ("root" too), others "1" + hex.
 using System;
 using System.IO;
@@ -65,17 +65,30 @@ namespace CloudServices
             catch { return null; }
         }
 
-        static string DriveFile(string dirPath, string rel)
+        /// <summary>A file's metadata; a picture's thumbnailLink is served without a token, as Drive's are.</summary>
+        static string DriveFile(HttpListenerContext ctx, string dirPath, string rel)
         {
             string full = Path.Combine(dirPath, rel);
             bool dir = Directory.Exists(full);
             var info = dir ? (FileSystemInfo)new DirectoryInfo(full) : new FileInfo(full);
+            bool picture = !dir && Regex.IsMatch(rel, @"\.(jpe?g|png|gif|bmp)$", RegexOptions.IgnoreCase);
             return "{\"kind\":\"drive#file\",\"id\":\"" + DriveId(rel) + "\",\"name\":" + Json(rel == "" ? "My Drive" : Path.GetFileName(rel)) +
+                (picture ? ",\"thumbnailLink\":" + Json(BaseOf(ctx) + "/lh3.googleusercontent.com/" + Hex(Path.GetFileName(dirPath)) + "/" + DriveId(rel)) : "") +
                 ",\"mimeType\":\"" + (dir ? "application/vnd.google-apps.folder" : "application/octet-stream") + "\"" +
                 (rel == "" ? "" : ",\"parents\":[\"" + DriveId(Path.GetDirectoryName(rel) ?? "") + "\"]") +
                 (dir ? "" : ",\"size\":\"" + ((FileInfo)info).Length + "\"") + ",\"shared\":false" +
                 ",\"createdTime\":\"" + info.CreationTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") + "\"" +
                 ",\"modifiedTime\":\"" + info.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") + "\"}";
+        }
+
+        /// <summary>A picture's thumbnail, "/{hex(account)}/{id}": the stand-in answers with the picture itself.</summary>
+        void DriveThumbnail(HttpListenerContext ctx, string rest)
+        {
+            var parts = rest.Split('/', StringSplitOptions.RemoveEmptyEntries);
+            string rel = parts.Length == 2 ? DriveRel(parts[1]) : null;
+            string full = rel == null ? null : Path.Combine(_root, "gdrive", Unhex(parts[0]), rel);
+            if (full == null || !File.Exists(full)) { DriveError(ctx, 404, "Not Found"); return; }
+            SendFile(ctx, full);
         }
 
         static void DriveError(HttpListenerContext ctx, int status, string message)
@@ -109,7 +122,7 @@ namespace CloudServices
                 var m = Regex.Match(q["q"] ?? "", @"'((?:[^'\\]|\\.)*)' in parents");
                 string folder = m.Success ? DriveRel(m.Groups[1].Value.Replace("\\'", "'")) : null;
                 if (folder == null || !Directory.Exists(Path.Combine(dirPath, folder))) { DriveError(ctx, 404, "File not found: " + m.Groups[1].Value); return; }
-                SendJson(ctx, 200, "{\"kind\":\"drive#fileList\",\"files\":[" + string.Join(",", Children(dirPath, folder).Select(c => DriveFile(dirPath, c))) + "]}");
+                SendJson(ctx, 200, "{\"kind\":\"drive#fileList\",\"files\":[" + string.Join(",", Children(dirPath, folder).Select(c => DriveFile(ctx, dirPath, c))) + "]}");
                 return;
             }
             if (segs.Length == 0 && upload && method == "PUT")
@@ -118,7 +131,7 @@ namespace CloudServices
                 Tuple<string, string> session;
                 if (!_uploads.TryRemove(q["upload_id"] ?? "", out session) || session.Item1 != account) { DriveError(ctx, 404, "No such upload session"); return; }
                 using (var f = File.Create(Path.Combine(dirPath, session.Item2))) req.InputStream.CopyTo(f);
-                SendJson(ctx, 200, DriveFile(dirPath, session.Item2));
+                SendJson(ctx, 200, DriveFile(ctx, dirPath, session.Item2));
                 return;
             }
             if (segs.Length == 0 && method == "POST")
@@ -147,7 +160,7 @@ namespace CloudServices
                 bool folder = meta.TryGetProperty("mimeType", out var mt) && mt.GetString() == "application/vnd.google-apps.folder";
                 if (folder) Directory.CreateDirectory(Path.Combine(dirPath, newRel));
                 else File.WriteAllBytes(Path.Combine(dirPath, newRel), new byte[0]);
-                SendJson(ctx, 200, DriveFile(dirPath, newRel));
+                SendJson(ctx, 200, DriveFile(ctx, dirPath, newRel));
                 return;
             }
             string rel = DriveRel(segs.Length > 0 ? Uri.UnescapeDataString(segs[0]) : null);
@@ -161,7 +174,7 @@ namespace CloudServices
                     if (dir) { DriveError(ctx, 403, "Only files with binary content can be downloaded."); return; }
                     SendFile(ctx, full);
                 }
-                else SendJson(ctx, 200, DriveFile(dirPath, rel));
+                else SendJson(ctx, 200, DriveFile(ctx, dirPath, rel));
             }
             else if (segs.Length == 1 && method == "DELETE" && rel != "")
             {
@@ -194,7 +207,7 @@ namespace CloudServices
                 }
                 if (copy) File.Copy(full, Path.Combine(dirPath, newRel));
                 else if (newRel != rel) MoveEntry(full, Path.Combine(dirPath, newRel), dir);
-                SendJson(ctx, 200, DriveFile(dirPath, newRel));
+                SendJson(ctx, 200, DriveFile(ctx, dirPath, newRel));
             }
             else DriveError(ctx, 400, "Bad Request");
         }

@@ -180,8 +180,9 @@ namespace PocketFtpServer.Tests
                 Directory.CreateDirectory(Path.Combine(_phone, "cloud", service, "user", "Docs"));
                 File.WriteAllText(Path.Combine(_phone, "cloud", service, "user", service + ".txt"), service);
             }
-            // Dropbox lists a picture with its thumbnail.
+            // Dropbox lists a picture with its thumbnail, Google Drive with its thumbnail's address.
             File.WriteAllBytes(Path.Combine(_phone, "cloud", "dropbox", "user", "z.jpg"), MediaPagesTests.Jpeg(16, 8));
+            File.WriteAllBytes(Path.Combine(_phone, "cloud", "gdrive", "user", "z.jpg"), MediaPagesTests.Jpeg(16, 8));
             Start();
 
             foreach (var (tile, service, name) in services)
@@ -205,6 +206,8 @@ namespace PocketFtpServer.Tests
                 Assert.Equal(new[] { "..", "Docs", service + ".txt" }, Phone.Items(page, "lstFiles").Take(3));
                 if (service == "dropbox")
                     Assert.Equal("z.jpg | image 16x8", Phone.Items(RunUntil("wait 0", "image 16x8"), "lstFiles").Last());
+                if (service == "gdrive")
+                    Assert.Matches(@"^z\.jpg \| image http://127\.0\.0\.1:\d+/lh3\.googleusercontent\.com/", Phone.Items(RunUntil("wait 0", "image http"), "lstFiles").Last());
                 Run("back");
             }
 

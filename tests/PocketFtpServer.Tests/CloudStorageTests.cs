@@ -86,10 +86,31 @@ namespace PocketFtpServer.Tests
 
         static FileSystemItem Named(List<FileSystemItem> items, string name) => items.Single(x => x.Name == name);
 
+        /// <summary>Down Docs\x\y, then back up a level at a time: each folder lists its own items.</summary>
+        static async Task ThreeLevelsDownAndUp(BaseFileSystemProvider provider, string dir)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "Docs", "x", "y"));
+            File.WriteAllText(Path.Combine(dir, "Docs", "x", "y", "c.txt"), "c");
+            await provider.GetItems(true);
+            foreach (var name in new[] { "Docs", "x", "y" })
+            {
+                Assert.True(provider.ChangeFolder(name));
+                await provider.GetItems(true);
+            }
+            Assert.True(provider.ChangeFolder(".."));
+            Assert.Equal(@"Docs\x", provider.CurrentFolder);
+            Assert.Equal(new[] { "y", ".." }, (await provider.GetItems(true)).Select(x => x.Name));
+            Assert.True(provider.ChangeFolder(".."));
+            Assert.Equal("Docs", provider.CurrentFolder);
+            Assert.Equal(new[] { "a.txt", "x", ".." }, (await provider.GetItems(true)).Select(x => x.Name));
+            Assert.True(provider.ChangeFolder(".."));
+            Assert.True(provider.IsRootFolder);
+        }
+
         [Fact]
         public async Task SkyDrive_SignsInThroughTheBrowserAndListsFolders()
         {
-            _cloud.NewAccount("skydrive");
+            string dir = _cloud.NewAccount("skydrive");
             var sky = NewSkyDrive();
             var root = await sky.GetItems(true);
             Assert.True(sky.IsConnected());
@@ -102,6 +123,7 @@ namespace PocketFtpServer.Tests
             Assert.Equal(5, Named(docs, "a.txt").FileSize);
             Assert.True(sky.ChangeFolder(".."));
             Assert.True(sky.IsRootFolder);
+            await ThreeLevelsDownAndUp(sky, dir);
         }
 
         [Fact]
@@ -191,7 +213,7 @@ namespace PocketFtpServer.Tests
         [Fact]
         public async Task Yandex_SignsInThroughTheBrowserAndListsFolders()
         {
-            _cloud.NewAccount("yandex");
+            string dir = _cloud.NewAccount("yandex");
             var ya = NewYandex();
             var root = await ya.GetItems(true);
             Assert.True(ya.IsConnected());
@@ -203,6 +225,8 @@ namespace PocketFtpServer.Tests
             Assert.Equal(5, Named(docs, "a.txt").FileSize);
             Assert.Equal("alpha", await Read(await ya.OpenRead(Named(docs, "a.txt"))));
             Assert.EndsWith("/webdav.yandex.ru/Docs/a.txt", await ya.GetDirectLink(Named(docs, "a.txt")));
+            Assert.True(ya.ChangeFolder(".."));
+            await ThreeLevelsDownAndUp(ya, dir);
         }
 
         [Fact]

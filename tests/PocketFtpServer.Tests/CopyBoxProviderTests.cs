@@ -214,10 +214,13 @@ namespace PocketFtpServer.Tests
             Assert.True(box.MoveItem(Named(root, "b.txt"), "b.txt"));
             Assert.Equal("bravo", File.ReadAllText(Path.Combine(dir, "Docs", "b.txt")));
             Assert.True(box.ChangeFolder("/"));
-            await box.GetItems(true);
-            Assert.True(box.CopyItem(Named(docs, "a.txt"), "a.txt"));
+            var top = await box.GetItems(true);
+            // As the paste copies: into the folder its path from the root names, under the item's own name.
+            Assert.True(box.CopyItem(Named(docs, "a.txt"), @"\"));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(dir, "a.txt")));
             Assert.True(File.Exists(Path.Combine(dir, "Docs", "a.txt")));
+            Assert.True(box.CopyItem(Named(top, "New"), @"\Docs"));
+            Assert.Equal("charlie", File.ReadAllText(Path.Combine(dir, "Docs", "New", "c.txt")));
             Assert.True(box.DeleteFolder("New"));
             Assert.False(Directory.Exists(Path.Combine(dir, "New")));
         }

@@ -436,10 +436,11 @@ namespace WPTcpConnections.FileSystemProviders
                 "{\"name\":" + BoxAsyncClient.JsonString(toName) + ",\"parent\":{\"id\":" + BoxAsyncClient.JsonString(CurrentId) + "}}").Result != null;
         }
 
-        /// <summary>Copies the item into the current folder under toName.</summary>
+        /// <summary>Copies the item into the folder toName (a path, as for the other providers) under its own name.</summary>
         public override bool CopyItem(FileSystemItem file, string toName)
         {
-            return _client.CopyItemAsync(file.NativeID, file.Type == FileSystemItemType.fsiFolder, CurrentId, toName).Result != null;
+            var ids = ResolveFolder(toName);
+            return ids != null && _client.CopyItemAsync(file.NativeID, file.Type == FileSystemItemType.fsiFolder, ids[ids.Count - 1], null).Result != null;
         }
 
         public override bool CanCopyItem(FileSystemItem file)
