@@ -78,6 +78,8 @@ namespace Id3
                 v2.SetTextFrame("TCON", tag.Genre.Value);
             v2.Track = (uint)Math.Max(0, tag.Track.Value);
             v2.Pictures = tag.Pictures.Select(p => (IPicture)new Picture(new ByteVector(p.Data))).ToArray();
+            // TagLib made the tags the file lacked (ID3v1, APE) from the old values: only those it had and ID3v2 are written.
+            _file.RemoveTags(TagTypes.AllTags & ~(_file.TagTypesOnDisk | TagTypes.Id3v2));
             _file.Save();
             return true;
         }

@@ -91,8 +91,11 @@ namespace PocketFtpServer.Tests
             return _device.Run("answer ok");
         }
 
-        /// <summary>Serves data on 127.0.0.1 (a Range request gets the rest from its offset); gives the address and the Range headers seen.</summary>
-        static HttpListener Serve(byte[] data, System.Collections.Concurrent.ConcurrentQueue<string> ranges, out string url)
+        /// <summary>
+        /// Serves data on 127.0.0.1 (a Range request gets the rest from its offset); gives the address and the Range
+        /// headers seen. With a gate, a request without Range gets its first megabyte, then the rest once the gate opens.
+        /// </summary>
+        static HttpListener Serve(byte[] data, System.Collections.Concurrent.ConcurrentQueue<string> ranges, out string url, ManualResetEventSlim gate = null)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -119,6 +122,13 @@ namespace PocketFtpServer.Tests
                             ctx.Response.AddHeader("Content-Range", $"bytes {from}-{data.Length - 1}/{data.Length}");
                         }
                         ctx.Response.ContentLength64 = data.Length - from;
+                        if (gate != null && range == null)
+                        {
+                            ctx.Response.OutputStream.Write(data, 0, 1024 * 1024);
+                            ctx.Response.OutputStream.Flush();
+                            gate.Wait(TimeSpan.FromSeconds(60));
+                            from = 1024 * 1024;
+                        }
                         ctx.Response.OutputStream.Write(data, from, data.Length - from);
                         ctx.Response.Close();
                     }
@@ -135,21 +145,25 @@ namespace PocketFtpServer.Tests
             new Random(1).NextBytes(data);
             var ranges = new System.Collections.Concurrent.ConcurrentQueue<string>();
             string url;
-            using (Serve(data, ranges, out url))
+            using (var gate = new ManualResetEventSlim())
+            using (Serve(data, ranges, out url, gate))
             {
                 OpenDownloads();
                 var page = AddDownload(url);
                 Assert.StartsWith("video.bin", Phone.Items(page, "lstAll").Single());
 
-                // Stopped once the first part is written, then started again: the rest comes with a Range request.
+                // The first megabyte is written while the rest is held back; stopped then, nothing more is written,
+                // and started again the rest comes with a Range request.
                 _device.Run("menu start all");
                 string part = Store("downloads/video.bin");
-                for (int i = 0; i < 6000 && !File.Exists(part); i++)
+                for (int i = 0; i < 4000 && !File.Exists(part); i++)
                     Thread.Sleep(5);
+                Assert.True(File.Exists(part));
                 _device.Run("menu stop all");
+                gate.Set();
                 _device.Run("wait 0.5");
                 long stoppedAt = new FileInfo(part).Length;
-                Assert.InRange(stoppedAt, 1, data.Length - 1);
+                Assert.InRange(stoppedAt, 1, 1024 * 1024);
                 Assert.False(File.Exists(Store("ftp/Downloads/video.bin")));
 
                 _device.Run("menu start all");
@@ -158,6 +172,14 @@ namespace PocketFtpServer.Tests
                 Assert.InRange(long.Parse(ranges.Last().Substring(6).TrimEnd('-')), 1, stoppedAt);
                 Assert.Equal(data, File.ReadAllBytes(Store("ftp/Downloads/video.bin")));
                 Assert.False(File.Exists(part));
+
+                // After a restart the finished job is still done: starting it fetches nothing.
+                _device.Run("quit");
+                OpenDownloads();
+                Assert.EndsWith("Done", Phone.Items(_device.Run("menu start all"), "lstAll").Single());
+                _device.Run("wait 1.5");
+                Assert.Equal(2, ranges.Count);
+                Assert.Equal(new[] { "video.bin" }, Directory.GetFiles(Store("ftp/Downloads")).Select(Path.GetFileName));
 
                 // The main menu's downloads tile counts the finished job; clearing it empties the list.
                 page = _device.Run("back");

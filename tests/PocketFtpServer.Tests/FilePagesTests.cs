@@ -186,6 +186,9 @@ namespace PocketFtpServer.Tests
             _device.Run("type txtTitle Second Song");
             Run("menu save", p => p.Contains("== MainPage"));
             Assert.Equal(new[] { "The Band", "First", "Second Song" }, new[] { TagOf("b.mp3").Band.Value, TagOf("b.mp3").Album.Value, TagOf("b.mp3").Title.Value });
+            // No ID3v1 tag with older values beside it, as players that read ID3v1 would show.
+            using (var file = TagLib.File.Create(Path.Combine(_pictures, "b.mp3")))
+                Assert.Equal(TagLib.TagTypes.Id3v2, file.TagTypesOnDisk);
 
             // An untagged file is filled from another one picked from the list.
             page = EditTags("0.mp3", "b.mp3");

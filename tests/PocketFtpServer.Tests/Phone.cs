@@ -11,7 +11,8 @@ namespace PocketFtpServer.Tests
     /// <summary>
     /// Starts the app as the phone does after it was closed. The app runs in this process, so what such a start
     /// makes anew is made anew here: the settings are read back from the local folder, MBStatic starts as at the
-    /// app's first start, and StaticDB's storages and accounts are made again over the drives the test set.
+    /// app's first start, StaticDB's storages and accounts are made again over the drives the test set, and its
+    /// downloads from their saved jobs.
     /// </summary>
     internal static class Phone
     {
@@ -26,6 +27,7 @@ namespace PocketFtpServer.Tests
                 typeof(MBStatic).TypeInitializer.Invoke(null, null);
                 StaticDB.Provider = StaticDB.MultiProvider = new MultiStorageProvider(Guid.NewGuid());
                 typeof(StaticDB).GetMethod("LoadProviders", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                StaticDB.Downloader = new PocketFtpServer.Classes.Downloader.DownloadService();
             }
             return device.Start();
         }

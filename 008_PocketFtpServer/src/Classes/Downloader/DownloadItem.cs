@@ -446,7 +446,7 @@ namespace PocketFtpServer.Classes.Downloader
                         myHttpWebRequest.AddRange((int)_downloadedSize);
                     }
                     myHttpWebRequest.Timeout = TimeOut;
-                    myHttpWebRequest.AllowReadStreamBuffering = true;
+                    myHttpWebRequest.AllowReadStreamBuffering = false;
                     await Task.Delay(1000);
                     //request response
                     Task<WebResponse> getResponseTask = myHttpWebRequest.GetResponseAsync();
@@ -563,8 +563,10 @@ namespace PocketFtpServer.Classes.Downloader
                                         StatusText = AppResources.txt_Done;
                                     });
                                     // Moves the file out of "downloads" on the pool thread before
-                                    // the loop exits.
+                                    // the loop exits; the finished job is saved once its name and
+                                    // status are set.
                                     finishDownload();
+                                    Dispatcher.BeginInvoke(SaveTask);
                                     break;
                                 }
                             }
@@ -589,6 +591,7 @@ namespace PocketFtpServer.Classes.Downloader
                                         StatusText = AppResources.txt_Done;
                                     });
                                     finishDownload();
+                                    Dispatcher.BeginInvoke(SaveTask);
                                     break;
                                 }
                             }
