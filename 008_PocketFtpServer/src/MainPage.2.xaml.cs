@@ -133,6 +133,7 @@ namespace PocketFtpServer
 				{
 					FileItem item = new FileItem();
 					item.fsItem = v;
+					item.FileType = FileTypes.ftUnknown; // kept by a file of a type getFileType does not know
 
 					if (item.IsFolder)
 					{

@@ -53,7 +53,7 @@ namespace PocketFtpServer
                 {
                     using (IsolatedStorageFile iso = IsolatedStorageFile.GetUserStoreForApplication())
                     {
-                        IsolatedStorageFileStream stream = new IsolatedStorageFileStream(StaticDB.editItem.fsItem.FullPath,
+                        IsolatedStorageFileStream stream = new IsolatedStorageFileStream(StaticDB.editItem.fsItem.FullPath.Replace('\\', '/'),
                             FileMode.Open, iso);
                         mediaElement1.SetSource(stream);
                     }

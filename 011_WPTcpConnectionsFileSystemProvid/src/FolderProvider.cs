@@ -34,7 +34,7 @@ namespace WPTcpConnections.FileSystemProviders {
             if (path == null)
                 return _currentFolder;
             path = path.Replace('/', '\\');
-            if (_phoneRoot != null && path.StartsWith(_phoneRoot, StringComparison.OrdinalIgnoreCase))
+            if (_phoneRoot != null && (path + "\\").StartsWith(_phoneRoot + "\\", StringComparison.OrdinalIgnoreCase))
                 path = "\\" + path.Substring(_phoneRoot.Length);
             var parts = new List<string>();
             if (!path.StartsWith("\\") && _currentFolder != "")

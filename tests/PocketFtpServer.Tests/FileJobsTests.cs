@@ -168,6 +168,21 @@ namespace PocketFtpServer.Tests
             Hold("ring.mp3", "set as ringtone", "! save ringtone task: isostore:/");
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
                 Assert.True(store.FileExists(Temp + "/ring.mp3"));
+            Run("back");
+
+            // A song of the app's Local Storage is handed over where it is.
+            string local = "r" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".mp3";
+            string path = Path.Combine(Windows.Storage.ApplicationData.Current.LocalFolder.Path, "ftp", local);
+            Mp3(path, 20, "Local", "Band", "Album", 3);
+            try
+            {
+                Open("Local Storage");
+                Hold(local, "set as ringtone", "! save ringtone task: isostore:/ftp/" + local);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         [Fact]

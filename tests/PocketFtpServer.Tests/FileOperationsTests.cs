@@ -215,16 +215,19 @@ namespace PocketFtpServer.Tests
         [Fact]
         public void CompressTheSelectionAndUnpackIt()
         {
-            OpenPhoneStorage();
+            // A file of a type the app does not know sorts by its name and is marked as any other.
+            File.WriteAllBytes(Path.Combine(_pictures, "m.bin"), new byte[] { 1, 2, 3 });
+            Assert.Equal(new[] { "..", "Docs", "a.txt", "m.bin" }, Phone.Items(OpenPhoneStorage(), "lstFiles"));
             Run("menu select");
             Run("select lstFiles a.txt");
+            Run("select lstFiles m.bin");
             Run("select lstFiles Docs");
             Run("menu zip", Resources.AppResources.txt_ZipFileName);
             Run("type messageBox pack.zip");
             var page = Run("answer " + Ok, "pack.zip");
             Assert.Contains("pack.zip", Phone.Items(page, "lstFiles"));
             using (var zip = ZipFile.OpenRead(Path.Combine(_pictures, "pack.zip")))
-                Assert.Equal(new[] { "Docs/d.txt", "a.txt" }, zip.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n, StringComparer.Ordinal));
+                Assert.Equal(new[] { "Docs/d.txt", "a.txt", "m.bin" }, zip.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n, StringComparer.Ordinal));
 
             Run("hold lstFiles pack.zip");
             page = Run("tap unpack", p => Phone.Items(p, "lstFiles").Contains("pack"));

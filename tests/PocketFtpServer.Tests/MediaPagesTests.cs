@@ -227,6 +227,10 @@ namespace PocketFtpServer.Tests
             cloud.Start();
             Environment.SetEnvironmentVariable("CLOUD_SERVICES_URL", cloud.BaseUrl);
             var box = new WPTcpConnections.FileSystemProviders.BoxProvider("client", "secret", "Signing in", "viewer", Guid.NewGuid());
+            string movies = "m" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string local = Path.Combine(Windows.Storage.ApplicationData.Current.LocalFolder.Path, "ftp", movies);
+            Directory.CreateDirectory(local);
+            File.WriteAllBytes(Path.Combine(local, "local.mp4"), new byte[2345]);
             try
             {
                 string account = Path.Combine(cloudRoot, "box", "viewer");
@@ -252,9 +256,19 @@ namespace PocketFtpServer.Tests
                 Open(_device, "movie.mp4");
                 page = WaitFor(_device, "mediaElement1: playing");
                 Assert.Matches(@"^playing http://127\.0\.0\.1:\d+/ \(54321 bytes\), .*, volume 0\.8$", Shown(page, "mediaElement1"));
+
+                // A video of the app's Local Storage is read from the isolated store.
+                _device.Run("back");
+                _device.Run("back");
+                Open(_device, "Local Storage");
+                Open(_device, movies);
+                Open(_device, "local.mp4");
+                page = WaitFor(_device, "mediaElement1: playing");
+                Assert.StartsWith("playing stream (2345 bytes)", Shown(page, "mediaElement1"));
             }
             finally
             {
+                Directory.Delete(local, true);
                 _device.Stop();
                 cloud.Stop();
                 Environment.SetEnvironmentVariable("CLOUD_SERVICES_URL", null);

@@ -4,7 +4,7 @@ using System.IO;
 namespace WPTcpConnections.FileSystemProviders.IsoStorage {
     /// <summary>
     /// The app's isolated store: its folder rootFolder (e.g. "ftp") is the root, and the provider starts in
-    /// currentFolder (e.g. "\").
+    /// currentFolder (e.g. "\"). Items carry their path inside the store (e.g. "ftp\Movies\a.mp4").
     /// </summary>
     public class IsoStorageProvider : FolderProvider {
         public static new string StorageName = "Local Storage";
@@ -16,6 +16,7 @@ namespace WPTcpConnections.FileSystemProviders.IsoStorage {
             _rootFolder = rootFolder;
             _startFolder = currentFolder;
             Name = StorageName;
+            _phoneRoot = rootFolder.Replace('/', '\\');
             _localRoot = Path.Combine(global::Windows.Storage.ApplicationData.Current.LocalFolder.Path, rootFolder.Replace('\\', '/'));
             Directory.CreateDirectory(_localRoot);
             ChangeFolder(currentFolder);
