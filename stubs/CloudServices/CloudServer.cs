@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace CloudServices
@@ -447,6 +448,9 @@ namespace CloudServices
 
         #region HTTP helpers
         static string BaseOf(HttpListenerContext ctx) { return "http://" + ctx.Request.Url.Authority; }
+
+        /// <summary>A file the services give a thumbnail of, by its name.</summary>
+        static bool IsPicture(string rel) { return Regex.IsMatch(rel, @"\.(jpe?g|png|gif|bmp)$", RegexOptions.IgnoreCase); }
 
         static void MoveEntry(string from, string to, bool dir)
         {

@@ -108,7 +108,7 @@ namespace CloudServices
             string full = Path.Combine(dirPath, rel);
             bool dir = Directory.Exists(full);
             var info = dir ? (FileSystemInfo)new DirectoryInfo(full) : new FileInfo(full);
-            bool picture = !dir && Regex.IsMatch(rel, @"\.(jpe?g|png|gif|bmp)$", RegexOptions.IgnoreCase);
+            bool picture = !dir && IsPicture(rel);
             string sb = "{\"id\":" + Json("/copy/" + rel) + ",\"path\":" + Json("/" + rel) + ",\"name\":" + Json(rel == "" ? "Copy" : Path.GetFileName(rel)) +
                 ",\"type\":\"" + (rel == "" ? "root" : dir ? "dir" : "file") + "\",\"size\":" + (dir ? 0 : ((FileInfo)info).Length) +
                 ",\"modified_time\":" + new DateTimeOffset(info.LastWriteTimeUtc).ToUnixTimeSeconds() +

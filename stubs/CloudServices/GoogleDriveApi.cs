@@ -1,7 +1,7 @@
 // Stand-in for Google Drive: OAuth 2 (authorize page, token endpoint with refresh tokens, the loopback
 // redirect page) and the subset of Drive API v3 the Google Drive client calls (files: get, list by parent,
-// get ?alt=media, a picture's thumbnailLink, create folder, update name and parents, copy, delete; resumable upload in one piece), over
-// FOLDER/gdrive/ACCOUNT. An item's id names its path: "0AROOT" is the root ("root" too), others "1" + hex.
+// get ?alt=media, a picture's thumbnailLink, create folder, update name and parents, copy, delete; resumable
+// upload in one piece), over FOLDER/gdrive/ACCOUNT. An item's id names its path: "0AROOT" is the root ("root" too), others "1" + hex.
 using System;
 using System.IO;
 using System.Linq;
@@ -71,7 +71,7 @@ namespace CloudServices
             string full = Path.Combine(dirPath, rel);
             bool dir = Directory.Exists(full);
             var info = dir ? (FileSystemInfo)new DirectoryInfo(full) : new FileInfo(full);
-            bool picture = !dir && Regex.IsMatch(rel, @"\.(jpe?g|png|gif|bmp)$", RegexOptions.IgnoreCase);
+            bool picture = !dir && IsPicture(rel);
             return "{\"kind\":\"drive#file\",\"id\":\"" + DriveId(rel) + "\",\"name\":" + Json(rel == "" ? "My Drive" : Path.GetFileName(rel)) +
                 (picture ? ",\"thumbnailLink\":" + Json(BaseOf(ctx) + "/lh3.googleusercontent.com/" + Hex(Path.GetFileName(dirPath)) + "/" + DriveId(rel)) : "") +
                 ",\"mimeType\":\"" + (dir ? "application/vnd.google-apps.folder" : "application/octet-stream") + "\"" +

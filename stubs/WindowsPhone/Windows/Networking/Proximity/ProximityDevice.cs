@@ -1,8 +1,8 @@
 // Stand-in for Windows.Networking.Proximity.ProximityDevice (and its DeviceArrivedEventHandler and
 // MessageTransmittedHandler) of Windows Phone 8: the phone's NFC radio. Another NFC device is in range when the
 // setting PHONE_NFC_PEER names one (environment variable, any text): attaching a DeviceArrived handler then
-// raises it, as a tap would, queued on the UI loop so that the page attaching it has opened first. A published message is recorded, told to the device ("nfc message ...") and
-// reported transmitted while the peer is in range.
+// raises it, as a tap would, queued on the UI loop so that the page attaching it has opened first. A published
+// message is recorded, told to the device ("nfc message ...") and reported transmitted while the peer is in range.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
