@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -19,15 +21,19 @@ namespace PocketFtpServer.Tests
 {
     public class SmtpClientTests
     {
-        /// <summary>A real SMTP server on 127.0.0.1 that wants AUTH as me@example.com / secret and keeps each message.</summary>
+        /// <summary>
+        /// A real SMTP server on 127.0.0.1 that wants AUTH as me@example.com / secret and keeps each message;
+        /// given a certificate, it offers STARTTLS and AUTH only after it. Commands lists the commands it was given.
+        /// </summary>
         internal sealed class Server : MessageStore, IDisposable
         {
             public readonly List<string> Messages = new List<string>();
+            public readonly List<string> Commands = new List<string>();
             public readonly int Port;
             readonly SmtpServer.SmtpServer _server;
             readonly CancellationTokenSource _stop = new CancellationTokenSource();
 
-            public Server()
+            public Server(X509Certificate2 certificate = null)
             {
                 using (var probe = new TcpListener(IPAddress.Loopback, 0))
                 {
@@ -35,12 +41,18 @@ namespace PocketFtpServer.Tests
                     Port = ((IPEndPoint)probe.LocalEndpoint).Port;
                 }
                 var options = new SmtpServerOptionsBuilder().ServerName("localhost")
-                    .Endpoint(b => b.Endpoint(new IPEndPoint(IPAddress.Loopback, Port)).AuthenticationRequired().AllowUnsecureAuthentication())
+                    .Endpoint(b =>
+                    {
+                        b.Endpoint(new IPEndPoint(IPAddress.Loopback, Port)).AuthenticationRequired().AllowUnsecureAuthentication(certificate == null);
+                        if (certificate != null)
+                            b.Certificate(certificate);
+                    })
                     .Build();
                 var services = new SmtpServer.ComponentModel.ServiceProvider();
                 services.Add(this);
                 services.Add(new DelegatingUserAuthenticator((user, password) => user == "me@example.com" && password == "secret"));
                 _server = new SmtpServer.SmtpServer(options, services);
+                _server.SessionCreated += (s, e) => e.Context.CommandExecuting += (c, a) => { lock (Commands) Commands.Add(a.Command.Name); };
                 _server.StartAsync(_stop.Token);
             }
 
@@ -90,6 +102,7 @@ namespace PocketFtpServer.Tests
                 string mail = Assert.Single(server.Messages);
                 Assert.StartsWith("From: me@example.com <me@example.com>\r\nTo: you@example.com\r\nCc: him@example.com\r\n", mail);
                 Assert.Contains("\r\nSubject: A file\r\n", mail);
+                Assert.Matches(@"\r\nDate: [A-Z][a-z]{2}, \d{1,2} [A-Z][a-z]{2} \d{4} \d\d:\d\d:\d\d [+-]\d{4}\r\n", mail);
                 string boundary = mail.Split("boundary=")[1].Split("\r\n")[0];
                 var parts = mail.Split("--" + boundary);
                 Assert.Equal(4, parts.Length);
@@ -99,6 +112,54 @@ namespace PocketFtpServer.Tests
                 Assert.All(lines, l => Assert.True(l.Length <= 76));
                 Assert.Equal(data, Convert.FromBase64String(string.Concat(lines)));
                 Assert.Equal(100, progress.Reports.Last());
+            }
+        }
+
+        [Fact]
+        public async Task SendEmailWithoutAttachmentKeepsABodyLineOfOneDot()
+        {
+            using (var server = new Server())
+            {
+                var msg = Message(new byte[0]);
+                msg.Filename = null;
+                msg.Body = "One\r\n.\r\nTwo";
+                var client = new SmtpClient("127.0.0.1", server.Port, "me@example.com", "me@example.com", "secret", false);
+                Assert.True(await client.SendEmail(msg, new CancellationTokenSource(), new Progress()).WaitAsync(TimeSpan.FromSeconds(20)), client.LastError);
+
+                Assert.EndsWith("\r\n\r\nOne\r\n.\r\nTwo", Assert.Single(server.Messages));
+            }
+        }
+
+        [Fact]
+        public async Task SendEmailSaysEhloAgainAfterStartTls()
+        {
+            // The server's certificate for 127.0.0.1, trusted for the run.
+            using (var key = RSA.Create(2048))
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                var names = new SubjectAlternativeNameBuilder();
+                names.AddIpAddress(IPAddress.Loopback);
+                request.CertificateExtensions.Add(names.Build());
+                using (var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Add(certificate);
+                    try
+                    {
+                        using (var server = new Server(certificate))
+                        {
+                            var client = new SmtpClient("127.0.0.1", server.Port, "me@example.com", "me@example.com", "secret", false);
+                            Assert.True(await client.SendEmail(Message(new byte[10]), new CancellationTokenSource(), new Progress()).WaitAsync(TimeSpan.FromSeconds(20)), client.LastError);
+                            Assert.Single(server.Messages);
+                            Assert.Equal(new[] { "EHLO", "STARTTLS", "EHLO", "AUTH" }, server.Commands.Take(4));
+                        }
+                    }
+                    finally
+                    {
+                        store.Remove(certificate);
+                    }
+                }
             }
         }
 

@@ -3,6 +3,8 @@ using System.Linq;
 using System.IO;
 using Windows.Networking.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices.WindowsRuntime;
@@ -78,7 +80,8 @@ namespace WPTcpConnections.SMTP
                           await SendString(_cmdClient, "STARTTLS\r\n");
                           await Check_Response(_cmdClient, SMTPResponse.CONNECT_SUCCESS);
                           await _cmdClient.UpgradeToSslAsync(SocketProtectionLevel.Ssl, new HostName(_server));
-                          respv = "AUTH LOGIN";
+                          await SendString(_cmdClient, string.Format("EHLO {0}\r\n", "192.168.1.34"));
+                          respv = await ReadString(_cmdClient);
                       }
 
                       
@@ -146,7 +149,8 @@ namespace WPTcpConnections.SMTP
                           SB.Append("\r\n");
                       }
                       SB.Append("Date: ");
-                      SB.Append(DateTime.Now.ToString("ddd, d M y H:m:s z"));
+                      string date = DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss zzz", CultureInfo.InvariantCulture);
+                      SB.Append(date.Remove(date.Length - 3, 1));
                       SB.Append("\r\n");
                       SB.Append("Subject: " + StripLineBreaks(message.Subject) + "\r\n");
                       SB.Append("X-Mailer: PocketFileManager " + "\r\n");
@@ -171,7 +175,7 @@ namespace WPTcpConnections.SMTP
                           builder.Append("Content-Type: text/plain\r\n");
                           builder.Append("Content-Transfer-Encoding: 7Bit\r\n");
                           builder.Append("\r\n");
-                          builder.Append(message.Body + "\r\n");
+                          builder.Append(Regex.Replace(message.Body, "^\\.", "..", RegexOptions.Multiline) + "\r\n");
                           builder.Append("\r\n");
                           builder.Append("--" + boundary + "\r\n");
                           builder.Append("Content-Type: " + GetMimeType(message.Filename) + "; name=\"" + StripLineBreaks(message.Filename) + "\"\r\n");
@@ -222,7 +226,7 @@ namespace WPTcpConnections.SMTP
                       else
                       {
                           progress.Report(100);
-                          string buff = message.Body;
+                          string buff = Regex.Replace(message.Body, "^\\.", "..", RegexOptions.Multiline);
                           if (!buff.EndsWith("\r\n")) buff = buff + "\r\n";
                           SB.Clear();
                           SB.Append("\r\n");
