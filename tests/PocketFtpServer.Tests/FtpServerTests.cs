@@ -168,7 +168,10 @@ namespace PocketFtpServer.Tests
             int port = Start(Provider("iso", out string local), FtpEnabledCommands.AllEnabled());
             var client = new FTPAsyncClient("127.0.0.1", port, "u", "p");
             var cancel = new CancellationTokenSource();
+            var refused = new FTPAsyncClient("127.0.0.1", port, "u", "wrong");
 
+            Assert.Contains("530", await refused.Login(cancel));
+            refused.Close();
             Assert.Equal("", await client.Login(cancel));
             Assert.True(await client.MakeFolder("made", cancel));
             Assert.True(Directory.Exists(Path.Combine(local, "made")));

@@ -96,12 +96,16 @@ namespace WPTcpConnections.FtpClient
 
                     if (res.Result == FTPClientCmdResult.crError)
                         throw new Exception(res.Error);
+                    if (res.ResponseCode >= 400)
+                        throw new Exception(res.Response);
 
                     res = await sendCmd("PASS",    _password, source);
                     logResult(res.Response);
 
                     if (res.Result == FTPClientCmdResult.crError)
                         throw new Exception(res.Error);
+                    if (res.ResponseCode >= 400)
+                        throw new Exception(res.Response);
 
                     _compl.SetResult("");
                 }
