@@ -80,7 +80,7 @@ namespace PocketFtpServer.Tests
         }
 
         [Fact]
-        public void VideoPlayerRelaysARangeRequestFromTheCloudItem()
+        public void VideoPlayerRelaysARangeRequestAndAChunkedAnswerFromTheCloudItem()
         {
             int port;
             using (var probe = new TcpListener(IPAddress.Loopback, 0))
@@ -91,7 +91,7 @@ namespace PocketFtpServer.Tests
             var cloud = new HttpListener();
             cloud.Prefixes.Add("http://127.0.0.1:" + port + "/");
             cloud.Start();
-            // The cloud item: answers a Range with 206 and the bytes asked for.
+            // The cloud item: answers a Range with 206 and the bytes asked for, then the whole item chunked.
             var serving = Task.Run(() =>
             {
                 var ctx = cloud.GetContext();
@@ -100,6 +100,10 @@ namespace PocketFtpServer.Tests
                 ctx.Response.AddHeader("Content-Range", "bytes " + range[0] + "-" + range[1] + "/" + Data.Length);
                 ctx.Response.ContentLength64 = range[1] - range[0] + 1;
                 ctx.Response.OutputStream.Write(Data, range[0], range[1] - range[0] + 1);
+                ctx.Response.Close();
+                ctx = cloud.GetContext();
+                ctx.Response.SendChunked = true;
+                ctx.Response.OutputStream.Write(Data);
                 ctx.Response.Close();
             });
             string webLink = "http://127.0.0.1:" + port + "/video.mp4";
@@ -131,6 +135,11 @@ namespace PocketFtpServer.Tests
                 Assert.StartsWith("HTTP/1.1 206 Partial Content\r\n", head);
                 Assert.Contains("\r\nContent-Range: bytes 1000-70999/200000\r\n", head);
                 Assert.Equal(Data.Skip(1000).Take(70000), body);
+
+                (head, body) = Request(server.LocalEndpoint, "GET / HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                Assert.StartsWith("HTTP/1.1 200 OK\r\n", head);
+                Assert.DoesNotContain("Transfer-Encoding", head);
+                Assert.Equal(Data, body);
                 Assert.True(serving.Wait(10000));
             }
             finally

@@ -403,9 +403,11 @@ namespace WPTcpConnections.Http.Messages
             FileStream = proxyResponse.GetResponseStream();
             ContentLength = proxyResponse.ContentLength;
             // Copies every upstream header as it is, replacing the Server, Connection and Date
-            // defaults when upstream sends them.
+            // defaults when upstream sends them; but Transfer-Encoding, since the response stream
+            // is already de-chunked.
             foreach (String header in proxyResponse.Headers.AllKeys)
-                SetHeader(header, proxyResponse.Headers[header]);
+                if (!header.Equals("Transfer-Encoding", StringComparison.OrdinalIgnoreCase))
+                    SetHeader(header, proxyResponse.Headers[header]);
         }
 
         public override String GetMessageAsString()
