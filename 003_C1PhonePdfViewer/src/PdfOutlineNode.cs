@@ -57,12 +57,12 @@ namespace C1.Phone.PdfViewer
                 {
                     return GetPage(PdfEncoding.GetString((byte[])target));
                 }
-                var action = PdfObject.GetValue("/A") as PdfObject;
+                var action = PdfObject.Dereference(PdfObject.GetValue("/A")) as Dictionary<string, object>;
                 if (action != null)
                 {
-                    target = action.GetValue("/D");
+                    action.TryGetValue("/D", out target);
                     targetList = target as List<object>;
-                    if (targetList != null && targetList.Count > 0)
+                    if (targetList != null && targetList.Count > 0 && targetList[0] is PdfObject)
                     {
                         return GetPage((PdfObject)targetList[0]);
                     }

@@ -52,8 +52,8 @@ namespace C1.Phone.PdfViewer
             if (_mediaBox.IsEmpty)
             {
                 _mediaBox = new Rect(0, 0, 595.3, 841.9);
-                XOffset = mediaBox != null && mediaBox.Count > 1 ? -Util.ParseDouble(mediaBox[0]) : 0;
-                YOffset = mediaBox != null && mediaBox.Count > 1 ? -Util.ParseDouble(mediaBox[1]) : 0;
+                XOffset = mediaBox != null && mediaBox.Count > 1 && Util.TryParseDouble(mediaBox[0], out double x) ? -x : 0;
+                YOffset = mediaBox != null && mediaBox.Count > 1 && Util.TryParseDouble(mediaBox[1], out double y) ? -y : 0;
                 _cropBox = _mediaBox;
             }
 
@@ -694,7 +694,7 @@ namespace C1.Phone.PdfViewer
 
         private bool ValidateFont3(PdfObject fontObject)
         {
-            return fontObject.GetValue("/Subtype").ToString() == "/Type3";
+            return fontObject != null && object.Equals(fontObject.GetValue("/Subtype"), "/Type3");
         }
 
         private string MergeSpaces(string str)

@@ -192,15 +192,16 @@ namespace PocketFtpServer.Tests
         }
 
         [Fact]
-        public void ShOperator_PaintsTheAxialShadingInPageSpace()
+        public void ShOperator_PaintsTheAxialShadingInPageSpace_AndNothingForAShadingWithoutType()
         {
-            string content = "1 0 0 1 50 0 cm /Sh1 sh";
+            string content = "/Sh2 sh 1 0 0 1 50 0 cm /Sh1 sh";
             var pdf = Pdf(
                 "<< /Type /Catalog /Pages 2 0 R >>",
                 "<< /Type /Pages /Kids [3 0 R] /Count 1 /MediaBox [0 0 200 200] >>",
-                "<< /Type /Page /Parent 2 0 R /Resources << /Shading << /Sh1 4 0 R >> >> /Contents 5 0 R >>",
+                "<< /Type /Page /Parent 2 0 R /Resources << /Shading << /Sh1 4 0 R /Sh2 6 0 R >> >> /Contents 5 0 R >>",
                 "<< /ShadingType 2 /ColorSpace /DeviceRGB /Coords [0 0 100 0] /Function << /FunctionType 2 /Domain [0 1] /C0 [1 0 0] /C1 [0 0 1] /N 1 >> >>",
-                $"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
+                $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
+                "<< /ColorSpace /DeviceRGB /Coords [0 0 100 0] /Function << /FunctionType 2 /Domain [0 1] /C0 [1 0 0] /C1 [0 0 1] /N 1 >> >>");
             var viewer = Open(pdf);
 
             var brush = (LinearGradientBrush)Elements(viewer.PageElement).OfType<Rectangle>().Single().Fill;
@@ -208,6 +209,59 @@ namespace PocketFtpServer.Tests
             Assert.Equal(new Point(150, 0), brush.EndPoint);
             Assert.Equal(Color.FromArgb(255, 255, 0, 0), brush.GradientStops.First().Color);
             Assert.Equal(Color.FromArgb(255, 0, 0, 255), brush.GradientStops.Last().Color);
+        }
+
+        [Fact]
+        public void Page_WithABrokenMediaBoxAndAFontGivenDirectly_LoadsAndItsTextIsFound()
+        {
+            string content = "BT /F1 12 Tf 20 150 Td (Direct font needle) Tj ET";
+            var pdf = Pdf(
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [/Bad 0 200 200] /Resources << /Font << /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >> /Contents 4 0 R >>",
+                $"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
+            var viewer = Open(pdf);
+
+            viewer.FindText = "needle";
+            viewer.FindNextCommand.Execute(null);
+            Assert.Equal("Direct font needle", viewer.FoundTextBlock.Text);
+        }
+
+        [Fact]
+        public void PageText_HoldsASignatureFieldsTextOnce_WhetherThePagePaintsFormsOrNot()
+        {
+            string paintsTwice = "/Fm1 Do /Fm1 Do", paintsNone = "0 0 m", form = "0 0 m", signed = "BT /F1 10 Tf (Signed) Tj ET";
+            var pdf = Pdf(
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 /MediaBox [0 0 200 200] >>",
+                "<< /Type /Page /Parent 2 0 R /Resources << /XObject << /Fm1 5 0 R >> >> /Contents 6 0 R /Annots [8 0 R] >>",
+                "<< /Type /Page /Parent 2 0 R /Contents 7 0 R /Annots [8 0 R] >>",
+                $"<< /Type /XObject /Subtype /Form /BBox [0 0 10 10] /Length {form.Length} >>\nstream\n{form}\nendstream",
+                $"<< /Length {paintsTwice.Length} >>\nstream\n{paintsTwice}\nendstream",
+                $"<< /Length {paintsNone.Length} >>\nstream\n{paintsNone}\nendstream",
+                "<< /Type /Annot /Subtype /Widget /FT /Sig /Rect [0 0 50 20] /AP << /N 9 0 R >> >>",
+                $"<< /Type /XObject /Subtype /Form /BBox [0 0 50 20] /Resources << /Font << /F1 10 0 R >> >> /Length {signed.Length} >>\nstream\n{signed}\nendstream",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>");
+            var parser = new PdfParser(new MemoryStream(pdf), null, null);
+
+            Assert.Equal(new[] { "Signed", "Signed" }, parser.Pages.Select(p => p.PageText));
+        }
+
+        [Fact]
+        public void OutlineItem_GoToActionTargetsItsPage_AndAPageNumberTargetsNone()
+        {
+            var pdf = Pdf(
+                "<< /Type /Catalog /Pages 2 0 R /Outlines 5 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 /MediaBox [0 0 200 200] >>",
+                "<< /Type /Page /Parent 2 0 R >>",
+                "<< /Type /Page /Parent 2 0 R >>",
+                "<< /Type /Outlines /First 6 0 R /Last 7 0 R /Count 2 >>",
+                "<< /Title (Two) /Parent 5 0 R /Next 7 0 R /A << /S /GoTo /D [4 0 R /Fit] >> >>",
+                "<< /Title (Number) /Parent 5 0 R /Prev 6 0 R /A << /S /GoTo /D [0 /Fit] >> >>");
+            var outline = new PdfOutlineNode(new PdfParser(new MemoryStream(pdf), null, null), 5);
+
+            Assert.Equal(1, outline.Children[0].TargetPage.PageIndex);
+            Assert.Null(outline.Children[1].TargetPage);
         }
 
         [Fact]
