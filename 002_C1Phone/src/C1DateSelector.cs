@@ -422,8 +422,11 @@ namespace C1.Phone
                 if (_elementDaysList != null)
                 {
                     // The selection is clamped before items are removed, so it never points past
-                    // the end. An index of -1 stays -1.
+                    // the end. An index of -1 stays -1. The guard flag keeps the days handler from
+                    // building a date from month and year lists that are not updated yet.
+                    _updatingSelection = true;
                     _elementDaysList.SelectedIndex = Math.Min(_elementDaysList.SelectedIndex, newDaysCount - 1);
+                    _updatingSelection = false;
                 }
 
                 // Removes from the end so the remaining items keep days 1..n in order.

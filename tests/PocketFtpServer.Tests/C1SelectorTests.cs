@@ -64,6 +64,12 @@ namespace PocketFtpServer.Tests
             Assert.Equal(new DateTime(2023, 2, 28), date.SelectedDate);
             Assert.Equal(28, date.Group[2].Items.Count);
             Assert.Equal(new[] { "February", "28", "2023" }, Columns(date));
+
+            // Set by code from day 31 to a month of 30 days.
+            date.SelectedDate = new DateTime(2023, 3, 31);
+            date.SelectedDate = new DateTime(2023, 4, 15);
+            Assert.Equal(new DateTime(2023, 4, 15), date.SelectedDate);
+            Assert.Equal(new[] { "April", "15", "2023" }, Columns(date));
         }
 
         [Fact]
