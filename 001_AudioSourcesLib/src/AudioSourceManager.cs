@@ -24,9 +24,11 @@ namespace AudioSourcesLib
         {
             using (var storage = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                // With no saved file yet, the list is left as it is.
+                // With no saved file yet, the list is left as it is; else it is replaced by the
+                // file's tracks.
                 if (storage.FileExists(DBFileName))
                 {
+                    AllTracks.Clear();
                     using (var reader = new BinaryReader(storage.OpenFile(DBFileName, FileMode.Open, FileAccess.Read)))
                     {
                         // The file starts with a 32-bit track count, followed by that many records

@@ -27,6 +27,7 @@ namespace PocketFtpServer.Tests
         {
             SaveTracks("one", "two");
             var read = new AudioSourceManager();
+            read.ReloadTracks();
             Assert.Equal(new[] { "one", "two" }, read.AllTracks.Select(x => x.Title));
             Assert.EndsWith("two.mp3", read.AllTracks[1].FilePath);
             Assert.Equal("B", read.AllTracks[1].Album);
