@@ -89,15 +89,28 @@ namespace PocketFtpServer.Tests
             return msg;
         }
 
-        [Fact]
-        public async Task SendEmailDeliversHeadersBodyAndAttachment()
+        /// <summary>A cloud file's download stream, which hands out a few bytes a read.</summary>
+        sealed class Download : MemoryStream
+        {
+            public Download(byte[] data) : base(data) { }
+            public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancel) => base.ReadAsync(buffer, offset, Math.Min(count, 10), cancel);
+            public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancel = default) => base.ReadAsync(buffer.Slice(0, Math.Min(buffer.Length, 10)), cancel);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task SendEmailDeliversHeadersBodyAndAttachment(bool downloaded)
         {
             var data = Enumerable.Range(0, 10000).Select(i => (byte)(i * 13)).ToArray();
             using (var server = new Server())
             {
                 var progress = new Progress();
                 var client = new SmtpClient("127.0.0.1", server.Port, "me@example.com", "me@example.com", "secret", false);
-                Assert.True(await client.SendEmail(Message(data), new CancellationTokenSource(), progress).WaitAsync(TimeSpan.FromSeconds(20)), client.LastError);
+                var msg = Message(data);
+                if (downloaded)
+                    msg.Attachment = new Download(data);
+                Assert.True(await client.SendEmail(msg, new CancellationTokenSource(), progress).WaitAsync(TimeSpan.FromSeconds(20)), client.LastError);
 
                 string mail = Assert.Single(server.Messages);
                 Assert.StartsWith("From: me@example.com <me@example.com>\r\nTo: you@example.com\r\nCc: him@example.com\r\n", mail);

@@ -193,7 +193,7 @@ namespace WPTcpConnections.SMTP
                                   throw new Exception("Canceled");
                               }
 
-                              int num = await message.Attachment.ReadAsync(buff, 0, buff.Length, token.Token);
+                              int num = await message.Attachment.ReadAtLeastAsync(buff, buff.Length, false, token.Token);
                               offs = num;
                               int percent = (int)(((double)message.Attachment.Position / (double)message.Attachment.Length) * 100);
                               progress.Report(percent);
