@@ -20,7 +20,7 @@ namespace PocketFtpServer
     {
         /// <summary>
         /// Null until a server is started and again after StopServer has finished; UpdateTotal
-        /// reads it without a check.
+        /// reads it once and skips the count when it is null.
         /// </summary>
         private WPTcpConnections.Ftp.FtpServer server;
         /// <summary>
@@ -100,13 +100,15 @@ namespace PocketFtpServer
                 
         /// <summary>
         /// Dispatcher.BeginInvoke runs later, so server is read when the action runs, not when
-        /// UpdateTotal is called; if StopServer has cleared it by then, the read throws.
+        /// UpdateTotal is called; if StopServer has cleared it by then, the count is left as it is.
         /// </summary>
         private void UpdateTotal()
         {
             Dispatcher.BeginInvoke(() =>
             {
-                txtConnections.Text = server.ConnectionsCount.ToString();
+                var current = server;
+                if (current != null)
+                    txtConnections.Text = current.ConnectionsCount.ToString();
             });
         }
         

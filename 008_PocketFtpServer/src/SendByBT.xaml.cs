@@ -47,6 +47,11 @@ namespace PocketFtpServer
         /// packet and must fit in 16 bits.
         /// </summary>
         private int packetSize = 16384;
+        /// <summary>
+        /// The maximum OBEX packet length the peer answered the connect with; no packet sent may be
+        /// longer.
+        /// </summary>
+        private int peerMaxPacketLength;
         private string fileToSend;
         private string fileName;
         #endregion
@@ -61,8 +66,18 @@ namespace PocketFtpServer
         private async void Search()
         {
             PeerFinder.AlternateIdentities["Bluetooth:Paired"] = "";
-            var peerFinder = PeerFinder.FindAllPeersAsync();
-            var allPeers = await peerFinder;
+            System.Collections.Generic.IReadOnlyList<PeerInformation> allPeers;
+            try
+            {
+                var peerFinder = PeerFinder.FindAllPeersAsync();
+                allPeers = await peerFinder;
+            }
+            catch (Exception ex)
+            {
+                // Bluetooth switched off: the search fails; refresh searches again.
+                ShowMessage(ex.Message, AppResources.txt_error);
+                return;
+            }
 
             foreach (var peer in allPeers)
             {
@@ -330,6 +345,7 @@ namespace PocketFtpServer
                 byte OBEXrespVer = msg[0];
                 byte OBEXflags = msg[1];
                 var respMaxPacketLength = (msg[2] << 8) + msg[3];
+                peerMaxPacketLength = respMaxPacketLength;
                 hasConnectionId = false;
                 
                 // A response longer than the 7 fixed bytes is taken to carry a Connection Id
@@ -343,8 +359,8 @@ namespace PocketFtpServer
                 }
                 setStatus(AppResources.txt_Connected);
 
-                // The peer's maximum packet length is returned but never used to size packets. Any
-                // positive value counts as success.
+                // The peer's maximum packet length sizes the PUT packets (SendStream). Any positive
+                // value counts as success.
                 return respMaxPacketLength;
             }
             else
@@ -361,7 +377,9 @@ namespace PocketFtpServer
         {
             
             
-            int packetSize = (int)this.packetSize;
+            // No packet may exceed the peer's maximum: the body leaves room for the first packet's
+            // headers, 19 bytes with the Connection Id and the name (2 bytes a character, and its null).
+            int packetSize = Math.Min(this.packetSize, peerMaxPacketLength - 19 - (file_name.Length + 1) * 2);
             // Example: length 40000 with 16384-byte chunks gives 3 blocks of 16384, 16384 and 7232
             // bytes. A zero-length file gives 0 blocks, so nothing is sent and the method returns
             // true.
@@ -410,7 +428,10 @@ namespace PocketFtpServer
                      bytesRead = new byte[length-i*packetSize];
                 }
 
-                _file.Read(bytesRead, 0, bytesRead.Length);
+                // A read may return fewer bytes than asked, so the block is read until full.
+                int got = 0, n;
+                while (got < bytesRead.Length && (n = _file.Read(bytesRead, got, bytesRead.Length - got)) > 0)
+                    got += n;
 
                 // The extra 5 bytes hold the Connection Id header (1 tag + 4 value), sent only in
                 // the first packet.

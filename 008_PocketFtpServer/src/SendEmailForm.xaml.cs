@@ -19,11 +19,12 @@ namespace PocketFtpServer
             
             localizeToolbar();
 
-            // Without a selected item there is nothing to send, so the page leaves at once and
-            // fillData never runs.
+            // Without a selected item there is nothing to send, so the page leaves as soon as it is
+            // shown (the navigation service is not there yet in the constructor) and fillData never
+            // runs.
             if (StaticDB.editItem == null)
             {
-                NavigationService.GoBack();
+                Dispatcher.BeginInvoke(() => NavigationService.GoBack());
                 return;
             }
 

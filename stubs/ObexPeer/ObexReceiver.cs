@@ -1,6 +1,7 @@
 // Stand-in for the OBEX Object Push server of a Bluetooth device, over TCP on 127.0.0.1: takes CONNECT, PUT in
 // parts (Name, Length, Body, End of Body headers) and DISCONNECT, and saves each object it receives in its
-// folder under the object's name.
+// folder under the object's name. It answers CONNECT with its maximum packet length (MaxPacket) and refuses a
+// longer packet with Bad Request, closing the connection.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +23,8 @@ namespace ObexPeer
             public byte[] Data;
         }
 
-        const int MaxPacket = 0xFFFF;
+        /// <summary>The longest OBEX packet this device takes.</summary>
+        public int MaxPacket { get; set; } = 0xFFFF;
         readonly string _folder;
         readonly TcpListener _listener;
 
@@ -72,12 +74,17 @@ namespace ObexPeer
                         if (head == null)
                             return;
                         int length = head[1] << 8 | head[2];
+                        if (length > MaxPacket)
+                        {
+                            Reply(stream, 0xC0, null); // bad request
+                            return;
+                        }
                         byte[] rest = ReadExactly(stream, length - 3);
                         switch (head[0])
                         {
                             case 0x80: // CONNECT: version, flags, max packet length, then headers
                                 connectLength = Headers(rest, 4, null, null);
-                                Reply(stream, 0xA0, new byte[] { 0x10, 0x00, MaxPacket >> 8, MaxPacket & 0xFF });
+                                Reply(stream, 0xA0, new byte[] { 0x10, 0x00, (byte)(MaxPacket >> 8), (byte)(MaxPacket & 0xFF) });
                                 break;
                             case 0x02: // PUT, more to come
                             case 0x82: // PUT, final

@@ -58,6 +58,7 @@ namespace PocketFtpServer.Tests
             Directory.Delete(_phone, true);
             Environment.SetEnvironmentVariable("PHONE_NFC_PEER", null);
             Environment.SetEnvironmentVariable("PHONE_BLUETOOTH_PEERS", null);
+            Environment.SetEnvironmentVariable("PHONE_BLUETOOTH", null);
         }
 
         static void Set(string key, object value)
@@ -128,6 +129,19 @@ namespace PocketFtpServer.Tests
 
             page = Until(_device, "menu stop", p => p.Contains("Server closed"));
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 2121).Dispose());
+
+            // A client's event still queued when the page is left and its server stopped: the app goes on.
+            _device.Run("menu start");
+            page = OnUi(() =>
+            {
+                App.RootFrame.GoBack();
+                System.Windows.Deployment.Current.Dispatcher.BeginInvoke(() => Thread.Sleep(1000));
+                using (var client = new TcpClient("127.0.0.1", 2121))
+                    client.GetStream().Read(new byte[100], 0, 100);
+                Thread.Sleep(300);
+            });
+            Assert.Contains("== MainPage", page);
+            Assert.DoesNotContain("unhandled exception", page);
         }
 
         [Fact]
@@ -171,7 +185,16 @@ namespace PocketFtpServer.Tests
                 Set("SmtpUsername", "me@example.com");
                 Set("SmtpPassword", "wrong");
                 Phone.Start(_device);
-                var page = SendFromItemMenu("send by e-mail");
+                // Opened with no file chosen, the page goes back.
+                var page = OnUi(() =>
+                {
+                    PocketFtpServer.Classes.StaticDB.editItem = null;
+                    App.RootFrame.Navigate(new Uri("/SendEmailForm.xaml", UriKind.Relative));
+                });
+                Assert.Contains("== MainPage", page);
+                Assert.DoesNotContain("unhandled exception", page);
+
+                page = SendFromItemMenu("send by e-mail");
                 Assert.Contains("txtMessage: [Your message is ready: " + _name + "]", page);
                 _device.Run("type txtRecipient you@example.com");
                 _device.Run("type txtSubject \"the file\"");
@@ -195,9 +218,11 @@ namespace PocketFtpServer.Tests
         {
             string received = Path.Combine(_phone, "peer");
             using (var peer = new ObexPeer.ObexReceiver(received))
+            using (var watch = new ObexPeer.ObexReceiver(Path.Combine(_phone, "watch")) { MaxPacket = 4096 })
             {
                 peer.Start();
-                Environment.SetEnvironmentVariable("PHONE_BLUETOOTH_PEERS", "MyPC=127.0.0.1:" + peer.Port);
+                watch.Start();
+                Environment.SetEnvironmentVariable("PHONE_BLUETOOTH_PEERS", "MyPC=127.0.0.1:" + peer.Port + ";Watch=127.0.0.1:" + watch.Port);
                 Phone.Start(_device);
 
                 var page = OnUi(() => App.RootFrame.Navigate(new Uri("/SendByBT.xaml", UriKind.Relative)));
@@ -205,8 +230,15 @@ namespace PocketFtpServer.Tests
                 page = _device.Run("answer Ok");
                 Assert.Contains("== MainPage", page);
 
-                page = SendFromItemMenu("send by bluetooth");
+                // With Bluetooth off the search says so; switched on, refresh finds the devices.
+                Environment.SetEnvironmentVariable("PHONE_BLUETOOTH", "off");
+                SendFromItemMenu("send by bluetooth");
+                Until(_device, "wait 0", p => p.Contains("Bluetooth is turned off."));
+                _device.Run("answer Ok");
+                Environment.SetEnvironmentVariable("PHONE_BLUETOOTH", null);
+                page = _device.Run("menu refresh");
                 Assert.Contains("txtFileName: " + _name, page);
+                Assert.DoesNotContain("unhandled exception", page);
                 _device.Run("select lbDevices MyPC");
                 page = Until(_device, "menu send", p => p.Contains("txtStatus: ok"));
                 Assert.Contains("txtDevName: MyPC", page);
@@ -214,6 +246,11 @@ namespace PocketFtpServer.Tests
                 var file = Assert.Single(peer.Files);
                 Assert.Equal((_name, 70000L, 70000L), (file.Name, file.Length, file.ConnectLength));
                 Assert.Equal(_data, File.ReadAllBytes(Path.Combine(received, _name)));
+
+                // A device that takes shorter packets gets the file in packets no longer than that.
+                _device.Run("select lbDevices Watch");
+                Until(_device, "menu send", p => watch.Files.Count > 0 || p.Contains("txtStatus: Failed"));
+                Assert.Equal(_data, Assert.Single(watch.Files).Data);
             }
         }
     }
