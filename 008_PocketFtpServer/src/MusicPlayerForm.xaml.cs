@@ -17,8 +17,8 @@ namespace PocketFtpServer
     public partial class MusicPlayerForm : PhoneApplicationPage
     {
         /// <summary>
-        /// This one-second timer runs for the whole life of the page. It is started in the
-        /// constructor and never stopped here.
+        /// This one-second timer runs while the page is shown: it is started in the constructor
+        /// and again on each return to the page, and stopped when the page is left.
         /// </summary>
         private DispatcherTimer timer = null;
         /// <summary>
@@ -194,6 +194,7 @@ namespace PocketFtpServer
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             RotateLogo.Begin();
+            timer.Start();
             
             //Норм. очистим BACK-STACK:
             if (NavigationContext.QueryString.ContainsKey("clearBackStack"))
@@ -232,6 +233,7 @@ namespace PocketFtpServer
 
             if (Player != null)
                 Player.PlayStateChanged -= Player_PlayStateChanged;
+            timer.Stop();
         }
 
         private void prevClick(object sender, EventArgs e)

@@ -67,13 +67,17 @@ namespace PocketFtpServer
                             server = new HttpServer(25, 65536);
                             server.TextReceived += server_TextReceived;
                             // Listens on loopback only, so only the phone itself can reach the
-                            // relay; start-up errors are swallowed.
+                            // relay; a relay that fails to start is dropped, so the next visit
+                            // tries again.
                             server.Start(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
                         }
-                        catch { }
+                        catch
+                        {
+                            server = null;
+                        }
                     }
-                    // Items without a direct link get no Source.
-                    if (StaticDB.editItem.fsItem.Owner.CanGetDirectLink)
+                    // Items without a direct link, or without a relay, get no Source.
+                    if (server != null && StaticDB.editItem.fsItem.Owner.CanGetDirectLink)
                     {
                         webLink = await StaticDB.editItem.fsItem.Owner.GetDirectLink(StaticDB.editItem.fsItem);
                         // The player asks the relay rather than the remote URL, so the relay can
@@ -100,6 +104,8 @@ namespace PocketFtpServer
 
         async private void server_TextReceived(object sender, HttpDataReceivedEventArgs e)
         {
+            // The relay that took the request answers it, even once the page has been left.
+            var server = sender as HttpServer;
             // Runs off the server's thread because the wait below can block for up to 20 seconds.
             await Task.Run(() =>
                 {

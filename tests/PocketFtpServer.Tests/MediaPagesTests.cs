@@ -214,6 +214,17 @@ namespace PocketFtpServer.Tests
             for (int i = 0; i < 50 && Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.PlayerState != Microsoft.Phone.BackgroundAudio.PlayState.Stopped; i++)
                 Thread.Sleep(100);
             Assert.Equal(Microsoft.Phone.BackgroundAudio.PlayState.Stopped, Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.PlayerState);
+
+            // Left, the page no longer follows the playing track's position.
+            FrameworkElement left = null;
+            OnUi(() => left = (FrameworkElement)App.RootFrame.Content);
+            _device.Run("back");
+            double Position() { double v = 0; OnUi(() => v = ((System.Windows.Controls.Slider)left.FindName("sldPosition")).Value); return v; }
+            double shown = Position();
+            OnUi(() => Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.Play());
+            Thread.Sleep(2500);
+            Assert.Equal(shown, Position());
+            OnUi(() => Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.Stop());
         }
 
         [Fact]
@@ -265,6 +276,27 @@ namespace PocketFtpServer.Tests
                 Open(_device, "local.mp4");
                 page = WaitFor(_device, "mediaElement1: playing");
                 Assert.StartsWith("playing stream (2345 bytes)", Shown(page, "mediaElement1"));
+
+                // A request the relay still forwards when the page is left (the cloud holds it back) is answered.
+                _device.Run("back");
+                _device.Run("back");
+                _device.Run("back");
+                Open(_device, "Box (viewer)");
+                Open(_device, "movie.mp4");
+                string relay = "http://" + Shown(WaitFor(_device, "mediaElement1: playing"), "mediaElement1").Split('/')[2] + "/";
+                cloud.Stop();
+                var held = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, cloud.Port);
+                held.Start();
+                using (var http = new System.Net.Http.HttpClient())
+                {
+                    var answer = http.GetAsync(relay);
+                    var forwarded = held.AcceptTcpClientAsync();
+                    Assert.True(forwarded.Wait(TimeSpan.FromSeconds(20)));
+                    using (forwarded.Result)
+                        Assert.Contains("== MainPage", _device.Run("back"));
+                    held.Stop();
+                    Assert.Equal(System.Net.HttpStatusCode.NotFound, answer.Result.StatusCode);
+                }
             }
             finally
             {
