@@ -175,6 +175,7 @@ namespace PocketFtpServer
             // gives 5, 6, 7. Non-numeric input leaves the start at 0.
             int firstTrackNum = 0;
             int.TryParse(this.txtTrack.Text, out firstTrackNum);
+            bool failed = false;
 
             foreach (var file in StaticDB.editItems)
             {
@@ -263,7 +264,17 @@ namespace PocketFtpServer
                         mp3.WriteTag(tag, 2, 3, WriteConflictAction.Replace);
                     }
                 }
-                catch { }
+                catch
+                {
+                    failed = true;
+                }
+            }
+            // A file that could not be opened or written keeps the page open, so the edits are
+            // not lost without notice.
+            if (failed)
+            {
+                MessageBox.Show(AppResources.txt_UnableToSaveChanges);
+                return;
             }
             EDITRESULT = 2;
             NavigationService.GoBack();
@@ -304,7 +315,7 @@ namespace PocketFtpServer
         /// </summary>
         void menu_MenuSelected(object sender, SelectedFileEventArgs e)
         {
-            using (Stream stream = File.Open(e.File.fsItem.OSFullPath, FileMode.Open))
+            using (Stream stream = File.Open(e.File.fsItem.OSFullPath, FileMode.Open, FileAccess.Read))
             {
                 var mp3 = new Id3.Mp3Stream(stream, Mp3Permissions.Read);
                 if (mp3.HasTags)

@@ -196,6 +196,14 @@ namespace PocketFtpServer.Tests
             page = Run("menu fill from file", p => p.Contains("popup"));
             page = Run("tap mainList 1", p => p.Contains("Album [First]"));
             Assert.Contains("[x] Artist [The Band] [x] Contributors [Ann;Bob;] [x] Album [First] [x] Year [1999]", page);
+
+            // A file gone since it was chosen: saving says so and the page stays with the edits.
+            File.Delete(Path.Combine(_pictures, "0.mp3"));
+            page = Run("menu save", p => p.Contains("message box"));
+            Assert.Contains(PocketFtpServer.Resources.AppResources.txt_UnableToSaveChanges, page);
+            page = _device.Run("answer ok");
+            Assert.Contains("== EditIDTag", page);
+            Assert.Contains("Album [First]", page);
         }
 
         [Fact]
