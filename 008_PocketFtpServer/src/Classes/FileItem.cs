@@ -130,7 +130,8 @@ namespace PocketFtpServer.Classes
                     
                              Deployment.Current.Dispatcher.BeginInvoke(() =>
                             {
-                                if (StaticDB.StopAll)
+                                // StopLoadThumbnail may have nulled _thumbnail before this runs.
+                                if (StaticDB.StopAll || _cancelLoad)
                                 {
                                     return;
                                 }

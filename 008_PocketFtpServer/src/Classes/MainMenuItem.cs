@@ -140,11 +140,11 @@ namespace PocketFtpServer.Classes
         {
             if ((int)value == 0)
             {
-                return 0.0m;
+                return 0.0;
             }
             else
             {
-                return 1.0m;
+                return 1.0;
             } 
         }
 

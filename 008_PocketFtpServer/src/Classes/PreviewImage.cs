@@ -50,7 +50,7 @@ namespace PocketFtpServer.Classes
             // Source always holds this placeholder after a reset, so the getter's fallback to
             // _thumbSource applies only after Source is set to null.
             BitmapImage source = new BitmapImage(new Uri("Assets/loading.png", UriKind.Relative));
-            _source = source;
+            Source = source;
         }
         public BitmapSource ThumbnailSource
         {
@@ -122,7 +122,7 @@ namespace PocketFtpServer.Classes
                        {
                            try
                            {
-                               System.IO.Stream res = await PictureFile.fsItem.Owner.OpenThumbnail(PictureFile.fsItem);
+                               using System.IO.Stream res = await PictureFile.fsItem.Owner.OpenThumbnail(PictureFile.fsItem);
 
                                if (cancelation.IsCancellationRequested)
                                {
@@ -184,6 +184,9 @@ namespace PocketFtpServer.Classes
                            }
                            catch
                            {
+                               // A thumbnail that cannot be opened or read is skipped: the full
+                               // image is still loaded, from the UI thread as above.
+                               Deployment.Current.Dispatcher.BeginInvoke(() => StartLoadFullImage());
                            }
                        }, cancelation.Token);
 
@@ -215,6 +218,7 @@ namespace PocketFtpServer.Classes
 
                                 Stopwatch sws = new Stopwatch();
                                 sws.Start();
+                                using (res)
                                 if (res != null)
                                 {
 

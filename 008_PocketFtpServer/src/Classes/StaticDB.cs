@@ -571,8 +571,15 @@ namespace PocketFtpServer.Classes
 
         internal async static void doPlayFolder(string p)
         {
-            // A dummy file name is appended so GetDirectoryName yields the folder p itself.
-            if (prepareAndPlayFiles(null, p + @"\aaa") == 0)
+            // A dummy file name is appended so GetDirectoryName yields the folder p itself. A folder
+            // that was deleted or cannot be read counts as one without music.
+            int count = 0;
+            try
+            {
+                count = prepareAndPlayFiles(null, p + @"\aaa");
+            }
+            catch { }
+            if (count == 0)
             {
                 await MBStatic.ShowError(AppResources.txt_NoMusicFilesFound, false);
             }
