@@ -540,9 +540,9 @@ namespace SkyDriveClient
             if (e.Uri.AbsoluteUri.ToLower().Contains("https://oauth.live.com/desktop?code"))
             {
                 string paramStr = e.Uri.AbsoluteUri.Remove(0, e.Uri.AbsoluteUri.IndexOf('?') + 1);
-                // The query is split on '=', so pars[0] is the first key and pars[1] is the text
-                // that follows it.
-                string[] pars = paramStr.Split('=');
+                // The query is split on '=' and '&', so pars[0] is the first key and pars[1] is its
+                // value.
+                string[] pars = paramStr.Split('=', '&');
 
                 if (pars[0] == "code")
                 {
@@ -560,11 +560,11 @@ namespace SkyDriveClient
                     uploadRequest.BeginGetResponse((result) =>
                     {
                         HttpWebRequest request = result.AsyncState as HttpWebRequest;
-                        using (WebResponse response = request.EndGetResponse(result))
+                        try
                         {
-                            using (Stream streamResult = response.GetResponseStream())
+                            using (WebResponse response = request.EndGetResponse(result))
                             {
-                                try
+                                using (Stream streamResult = response.GetResponseStream())
                                 {
                                     DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(WindowsLiveAuthorizationCode));
                                     WindowsLiveAuthorizationCode authCode = serializer.ReadObject(streamResult) as WindowsLiveAuthorizationCode;
@@ -586,18 +586,17 @@ namespace SkyDriveClient
                                         });
                                     }
                                 }
-                                catch (Exception exc)
+                            }
+                        }
+                        catch (Exception exc)
+                        {
+                            LoginResultEventArgs args = new LoginResultEventArgs(LoginResult.AccessDenied, exc.Message);
+                            if (OnLoginComplete != null)
+                            {
+                                Deployment.Current.Dispatcher.BeginInvoke(() =>
                                 {
-                                    LoginResultEventArgs args = new LoginResultEventArgs(LoginResult.AccessDenied, exc.Message);
-                                    if (OnLoginComplete != null)
-                                    {
-                                        Deployment.Current.Dispatcher.BeginInvoke(() =>
-                                        {
-                                            OnLoginComplete.Invoke(this, args);
-                                        });
-                                    }
-                                }
-
+                                    OnLoginComplete.Invoke(this, args);
+                                });
                             }
                         }
                     }, (object)uploadRequest);
@@ -905,7 +904,8 @@ namespace SkyDriveClient
                     try
                     {
                         uploadRequest.Abort();
-                        stream.Close();
+                        if (stream != null)
+                            stream.Close();
                         UpdateError(exc.Message, state);
                         return;
                     }
@@ -1090,7 +1090,8 @@ namespace SkyDriveClient
                 {
                     if (args.AutoCloseStream)
                         args.FileStream.Close();
-                    stream.Close();
+                    if (stream != null)
+                        stream.Close();
                     uploadRequest.Abort();
                     UploadError(ex.Message, args.State);
                     return;
@@ -1159,7 +1160,7 @@ namespace SkyDriveClient
                     {
                         // A rejected token is marked expired one day back and saved. The next
                         // LoginAsync then goes to RenewToken instead of reporting Logged.
-                        if (we.Response.Headers.AllKeys.Contains("WWW-Authenticate") && we.Response.Headers["WWW-Authenticate"].Contains("invalid_token"))
+                        if (we.Response != null && we.Response.Headers.AllKeys.Contains("WWW-Authenticate") && we.Response.Headers["WWW-Authenticate"].Contains("invalid_token"))
                         {
                             UserToken.ExpiresIn = DateTime.Now.AddDays(-1);
                             SaveToIsolatedStorage();
@@ -1305,10 +1306,10 @@ namespace SkyDriveClient
         /// </summary>
         public void RenewToken(object state)
         {
-            ShowRefreshPage();
-            // If another operation is running, nothing is sent.
+            // If another operation is running, nothing is shown or sent.
             if (_currentProcessType != CurrentProcessType.Idle)
                 return;
+            ShowRefreshPage();
 
             _currentProcessType = CurrentProcessType.RenewToken;
 
@@ -1405,9 +1406,14 @@ namespace SkyDriveClient
                 if (OnLoginComplete != null)
                 {
                     LoginResultEventArgs args = new LoginResultEventArgs(LoginResult.AccessDenied, exc.Message);
-                    ClosePopup();
-                    OnLoginComplete.Invoke(this, args);
+                    Deployment.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        ClosePopup();
+                        OnLoginComplete.Invoke(this, args);
+                    });
                 }
+                else
+                    Deployment.Current.Dispatcher.BeginInvoke(() => { ClosePopup(); });
             }
             _currentProcessType = CurrentProcessType.Idle;
         }
@@ -1477,7 +1483,7 @@ namespace SkyDriveClient
                     else
                         error = "";
 
-                    if (OnDownloadFileComplete != null)
+                    if (OnDownloadFileComplete != null && error != "")
                     {
                         DownloadFileEnevtAgrs eargs = new DownloadFileEnevtAgrs(OperationResult.Error, args.State, error, null);
                         OnDownloadFileComplete.Invoke(this, eargs);
@@ -1569,7 +1575,7 @@ namespace SkyDriveClient
                     else
                         error = "";
 
-                    if (OnGetFilesComplete != null)
+                    if (OnGetFilesComplete != null && error != "")
                     {
                         GetFilesEventArgs eargs = new GetFilesEventArgs(OperationResult.Error, null, args.State, error);
                         OnGetFilesComplete.Invoke(this, eargs);
@@ -1643,7 +1649,8 @@ namespace SkyDriveClient
                     string ex = exp.Message;
                     if (we.Status == WebExceptionStatus.RequestCanceled)
                         ex = "";
-                    ErrorCreateFolder(ex, args.State);
+                    if (ex != "")
+                        ErrorCreateFolder(ex, args.State);
                 }
                 else
                     ErrorCreateFolder(exp.Message, args.State);
@@ -1679,7 +1686,8 @@ namespace SkyDriveClient
                     string ex = we.Status.ToString();
                     if (we.Status == WebExceptionStatus.RequestCanceled)
                         ex = "";
-                    ErrorCreateFolder(ex, args.State);
+                    if (ex != "")
+                        ErrorCreateFolder(ex, args.State);
                 }
                 else
                     ErrorCreateFolder(exp.Message, args.State);
