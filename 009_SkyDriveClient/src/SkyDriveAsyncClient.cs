@@ -224,6 +224,11 @@ namespace SkyDriveClient
             var renewCompletionSource = new TaskCompletionSource<bool>();
             Task task = new Task(() =>
             {
+                if (UserToken == null)
+                {
+                    renewCompletionSource.SetResult(false);
+                    return;
+                }
                 _currentProcessType = CurrentProcessType.RenewToken;
                 var taskArgs = new Dictionary<string, string>
                           {
@@ -291,6 +296,7 @@ namespace SkyDriveClient
                             }
                             catch (Exception e)
                             {
+                                _currentProcessType = CurrentProcessType.Idle;
                                 renewCompletionSource.SetResult(false);
                             }
                         }, requestArgs);
@@ -437,6 +443,7 @@ namespace SkyDriveClient
         {
             if (this._currentProcessType == CurrentProcessType.Logginin)
             {
+                this._currentProcessType = CurrentProcessType.Idle;
                 ClosePopup();
                 _cancelProcess.Cancel();
                 // Cancelling the UI login task makes the await in LoginAsync throw. Its catch then
@@ -475,7 +482,7 @@ namespace SkyDriveClient
             if (e.Uri.AbsoluteUri.ToLower().Contains(ServiceUrl.Of("https://oauth.live.com/desktop?code")))
             {
                 string d = e.Uri.AbsoluteUri.Remove(0, e.Uri.AbsoluteUri.IndexOf('?') + 1);
-                string[] param = d.Split('=');
+                string[] param = d.Split('=', '&');
                 if (param[0] == "code")
                 {
                     this.TokenCode = param[1];
@@ -488,11 +495,11 @@ namespace SkyDriveClient
                     {
 
                         HttpWebRequest req = result.AsyncState as HttpWebRequest;
-                        using (WebResponse resp = req.EndGetResponse(result))
+                        try
                         {
-                            using (Stream stream = resp.GetResponseStream())
+                            using (WebResponse resp = req.EndGetResponse(result))
                             {
-                                try
+                                using (Stream stream = resp.GetResponseStream())
                                 {
                                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(WindowsLiveAuthorizationCode));
                                     WindowsLiveAuthorizationCode win = ser.ReadObject(stream) as WindowsLiveAuthorizationCode;
@@ -505,12 +512,12 @@ namespace SkyDriveClient
                                     SaveToIsolatedStorage();
                                     uiLoginCompletionSource.SetResult(login);
                                 }
-                                catch (Exception ex)
-                                {
-                                    LoginResultEventArgs loginResult = new LoginResultEventArgs(LoginResult.AccessDenied, ex.Message);
-                                    uiLoginCompletionSource.SetResult(loginResult);
-                                }
                             }
+                        }
+                        catch (Exception ex)
+                        {
+                            LoginResultEventArgs loginResult = new LoginResultEventArgs(LoginResult.AccessDenied, ex.Message);
+                            uiLoginCompletionSource.SetResult(loginResult);
                         }
 
                     }), _currentRequest);
@@ -812,7 +819,8 @@ namespace SkyDriveClient
                 }
                 catch (Exception ex)
                 {
-                    
+                    // Wait throws a failed request's WebException wrapped in an AggregateException.
+                    if (ex is AggregateException) ex = ex.InnerException;
                     if (ex is WebException)
                     {
                         var wex = ex as WebException;
@@ -973,9 +981,18 @@ namespace SkyDriveClient
                 _currentRequest.ContentLength = streamSize;
                        
                 Task<Stream> requestStreamTask = Task<Stream>.Factory.FromAsync(_currentRequest.BeginGetRequestStream, _currentRequest.EndGetRequestStream, _currentRequest);
-                // Opening the request stream has 60 seconds. On timeout the file stream is closed
-                // only if the caller gave ownership with autoCloseStream.
-                if (!requestStreamTask.Wait(60000, _cancelProcess.Token))
+                // Opening the request stream has 60 seconds. On timeout, cancel or a failed
+                // connection the file stream is closed only if the caller gave ownership with
+                // autoCloseStream.
+                bool opened = false;
+                try
+                {
+                    opened = requestStreamTask.Wait(60000, _cancelProcess.Token);
+                }
+                catch
+                {
+                }
+                if (!opened)
                 {
                     if (autoCloseStream)
                     {
@@ -989,7 +1006,8 @@ namespace SkyDriveClient
                         }
                     }
                     
-                    UploadFileEventArgs result = new UploadFileEventArgs(OperationResult.Timeout, "Timeout", state, null, null);
+                    UploadFileEventArgs result = new UploadFileEventArgs(_cancelProcess.IsCancellationRequested ? OperationResult.Canceled : OperationResult.Timeout, "Timeout", state, null, null);
+                    _currentProcessType = CurrentProcessType.Idle;
                     uploadFileCompletionSource.SetResult(result);
                     return;
                 }
@@ -1139,7 +1157,7 @@ namespace SkyDriveClient
                 // operation right away from its continuation.
                 _currentProcessType = CurrentProcessType.Idle;
                 uploadFileCompletionSource.SetResult(res);
-            }, _cancelProcess.Token);
+            });
 
             task.Start();
             return uploadFileCompletionSource.Task;
@@ -1240,12 +1258,12 @@ namespace SkyDriveClient
                     }
                     {
                         Task<WebResponse> response = Task<WebResponse>.Factory.FromAsync(_currentRequest.BeginGetResponse, _currentRequest.EndGetResponse, _currentRequest);
-                        if (!response.Wait(60000))
-                        {
-                            throw new Exception("Timeout");
-                        }
                         try
                         {
+                            if (!response.Wait(60000))
+                            {
+                                throw new Exception("Timeout");
+                            }
                             var resp = response.Result as HttpWebResponse;
                             if (resp.StatusCode == HttpStatusCode.Created)
                             {
@@ -1288,6 +1306,8 @@ namespace SkyDriveClient
                         }
                         catch (Exception ex)
                         {
+                            // Wait throws a failed request's WebException wrapped in an AggregateException.
+                            if (ex is AggregateException) ex = ex.InnerException;
                             if (ex is WebException)
                                 {
                                     var wex = ex as WebException;
@@ -1406,8 +1426,6 @@ namespace SkyDriveClient
                         nx = resp1.GetResponseStream();
                         DownloadFileEnevtAgrs args1 = new DownloadFileEnevtAgrs(OperationResult.Done, state, "", nx);
 
-                        this.resetOperation();
-
                         return args1;
                     }
                     catch
@@ -1459,8 +1477,6 @@ namespace SkyDriveClient
                         nx = resp1.GetResponseStream();
                         DownloadFileEnevtAgrs args1 = new DownloadFileEnevtAgrs(OperationResult.Done, null, "", nx);
 
-                        this.resetOperation();
-
                         return args1;
                     }
                     catch
@@ -1511,8 +1527,6 @@ namespace SkyDriveClient
                         Stream nx = null;
                         nx = resp1.GetResponseStream();
                         DownloadFileEnevtAgrs args1 = new DownloadFileEnevtAgrs(OperationResult.Done, null, "", nx);
-
-                        this.resetOperation();
 
                         return args1;
                     }

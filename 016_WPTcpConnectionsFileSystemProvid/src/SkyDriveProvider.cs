@@ -553,7 +553,7 @@ namespace WPTcpConnections.FileSystemProviders
                 {
                     compl.SetResult(false);
                 }
-        }, _cancelProcess.Token);
+        });
 
             sleepTask.Start();
             return compl.Task;
@@ -644,7 +644,7 @@ namespace WPTcpConnections.FileSystemProviders
 
                 taskCompl.SetResult(_res);
 
-            }, _cancelProcess.Token);
+            });
 
             sleepTask.Start();
             return taskCompl.Task;

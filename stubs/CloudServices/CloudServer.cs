@@ -25,6 +25,8 @@ namespace CloudServices
         public string Account { get; set; } = "user";
         /// <summary>Lifetime of a Live access token, in seconds.</summary>
         public int LiveTokenSeconds { get; set; } = 3600;
+        /// <summary>Whether the Live token endpoint refuses sign-in codes, as it refuses one that has expired.</summary>
+        public bool LiveRefusesCodes { get; set; }
         public int Port { get; private set; }
         public string BaseUrl { get { return "http://127.0.0.1:" + Port; } }
 
@@ -157,7 +159,7 @@ namespace CloudServices
                 {
                     try { account = Unhex(parts[0]); } catch { }
                 }
-                if (account == null || !Directory.Exists(Path.Combine(_root, "skydrive", account)))
+                if (account == null || !Directory.Exists(Path.Combine(_root, "skydrive", account)) || (LiveRefusesCodes && q["grant_type"] != "refresh_token"))
                 {
                     SendJson(ctx, 400, "{\"error\":\"invalid_grant\",\"error_description\":\"The grant is not valid.\"}");
                     return;

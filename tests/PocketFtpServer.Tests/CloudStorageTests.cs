@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using CloudServices;
 using Microsoft.Phone.Controls;
+using SkyDriveClient;
+using SkyDriveClient.HelperClasses;
 using WPTcpConnections.FileSystemProviders;
 using WPTcpConnections.FileSystemProviders.Yandex;
 using Xunit;
@@ -178,20 +180,21 @@ namespace PocketFtpServer.Tests
         {
             string dir = _cloud.NewAccount("skydrive");
             var signedIn = NewSkyDrive();
-            var b = Named(await signedIn.GetItems(true), "b.txt");
+            var root = await signedIn.GetItems(true);
+            var b = Named(root, "b.txt");
             var saved = new MemoryStream();
             signedIn.SaveToStream(saved);
             saved.Position = 0;
             var reader = new BinaryReader(saved);
             string account = reader.ReadString(), code = reader.ReadString();
             reader.ReadInt64();
-            string refresh = reader.ReadString();
+            string refresh = reader.ReadString(), token = reader.ReadString();
 
-            Stream Token(string refreshToken)
+            Stream Token(string refreshToken, int minutesLeft = -1)
             {
                 var s = new MemoryStream();
                 var w = new BinaryWriter(s);
-                w.Write(account); w.Write(code); w.Write(DateTime.Now.AddMinutes(-1).ToBinary()); w.Write(refreshToken); w.Write("stale");
+                w.Write(account); w.Write(code); w.Write(DateTime.Now.AddMinutes(minutesLeft).ToBinary()); w.Write(refreshToken); w.Write("stale");
                 s.Position = 0;
                 return s;
             }
@@ -203,11 +206,110 @@ namespace PocketFtpServer.Tests
             Assert.False(refused.DeleteFile(b.NativeID));
             Assert.True(File.Exists(Path.Combine(dir, "b.txt")));
 
+            // No token at all: a change cannot renew one and fails instead of waiting forever.
+            Assert.False(await NewSkyDrive().DeleteFileItem(b).WaitAsync(TimeSpan.FromSeconds(30)));
+
+            // A token refused before its time: the failed folder creation marks it expired, so the next change renews it.
+            var early = NewSkyDrive();
+            early.LoadFromStream(Token(refresh, 60));
+            Assert.False(early.CreateFolder("New", null));
+            Assert.True(early.DeleteFile(Named(root, "Docs").NativeID));
+            Assert.False(Directory.Exists(Path.Combine(dir, "Docs")));
+
+            // A sign-in whose renewal is refused leaves the client free for the next change.
+            var client = new SkyDriveAsyncClient("app", "secret", new string[0], "", "", false, "test", false);
+            client.UserToken = new LiveUserToken { Token = token, RefreshToken = "bogus", ExpiresIn = DateTime.Now.AddMinutes(-1) };
+            Assert.Equal(LoginResult.CannotRenewToken, (await client.LoginAsync(Themes.dark)).result);
+            Assert.Equal(OperationResult.Done, (await client.CreateFolderAsync("me/skydrive", "Made", "", null)).Result);
+            Assert.True(Directory.Exists(Path.Combine(dir, "Made")));
+
             // An expired token with a good refresh token is renewed before the change.
             var expired = NewSkyDrive();
             expired.LoadFromStream(Token(refresh));
             Assert.True(expired.DeleteFile(b.NativeID));
             Assert.False(File.Exists(Path.Combine(dir, "b.txt")));
+        }
+
+        [Fact]
+        public async Task SkyDrive_ListingWithATokenTheServiceSawExpireRenewsIt()
+        {
+            // A token that lives a second: once the service finds it expired, a listing renews it and the next one works.
+            _cloud.NewAccount("skydrive");
+            var sky = NewSkyDrive();
+            _cloud.Server.LiveTokenSeconds = 1;
+            try { await sky.GetItems(true); }
+            finally { _cloud.Server.LiveTokenSeconds = 3600; }
+            await Task.Delay(2000);
+            await sky.GetItems(true);
+            Assert.Equal(new[] { "Docs", "b.txt" }, (await sky.GetItems(true)).Select(x => x.Name).OrderBy(x => x, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public async Task SkyDrive_FailedSignInEnds_ProviderStaysUsable()
+        {
+            string dir = _cloud.NewAccount("skydrive");
+            var signedIn = NewSkyDrive();
+            await signedIn.GetItems(true);
+            var saved = new MemoryStream();
+            signedIn.SaveToStream(saved);
+
+            // The sign-in page cannot be loaded: the sign-in ends cancelled, and a stored sign-in then works.
+            var sky = NewSkyDrive();
+            Environment.SetEnvironmentVariable("CLOUD_SERVICES_URL", "http://127.0.0.1:1");
+            try { Assert.Empty(await sky.GetItems(true)); }
+            finally { Environment.SetEnvironmentVariable("CLOUD_SERVICES_URL", _cloud.Server.BaseUrl); }
+            saved.Position = 0;
+            sky.LoadFromStream(saved);
+            Assert.True(sky.CreateFolder("New", null));
+            Assert.True(Directory.Exists(Path.Combine(dir, "New")));
+
+            // The service refuses the sign-in code: the sign-in ends, not signed in.
+            var refused = NewSkyDrive();
+            _cloud.Server.LiveRefusesCodes = true;
+            try { Assert.Empty(await refused.GetItems(true).WaitAsync(TimeSpan.FromSeconds(30))); }
+            finally { _cloud.Server.LiveRefusesCodes = false; }
+            Assert.False(refused.IsConnected());
+        }
+
+        /// <summary>Upload data that waits to be let through: Reading is set at the first read, which waits for Go.</summary>
+        sealed class HeldStream : MemoryStream
+        {
+            public readonly ManualResetEventSlim Reading = new ManualResetEventSlim(), Go = new ManualResetEventSlim();
+            public HeldStream(string s) : base(System.Text.Encoding.UTF8.GetBytes(s)) { }
+            public override int Read(byte[] buffer, int offset, int count) { Reading.Set(); Go.Wait(); return base.Read(buffer, offset, count); }
+        }
+
+        [Fact]
+        public async Task SkyDrive_CancelledUploadEnds_DownloadLeavesAnUploadCancellable()
+        {
+            _cloud.NewAccount("skydrive");
+            var sky = NewSkyDrive();
+            var b = Named(await sky.GetItems(true), "b.txt");
+            // The connection fails while the upload opens, or the upload is cancelled before it starts: it ends as failed.
+            Environment.SetEnvironmentVariable("CLOUD_SERVICES_URL", "http://127.0.0.1:1");
+            try { Assert.False(await sky.UploadFileStream("y.txt", Text("y"), 1, null, new CancellationTokenSource()).WaitAsync(TimeSpan.FromSeconds(30))); }
+            finally { Environment.SetEnvironmentVariable("CLOUD_SERVICES_URL", _cloud.Server.BaseUrl); }
+            var cancelled = new CancellationTokenSource();
+            cancelled.Cancel();
+            Assert.False(await sky.UploadFileStream("x.txt", Text("x"), 1, null, cancelled).WaitAsync(TimeSpan.FromSeconds(30)));
+
+            // A download while an upload waits for its data: cancel still stops the upload.
+            var held = new HeldStream("slow");
+            var upload = sky.UploadFileStream("slow.txt", held, 4, null, new CancellationTokenSource());
+            Assert.True(held.Reading.Wait(30000));
+            Assert.Equal("bravo", await Read(await sky.OpenRead(b)));
+            sky.CancelOperation();
+            held.Go.Set();
+            Assert.False(await upload.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+
+        [Fact]
+        public void SkyDrive_ListedItemKeepsItsBooleansAndNumbers()
+        {
+            // JsonReader gives a listed item's booleans and numbers boxed, as the service sends them.
+            var item = (IDictionary<string, object>)new JsonReader(new StringReader("{\"comments_count\":2,\"is_embeddable\":true}")).ReadValue();
+            Assert.True(DictReader.GetBool(item, "is_embeddable"));
+            Assert.Equal(2, DictReader.GetInt(item, "comments_count"));
         }
 
         [Fact]

@@ -29,9 +29,8 @@ namespace SkyDriveClient.HelperClasses
             bool value;
             if (dict.ContainsKey(key))
             {
-                // Only a string value parses, so a boxed bool or bad text leaves the TryParse
-                // result of false.
-                bool.TryParse(dict[key] as string, out value);
+                // A boxed bool or its text parses; bad text leaves the TryParse result of false.
+                bool.TryParse(Convert.ToString(dict[key]), out value);
             }
             else
             {
@@ -46,8 +45,8 @@ namespace SkyDriveClient.HelperClasses
             int value;
             if (dict.ContainsKey(key))
             {
-                // A boxed number is not a string, so it gives 0, as unparsable text does.
-                int.TryParse(dict[key] as string, out value);
+                // A boxed number or its text parses; unparsable text gives 0.
+                int.TryParse(Convert.ToString(dict[key]), out value);
             }
             else
             {
