@@ -280,17 +280,17 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                         // At the root a relative path starts with a provider's name.
                         Tuple<string, string> path = splitPath(_currentFolder == @"\" ? @"\" + folderName : folderName);
 
+                        BaseFileSystemProvider prov = _currentProvider;
                         if (path.Item1 != "")
                         {
-                            // An explicit provider name switches the selection as a side effect of
-                            // listing. _currentFolder is not changed, so the two can disagree
-                            // until the next ChangeFolder.
-                            _currentProvider = _providers[path.Item1];
+                            // An explicit provider name lists that provider; the selection and
+                            // _currentFolder stay as they are.
+                            prov = _providers[path.Item1];
                         }
 
-                        if (_currentProvider != null)
+                        if (prov != null)
                         {
-                            fileSystemItems = await _currentProvider.GetItems(path.Item2, isRefresh);
+                            fileSystemItems = await prov.GetItems(path.Item2, isRefresh);
                         }
                     }
                 }
@@ -326,9 +326,8 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             {
                 if (tmpPath.StartsWith(@"\"))
                 {
-                    // For the input "\" alone, pathItems is empty and this index throws; every
-                    // caller either handles the root before calling or catches the exception.
-                    if (_providers.ContainsKey(pathItems[0]))
+                    // For the input "\" alone, pathItems is empty and the result is ("", "").
+                    if (pathItems.Length > 0 && _providers.ContainsKey(pathItems[0]))
                     {
                         providerName = pathItems[0];
                         providerPath = @"\" + string.Join(@"\", pathItems.Skip(1));
@@ -443,6 +442,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                     // An unknown name, or the empty name from "\x" with no matching provider,
                     // throws KeyNotFoundException; the catch below then returns false, and
                     // _currentProvider may already be left null.
+                    BaseFileSystemProvider oldProv = _currentProvider;
                     _currentProvider = _providers[pathParts.Item1];
 
                     if (enterPath(_currentProvider, pathParts.Item2))
@@ -454,6 +454,8 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                     }
                     else
                     {
+                        // As for "..\" paths below, the previous provider is restored.
+                        _currentProvider = oldProv;
                         return false;
                     }
                 }
@@ -619,9 +621,11 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
         /// <summary>
         /// Enters a path inside prov from its root one folder name at a time, each after a listing:
         /// the form every provider's ChangeFolder takes (cloud providers match bare names or ids).
+        /// If a name is not found, prov goes back to the folder it was in.
         /// </summary>
         private bool enterPath(BaseFileSystemProvider prov, string path)
         {
+            string oldFolder = prov.CurrentFolder;
             if (!prov.ChangeFolder(@"\"))
                 return false;
 
@@ -629,7 +633,10 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             {
                 prov.GetItems(false).Wait();
                 if (!prov.ChangeFolder(name))
+                {
+                    enterPath(prov, oldFolder);
                     return false;
+                }
             }
 
             return true;
@@ -739,9 +746,8 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                 }
                 else
                 {
-                    // pathParts.Item1 is always empty when this branch is reached, so this lookup
-                    // is for the empty name.
-                    return _providers.ContainsKey(pathParts.Item1.Replace("/", "").Replace(@"\", ""));
+                    // At the root a plain name, such as "Phone", is a provider's folder.
+                    return _providers.ContainsKey(pathParts.Item2.Replace("/", "").Replace(@"\", ""));
                 }
             }
             else
@@ -928,9 +934,9 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                 // rename files inside the current provider with normal names
                 if (pathPartsFrom.Item2 != "" && pathPartsTo.Item2 != "")
                 {
-                    // The current provider has priority, even when both names explicitly point at
-                    // a different provider with the same name on both sides.
-                    if (_currentProvider != null)
+                    // The current provider is used unless both names explicitly point at a
+                    // different provider.
+                    if (_currentProvider != null && (pathPartsFrom.Item1 == "" || pathPartsFrom.Item1 == _currentProvider.Name))
                     {
                         if (_currentProvider.CanRename)
                         {
@@ -1107,9 +1113,13 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
 
         public override Task<bool> UploadFileStream(string fileName, System.IO.Stream fileStream, long streamLenght, System.IProgress<int> progressReporter, CancellationTokenSource _cancelProcess)
         {
-            if (_currentProvider != null && _currentProvider.CanUploadFiles)
+            // A name with a known provider goes, as an absolute path, to that provider.
+            Tuple<string, string> pathParts = splitPath(fileName);
+            BaseFileSystemProvider prov = pathParts.Item1 != "" ? _providers[pathParts.Item1] : _currentProvider;
+
+            if (prov != null && prov.CanUploadFiles)
             {
-                return _currentProvider.UploadFileStream(fileName, fileStream, streamLenght, progressReporter, _cancelProcess);
+                return prov.UploadFileStream(pathParts.Item1 != "" ? NormalizePath(pathParts.Item2, prov) : fileName, fileStream, streamLenght, progressReporter, _cancelProcess);
             }
             else
             {
@@ -1336,11 +1346,12 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
 
         /// <summary>
         /// This goes to the item's owning provider, not _currentProvider, so it works for items
-        /// listed before the selection changed.
+        /// listed before the selection changed. The pool's own items (the storages and "..") have
+        /// no attributes to save.
         /// </summary>
         public override bool UpdateFileAttributes(FileSystemItem file)
         {
-            return file.Owner.UpdateFileAttributes(file);
+            return file.Owner != this ? file.Owner.UpdateFileAttributes(file) : false;
         }
     }
 }

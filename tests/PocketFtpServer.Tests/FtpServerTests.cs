@@ -12,6 +12,7 @@ using FluentFTP;
 using FluentFTP.Exceptions;
 using WPTcpConnections.FileSystemProviders;
 using WPTcpConnections.FileSystemProviders.IsoStorage;
+using WPTcpConnections.FileSystemProviders.MultiStorage;
 using WPTcpConnections.FileSystemProviders.Windows;
 using WPTcpConnections.Ftp;
 using WPTcpConnections.FtpClient;
@@ -121,6 +122,23 @@ namespace PocketFtpServer.Tests
                 actions.Select(e => e.CurrentEvent));
             Assert.Equal("/Downloads/a.txt", actions[1].ActionData);
             Assert.All(_events.Where(e => e.CurrentEvent != FtpServerEvents.fseClientDisconnected), e => Assert.StartsWith("127.0.0.1:", e.RemoteAddress));
+        }
+
+        [Fact]
+        public void UploadsByAbsolutePathIntoAnotherStorageOfTheRoot()
+        {
+            var multi = new MultiStorageProvider(Guid.NewGuid());
+            multi.AddProvider(Provider("iso", out string iso));
+            multi.AddProvider(Provider("windows", out string drive));
+            int port = Start(multi, FtpEnabledCommands.AllEnabled());
+
+            using (var client = new FluentFTP.FtpClient("127.0.0.1", "u", "p", port))
+            {
+                client.Connect();
+                client.SetWorkingDirectory("/Local Storage");
+                Assert.Equal(FtpStatus.Success, client.UploadBytes(Encoding.UTF8.GetBytes("card"), "/SD Card/a.txt"));
+            }
+            Assert.Equal("card", File.ReadAllText(Path.Combine(drive, "a.txt")));
         }
 
         [Fact]

@@ -132,6 +132,12 @@ namespace PocketFtpServer.Tests
             Assert.True(_multi.ChangeFolder(@"..\..\..\SD Card\Docs"));
             Assert.Equal(@"SD Card\Docs", _multi.CurrentFolder);
             Assert.False(_multi.ChangeFolder(@"\SD Card\Nowhere"));
+            Assert.False(_multi.ChangeFolder(@"\Local Storage\Nowhere"));
+            Assert.Equal(new[] { "Sub", "a.txt" }, await Names());
+            // A rename within the other storage, both names naming it.
+            Assert.True(_multi.Rename(@"\Local Storage\Docs\Sub\c.txt", @"\Local Storage\Docs\Sub\d.txt"));
+            Assert.True(File.Exists(Path.Combine(_isoLocal, "Docs", "Sub", "d.txt")));
+            Assert.True(File.Exists(Path.Combine(_drive, "Docs", "Sub", "c.txt")));
 
             // A cut by name from one storage to the other.
             Assert.True(_multi.Rename(@"\Local Storage\Docs\a.txt", @"\SD Card\b.txt"));
@@ -183,6 +189,11 @@ namespace PocketFtpServer.Tests
         public async Task RefusesFileWorkAtTheRootAndInUnknownStorages()
         {
             var storage = (await _multi.GetItems(false)).First();
+            Assert.False(_multi.UpdateFileAttributes(storage));
+            Assert.True(_multi.DirectoryExists("SD Card"));
+            Assert.False(_multi.FileExists(@"\"));
+            // Listing a storage by name leaves the view at the root.
+            Assert.Empty(await _multi.GetItems("SD Card", false));
             Assert.False(_multi.ChangeFolder("Nowhere"));
             Assert.False(_multi.ChangeFolder(@"\Nowhere\Docs"));
             Assert.True(_multi.IsRootFolder);
