@@ -583,6 +583,9 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                             if (_providers.ContainsKey(toFolder))
                             {
                                 _currentProvider = _providers[toFolder];
+                                // A provider left in a subfolder by an absolute change starts at
+                                // its top again.
+                                _currentProvider.ChangeFolder(@"\");
                                 // _currentFolder is just the name here, with no trailing separator
                                 // or inner folder; the ".." branch above appends one before
                                 // building a Uri.

@@ -144,6 +144,10 @@ namespace PocketFtpServer.Tests
             Assert.False(File.Exists(Path.Combine(_isoLocal, "Docs", "a.txt")));
             Assert.Equal("from the card", File.ReadAllText(Path.Combine(_drive, "b.txt")));
             Assert.Equal(new[] { "Sub", "a.txt" }, (await _multi.GetItems(@"\SD Card\Docs", false)).Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+            // A storage left in a subfolder by the changes above opens again at its top.
+            Assert.True(_multi.ChangeFolder(@"\"));
+            Assert.True(_multi.ChangeFolder("Local Storage"));
+            Assert.Equal(new[] { "..", "Docs" }, await Names());
         }
 
         [Fact]
