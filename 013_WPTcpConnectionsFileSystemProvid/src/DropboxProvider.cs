@@ -272,15 +272,18 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
             var taskCompl = new TaskCompletionSource<List<FileSystemItem>>();
 
             var _res = new List<FileSystemItem>();
-            // Passing the token to the Task constructor means Start will not run the body if
-            // cancellation was already requested. In that case taskCompl is never completed.
+            // A null folder is the root: it is listed as "", and its items' relative paths start
+            // at its contents (a file directly in it gets "").
+            string enumFolderName = folderName == null ? "" : folderName.Name + "\\";
+            // The token is not given to the Task constructor: the body always runs, so taskCompl is
+            // completed even when cancellation was already requested (the loop then stops at once).
             var task = new Task(async () =>
             {
                 try
                 {
                     // Only the top level is awaited here. Subfolders are read by scanFolder, which
                     // blocks on .Result at each level.
-                    GetFilesArgs result = await this._client.GetFilesAsync(folderName.FullPath.Replace("\\", "/"));
+                    GetFilesArgs result = await this._client.GetFilesAsync(folderName == null ? "" : folderName.FullPath.Replace("\\", "/"));
                     if (result.Result == DropboxClient.Classes.OperationResult.Ok)
                     {
                         foreach (var item in result.Files)
@@ -299,7 +302,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                                 // EnumRelativePath records where the item sits relative to the
                                 // enumerated folder, starting with that folder's own name. For
                                 // example, files directly in "Docs" get "Docs\".
-                                fitem.EnumRelativePath = folderName.Name + "\\";
+                                fitem.EnumRelativePath = enumFolderName;
                                 _res.Add(fitem);
                             }
                             else
@@ -307,20 +310,28 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                                 var fitem = new FileSystemItem(this, FileSystemItemType.fsiFolder, item.Name, item.Path);
                                 fitem.CreateTime = item.modified;
                                 fitem.FileSize = item.Size;
-                                fitem.EnumRelativePath = folderName.Name + "\\";
+                                fitem.EnumRelativePath = enumFolderName;
                                 _res.Add(fitem);
                                 // Each folder is added before its contents, so a consumer can
                                 // create it before writing the files inside it.
-                                _res.AddRange(scanFolder(fitem.FullPath, _cancelProcess, folderName.Name + "\\" + fitem.Name));
+                                _res.AddRange(scanFolder(fitem.FullPath, _cancelProcess, enumFolderName + fitem.Name));
                             }
                         }
                     }
+                    else
+                    {
+                        throw new Exception(result.Error);
+                    }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    // A folder at any level that could not be listed fails the whole walk, so a
+                    // partial list is never delivered as the complete one.
+                    taskCompl.SetException(ex);
+                    return;
                 }
                 taskCompl.SetResult(_res);
-            }, _cancelProcess.Token);
+            });
 
             task.Start();
             return taskCompl.Task;
@@ -367,9 +378,15 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                         }
                     }
                 }
+                else
+                {
+                    throw new Exception(result.Error);
+                }
             }
             catch
             {
+                // The failure goes up to EnumerateAllItems, which fails the walk.
+                throw;
             }
 
             return _res;
@@ -791,7 +808,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
         /// <returns>If the operation was successful</returns>
         public override bool MoveItem(FileSystemItem file, string toName)
         {
-            return this.RenameFile(file, file.Name);
+            return this.RenameFile(file, toName);
         }
 
         /// <summary>
@@ -920,9 +937,9 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
         public override void SaveToStream(System.IO.Stream stream)
         {
             var bw = new System.IO.BinaryWriter(stream);
-            // BinaryWriter writes strings length-prefixed. Writing a null string throws, so a
-            // token and account must exist before saving.
-            bw.Write(_account);
+            // BinaryWriter writes strings length-prefixed. Writing a null string throws, so a new
+            // provider's null account is written as "", and a token must exist before saving.
+            bw.Write(_account ?? "");
             bw.Write(this._client.UserToken.UserId);
             bw.Write(this._client.UserToken.OauthToken);
             bw.Write(this._client.UserToken.OauthTokenSecret);

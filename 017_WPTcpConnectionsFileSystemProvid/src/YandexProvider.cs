@@ -184,7 +184,8 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             var _res = new List<FileSystemItem>();
             // The async lambda runs as a fire-and-forget action, so Task.Start would finish before
             // the awaited listing does. Callers instead wait on taskCompl, which is completed only
-            // after the whole tree has been scanned.
+            // after the whole tree has been scanned. The token is not given to the Task constructor,
+            // so the body runs and completes taskCompl even when cancellation was already requested.
             var opTask = new Task(async () =>
                 {
                     try
@@ -225,12 +226,20 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
 
                             }
                         }
+                        else
+                        {
+                            throw new Exception(res.Error);
+                        }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        // A folder at any level that could not be listed fails the whole walk, so a
+                        // partial list is never delivered as the complete one.
+                        taskCompl.SetException(ex);
+                        return;
                     }
                     taskCompl.SetResult(_res);
-                }, _cancelProcess.Token);
+                });
             opTask.Start();
             return taskCompl.Task;
         }
@@ -275,9 +284,15 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
 
                     }
                 }
+                else
+                {
+                    throw new Exception(items.Error);
+                }
             }
             catch
             {
+                // The failure goes up to EnumerateAllItems, which fails the walk.
+                throw;
             }
             return res;
         }
@@ -495,7 +510,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
 
         public override bool MoveItem(FileSystemItem file, string toName)
         {
-            return RenameFile(file, file.Name);
+            return RenameFile(file, toName);
         }
 
         public override bool CopyItem(FileSystemItem file, string toName)

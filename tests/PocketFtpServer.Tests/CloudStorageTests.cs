@@ -264,6 +264,9 @@ namespace PocketFtpServer.Tests
             Assert.True(ya.MoveItem(Named(root, "b.txt"), "b.txt"));
             Assert.True(File.Exists(Path.Combine(dir, "Docs", "b.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "b.txt")));
+            // The item goes into the current folder under the name given.
+            Assert.True(ya.MoveItem(Named(await ya.GetItems(true), "b.txt"), "c.txt"));
+            Assert.Equal("bravo", File.ReadAllText(Path.Combine(dir, "Docs", "c.txt")));
         }
 
         [Fact]

@@ -137,6 +137,48 @@ namespace PocketFtpServer.Tests
             Assert.True(box.CopyItem(Named(docs, "a.txt"), @"\"));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(dir, "a.txt")));
             Assert.True(File.Exists(Path.Combine(dir, "Docs", "a.txt")));
+            // The item goes into the current folder under the name given.
+            Assert.True(box.MoveItem(Named(docs, "a.txt"), "c.txt"));
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(dir, "Docs", "c.txt")));
+        }
+
+        [Fact]
+        public async Task Dropbox_NewProviderWithoutAccountSavesItsSessionAndWalksTheRoot()
+        {
+            string dir = _cloud.NewAccount("dropbox");
+            Directory.CreateDirectory(Path.Combine(dir, "Docs", "Sub"));
+            _ids.Add(Guid.NewGuid());
+            var box = new DropboxProvider("key", "secret", "Signing in", null, _ids[0]);
+            await box.GetItems(true);
+            var reader = SavedRecord(_ids[0]);
+            Assert.Equal("", reader.ReadString());
+            reader.ReadString();
+            Assert.NotEqual("", reader.ReadString());
+
+            // A null folder is the root; relative paths start at its contents.
+            var all = await box.EnumerateAllItems(null, new CancellationTokenSource());
+            Assert.Equal(new[] { "Docs", @"Docs\Sub", @"Docs\a.txt", "b.txt" }, all.Select(x => x.EnumRelativePath + x.Name).OrderBy(x => x, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public async Task Dropbox_WalkEndsWhenCancelledBeforehandAndFailsWhenAListingFails()
+        {
+            _cloud.NewAccount("dropbox");
+            var box = NewDropbox();
+            var docs = Named(await box.GetItems(true), "Docs");
+            var cancelled = new CancellationTokenSource();
+            cancelled.Cancel();
+            var walk = box.EnumerateAllItems(docs, cancelled);
+            Assert.Same(walk, await Task.WhenAny(walk, Task.Delay(10000)));
+            Assert.Empty(await walk);
+
+            // A refused token fails the walk instead of giving an empty list.
+            var s = new MemoryStream();
+            var w = new BinaryWriter(s);
+            w.Write("me"); w.Write("dbid:x"); w.Write("bogus"); w.Write("");
+            s.Position = 0;
+            box.LoadFromStream(s);
+            await Assert.ThrowsAnyAsync<Exception>(() => box.EnumerateAllItems(docs, new CancellationTokenSource()));
         }
 
         [Fact]
