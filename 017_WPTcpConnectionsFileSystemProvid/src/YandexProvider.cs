@@ -377,10 +377,10 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
 
         public override FileSystemItem GetFile(string fileName)
         {
-            // A PROPFIND of the file itself; null when it is missing.
+            // A PROPFIND of the file itself; null when it is missing or a folder.
             string path = NormalizeFilename(fileName);
             var yaItem = _client.GetItemAsync(path).Result;
-            if (yaItem == null)
+            if (yaItem == null || yaItem.ItemType != ItemType.itFile)
                 return null;
             int cut = path.LastIndexOf('/');
             FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFile, yaItem.Name, cut < 0 ? "" : path.Substring(0, cut), yaItem.CreationDate);

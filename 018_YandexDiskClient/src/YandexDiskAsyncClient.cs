@@ -350,6 +350,9 @@ namespace YandexDiskClient
                     // false.
                     var paramsList = ss.Split('&', '=');
 
+                    // A redirect without a token (access denied) must not find the one of an
+                    // earlier login.
+                    this._new_token = null;
                     for (var i = 0; i <= paramsList.Length - 1; i++)
                     {
                         if (paramsList[i] == "access_token")
@@ -433,9 +436,12 @@ namespace YandexDiskClient
                                         item.Name = responseElement.Element(ns + "propstat").Element(ns + "prop").Element(ns + "displayname").Value;
                                         item.CreationDate = DateTime.Parse(responseElement.Element(ns + "propstat").Element(ns + "prop").Element(ns + "creationdate").Value);
                                         item.ModificationDate = DateTime.Parse(responseElement.Element(ns + "propstat").Element(ns + "prop").Element(ns + "getlastmodified").Value);
-                                        // Parsed without a null check. A folder has no content
-                                        // length, so this throws and the caller gets null.
-                                        item.Size = Int64.Parse(responseElement.Element(ns + "propstat").Element(ns + "prop").Element(ns + "getcontentlength").Value);
+                                        // A folder has no content length, so its Size stays at
+                                        // the default, as in a listing.
+                                        if (responseElement.Element(ns + "propstat").Element(ns + "prop").Element(ns + "getcontentlength") != null)
+                                        {
+                                            item.Size = Int64.Parse(responseElement.Element(ns + "propstat").Element(ns + "prop").Element(ns + "getcontentlength").Value);
+                                        }
 
                                         if (responseElement.Element(ns + "propstat").Element(ns + "prop").Element(ns + "resourcetype").HasElements)
                                         {
@@ -621,10 +627,12 @@ namespace YandexDiskClient
             var compl = new TaskCompletionSource<ItemOperationEventAgrs>();
             // A caller-supplied source replaces the shared _cancelProcess. CancelProcess then
             // cancels this upload, but any later call that creates a new source replaces it again.
+            // The upload itself checks its own source, which no later call replaces.
             if (globalCancel != null)
                 _cancelProcess = globalCancel;
             else
                 _cancelProcess = new CancellationTokenSource();
+            var cancelUpload = _cancelProcess;
 
             var task = new Task(() =>
                 {
@@ -697,7 +705,7 @@ namespace YandexDiskClient
                                     }
 
                                     // Check global cancellation
-                                    if (_cancelProcess.Token.IsCancellationRequested)
+                                    if (cancelUpload.Token.IsCancellationRequested)
                                     {
                                         try
                                         {
@@ -712,7 +720,7 @@ namespace YandexDiskClient
                                 s.Close();
                                 // After a cancel the source stream is left open and no response is
                                 // read. The caller still owns it.
-                                if (!_cancelProcess.Token.IsCancellationRequested)
+                                if (!cancelUpload.Token.IsCancellationRequested)
                                 {
                                     stream.Close();
                                     req.BeginGetResponse(async (e) =>
@@ -990,8 +998,8 @@ namespace YandexDiskClient
                 try
                 {
                     // The new folder path is built from the parent and name. After 201 Created its
-                    // metadata is read back, but that read uses the single-item parser, which
-                    // fails for folders, so File can be null even when the result is Done.
+                    // metadata is read back; File is null when that read fails, even though the
+                    // result is Done.
                     var req = HttpWebRequest.CreateHttp(ServiceUrl.Of("https://webdav.yandex.ru/") + inFolder + "/" + folder);
                     req.Method = "MKCOL";
                     req.Headers["Authorization"] = getAuthHeader();
@@ -1035,6 +1043,8 @@ namespace YandexDiskClient
         {
             var compl = new TaskCompletionSource<GetItemsEventArgs>();
             _cancelProcess = new CancellationTokenSource();
+            // The wait below uses this listing's own source, which a later call does not replace.
+            var cancelList = _cancelProcess;
             var task = new Task(() =>
                 {
                     GetItemsEventArgs result = new GetItemsEventArgs();
@@ -1067,7 +1077,7 @@ namespace YandexDiskClient
                             // Error. Cancelling the token makes Wait throw
                             // OperationCanceledException, which the outer catch also turns into
                             // Error.
-                            if (!task3.Wait(15000, _cancelProcess.Token))
+                            if (!task3.Wait(15000, cancelList.Token))
                             {
                                 throw new Exception("Timeout");
                             }
@@ -1119,7 +1129,9 @@ namespace YandexDiskClient
 
                                             xitem.Name = item.Element(ns + "propstat").Element(ns + "prop").Element(ns + "displayname").Value;
 
-                                            var filePath = item.Element(ns + "href").Value;
+                                            // The href is percent-encoded ("my%20file.txt"), the
+                                            // display name is not, so it is decoded first.
+                                            var filePath = Uri.UnescapeDataString(item.Element(ns + "href").Value);
 
                                             // Strip trailing slashes first so that folder hrefs
                                             // such as "/docs/sub/" end with the name and the cut
@@ -1133,9 +1145,9 @@ namespace YandexDiskClient
                                             // separating slash) off the end of href, leaving the
                                             // parent folder's path. Example: href "/docs/a.txt"
                                             // with Name "a.txt" (5) loses 6 characters, leaving
-                                            // "/docs". This assumes href ends with the display
-                                            // name exactly; if it doesn't, or Name is longer than
-                                            // what remains, Remove throws and the whole listing
+                                            // "/docs". This assumes the decoded href ends with the
+                                            // display name exactly; if it doesn't, or Name is longer
+                                            // than what remains, Remove throws and the whole listing
                                             // fails.
                                             filePath = filePath.Remove(filePath.Length - 1 - xitem.Name.Length);
 
@@ -1155,8 +1167,7 @@ namespace YandexDiskClient
                                             xitem.ModificationDate = DateTime.Parse(item.Element(ns + "propstat").Element(ns + "prop").Element(ns + "getlastmodified").Value);
 
                                             // Folders carry no getcontentlength, so Size stays at
-                                            // its default for them. The single-item request below
-                                            // this one parses it without such a check.
+                                            // its default for them (as in GetItemAsync).
                                             if (item.Element(ns + "propstat").Element(ns + "prop").Element(ns + "getcontentlength") != null)
                                             {
                                                 xitem.Size = Int64.Parse(item.Element(ns + "propstat").Element(ns + "prop").Element(ns + "getcontentlength").Value);

@@ -2,7 +2,8 @@
 // Yandex.Disk WebDAV and OAuth, YouTube's watch pages (YouTubeApi.cs). Each real host is served under a path prefix named after it
 // (/apis.live.net/, /oauth.live.com/, /webdav.yandex.ru/, /oauth.yandex.com/), so a client maps
 // "https://host/x" to CLOUD_SERVICES_URL + "/host/x". Every account is a folder of this machine:
-// FOLDER/skydrive/ACCOUNT and FOLDER/yandex/ACCOUNT. Sign-in answers at once for Account.
+// FOLDER/skydrive/ACCOUNT and FOLDER/yandex/ACCOUNT. Sign-in answers at once for Account (Yandex's, when Account is
+// null, as a person denying access).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -352,6 +353,8 @@ namespace CloudServices
         #region Yandex.Disk
         void YandexOAuth(HttpListenerContext ctx)
         {
+            // No Account: the person denies access, and the callback gets an error instead of a token.
+            if (Account == null) { Redirect(ctx, BaseOf(ctx) + "/www.redirect-site.example/wp/#error=access_denied"); return; }
             AccountFolder("yandex", Account);
             // The application's registered callback, with the token in the fragment (implicit flow).
             Redirect(ctx, BaseOf(ctx) + "/www.redirect-site.example/wp/#access_token=" + NewToken(Account, 0) + "&token_type=bearer&expires_in=31536000");
@@ -435,7 +438,8 @@ namespace CloudServices
             string full = Path.Combine(dirPath, rel);
             bool dir = Directory.Exists(full);
             var info = dir ? (FileSystemInfo)new DirectoryInfo(full) : new FileInfo(full);
-            string href = "/" + rel + (dir && rel != "" ? "/" : "");
+            // Percent-encoded, as the service sends it ("/my%20notes/").
+            string href = "/" + string.Join("/", rel.Split('/').Select(Uri.EscapeDataString)) + (dir && rel != "" ? "/" : "");
             sb.Append("<d:response><d:href>").Append(System.Security.SecurityElement.Escape(href)).Append("</d:href><d:propstat><d:status>HTTP/1.1 200 OK</d:status><d:prop>")
               .Append("<d:creationdate>").Append(info.CreationTimeUtc.ToString("yyyy-MM-ddTHH:mm:ssZ")).Append("</d:creationdate>")
               .Append("<d:displayname>").Append(System.Security.SecurityElement.Escape(rel == "" ? "disk" : Path.GetFileName(rel))).Append("</d:displayname>")

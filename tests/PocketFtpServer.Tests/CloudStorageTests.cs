@@ -86,6 +86,14 @@ namespace PocketFtpServer.Tests
 
         static FileSystemItem Named(List<FileSystemItem> items, string name) => items.Single(x => x.Name == name);
 
+        /// <summary>Runs its action at the first progress report, on the uploading thread.</summary>
+        sealed class AtFirstReport : IProgress<int>
+        {
+            Action _action;
+            public AtFirstReport(Action action) { _action = action; }
+            public void Report(int value) { var action = _action; _action = null; action?.Invoke(); }
+        }
+
         /// <summary>Down Docs\x\y, then back up a level at a time: each folder lists its own items.</summary>
         static async Task ThreeLevelsDownAndUp(BaseFileSystemProvider provider, string dir)
         {
@@ -267,6 +275,71 @@ namespace PocketFtpServer.Tests
             // The item goes into the current folder under the name given.
             Assert.True(ya.MoveItem(Named(await ya.GetItems(true), "b.txt"), "c.txt"));
             Assert.Equal("bravo", File.ReadAllText(Path.Combine(dir, "Docs", "c.txt")));
+        }
+
+        [Fact]
+        public async Task Yandex_WalksNamesWithSpacesEndsWhenCancelledAndFailsWhenAListingFails()
+        {
+            string dir = _cloud.NewAccount("yandex");
+            Directory.CreateDirectory(Path.Combine(dir, "Docs", "my notes"));
+            File.WriteAllText(Path.Combine(dir, "Docs", "my notes", "c.txt"), "charlie");
+            var ya = NewYandex();
+            var docs = Named(await ya.GetItems(true), "Docs");
+            var all = await ya.EnumerateAllItems(docs, new CancellationTokenSource());
+            Assert.Equal(new[] { @"Docs\a.txt", @"Docs\my notes", @"Docs\my notes\c.txt" }, all.Select(x => x.EnumRelativePath + x.Name).OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Equal("charlie", await Read(await ya.OpenRead(Named(all, "c.txt"))));
+
+            var cancelled = new CancellationTokenSource();
+            cancelled.Cancel();
+            var walk = ya.EnumerateAllItems(docs, cancelled);
+            Assert.Same(walk, await Task.WhenAny(walk, Task.Delay(10000)));
+            Assert.Empty(await walk);
+
+            // A refused token fails the walk instead of giving an empty list.
+            var s = new MemoryStream();
+            var w = new BinaryWriter(s);
+            w.Write("me"); w.Write("bogus");
+            s.Position = 0;
+            ya.LoadFromStream(s);
+            await Assert.ThrowsAnyAsync<Exception>(() => ya.EnumerateAllItems(docs, new CancellationTokenSource()));
+        }
+
+        [Fact]
+        public async Task Yandex_UploadKeepsToItsOwnCancellation()
+        {
+            string dir = _cloud.NewAccount("yandex");
+            var ya = NewYandex();
+            await ya.GetItems(true);
+            // A listing started and cancelled during the upload leaves the upload going.
+            Assert.True(await ya.UploadFileStream("one.txt", Text("first"), 5, new AtFirstReport(() => { ya.GetItems(true).Wait(); ya.CancelOperation(); }), new CancellationTokenSource()));
+            Assert.Equal("first", File.ReadAllText(Path.Combine(dir, "one.txt")));
+            // The caller's own cancel stops it, though a listing started after it.
+            var cancel = new CancellationTokenSource();
+            Assert.False(await ya.UploadFileStream("two.txt", Text("second"), 6, new AtFirstReport(() => { ya.GetItems(true).Wait(); cancel.Cancel(); }), cancel));
+        }
+
+        [Fact]
+        public async Task Yandex_SignInDeniedAfterSigningOutLeavesItSignedOut()
+        {
+            _cloud.NewAccount("yandex");
+            var ya = NewYandex();
+            Assert.NotEmpty(await ya.GetItems(true));
+            ya.Unlink();
+            _cloud.Server.Account = null;
+            Assert.Empty(await ya.GetItems(true));
+            Assert.False(ya.IsConnected());
+        }
+
+        [Fact]
+        public async Task Yandex_ClientReadsAFolderItMade()
+        {
+            _cloud.NewAccount("yandex");
+            var client = new YandexDiskClient.YandexDiskAsyncClient("app", "pass", false, "Signing in", Guid.NewGuid().ToString(), false);
+            Assert.Equal(YandexDiskClient.Classes.OperationResult.Done, (await client.LoginAsync()).Result);
+            var made = await client.CreateFolderEx("Docs", "New");
+            Assert.Equal(YandexDiskClient.Classes.OperationResult.Done, made.Result);
+            Assert.Equal("New", made.File.Name);
+            Assert.Equal(YandexDiskClient.Classes.ItemType.itDirectory, made.File.ItemType);
         }
 
         [Fact]
