@@ -93,9 +93,10 @@ namespace PocketFtpServer.Tests
 
         /// <summary>
         /// Serves data on 127.0.0.1 (a Range request gets the rest from its offset); gives the address and the Range
-        /// headers seen. With a gate, a request without Range gets its first megabyte, then the rest once the gate opens.
+        /// headers seen. With a gate, a request without Range gets its first megabyte, then the rest once the gate opens;
+        /// with drop, its first megabyte, then the connection is dropped.
         /// </summary>
-        static HttpListener Serve(byte[] data, System.Collections.Concurrent.ConcurrentQueue<string> ranges, out string url, ManualResetEventSlim gate = null)
+        static HttpListener Serve(byte[] data, System.Collections.Concurrent.ConcurrentQueue<string> ranges, out string url, ManualResetEventSlim gate = null, bool drop = false)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -122,6 +123,12 @@ namespace PocketFtpServer.Tests
                             ctx.Response.AddHeader("Content-Range", $"bytes {from}-{data.Length - 1}/{data.Length}");
                         }
                         ctx.Response.ContentLength64 = data.Length - from;
+                        if (drop && range == null)
+                        {
+                            ctx.Response.OutputStream.Write(data, 0, 1024 * 1024);
+                            ctx.Response.Abort();
+                            continue;
+                        }
                         if (gate != null && range == null)
                         {
                             ctx.Response.OutputStream.Write(data, 0, 1024 * 1024);
@@ -188,6 +195,28 @@ namespace PocketFtpServer.Tests
                 _device.Run("tap lstMainMenu downloads");
                 page = _device.Run("menu clear downloaded");
                 Assert.Empty(Phone.Items(page, "lstAll"));
+            }
+        }
+
+        [Fact]
+        public void ADroppedConnectionShowsItsErrorAndStartResumes()
+        {
+            var data = new byte[3 * 1024 * 1024];
+            new Random(3).NextBytes(data);
+            var ranges = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            string url;
+            using (Serve(data, ranges, out url, drop: true))
+            {
+                OpenDownloads();
+                AddDownload(url);
+                _device.Run("menu start all");
+                var page = WaitFor(p => ranges.Count == 1 && !Phone.Items(p, "lstAll").Single().EndsWith("..."));
+                Assert.DoesNotContain(Resources.AppResources.txt_Downloading, Phone.Items(page, "lstAll").Single());
+
+                _device.Run("menu start all");
+                WaitFor(p => Phone.Items(p, "lstAll").Single().EndsWith("Done"));
+                Assert.StartsWith("bytes=", ranges.Last());
+                Assert.Equal(data, File.ReadAllBytes(Store("ftp/Downloads/video.bin")));
             }
         }
 

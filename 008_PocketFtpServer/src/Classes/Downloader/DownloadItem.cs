@@ -419,7 +419,8 @@ namespace PocketFtpServer.Classes.Downloader
             StatusText = AppResources.txt_Connecting;
 
             // StartNew with an async lambda returns a Task<Task> that nothing awaits. Errors not
-            // caught inside the lambda do not reach the caller.
+            // caught inside the lambda (a dropped connection, a failed write) end the download
+            // below with their message.
             Task.Factory.StartNew(async () => {
                     //skip all exceptions create HttpWebRequest based on url
                     System.Net.HttpWebResponse myHttpWebResponse;
@@ -603,7 +604,12 @@ namespace PocketFtpServer.Classes.Downloader
                     {
                         IsDownloading = false;
                     });
-            });
+            }).Unwrap().ContinueWith(t => Dispatcher.BeginInvoke(() =>
+            {
+                // The item can be started again, from what was written.
+                IsDownloading = false;
+                StatusText = t.Exception.InnerException.Message;
+            }), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         //create or truncate the download file
