@@ -178,11 +178,33 @@ namespace PocketFtpServer.Tests
             {
                 Open("Local Storage");
                 Hold(local, "set as ringtone", "! save ringtone task: isostore:/ftp/" + local);
+
+                // Gone since the list was shown: saving it to music closes its box and tells the error.
+                File.Delete(path);
+                Hold(local, "save to music", Resources.AppResources.txt_save_trick);
+                Run("answer " + Resources.AppResources.txt_yes, Resources.AppResources.txt_UnableToStoreFile);
+                Assert.DoesNotContain(Resources.AppResources.txt_Downloading, _device.Run("wait 0"));
             }
             finally
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void ACutFileTheCloudRefusesStaysOnThePhone()
+        {
+            File.WriteAllText(Path.Combine(_pictures, "a.txt"), "alpha");
+            File.WriteAllText(Path.Combine(_box, "a.txt"), "older");
+            Start();
+            Open("Phone's Storage");
+            Hold("a.txt", "cut", "[paste]");
+            Run("back");
+            Open("Box (viewer)");
+            Run("menu paste", Resources.AppResources.txt_OverwriteFiles);
+            Run("answer " + Resources.AppResources.txt_ok, Resources.AppResources.txt_PasteFailed);
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "a.txt")));
+            Assert.Equal("older", File.ReadAllText(Path.Combine(_box, "a.txt")));
         }
 
         [Fact]

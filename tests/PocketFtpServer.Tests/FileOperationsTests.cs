@@ -120,6 +120,13 @@ namespace PocketFtpServer.Tests
             Run("type messageBox x/b.txt");
             var page = Run("answer " + Ok);
             Assert.Contains(Resources.AppResources.txt_InvalidFileName, page);
+            // A name longer than the storage takes: the error is told and the wait box is closed.
+            Run("type messageBox " + new string('b', 300) + ".txt");
+            Run("answer " + Ok, Resources.AppResources.txt_UnableToRename);
+            Assert.DoesNotContain(Resources.AppResources.txt_Renaming, Run("answer " + Ok));
+
+            Run("hold lstFiles a.txt");
+            Run("tap rename", Resources.AppResources.txt_NewName);
             Run("type messageBox b.txt");
             page = Run("answer " + Ok, Listed("..", "Docs", "b.txt"));
             Assert.Equal(new[] { "..", "Docs", "b.txt" }, Phone.Items(page, "lstFiles"));
@@ -138,6 +145,24 @@ namespace PocketFtpServer.Tests
             Assert.Equal(new[] { "a.txt", "d.txt" }, Phone.Items(page, "lstFiles"));
             Assert.False(File.Exists(Path.Combine(_pictures, "a.txt")));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(_pictures, "Docs", "a.txt")));
+        }
+
+        [Fact]
+        public void CutTwoFoldersAndPasteIntoTheSecond()
+        {
+            Directory.CreateDirectory(Path.Combine(_pictures, "Music"));
+            OpenPhoneStorage();
+            Run("menu select");
+            Run("select lstFiles Docs");
+            Run("select lstFiles Music");
+            Run("menu cut", "[paste]");
+            Run("select lstFiles Music", "txtCurrent: Phone's Storage\\Music");
+            Run("menu paste", Resources.AppResources.txt_MoveItemsHere);
+            // Docs moves in; Music cannot move into itself, and the move's box closes all the same.
+            var page = Run("answer " + Yes, Listed("..", "Docs"));
+            Assert.DoesNotContain(Resources.AppResources.txt_Moving, page);
+            Assert.Equal("delta", File.ReadAllText(Path.Combine(_pictures, "Music", "Docs", "d.txt")));
+            Assert.True(Directory.Exists(Path.Combine(_pictures, "Music")));
         }
 
         [Fact]
@@ -179,6 +204,29 @@ namespace PocketFtpServer.Tests
                 store.DeleteFile("ftp/Docs/d.txt");
                 store.DeleteDirectory("ftp/Docs");
             }
+        }
+
+        [Fact]
+        public void AnAbortedPasteOfACutFileKeepsIt()
+        {
+            // Large enough (read as zeros from a sparse file) that the copy still runs when Abort is tapped.
+            string big = Path.Combine(_pictures, "big.bin");
+            using (var f = File.Create(big))
+                f.SetLength(2L << 30);
+            Directory.CreateDirectory(Path.Combine(_phone, "d"));
+            OpenPhoneStorage();
+            Run("hold lstFiles big.bin");
+            Run("tap cut", "[paste]");
+            Run("back", "SD Card");
+            Run("select lstFiles \"SD Card\"", "txtCurrent: SD Card");
+            Run("menu paste", Resources.AppResources.txt_OverwriteFiles);
+            _device.MaxWait = TimeSpan.FromSeconds(0.3);
+            Assert.Contains(Resources.AppResources.txt_Abort, Run("answer " + Ok));
+            _device.MaxWait = TimeSpan.FromSeconds(60);
+            Run("answer " + Resources.AppResources.txt_Abort, p => !p.Contains(Resources.AppResources.txt_Saving));
+            Run("wait 1");
+            Assert.True(File.Exists(big));
+            Assert.True(new FileInfo(Path.Combine(_phone, "d", "big.bin")).Length < 2L << 30);
         }
 
         [Fact]
@@ -228,6 +276,20 @@ namespace PocketFtpServer.Tests
             Assert.Contains("pack.zip", Phone.Items(page, "lstFiles"));
             using (var zip = ZipFile.OpenRead(Path.Combine(_pictures, "pack.zip")))
                 Assert.Equal(new[] { "Docs/d.txt", "a.txt", "m.bin" }, zip.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n, StringComparer.Ordinal));
+
+            // A marked file gone since the list was shown: packing fails, so nothing is deleted.
+            Run("menu select");
+            Run("select lstFiles a.txt");
+            Run("select lstFiles m.bin");
+            Run("menu zip", Resources.AppResources.txt_ZipFileName);
+            Run("type messageBox lost.zip");
+            Run("tap \"" + Resources.AppResources.txt_DeleteFilesAfterCompressing + "\"");
+            File.Delete(Path.Combine(_pictures, "a.txt"));
+            Run("answer " + Ok, p => !p.Contains("popup"));
+            Run("wait 0.5");
+            Assert.True(File.Exists(Path.Combine(_pictures, "m.bin")));
+            File.WriteAllText(Path.Combine(_pictures, "a.txt"), "alpha");
+            Run("back");
 
             Run("hold lstFiles pack.zip");
             page = Run("tap unpack", p => Phone.Items(p, "lstFiles").Contains("pack"));

@@ -176,6 +176,12 @@ namespace PocketFtpServer.Tests
                 _device.Run("type txtRecipient you@example.com");
                 _device.Run("type txtSubject \"the file\"");
 
+                // The file gone since the list was shown: the send fails with its error.
+                File.Delete(Path.Combine(_ftp, _name));
+                Until(_device, "menu send", p => p.Contains("Sending failed : Could not find file"));
+                _device.Run("answer ok");
+                File.WriteAllBytes(Path.Combine(_ftp, _name), _data);
+
                 page = Until(_device, "menu send", p => p.Contains("Sending failed : "));
                 Assert.Contains("== SendEmailForm", page);
                 _device.Run("answer ok");
@@ -214,6 +220,15 @@ namespace PocketFtpServer.Tests
                 var file = Assert.Single(peer.Files);
                 Assert.Equal((_name, 70000L, 70000L), (file.Name, file.Length, file.ConnectLength));
                 Assert.Equal(_data, File.ReadAllBytes(Path.Combine(received, _name)));
+
+                // A file gone since the list was shown: its copy's box closes and the main page stays.
+                _device.Run("back");
+                File.Delete(Path.Combine(_ftp, _name));
+                _device.Run("hold lstFiles " + _name);
+                _device.Run("tap \"send by bluetooth\"");
+                page = _device.Run("wait 0.5");
+                Assert.Contains("== MainPage", page);
+                Assert.DoesNotContain(Resources.AppResources.txt_Downloading, page);
             }
         }
     }

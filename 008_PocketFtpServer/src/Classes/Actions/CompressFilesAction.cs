@@ -100,9 +100,9 @@ namespace PocketFtpServer.Classes.Actions
                             }
                         }
                         
-                        // doCompress runs synchronously on this worker and swallows its own
-                        // errors, so a failure inside it does not reach the catch below and still
-                        // counts as success unless canceled.
+                        // doCompress runs synchronously on this worker; a read or write error
+                        // inside it comes out of it after the archive is closed, and reaches the
+                        // catch below, so nothing is deleted.
                         doCompress(sNew, files1);
                         // Originals are deleted only when the user ticked the box and nothing was
                         // canceled; the deletion works on the top-level selection, not the
@@ -114,6 +114,7 @@ namespace PocketFtpServer.Classes.Actions
                     }
                     catch
                     {
+                        Dispatcher.BeginInvoke(() => _messageBox.Dismiss());
                         taskCompletionSource.SetResult(false);
                     }
                 }
@@ -131,6 +132,7 @@ namespace PocketFtpServer.Classes.Actions
         void doCompress(string sNew, List<FileSystemItem> files)
         {
             var buffer = new byte[65536];
+            Exception error = null;
             var provider = this.Provider;
             string sNew1 = sNew;
             // A provider that cannot create files is treated as a MultiStorageProvider, and the
@@ -160,10 +162,10 @@ namespace PocketFtpServer.Classes.Actions
                                 _pgBar.Value = 0;
                             });
                             // Result blocks this worker thread until the read stream opens; a null
-                            // stream skips the file without adding an entry.
+                            // stream is an error, as the file cannot be packed.
                             using (var sourceFile = Provider.OpenRead(item).Result)
                             {
-                                if (sourceFile == null) continue;
+                                if (sourceFile == null) throw new IOException(item.Name);
                                 Dispatcher.BeginInvoke(() =>
                                     {
                                         _messageBox.Title = Resources.AppResources.txt_Compressing;
@@ -213,9 +215,9 @@ namespace PocketFtpServer.Classes.Actions
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    error = ex;
                 }
                 // Setting the owner flag makes Close also close targetStream, after writing the
                 // central directory, before the using block disposes it again.
@@ -229,6 +231,8 @@ namespace PocketFtpServer.Classes.Actions
                 if (!_isCanceled)
                     _messageBox.Dismiss();
             });
+            if (error != null)
+                throw error;
         }
         void generateUi()
         {

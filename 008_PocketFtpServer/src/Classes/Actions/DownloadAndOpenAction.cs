@@ -147,9 +147,15 @@ namespace PocketFtpServer.Classes.Actions
 
                     Dispatcher.BeginInvoke(() => _messageBox.Dismiss()); 
                 }
+                catch
+                {
+                    // A source or temporary file that cannot be opened ends the copy with false.
+                    uploadCompl.SetResult(false);
+                    Dispatcher.BeginInvoke(() => _messageBox.Dismiss());
+                }
                 finally
                 {
-                    // Marked finished on every exit, including when an exception escapes.
+                    // Marked finished on every exit, including after an error.
                     _isFinished = true;
                 }
 

@@ -61,10 +61,9 @@ namespace PocketFtpServer.Classes.Actions
           generateUi();
         });
 
-        Stream fs = await file.fsItem.Owner.OpenRead(file.fsItem);
-
         try
         {
+          Stream fs = await file.fsItem.Owner.OpenRead(file.fsItem);
 
           if (fs != null)
           {
@@ -137,8 +136,14 @@ namespace PocketFtpServer.Classes.Actions
                       using (MediaLibrary m = new MediaLibrary())
                       {
 
-                        Song s = Microsoft.Xna.Framework.Media.PhoneExtensions.MediaLibraryExtensions.SaveSong(m,
+                        // A file the library refuses (not a song) throws; it is told as a file not stored.
+                        Song s = null;
+                        try
+                        {
+                          s = Microsoft.Xna.Framework.Media.PhoneExtensions.MediaLibraryExtensions.SaveSong(m,
          new Uri(StaticDB.tmpFolderName + @"\" + file.Name, UriKind.RelativeOrAbsolute), null, SaveSongOperation.CopyToLibrary);
+                        }
+                        catch { }
 
                         if (s != null)
                         {
@@ -177,11 +182,20 @@ namespace PocketFtpServer.Classes.Actions
             _messageBox.Dismiss();
           });
         }
+        catch (Exception ex)
+        {
+          // A source or temporary file that cannot be opened: the box closes, the error is told
+          // and the result is false.
+          uploadCompl.SetResult(false);
+          Dispatcher.BeginInvoke(async () =>
+          {
+            _messageBox.Dismiss();
+            await MBStatic.ShowMessage(AppResources.txt_UnableToStoreFile + " " + ex.Message, AppResources.txt_error, false);
+          });
+        }
         finally
         {
 
-          // Runs even when an exception escapes the outer try, but in that case uploadCompl is
-          // never completed.
           _isFinished = true;
         }
       });

@@ -86,10 +86,11 @@ namespace PocketFtpServer.Classes.Actions
 				// Stays false on cancellation, a null stream or any read or write error, and
 				// becomes the task result.
 				bool isOk = false;
-				Stream fs = await file.fsItem.Owner.OpenRead(file.fsItem);
+				Stream fs = null;
 
 				try
 				{
+					fs = await file.fsItem.Owner.OpenRead(file.fsItem);
 
 					if (fs != null)
 					{
@@ -155,9 +156,18 @@ namespace PocketFtpServer.Classes.Actions
 						_messageBox.Dismiss();
 					});
 				}
+				catch
+				{
+					// A source or temporary file that cannot be opened ends the download with false.
+					uploadCompl.SetResult(false);
+					Dispatcher.BeginInvoke(() => _messageBox.Dismiss());
+				}
 				finally
 				{
 
+					// The source is closed however the download ended.
+					if (fs != null)
+						fs.Dispose();
 					_isFinished = true;
 				}
 			});

@@ -73,9 +73,8 @@ namespace PocketFtpServer.Classes.Actions
                                 isLoaded = false;
                                 break;
                             }
-                            // A read failure is swallowed and the previous line is kept, so
-                            // without cancellation that line is appended again and the loop goes
-                            // on.
+                            // A read failure ends the load (the catch below closes the box and
+                            // reports false) unless it came from a cancel.
                             try
                             {
                                 line = sr.ReadLine();
@@ -87,7 +86,7 @@ namespace PocketFtpServer.Classes.Actions
                                     isLoaded = false;
                                     break;
                                 }
-
+                                throw;
                             }
 
                             // Position counts bytes the reader has buffered, so the bar runs ahead

@@ -102,8 +102,8 @@ namespace PocketFtpServer.Classes.Actions
                         Dispatcher.BeginInvoke(new Action(() => generateUi()));
                         foreach (var fileItem in files)
                         {
-                            // A throwing move skips the remaining items, and uploadCompl is then
-                            // never set, so the returned task never completes.
+                            // A throwing move skips the remaining items and ends the move with
+                            // false.
                             Provider.MoveItem(fileItem.fsItem, fileItem.Name);
                         }
 
@@ -118,6 +118,11 @@ namespace PocketFtpServer.Classes.Actions
                     {
                         uploadCompl.SetResult(false);
                     }
+                }
+                catch
+                {
+                    uploadCompl.SetResult(false);
+                    Dispatcher.BeginInvoke(() => _messageBox.Dismiss());
                 }
                 finally
                 {

@@ -212,14 +212,19 @@ namespace PocketFtpServer.Classes.Actions
                       // file.
                       break;
                     }
-                    // Reached also after a cancel inside the copy loop, so worked is set back to
-                    // true here; the cancel check at the top of the next iteration sets it false
-                    // again before leaving.
-                    worked = true;
+                    // Reached also after a cancel inside the copy loop, which keeps worked false,
+                    // also for the last file.
+                    worked = !_cancelUpload.IsCancellationRequested;
+                  }
+                  else
+                  {
+                    worked = false;
+                    break;
                   }
                 }
               }
-              catch { continue; }
+              // A file that cannot be opened ends the paste with a false result as well.
+              catch { worked = false; break; }
               // если этого не получается то загружаем поток
             }
             else if (Provider.CanUploadFiles == true)
@@ -232,13 +237,20 @@ namespace PocketFtpServer.Classes.Actions
                 {
                   // This object is passed as IProgress<int>, so the provider drives the per-file
                   // bar through Report.
-                  await Provider.UploadFileStream(innerFile.EnumRelativePath + Path.GetFileName(innerFile.Name), stream, innerFile.FileSize, this, _cancelUpload);
+                  // A refused or aborted upload ends the paste with a false result.
+                  worked = await Provider.UploadFileStream(innerFile.EnumRelativePath + Path.GetFileName(innerFile.Name), stream, innerFile.FileSize, this, _cancelUpload);
+                  if (!worked) break;
                 }
                 catch
                 {
                   worked = false;
                   break;
                 }
+              }
+              else
+              {
+                worked = false;
+                break;
               }
             }
             else

@@ -161,7 +161,14 @@ namespace PocketFtpServer.Classes.Actions
                 catch
                 {
                     // If the dialog or the rename throws, the result is false and the status box
-                    // is left open.
+                    // is closed as above.
+                    Dispatcher.BeginInvoke(() =>
+                    {
+                        if (_messageBox != null)
+                        {
+                            _messageBox.Dismiss();
+                        }
+                    });
                     taskCompletionSource.SetResult(false);
                 }
                 _isFinished = true;

@@ -74,7 +74,19 @@ namespace PocketFtpServer.Classes.Actions
 
                 var smtpClient = new SmtpClient(Settings.SmtpServer, Settings.SmtpPort, Settings.SmtpUsername, Settings.SmtpUsername, Settings.SmtpPassword, Settings.SmtpUseSSL);
                 var msg = new MailMessage();
-                msg.Attachment = await file.fsItem.Owner.OpenRead(file.fsItem);
+                try
+                {
+                    msg.Attachment = await file.fsItem.Owner.OpenRead(file.fsItem);
+                }
+                catch (Exception ex)
+                {
+                    // A file that cannot be opened ends the send as failed, with its error.
+                    this.LastError = ex.Message;
+                    uploadCompl.SetResult(false);
+                    Dispatcher.BeginInvoke(() => _messageBox.Dismiss());
+                    _isFinished = true;
+                    return;
+                }
                 msg.Body = Body;
                 msg.Filename = file.Name;
                 msg.Subject = Subject;
@@ -88,8 +100,7 @@ namespace PocketFtpServer.Classes.Actions
                 // the task with the client's result.
                 if (_cancelUpload.IsCancellationRequested) _isCanceled = true;
                 this.LastError = smtpClient.LastError;
-                // If opening the file or sending throws, this line is never reached and the
-                // returned task never completes.
+                // The SMTP client reports its errors as a false result with LastError.
                 uploadCompl.SetResult(result);
 
                 Dispatcher.BeginInvoke(() =>

@@ -190,6 +190,10 @@ namespace PocketFtpServer.Classes.Actions
                     await PocketFtpServer.Classes.MBStatic.ShowError(AppResources.txt_UnableToGenerateSharedLink);
                     return false;
                 }
+                finally
+                {
+                    _isFinished = true;
+                }
 
             });
         }

@@ -53,8 +53,8 @@ namespace PocketFtpServer.Classes.Actions
             // on the UI thread.
             this.createDecompressUI();
             this._messageBox.Show(false);
-            // unpackArchive catches its own errors, so success is true even when unpacking failed;
-            // only the failure of setup outside its try reaches the false branch.
+            // unpackArchive logs its errors and passes them on, so a failed unpack reaches the
+            // false branch.
             compress = new Task( () =>
             {
 				try
@@ -167,9 +167,9 @@ namespace PocketFtpServer.Classes.Actions
             }
             catch (Exception ex)
             {
-                // Errors are only logged, so the caller cannot tell a failed unpack from a
-                // complete one.
+                // Errors are logged and passed on, after the box is closed below.
                 Debugger.Log(0, "", ex.ToString());
+                throw;
             }
             finally
             {
@@ -316,8 +316,8 @@ namespace PocketFtpServer.Classes.Actions
             }
             else
             {
-                // Thrown inside unpackArchive's try, so it is logged and the empty folder created
-                // before stays.
+                // Thrown inside unpackArchive's try, so it is logged, the unpack fails and the
+                // empty folder created before stays.
                 throw new Exception(AppResources.txt_UnsupportedArchiveType);
             }
         }
