@@ -162,10 +162,18 @@ namespace PocketFtpServer
 									// instead of the built-in player.
 									if (s == ".MKV")
 									{
-										StorageFile user = await StorageFile.GetFileFromPathAsync(item.fsItem.FullPath);
-										StorageFile storageFile;
-										storageFile = user;
-										await Launcher.LaunchFileAsync(storageFile);
+										try
+										{
+											StorageFile user = await StorageFile.GetFileFromPathAsync(item.fsItem.FullPath);
+											StorageFile storageFile;
+											storageFile = user;
+											await Launcher.LaunchFileAsync(storageFile);
+										}
+										catch
+										{
+											// A file that cannot be reached shows the error, as openFile does.
+											await MBStatic.ShowError(AppResources.txt_UnableOpenFile, false);
+										}
 
 									}
 									else
@@ -198,10 +206,18 @@ namespace PocketFtpServer
 							{
 								if (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder)
 								{
-									StorageFile user = await StorageFile.GetFileFromPathAsync(item.fsItem.FullPath);
-									StorageFile storageFile;
-									storageFile = user;
-									await Launcher.LaunchFileAsync(storageFile);
+									try
+									{
+										StorageFile user = await StorageFile.GetFileFromPathAsync(item.fsItem.FullPath);
+										StorageFile storageFile;
+										storageFile = user;
+										await Launcher.LaunchFileAsync(storageFile);
+									}
+									catch
+									{
+										// A file gone or not reachable since the listing shows the error, as openFile does.
+										await MBStatic.ShowError(AppResources.txt_UnableOpenFile, false);
+									}
 								}
 								else
 								{

@@ -137,10 +137,15 @@ namespace PocketFtpServer.Tests
         public void OpenALocalFileAndACloudFileThroughTheTempFolder()
         {
             File.WriteAllText(Path.Combine(_pictures, "a.txt"), "alpha");
+            File.WriteAllText(Path.Combine(_pictures, "gone.txt"), "deleted after the listing");
             File.WriteAllText(Path.Combine(_box, "doc.txt"), "cloud text");
             Start();
             Open("Phone's Storage");
             Assert.DoesNotContain("(missing)", Open("a.txt", "! launcher: open file a.txt"));
+            // A listed file that is gone by the tap shows the open error (the app goes on).
+            File.Delete(Path.Combine(_pictures, "gone.txt"));
+            Assert.DoesNotContain("unhandled exception", Open("gone.txt", Resources.AppResources.txt_UnableOpenFile));
+            Run("answer " + Resources.AppResources.txt_ok);
             Run("back");
 
             Open("Box (viewer)");
