@@ -233,10 +233,9 @@ namespace PocketFtpServer
 						break;
 					case FileTypes.ftImage:
 						if (_allFiles == null || _allFiles.Count == 0) return;
-						// The cast runs on every entry of _allFiles, so the lookup expects each
-						// listed item to be a WPMediaFile with a PictureFile; any other entry
-						// throws and the outer catch ends the tap silently.
-						var _pictureFile = _allFiles.FirstOrDefault(x => (x as WPMediaFile).PictureFile.fsItem.FullPath == item.fsItem.FullPath);
+						// An entry that is a WPMediaFile is matched by its PictureFile, any other
+						// listed item by its own path.
+						var _pictureFile = _allFiles.FirstOrDefault(x => ((x as WPMediaFile)?.PictureFile ?? x).fsItem.FullPath == item.fsItem.FullPath);
 						if (_pictureFile == null) return;
 						// Tag carries the item's position in the full list, so the media viewer
 						// can start at this file and page through its neighbours.
@@ -250,7 +249,7 @@ namespace PocketFtpServer
 						var file = _allFiles.FirstOrDefault(x => x.fsItem.FullPath == item.fsItem.FullPath);
 						// A matching picture entry, when found, is opened in place of the plain
 						// file entry; otherwise the entry matched by FullPath is used.
-						var fil = _allFiles.FirstOrDefault(x => ((WPMediaFile)x).PictureFile.fsItem.FullPath == item.fsItem.FullPath);
+						var fil = _allFiles.FirstOrDefault(x => (x as WPMediaFile)?.PictureFile.fsItem.FullPath == item.fsItem.FullPath);
 						if (file == null) return;
 
 						file.Tag = _allFiles.IndexOf(file);
@@ -314,9 +313,8 @@ namespace PocketFtpServer
 								}
 								else
 								{
-									// A null result reaches EndsWith here and throws inside the
-									// async callback, where the outer catch does not apply.
-									if (_tempFilePath.EndsWith(".mht"))
+									// A null result (failed download) goes to the download dialog.
+									if (_tempFilePath != null && _tempFilePath.EndsWith(".mht"))
 									{
 										// The name is split on ".part": "book.mht.part001" gives
 										// "book.mht" and "001".
@@ -652,7 +650,7 @@ namespace PocketFtpServer
 					else
 					{
 
-						if (_tempFilePath.EndsWith(".mht"))
+						if (_tempFilePath != null && _tempFilePath.EndsWith(".mht"))
 						{
 							IEnumerable<string> files = item.fsItem.Name.Split(new string[] { ".part" }, StringSplitOptions.None);
 
@@ -771,10 +769,9 @@ namespace PocketFtpServer
 
 					string _tempFilePathToOpen = System.IO.Path.Combine(Windows.Storage.ApplicationData.Current.LocalFolder.Path, _cacheProvider.TempFileName);
 
-					// This split is on '.', unlike the ".part" split in the other handlers. So
-					// "a.mht.001" gives three pieces ending in "001", and "a.mht" gives two pieces
-					// that do not end in "001".
-					IEnumerable<string> files = item.fsItem.Name.Split(new char[] { '.' }, StringSplitOptions.None);
+					// The name is split on ".part", as in the other handlers: "a.mht.part001" gives
+					// "a.mht" and "001", and a whole file such as "a.mp4" gives one piece.
+					IEnumerable<string> files = item.fsItem.Name.Split(new string[] { ".part" }, StringSplitOptions.None);
 
 					if (files.Count() > 1)
 					{
