@@ -33,6 +33,7 @@ using Windows.Storage;
 
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using PocketFtpServer.Excel;
 using WPTcpConnections.FileSystemProviders.CopyProvider;
 
@@ -93,11 +94,12 @@ namespace PocketFtpServer
             string oldName = r.Name;
             EditTextPage.ShowView(AppResources.lbl_editname, AppResources.mess_entercorrectname, oldName);
             NavigationService.Navigate(new Uri("/EditTextPage.xaml", UriKind.Relative));
-            // This busy-waits until the edit page sets EDITSTATE away from 0, polling every 20 ms;
-            // EDITRESULT 2 is the only value treated as a confirmed edit.
+            // This waits until the edit page sets EDITSTATE away from 0, polling every 20 ms
+            // without blocking the UI thread; EDITRESULT 2 is the only value treated as a
+            // confirmed edit.
             while (EditTextPage.EDITSTATE == 0)
             {
-                Thread.Sleep(20);
+                await Task.Delay(20);
             }
             if (EditTextPage.EDITRESULT == 2)
             {
@@ -129,11 +131,11 @@ namespace PocketFtpServer
                 if (r1 != r)
                     r1.IsSelected = false;
             }
-            // Cut deletes the item from its source straight away and then clears the copy/cut
-            // state; thumbnails and media DB entries are removed by name afterwards, only when the
-            // work provider supports them.
-            await App.RunProcess(r.fsItem.Delete(false), PocketFtpServer.Classes.StaticDB.Provider.PlatformID, new IProcessEvent[] { new Classes.HelperClasses.DefaultProcessEvent() }, PocketFtpServer.Classes.StaticDB.Provider.LocalString + "  "  + AppResources.mes_deleting + "...", this);
+            // Cut clears the copy/cut state and puts the item on the clipboard, so the paste
+            // moves it and deletes the source only then; thumbnails and media DB entries are
+            // removed by name afterwards, only when the work provider supports them.
             StaticDB.CopyCutClear();
+            FileClipboard.AddCut(r);
 
             if (StaticDB.WorkProvider.isThumbProvider) await StaticDB.WorkProvider.DeleteFileThumb(r.Name);
             if (StaticDB.WorkProvider.isMediaDBProvider) await StaticDB.WorkProvider.DeleteFileDB(r.Name);
@@ -324,7 +326,7 @@ namespace PocketFtpServer
             // unchanged.
             while (EditTextPage.EDITSTATE == 0)
             {
-                Thread.Sleep(20);
+                await Task.Delay(20);
             }
             if (EditTextPage.EDITRESULT == 2)
             {
@@ -418,6 +420,11 @@ namespace PocketFtpServer
                 EditIDTag.ListId3 = new ObservableCollection<ID3TagItemEditor>();
 
                 ObservableCollection<FileItem> t = new ObservableCollection<FileItem>(from x in _allFiles where ((x).IsSelected) && (!x.IsFolder) && Path.GetExtension(x.Name).ToUpper() == ".MP3" select x);
+                if (t.Count == 0)
+                {
+                    await MBStatic.ShowError(AppResources.txt_NoMp3Selected);
+                    return;
+                }
                 stopVisualWait();
                 //trying to determinat the system encodng lagns for correct name visualisation
                 string lang = System.Globalization.CultureInfo.CurrentUICulture.Name;
@@ -451,8 +458,8 @@ namespace PocketFtpServer
                 }
                 string strResult;
 
-                // t[0] is read without a count check, so at least one selected MP3 is required
-                // here; with none, indexing throws. The first file's tags seed the shared editor.
+                // t holds at least one MP3 (checked above). The first file's tags seed the shared
+                // editor.
                 fileitem = await App.RunProcess<PocketFtpServer.Mp3Handling.Mp3File>(PocketFtpServer.Mp3Handling.Mp3File.GetMp3File(t[0].Name, StaticDB.Provider), PocketFtpServer.Classes.StaticDB.Provider.PlatformID, new IProcessEvent[] { new Classes.HelperClasses.DefaultProcessEvent() }, null, this);
                 ID3TagItemEditor retID3 = new ID3TagItemEditor()
                 {
@@ -479,13 +486,14 @@ namespace PocketFtpServer
                 retID3.IsVbr = fileitem.IsVbr;
 
                 EditIDTag.ID3Tag = retID3;
+                EditIDTag.EDITSTATE = 0;
 
                 NavigationService.Navigate(new Uri("/EditIDTag.xaml", UriKind.Relative));
-                // Same polling wait for the tag editor; only EDITRESULT 2 writes tags back to the
-                // files.
+                // Same polling wait for the tag editor (its state from an earlier visit cleared
+                // above); only EDITRESULT 2 writes tags back to the files.
                 while (EditIDTag.EDITSTATE == 0)
                 {
-                    Thread.Sleep(20);
+                    await Task.Delay(20);
                 }
                 if (EditIDTag.EDITRESULT == 2)
                 {
@@ -503,11 +511,10 @@ namespace PocketFtpServer
                         fileitem.Comment = retID3.Comments;
                         fileitem.Year = retID3.Year;
 
-                        // A null picture in the edited tag is reported to the media DB as "REM",
-                        // otherwise "NEW"; when null, the file's existing Picture is not
-                        // overwritten here, only the DB action changes.
+                        // A null picture in the edited tag is reported to the media DB as "REM"
+                        // and removed from the file, otherwise "NEW" and written to it.
                         if (retID3.Picture == null)
-                        { strResult = "REM"; }
+                        { strResult = "REM"; fileitem.Picture = null; }
                         else
                         {
                             strResult = "NEW";

@@ -66,7 +66,7 @@ namespace PocketFtpServer.Mp3Handling
         }
 
         /// <summary>
-        /// Writes title, artist, album, comment, year and picture into the file's tags.
+        /// Writes title, artist, album, comment, year and picture (none when Picture is null) into the file's tags.
         /// </summary>
         public Task WriteId3()
         {
@@ -80,8 +80,7 @@ namespace PocketFtpServer.Mp3Handling
                     file.Tag.Album = Album;
                     file.Tag.Comment = Comment;
                     file.Tag.Year = Year;
-                    if (Picture != null)
-                        file.Tag.Pictures = new TagLib.IPicture[] { new TagLib.Picture(new TagLib.ByteVector(Picture)) };
+                    file.Tag.Pictures = Picture != null ? new TagLib.IPicture[] { new TagLib.Picture(new TagLib.ByteVector(Picture)) } : new TagLib.IPicture[0];
                     file.Save();
                 }
             });
