@@ -47,8 +47,16 @@ namespace PocketFtpServer
                 }
                 tempPath = Path.Combine(localFolder, StaticDB.tmpFolderName.Replace('\\', '/'), System.IO.Path.GetFileName(fullPath));
                 // Overwrite is on, so a file left over from an earlier ringtone with the same name
-                // is replaced.
-                System.IO.File.Copy(r.fsItem.OSFullPath ?? fullPath, tempPath, true);
+                // is replaced. A file gone or not readable since the listing shows the error.
+                try
+                {
+                    System.IO.File.Copy(r.fsItem.OSFullPath ?? fullPath, tempPath, true);
+                }
+                catch (Exception ex)
+                {
+                    await MBStatic.ShowMessage(AppResources.txt_UnableToSetRingtone + " " + ex.Message, AppResources.txt_error, false);
+                    return;
+                }
                 source = new Uri("isostore:/" + clearRoot(StaticDB.tmpFolderName + "\\" + System.IO.Path.GetFileName(fullPath)), UriKind.RelativeOrAbsolute);
             }
             else

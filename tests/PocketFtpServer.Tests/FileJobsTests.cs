@@ -160,6 +160,7 @@ namespace PocketFtpServer.Tests
         {
             Mp3(Path.Combine(_box, "song.mp3"), 20, "Song", "Band", "Album", 1);
             Mp3(Path.Combine(_pictures, "ring.mp3"), 20, "Ring", "Band", "Album", 2);
+            Mp3(Path.Combine(_pictures, "gone.mp3"), 20, "Gone", "Band", "Album", 3);
             Start();
             Open("Box (viewer)");
             Hold("song.mp3", "save to music", Resources.AppResources.txt_save_trick);
@@ -173,6 +174,10 @@ namespace PocketFtpServer.Tests
             Hold("ring.mp3", "set as ringtone", "! save ringtone task: isostore:/");
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
                 Assert.True(store.FileExists(Temp + "/ring.mp3"));
+            // A listed song that is gone by then shows the ringtone error (the app goes on).
+            File.Delete(Path.Combine(_pictures, "gone.mp3"));
+            Assert.DoesNotContain("unhandled exception", Hold("gone.mp3", "set as ringtone", Resources.AppResources.txt_UnableToSetRingtone));
+            Run("answer " + Resources.AppResources.txt_ok);
             Run("back");
 
             // A song of the app's Local Storage is handed over where it is.
