@@ -193,7 +193,16 @@ namespace PocketFtpServer
 						}
 						else if (item.FileType == PocketFtpServer.Classes.FileTypes.ftMusic && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder))
 						{
-							StaticDB.prepareAndPlayFiles(item, null);
+							try
+							{
+								StaticDB.prepareAndPlayFiles(item, null);
+							}
+							catch
+							{
+								// A folder gone or not readable since the listing has no music to play.
+								await MBStatic.ShowError(AppResources.txt_NoMusicFilesFound, false);
+								return;
+							}
 							this.NavigationService.Navigate(new Uri("/MusicPlayerForm.xaml", UriKind.Relative));
 						}
 						else

@@ -50,13 +50,19 @@ namespace PocketFtpServer
 
 		private async void StartMusicPlayer(string path, FileItem fileItem)
 		{
+			// A folder that was deleted or cannot be read counts as one without music.
+			int count = 0;
 			if (path == null)
 			{
 				// With no path, a dummy name is appended to the item's OS path so the folder
 				// holding that file is what gets scanned; a zero count means nothing playable was
 				// found there.
-				if (
-					StaticDB.prepareAndPlayFiles(null, fileItem.fsItem.OSFullPath + @"\aaa") == 0)
+				try
+				{
+					count = StaticDB.prepareAndPlayFiles(null, fileItem.fsItem.OSFullPath + @"\aaa");
+				}
+				catch { }
+				if (count == 0)
 				{
 					await MBStatic.ShowError(AppResources.txt_NoMusicFilesFound);
 					return;
@@ -65,7 +71,12 @@ namespace PocketFtpServer
 				return;
 			}
 
-			if (StaticDB.prepareAndPlayFiles(null, path) == 0)
+			try
+			{
+				count = StaticDB.prepareAndPlayFiles(null, path);
+			}
+			catch { }
+			if (count == 0)
 			{
 				await MBStatic.ShowError(AppResources.txt_NoMusicFilesFound);
 				return;

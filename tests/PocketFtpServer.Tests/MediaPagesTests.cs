@@ -225,6 +225,12 @@ namespace PocketFtpServer.Tests
             Thread.Sleep(2500);
             Assert.Equal(shown, Position());
             OnUi(() => Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.Stop());
+
+            // A song whose folder is gone since the list was shown: the error is told, the page stays.
+            Directory.Delete(music, true);
+            page = _device.Run("select lstFiles one.mp3");
+            Assert.DoesNotContain("unhandled exception", page);
+            Assert.Contains(Resources.AppResources.txt_NoMusicFilesFound, page);
         }
 
         [Fact]
