@@ -61,9 +61,19 @@ namespace PhoneDevice
 
             PhoneState.Reset();
             _dispatcher = Deployment.Current.Dispatcher;
+            // The phone has one UI thread: a loop another host left running (a library test's) ends first, and the
+            // start's work waits until the new loop runs, so no work runs on two threads at once.
+            if (!_dispatcher.CheckAccess())
+            {
+                _dispatcher.Stop();
+                while (!_dispatcher.CheckAccess())
+                    Thread.Sleep(10);
+            }
             _dispatcher.Clear();
             _uiThread = new Thread(_dispatcher.Run) { IsBackground = true, Name = "UI thread" };
             _uiThread.Start();
+            while (_dispatcher.CheckAccess())
+                Thread.Sleep(1);
             try
             {
                 _dispatcher.Invoke(() =>
