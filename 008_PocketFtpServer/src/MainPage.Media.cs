@@ -7,7 +7,7 @@ using PocketFtpServer.Classes;
 namespace PocketFtpServer
 {
     /// <summary>
-    /// The members the media version of the open-file handler (MainPage.2) and Goto (MainPage.4) use.
+    /// The members the media version of the open-file handler (MainPage.FileList.cs) and Goto (MainPage.NavigationAndAppBar.cs) use.
     /// </summary>
     public partial class MainPage : PhoneApplicationPage
     {
