@@ -151,9 +151,7 @@ namespace PocketFtpServer
 					items.Add(item);
 				}
 
-				var _result = PocketFtpServer.Classes.SortMenuItem.SortMenu(items);
-
-				return _result;
+				return PocketFtpServer.Classes.SortMenuItem.SortMenu(items);
 			}
 			catch
 			{
@@ -180,20 +178,20 @@ namespace PocketFtpServer
 				startVisualWait();
 
 				txtCurrent.Text = StaticDB.Provider.CurrentFolder;
-				List<FileItem> filesAndFolderds = new List<FileItem>();
+				List<FileItem> filesAndFolders = new List<FileItem>();
 				// The binding is cleared before loading so stale items are not shown during the
 				// await.
 				this.lstFiles.ItemsSource = null;
 
 				_loadCancel = new CancellationTokenSource();
 
-				List<FileItem> r1 = await loadFilesAsync(isRefresh);
+				List<FileItem> loaded = await loadFilesAsync(isRefresh);
 				// The token source is cleared once loading ends, so it is non-null only while the
 				// listing is running.
 				_loadCancel = null;
-				if (r1 != null)
+				if (loaded != null)
 				{
-					_allFiles = new ObservableCollection<FileItem>(r1);
+					_allFiles = new ObservableCollection<FileItem>(loaded);
 					this.Dispatcher.BeginInvoke(() =>
 						{
 							GC.Collect();
@@ -249,12 +247,12 @@ namespace PocketFtpServer
 						var file = _allFiles.FirstOrDefault(x => x.fsItem.FullPath == item.fsItem.FullPath);
 						// A matching picture entry, when found, is opened in place of the plain
 						// file entry; otherwise the entry matched by FullPath is used.
-						var fil = _allFiles.FirstOrDefault(x => (x as WPMediaFile)?.PictureFile.fsItem.FullPath == item.fsItem.FullPath);
+						var mediaFile = _allFiles.FirstOrDefault(x => (x as WPMediaFile)?.PictureFile.fsItem.FullPath == item.fsItem.FullPath);
 						if (file == null) return;
 
 						file.Tag = _allFiles.IndexOf(file);
 						Application.Current.RootVisual.Dispatcher.BeginInvoke(() =>
-						MediaFilesHelper.OpenMediaFile(fil ?? file));
+						MediaFilesHelper.OpenMediaFile(mediaFile ?? file));
 						break;
 					case FileTypes.ftRingtone:
 					case FileTypes.ftUnknown:
@@ -277,23 +275,22 @@ namespace PocketFtpServer
 							///open action
 							DownloadToTemp action = new DownloadToTemp(StaticDB.Provider, StaticDB.MultiProvider, StaticDB.TempProvider, StaticDB.MultiProvider.MultiSourceMode ? item.fsItem.MultiSourceName : "");
 
-							action.DownloadToTemporaryAsync(false, item.fsItem, async (result) =>
+							action.DownloadToTemporaryAsync(false, item.fsItem, async (tempFilePath) =>
 							{
-								CustomMessageBoxResult z = CustomMessageBoxResult.RightButton;
-								string _tempFilePath = result;
+								CustomMessageBoxResult answer = CustomMessageBoxResult.RightButton;
 								StorageFile _file = null;
-								if (!String.IsNullOrWhiteSpace(_tempFilePath))
+								if (!String.IsNullOrWhiteSpace(tempFilePath))
 								{
 									// A null or blank result means the temporary download failed.
-									// In that case z stays No, no file object is made, and the
+									// In that case answer stays No, no file object is made, and the
 									// dialog path below is taken.
-									_file = await StaticDB.FileFromVirtualToStorage(_tempFilePath);
-									z = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？",
+									_file = await StaticDB.FileFromVirtualToStorage(tempFilePath);
+									answer = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？",
 										() =>
 										{
-											if (File.Exists(_tempFilePath))
+											if (File.Exists(tempFilePath))
 											{
-												File.Delete(_tempFilePath);
+												File.Delete(tempFilePath);
 											}
 											if (_file != null)
 											{
@@ -302,7 +299,7 @@ namespace PocketFtpServer
 										});
 								}
 
-								if (z == CustomMessageBoxResult.LeftButton && _file != null)
+								if (answer == CustomMessageBoxResult.LeftButton && _file != null)
 								{
 									string typeInformation = WPTcpConnections.SMTP.SmtpClient.GetMimeType(_file.Path);
 
@@ -314,7 +311,7 @@ namespace PocketFtpServer
 								else
 								{
 									// A null result (failed download) goes to the download dialog.
-									if (_tempFilePath != null && _tempFilePath.EndsWith(".mht"))
+									if (tempFilePath != null && tempFilePath.EndsWith(".mht"))
 									{
 										// The name is split on ".part": "book.mht.part001" gives
 										// "book.mht" and "001".
@@ -377,22 +374,21 @@ namespace PocketFtpServer
 							{
 								DownloadToTemp action = new DownloadToTemp(StaticDB.Provider, StaticDB.MultiProvider, StaticDB.TempProvider, StaticDB.MultiProvider.MultiSourceMode ? item.fsItem.MultiSourceName : "");
 
-								action.DownloadToTemporaryAsync(false, item.fsItem, async (result) =>
+								action.DownloadToTemporaryAsync(false, item.fsItem, async (tempFilePath) =>
 								{
-									string _tempFilePath = result;
 									StorageFile _file = null;
-									if (!String.IsNullOrWhiteSpace(_tempFilePath))
+									if (!String.IsNullOrWhiteSpace(tempFilePath))
 									{
-										_file = await StaticDB.FileFromVirtualToStorage(_tempFilePath);
+										_file = await StaticDB.FileFromVirtualToStorage(tempFilePath);
 
 									}
 
-									CustomMessageBoxResult z = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？",
+									CustomMessageBoxResult answer = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？",
 										 () =>
 										 {
-											 if (File.Exists(_tempFilePath))
+											 if (File.Exists(tempFilePath))
 											 {
-												 File.Delete(_tempFilePath);
+												 File.Delete(tempFilePath);
 											 }
 											 if (_file != null)
 											 {
@@ -400,7 +396,7 @@ namespace PocketFtpServer
 											 }
 										 });
 
-									if (z == CustomMessageBoxResult.LeftButton && _file != null)
+									if (answer == CustomMessageBoxResult.LeftButton && _file != null)
 									{
 										string typeInformation = WPTcpConnections.SMTP.SmtpClient.GetMimeType(_file.Path);
 
@@ -431,20 +427,19 @@ namespace PocketFtpServer
 							else
 							{
 								DownloadToTemp action = new DownloadToTemp(StaticDB.Provider, StaticDB.MultiProvider, StaticDB.TempProvider, StaticDB.MultiProvider.MultiSourceMode ? item.fsItem.MultiSourceName : "");
-								action.DownloadToTemporaryAsync(false, item.fsItem, async (result) =>
+								action.DownloadToTemporaryAsync(false, item.fsItem, async (tempFilePath) =>
 								{
-									CustomMessageBoxResult z = CustomMessageBoxResult.RightButton;
-									string _tempFilePath = result;
+									CustomMessageBoxResult answer = CustomMessageBoxResult.RightButton;
 									StorageFile _file = null;
-									if (!String.IsNullOrWhiteSpace(_tempFilePath))
+									if (!String.IsNullOrWhiteSpace(tempFilePath))
 									{
-										_file = await StaticDB.FileFromVirtualToStorage(_tempFilePath);
-										z = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？",
+										_file = await StaticDB.FileFromVirtualToStorage(tempFilePath);
+										answer = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？",
 											 () =>
 											 {
-												 if (File.Exists(_tempFilePath))
+												 if (File.Exists(tempFilePath))
 												 {
-													 File.Delete(_tempFilePath);
+													 File.Delete(tempFilePath);
 												 }
 												 if (_file != null)
 												 {
@@ -453,7 +448,7 @@ namespace PocketFtpServer
 											 });
 									}
 
-									if (z == CustomMessageBoxResult.LeftButton && _file != null)
+									if (answer == CustomMessageBoxResult.LeftButton && _file != null)
 									{
 										string typeInformation = WPTcpConnections.SMTP.SmtpClient.GetMimeType(_file.Path);
 
@@ -502,9 +497,9 @@ namespace PocketFtpServer
 								}
 								else
 								{
-									CustomMessageBoxResult z = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？");
+									CustomMessageBoxResult answer = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？");
 
-									if (z == CustomMessageBoxResult.LeftButton)
+									if (answer == CustomMessageBoxResult.LeftButton)
 									{
 										// Yes hands the stream URL to another app, with no
 										// download.
@@ -617,20 +612,19 @@ namespace PocketFtpServer
 			{
 				DownloadToTemp action = new DownloadToTemp(StaticDB.Provider, StaticDB.MultiProvider, StaticDB.TempProvider, StaticDB.MultiProvider.MultiSourceMode ? item.fsItem.MultiSourceName : "");
 
-				action.DownloadToTemporaryAsync(false, item.fsItem, async (result) =>
+				action.DownloadToTemporaryAsync(false, item.fsItem, async (tempFilePath) =>
 				{
-					CustomMessageBoxResult z = CustomMessageBoxResult.RightButton;
-					string _tempFilePath = result;
+					CustomMessageBoxResult answer = CustomMessageBoxResult.RightButton;
 					StorageFile _file = null;
-					if (!String.IsNullOrWhiteSpace(_tempFilePath))
+					if (!String.IsNullOrWhiteSpace(tempFilePath))
 					{
-						_file = await StaticDB.FileFromVirtualToStorage(_tempFilePath);
-						z = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？",
+						_file = await StaticDB.FileFromVirtualToStorage(tempFilePath);
+						answer = await MBStatic.ShowMBTranslate("lstRemoteFiles_SelectionChanged2", "Information", "LabelYes", "LabelNo", "その他のアプリケーションでファイルを開きますか？",
 							 () =>
 							 {
-								 if (File.Exists(_tempFilePath))
+								 if (File.Exists(tempFilePath))
 								 {
-									 File.Delete(_tempFilePath);
+									 File.Delete(tempFilePath);
 								 }
 								 if (_file != null)
 								 {
@@ -639,7 +633,7 @@ namespace PocketFtpServer
 							 });
 					}
 
-					if (z == CustomMessageBoxResult.LeftButton && _file != null)
+					if (answer == CustomMessageBoxResult.LeftButton && _file != null)
 					{
 						string typeInformation = WPTcpConnections.SMTP.SmtpClient.GetMimeType(_file.Path);
 						await Windows.System.Launcher.LaunchFileAsync(_file, new Windows.System.LauncherOptions()
@@ -650,7 +644,7 @@ namespace PocketFtpServer
 					else
 					{
 
-						if (_tempFilePath != null && _tempFilePath.EndsWith(".mht"))
+						if (tempFilePath != null && tempFilePath.EndsWith(".mht"))
 						{
 							IEnumerable<string> files = item.fsItem.Name.Split(new string[] { ".part" }, StringSplitOptions.None);
 
@@ -720,27 +714,26 @@ namespace PocketFtpServer
 
 			try
 			{
-				string checkCachedName = await prov.UploadHandler.GetXHash(_fullPathRealValueComposed);
-				int opener = System.Array.IndexOf(item.fsItem.Name.Split(new char[] { '.' }), "part");
+				string xHash = await prov.UploadHandler.GetXHash(_fullPathRealValueComposed);
+				int partIndex = System.Array.IndexOf(item.fsItem.Name.Split(new char[] { '.' }), "part");
 
-				string _partXHash = checkCachedName;
 				int _hashOf = -1;
-				// opener is 0 when "part" is the first dot segment and -1 when absent; both leave
+				// partIndex is 0 when "part" is the first dot segment and -1 when absent; both leave
 				// _hashOf at -1.
-				if (opener > 0)
+				if (partIndex > 0)
 				{
-					var zzz = (item.fsItem.Name.Split(new char[] { '.' }));
+					var nameParts = item.fsItem.Name.Split(new char[] { '.' });
 					// The segment just before "part" in the dot-split name is parsed as an int and
 					// passed to the cache lookup with the XHash. For "a.3.part" that is 3. A
 					// non-numeric segment throws, and the catch below shows the cache error
 					// message.
-					_hashOf = Convert.ToInt32(zzz[opener - 1]);
+					_hashOf = Convert.ToInt32(nameParts[partIndex - 1]);
 				}
 
 
 				// The cache is consulted only when caching is enabled and the provider returned a
 				// hash; a null hash always forces a fresh download.
-				if (Settings.UseCache && checkCachedName != null && _cacheProvider.IsEntryInCache(_cacheProvider.PathConvertToTemp(_mediaFolder, item.fsItem.Name), _hashOf, _partXHash))
+				if (Settings.UseCache && xHash != null && _cacheProvider.IsEntryInCache(_cacheProvider.PathConvertToTemp(_mediaFolder, item.fsItem.Name), _hashOf, xHash))
 				{
 					///file was downloaded before
 					string _filePath = _cacheProvider.PathConvertToTemp(_mediaFolder, item.fsItem.Name);
@@ -752,13 +745,13 @@ namespace PocketFtpServer
 					// For part files, any matching temp entry from an earlier download is opened
 					// before a new download starts, and the method returns early without reaching
 					// stopVisualWait.
-					if (opener > 0 && _cacheProvider.GetMhtTempEntities(_mediaFolder).Count() > 0)
+					if (partIndex > 0 && _cacheProvider.GetMhtTempEntities(_mediaFolder).Count() > 0)
 					{
-						var sss = _cacheProvider.GetOrderedMhtTempEntities(_mediaFolder, item.fsItem.Name, item.fsItem.Size);
+						var tempEntry = _cacheProvider.GetOrderedMhtTempEntities(_mediaFolder, item.fsItem.Name, item.fsItem.Size);
 
-						if (sss != null)
+						if (tempEntry != null)
 						{
-							StorageFile _downloadedFile = sss.File;
+							StorageFile _downloadedFile = tempEntry.File;
 
 							string _filePath = _cacheProvider.PathConvertToTemp(_mediaFolder, item.fsItem.Name);
 
@@ -800,11 +793,11 @@ namespace PocketFtpServer
 						bool _isAbleToCache = false;
 						startVisualWait();
 						// The download is not cached, because _isAbleToCache is always false here.
-						object o = await new DownloadManager(StaticDB.Provider, Settings.CustomDefaultFolder, _cacheProvider, StaticDB.MultiProvider.MultiSourceMode ? item.fsItem.MultiSourceName : "").DownloadAndCheckDownload(new DirectoryItem() { Name = item.fsItem.Name, Path = _pathToItem }, item.fsItem.Size, _isAbleToCache, null);
+						object downloaded = await new DownloadManager(StaticDB.Provider, Settings.CustomDefaultFolder, _cacheProvider, StaticDB.MultiProvider.MultiSourceMode ? item.fsItem.MultiSourceName : "").DownloadAndCheckDownload(new DirectoryItem() { Name = item.fsItem.Name, Path = _pathToItem }, item.fsItem.Size, _isAbleToCache, null);
 
-						if (o != null)
+						if (downloaded != null)
 						{
-							StorageFile _downloadedFile = (StorageFile)o;
+							StorageFile _downloadedFile = (StorageFile)downloaded;
 
 							// The file is opened from the fixed temp name in LocalFolder rather
 							// than from the returned StorageFile.

@@ -15,9 +15,9 @@ namespace PocketFtpServer
 {
     public partial class MainPage : PhoneApplicationPage
     {
-        private async void SetAsRingtone(FileItem r)
+        private async void SetAsRingtone(FileItem item)
         {
-            if (r.FileType != FileTypes.ftMusic)
+            if (item.FileType != FileTypes.ftMusic)
             {
                 return;
             }
@@ -31,12 +31,12 @@ namespace PocketFtpServer
             bool ringtoneSet = true;
             string errorMessage = "";
             // A phone path ('\\') names its file by the part after the last '\\'.
-            string fullPath = r.fsItem.FullPath.Replace('\\', '/');
+            string fullPath = item.fsItem.FullPath.Replace('\\', '/');
             string tempPath = null;
             Uri source = null;
             // Files from these two providers are first copied into the app's local temp folder,
             // because the ringtone task takes only an isostore URI into the app's own storage.
-            if (r.fsItem.Owner.TypeID == AllProviders.WindowsProvider || r.fsItem.Owner.TypeID == AllProviders.CopyCom)
+            if (item.fsItem.Owner.TypeID == AllProviders.WindowsProvider || item.fsItem.Owner.TypeID == AllProviders.CopyCom)
             {
                 string localFolder = ApplicationData.Current.LocalFolder.Path;
                 // The temp folder is created on first use; File.Copy would fail if the folder is
@@ -50,7 +50,7 @@ namespace PocketFtpServer
                 // is replaced. A file gone or not readable since the listing shows the error.
                 try
                 {
-                    System.IO.File.Copy(r.fsItem.OSFullPath ?? fullPath, tempPath, true);
+                    System.IO.File.Copy(item.fsItem.OSFullPath ?? fullPath, tempPath, true);
                 }
                 catch (Exception ex)
                 {
@@ -88,15 +88,15 @@ namespace PocketFtpServer
             }
         }
 
-        private async void UnpackFile(FileItem r)
+        private async void UnpackFile(FileItem item)
         {
             _runningAction = new UnpackFileAction();
-            await _runningAction.Execute(r, null);
+            await _runningAction.Execute(item, null);
             LoadFiles(true);
             _runningAction = null;
         }
 
-        private async void SaveToMusicLibrary(FileItem r)
+        private async void SaveToMusicLibrary(FileItem item)
         {
             if (TrialHelper._isTrial)
             {
@@ -104,7 +104,7 @@ namespace PocketFtpServer
                 return;
             }
 
-            string fullPath = r.fsItem.FullPath;
+            string fullPath = item.fsItem.FullPath;
             bool saved = true;
             string errorMessage = "";
             try
@@ -132,7 +132,7 @@ namespace PocketFtpServer
             }
         }
 
-        private async void ConvertCsvFile(FileItem r)
+        private async void ConvertCsvFile(FileItem item)
         {
             if (TrialHelper._isTrial)
             {
@@ -141,7 +141,7 @@ namespace PocketFtpServer
             }
 
             _runningAction = new ConvertCSVAction();
-            bool converted = await _runningAction.Execute(r, null);
+            bool converted = await _runningAction.Execute(item, null);
             if (converted)
             {
                 LoadFiles(true);
@@ -149,7 +149,7 @@ namespace PocketFtpServer
             _runningAction = null;
         }
 
-        private async void DeleteItem(FileItem r)
+        private async void DeleteItem(FileItem item)
         {
             if (TrialHelper._isTrial)
             {
@@ -159,20 +159,19 @@ namespace PocketFtpServer
 
             // The up-level entry is a navigation row, not a real folder, so it is never deleted or
             // renamed.
-            if (r.IsFolder && r.FileType == FileTypes.ftUpFolder)
+            if (item.IsFolder && item.FileType == FileTypes.ftUpFolder)
             {
                 return;
             }
 
             // A folder needs both folder and file deletion to be supported; a plain file needs
             // only file deletion.
-            if ((!r.IsFolder || StaticDB.Provider.CanDeleteFolders) && StaticDB.Provider.CanDeleteFiles)
+            if ((!item.IsFolder || StaticDB.Provider.CanDeleteFolders) && StaticDB.Provider.CanDeleteFiles)
             {
                 _runningAction = new DeleteFileAction();
-                IFileAction action = _runningAction;
                 List<FileItem> items = new List<FileItem>();
-                items.Add(r);
-                bool deleted = await action.Execute(items);
+                items.Add(item);
+                bool deleted = await _runningAction.Execute(items);
                 if (deleted)
                 {
                     LoadFiles(true);
@@ -186,7 +185,7 @@ namespace PocketFtpServer
 
             // Past this point the item is taken to be a whole file system listed at the root.
             // Built-in storages, and anything inside an opened provider, cannot be removed.
-            if (StaticDB.MultiProvider.CurrentProvider != null || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.SDCardProvider || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.MultiStorageProvder || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.IsoStorage)
+            if (StaticDB.MultiProvider.CurrentProvider != null || StaticDB.MultiProvider.GetProvider(item.Name).TypeID == AllProviders.SDCardProvider || StaticDB.MultiProvider.GetProvider(item.Name).TypeID == AllProviders.MultiStorageProvder || StaticDB.MultiProvider.GetProvider(item.Name).TypeID == AllProviders.IsoStorage)
             {
                 await MBStatic.ShowError(AppResources.txt_ItemCannotBeDeleted, false);
                 return;
@@ -196,22 +195,22 @@ namespace PocketFtpServer
             // Left button is the yes answer. The provider is removed only after the user confirms.
             if (answer == CustomMessageBoxResult.LeftButton)
             {
-                StaticDB.DeleteProvider(StaticDB.MultiProvider.GetProvider(r.Name));
+                StaticDB.DeleteProvider(StaticDB.MultiProvider.GetProvider(item.Name));
                 LoadFiles(true);
             }
         }
 
-        private async void RenameItem(FileItem r)
+        private async void RenameItem(FileItem item)
         {
             if (StaticDB.Provider.CanRename)
             {
-                if (r.IsFolder && r.FileType == FileTypes.ftUpFolder)
+                if (item.IsFolder && item.FileType == FileTypes.ftUpFolder)
                 {
                     return;
                 }
 
                 _runningAction = new RenameFileAction();
-                bool renamed = await _runningAction.Execute(r, null);
+                bool renamed = await _runningAction.Execute(item, null);
                 if (renamed)
                 {
                     LoadFiles(true);
@@ -225,13 +224,13 @@ namespace PocketFtpServer
 
             // When renaming is not supported, only a user-added root entry can be renamed, and
             // that renames its account rather than a file.
-            if (StaticDB.MultiProvider.CurrentProvider != null || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.SDCardProvider || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.MultiStorageProvder || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.WindowsProvider || StaticDB.MultiProvider.GetProvider(r.Name).TypeID == AllProviders.CopyCom)
+            if (StaticDB.MultiProvider.CurrentProvider != null || StaticDB.MultiProvider.GetProvider(item.Name).TypeID == AllProviders.SDCardProvider || StaticDB.MultiProvider.GetProvider(item.Name).TypeID == AllProviders.MultiStorageProvder || StaticDB.MultiProvider.GetProvider(item.Name).TypeID == AllProviders.WindowsProvider || StaticDB.MultiProvider.GetProvider(item.Name).TypeID == AllProviders.CopyCom)
             {
                 await MBStatic.ShowError(AppResources.txt_ItemCannotBeRenamed, false);
                 return;
             }
 
-            BaseFileSystemProvider provider = StaticDB.MultiProvider.GetProvider(r.Name);
+            BaseFileSystemProvider provider = StaticDB.MultiProvider.GetProvider(item.Name);
             // The providers are saved after the new name is set, so the change is kept; the list
             // is then reloaded to show it.
             await StaticDB.SetName(provider.Account, provider);
@@ -239,14 +238,14 @@ namespace PocketFtpServer
             LoadFiles(true);
         }
 
-        private async void CutItem(FileItem r)
+        private async void CutItem(FileItem item)
         {
             // Cut is offered only where files can be deleted, since moving removes the source. The
             // clipboard is cleared first, so it holds just this one item.
             if (StaticDB.Provider.CanDeleteFiles)
             {
                 FileClipboard.Clear();
-                FileClipboard.AddCut(r);
+                FileClipboard.AddCut(item);
                 return;
             }
 

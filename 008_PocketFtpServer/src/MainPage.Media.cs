@@ -36,7 +36,7 @@ namespace PocketFtpServer
                 lstFiles.ScrollTo(found);
         }
 
-        void ClearBackStac()
+        void ClearBackStack()
         {
             while (NavigationService.BackStack.Any())
                 NavigationService.RemoveBackEntry();

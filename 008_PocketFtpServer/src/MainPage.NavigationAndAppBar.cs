@@ -51,7 +51,7 @@ namespace PocketFtpServer
 
         private async void PhoneApplicationPage_BackKeyPress(object sender, CancelEventArgs e)
         {
-            rw(e);
+            noteOpenMenu(e);
 
             // Back presses are ignored while the main menu is shown; an open menu is closed
             // instead of leaving the page.
@@ -101,9 +101,7 @@ namespace PocketFtpServer
             if (Settings.FBUseBackButton && StaticDB.Provider.CurrentFolder.Trim() != "" && StaticDB.Provider.CurrentFolder.Trim() != "/" && StaticDB.Provider.CurrentFolder.Trim() != "\\")
             {
                 e.Cancel = true;
-                bool br = await doChangeFolder("..");
-
-                if (br)
+                if (await doChangeFolder(".."))
                 {
                     LoadFiles(false);
                 }
@@ -161,44 +159,44 @@ namespace PocketFtpServer
             }
         }
 
-        public async void Goto(String fileToplay, bool ClearBack)
+        public async void Goto(String fileToPlay, bool clearBack)
         {
             String FolderToBrowse;
 
             // Paths starting with C: are phone memory and D: is the SD card; any other path is
             // taken as relative to the app's local folder.
-            if (fileToplay.ToUpper().StartsWith("C:") || fileToplay.ToUpper().StartsWith("D:"))
+            if (fileToPlay.ToUpper().StartsWith("C:") || fileToPlay.ToUpper().StartsWith("D:"))
             {
-                if (fileToplay.ToUpper().StartsWith("C:"))
+                if (fileToPlay.ToUpper().StartsWith("C:"))
                 {
                     // The phone memory prefix is cut off and the rest placed under the "Phone's
                     // Storage" root. For example, with a prefix "C:\Data\Users\Public", the file
                     // "C:\Data\Users\Public\Pictures\a.jpg" opens "Phone's Storage\\Pictures".
-                    FolderToBrowse = "Phone's Storage\\" + Path.GetDirectoryName(fileToplay).Remove(0, StaticDB.PhoneMemoryPath.Length);
+                    FolderToBrowse = "Phone's Storage\\" + Path.GetDirectoryName(fileToPlay).Remove(0, StaticDB.PhoneMemoryPath.Length);
                 }
                 else
                 {
                     // Only the drive letter and colon are dropped, so "D:\Music\a.mp3" becomes "SD
                     // Card\\\Music".
-                    FolderToBrowse = "SD Card\\" + Path.GetDirectoryName(fileToplay).Remove(0, 2);
+                    FolderToBrowse = "SD Card\\" + Path.GetDirectoryName(fileToPlay).Remove(0, 2);
                 }
 
-                bool br = await doChangeFolder(FolderToBrowse);
+                await doChangeFolder(FolderToBrowse);
                 LoadFiles(false);
             }
             else
             {
-                String localFilePath = ApplicationData.Current.LocalFolder.Path + "\\" + fileToplay;
-                String ActualFileFolder = Path.GetDirectoryName("Local Storage\\" + fileToplay);
+                String localFilePath = ApplicationData.Current.LocalFolder.Path + "\\" + fileToPlay;
+                String ActualFileFolder = Path.GetDirectoryName("Local Storage\\" + fileToPlay);
 
-                bool br = await doChangeFolder(ActualFileFolder);
+                await doChangeFolder(ActualFileFolder);
                 LoadFiles(false);
             }
 
             // Queued on the dispatcher so it runs after the load has been started.
-            if (ClearBack)
+            if (clearBack)
             {
-                Dispatcher.BeginInvoke(new Action(ClearBackStac));
+                Dispatcher.BeginInvoke(new Action(ClearBackStack));
             }
             else
             {
@@ -253,7 +251,7 @@ namespace PocketFtpServer
                 return;
             }
 
-            bool br = await doChangeFolder("\\");
+            await doChangeFolder("\\");
             LoadFiles(false);
         }
 
@@ -277,7 +275,7 @@ namespace PocketFtpServer
                     else
                     {
                         _runningAction = new UploadFileAction();
-                        bool result = await _runningAction.Execute(e.ChosenPhoto, fileName, e.ChosenPhoto.Length);
+                        await _runningAction.Execute(e.ChosenPhoto, fileName, e.ChosenPhoto.Length);
 
                         _runningAction = null;
                     }

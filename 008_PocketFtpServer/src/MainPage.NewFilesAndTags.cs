@@ -50,8 +50,7 @@ namespace PocketFtpServer
                 // this throws if the folder is not reachable through the storage API, and the
                 // catch then reports the error.
                 var file                       = await Windows.Storage.StorageFile.GetFileFromPathAsync(filename);
-                var openedFile                 = file;
-                await Windows.System.Launcher.LaunchFileAsync(openedFile);
+                await Windows.System.Launcher.LaunchFileAsync(file);
                 // The refresh is queued on the dispatcher after a short delay so the listing is
                 // rebuilt after the launch call returns and shows the new file.
                 Dispatcher.BeginInvoke(async () =>
@@ -91,12 +90,11 @@ namespace PocketFtpServer
                 {
                     // The source stream is not disposed here; only the destination is closed by
                     // the using block before the file is launched.
-                    var s                      = await srcFile.OpenReadAsync();
-                    s.AsStreamForRead().CopyTo(stream);
+                    var source                 = await srcFile.OpenReadAsync();
+                    source.AsStreamForRead().CopyTo(stream);
                 }
                 var file                       = await Windows.Storage.StorageFile.GetFileFromPathAsync(filename);
-                var openedFile                 = file;
-                await Windows.System.Launcher.LaunchFileAsync(openedFile);
+                await Windows.System.Launcher.LaunchFileAsync(file);
                 Dispatcher.BeginInvoke(async () =>
                 {
                     await Task.Delay(100);
@@ -130,12 +128,11 @@ namespace PocketFtpServer
                 var srcFile                    = await Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(new Uri("ms-appx:///templates/new.xlsx"));
                 using (var stream              = File.Create(filename))
                 {
-                    var s                      = await srcFile.OpenReadAsync();
-                    s.AsStreamForRead().CopyTo(stream);
+                    var source                 = await srcFile.OpenReadAsync();
+                    source.AsStreamForRead().CopyTo(stream);
                 }
                 var file                       = await Windows.Storage.StorageFile.GetFileFromPathAsync(filename);
-                var openedFile                 = file;
-                await Windows.System.Launcher.LaunchFileAsync(openedFile);
+                await Windows.System.Launcher.LaunchFileAsync(file);
                 Dispatcher.BeginInvoke(async () =>
                 {
                     await Task.Delay(100);

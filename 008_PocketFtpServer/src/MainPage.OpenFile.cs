@@ -62,9 +62,7 @@ namespace PocketFtpServer
 
 				if (item.IsFolder)
 				{
-					bool doResult = await doChangeFolder(item.Name);
-					bool res = doResult;
-					if (res)
+					if (await doChangeFolder(item.Name))
 					{
 						LoadFiles(false);
 					}
@@ -109,8 +107,7 @@ namespace PocketFtpServer
 								// The clicked picture is matched by name and both paths, not by
 								// reference, because the gallery list holds new WPMediaFile
 								// wrappers. No match leaves centerImage null.
-								var itemIndex = MBStatic.PreviewImages2.Where(t => (t as WPMediaFile).PictureFile.Name == item.Name && (t as WPMediaFile).PictureFile.FullPath == item.FullPath && (t as WPMediaFile).PictureFile.fsItem.FullPath == item.fsItem.FullPath).FirstOrDefault();
-								MBStatic.centerImage = itemIndex;
+								MBStatic.centerImage = MBStatic.PreviewImages2.Where(t => (t as WPMediaFile).PictureFile.Name == item.Name && (t as WPMediaFile).PictureFile.FullPath == item.FullPath && (t as WPMediaFile).PictureFile.fsItem.FullPath == item.fsItem.FullPath).FirstOrDefault();
 								this.Dispatcher.BeginInvoke(() =>
 								{
 									this.NavigationService.Navigate(new Uri("/PicMediaView.xaml", UriKind.Relative));
@@ -157,16 +154,14 @@ namespace PocketFtpServer
 							{
 								if (item.fsItem.Owner.StorageType == WPTcpConnections.FileSystemProviders.FileSystemStorageTypes.fstVirtual && (item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.MultiStorageProvder || item.fsItem.Owner.TypeID == WPTcpConnections.FileSystemProviders.AllProviders.WindowsProvider))
 								{
-									string s = System.IO.Path.GetExtension(item.Name).ToUpper();
+									string extension = System.IO.Path.GetExtension(item.Name).ToUpper();
 									// MKV files from Windows or multi-storage go to an outside app
 									// instead of the built-in player.
-									if (s == ".MKV")
+									if (extension == ".MKV")
 									{
 										try
 										{
-											StorageFile user = await StorageFile.GetFileFromPathAsync(item.fsItem.FullPath);
-											StorageFile storageFile;
-											storageFile = user;
+											StorageFile storageFile = await StorageFile.GetFileFromPathAsync(item.fsItem.FullPath);
 											await Launcher.LaunchFileAsync(storageFile);
 										}
 										catch
@@ -217,9 +212,7 @@ namespace PocketFtpServer
 								{
 									try
 									{
-										StorageFile user = await StorageFile.GetFileFromPathAsync(item.fsItem.FullPath);
-										StorageFile storageFile;
-										storageFile = user;
+										StorageFile storageFile = await StorageFile.GetFileFromPathAsync(item.fsItem.FullPath);
 										await Launcher.LaunchFileAsync(storageFile);
 									}
 									catch

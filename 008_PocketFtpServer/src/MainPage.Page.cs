@@ -118,9 +118,9 @@ namespace PocketFtpServer
         /// <summary>
         /// The path without its leading separator ('\\' or '/').
         /// </summary>
-        string clearRoot(string p)
+        string clearRoot(string path)
         {
-            string ret = p;
+            string ret = path;
             if (ret.StartsWith("\\"))
                 ret = ret.Remove(0, 1);
             if (ret.StartsWith("/"))
@@ -173,9 +173,9 @@ namespace PocketFtpServer
         }
 
         /// <summary>
-        /// The back key first closes an open menu of the page: rw notes it for the back handler.
+        /// The back key first closes an open menu of the page: noteOpenMenu notes it for the back handler.
         /// </summary>
-        void rw(CancelEventArgs e)
+        void noteOpenMenu(CancelEventArgs e)
         {
             _inMenu = sortMenu.IsOpen || contextMenu.IsOpen || multiContextMenu.IsOpen;
         }

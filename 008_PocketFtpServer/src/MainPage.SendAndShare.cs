@@ -38,10 +38,10 @@ namespace PocketFtpServer
 			// copying.
 			FileClipboard.Clear();
 
-			foreach (var a in _allFiles.Where(x=> x.IsSelected))
+			foreach (var file in _allFiles.Where(x=> x.IsSelected))
 			{
-				FileClipboard.AddCopy(a);
-				a.IsSelected = false;
+				FileClipboard.AddCopy(file);
+				file.IsSelected = false;
 			}
 			UpdateMultiSelMenu();
 			IsMultiSelect = false;
@@ -117,7 +117,7 @@ namespace PocketFtpServer
 			Dispatcher.BeginInvoke(() => NavigationService.Navigate(new Uri(@"/SendEmailForm.xaml?clearBackStack=1", UriKind.Relative)));
 		}
 
-		private async void onSaveMusicClick(FileItem r)
+		private async void onSaveMusicClick(FileItem item)
 		{
 			var answer = await MBStatic.ShowAskMessage(AppResources.txt_confirmation, AppResources.txt_save_trick, AppResources.txt_yes, AppResources.txt_no);
 			if (answer != CustomMessageBoxResult.LeftButton)
@@ -129,15 +129,15 @@ namespace PocketFtpServer
 			{
 				// Files from any provider other than the OS directory one are handed to a
 				// download-and-store action, and the library save below is skipped.
-				if (r.fsItem.Owner.TypeID != AllProviders.WindowsProvider)
+				if (item.fsItem.Owner.TypeID != AllProviders.WindowsProvider)
 				{
-					await new DownloadAndStoreAction().Execute(r, null);
+					await new DownloadAndStoreAction().Execute(item, null);
 					return;
 				}
 
 				using (var mediaLibrary = new MediaLibrary())
 				{
-					var song = mediaLibrary.SaveSong(new Uri(r.fsItem.FullPath, UriKind.RelativeOrAbsolute), null, SaveSongOperation.CopyToLibrary);
+					var song = mediaLibrary.SaveSong(new Uri(item.fsItem.FullPath, UriKind.RelativeOrAbsolute), null, SaveSongOperation.CopyToLibrary);
 
 					if (song != null)
 						await MBStatic.ShowMessage(AppResources.txt_stored, AppResources.txt_information);
@@ -155,16 +155,16 @@ namespace PocketFtpServer
 		}
 
 		bool _isFromShareUrl = false;
-		private async void OnShareLinkClick(FileItem r)
+		private async void OnShareLinkClick(FileItem item)
 		{
 			if (IsBusy)
 				return;
 
-			if (r.IsFolder && r.Name == "..")
+			if (item.IsFolder && item.Name == "..")
 				return;
 
 			string link = string.Empty;
-			bool wasError = false;
+			bool isShared = false;
 			
 			IsBusy = true;
 			try
@@ -172,11 +172,10 @@ namespace PocketFtpServer
 				try
 				{
 					_runningAction = new ShareLinkAction();
-					wasError = await _runningAction.Execute(r, null);
-					// The return value is kept as wasError, but the link is read and the email
-					// sent only when it is true, so true is the success case here.
-					if(wasError)
-						link = r.fsItem.SharedLink;
+					isShared = await _runningAction.Execute(item, null);
+					// The link is read and the email sent only when sharing succeeded.
+					if(isShared)
+						link = item.fsItem.SharedLink;
 					_runningAction = null;
 				}
 				catch
@@ -191,7 +190,7 @@ namespace PocketFtpServer
 			}
 
 			//send email
-			if (wasError && !string.IsNullOrEmpty(link))
+			if (isShared && !string.IsNullOrEmpty(link))
 			{
 				Dispatcher.BeginInvoke(() =>
 				                       	{
@@ -208,7 +207,7 @@ namespace PocketFtpServer
 			}
 		}
 
-		private async void OnStopShareClick(FileItem r)
+		private async void OnStopShareClick(FileItem item)
 		{
 			if (IsBusy)
 				return;
@@ -226,7 +225,7 @@ namespace PocketFtpServer
 			IsBusy = true;
 			try
 			{
-				await r.fsItem.Owner.StopShareItem(r.fsItem);
+				await item.fsItem.Owner.StopShareItem(item.fsItem);
 			}
 			catch
 			{}

@@ -76,12 +76,12 @@ namespace PocketFtpServer
 
         #region Single File selection menu
         #region Delete
-        async void doDelete(Classes.FileItem r)
+        async void doDelete(Classes.FileItem item)
         {
-            bool ok = (await App.MessageDialogAsync(AppResources.mes_are_you_sure_withname.Replace("NNN", r.Name), AppResources.lbl_confirmation, true, false));
+            bool ok = (await App.MessageDialogAsync(AppResources.mes_are_you_sure_withname.Replace("NNN", item.Name), AppResources.lbl_confirmation, true, false));
             if (ok)
             {
-                await App.RunProcess(r.fsItem.Delete(false), PocketFtpServer.Classes.StaticDB.Provider.PlatformID, new IProcessEvent[] { new Classes.HelperClasses.DefaultProcessEvent() }, PocketFtpServer.Classes.StaticDB.Provider.LocalString + "  " + AppResources.mes_deleting + "...", this);
+                await App.RunProcess(item.fsItem.Delete(false), PocketFtpServer.Classes.StaticDB.Provider.PlatformID, new IProcessEvent[] { new Classes.HelperClasses.DefaultProcessEvent() }, PocketFtpServer.Classes.StaticDB.Provider.LocalString + "  " + AppResources.mes_deleting + "...", this);
                 RefreshList();
             }
         }
@@ -89,9 +89,9 @@ namespace PocketFtpServer
 
         #region Rename
 
-        async void doRename(FileItem r)
+        async void doRename(FileItem item)
         {
-            string oldName = r.Name;
+            string oldName = item.Name;
             EditTextPage.ShowView(AppResources.lbl_editname, AppResources.mess_entercorrectname, oldName);
             NavigationService.Navigate(new Uri("/EditTextPage.xaml", UriKind.Relative));
             // This waits until the edit page sets EDITSTATE away from 0, polling every 20 ms
@@ -110,7 +110,7 @@ namespace PocketFtpServer
                 {
                     
 
-                    await App.RunProcess(r.fsItem.Rename(newName, PocketFtpServer.Classes.StaticDB.Provider.PlatformID), PocketFtpServer.Classes.StaticDB.Provider.PlatformID, new IProcessEvent[] { new Classes.HelperClasses.DefaultProcessEvent() }, null, this);
+                    await App.RunProcess(item.fsItem.Rename(newName, PocketFtpServer.Classes.StaticDB.Provider.PlatformID), PocketFtpServer.Classes.StaticDB.Provider.PlatformID, new IProcessEvent[] { new Classes.HelperClasses.DefaultProcessEvent() }, null, this);
 
                     // The thumbnail is renamed only after the file rename finishes, keyed by the
                     // old and new names.
@@ -123,31 +123,31 @@ namespace PocketFtpServer
         #endregion
 
         #region Cut item
-        async void doCut(FileItem r)
+        async void doCut(FileItem item)
         {
             // All other items are deselected first so that only the cut item stays selected.
-            foreach (FileItem r1 in _allFiles)
+            foreach (FileItem other in _allFiles)
             {
-                if (r1 != r)
-                    r1.IsSelected = false;
+                if (other != item)
+                    other.IsSelected = false;
             }
             // Cut clears the copy/cut state and puts the item on the clipboard, so the paste
             // moves it and deletes the source only then; thumbnails and media DB entries are
             // removed by name afterwards, only when the work provider supports them.
             StaticDB.CopyCutClear();
-            FileClipboard.AddCut(r);
+            FileClipboard.AddCut(item);
 
-            if (StaticDB.WorkProvider.isThumbProvider) await StaticDB.WorkProvider.DeleteFileThumb(r.Name);
-            if (StaticDB.WorkProvider.isMediaDBProvider) await StaticDB.WorkProvider.DeleteFileDB(r.Name);
+            if (StaticDB.WorkProvider.isThumbProvider) await StaticDB.WorkProvider.DeleteFileThumb(item.Name);
+            if (StaticDB.WorkProvider.isMediaDBProvider) await StaticDB.WorkProvider.DeleteFileDB(item.Name);
 
             RefreshList();
         }
         #endregion
 
         #region Handlers
-        private void updateMenuItems(MainMenuControl menu, FileItem r)
+        private void updateMenuItems(MainMenuControl menu, FileItem item)
         {
-            menu.File = r;
+            menu.File = item;
             #region "menu items"
             // These indices are positions in the main menu; they must stay in step with the menu's
             // item order.
@@ -171,7 +171,7 @@ namespace PocketFtpServer
             menu.ShowMenuItem(iGoogle_Sub, false);
             menu.ShowMenuItem(iYandex_Sub, false);
             menu.ShowMenuItem(iBox_Sub, false);
-            if (r.IsFolder)
+            if (item.IsFolder)
             {
                 menu.ShowMenuItem(iUpload, false);
                 menu.ShowMenuItem(iRename, false);
@@ -179,17 +179,17 @@ namespace PocketFtpServer
                 menu.ShowMenuItem(iDownload, false);
                 menu.ShowMenuItem(iDisplShort, false);
                 menu.ShowMenuItem(iThumb, false);
-                if ((r.fsItem.Owner.TypeID == AllProviders.SkyDrive) ||
-                    (r.fsItem.Owner.TypeID == AllProviders.Dropbox) ||
-                    (r.fsItem.Owner.TypeID == AllProviders.GoogleDrive))
+                if ((item.fsItem.Owner.TypeID == AllProviders.SkyDrive) ||
+                    (item.fsItem.Owner.TypeID == AllProviders.Dropbox) ||
+                    (item.fsItem.Owner.TypeID == AllProviders.GoogleDrive))
                 {
                     menu.ShowMenuItem(iSkydrive_Sub, true);
                     menu.ShowMenuItem(iGoogle_Sub, true);
                     menu.ShowMenuItem(iYandex_Sub, true);
                     menu.ShowMenuItem(iBox_Sub, true);
                 }
-                else if ((r.fsItem.Owner.TypeID == AllProviders.MultiStorageProvder) && 
-                            ((r.Name == "Local Storage") || (r.Name == "Phone's Storage") || (r.Name == "SD Card")))
+                else if ((item.fsItem.Owner.TypeID == AllProviders.MultiStorageProvder) && 
+                            ((item.Name == "Local Storage") || (item.Name == "Phone's Storage") || (item.Name == "SD Card")))
                 {
                     menu.ShowMenuItem(iGoogle_Sub, true); //only for external storage root folder now
                 }
@@ -199,24 +199,24 @@ namespace PocketFtpServer
                 menu.ShowMenuItem(iDelete, true);
                 menu.ShowMenuItem(iDisplShort, true);
                 menu.ShowMenuItem(iGoogle_Sub, true);
-                if (r.FileType == FileTypes.ftImage) //only for images now
+                if (item.FileType == FileTypes.ftImage) //only for images now
                 {
-                    if ((r.fsItem.Owner.TypeID == AllProviders.SkyDrive) ||
-                        (r.fsItem.Owner.TypeID == AllProviders.Dropbox))
+                    if ((item.fsItem.Owner.TypeID == AllProviders.SkyDrive) ||
+                        (item.fsItem.Owner.TypeID == AllProviders.Dropbox))
                     {
                         // Files ending in "__highres.jpg" never get the thumbnail item.
-                        if (!r.fsItem.Name.ToLower().EndsWith("__highres.jpg"))
+                        if (!item.fsItem.Name.ToLower().EndsWith("__highres.jpg"))
                         {
                             menu.ShowMenuItem(iThumb, true);
                         }
                     }
                 }
-                if (r.FileType == FileTypes.ftVideo)
+                if (item.FileType == FileTypes.ftVideo)
                 {
-                    if ((r.fsItem.Owner.TypeID == AllProviders.SkyDrive) ||
-                        (r.fsItem.Owner.TypeID == AllProviders.Dropbox))
+                    if ((item.fsItem.Owner.TypeID == AllProviders.SkyDrive) ||
+                        (item.fsItem.Owner.TypeID == AllProviders.Dropbox))
                     {
-                        if (r.fsItem.Name.ToLower().EndsWith(".mp4"))
+                        if (item.fsItem.Name.ToLower().EndsWith(".mp4"))
                         {
                             menu.ShowMenuItem(iThumb, true);
                         }
@@ -226,28 +226,28 @@ namespace PocketFtpServer
             int iEditCSV = 9;
             int iRefreshId3 = 10;
             int irefreshPlaylist = 11;
-            int iMakeAlubmZip = 12;
+            int iMakeAlbumZip = 12;
 
             menu.ShowMenuItem(iEditCSV, false);
             menu.ShowMenuItem(iRefreshId3, false);
             menu.ShowMenuItem(irefreshPlaylist, false);
-            menu.ShowMenuItem(iMakeAlubmZip, false);
+            menu.ShowMenuItem(iMakeAlbumZip, false);
             menu.ShowMenuItem(iShare, false);
             menu.ShowMenuItem(iNoShare, false);
-            if ((Path.GetExtension(r.Name).ToLower() == ".csv")
+            if ((Path.GetExtension(item.Name).ToLower() == ".csv")
                 && StaticDB.Provider.CanCreateFiles
                 && StaticDB.Provider.CanReadFiles)
             {
                 menu.ShowMenuItem(iEditCSV, true);
             }
-            else if ((r.FileType == FileTypes.ftMusic)
+            else if ((item.FileType == FileTypes.ftMusic)
                 && StaticDB.Provider.CanCreateFiles
                 && StaticDB.Provider.CanReadFiles)
             {
                 // ID3 refresh is hidden for Dropbox and SkyDrive sources, though the playlist item
                 // can still show.
-                if ((r.fsItem.Owner.TypeID == AllProviders.Dropbox) ||
-                     (r.fsItem.Owner.TypeID == AllProviders.SkyDrive))
+                if ((item.fsItem.Owner.TypeID == AllProviders.Dropbox) ||
+                     (item.fsItem.Owner.TypeID == AllProviders.SkyDrive))
                 {
                     menu.ShowMenuItem(iRefreshId3, false);
                 }
@@ -255,22 +255,22 @@ namespace PocketFtpServer
                 {
                     menu.ShowMenuItem(iRefreshId3, true);
                 }
-                string extfile = Path.GetExtension(r.Name).ToLower();
+                string extfile = Path.GetExtension(item.Name).ToLower();
                 if ((extfile == ".mp3") || (extfile == ".m4r") || (extfile == ".wma"))
                     menu.ShowMenuItem(irefreshPlaylist, true);
             }
-            else if ((r.FileType == FileTypes.ftArchive)
+            else if ((item.FileType == FileTypes.ftArchive)
                 && StaticDB.Provider.CanCreateFiles
                 && StaticDB.Provider.CanReadFiles)
             {
-                menu.ShowMenuItem(iMakeAlubmZip, true);
+                menu.ShowMenuItem(iMakeAlbumZip, true);
             }
-            if ((r.FileType == FileTypes.ftMusic)
-                && (Path.GetExtension(r.Name).ToUpper() == ".MP3"))
+            if ((item.FileType == FileTypes.ftMusic)
+                && (Path.GetExtension(item.Name).ToUpper() == ".MP3"))
             {
-                if ((r.fsItem.Owner.TypeID == AllProviders.Dropbox) ||
-                    (r.fsItem.Owner.TypeID == AllProviders.GoogleDrive) ||
-                    (r.fsItem.Owner.TypeID == AllProviders.SkyDrive))
+                if ((item.fsItem.Owner.TypeID == AllProviders.Dropbox) ||
+                    (item.fsItem.Owner.TypeID == AllProviders.GoogleDrive) ||
+                    (item.fsItem.Owner.TypeID == AllProviders.SkyDrive))
                 {
                     menu.ShowMenuItem(iDropbox_Sub, true);
                 }
@@ -279,9 +279,9 @@ namespace PocketFtpServer
             {
                 // Share is hidden only for the ".." parent-folder entry; any file, or any folder
                 // with another name, may be shared.
-                if ((!r.IsFolder) || (r.Name != "..")) menu.ShowMenuItem(iShare, true);
+                if ((!item.IsFolder) || (item.Name != "..")) menu.ShowMenuItem(iShare, true);
             }
-            if (r.fsItem.IsShared)
+            if (item.fsItem.IsShared)
             {
                 menu.ShowMenuItem(iNoShare, true);
             }
@@ -419,8 +419,8 @@ namespace PocketFtpServer
                 FileItemEncoding.FileItemEncodings = null;
                 EditIDTag.ListId3 = new ObservableCollection<ID3TagItemEditor>();
 
-                ObservableCollection<FileItem> t = new ObservableCollection<FileItem>(from x in _allFiles where ((x).IsSelected) && (!x.IsFolder) && Path.GetExtension(x.Name).ToUpper() == ".MP3" select x);
-                if (t.Count == 0)
+                ObservableCollection<FileItem> mp3Files = new ObservableCollection<FileItem>(from x in _allFiles where ((x).IsSelected) && (!x.IsFolder) && Path.GetExtension(x.Name).ToUpper() == ".MP3" select x);
+                if (mp3Files.Count == 0)
                 {
                     await MBStatic.ShowError(AppResources.txt_NoMp3Selected);
                     return;
@@ -443,7 +443,7 @@ namespace PocketFtpServer
 
                 PocketFtpServer.Mp3Handling.Mp3File fileitem;
                 int i = 0;
-                foreach (FileItem file in t)
+                foreach (FileItem file in mp3Files)
                 {
                     ID3TagItemEditor id3e = new ID3TagItemEditor()
                     {
@@ -458,9 +458,9 @@ namespace PocketFtpServer
                 }
                 string strResult;
 
-                // t holds at least one MP3 (checked above). The first file's tags seed the shared
+                // mp3Files holds at least one MP3 (checked above). The first file's tags seed the shared
                 // editor.
-                fileitem = await App.RunProcess<PocketFtpServer.Mp3Handling.Mp3File>(PocketFtpServer.Mp3Handling.Mp3File.GetMp3File(t[0].Name, StaticDB.Provider), PocketFtpServer.Classes.StaticDB.Provider.PlatformID, new IProcessEvent[] { new Classes.HelperClasses.DefaultProcessEvent() }, null, this);
+                fileitem = await App.RunProcess<PocketFtpServer.Mp3Handling.Mp3File>(PocketFtpServer.Mp3Handling.Mp3File.GetMp3File(mp3Files[0].Name, StaticDB.Provider), PocketFtpServer.Classes.StaticDB.Provider.PlatformID, new IProcessEvent[] { new Classes.HelperClasses.DefaultProcessEvent() }, null, this);
                 ID3TagItemEditor retID3 = new ID3TagItemEditor()
                 {
                     Album = fileitem.Album,
@@ -501,9 +501,9 @@ namespace PocketFtpServer
 
                     // Each file is reloaded before writing, so fields not copied from retID3
                     // (genre, track number) keep that file's own values.
-                    for (i = 0; i < t.Count; i++)
+                    for (i = 0; i < mp3Files.Count; i++)
                     {
-                        fileitem = await App.RunProcess<PocketFtpServer.Mp3Handling.Mp3File>(PocketFtpServer.Mp3Handling.Mp3File.GetMp3File(t[i].Name, StaticDB.Provider), PocketFtpServer.Classes.StaticDB.Provider.PlatformID, new IProcessEvent[] { new Classes.HelperClasses.DefaultProcessEvent() }, null, this);
+                        fileitem = await App.RunProcess<PocketFtpServer.Mp3Handling.Mp3File>(PocketFtpServer.Mp3Handling.Mp3File.GetMp3File(mp3Files[i].Name, StaticDB.Provider), PocketFtpServer.Classes.StaticDB.Provider.PlatformID, new IProcessEvent[] { new Classes.HelperClasses.DefaultProcessEvent() }, null, this);
 
                         fileitem.Album = retID3.Album;
                         fileitem.Artist = retID3.Artist;
