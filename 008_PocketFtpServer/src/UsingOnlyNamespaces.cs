@@ -1,6 +1,5 @@
-// Namespaces of the app that the first commit's files name only in using directives, while the types they
-// stand for come with later jobs (or are used by code of later jobs): each holds an internal marker that
-// makes it exist.
+// Namespaces that the app's files name in using directives while no type of the build lies in them: each
+// holds an internal marker that makes it exist.
 namespace PocketFtpServer.Amazon { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.Controls { internal static class UsingOnlyNamespace { } }
 namespace PocketFtpServer.DataBinding { internal static class UsingOnlyNamespace { } }
