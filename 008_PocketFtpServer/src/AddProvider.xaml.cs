@@ -42,9 +42,9 @@ namespace PocketFtpServer
             }
         }
 
-        private void AddNewProvider(BaseFileSystemProvider sky)
+        private void AddNewProvider(BaseFileSystemProvider provider)
         {
-            StaticDB.AddNewProvider(sky);
+            StaticDB.AddNewProvider(provider);
             NavigationService.GoBack();
         }
 
@@ -82,14 +82,14 @@ namespace PocketFtpServer
 
         private async void dropTap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            var drob = new DropboxProvider("YOUR_DROPBOX_APP_KEY", "YOUR_DROPBOX_APP_SECRET", AppResources.txt_Authorizing, "", Guid.NewGuid());
-            if (await StaticDB.SetName(AppResources.txt_mydropbox, drob))
+            var dropbox = new DropboxProvider("YOUR_DROPBOX_APP_KEY", "YOUR_DROPBOX_APP_SECRET", AppResources.txt_Authorizing, "", Guid.NewGuid());
+            if (await StaticDB.SetName(AppResources.txt_mydropbox, dropbox))
             {
                 var wait = MBStatic.ShowWait(false);
-                await drob.GetItems(false);
+                await dropbox.GetItems(false);
                 wait.Dismiss();
-                if (drob.IsConnected())
-                    AddNewProvider(drob);
+                if (dropbox.IsConnected())
+                    AddNewProvider(dropbox);
                 else
                     await MBStatic.ShowError(AppResources.txt_connectionunsuccessfu);
             }
@@ -113,15 +113,15 @@ namespace PocketFtpServer
 
         private async void copyTap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            var cop = new WPTcpConnections.FileSystemProviders.CopyProvider.CopyFileProvider("YOUR_COPY_CONSUMER_KEY", "YOUR_COPY_CONSUMER_SECRET",
+            var copy = new WPTcpConnections.FileSystemProviders.CopyProvider.CopyFileProvider("YOUR_COPY_CONSUMER_KEY", "YOUR_COPY_CONSUMER_SECRET",
                 AppResources.txt_Authorizing, "", Guid.NewGuid());
-            if (await StaticDB.SetName("", cop))
+            if (await StaticDB.SetName("", copy))
             {
                 var wait = MBStatic.ShowWait(false);
-                await cop.GetItems(false);
+                await copy.GetItems(false);
                 wait.Dismiss();
-                if (cop.IsConnected())
-                    AddNewProvider(cop);
+                if (copy.IsConnected())
+                    AddNewProvider(copy);
                 else
                     await MBStatic.ShowError(AppResources.txt_connectionunsuccessfu);
             }

@@ -80,10 +80,10 @@ namespace PocketFtpServer
                         try
                         {
                             var youtubeID = getYouTubeID(url);
-                            var url2 = await GetVideoID(youtubeID);
-                            if (url2 != null)
+                            var videoUrl = await GetVideoUrl(youtubeID);
+                            if (videoUrl != null)
                             {
-                                url = url2;
+                                url = videoUrl;
                                 name = "YoutubeVideo.mp4";
                             }
                             else
@@ -97,7 +97,7 @@ namespace PocketFtpServer
             }
         }
 
-        private async Task<string> GetVideoID(string videoId)
+        private async Task<string> GetVideoUrl(string videoId)
         {
             try
             {
@@ -200,23 +200,23 @@ namespace PocketFtpServer
         /// Short links return the text after the last '/'; otherwise the v value up to the next
         /// '&amp;', so .../watch?v=abc&amp;t=5 gives abc.
         /// </summary>
-        private string getYouTubeID(string p)
+        private string getYouTubeID(string url)
         {
-            if (p.ToLower().Contains("youtu.be"))
+            if (url.ToLower().Contains("youtu.be"))
             {
                 try
                 {
-                    return p.Remove(0, p.LastIndexOf('/') + 1);
+                    return url.Remove(0, url.LastIndexOf('/') + 1);
                 }
                 catch { }
             }
             try
             {
-                var sTemp = p.Remove(0, p.LastIndexOf("/watch?v=") + 9);
-                if (sTemp.Contains('&'))
-                    sTemp = sTemp.Substring(0, sTemp.IndexOf('&'));
+                var id = url.Remove(0, url.LastIndexOf("/watch?v=") + 9);
+                if (id.Contains('&'))
+                    id = id.Substring(0, id.IndexOf('&'));
 
-                return sTemp;
+                return id;
             }
             catch { return null; }
         }

@@ -136,9 +136,9 @@ namespace PocketFtpServer
         /// "17", a known name such as "rock" becomes that entry's Value, and an unknown name
         /// becomes "-1", the custom-genre key. Empty input stays empty.
         /// </summary>
-        private String clearGenre(String p)
+        private String clearGenre(String text)
         {
-            var res = p.Replace("\0", "").Replace("(", "").Replace(")", "");
+            var res = text.Replace("\0", "").Replace("(", "").Replace(")", "");
             var val = 0;
             if (res != "")
             {
@@ -159,9 +159,9 @@ namespace PocketFtpServer
             return res;
         }
 
-        private String clearString(String p)
+        private String clearString(String text)
         {
-            return p.Replace("\0", "");
+            return text.Replace("\0", "");
         }
 
         /// <summary>
@@ -348,14 +348,14 @@ namespace PocketFtpServer
                         if (genre.Trim() == "")
                             genre = "0"; //mark as blues
 
-                        var gn = Genres.AllGenres.Where(x => x.Value == genre).FirstOrDefault();
+                        var genreItem = Genres.AllGenres.Where(x => x.Value == genre).FirstOrDefault();
 
-                        if (gn == null)
-                            gn = Genres.AllGenres.FirstOrDefault();
+                        if (genreItem == null)
+                            genreItem = Genres.AllGenres.FirstOrDefault();
                         // The raw tag text goes into the custom box, so it is already filled if
                         // the custom entry ends up selected.
                         this.txtCustomGenre.Text = tag.Genre.Value == null ? "" : tag.Genre.Value;
-                        this.lstGenres.SelectedItem = gn;
+                        this.lstGenres.SelectedItem = genreItem;
                     }
                     else //got no tag
                     {

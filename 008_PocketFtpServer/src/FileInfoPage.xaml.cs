@@ -104,75 +104,75 @@ namespace PocketFtpServer
                                 this.addInfoList.Add(info);
                             }
 
-                            string sCamMaker = "";
-                            double exposure;
-                            ushort iso;
-                            uint imageWidth = 0;
-                            if (reader.GetTagValue<uint>(ExifTags.PixelXDimension, out imageWidth))
+                            string text = "";
+                            double number;
+                            ushort shortNumber;
+                            uint pixels = 0;
+                            if (reader.GetTagValue<uint>(ExifTags.PixelXDimension, out pixels))
                             {
-                                this.addInfoList.Add(new InfoItem("Width",imageWidth.ToString()+" pixels"));
+                                this.addInfoList.Add(new InfoItem("Width",pixels.ToString()+" pixels"));
                             }
-                            if (reader.GetTagValue<uint>(ExifTags.PixelYDimension, out imageWidth))
+                            if (reader.GetTagValue<uint>(ExifTags.PixelYDimension, out pixels))
                             {
-                                this.addInfoList.Add(new InfoItem("Height", imageWidth.ToString() + " pixels"));
-                            }
-
-                            if (reader.GetTagValue<double>(ExifTags.XResolution, out exposure))
-                            {
-                                this.addInfoList.Add(new InfoItem("Horizontal Resolution", exposure.ToString()+" dpi"));
-                            }
-                            if (reader.GetTagValue<double>(ExifTags.YResolution, out exposure))
-                            {
-                                this.addInfoList.Add(new InfoItem("Vertical Resolution", exposure.ToString()+" dpi"));
-                            }
-                            if (reader.GetTagValue<string>(ExifTags.Make, out sCamMaker))
-                            {
-                                this.addInfoList.Add(new InfoItem("Camera maker", sCamMaker));
-                            }
-                            if (reader.GetTagValue<string>(ExifTags.Model, out sCamMaker))
-                            {
-                                this.addInfoList.Add(new InfoItem("Camera", sCamMaker));
-                            }
-                            if (reader.GetTagValue<string>(ExifTags.Software, out sCamMaker))
-                            {
-                                this.addInfoList.Add(new InfoItem("Software ", sCamMaker));
-                            }
-                            if (reader.GetTagValue<double>(ExifTags.FNumber, out exposure))
-                            {
-                                this.addInfoList.Add(new InfoItem("F-stop", exposure.ToString()));
+                                this.addInfoList.Add(new InfoItem("Height", pixels.ToString() + " pixels"));
                             }
 
-                            if (reader.GetTagValue<double>(ExifTags.ExposureTime, out exposure))
+                            if (reader.GetTagValue<double>(ExifTags.XResolution, out number))
                             {
-                                this.addInfoList.Add(new InfoItem("Exposure Time", exposure.ToString("N4") + " s"));
+                                this.addInfoList.Add(new InfoItem("Horizontal Resolution", number.ToString()+" dpi"));
                             }
-                            if (reader.GetTagValue<ushort>(ExifTags.ISOSpeedRatings, out iso))
+                            if (reader.GetTagValue<double>(ExifTags.YResolution, out number))
                             {
-                                this.addInfoList.Add(new InfoItem("ISO Speed", iso.ToString()));
+                                this.addInfoList.Add(new InfoItem("Vertical Resolution", number.ToString()+" dpi"));
                             }
-                            if (reader.GetTagValue<double>(ExifTags.ExposureBiasValue, out exposure))
+                            if (reader.GetTagValue<string>(ExifTags.Make, out text))
                             {
-                                this.addInfoList.Add(new InfoItem("Exposure Bias", exposure.ToString("N4")));
+                                this.addInfoList.Add(new InfoItem("Camera maker", text));
+                            }
+                            if (reader.GetTagValue<string>(ExifTags.Model, out text))
+                            {
+                                this.addInfoList.Add(new InfoItem("Camera", text));
+                            }
+                            if (reader.GetTagValue<string>(ExifTags.Software, out text))
+                            {
+                                this.addInfoList.Add(new InfoItem("Software ", text));
+                            }
+                            if (reader.GetTagValue<double>(ExifTags.FNumber, out number))
+                            {
+                                this.addInfoList.Add(new InfoItem("F-stop", number.ToString()));
                             }
 
-                            if (reader.GetTagValue<double>(ExifTags.ApertureValue, out exposure))
+                            if (reader.GetTagValue<double>(ExifTags.ExposureTime, out number))
                             {
-                                this.addInfoList.Add(new InfoItem("Aperture", exposure.ToString("N4")));
+                                this.addInfoList.Add(new InfoItem("Exposure Time", number.ToString("N4") + " s"));
                             }
-                            if (reader.GetTagValue<ushort>(ExifTags.Flash, out iso))
+                            if (reader.GetTagValue<ushort>(ExifTags.ISOSpeedRatings, out shortNumber))
+                            {
+                                this.addInfoList.Add(new InfoItem("ISO Speed", shortNumber.ToString()));
+                            }
+                            if (reader.GetTagValue<double>(ExifTags.ExposureBiasValue, out number))
+                            {
+                                this.addInfoList.Add(new InfoItem("Exposure Bias", number.ToString("N4")));
+                            }
+
+                            if (reader.GetTagValue<double>(ExifTags.ApertureValue, out number))
+                            {
+                                this.addInfoList.Add(new InfoItem("Aperture", number.ToString("N4")));
+                            }
+                            if (reader.GetTagValue<ushort>(ExifTags.Flash, out shortNumber))
                             {
                                 // Bit 0 of the Flash tag tells whether the flash fired; the other
                                 // bits are ignored here.
-                                this.addInfoList.Add(new InfoItem("Flash", (iso & 0x01) == 0x01 ? "Fired" : "Not Fired"));
+                                this.addInfoList.Add(new InfoItem("Flash", (shortNumber & 0x01) == 0x01 ? "Fired" : "Not Fired"));
                             }
-                            if (reader.GetTagValue<double>(ExifTags.DigitalZoomRatio, out exposure))
+                            if (reader.GetTagValue<double>(ExifTags.DigitalZoomRatio, out number))
                             {
-                                this.addInfoList.Add(new InfoItem("Digital Zoom Ratio", exposure.ToString()));
+                                this.addInfoList.Add(new InfoItem("Digital Zoom Ratio", number.ToString()));
                             }
 
-                            if (reader.GetTagValue<ushort>(ExifTags.ResolutionUnit, out iso))
+                            if (reader.GetTagValue<ushort>(ExifTags.ResolutionUnit, out shortNumber))
                             {
-                                this.addInfoList.Add(new InfoItem("Resolution Unit ", iso.ToString()));
+                                this.addInfoList.Add(new InfoItem("Resolution Unit ", shortNumber.ToString()));
                             }
                             // This initial array is replaced by the out argument of GetTagValue.
                             // Only three components are formatted, each printed as a raw number.
@@ -187,9 +187,9 @@ namespace PocketFtpServer
                             {
                                 this.addInfoList.Add(new InfoItem("GPS Longitude", string.Format("{0}; {1}; {2}", gpsinfo[0], gpsinfo[1], gpsinfo[2])));
                             }
-                            if (reader.GetTagValue<double>(ExifTags.GPSAltitude, out exposure))
+                            if (reader.GetTagValue<double>(ExifTags.GPSAltitude, out number))
                             {
-                                this.addInfoList.Add(new InfoItem("GPS Altitude", exposure.ToString()));
+                                this.addInfoList.Add(new InfoItem("GPS Altitude", number.ToString()));
                             }
                         }
                         catch { }
@@ -209,7 +209,7 @@ namespace PocketFtpServer
         private void saveClick(object sender, EventArgs e)
         {
 
-            var balk = false;
+            var saved = false;
             if (cbHidden.IsChecked.Value)
             {
                 StaticDB.editItem.fsItem.Attributes = StaticDB.editItem.fsItem.Attributes | FileAttributes.Hidden;
@@ -239,9 +239,9 @@ namespace PocketFtpServer
             // The flags are first changed in memory on fsItem and then saved by the owning
             // provider. If saving fails, the user gets a message and stays on the page. The
             // in-memory flags stay changed, since they are not restored here.
-            balk = StaticDB.editItem.fsItem.Owner.UpdateFileAttributes(StaticDB.editItem.fsItem);
+            saved = StaticDB.editItem.fsItem.Owner.UpdateFileAttributes(StaticDB.editItem.fsItem);
 
-            if (!balk)
+            if (!saved)
             {
                 MessageBox.Show(AppResources.txt_UnableToSaveChanges);
                 return;

@@ -223,8 +223,7 @@ namespace PocketFtpServer
             // not start the action again.
             if (e.NavigationMode == NavigationMode.New)
             {
-                var NavContext = this.NavigationContext.QueryString;
-                if (NavContext.ContainsKey("voiceCommandName"))
+                if (this.NavigationContext.QueryString.ContainsKey("voiceCommandName"))
                 {
                     // Deferred so the start handler runs after navigation has finished.
                     Dispatcher.BeginInvoke(() =>

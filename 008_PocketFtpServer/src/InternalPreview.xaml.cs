@@ -36,11 +36,11 @@ namespace PocketFtpServer
                 
                 // The file path comes from application state under "fileToView"; it must be set
                 // before navigating here or the lookup throws.
-                var srctofile = (string)PhoneApplicationService.Current.State["fileToView"];
+                var path = (string)PhoneApplicationService.Current.State["fileToView"];
                 
                 // Only LoadDocument is inside the try; an error from opening the file is not
                 // caught here.
-                using (var stream = File.OpenRead(srctofile).AsInputStream().AsStreamForRead()) {
+                using (var stream = File.OpenRead(path).AsInputStream().AsStreamForRead()) {
                 	pdfView.ViewMode = ViewMode.FitWidth;
                 	try {
                     	pdfView.LoadDocument(stream, null);

@@ -128,8 +128,8 @@ namespace PocketFtpServer
 				if ((StaticDB.Provider.CanDeleteFolders) && (StaticDB.Provider.CanDeleteFiles))
 				{
 					_runningAction = new DeleteFileAction();
-					List<FileItem> ifitems = _allFiles.Where(x => x.IsSelected).ToList();
-					bool done = await _runningAction.Execute(ifitems);
+					List<FileItem> selectedItems = _allFiles.Where(x => x.IsSelected).ToList();
+					bool done = await _runningAction.Execute(selectedItems);
 					if (done == true)
 					{
 						IsMultiSelect = false;

@@ -18,12 +18,12 @@ namespace PocketFtpServer
         /// Cancelled when leaving the page. Image loads use their own token sources, so this one
         /// only signals the page's own exit.
         /// </summary>
-        CancellationTokenSource cancelation;
+        CancellationTokenSource cancellation;
         public PicMediaView()
         {
             InitializeComponent();
 
-            cancelation = new CancellationTokenSource();
+            cancellation = new CancellationTokenSource();
 
             // The index must be computed before the list is used. IndexOf gives -1 if centerImage
             // is not in PreviewImages2.
@@ -40,8 +40,8 @@ namespace PocketFtpServer
 
         protected override void OnNavigatedFrom(NavigationEventArgs e)
         {
-            if (cancelation != null)
-                cancelation.Cancel();
+            if (cancellation != null)
+                cancellation.Cancel();
 
             PhoneApplicationService.Current.State["fromMedia"] = 1;
             base.OnNavigatedFrom(e);

@@ -42,7 +42,7 @@ namespace PocketFtpServer
         private Border leftImage;
         private Border centerImage;
         private Border rightImage;
-        private CancellationTokenSource cancelation;
+        private CancellationTokenSource cancellation;
        
         public ObservableCollection<PreviewImage> _photos {
             get { return MBStatic.PreviewImages; }
@@ -58,7 +58,7 @@ namespace PocketFtpServer
         double _originalScale;
         Size _viewportSize;
         bool _pinching;
-        private bool _pichStarted;
+        private bool _pinchStarted;
         Point _screenMidpoint;
         Point _relativeMidpoint;
         private WriteableBitmap _bitmap;
@@ -66,7 +66,7 @@ namespace PocketFtpServer
         public PicView() 
         {
             InitializeComponent();
-            cancelation = new CancellationTokenSource();
+            cancellation = new CancellationTokenSource();
             this.Dispatcher.BeginInvoke(() =>
             {
                 LoadData();
@@ -79,9 +79,9 @@ namespace PocketFtpServer
 
         protected override void OnNavigatedFrom(NavigationEventArgs e)
         {
-            if (cancelation != null)
+            if (cancellation != null)
             {
-                cancelation.Cancel();
+                cancellation.Cancel();
             }
             PhoneApplicationService.Current.State["fromMedia"] = 1;
             base.OnNavigatedFrom(e);
@@ -357,11 +357,10 @@ namespace PocketFtpServer
                 index = _photos.Count - 1;
             }
 
-            // The variables differ only by case: Right is the new centre index, and right is the
-            // index after it.
-            int Right = index;
-            int left = Right - 1;
-            int right = Right + 1;
+            // left and right are the indexes on either side of the new centre.
+            int center = index;
+            int left = center - 1;
+            int right = center + 1;
             if(left < 0)
             {
                 left = _photos.Count - 1;

@@ -79,12 +79,12 @@ namespace PocketFtpServer
         /// Async void, so any failure is caught here and the result text stays empty instead of the
         /// exception reaching the caller.
         /// </summary>
-        async void saveReceivedFile(string p)
+        async void saveReceivedFile(string fileToken)
         {
             try
             {
-                string s = SharedStorageAccessManager.GetSharedFileName(p);
-                string ext = Path.GetExtension(s).ToLower();
+                string fileName = SharedStorageAccessManager.GetSharedFileName(fileToken);
+                string ext = Path.GetExtension(fileName).ToLower();
                 StorageFolder folder = null;
                 // The extension picks the target: .tosd goes to the memory card when there is one
                 // and to Pictures otherwise, .tops goes to Pictures, and .tols goes to the app's
@@ -113,13 +113,13 @@ namespace PocketFtpServer
                 {
                     // Removes the routing extension before saving, for example "photo.jpg.tosd"
                     // becomes "photo.jpg".
-                    s = Path.ChangeExtension(s, null);
-                    var saved = await SharedStorageAccessManager.CopySharedFileAsync(folder, s, Windows.Storage.NameCollisionOption.GenerateUniqueName, p);
+                    fileName = Path.ChangeExtension(fileName, null);
+                    var saved = await SharedStorageAccessManager.CopySharedFileAsync(folder, fileName, Windows.Storage.NameCollisionOption.GenerateUniqueName, fileToken);
                     // The copy may finish off the UI thread, so the text is set through the
                     // dispatcher.
                     this.Dispatcher.BeginInvoke(new Action(delegate ()
                    {
-                       txtResult.Text = string.Format(PocketFtpServer.Resources.AppResources.txt_ReceivedFileSavedExt, s);
+                       txtResult.Text = string.Format(PocketFtpServer.Resources.AppResources.txt_ReceivedFileSavedExt, fileName);
                    }));
                 }
                 else
@@ -135,25 +135,25 @@ namespace PocketFtpServer
                     }
                     // Long names are cut to 80 characters, and the original extension is added
                     // back after the cut.
-                    if (s.Length > 80)
+                    if (fileName.Length > 80)
                     {
-                        s = s.Substring(0, 80) + Path.GetExtension(s);
+                        fileName = fileName.Substring(0, 80) + Path.GetExtension(fileName);
                     }
                     folder = await ApplicationData.Current.LocalFolder.GetFolderAsync("ftp");
                     if (folder != null)
                     {
                         // A .cfs extension is dropped entirely, including the trailing dot that
                         // ChangeExtension leaves, so "a.cfs" is saved as "a".
-                        if (Path.GetExtension(s).ToLower() == ".cfs")
+                        if (Path.GetExtension(fileName).ToLower() == ".cfs")
                         {
-                            s = System.IO.Path.ChangeExtension(s, "");
-                            if (s.EndsWith("."))
-                                s = s.Remove(s.Length - 1);
+                            fileName = System.IO.Path.ChangeExtension(fileName, "");
+                            if (fileName.EndsWith("."))
+                                fileName = fileName.Remove(fileName.Length - 1);
                         }
-                        var saved = await SharedStorageAccessManager.CopySharedFileAsync(folder, s, Windows.Storage.NameCollisionOption.GenerateUniqueName, p);
+                        var saved = await SharedStorageAccessManager.CopySharedFileAsync(folder, fileName, Windows.Storage.NameCollisionOption.GenerateUniqueName, fileToken);
                         this.Dispatcher.BeginInvoke(new Action(delegate ()
                          {
-                             txtResult.Text = string.Format(PocketFtpServer.Resources.AppResources.txt_ReceivedFileSaved, s);
+                             txtResult.Text = string.Format(PocketFtpServer.Resources.AppResources.txt_ReceivedFileSaved, fileName);
                          }));
                     }
                 }

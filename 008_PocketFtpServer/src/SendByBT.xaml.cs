@@ -28,7 +28,7 @@ namespace PocketFtpServer
 
         private bool IsLoading;
 
-        private StreamSocket _stream;
+        private StreamSocket _socket;
         private DataWriter _dataWriter;
         private DataReader _dataReader;
         /// <summary>
@@ -69,8 +69,7 @@ namespace PocketFtpServer
             System.Collections.Generic.IReadOnlyList<PeerInformation> allPeers;
             try
             {
-                var peerFinder = PeerFinder.FindAllPeersAsync();
-                allPeers = await peerFinder;
+                allPeers = await PeerFinder.FindAllPeersAsync();
             }
             catch (Exception ex)
             {
@@ -186,7 +185,7 @@ namespace PocketFtpServer
             base.OnNavigatedFrom(e);
         }
 
-        Task<bool> Share(Stream _file, string file_name, PeerInformation peer, long length)
+        Task<bool> Share(Stream file, string file_name, PeerInformation peer, long length)
         {
             // The socket work runs inside a separate task, and its outcome is reported through
             // this completion source. Callers await the result rather than the inner task.
@@ -194,9 +193,7 @@ namespace PocketFtpServer
 
             var result = new Task(async () =>
             {
-                var _peer = peer;
-
-                _stream = new StreamSocket();
+                _socket = new StreamSocket();
 
                 try
                 {
@@ -204,9 +201,9 @@ namespace PocketFtpServer
                     // This is the standard Bluetooth UUID for the OBEX Object Push service, so the
                     // connection goes to the receiver's push server rather than another RFCOMM
                     // service.
-                    await _stream.ConnectAsync(_peer.HostName, serviceName);
-                    _dataWriter = new DataWriter(_stream.OutputStream);
-                    _dataReader = new DataReader(_stream.InputStream);
+                    await _socket.ConnectAsync(peer.HostName, serviceName);
+                    _dataWriter = new DataWriter(_socket.OutputStream);
+                    _dataReader = new DataReader(_socket.InputStream);
 
                     //Connect 
                     int res = await ObexConnect(length);
@@ -218,7 +215,7 @@ namespace PocketFtpServer
                         {
                       
                             setStatus(AppResources.txt_SendingFile);
-                            ret = await SendStream(_file, file_name, length);
+                            ret = await SendStream(file, file_name, length);
                          
                             setStatus(ret ? AppResources.txt_ok : AppResources.txt_Failed);
                             _taskCompl.SetResult(ret);
@@ -250,7 +247,7 @@ namespace PocketFtpServer
                     {
                         // Closing the file must not mask the send result, so errors here are
                         // swallowed.
-                        _file.Close();
+                        file.Close();
                     }
                     catch
                     {
@@ -272,7 +269,7 @@ namespace PocketFtpServer
 
         private void enableButtons()
         {
-            Dispatcher.BeginInvoke(tv);
+            Dispatcher.BeginInvoke(enableMenuButtons);
         }
     
         void setStatus(string p)
@@ -326,7 +323,7 @@ namespace PocketFtpServer
 
             // 0xA0 is OBEX "Success". Any other first byte, including an authentication challenge,
             // returns -1, which Share treats as failure.
-            if ((byte)msg[0] == (byte)0xA0) //Success !
+            if (msg[0] == (byte)0xA0) //Success !
             {
                 await _dataReader.LoadAsync(2);
                 msg = new byte[2];
@@ -373,7 +370,7 @@ namespace PocketFtpServer
 
         // Sends a stream via Obex.
 
-        private async Task<bool> SendStream(Stream _file, string file_name, long length)
+        private async Task<bool> SendStream(Stream file, string file_name, long length)
         {
             
             
@@ -430,7 +427,7 @@ namespace PocketFtpServer
 
                 // A read may return fewer bytes than asked, so the block is read until full.
                 int got = 0, n;
-                while (got < bytesRead.Length && (n = _file.Read(bytesRead, got, bytesRead.Length - got)) > 0)
+                while (got < bytesRead.Length && (n = file.Read(bytesRead, got, bytesRead.Length - got)) > 0)
                     got += n;
 
                 // The extra 5 bytes hold the Connection Id header (1 tag + 4 value), sent only in
@@ -543,8 +540,8 @@ namespace PocketFtpServer
                 await _dataReader.LoadAsync(3);
                 options = new byte[3];
                 _dataReader.ReadBytes(options);
-                _stream.Dispose();
-                _stream = null;
+                _socket.Dispose();
+                _socket = null;
                 _dataReader.Dispose();
                 _dataWriter.Dispose();
             }
@@ -589,15 +586,15 @@ namespace PocketFtpServer
                 PeerInformation device = pairedDeviceInfo.Peers;
                 // The file stream is owned by Share from here on, which closes it in its finally
                 // block.
-                Stream _stream = (Stream)await StorageHelper.GetLocalFileStream(fileToSend, true);
-                bool ret = await Share(_stream, fileName, device, _stream.Length);
+                Stream stream = await StorageHelper.GetLocalFileStream(fileToSend, true);
+                bool ret = await Share(stream, fileName, device, stream.Length);
 
             }
             catch (Exception ex)
             {
 
 
-                SmsetStatus(string.Empty, ex.Message);
+                setProgressAndStatus(string.Empty, ex.Message);
 
             }
             finally
@@ -609,7 +606,7 @@ namespace PocketFtpServer
 
         }
 
-        void tv()
+        void enableMenuButtons()
         {
            btSettingsMenu.IsEnabled = true;
             sendFileMenu.IsEnabled = true;
@@ -617,16 +614,16 @@ namespace PocketFtpServer
 
         private void disableButtons()
         {
-            Dispatcher.BeginInvoke(tf);
+            Dispatcher.BeginInvoke(disableMenuButtons);
         }
-        void tf()
+        void disableMenuButtons()
         {
             btSettingsMenu.IsEnabled = false;
             sendFileMenu.IsEnabled = false;
 
         }
 
-        void SmsetStatus(string perc, string status)
+        void setProgressAndStatus(string perc, string status)
         {
             Dispatcher.BeginInvoke(() =>
             {

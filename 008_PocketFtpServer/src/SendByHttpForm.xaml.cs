@@ -55,7 +55,7 @@ namespace PocketFtpServer
             {
                 // The handler is attached before Start, so no request arrives unseen. Any failure
                 // here leaves shareUrl empty and the page still appears.
-                server = new HttpServer(1, (uint)(1024 * 64));
+                server = new HttpServer(1, 1024 * 64);
                 server.TextReceived += server_TextReceived;
                 server.Start(new System.Net.IPEndPoint(IPAddress.Any, 8080));
 
@@ -97,15 +97,15 @@ namespace PocketFtpServer
                 var server = sender as HttpServer;
                 if (e.HttpRequest.URL == "/")
                 {
-                    var fitem = App.FileToSendBT;
-                    var file = await fitem.Owner.OpenRead(fitem);
+                    var fileItem = App.FileToSendBT;
+                    var file = await fileItem.Owner.OpenRead(fileItem);
                     // A null stream from the file's owner is answered with 500 instead of the
                     // file.
                     if (file != null)
                     {
-                        var hfr = new WPTcpConnections.Http.Messages.HttpFileResponse("HTTP/1.1", "200", "OK");
-                        hfr.SetFileStream(file, fitem.Name);
-                        server.SendMessage(hfr, e.e);
+                        var response = new WPTcpConnections.Http.Messages.HttpFileResponse("HTTP/1.1", "200", "OK");
+                        response.SetFileStream(file, fileItem.Name);
+                        server.SendMessage(response, e.e);
                     }
                     else
                     {

@@ -16,7 +16,7 @@ namespace PocketFtpServer
     {
         private bool _isLoaded;
         private bool _isInternalChange = false;
-        string _enteredPasscode1 = "";
+        string _enteredPasscode = "";
         public Settings()
         {
             InitializeComponent();
@@ -109,7 +109,7 @@ namespace PocketFtpServer
             }
             lbsAskForPassWhenActivating.IsChecked = settings.AskForPassWhenBack;
             // This keeps the stored passcode, so turning protection off can check against it.
-            _enteredPasscode1 = settings.AppPassword;
+            _enteredPasscode = settings.AppPassword;
 
         }
 
@@ -166,7 +166,7 @@ namespace PocketFtpServer
             settings.SmtpUseSSL = smtpUseSSL.IsChecked.Value;
             // The passcode is stored even when protection is off. In that case it was cleared to
             // "" by a confirmed uncheck.
-            settings.AppPassword = _enteredPasscode1;
+            settings.AppPassword = _enteredPasscode;
             settings.IsPasProtected = lbsUsePassProtect.IsChecked.Value;
             settings.AskForPassWhenBack = lbsAskForPassWhenActivating.IsChecked.Value;
             settings.SaveSettings();
@@ -292,7 +292,7 @@ namespace PocketFtpServer
                 return;
             }
             // The old passcode is dropped before asking, so a new one always replaces it.
-            _enteredPasscode1 = "";
+            _enteredPasscode = "";
             var ctrl = new GetUserPass();
             var pass = await ctrl.GetNewPassword(AppResources.txt_Password, AppResources.txt_RepeatPassword, 4);
             // A null result means no passcode was set. The switch goes back off, and the flag
@@ -304,7 +304,7 @@ namespace PocketFtpServer
             }
             else
             {
-                this._enteredPasscode1 = pass;
+                this._enteredPasscode = pass;
             }
         }
 
@@ -320,11 +320,11 @@ namespace PocketFtpServer
                 return;
             }
             var ctrl = new GetUserPass();
-            var isOk = await ctrl.GetPassword(_enteredPasscode1, AppResources.txt_Password, 3);
+            var isOk = await ctrl.GetPassword(_enteredPasscode, AppResources.txt_Password, 3);
             if (isOk)
             {
                 // The passcode is cleared only after it was confirmed.
-                _enteredPasscode1 = "";
+                _enteredPasscode = "";
             }
             else
             {

@@ -112,32 +112,32 @@ namespace PocketFtpServer
                    
                     try
                     {
-                        HttpWebRequest wC = (HttpWebRequest)WebRequest.CreateHttp(webLink);
+                        HttpWebRequest request = WebRequest.CreateHttp(webLink);
                         if (e.HttpRequest.Headers.ContainsKey("Accept-Encoding"))
-                            wC.Headers[HttpRequestHeader.AcceptEncoding] = e.HttpRequest.Headers["Accept-Encoding"];
+                            request.Headers[HttpRequestHeader.AcceptEncoding] = e.HttpRequest.Headers["Accept-Encoding"];
                         if (e.HttpRequest.Headers.ContainsKey("GetContentFeatures.DLNA.ORG"))
-                            wC.Headers["GetContentFeatures.DLNA.ORG"] = e.HttpRequest.Headers["GetContentFeatures.DLNA.ORG"];
+                            request.Headers["GetContentFeatures.DLNA.ORG"] = e.HttpRequest.Headers["GetContentFeatures.DLNA.ORG"];
 
                         if (e.HttpRequest.Headers.ContainsKey("Pragma"))
-                            wC.Headers["Pragma"] = e.HttpRequest.Headers["Pragma"];
+                            request.Headers["Pragma"] = e.HttpRequest.Headers["Pragma"];
                         if (e.HttpRequest.Headers.ContainsKey("If-Match"))
-                            wC.Headers["If-Match"] = e.HttpRequest.Headers["If-Match"];
+                            request.Headers["If-Match"] = e.HttpRequest.Headers["If-Match"];
 
                         // Forwarding Range lets the player seek by fetching only the bytes it asks
                         // for.
                         if (e.HttpRequest.Headers.ContainsKey("Range"))
-                            wC.Headers["Range"] = e.HttpRequest.Headers["Range"];
+                            request.Headers["Range"] = e.HttpRequest.Headers["Range"];
                         if (e.HttpRequest.Headers.ContainsKey("Accept"))
-                            wC.Accept = e.HttpRequest.Headers["Accept"];
+                            request.Accept = e.HttpRequest.Headers["Accept"];
                         if (e.HttpRequest.Headers.ContainsKey("If-Modified-Since"))
-                            wC.Headers[HttpRequestHeader.IfModifiedSince] = e.HttpRequest.Headers["If-Modified-Since"];
-                        StaticDB.editItem.fsItem.Owner.SetAuthHeaders(wC);
-                        wC.UserAgent = "Mozilla/5.0 (Windows NT 6.3; WOW64; rv:24.0) Gecko/20100101 Firefox/24.0";
+                            request.Headers[HttpRequestHeader.IfModifiedSince] = e.HttpRequest.Headers["If-Modified-Since"];
+                        StaticDB.editItem.fsItem.Owner.SetAuthHeaders(request);
+                        request.UserAgent = "Mozilla/5.0 (Windows NT 6.3; WOW64; rv:24.0) Gecko/20100101 Firefox/24.0";
                         // Without read buffering, the body streams to the player as it arrives
                         // instead of loading whole.
-                        wC.AllowReadStreamBuffering = false;
-                        wC.AllowAutoRedirect = true;
-                        var task = Task<WebResponse>.Factory.FromAsync(wC.BeginGetResponse, wC.EndGetResponse, wC);
+                        request.AllowReadStreamBuffering = false;
+                        request.AllowAutoRedirect = true;
+                        var task = Task<WebResponse>.Factory.FromAsync(request.BeginGetResponse, request.EndGetResponse, request);
                         // 20000 ms is a 20-second limit on getting the response.
                         if (task.Wait(20000))
                         {
