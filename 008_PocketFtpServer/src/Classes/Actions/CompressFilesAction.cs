@@ -52,11 +52,11 @@ namespace PocketFtpServer.Classes.Actions
             // below sets exactly once.
             compress = new Task(async () =>
             {
-                var result = await askForComress();
+                var result = await askForCompress();
                 if (result.Item1)
                 {
                     // The progress box replaces the name dialog in _messageBox, so it is built
-                    // here, after askForComress has returned and that dialog is gone.
+                    // here, after askForCompress has returned and that dialog is gone.
                     Dispatcher.BeginInvoke(() =>
                     {
                         generateUi();
@@ -67,7 +67,7 @@ namespace PocketFtpServer.Classes.Actions
                     // that name is neither packed into itself nor deleted afterwards; the check
                     // ignores case.
                     var sFiles = _allFiles.Where(x => x.IsSelected && x.Name.ToLower() != result.Item3.ToLower()).ToList();
-                    List<FileSystemItem> files1 = new List<FileSystemItem>();
+                    List<FileSystemItem> filesToPack = new List<FileSystemItem>();
                     try
                     {
                         Dispatcher.BeginInvoke(() =>
@@ -82,13 +82,13 @@ namespace PocketFtpServer.Classes.Actions
                             {
                                 foreach (var subFile in await Provider.EnumerateAllItems(file.fsItem, _cancelCompress))
                                 {
-                                    files1.Add(subFile);
+                                    filesToPack.Add(subFile);
                                 }
 
                             }
                             else
                             {
-                                files1.Add(file.fsItem);
+                                filesToPack.Add(file.fsItem);
                             }
                             // Cancellation is checked once per selected item, after its
                             // enumeration, so a large folder is walked fully before an abort takes
@@ -103,7 +103,7 @@ namespace PocketFtpServer.Classes.Actions
                         // doCompress runs synchronously on this worker; a read or write error
                         // inside it comes out of it after the archive is closed, and reaches the
                         // catch below, so nothing is deleted.
-                        doCompress(sNew, files1);
+                        doCompress(sNew, filesToPack);
                         // Originals are deleted only when the user ticked the box and nothing was
                         // canceled; the deletion works on the top-level selection, not the
                         // enumerated files.
@@ -134,16 +134,16 @@ namespace PocketFtpServer.Classes.Actions
             var buffer = new byte[65536];
             Exception error = null;
             var provider = this.Provider;
-            string sNew1 = sNew;
+            string archivePath = sNew;
             // A provider that cannot create files is treated as a MultiStorageProvider, and the
             // archive goes to the root of its first physical storage under just the file name,
             // e.g. "\\docs.zip".
             if (!Provider.CanCreateFiles)
             {
                 provider = (Provider as MultiStorageProvider).GetFirstPhysicalStorage();
-                sNew1 = "\\" + System.IO.Path.GetFileName(sNew);
+                archivePath = "\\" + System.IO.Path.GetFileName(sNew);
             }
-            using (var targetStream = provider.OpenFile(sNew1, FileMode.Create, FileAccess.Write))
+            using (var targetStream = provider.OpenFile(archivePath, FileMode.Create, FileAccess.Write))
             {
                 var zipStream = new ZipOutputStream(targetStream);
                 // Level 3 on the 0-9 scale favours speed over size.
@@ -180,7 +180,7 @@ namespace PocketFtpServer.Classes.Actions
                                 zipStream.PutNextEntry(entry);
                                 do
                                 {
-                                    var length = sourceFile.Read(buffer, 0, 65536);
+                                    var length = sourceFile.Read(buffer, 0, buffer.Length);
                                     Dispatcher.BeginInvoke(() =>
                                     {
                                         try
@@ -266,7 +266,7 @@ namespace PocketFtpServer.Classes.Actions
                 }
             };
         }
-        Task<Tuple<bool,bool, string>> askForComress()
+        Task<Tuple<bool,bool, string>> askForCompress()
         {
             System.Threading.Tasks.TaskCompletionSource<Tuple<bool, bool, string>> taskCompletionSource = new System.Threading.Tasks.TaskCompletionSource<Tuple<bool, bool, string>>();
             App.RootFrame.Dispatcher.BeginInvoke(() =>

@@ -49,23 +49,23 @@ namespace PocketFtpServer.Classes.Actions
         }
         public Task<bool> Execute(FileItem file, WPTcpConnections.DataPacket tokenItem = null)
         {
-            string s = "";
+            string question = "";
             if (file.IsFolder)
             {
-                s= AppResources.txt_ays_DeleteFolder;
+                question= AppResources.txt_ays_DeleteFolder;
             }
             else
             {
-                s = AppResources.txt_ays_DeleteFile;
+                question = AppResources.txt_ays_DeleteFile;
             }
             // The result comes through the completion source because the async lambda inside new
-            // Task finishes at its first await, so awaiting Task a would not wait for the dialog
+            // Task finishes at its first await, so awaiting deleteTask would not wait for the dialog
             // or the delete.
             TaskCompletionSource<bool> taskCompletionSource = new TaskCompletionSource<bool>();
-            Task a = new Task(async () =>
+            Task deleteTask = new Task(async () =>
                 {
                     // Only the left (Yes) button deletes; any other result is treated as a cancel.
-                    if (await MBStatic.ShowAskMessage(AppResources.txt_confirmation, s, AppResources.txt_yes, AppResources.txt_no, false) == CustomMessageBoxResult.LeftButton)
+                    if (await MBStatic.ShowAskMessage(AppResources.txt_confirmation, question, AppResources.txt_yes, AppResources.txt_no, false) == CustomMessageBoxResult.LeftButton)
                     {
                         try
                         {
@@ -90,7 +90,7 @@ namespace PocketFtpServer.Classes.Actions
                         taskCompletionSource.SetResult(false);
                     }
                 });
-            a.Start();
+            deleteTask.Start();
             return taskCompletionSource.Task;
         }
         private void ShowStatus()
@@ -127,7 +127,7 @@ namespace PocketFtpServer.Classes.Actions
         public Task<bool> Execute(List<FileItem> files)
         {
             TaskCompletionSource<bool> delAct = new TaskCompletionSource<bool>();
-            Task a = new Task(async () =>
+            Task deleteTask = new Task(async () =>
                 {
                     // DoNotAskForConfirmation skips the dialog entirely; otherwise only Yes starts
                     // deleting.
@@ -170,7 +170,7 @@ namespace PocketFtpServer.Classes.Actions
                     }
                     _isFinished = true;
                 }, _cancelDelete.Token);
-            a.Start();
+            deleteTask.Start();
             return delAct.Task;
         } 
         public static Task<bool> DeleteAllFiles(List<FileItem> files)
@@ -178,7 +178,7 @@ namespace PocketFtpServer.Classes.Actions
             TaskCompletionSource<bool> delAct = new TaskCompletionSource<bool>();
             // This runs with no confirmation and no status box, and it returns true regardless of
             // failures.
-            Task a = new Task(() =>
+            Task deleteTask = new Task(() =>
             {
                 foreach (var item in files)
                 {
@@ -195,7 +195,7 @@ namespace PocketFtpServer.Classes.Actions
                 }
                 delAct.SetResult(true);
             });
-            a.Start();
+            deleteTask.Start();
             return delAct.Task;
         }
 

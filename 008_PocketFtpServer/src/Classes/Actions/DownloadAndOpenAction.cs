@@ -29,20 +29,20 @@ namespace PocketFtpServer.Classes.Actions
 
         public bool IsFinished() { return _isFinished; }
 
-        private CancellationTokenSource _cancelUpload = new CancellationTokenSource();
+        private CancellationTokenSource _cancelDownload = new CancellationTokenSource();
         private bool _isCanceled = false;
         private bool _isFinished = false;
 
-        private Task pasteTask;
+        private Task downloadTask;
 
         private MyCustomMessageBox _messageBox;
         private ProgressBar _pgBar;
 
         public Task<bool> Execute(FileItem file, DataPacket tokenItem = null)
         {
-            var uploadCompl = new TaskCompletionSource<bool>();
+            var downloadCompl = new TaskCompletionSource<bool>();
 
-            pasteTask = new Task(async () =>
+            downloadTask = new Task(async () =>
             {
                 try
                 {
@@ -81,17 +81,17 @@ namespace PocketFtpServer.Classes.Actions
                                         // The abort button cancels this source, and the flag is
                                         // checked once per chunk, so cancelling takes effect after
                                         // the current read.
-                                        if (_cancelUpload.IsCancellationRequested)
+                                        if (_cancelDownload.IsCancellationRequested)
                                             break;
 
-                                        read = readStream.Read(buffer, 0, 4098);
+                                        read = readStream.Read(buffer, 0, buffer.Length);
 
                                         // The percentage comes from the bytes written before this
                                         // chunk. For example, 8196 of 16392 bytes gives 50. The
                                         // size check avoids dividing by zero, and with an unknown
                                         // size the bar stays at its last value.
                                         if (file.Size > 0)
-                                            Report((int)Math.Truncate((decimal)(outStream.Position) / (decimal)file.Size * 100));
+                                            Report((int)Math.Truncate((decimal)outStream.Position / file.Size * 100));
 
 
                                         // Only a zero-length read counts as a full copy. A
@@ -123,7 +123,7 @@ namespace PocketFtpServer.Classes.Actions
                                         // store, so this path finds the copy written above.
                                         Windows.Storage.StorageFile sf = await Windows.Storage.ApplicationData.Current.LocalFolder.GetFileAsync(StaticDB.tmpFolderName + "\\" + file.Name);
                                         // The launcher is called from the UI thread.
-                                        this.Dispatcher.BeginInvoke(async () => { bool launched = await Windows.System.Launcher.LaunchFileAsync(sf); });
+                                        this.Dispatcher.BeginInvoke(async () => { await Windows.System.Launcher.LaunchFileAsync(sf); });
                                     }
                                 }
                                 catch (Exception) { }
@@ -143,14 +143,14 @@ namespace PocketFtpServer.Classes.Actions
 
                     // The returned task completes with true whether the copy finished, was
                     // cancelled or the source gave no stream.
-                    uploadCompl.SetResult(true);
+                    downloadCompl.SetResult(true);
 
                     Dispatcher.BeginInvoke(() => _messageBox.Dismiss()); 
                 }
                 catch
                 {
                     // A source or temporary file that cannot be opened ends the copy with false.
-                    uploadCompl.SetResult(false);
+                    downloadCompl.SetResult(false);
                     Dispatcher.BeginInvoke(() => _messageBox.Dismiss());
                 }
                 finally
@@ -162,10 +162,10 @@ namespace PocketFtpServer.Classes.Actions
             }
             );
 
-            pasteTask.Start();
+            downloadTask.Start();
 
 
-            return uploadCompl.Task;
+            return downloadCompl.Task;
 
         }
 
@@ -200,7 +200,7 @@ namespace PocketFtpServer.Classes.Actions
                     case CustomMessageBoxResult.LeftButton:
                         // Only the left (abort) button cancels the copy. Other ways of closing the
                         // box leave it running.
-                        _cancelUpload.Cancel();
+                        _cancelDownload.Cancel();
                         break;
 
                     case CustomMessageBoxResult.None:

@@ -22,7 +22,7 @@ namespace PocketFtpServer.Classes.Actions
   {
     bool _isCanceled = false;
     bool _isFinished = false;
-    System.Threading.Tasks.Task pasteTask;
+    System.Threading.Tasks.Task downloadTask;
     MyCustomMessageBox _messageBox;
     System.Windows.Controls.ProgressBar _pgBar;
     public System.Windows.Threading.Dispatcher Dispatcher
@@ -43,16 +43,16 @@ namespace PocketFtpServer.Classes.Actions
     {
       return _isFinished;
     }
-    private readonly CancellationTokenSource _cancelUpload = new CancellationTokenSource();
+    private readonly CancellationTokenSource _cancelDownload = new CancellationTokenSource();
 
     public Task<bool> Execute(FileItem file, DataPacket tokenItem = null)
     {
 
-      TaskCompletionSource<bool> uploadCompl = new TaskCompletionSource<bool>();
+      TaskCompletionSource<bool> downloadCompl = new TaskCompletionSource<bool>();
 
-      // The async lambda is passed to a plain Task, so pasteTask completes at its first await;
-      // callers must wait on the returned uploadCompl.Task instead.
-      pasteTask = new System.Threading.Tasks.Task(async () =>
+      // The async lambda is passed to a plain Task, so downloadTask completes at its first await;
+      // callers must wait on the returned downloadCompl.Task instead.
+      downloadTask = new System.Threading.Tasks.Task(async () =>
       {
         // The dialog is queued to the UI thread and may not exist yet when the first Report or
         // Dismiss runs, but both are also queued, so they run after it in order.
@@ -67,16 +67,16 @@ namespace PocketFtpServer.Classes.Actions
 
           if (fs != null)
           {
-            using (var tfile = IsolatedStorageFile.GetUserStoreForApplication())
+            using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
-              if (!tfile.DirectoryExists(StaticDB.tmpFolderName.Replace('\\', '/')))
+              if (!isoStore.DirectoryExists(StaticDB.tmpFolderName.Replace('\\', '/')))
               {
-                tfile.CreateDirectory(StaticDB.tmpFolderName.Replace('\\', '/'));
+                isoStore.CreateDirectory(StaticDB.tmpFolderName.Replace('\\', '/'));
               }
 
               // FileMode.Create truncates an earlier copy with the same name, so repeated
               // downloads overwrite instead of appending.
-              using (var wstream = tfile.OpenFile((StaticDB.tmpFolderName + @"\" + file.Name).Replace('\\', '/'), FileMode.Create))
+              using (var wstream = isoStore.OpenFile((StaticDB.tmpFolderName + @"\" + file.Name).Replace('\\', '/'), FileMode.Create))
               {
                 byte[] buffer = new byte[4098];
 
@@ -85,19 +85,19 @@ namespace PocketFtpServer.Classes.Actions
                   bool isOk = false;
                   while (true)
                   {
-                    if (_cancelUpload.IsCancellationRequested)
+                    if (_cancelDownload.IsCancellationRequested)
                     {
                       break;
                     }
 
 
-                    var bytesRead = fs.Read(buffer, 0, 4098);
+                    var bytesRead = fs.Read(buffer, 0, buffer.Length);
 
                     // Progress is taken before the write, so it shows bytes already stored; e.g.
                     // 8196 of 16392 bytes gives 50. A zero size skips reporting to avoid dividing
                     // by zero.
                     if (file.Size > 0)
-                      Report((int)Math.Truncate((decimal)wstream.Position / (decimal)file.Size * 100));
+                      Report((int)Math.Truncate((decimal)wstream.Position / file.Size * 100));
 
                     // A zero-byte read is the only way isOk becomes true; leaving through
                     // cancellation keeps it false and the partial file is not added to the
@@ -133,19 +133,19 @@ namespace PocketFtpServer.Classes.Actions
                     Dispatcher.BeginInvoke(async () =>
                     {
 
-                      using (MediaLibrary m = new MediaLibrary())
+                      using (MediaLibrary library = new MediaLibrary())
                       {
 
                         // A file the library refuses (not a song) throws; it is told as a file not stored.
-                        Song s = null;
+                        Song song = null;
                         try
                         {
-                          s = Microsoft.Xna.Framework.Media.PhoneExtensions.MediaLibraryExtensions.SaveSong(m,
+                          song = Microsoft.Xna.Framework.Media.PhoneExtensions.MediaLibraryExtensions.SaveSong(library,
          new Uri(StaticDB.tmpFolderName + @"\" + file.Name, UriKind.RelativeOrAbsolute), null, SaveSongOperation.CopyToLibrary);
                         }
                         catch { }
 
-                        if (s != null)
+                        if (song != null)
                         {
                           await MBStatic.ShowMessage(AppResources.txt_stored, AppResources.txt_information, false);
                         }
@@ -175,7 +175,7 @@ namespace PocketFtpServer.Classes.Actions
 
           // The result is true on every path that reaches here, including cancellation, a null
           // stream and a failed write; success is only told to the user by message.
-          uploadCompl.SetResult(true);
+          downloadCompl.SetResult(true);
 
           Dispatcher.BeginInvoke(() =>
           {
@@ -186,7 +186,7 @@ namespace PocketFtpServer.Classes.Actions
         {
           // A source or temporary file that cannot be opened: the box closes, the error is told
           // and the result is false.
-          uploadCompl.SetResult(false);
+          downloadCompl.SetResult(false);
           Dispatcher.BeginInvoke(async () =>
           {
             _messageBox.Dismiss();
@@ -199,9 +199,9 @@ namespace PocketFtpServer.Classes.Actions
           _isFinished = true;
         }
       });
-      pasteTask.Start();
+      downloadTask.Start();
 
-      return uploadCompl.Task;
+      return downloadCompl.Task;
     }
 
     public void Report(int value)
@@ -237,7 +237,7 @@ namespace PocketFtpServer.Classes.Actions
            // treated as abort.
            case CustomMessageBoxResult.None:
            case CustomMessageBoxResult.LeftButton:
-             _cancelUpload.Cancel();
+             _cancelDownload.Cancel();
              break;
            default:
              break;

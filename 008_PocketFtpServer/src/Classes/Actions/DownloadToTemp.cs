@@ -19,7 +19,7 @@ namespace PocketFtpServer.Classes.Actions
 	{
 		bool _isCanceled = false;
 		bool _isFinished = false;
-		System.Threading.Tasks.Task pasteTask;
+		System.Threading.Tasks.Task downloadTask;
 		MyCustomMessageBox _messageBox;
 		System.Windows.Controls.ProgressBar _pgBar;
 		public System.Windows.Threading.Dispatcher Dispatcher
@@ -40,7 +40,7 @@ namespace PocketFtpServer.Classes.Actions
 		{
 			return _isFinished;
 		}
-		private readonly CancellationTokenSource _cancelUpload = new CancellationTokenSource();
+		private readonly CancellationTokenSource _cancelDownload = new CancellationTokenSource();
 
 		BaseFileSystemProvider _tempProvider;
 
@@ -74,9 +74,9 @@ namespace PocketFtpServer.Classes.Actions
 		public Task<bool> Execute(FileItem file, DataPacket tokenItem = null)
 		{
 
-			TaskCompletionSource<bool> uploadCompl = new TaskCompletionSource<bool>();
+			TaskCompletionSource<bool> downloadCompl = new TaskCompletionSource<bool>();
 
-			pasteTask = new System.Threading.Tasks.Task(async () =>
+			downloadTask = new System.Threading.Tasks.Task(async () =>
 			{
 				Dispatcher.BeginInvoke(() =>
 				{
@@ -94,15 +94,15 @@ namespace PocketFtpServer.Classes.Actions
 
 					if (fs != null)
 					{
-						using (var tfile = IsolatedStorageFile.GetUserStoreForApplication())
+						using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
 						{
-							if (!tfile.DirectoryExists(StaticDB.tmpFolderName.Replace('\\', '/')))
+							if (!isoStore.DirectoryExists(StaticDB.tmpFolderName.Replace('\\', '/')))
 							{
-								tfile.CreateDirectory(StaticDB.tmpFolderName.Replace('\\', '/'));
+								isoStore.CreateDirectory(StaticDB.tmpFolderName.Replace('\\', '/'));
 							}
 
 							using (
-								var wstream = tfile.OpenFile((StaticDB.tmpFolderName + @"\" + file.Name).Replace('\\', '/'), System.IO.FileMode.Create)
+								var wstream = isoStore.OpenFile((StaticDB.tmpFolderName + @"\" + file.Name).Replace('\\', '/'), System.IO.FileMode.Create)
 								)
 							{
 								byte[] buffer = new byte[4098];
@@ -112,7 +112,7 @@ namespace PocketFtpServer.Classes.Actions
 									
 									while (true)
 									{
-										if (_cancelUpload.IsCancellationRequested)
+										if (_cancelDownload.IsCancellationRequested)
 										{
 											break;
 										}
@@ -120,12 +120,12 @@ namespace PocketFtpServer.Classes.Actions
 
 										// The token also cancels a read already waiting, which
 										// then throws and is swallowed below, leaving isOk false.
-										var bytesRead = await fs.ReadAsync(buffer, 0, 4098, _cancelUpload.Token);
+										var bytesRead = await fs.ReadAsync(buffer, 0, buffer.Length, _cancelDownload.Token);
 
 										// Progress uses the position before this chunk is written;
 										// a zero size skips reporting to avoid dividing by zero.
 										if (file.Size > 0)
-											Report((int)Math.Truncate((decimal)wstream.Position / (decimal)file.Size * 100));
+											Report((int)Math.Truncate((decimal)wstream.Position / file.Size * 100));
 
 										if (bytesRead == 0)
 										{
@@ -149,7 +149,7 @@ namespace PocketFtpServer.Classes.Actions
 
 					// Set after the write stream is disposed, so a true result means the whole
 					// file is on disk and closed.
-					uploadCompl.SetResult(isOk);
+					downloadCompl.SetResult(isOk);
 
 					Dispatcher.BeginInvoke(() =>
 					{
@@ -159,7 +159,7 @@ namespace PocketFtpServer.Classes.Actions
 				catch
 				{
 					// A source or temporary file that cannot be opened ends the download with false.
-					uploadCompl.SetResult(false);
+					downloadCompl.SetResult(false);
 					Dispatcher.BeginInvoke(() => _messageBox.Dismiss());
 				}
 				finally
@@ -171,9 +171,9 @@ namespace PocketFtpServer.Classes.Actions
 					_isFinished = true;
 				}
 			});
-			pasteTask.Start();
+			downloadTask.Start();
 
-			return uploadCompl.Task;
+			return downloadCompl.Task;
 		}
 
 		public void Report(int value)
@@ -210,7 +210,7 @@ namespace PocketFtpServer.Classes.Actions
 						// left button.
 						case CustomMessageBoxResult.None:
 						case CustomMessageBoxResult.LeftButton:
-							_cancelUpload.Cancel();
+							_cancelDownload.Cancel();
 							break;
 						default:
 							break;

@@ -49,11 +49,11 @@ namespace PocketFtpServer.Classes.Actions
 
         public Task<bool> Execute(FileItem file, DataPacket tokenItem = null)
         {
-            var delAct = new TaskCompletionSource<bool>();
+            var loadCompl = new TaskCompletionSource<bool>();
 
             // The async lambda makes this an async void Action, so the Task finishes at its first
-            // await; callers get the outcome only through delAct, which is set on every path.
-            Task taskA = new Task(async () =>
+            // await; callers get the outcome only through loadCompl, which is set on every path.
+            Task loadTask = new Task(async () =>
             {
                 Dispatcher.BeginInvoke(new Action(() => generateUi()));// this will show the progress bar
 
@@ -115,18 +115,18 @@ namespace PocketFtpServer.Classes.Actions
                     }
 
                     // A cancelled load closes the stream first and then reports false.
-                    delAct.SetResult(isLoaded);
+                    loadCompl.SetResult(isLoaded);
                 }
                 catch
                 {
                     Dispatcher.BeginInvoke(() => _messageBox.Dismiss());
-                    delAct.SetResult(false);
+                    loadCompl.SetResult(false);
                 }
 
                 GC.Collect();
             }, _cancelLoad.Token);
-            taskA.Start();
-            return delAct.Task;
+            loadTask.Start();
+            return loadCompl.Task;
         }
 
         public Task<bool> Execute(List<FileItem> files)

@@ -18,7 +18,7 @@ namespace PocketFtpServer.Classes.Actions
     {
         private bool _isCanceled;
         private bool _isFinished;
-        private Task pasteTask;
+        private Task moveTask;
         private MyCustomMessageBox _messageBox;
 
         public Dispatcher Dispatcher
@@ -85,11 +85,11 @@ namespace PocketFtpServer.Classes.Actions
         /// </summary>
         public Task<bool> Execute(List<FileItem> files)
         {
-            var uploadCompl = new TaskCompletionSource<bool>();
+            var moveCompl = new TaskCompletionSource<bool>();
 
-            // As an async void Action, this Task finishes at the await; uploadCompl carries the
+            // As an async void Action, this Task finishes at the await; moveCompl carries the
             // result instead.
-            pasteTask = new Task(async () =>
+            moveTask = new Task(async () =>
             {
                 var result = await MBStatic.ShowAskMessage(AppResources.txt_confirmation, AppResources.txt_MoveItemsHere, AppResources.txt_yes, AppResources.txt_no, true);
                 try
@@ -109,19 +109,19 @@ namespace PocketFtpServer.Classes.Actions
 
                         // The result is set before the dismiss is queued, so a caller may go on
                         // while the dialog is still showing.
-                        uploadCompl.SetResult(true);
+                        moveCompl.SetResult(true);
 
                         Dispatcher.BeginInvoke(() => _messageBox.Dismiss()); // after load is completed just dismiss the message box (dismiss without completing the message box!)
 
                     }
                     else
                     {
-                        uploadCompl.SetResult(false);
+                        moveCompl.SetResult(false);
                     }
                 }
                 catch
                 {
-                    uploadCompl.SetResult(false);
+                    moveCompl.SetResult(false);
                     Dispatcher.BeginInvoke(() => _messageBox.Dismiss());
                 }
                 finally
@@ -133,8 +133,8 @@ namespace PocketFtpServer.Classes.Actions
 
             });
 
-            pasteTask.Start();
-            return uploadCompl.Task;
+            moveTask.Start();
+            return moveCompl.Task;
         }
 
         public Task<bool> Execute(Stream fileStream, string fileName, long streamLength)

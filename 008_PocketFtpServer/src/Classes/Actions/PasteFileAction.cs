@@ -187,15 +187,15 @@ namespace PocketFtpServer.Classes.Actions
                       {
                         do
                         {
-                          int num = stream.Read(buffer, 0, 0x1000);
-                          if (num == 0)
+                          int read = stream.Read(buffer, 0, buffer.Length);
+                          if (read == 0)
                           {
                             break;
                           }
-                          fs.Write(buffer, 0, num);
+                          fs.Write(buffer, 0, read);
                           // Per-file progress as a whole percent; FileSize of zero is skipped to
                           // avoid dividing by zero. Example: 0x3000 bytes read of 0x4000 gives 75.
-                          if (innerFile.FileSize > 0) Report((int)Math.Truncate((decimal)stream.Position / (decimal)innerFile.FileSize * 100));
+                          if (innerFile.FileSize > 0) Report((int)Math.Truncate((decimal)stream.Position / innerFile.FileSize * 100));
                           if (_cancelUpload.IsCancellationRequested)
                           {
                             worked = false;

@@ -92,18 +92,18 @@ namespace PocketFtpServer.Classes.Actions
                     {
                         // An empty string signals cancel to Execute, which is why blank names are
                         // blocked above.
-                        string retv = "";
+                        string enteredName = "";
                         switch (e1.Result)
                         {
                             case CustomMessageBoxResult.LeftButton:
-                                retv = txt.Text.Trim();
+                                enteredName = txt.Text.Trim();
                                 break;
                             case CustomMessageBoxResult.None:
                             case CustomMessageBoxResult.RightButton:
                                 _isCanceled = true;
                                 break;
                         }
-                        taskCompletionSource.SetResult(retv);
+                        taskCompletionSource.SetResult(enteredName);
                     };
                     customMessageBox.Show(true);
                 });
@@ -130,7 +130,7 @@ namespace PocketFtpServer.Classes.Actions
             TaskCompletionSource<bool> taskCompletionSource = new TaskCompletionSource<bool>();
             // As with delete, the outer task ends at the first await, so callers must wait on the
             // returned completion task instead.
-            Task a = new Task(async () =>
+            Task renameTask = new Task(async () =>
             {
                 try
                 {
@@ -173,14 +173,14 @@ namespace PocketFtpServer.Classes.Actions
                 }
                 _isFinished = true;
             });
-            a.Start();
+            renameTask.Start();
             return taskCompletionSource.Task;
         }
 
-        string clearRoot(string p)
+        string clearRoot(string path)
         {
             
-            string ret = p;
+            string ret = path;
             if (ret.StartsWith("\\"))
             {
                 ret = ret.Remove(0, 1);

@@ -94,8 +94,7 @@ namespace PocketFtpServer.Classes.Actions
 
                 // Passing the whole token source lets the SMTP client observe the Abort button;
                 // this object is the progress sink.
-                bool sendResult = await smtpClient.SendEmail(msg, _cancelUpload, this);
-                bool result = sendResult;
+                bool result = await smtpClient.SendEmail(msg, _cancelUpload, this);
                 // Cancellation is read after sending returns, so a cancelled send still completes
                 // the task with the client's result.
                 if (_cancelUpload.IsCancellationRequested) _isCanceled = true;

@@ -34,7 +34,7 @@ namespace PocketFtpServer.Classes.Actions
             App.RootFrame.Dispatcher.BeginInvoke(() =>
             {
                 // Starts at 0 so a dismissal with no button pressed reports the same as Close.
-                int curRes = 0;
+                int answer = 0;
                 MyCustomMessageBox msg = null;
                 TextBox txt = new TextBox()
                 {
@@ -64,15 +64,15 @@ namespace PocketFtpServer.Classes.Actions
                 {
                     if (e1.Result == CustomMessageBoxResult.LeftButton)
                     {
-                        curRes = 1;
+                        answer = 1;
                     }
                     else if (e1.Result == CustomMessageBoxResult.RightButton)
                     {
-                        curRes = 0;
+                        answer = 0;
                     }
                     // The task completes on the UI thread; the awaiting code in Execute resumes
                     // from here.
-                    tcs.SetResult(curRes);
+                    tcs.SetResult(answer);
                     _isFinished = true;
                     _isCanceled = false;
                 };
@@ -158,18 +158,18 @@ namespace PocketFtpServer.Classes.Actions
                     if (sharedLink != null)
                     {
                         // ShowSendToEmail only yields 0 or 1, so the branch for 2 never runs.
-                        int res = await this.ShowSendToEmail(sharedLink);
-                        if (res == 1)
+                        int answer = await this.ShowSendToEmail(sharedLink);
+                        if (answer == 1)
                         {
                             //save the sharing link
                             file.fsItem.SharedLink = sharedLink;
                         }
-                        else if (res == 2)
+                        else if (answer == 2)
                         {
                             //need to delete the shared link
                             await file.fsItem.Owner.StopShareItem(file.fsItem);
                         }
-                        else if (res == 0)
+                        else if (answer == 0)
                         {
                             //canceled - do nothing
                             return false;

@@ -30,11 +30,11 @@ namespace PocketFtpServer.Classes.Actions
     public class UnpackFileAction : IFileAction
     {
         bool _isCanceled = false;
-        CancellationTokenSource _cancelCompress = new CancellationTokenSource();
+        CancellationTokenSource _cancelUnpack = new CancellationTokenSource();
 
         ProgressBar _pgBar = null;
         MyCustomMessageBox _messageBox = null;
-        Task compress = null; //marks the decompression running
+        Task unpackTask = null; //marks the decompression running
 
         public Dispatcher Dispatcher
         {
@@ -55,7 +55,7 @@ namespace PocketFtpServer.Classes.Actions
             this._messageBox.Show(false);
             // unpackArchive logs its errors and passes them on, so a failed unpack reaches the
             // false branch.
-            compress = new Task( () =>
+            unpackTask = new Task( () =>
             {
 				try
 				{
@@ -72,17 +72,17 @@ namespace PocketFtpServer.Classes.Actions
                 _isFinished = true;
 
 
-           }, _cancelCompress.Token);
-            compress.Start();
+           }, _cancelUnpack.Token);
+            unpackTask.Start();
 
             return success.Task;
         }
 
-        private void unpackArchive(FileItem r)
+        private void unpackArchive(FileItem file)
         {
             //Get file parameters
 
-            String currPath = r.Name;
+            String currPath = file.Name;
 
             // One 64 KB buffer is reused for every entry.
             byte[] buffer = new byte[65536];
@@ -93,21 +93,21 @@ namespace PocketFtpServer.Classes.Actions
                 {
                     //Generate archive new folder
                     string fileName = Path.GetFileNameWithoutExtension(currPath);
-                    string newFile = fileName;
+                    string folderName = fileName;
                     int j = 1;
                     // Picks a free folder name: for "a.zip", "a", then "a (1)", "a (2)" and so on.
-                    while (this.Provider.DirectoryExists(newFile))
+                    while (this.Provider.DirectoryExists(folderName))
                     {
-                        newFile = fileName + " (" + j.ToString() + ")";
+                        folderName = fileName + " (" + j.ToString() + ")";
                         j++;
                     }
 
-                    fileName = newFile;
+                    fileName = folderName;
                     this.Provider.CreateFolder(fileName, "");
 
-                    using(var item = this.getProperUnpacker(fs, r.Name))
+                    using(var archive = this.getProperUnpacker(fs, file.Name))
                     {
-                        foreach (var entry in item.Entries)
+                        foreach (var entry in archive.Entries)
                         {
                             // Directory entries are skipped; needed folders are created from each
                             // file's path instead.
@@ -137,18 +137,18 @@ namespace PocketFtpServer.Classes.Actions
                                 }
                                 using (var outputStream = this.Provider.OpenFile(fileName + "\\" + entryName, FileMode.Create, FileAccess.Write))
                                 {
-                                    using (Stream es = entry.OpenEntryStream())
+                                    using (Stream entryStream = entry.OpenEntryStream())
                                     {
                                         while (true)
                                         {
-                                            int dataSize = es.Read(buffer, 0, 65536);
+                                            int dataSize = entryStream.Read(buffer, 0, buffer.Length);
                                             if (dataSize == 0) break;
                                             outputStream.Write(buffer, 0, dataSize);
                                             // Percent of the current entry only, e.g. 32768 of
                                             // 131072 bytes written gives 25; an entry of size 0
                                             // gives a non-number here.
-                                            this.uncompressShowProgress((((double)outputStream.Position / (double)entry.Size)) * 100);
-                                            if (_cancelCompress.IsCancellationRequested)
+                                            this.uncompressShowProgress((((double)outputStream.Position / entry.Size)) * 100);
+                                            if (_cancelUnpack.IsCancellationRequested)
                                             {
                                                 _isCanceled = true;
                                                 break;
@@ -158,7 +158,7 @@ namespace PocketFtpServer.Classes.Actions
                                 }
                                 // Leaves the entry loop after cancel; the partly written file is
                                 // kept.
-                                if (_cancelCompress.IsCancellationRequested) break;
+                                if (_cancelUnpack.IsCancellationRequested) break;
                             }
                         }
                     }
@@ -175,7 +175,7 @@ namespace PocketFtpServer.Classes.Actions
             {
                 // After cancel the user already dismissed the box, so it is only closed here on
                 // normal completion or error.
-                if (!_cancelCompress.IsCancellationRequested && !_messageBox.IsDismissed)
+                if (!_cancelUnpack.IsCancellationRequested && !_messageBox.IsDismissed)
                 {
                     App.RootFrame.Dispatcher.BeginInvoke(() =>
                     {
@@ -206,12 +206,12 @@ namespace PocketFtpServer.Classes.Actions
                     case CustomMessageBoxResult.LeftButton:
                         // Abort and back-key dismissal both request cancellation, which the copy
                         // loop checks after each block.
-                        _cancelCompress.Cancel();
+                        _cancelUnpack.Cancel();
                         break;
                     case CustomMessageBoxResult.RightButton:
                         break;
                     case CustomMessageBoxResult.None:
-                        _cancelCompress.Cancel();
+                        _cancelUnpack.Cancel();
                         break;
                     default:
                         break;
@@ -221,7 +221,7 @@ namespace PocketFtpServer.Classes.Actions
         }
 
         /// <summary>
-        /// Not called from the shown code; the OK button here cancels, like Abort.
+        /// Not called; the OK button here cancels, like Abort.
         /// </summary>
         private void createGetPassword()
         {
@@ -243,12 +243,12 @@ namespace PocketFtpServer.Classes.Actions
                 switch (e1.Result)
                 {
                     case CustomMessageBoxResult.LeftButton:
-                        _cancelCompress.Cancel();
+                        _cancelUnpack.Cancel();
                         break;
                     case CustomMessageBoxResult.RightButton:
                         break;
                     case CustomMessageBoxResult.None:
-                        _cancelCompress.Cancel();
+                        _cancelUnpack.Cancel();
                         break;
                     default:
                         break;
@@ -296,7 +296,7 @@ namespace PocketFtpServer.Classes.Actions
             string ext = Path.GetExtension(fileName).ToLower();
             if (ext == ".zip")
             {
-                var overview = ZipArchive.Open(fs); return overview;
+                return ZipArchive.Open(fs);
             }
             else if (ext == ".tar")
             {
@@ -322,7 +322,7 @@ namespace PocketFtpServer.Classes.Actions
             }
         }
 
-        private void uncompressShowProgress(double p)
+        private void uncompressShowProgress(double percent)
         {
             App.RootFrame.Dispatcher.BeginInvoke(() =>
             {
@@ -330,7 +330,7 @@ namespace PocketFtpServer.Classes.Actions
 				// dispatcher.
 				try
 				{
-					_pgBar.Value = p;
+					_pgBar.Value = percent;
 				}
 				catch
 				{
@@ -338,12 +338,12 @@ namespace PocketFtpServer.Classes.Actions
             });
         }
 
-        private void uncompressShowName(string p)
+        private void uncompressShowName(string name)
         {
             App.RootFrame.Dispatcher.BeginInvoke(() =>
             {
                 // Each new entry shows its path and resets the bar, since progress is per entry.
-                _messageBox.Message = p;
+                _messageBox.Message = name;
                 _pgBar.Value = 0;
             });
 
@@ -372,7 +372,7 @@ namespace PocketFtpServer.Classes.Actions
         /// </summary>
         public void Abort()
         {
-            _cancelCompress.Cancel();
+            _cancelUnpack.Cancel();
         }
     }
 }
