@@ -7,7 +7,7 @@ namespace PocketFtpServer.Classes.Controls
     /// Maps a bool to an opacity so a disabled element shows dimmed at 0.6 and an enabled one fully
     /// opaque at 1.0.
     /// </summary>
-    public class EnabledToOpaueConverter:IValueConverter
+    public class EnabledToOpaqueConverter:IValueConverter
     {
         #region IValueConverter Members
 
