@@ -297,7 +297,7 @@ namespace PocketFtpServer.Classes.Downloader
                 }
                 else
                 {
-                    return (int)Math.Round((double)(((double)_downloadedSize) / ((double)_totalSize) * 100));
+                    return (int)Math.Round((double)_downloadedSize / _totalSize * 100);
                 }
             }
         }
@@ -488,11 +488,11 @@ namespace PocketFtpServer.Classes.Downloader
                     byte[] buf = new byte[1024 * 128];
 
                     //time of the last speed measurement
-                    DateTime t;
-                    t = DateTime.Now;
-                    // Speed is measured from oldPos, the byte count at time t.
+                    DateTime lastSpeedTime;
+                    lastSpeedTime = DateTime.Now;
+                    // Speed is measured from oldPos, the byte count at lastSpeedTime.
                     long oldPos = _downloadedSize;
-                    int readed, val;
+                    int bytesRead, count;
 
                     using (Stream reader = myHttpWebResponse.GetResponseStream())
                     {
@@ -501,20 +501,18 @@ namespace PocketFtpServer.Classes.Downloader
                         while (!IsDone && !_localToken.IsCancellationRequested)
                         {
                             //full read buffer
-                            int toread = 1024 * 128;
-                            readed = 0;
+                            int toRead = buf.Length;
+                            bytesRead = 0;
                             // One ReadAsync may return fewer bytes than asked for. Reading
                             // continues until the 131072-byte buffer is full or the stream returns
                             // 0.
-                            while (toread > 0) //can be readed only part of buffer
+                            while (toRead > 0) //can be readed only part of buffer
                             {
-                                Task<int> t1 = reader.ReadAsync(buf, readed, toread);
-                                await t1;
-                                val = t1.Result;
-                                if (val > 0)
+                                count = await reader.ReadAsync(buf, bytesRead, toRead);
+                                if (count > 0)
                                 {
-                                    readed += val;
-                                    toread -= val;
+                                    bytesRead += count;
+                                    toRead -= count;
                                 }
                                 else
                                     break; //end of file, cannot write empty buffer
@@ -523,13 +521,13 @@ namespace PocketFtpServer.Classes.Downloader
                             // counted. The next resume requests them again from _downloadedSize.
                             if (_localToken.IsCancellationRequested) break;
                             //write data to file
-                            writeToDestination(buf, readed);
+                            writeToDestination(buf, bytesRead);
                             // writeToDestination seeks to _downloadedSize, so the count must be
                             // raised only after the write.
-                            DownloadedSize += readed;
+                            DownloadedSize += bytesRead;
                             // Once more than a second has passed, _speed becomes the number of
                             // bytes received since the last sample.
-                            if ((DateTime.Now - t).TotalSeconds > 1)
+                            if ((DateTime.Now - lastSpeedTime).TotalSeconds > 1)
                             {
                                 //notify speed changed
                                 Dispatcher.BeginInvoke(() =>
@@ -539,7 +537,7 @@ namespace PocketFtpServer.Classes.Downloader
 
                                 _speed = _downloadedSize - oldPos;
                                 oldPos = _downloadedSize;
-                                t = DateTime.Now;
+                                lastSpeedTime = DateTime.Now;
                             }
 
                             ////if we have file size
@@ -581,7 +579,7 @@ namespace PocketFtpServer.Classes.Downloader
                                     OnPropertyChanged("ProgressText");
                                 });
                                 //if buffer was not filled the file is at its end
-                                if (readed < 1024 * 128)
+                                if (bytesRead < buf.Length)
                                 {
                                     // Without a known size, a buffer shorter than 131072 bytes is
                                     // taken as the end of the data.
@@ -631,13 +629,13 @@ namespace PocketFtpServer.Classes.Downloader
         //
         //this function takes the filename from a content disposition value
         //
-        private void regenerateFileName(string newFileName)
+        private void regenerateFileName(string contentDisposition)
         {
             // Takes the non-space text after "filename=". For example, "attachment;
             // filename=report.pdf" gives "report.pdf". The ".+?" needs at least one character
             // before "filename=". Quotes are kept and later become '_' in updateFileName.
             var pattern = new Regex(".+?filename=(\\S+)\\s*");
-            MatchCollection matches = pattern.Matches(newFileName);
+            MatchCollection matches = pattern.Matches(contentDisposition);
             if (matches.Count > 0 && matches[0].Groups.Count >= 2)
             {
                 updateFileName(matches[0].Groups[1].Value);
@@ -675,11 +673,11 @@ namespace PocketFtpServer.Classes.Downloader
             //from filename remove bad chars
             char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
             // Each invalid character becomes '_'. For example, "a:b?.txt" becomes "a_b_.txt".
-            foreach (char invalidFNC in invalidFileNameChars)
+            foreach (char invalidChar in invalidFileNameChars)
             {
-                if (newFileName.Contains(invalidFNC))
+                if (newFileName.Contains(invalidChar))
                 {
-                    newFileName = newFileName.Replace(invalidFNC, '_');
+                    newFileName = newFileName.Replace(invalidChar, '_');
                 }
             }
 
@@ -741,7 +739,7 @@ namespace PocketFtpServer.Classes.Downloader
         //
         //write data to file
         //
-        private void writeToDestination(byte[] buf, int readed)
+        private void writeToDestination(byte[] buf, int count)
         {
             // SaveTask stores the count from before this buffer, because DownloadedSize is raised
             // afterwards. A resume fetches this buffer again, and the seek overwrites it.
@@ -764,7 +762,7 @@ namespace PocketFtpServer.Classes.Downloader
                 using (IsolatedStorageFileStream dest = userStore.OpenFile(path, FileMode.OpenOrCreate, FileAccess.ReadWrite))
                 {
                     dest.Seek(_downloadedSize, SeekOrigin.Begin);
-                    dest.Write(buf, 0, readed);
+                    dest.Write(buf, 0, count);
                 }
             }
 

@@ -57,11 +57,11 @@ namespace PocketFtpServer.Classes.Downloader
         //constructor creating timer
         public DownloadService()
         {
-            // DispatcherTimer ticks on the UI thread, so dsp_Tick and StartAll run there.
-            dsp = new DispatcherTimer();
-            dsp.Interval = TimeSpan.FromSeconds(10);
-            dsp.Tick += dsp_Tick;
-            dsp.Start();
+            // DispatcherTimer ticks on the UI thread, so schedulerTimer_Tick and StartAll run there.
+            schedulerTimer = new DispatcherTimer();
+            schedulerTimer.Interval = TimeSpan.FromSeconds(10);
+            schedulerTimer.Tick += schedulerTimer_Tick;
+            schedulerTimer.Start();
 
             // The folders must exist before loadDownloads lists "jobs" and before items write to
             // "downloads".
@@ -75,10 +75,10 @@ namespace PocketFtpServer.Classes.Downloader
         }
 
         //scheduler timer
-        private DispatcherTimer dsp;
+        private DispatcherTimer schedulerTimer;
 
         //starts all downloads when the time is inside the scheduled window
-        private void dsp_Tick(object sender, EventArgs e)
+        private void schedulerTimer_Tick(object sender, EventArgs e)
         {
             if (!Settings.UseScheduler)
             {
@@ -224,12 +224,12 @@ namespace PocketFtpServer.Classes.Downloader
         {
             // A new GUID names the job file. Setting Url saves the job before the item joins the
             // list.
-            DownloadItem ftpItem = new DownloadItem(Guid.NewGuid().ToString(), filename, this);
-            ftpItem.Url = url;
-            ftpItem.PropertyChanged += item_PropertyChanged;
-            AllDownloads.Add(ftpItem);
+            DownloadItem item = new DownloadItem(Guid.NewGuid().ToString(), filename, this);
+            item.Url = url;
+            item.PropertyChanged += item_PropertyChanged;
+            AllDownloads.Add(item);
             if (Settings.AutoStartDownloads)
-                ftpItem.StartDownloading();
+                item.StartDownloading();
         }
 
         //onpropertychanged eventhandler for binding
@@ -257,7 +257,7 @@ namespace PocketFtpServer.Classes.Downloader
         }
 
         //true when another job uses the same file name
-        internal bool NotMyFile(string _fileName, DownloadItem downloadItem)
+        internal bool NotMyFile(string fileName, DownloadItem downloadItem)
         {
             // An item never counts as a clash with itself, because equal TaskName is excluded.
             return AllDownloads.Count(x => (x.TaskName != downloadItem.TaskName) && x.FileName == downloadItem.FileName) > 0;
