@@ -67,12 +67,12 @@ namespace PocketFtpServer.Classes
             Downloader = new DownloadService();
 
             LoadProviders();
-            object ph = null;
-            if (DeviceExtendedProperties.TryGetValue("PhysicalScreenResolution", out ph))
+            object resolution = null;
+            if (DeviceExtendedProperties.TryGetValue("PhysicalScreenResolution", out resolution))
             {
                 try
                 {
-                    IsBigScreen = ((Size)ph).Height >= 1920;
+                    IsBigScreen = ((Size)resolution).Height >= 1920;
                 }
                 catch
                 {
@@ -80,50 +80,50 @@ namespace PocketFtpServer.Classes
             }
         }
 
-        public static Task<bool> SetName(string p, BaseFileSystemProvider sc)
+        public static Task<bool> SetName(string defaultName, BaseFileSystemProvider provider)
         {
             TaskCompletionSource<bool> taskCompl = new TaskCompletionSource<bool>();
             // The prompt is awaited on a worker task, so callers get the result only through
             // taskCompl, never from the StartNew task itself.
             Task.Factory.StartNew(async () =>
                                 {
-                                    string s = "";
-                                    string oldAccount = sc.Account;
-                                    string oldName = sc.Name;
+                                    string warning = "";
+                                    string oldAccount = provider.Account;
+                                    string oldName = provider.Name;
                                     // Loops until the user cancels or enters a name that does not
-                                    // clash; s carries the warning text shown on the next prompt.
+                                    // clash; warning carries the text shown on the next prompt.
                                     while (true)
                                     {
-                                        string userName = await MBStatic.ShowAskForText(p, AppResources.txt_Name, AppResources.txt_SetName, s);
+                                        string userName = await MBStatic.ShowAskForText(defaultName, AppResources.txt_Name, AppResources.txt_SetName, warning);
                                         // An empty answer means the user cancelled: the account is
                                         // restored and the task completes with false.
                                         if (userName == "")
                                         {
-                                            sc.Account = oldAccount;
+                                            provider.Account = oldAccount;
                                             taskCompl.SetResult(false);
                                             break;
                                         }
                                         else
                                         {
-                                            sc.Account = userName;
+                                            provider.Account = userName;
                                             if (
-                                                StaticDB.MultiProvider._providers.Where(x => x.Value == sc).Count() > 0 ||
-                                                StaticDB.MultiProvider._providers.ContainsKey(sc.Name)
+                                                StaticDB.MultiProvider._providers.Where(x => x.Value == provider).Count() > 0 ||
+                                                StaticDB.MultiProvider._providers.ContainsKey(provider.Name)
                                                 )
                                             {
                                                 // Accept the name only when this provider appears
                                                 // once and no other provider already holds the key
                                                 // equal to the new Name; otherwise restore the
                                                 // account and ask again with a warning.
-                                                if (StaticDB.MultiProvider._providers.Where(x => x.Value == sc).Count() == 1
-                                                    && StaticDB.MultiProvider._providers.Where(x => x.Value != sc && x.Key == sc.Name).Count() == 0)
+                                                if (StaticDB.MultiProvider._providers.Where(x => x.Value == provider).Count() == 1
+                                                    && StaticDB.MultiProvider._providers.Where(x => x.Value != provider && x.Key == provider.Name).Count() == 0)
                                                 {
 
                                                 }
                                                 else
                                                 {
-                                                    sc.Account = oldAccount;
-                                                    s = AppResources.txt_NameAlreadyInUse;
+                                                    provider.Account = oldAccount;
+                                                    warning = AppResources.txt_NameAlreadyInUse;
                                                     continue;
                                                 }
                                             }
@@ -132,10 +132,10 @@ namespace PocketFtpServer.Classes
                                             // dictionary key must follow the new Name, so the
                                             // entry under the old name is removed and the provider
                                             // re-added under its current one.
-                                            if (StaticDB.MultiProvider._providers.Where(x => x.Value == sc).Count() == 1)
+                                            if (StaticDB.MultiProvider._providers.Where(x => x.Value == provider).Count() == 1)
                                             {
                                                 StaticDB.MultiProvider._providers.Remove(oldName);
-                                                StaticDB.MultiProvider._providers.Add(sc.Name, sc);
+                                                StaticDB.MultiProvider._providers.Add(provider.Name, provider);
                                             }
 
                                             taskCompl.SetResult(true);
@@ -148,7 +148,7 @@ namespace PocketFtpServer.Classes
 
         public static bool HasSDCard()
         {
-            TaskCompletionSource<bool> _compl = new TaskCompletionSource<bool>();
+            TaskCompletionSource<bool> completion = new TaskCompletionSource<bool>();
             Task.Factory.StartNew(async () =>
             {
                 try
@@ -156,32 +156,31 @@ namespace PocketFtpServer.Classes
 
                     // Any device at all counts as a card; which device is present is not checked.
                     var removableDevices = await Microsoft.Phone.Storage.ExternalStorage.GetExternalStorageDevicesAsync();
-                    var card = removableDevices.Count() > 0;
-                    _compl.SetResult(card);
+                    completion.SetResult(removableDevices.Count() > 0);
 
                 }
-                catch { _compl.SetResult(false); }
+                catch { completion.SetResult(false); }
             });
             // Blocks the calling thread until the device query finishes; any exception yields
             // false, so a failed query reads as "no SD card".
-            return _compl.Task.Result;
+            return completion.Task.Result;
         }
 
         static void LoadProviders()
         {
             // Built-in storages are added first on every start and are never written to
             // allproviders.cfg's reader path here; only cloud accounts come back from that file.
-            IsoStorageProvider prov3 = new IsoStorageProvider("ftp", @"\", Guid.NewGuid());
-            MultiProvider.AddProvider(prov3);
+            IsoStorageProvider isoProvider = new IsoStorageProvider("ftp", @"\", Guid.NewGuid());
+            MultiProvider.AddProvider(isoProvider);
 
-            WindowsProvider prov4 = new WindowsProvider(PhoneMemoryPath, Guid.NewGuid(), (Application.Current as App).Settings.ShowHiddenFiles);
-            MultiProvider.AddProvider(prov4);
+            WindowsProvider phoneProvider = new WindowsProvider(PhoneMemoryPath, Guid.NewGuid(), (Application.Current as App).Settings.ShowHiddenFiles);
+            MultiProvider.AddProvider(phoneProvider);
             // The SD card storage is mounted at d:\ only when a removable device is found at
             // startup.
             if (HasSDCard())
             {
-                WindowsProvider prov6 = new WindowsProvider(@"d:\", Guid.NewGuid(), (Application.Current as App).Settings.ShowHiddenFiles);
-                MultiProvider.AddProvider(prov6);
+                WindowsProvider sdCardProvider = new WindowsProvider(@"d:\", Guid.NewGuid(), (Application.Current as App).Settings.ShowHiddenFiles);
+                MultiProvider.AddProvider(sdCardProvider);
             }
 
             try
@@ -192,17 +191,17 @@ namespace PocketFtpServer.Classes
                     {
                         // Layout of allproviders.cfg: int version, int count, then count pairs of
                         // (int provider type, string unique id), matching SaveProviders.
-                        using (BinaryReader sw = new BinaryReader(isf.OpenFile("allproviders.cfg", FileMode.Open)))
+                        using (BinaryReader reader = new BinaryReader(isf.OpenFile("allproviders.cfg", FileMode.Open)))
                         {
-                            version = sw.ReadInt32();
-                            int count = sw.ReadInt32();
+                            version = reader.ReadInt32();
+                            int count = reader.ReadInt32();
                             for (int i = 0; i < count; i++)
                             {
-                                int tmp = sw.ReadInt32();
-                                string uniqueid = sw.ReadString();
+                                int providerType = reader.ReadInt32();
+                                string uniqueid = reader.ReadString();
                                 // Each account's own settings live in "<uniqueid>.cfg", loaded
-                                // inside InsertProvder.
-                                InsertProvder((AllProviders)tmp, uniqueid);
+                                // inside InsertProvider.
+                                InsertProvider((AllProviders)providerType, uniqueid);
                             }
                         }
                     }
@@ -215,7 +214,7 @@ namespace PocketFtpServer.Classes
         /// Unknown type ids leave prov null and are skipped; a bad id string or failed settings
         /// load drops just this provider.
         /// </summary>
-        private static void InsertProvder(AllProviders newProv, string id)
+        private static void InsertProvider(AllProviders newProv, string id)
         {
             try
             {
@@ -263,9 +262,9 @@ namespace PocketFtpServer.Classes
             catch { }
         }
 
-        internal static void AddNewProvider(BaseFileSystemProvider sky)
+        internal static void AddNewProvider(BaseFileSystemProvider provider)
         {
-            MultiProvider.AddProvider(sky);
+            MultiProvider.AddProvider(provider);
             StaticDB.SaveProviders();
         }
 
@@ -273,17 +272,17 @@ namespace PocketFtpServer.Classes
         {
             using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                using (BinaryWriter sw = new BinaryWriter(isf.OpenFile("allproviders.cfg", FileMode.Create)))
+                using (BinaryWriter writer = new BinaryWriter(isf.OpenFile("allproviders.cfg", FileMode.Create)))
                 {
-                    sw.Write(version);
+                    writer.Write(version);
                     // The count written covers every registered provider, built-in ones included,
-                    // so the reader sees their type ids too and InsertProvder skips those it does
+                    // so the reader sees their type ids too and InsertProvider skips those it does
                     // not recognise.
-                    sw.Write(MultiProvider._providers.Count);
+                    writer.Write(MultiProvider._providers.Count);
                     foreach (KeyValuePair<string, BaseFileSystemProvider> item in MultiProvider._providers)
                     {
-                        sw.Write((int)item.Value.TypeID);
-                        sw.Write(item.Value.UniqueID.ToString());
+                        writer.Write((int)item.Value.TypeID);
+                        writer.Write(item.Value.UniqueID.ToString());
                         // Each provider's settings are rewritten on every save, not only when
                         // changed.
                         item.Value.SaveToFile(item.Value.UniqueID.ToString() + ".cfg");
@@ -310,27 +309,27 @@ namespace PocketFtpServer.Classes
             SaveProviders();
         }
 
-        internal static void changeFolderFromTile(string p)
+        internal static void changeFolderFromTile(string folder)
         {
             if (mainPage != null)
             {
-                if (MultiProvider.ChangeFolder(p))
+                if (MultiProvider.ChangeFolder(folder))
                 {
                     mainPage.LoadFiles(false);
                 }
             }
         }
 
-        private static string clearString(string p)
+        private static string clearString(string value)
         {
-            if (p == null) return "";
-            return p.Replace("\0", "");
+            if (value == null) return "";
+            return value.Replace("\0", "");
         }
 
 
-        public static void ChangeFolderToCurrentTrack(string fileToplay)
+        public static void ChangeFolderToCurrentTrack(string fileToPlay)
         {
-            string tmpFile = fileToplay;
+            string tmpFile = fileToPlay;
             // Only absolute paths on c: or d: are treated as device files; anything else is taken
             // as relative to the app's local folder.
             if (tmpFile.ToUpper().StartsWith("C:") || tmpFile.ToUpper().StartsWith("D:"))
@@ -355,15 +354,14 @@ namespace PocketFtpServer.Classes
             }
             else
             {
-                string tmp = ApplicationData.Current.LocalFolder.Path + @"\" + tmpFile;
                 tmpFile = Path.GetDirectoryName(@"Local Storage\" + tmpFile);
                 changeFolderFromTile(tmpFile);
             }
         }
 
-        public static void DoplayFile(string fileToplay)
+        public static void DoPlayFile(string fileToPlay)
         {
-            string tmpFile = fileToplay;
+            string tmpFile = fileToPlay;
             if (tmpFile.ToUpper().StartsWith("C:") || tmpFile.ToUpper().StartsWith("D:"))
             {
                 // Playback starts before the browser switches folders, so the player is set up
@@ -406,10 +404,10 @@ namespace PocketFtpServer.Classes
                 string ext = Path.GetExtension(file).ToUpper();
                 if (ext == ".MP3" || ext == ".M4A" || ext == ".WMA")
                 {
-                    AudioTrackItem item2 = new AudioTrackItem();
-                    item2.FilePath = file;
-                    item2.Title = Path.GetFileNameWithoutExtension(file);
-                    item2.FileName = item2.Title;
+                    AudioTrackItem track = new AudioTrackItem();
+                    track.FilePath = file;
+                    track.Title = Path.GetFileNameWithoutExtension(file);
+                    track.FileName = track.Title;
                     try
                     {
                         if (ext == ".WMA")
@@ -417,11 +415,11 @@ namespace PocketFtpServer.Classes
                             using (BinaryReader br = new BinaryReader(File.Open(file, FileMode.Open, FileAccess.Read)))
                             {
                                 WMATag tag = new WMATag(br);
-                                item2.Album = tag.Album;
-                                item2.Artist = tag.Artist;
+                                track.Album = tag.Album;
+                                track.Artist = tag.Artist;
                                 // A WMA tag replaces the file-name title even when its track name
                                 // is empty.
-                                item2.Title = tag.TrackName;
+                                track.Title = tag.TrackName;
                             }
                         }
                         else
@@ -459,22 +457,22 @@ namespace PocketFtpServer.Classes
 
                                             // Tag values are stripped of NUL characters, which ID3
                                             // text fields may carry as padding or terminators.
-                                            item2.Album = clearString(tag.Album.Value);
-                                            item2.TrackNumber = tag.Track;
+                                            track.Album = clearString(tag.Album.Value);
+                                            track.TrackNumber = tag.Track;
                                             // Band (album artist) wins over the first listed
                                             // artist when both are present.
                                             if (tag.Band.Value == null)
                                             {
                                                 if (tag.Artists.Value != null && tag.Artists.Value.Count > 0)
                                                 {
-                                                    item2.Artist = clearString(tag.Artists.Value.FirstOrDefault());
+                                                    track.Artist = clearString(tag.Artists.Value.FirstOrDefault());
                                                 }
                                             }
                                             else
                                             {
-                                                item2.Artist = clearString(tag.Band.Value);
+                                                track.Artist = clearString(tag.Band.Value);
                                             }
-                                            item2.Title = clearString(tag.Title.Value);
+                                            track.Title = clearString(tag.Title.Value);
                                         }
                                     }
                                 }
@@ -484,7 +482,7 @@ namespace PocketFtpServer.Classes
                     {
 
                     }
-                    tracks.Add(item2);
+                    tracks.Add(track);
                 }
             }
             // Without embedded art, folder.jpg in the same folder is used, else the bundled player
@@ -554,10 +552,10 @@ namespace PocketFtpServer.Classes
             audioMan.SaveTracks();
             // The requested file is played if found; otherwise the first track, so a made-up file
             // name plays the folder from the start.
-            var foundIndex = audioMan.AllTracks.Where(x => x.FilePath == fullPath).FirstOrDefault();
-            if (foundIndex != null)
+            var foundTrack = audioMan.AllTracks.Where(x => x.FilePath == fullPath).FirstOrDefault();
+            if (foundTrack != null)
             {
-                BackgroundAudioPlayer.Instance.Track = foundIndex.AsTrack();
+                BackgroundAudioPlayer.Instance.Track = foundTrack.AsTrack();
                 BackgroundAudioPlayer.Instance.Play();
             }
             else if (audioMan.AllTracks.Count > 0)
@@ -569,14 +567,14 @@ namespace PocketFtpServer.Classes
             return toPlay.Count;
         }
 
-        internal async static void doPlayFolder(string p)
+        internal async static void doPlayFolder(string folder)
         {
-            // A dummy file name is appended so GetDirectoryName yields the folder p itself. A folder
+            // A dummy file name is appended so GetDirectoryName yields the folder itself. A folder
             // that was deleted or cannot be read counts as one without music.
             int count = 0;
             try
             {
-                count = prepareAndPlayFiles(null, p + @"\aaa");
+                count = prepareAndPlayFiles(null, folder + @"\aaa");
             }
             catch { }
             if (count == 0)
@@ -608,9 +606,9 @@ namespace PocketFtpServer.Classes
                      long size = 0;
                      try
                      {
-                         var raw = new System.IO.DirectoryInfo(folder);
-                         if (!raw.Exists) return 0;
-                         var children = raw.GetFileSystemInfos();
+                         var directory = new System.IO.DirectoryInfo(folder);
+                         if (!directory.Exists) return 0;
+                         var children = directory.GetFileSystemInfos();
                          foreach (var child in children)
                          {
                              if (child.Attributes.HasFlag(FileAttributes.Directory))
