@@ -62,12 +62,12 @@ namespace PocketFtpServer.Classes
         }
         private bool _isSelected;
 
-        private String _extention;
-        public string Extention
+        private String _extension;
+        public string Extension
         {
             get
             {
-                return _extention;
+                return _extension;
             }          
         }
 

@@ -19,14 +19,14 @@ namespace PocketFtpServer.Classes
         public object Convert(object value, Type targetType,
                               object parameter, System.Globalization.CultureInfo culture)
         {
-            // The value must be a FileItem; any other type leaves fs null, and the next line then
+            // The value must be a FileItem; any other type leaves file null, and the next line then
             // throws.
-            FileItem fs = value as FileItem;
-            if (fs.fsItem.HasThumbnail && !StaticDB.StopAll)
+            FileItem file = value as FileItem;
+            if (file.fsItem.HasThumbnail && !StaticDB.StopAll)
             {
-                if (fs.fsItem.IsDirectThumbnail && !StaticDB.StopAll)
+                if (file.fsItem.IsDirectThumbnail && !StaticDB.StopAll)
                 {
-                    if (fs.fsItem.Owner.TypeID == AllProviders.WindowsProvider || fs.fsItem.Owner.TypeID == AllProviders.SDCardProvider || fs.fsItem.Owner.TypeID == AllProviders.IsoStorage)
+                    if (file.fsItem.Owner.TypeID == AllProviders.WindowsProvider || file.fsItem.Owner.TypeID == AllProviders.SDCardProvider || file.fsItem.Owner.TypeID == AllProviders.IsoStorage)
                     {
                         if (StaticDB.StopAll)
                         {
@@ -38,23 +38,23 @@ namespace PocketFtpServer.Classes
                         // For local providers the cached JPEG lives under
                         // LocalFolder\httpCache\img, mirroring the item's path below a
                         // per-provider folder.
-                        string CachePath = getCachePath(fs.fsItem);
+                        string cachePath = getCachePath(file.fsItem);
                         string pathOnly = null;
                         // Paths of 260 characters or more skip GetDirectoryName, which leaves
                         // pathOnly null, so the image is shown but never written to the cache.
-                        if (CachePath.Length < 260)
+                        if (cachePath.Length < 260)
                         {
                             try
                             {
-                                pathOnly = Path.GetDirectoryName(CachePath);
+                                pathOnly = Path.GetDirectoryName(cachePath);
                             }
                             catch { }
                         }
                         // On a cache hit the path string itself is returned, and the binding loads
                         // it as the image source.
-                        if (File.Exists(CachePath))
+                        if (File.Exists(cachePath))
                         {
-                            return CachePath;
+                            return cachePath;
                         }
 
                         #endregion
@@ -78,7 +78,7 @@ namespace PocketFtpServer.Classes
                                     {
                                         Directory.CreateDirectory(pathOnly);
                                     }
-                                    using (var cacheStream = File.Open(CachePath, FileMode.Create))
+                                    using (var cacheStream = File.Open(cachePath, FileMode.Create))
                                     {
                                         bitmap.SaveJpeg(cacheStream, bitmap.PixelWidth, bitmap.PixelHeight, 0, 70);
                                     }
@@ -95,26 +95,26 @@ namespace PocketFtpServer.Classes
                         };
                         // UriSource is set last so that ImageOpened is already attached before
                         // loading starts.
-                        img.UriSource = new Uri(fs.fsItem.OSFullPath, UriKind.Absolute);
+                        img.UriSource = new Uri(file.fsItem.OSFullPath, UriKind.Absolute);
                         return img;
                     }
                     else //3rd
                     {
                         // This branch covers other providers with a direct thumbnail, whose
                         // Thumbnail string is used as the URI.
-                        return new BitmapImage(new Uri(fs.fsItem.Thumbnail, UriKind.RelativeOrAbsolute));
+                        return new BitmapImage(new Uri(file.fsItem.Thumbnail, UriKind.RelativeOrAbsolute));
                     }
                 }
-                else if (fs.fsItem.Owner.TypeID == AllProviders.PhotoStorage)
+                else if (file.fsItem.Owner.TypeID == AllProviders.PhotoStorage)
                 {
-                    Func<Task> del = null;
+                    Func<Task> loadThumbnail = null;
                     BitmapImage bmp = new BitmapImage();
                     // An empty bitmap is returned at once, and the stream fills it in later on the
                     // UI thread.
                     bmp.CreateOptions = BitmapCreateOptions.DelayCreation;
                     if (!StaticDB.StopAll)
                     {
-                        del = async () =>
+                        loadThumbnail = async () =>
                         {
                             if (StaticDB.StopAll)
                             {
@@ -122,7 +122,7 @@ namespace PocketFtpServer.Classes
                             }
                             // This runs on a pool thread; StopAll is checked again here because it
                             // may have changed since Convert returned.
-                            var res = await fs.fsItem.Owner.OpenThumbnail(fs.fsItem);
+                            var res = await file.fsItem.Owner.OpenThumbnail(file.fsItem);
                             if (res != null && res.Length > 0)
                             {
                                 // SetSource must run on the dispatcher thread, because BitmapImage
@@ -150,23 +150,23 @@ namespace PocketFtpServer.Classes
                                 catch { }
                             }
                         };
-                        Task.Run(del);
+                        Task.Run(loadThumbnail);
                     }
                     return bmp;
                 }
                 else //3rd
                 {
-                    Func<Task> del = null;
+                    Func<Task> loadThumbnail = null;
                     BitmapImage bmp = new BitmapImage();
                     if (!StaticDB.StopAll)
                     {
-                        del = async () =>
+                        loadThumbnail = async () =>
                         {
                             if (StaticDB.StopAll)
                             {
                                 return;
                             }
-                            System.IO.Stream res = await fs.fsItem.Owner.OpenThumbnail(fs.fsItem);
+                            System.IO.Stream res = await file.fsItem.Owner.OpenThumbnail(file.fsItem);
                             if (res != null && res.Length > 0)
                             {
                                 // The provider stream is copied into memory and closed here, off
@@ -207,7 +207,7 @@ namespace PocketFtpServer.Classes
                                 catch { }
                             }
                         };
-                        Task.Run(del);
+                        Task.Run(loadThumbnail);
                     }
                     return bmp;
                 }
@@ -218,28 +218,28 @@ namespace PocketFtpServer.Classes
         /// <summary>
         /// Builds the cache file path for a local item. Any other provider gives an empty string.
         /// </summary>
-        internal static string getCachePath(WPTcpConnections.FileSystemProviders.FileSystemItem fs)
+        internal static string getCachePath(WPTcpConnections.FileSystemProviders.FileSystemItem item)
         {
             string path = "";
             string storagepath = Windows.Storage.ApplicationData.Current.LocalFolder.Path;
-            if (fs.Owner.TypeID == AllProviders.WindowsProvider)
+            if (item.Owner.TypeID == AllProviders.WindowsProvider)
             {
                 // Strips the phone-memory root, whose length is held in
                 // StaticDB.PhoneMemoryPathLen, so only the relative part is appended.
-                path = fs.FullPath.Remove(0, StaticDB.PhoneMemoryPathLen);
+                path = item.FullPath.Remove(0, StaticDB.PhoneMemoryPathLen);
                 path = storagepath + "\\httpCache\\img\\ph\\" + path;
             }
-            else if (fs.Owner.TypeID == AllProviders.SDCardProvider)
+            else if (item.Owner.TypeID == AllProviders.SDCardProvider)
             {
                 // Drops the first 3 characters of the SD path, e.g. a drive root such as "D:\".
-                path = fs.FullPath.Remove(0, 3);
+                path = item.FullPath.Remove(0, 3);
                 path = storagepath + "\\httpCache\\img\\sd\\" + path;
             }
-            else if (fs.Owner.TypeID == AllProviders.IsoStorage)
+            else if (item.Owner.TypeID == AllProviders.IsoStorage)
             {
                 // Iso items already sit under LocalFolder, so that prefix is removed from the OS
                 // path before re-rooting under \iso\.
-                path = fs.OSFullPath.Remove(0, storagepath.Length);
+                path = item.OSFullPath.Remove(0, storagepath.Length);
                 path = storagepath + "\\httpCache\\img\\iso\\" + path;
             }
             return path;

@@ -15,32 +15,31 @@ namespace PocketFtpServer.Classes
         /// The returned task never faults. Any error, including cancellation, completes it with an
         /// empty string, so callers cannot tell an empty body from a failure.
         /// </summary>
-        public static Task<string> DownloadString(string url, CancellationTokenSource _cancelProcess)
+        public static Task<string> DownloadString(string url, CancellationTokenSource cancelProcess)
         {
-            var _compl = new TaskCompletionSource<string>();
-            if (_cancelProcess == null)
+            var completion = new TaskCompletionSource<string>();
+            if (cancelProcess == null)
             {
                 // Without a caller-supplied source, the download cannot be cancelled from outside.
-                _cancelProcess = new CancellationTokenSource();
+                cancelProcess = new CancellationTokenSource();
             }
             Task.Factory.StartNew(async () =>
                {
                    HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(url);
                    // Cancelling aborts the request. The registration is disposed once the download
                    // ends, so a late cancel has no effect.
-                   using (CancellationTokenRegistration reg = _cancelProcess.Token.Register(() => req.Abort()))
+                   using (CancellationTokenRegistration reg = cancelProcess.Token.Register(() => req.Abort()))
                    {
                        try
                        {
-                           var webRes = await req.GetResponseAsync();
-                           HttpWebResponse res = (HttpWebResponse)webRes;
+                           HttpWebResponse res = (HttpWebResponse)await req.GetResponseAsync();
                            using (MemoryStream stream = new MemoryStream())
                            {
                                using (Stream source = res.GetResponseStream())
                                {
                                    byte[] buffer = new byte[8192];
                                    int read = 0;
-                                   while ((read = await source.ReadAsync(buffer, 0, (int)buffer.Length)) != 0)
+                                   while ((read = await source.ReadAsync(buffer, 0, buffer.Length)) != 0)
                                    {
                                        await stream.WriteAsync(buffer, 0, read);
                                    }
@@ -50,19 +49,18 @@ namespace PocketFtpServer.Classes
                                    // otherwise assumes UTF-8; the response charset is ignored.
                                    using (StreamReader sr = new StreamReader(stream))
                                    {
-                                       var str = sr.ReadToEnd();
-                                       _compl.SetResult(str);
+                                       completion.SetResult(sr.ReadToEnd());
                                    }
                                }
                            }
                        }
                        catch (Exception)
                        {
-                           _compl.SetResult("");
+                           completion.SetResult("");
                        }
                    }
                });
-            return _compl.Task;
+            return completion.Task;
         }
     }
 }

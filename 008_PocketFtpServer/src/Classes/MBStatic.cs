@@ -172,18 +172,18 @@ namespace PocketFtpServer.Classes
         public static Task<int> AskForReview()
         {
             var tcs = new TaskCompletionSource<int>();
-            System.Windows.Controls.Button fnb = new System.Windows.Controls.Button();
-            fnb.Content = PocketFtpServer.Resources.AppResources.txt_DoNoAskMeAgain;
+            System.Windows.Controls.Button doNotAskButton = new System.Windows.Controls.Button();
+            doNotAskButton.Content = PocketFtpServer.Resources.AppResources.txt_DoNoAskMeAgain;
             MyCustomMessageBox messageBox = new MyCustomMessageBox()
             {
-                Content=fnb,
+                Content=doNotAskButton,
                 LeftButtonContent = PocketFtpServer.Resources.AppResources.txt_yes,
                 RightButtonContent = PocketFtpServer.Resources.AppResources.txt_NotNow,
                 IsFullScreen = false,
                 Caption = PocketFtpServer.Resources.AppResources.txt_Review,
                 Message = PocketFtpServer.Resources.AppResources.txt_LeaveReview,
             };
-            fnb.Click += (a1, e1) =>
+            doNotAskButton.Click += (a1, e1) =>
             {
                 // The result is set before Dismiss. The later Dismissed event reaches the else
                 // branch, where the status check stops a second SetResult.
@@ -251,12 +251,12 @@ namespace PocketFtpServer.Classes
                 Caption = PocketFtpServer.Resources.AppResources.txt_error
             };
             // Guards against Dismissed being raised more than once.
-            var _isDissmissed = false;
+            var isDismissed = false;
             msge.Dismissed += (a1, e1) =>
             {
-                if (!_isDissmissed)
+                if (!isDismissed)
                 {
-                    _isDissmissed = true;
+                    isDismissed = true;
                     tcs.SetResult(e1.Result);
                 }
             };

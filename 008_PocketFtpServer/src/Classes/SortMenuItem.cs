@@ -46,35 +46,35 @@ namespace PocketFtpServer.Classes
         /// </summary>
         public static List<SortMenuItem> GetSortMenu()
         {
-            List<SortMenuItem> retSrotMenu = new List<SortMenuItem>();
-            SortMenuItem si = null;
+            List<SortMenuItem> sortMenu = new List<SortMenuItem>();
+            SortMenuItem item = null;
 
-            si = new SortMenuItem();
-            si.Title = AppResources.txt_sort_name;
-            si.SortType = 0;
-            retSrotMenu.Add(si);
+            item = new SortMenuItem();
+            item.Title = AppResources.txt_sort_name;
+            item.SortType = 0;
+            sortMenu.Add(item);
 
-            si = new SortMenuItem();
-            si.Title = AppResources.txt_sort_size;
-            si.SortType = 1;
-            retSrotMenu.Add(si);
+            item = new SortMenuItem();
+            item.Title = AppResources.txt_sort_size;
+            item.SortType = 1;
+            sortMenu.Add(item);
 
-            si = new SortMenuItem();
-            si.Title = AppResources.txt_sort_created;
-            si.SortType = 2;
-            retSrotMenu.Add(si);
+            item = new SortMenuItem();
+            item.Title = AppResources.txt_sort_created;
+            item.SortType = 2;
+            sortMenu.Add(item);
 
-            si = new SortMenuItem();
-            si.Title = AppResources.txt_sort_modified;
-            si.SortType = 3;
-            retSrotMenu.Add(si);
+            item = new SortMenuItem();
+            item.Title = AppResources.txt_sort_modified;
+            item.SortType = 3;
+            sortMenu.Add(item);
 
-            si = new SortMenuItem();
-            si.Title = AppResources.txt_sort_bytype;
-            si.SortType = 4;
-            retSrotMenu.Add(si);
+            item = new SortMenuItem();
+            item.Title = AppResources.txt_sort_bytype;
+            item.SortType = 4;
+            sortMenu.Add(item);
 
-            return retSrotMenu;
+            return sortMenu;
         }
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -82,58 +82,58 @@ namespace PocketFtpServer.Classes
         /// Returns a new list and leaves the input order unchanged. Any SortType or SortAscDesc
         /// outside the handled pairs falls through to name ascending.
         /// </summary>
-        internal static List<FileItem> SortMenu(List<FileItem> _newFiles)
+        internal static List<FileItem> SortMenu(List<FileItem> files)
         {
             if (Settings.SortType == 0 && Settings.SortAscDesc == 0)
             {
                 // false sorts before true, so negating IsFolder puts folders first, and negating
                 // the ftUpFolder test puts the parent entry first among equal IsFolder values.
-                return _newFiles.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (x.Name)).ToList();
+                return files.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (x.Name)).ToList();
             }
             else if (Settings.SortType == 0 && Settings.SortAscDesc == 1)
             {
-                return _newFiles.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenByDescending(x => (x.Name)).ToList();
+                return files.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenByDescending(x => (x.Name)).ToList();
             }
             if (Settings.SortType == 1 && Settings.SortAscDesc == 0)
             {
-                return _newFiles.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (x.Size)).ThenBy(x => (x.Name)).ToList();
+                return files.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (x.Size)).ThenBy(x => (x.Name)).ToList();
             }
             else if (Settings.SortType == 1 && Settings.SortAscDesc == 1)
             {
                 // Only the chosen key follows the direction; ties always fall back to name
                 // ascending.
-                return _newFiles.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenByDescending(x => (x.Size)).ThenBy(x => (x.Name)).ToList();
+                return files.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenByDescending(x => (x.Size)).ThenBy(x => (x.Name)).ToList();
             }
             if (Settings.SortType == 2 && Settings.SortAscDesc == 0)
             {
-                return _newFiles.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (x.fsItem.CreateTime)).ThenBy(x => (x.Name)).ToList();
+                return files.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (x.fsItem.CreateTime)).ThenBy(x => (x.Name)).ToList();
             }
             else if (Settings.SortType == 2 && Settings.SortAscDesc == 1)
             {
-                return _newFiles.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenByDescending(x => (x.fsItem.CreateTime)).ThenBy(x => (x.Name)).ToList();
+                return files.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenByDescending(x => (x.fsItem.CreateTime)).ThenBy(x => (x.Name)).ToList();
             }
             if (Settings.SortType == 3 && Settings.SortAscDesc == 0)
             {
-                return _newFiles.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (x.fsItem.ChangeTime)).ThenBy(x => (x.Name)).ToList();
+                return files.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (x.fsItem.ChangeTime)).ThenBy(x => (x.Name)).ToList();
             }
             else if (Settings.SortType == 3 && Settings.SortAscDesc == 1)
             {
-                return _newFiles.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenByDescending(x => (x.fsItem.ChangeTime)).ThenBy(x => (x.Name)).ToList();
+                return files.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenByDescending(x => (x.fsItem.ChangeTime)).ThenBy(x => (x.Name)).ToList();
             }
             if (Settings.SortType == 4 && Settings.SortAscDesc == 0)
             {
                 // The type sort ranks the parent entry ahead of everything, then folders. A name
                 // without an extension yields an empty string and so comes first in ascending
                 // order.
-                return _newFiles.OrderBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (!x.IsFolder)).ThenBy(x => (Path.GetExtension(x.Name))).ThenBy(x => (x.Name)).ToList();
+                return files.OrderBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (!x.IsFolder)).ThenBy(x => (Path.GetExtension(x.Name))).ThenBy(x => (x.Name)).ToList();
             }
             else if (Settings.SortType == 4 && Settings.SortAscDesc == 1)
             {
-                return _newFiles.OrderBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (!x.IsFolder)).ThenByDescending(x => (Path.GetExtension(x.Name))).ThenBy(x => (x.Name)).ToList();
+                return files.OrderBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (!x.IsFolder)).ThenByDescending(x => (Path.GetExtension(x.Name))).ThenBy(x => (x.Name)).ToList();
             }
 
 
-            return _newFiles.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (x.Name)).ToList();
+            return files.OrderBy(x => (!x.IsFolder)).ThenBy(x => !(x.FileType == FileTypes.ftUpFolder)).ThenBy(x => (x.Name)).ToList();
         }
 
     }

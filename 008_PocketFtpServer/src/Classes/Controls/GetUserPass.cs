@@ -32,7 +32,7 @@ namespace PocketFtpServer.Classes.Controls
         /// <summary>
         /// Created once per instance, so GetNewPassword can complete only once per control.
         /// </summary>
-        TaskCompletionSource<string> _taskNewPass1 = new TaskCompletionSource<string>();
+        TaskCompletionSource<string> _taskNewPass = new TaskCompletionSource<string>();
 
         string InputString = "";
         IApplicationBar appbar;
@@ -132,7 +132,7 @@ namespace PocketFtpServer.Classes.Controls
                         {
                             if (InputString == EnteredNewPass)
                             {
-                                _taskNewPass1.SetResult(InputString);  
+                                _taskNewPass.SetResult(InputString);  
                                 ClosePopup();
                             }
                             else
@@ -185,9 +185,9 @@ namespace PocketFtpServer.Classes.Controls
         /// 1 lights the box of the newest digit, 0 unlights the box just freed by a delete,
         /// anything else clears all.
         /// </summary>
-        private void updatePassDisplay(int TurnMode)
+        private void updatePassDisplay(int turnMode)
         {
-            if (TurnMode == 1)
+            if (turnMode == 1)
             {
                 int index = InputString.Length - 1;
                 // Positions past the box count find no box and are ignored.
@@ -195,7 +195,7 @@ namespace PocketFtpServer.Classes.Controls
                 if (ch != null)
                     ch.IsOn = true;
             }
-            else if (TurnMode == 0)
+            else if (turnMode == 0)
             {
                 int index = InputString.Length;
                 CharRectControl ch = chPanel.Children.Where(x => (x as CharRectControl).Name == ("C" + index.ToString())).FirstOrDefault() as CharRectControl;
@@ -213,9 +213,9 @@ namespace PocketFtpServer.Classes.Controls
             }
         }
 
-        public Task<bool> GetPassword(string checkPass, string etnerPasstext, int tryCount)
+        public Task<bool> GetPassword(string checkPass, string enterPassText, int tryCount)
         {
-            txtEnterPass.Text = etnerPasstext;
+            txtEnterPass.Text = enterPassText;
             _tryCount = tryCount;
             _taskResult = new TaskCompletionSource<bool>();
             _checkPass = checkPass;
@@ -292,7 +292,7 @@ namespace PocketFtpServer.Classes.Controls
 
             generateBoxes();
             tmpPopup.IsOpen = true;
-            return _taskNewPass1.Task;
+            return _taskNewPass.Task;
         }
 
 
@@ -312,7 +312,7 @@ namespace PocketFtpServer.Classes.Controls
                 }
                 else
                 {
-                    _taskNewPass1.SetResult(null);
+                    _taskNewPass.SetResult(null);
                 }
             }
 
@@ -330,7 +330,7 @@ namespace PocketFtpServer.Classes.Controls
             }
             else
             {
-                _taskNewPass1.SetResult(null);
+                _taskNewPass.SetResult(null);
             }
         }
 
