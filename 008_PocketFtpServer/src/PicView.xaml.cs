@@ -112,7 +112,7 @@ namespace PocketFtpServer
             
             this._prevIndex = index;
             this.img1.DataContext = _photos[index];
-            _photos[index].Loadimage(this);
+            _photos[index].LoadImage(this);
 
             centerImage = this.img1;
             if (_photos.Count >=3) 
@@ -120,10 +120,10 @@ namespace PocketFtpServer
                 // Next and previous indexes wrap around, so the first photo's left neighbour is
                 // the last photo.
                 this.img2.DataContext = _photos[index + 1 > _photos.Count - 1 ? 0 : index + 1];
-                (this.img2.DataContext as PreviewImage).Loadimage(this);
+                (this.img2.DataContext as PreviewImage).LoadImage(this);
                 this.rightImage = this.img2;
                 this.img3.DataContext = _photos[index - 1 < 0 ? _photos.Count - 1 : index - 1];
-                (this.img3.DataContext as PreviewImage).Loadimage(this);
+                (this.img3.DataContext as PreviewImage).LoadImage(this);
                 this.leftImage = this.img3;
                 
             }
@@ -132,7 +132,7 @@ namespace PocketFtpServer
                 // With two photos, both neighbour slots get the one photo that is not in the
                 // centre.
                 this.img2.DataContext = _photos[index + 1 > _photos.Count - 1 ? _photos.Count - 2 : index + 1];
-                (this.img2.DataContext as PreviewImage).Loadimage(this);
+                (this.img2.DataContext as PreviewImage).LoadImage(this);
                 this.img3.DataContext = _photos[index + 1 > _photos.Count - 1 ? _photos.Count - 2 : index + 1];
                 this.rightImage = this.img2;
                 this.leftImage = this.img3;
@@ -374,12 +374,12 @@ namespace PocketFtpServer
             // neighbour is the previous centre, which is already loaded.
             if (_prevIndex == right)
             {
-                _photos[left].Loadimage(this);
+                _photos[left].LoadImage(this);
                 this.leftImage.DataContext = _photos[left];
             }
             else
             {
-                _photos[right].Loadimage(this);
+                _photos[right].LoadImage(this);
                 this.rightImage.DataContext = _photos[right];
             }
             _prevIndex = index;

@@ -28,7 +28,7 @@ namespace PocketFtpServer.Classes
         private static PropertyChangingEventArgs emptyChangingEventArgs = new PropertyChangingEventArgs(String.Empty);
 
         /// <summary>
-        /// IsLoading is set by Loadimage. Both flags are cleared by UnloadImage, and the decode
+        /// IsLoading is set by LoadImage. Both flags are cleared by UnloadImage, and the decode
         /// step sets IsLoaded.
         /// </summary>
         bool IsLoaded;
@@ -49,8 +49,7 @@ namespace PocketFtpServer.Classes
         {
             // Source always holds this placeholder after a reset, so the getter's fallback to
             // _thumbSource applies only after Source is set to null.
-            BitmapImage source = new BitmapImage(new Uri("Assets/loading.png", UriKind.Relative));
-            Source = source;
+            Source = new BitmapImage(new Uri("Assets/loading.png", UriKind.Relative));
         }
         public BitmapSource ThumbnailSource
         {
@@ -89,7 +88,7 @@ namespace PocketFtpServer.Classes
         /// Does nothing while a load is running or finished, until UnloadImage resets the flags.
         /// PictureFile must be set before the call.
         /// </summary>
-        public void Loadimage(PicView viewWindow)
+        public void LoadImage(PicView viewWindow)
         {
             _viewWindow = viewWindow;
             if (IsLoaded || IsLoading)
@@ -143,7 +142,7 @@ namespace PocketFtpServer.Classes
                                            return;
                                        }
 
-                                       read = res.Read(buff, 0, 4096);
+                                       read = res.Read(buff, 0, buff.Length);
                                        if (read == 0)
                                        {
                                            break;
@@ -166,9 +165,9 @@ namespace PocketFtpServer.Classes
                                    Deployment.Current.Dispatcher.BeginInvoke(() =>
                                    {
                                        ms.Seek(0, SeekOrigin.Begin);
-                                       BitmapImage bi = new BitmapImage();
-                                       bi.SetSource(ms);
-                                       Source = bi;
+                                       BitmapImage bitmap = new BitmapImage();
+                                       bitmap.SetSource(ms);
+                                       Source = bitmap;
 
                                        StartLoadFullImage(); //запустит после инита
 
@@ -200,9 +199,9 @@ namespace PocketFtpServer.Classes
                 return;
             }
 
-            // This is the UI scheduler when called from Loadimage or the dispatcher. The decode
+            // This is the UI scheduler when called from LoadImage or the dispatcher. The decode
             // below runs on it.
-            TaskScheduler tSch = TaskScheduler.FromCurrentSynchronizationContext();
+            TaskScheduler uiScheduler = TaskScheduler.FromCurrentSynchronizationContext();
 
             Task loadimageTask = new Task(
                 async() =>
@@ -216,8 +215,8 @@ namespace PocketFtpServer.Classes
 
                                 Debug.WriteLine("Start Load :" + PictureFile.fsItem.Name);
 
-                                Stopwatch sws = new Stopwatch();
-                                sws.Start();
+                                Stopwatch stopwatch = new Stopwatch();
+                                stopwatch.Start();
                                 using (res)
                                 if (res != null)
                                 {
@@ -267,9 +266,9 @@ namespace PocketFtpServer.Classes
                                         }
                                     }
 
-                                    sws.Stop();
+                                    stopwatch.Stop();
 
-                                    Debug.WriteLine("End Load :" + PictureFile.fsItem.Name + ",load time :" + sws.Elapsed);
+                                    Debug.WriteLine("End Load :" + PictureFile.fsItem.Name + ",load time :" + stopwatch.Elapsed);
 
                                     if (cancelation.IsCancellationRequested)
                                     {
@@ -300,7 +299,7 @@ namespace PocketFtpServer.Classes
                                         IsLoaded = true;
                                         IsLoading = false;
                                     },
-                    cancelation.Token, TaskCreationOptions.None, tSch);
+                    cancelation.Token, TaskCreationOptions.None, uiScheduler);
 
                                     Debug.WriteLine("End Decode :" + PictureFile.fsItem.Name);
                                 }
