@@ -105,11 +105,11 @@ namespace PocketFtpServer
 								MBStatic.PreviewImages = new ObservableCollection<PreviewImage>(this._allFiles.Where(t => t.FileType == PocketFtpServer.Classes.FileTypes.ftImage).Select(item2 => new Classes.PreviewImage { PictureFile = item2 }).ToList());
 								// The gallery list mixes pictures and videos, while PreviewImages
 								// holds pictures only.
-								MBStatic.PreviewImages2 = new ObservableCollection<object>(this._allFiles.Where(t => t.FileType == PocketFtpServer.Classes.FileTypes.ftImage || t.FileType == PocketFtpServer.Classes.FileTypes.ftVideo).Select(item2 => new PocketFtpServer.MediaViewer.WPMediaFile { PictureFile = item2 }).ToList());
+								MBStatic.MediaViewerItems = new ObservableCollection<object>(this._allFiles.Where(t => t.FileType == PocketFtpServer.Classes.FileTypes.ftImage || t.FileType == PocketFtpServer.Classes.FileTypes.ftVideo).Select(item2 => new PocketFtpServer.MediaViewer.WPMediaFile { PictureFile = item2 }).ToList());
 								// The clicked picture is matched by name and both paths, not by
 								// reference, because the gallery list holds new WPMediaFile
 								// wrappers. No match leaves centerImage null.
-								var itemIndex = MBStatic.PreviewImages2.Where(t => (t as WPMediaFile).PictureFile.Name == item.Name && (t as WPMediaFile).PictureFile.FullPath == item.FullPath && (t as WPMediaFile).PictureFile.fsItem.FullPath == item.fsItem.FullPath).FirstOrDefault();
+								var itemIndex = MBStatic.MediaViewerItems.Where(t => (t as WPMediaFile).PictureFile.Name == item.Name && (t as WPMediaFile).PictureFile.FullPath == item.FullPath && (t as WPMediaFile).PictureFile.fsItem.FullPath == item.fsItem.FullPath).FirstOrDefault();
 								MBStatic.centerImage = itemIndex;
 								this.Dispatcher.BeginInvoke(() =>
 								{

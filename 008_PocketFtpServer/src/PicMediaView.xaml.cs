@@ -26,9 +26,9 @@ namespace PocketFtpServer
             cancelation = new CancellationTokenSource();
 
             // The index must be computed before the list is used. IndexOf gives -1 if centerImage
-            // is not in PreviewImages2.
-            mediaView.IndexToShow = PocketFtpServer.Classes.MBStatic.PreviewImages2.IndexOf(PocketFtpServer.Classes.MBStatic.centerImage);
-            mediaView.Items = PocketFtpServer.Classes.MBStatic.PreviewImages2;
+            // is not in MediaViewerItems.
+            mediaView.IndexToShow = PocketFtpServer.Classes.MBStatic.MediaViewerItems.IndexOf(PocketFtpServer.Classes.MBStatic.centerImage);
+            mediaView.Items = PocketFtpServer.Classes.MBStatic.MediaViewerItems;
             mediaView.InitiallyDisplayedElement = InitiallyDisplayedElementType.Concrete;
         }
 
@@ -56,8 +56,8 @@ namespace PocketFtpServer
                 Classes.MBStatic.centerImage = null;
                 // The shared list is cleared and set to null only on back navigation. A new
                 // PicMediaView built after this would fail until the list is filled again.
-                Classes.MBStatic.PreviewImages2.Clear();                
-                Classes.MBStatic.PreviewImages2 = null;
+                Classes.MBStatic.MediaViewerItems.Clear();                
+                Classes.MBStatic.MediaViewerItems = null;
                 // Forces an early collection so the released pictures free memory before the
                 // previous page reloads its own content.
                 GC.Collect();

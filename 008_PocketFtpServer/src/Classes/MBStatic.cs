@@ -331,6 +331,6 @@ namespace PocketFtpServer.Classes
         }
         public static bool IsFileFromMe = false;
         public static System.Collections.ObjectModel.ObservableCollection<PreviewImage> PreviewImages = new System.Collections.ObjectModel.ObservableCollection<PreviewImage>();
-        public static System.Collections.ObjectModel.ObservableCollection<object> PreviewImages2 = new System.Collections.ObjectModel.ObservableCollection<object>();
+        public static System.Collections.ObjectModel.ObservableCollection<object> MediaViewerItems = new System.Collections.ObjectModel.ObservableCollection<object>();
     }
 }

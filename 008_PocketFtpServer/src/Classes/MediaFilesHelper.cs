@@ -14,8 +14,8 @@ namespace PocketFtpServer.Classes
         {
             if (file.FileType == FileTypes.ftImage)
             {
-                MBStatic.PreviewImages2 = new ObservableCollection<object> { file as WPMediaFile ?? new WPMediaFile { PictureFile = file } };
-                MBStatic.centerImage = MBStatic.PreviewImages2[0];
+                MBStatic.MediaViewerItems = new ObservableCollection<object> { file as WPMediaFile ?? new WPMediaFile { PictureFile = file } };
+                MBStatic.centerImage = MBStatic.MediaViewerItems[0];
                 App.RootFrame.Navigate(new Uri("/PicMediaView.xaml", UriKind.Relative));
             }
             else if (file.FileType == FileTypes.ftMusic)
