@@ -31,7 +31,7 @@ namespace PocketFtpServer.MediaViewer
              // The caller awaits this source instead of the worker task, because a Task built from
              // an async lambda completes at the lambda's first await, not when the stream is
              // ready.
-             TaskCompletionSource<Stream> st = new TaskCompletionSource<Stream>();
+             TaskCompletionSource<Stream> completion = new TaskCompletionSource<Stream>();
             //
             // loading data in this way because the dispatcher
             // might has no pending tasks, so the App might freeze
@@ -48,7 +48,7 @@ namespace PocketFtpServer.MediaViewer
                     // and the cancellation checks below do not apply to it.
                     if (dataStream is MemoryStream)
                     {
-                        st.SetResult(dataStream);
+                        completion.SetResult(dataStream);
                         return;
                     }
                     MemoryStream stream = new MemoryStream();
@@ -88,19 +88,19 @@ namespace PocketFtpServer.MediaViewer
                         if (dataStream != null) { dataStream.Dispose(); }
                     }
 
-                    st.SetResult(stream);
+                    completion.SetResult(stream);
                 }
                 catch (Exception e)
                 {
                     // Any failure, including cancellation, completes the task with null, so the
                     // awaiting viewer never sees an exception.
-                    st.SetResult(null);
+                    completion.SetResult(null);
                 }
                 return;
             });
             taskWork.Start();
 
-            return st.Task;
+            return completion.Task;
         }
 
         //Получаем полноразмерное изображение, по запросу
@@ -110,7 +110,7 @@ namespace PocketFtpServer.MediaViewer
             // the most recent load.
             cancelation = new CancellationTokenSource();
 
-            Task<Stream> t = Task.Run(async () =>
+            return Task.Run(async () =>
             {
                 try
                 {
@@ -120,19 +120,18 @@ namespace PocketFtpServer.MediaViewer
                     if (PictureFile.fsItem.Owner.TypeID != AllProviders.GoogleDrive && PictureFile.fsItem.Owner.TypeID != AllProviders.SkyDrive)
                     {
                         MemoryStream stream = new MemoryStream();
-                        Task<Stream> dataStream = this.PictureFile.fsItem.Owner.OpenFullImage(this.PictureFile.fsItem);
-                        Stream dataStreamResult = await dataStream;
+                        Stream dataStream = await this.PictureFile.fsItem.Owner.OpenFullImage(this.PictureFile.fsItem);
                         try
                         {
                             if (cancelation.IsCancellationRequested) { throw new OperationCanceledException(); }
-                            if (dataStreamResult != null)
+                            if (dataStream != null)
                             {
                                 byte[] buffer = new byte[4096];
                                 int count;
                                 while (true)
                                 {
                                     if (cancelation.IsCancellationRequested) { throw new OperationCanceledException(); }
-                                    count = dataStreamResult.Read(buffer, 0, buffer.Length);
+                                    count = dataStream.Read(buffer, 0, buffer.Length);
                                     if (count == 0)
                                         break;
                                     stream.Write(buffer, 0, count);
@@ -143,8 +142,8 @@ namespace PocketFtpServer.MediaViewer
                         }
                         finally
                         {
-                            if (dataStreamResult != null)
-                                dataStreamResult.Dispose();
+                            if (dataStream != null)
+                                dataStream.Dispose();
                         }
                         // When the provider gives back no stream, the result is an empty
                         // MemoryStream, not null.
@@ -152,9 +151,7 @@ namespace PocketFtpServer.MediaViewer
                     }
                     else
                     {
-                        Task<Stream> dataStream = this.PictureFile.fsItem.Owner.OpenRead(this.PictureFile.fsItem);
-                        Stream dataStreamResult = await dataStream;
-                        return dataStreamResult;
+                        return await this.PictureFile.fsItem.Owner.OpenRead(this.PictureFile.fsItem);
                     }
                 }
                 catch (Exception e)
@@ -163,7 +160,6 @@ namespace PocketFtpServer.MediaViewer
                 // Reached only after an exception, so callers must handle a null full-size image.
                 return null;
             });
-            return t;
         }
 
         public DateTime DateTaken { get { return DateTime.MinValue; } }
