@@ -11,7 +11,7 @@ namespace C1.Phone.PdfViewer
     {
         public const string title_QuadPoints = "/QuadPoints";
 
-        public static bool IsWiget(Dictionary<string, object> annot)
+        public static bool IsWidget(Dictionary<string, object> annot)
         {
             return Equals(Get(annot, PdfObject.title_Subtype), PdfObject.title_Widget);
         }

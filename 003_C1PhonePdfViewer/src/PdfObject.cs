@@ -34,12 +34,12 @@ namespace C1.Phone.PdfViewer
         public const string title_Text = "/Text";
         public const string title_FreeText = "/FreeText";
         public const string title_ExtGState = "/ExtGState";
-        public const string title_StrokingAlpah = "/CA";
-        public const string title_NonStrokingAlpah = "/ca";
+        public const string title_StrokingAlpha = "/CA";
+        public const string title_NonStrokingAlpha = "/ca";
         public const string title_LineWidth = "/LW";
         public const string title_LineCap = "/LC";
         public const string title_LineJoin = "/LJ";
-        public const string title_MitterLimit = "/ML";
+        public const string title_MiterLimit = "/ML";
         public const string title_Shading = "/Shading";
         public const string title_Pattern = "/Pattern";
         public const string title_PatternType = "/PatternType";

@@ -373,7 +373,7 @@ namespace C1.Phone.PdfViewer
                 return null;
             }
 
-            if (AnnotationHelper.IsWiget(annot))
+            if (AnnotationHelper.IsWidget(annot))
             {
                 var fieldType = AnnotationHelper.GetFieldType(annot);
                 if (fieldType == "/Sig")

@@ -258,7 +258,7 @@ namespace C1.Phone.PdfViewer
 			}
 		}
 
-		private bool RunLoop(BinaryReader reader, TimeSpan timeOut, Func<string, bool> onExectuingCommand = null)
+		private bool RunLoop(BinaryReader reader, TimeSpan timeOut, Func<string, bool> onExecutingCommand = null)
 		{
 			DateTime startTime = DateTime.Now;
 			// A zero timeout means no limit, and the loop runs until the stream is exhausted.
@@ -281,13 +281,13 @@ namespace C1.Phone.PdfViewer
 				// operand and waits on the stack for the next operator.
 				if (token is string && PdfParser.Operators.ContainsKey(token.ToString()))
 				{
-					if (onExectuingCommand == null)
+					if (onExecutingCommand == null)
 					{
 						ExecuteCommand(token.ToString(), reader);
 					}
 					else
 					{
-						if (onExectuingCommand(token as string))
+						if (onExecutingCommand(token as string))
 						{
 							ExecuteCommand(token.ToString(), reader);
 						}
@@ -391,12 +391,12 @@ namespace C1.Phone.PdfViewer
 			internalRectangle.Opacity = 0;
 			internalRectangle.Cursor = Cursors.Hand;
 			internalRectangle.Tag = annot;
-			internalRectangle.Tap += this.r_Tap;
+			internalRectangle.Tap += this.link_Tap;
 			this.Children.Add(internalRectangle);
 			this._dicLinkControl[annot] = internalRectangle;
 		}
 
-		private void r_Tap(object sender, GestureEventArgs e)
+		private void link_Tap(object sender, GestureEventArgs e)
 		{
 			Shape shape = sender as Shape;
 			Dictionary<string, object> tag = shape.Tag as Dictionary<string, object>;
@@ -405,7 +405,7 @@ namespace C1.Phone.PdfViewer
 
 		private void AddWidget(Dictionary<string, object> annot)
 		{
-			if (AnnotationHelper.IsWiget(annot) && AnnotationHelper.GetFieldType(annot) != null)
+			if (AnnotationHelper.IsWidget(annot) && AnnotationHelper.GetFieldType(annot) != null)
 			{
 				// Form fields also get a placeholder entry. The ShowForm methods later read
 				// _dicFormFieldControl[annot] with the indexer, which throws if the key is
@@ -494,7 +494,7 @@ namespace C1.Phone.PdfViewer
 				case PdfParser.commandSetMiterLimit:
 					SetMiterLimit(PopDouble());
 					break;
-				case PdfParser.commandExteneralGraphicsState:
+				case PdfParser.commandExternalGraphicsState:
 					SetGraphicsState();
 					break;
 				case PdfParser.commandSetDashPattern:
@@ -632,7 +632,7 @@ namespace C1.Phone.PdfViewer
 				case PdfParser.commandSetTextLeading:
 					SetTextLeading();
 					break;
-				case PdfParser.commandSetfontAndSize:
+				case PdfParser.commandSetFontAndSize:
 					if (prePreToken != null)
 					{
 						fontObject = _page.GetFont(prePreToken.ToString());
@@ -917,7 +917,7 @@ namespace C1.Phone.PdfViewer
 				// /SA is read but has no effect.
 				case "/SA":
 					break;
-				case PdfObject.title_StrokingAlpah:
+				case PdfObject.title_StrokingAlpha:
 					if (isDoubleParseWork)
 					{
 						Color _nowStrockColor = _gState.Stroke.Color;
@@ -927,7 +927,7 @@ namespace C1.Phone.PdfViewer
 					}
 
 					break;
-				case PdfObject.title_NonStrokingAlpah:
+				case PdfObject.title_NonStrokingAlpha:
 					if (isDoubleParseWork && _gState.Fill != null)
 					{
 						Color _nowFillColor = _gState.Fill.Color;
@@ -957,7 +957,7 @@ namespace C1.Phone.PdfViewer
 					}
 
 					break;
-				case PdfObject.title_MitterLimit:
+				case PdfObject.title_MiterLimit:
 					if (isDoubleParseWork)
 					{
 						SetMiterLimit(num);
@@ -2432,7 +2432,7 @@ namespace C1.Phone.PdfViewer
 				double w = Util.ParseDouble(bbox[3]);
 
 				// Widget's width or height is invalid
-				if (annot != null && AnnotationHelper.IsWiget(annot) && (h == 0 || w == 0))
+				if (annot != null && AnnotationHelper.IsWidget(annot) && (h == 0 || w == 0))
 				{
 					// A widget whose BBox has a zero extent takes its size from the annotation
 					// Rect.
@@ -2492,13 +2492,13 @@ namespace C1.Phone.PdfViewer
 				{
 					RunLoop(reader, TimeSpan.Zero);
 				}
-				else if (AnnotationHelper.IsWiget(annot) && AnnotationHelper.GetFieldType(annot) != PdfObject.title_FT_Sig)
+				else if (AnnotationHelper.IsWidget(annot) && AnnotationHelper.GetFieldType(annot) != PdfObject.title_FT_Sig)
 				{
 					InitialAcroForm(reader, annot);
 				}
 				else if (AnnotationHelper.IsHighLight(annot))
 				{
-					AddHightlightStickyNote(reader, annot);
+					AddHighlightStickyNote(reader, annot);
 				}
 				else if (AnnotationHelper.IsText(annot))
 				{
@@ -2594,7 +2594,7 @@ namespace C1.Phone.PdfViewer
 			using (MemoryStream ms = new MemoryStream(data))
 			using (BinaryReader reader = new BinaryReader(ms, Encoding.Default))
 			{
-				Func<string, bool> onExectuingCommand = delegate(string tok)
+				Func<string, bool> onExecutingCommand = delegate(string tok)
 				{
 					if (tok == PdfParser.commandDo)
 					{
@@ -2619,7 +2619,7 @@ namespace C1.Phone.PdfViewer
 
 					return true;
 				};
-				this.RunLoop(reader, TimeSpan.Zero, onExectuingCommand);
+				this.RunLoop(reader, TimeSpan.Zero, onExecutingCommand);
 			}
 
 			_page.PdfObject = rootObject;
@@ -2649,9 +2649,9 @@ namespace C1.Phone.PdfViewer
 					string renderString = "";
 					double tfs = 0;
 					PdfObject dicFont = null;
-					Func<string, bool> onExectuingCommand = delegate(string tok)
+					Func<string, bool> onExecutingCommand = delegate(string tok)
 					{
-						if (tok == PdfParser.commandSetfontAndSize)
+						if (tok == PdfParser.commandSetFontAndSize)
 						{
 							tfs = PopDouble();
 							var fontID = _stack.Pop();
@@ -2687,11 +2687,11 @@ namespace C1.Phone.PdfViewer
 
 						return true;
 					};
-					RunLoop(br, TimeSpan.Zero, onExectuingCommand);
+					RunLoop(br, TimeSpan.Zero, onExecutingCommand);
 					if (IsPasswordBox(Ff))
 					{
 						var passwordBox = ShowFormPasswordBox(annot);
-						SetAppearnce(passwordBox, annot);
+						SetAppearance(passwordBox, annot);
 						passwordBox.Password = renderString;
 
 						Canvas.SetZIndex(passwordBox, 1);
@@ -2703,7 +2703,7 @@ namespace C1.Phone.PdfViewer
 					else
 					{
 						var textBox = ShowFormTextBox(annot, dicFont);
-						SetAppearnce(textBox, annot);
+						SetAppearance(textBox, annot);
 						textBox.Text = renderString;
 						if (tfs > 0)
 						{
@@ -2730,7 +2730,7 @@ namespace C1.Phone.PdfViewer
 					}
 
 					(control as Selector).SelectedIndex = index;
-					SetAppearnce(control, annot);
+					SetAppearance(control, annot);
 
 					Canvas.SetZIndex(control, 1);
 					control.BorderThickness = new Thickness(0);
@@ -2783,13 +2783,13 @@ namespace C1.Phone.PdfViewer
 							}
 						};
 
-						SetAppearnce(button, annot, action);
+						SetAppearance(button, annot, action);
 						SetControlButtonTemplate(button);
 					}
 					else if (IsCheckBox(Ff))
 					{
 						var checkBox = ShowFormButton<CheckBox>(annot, (buttonbase) => AlignAtCenter(buttonbase, 12));
-						SetAppearnce(checkBox, annot);
+						SetAppearance(checkBox, annot);
 
 						if (annot.ContainsKey(PdfObject.title_AS))
 						{
@@ -2806,7 +2806,7 @@ namespace C1.Phone.PdfViewer
 					else if (IsRadioButton(Ff))
 					{
 						var radioButton = ShowFormButton<RadioButton>(annot, (buttonbase) => AlignAtCenter(buttonbase, 20));
-						SetAppearnce(radioButton, annot, null, null, new SolidColorBrush(Colors.White), new SolidColorBrush(Colors.Black));
+						SetAppearance(radioButton, annot, null, null, new SolidColorBrush(Colors.White), new SolidColorBrush(Colors.Black));
 						// Radio buttons are grouped by the full field name, so buttons of one
 						// field exclude each other.
 						radioButton.GroupName = FT;
@@ -2848,7 +2848,7 @@ namespace C1.Phone.PdfViewer
 			}
 		}
 
-		private void SetAppearnce(Control control, Dictionary<string, object> annot, Action<string, object> mkCallback = null, SolidColorBrush borderBrush = null, SolidColorBrush backgroundBrush = null, SolidColorBrush foregroundBrush = null)
+		private void SetAppearance(Control control, Dictionary<string, object> annot, Action<string, object> mkCallback = null, SolidColorBrush borderBrush = null, SolidColorBrush backgroundBrush = null, SolidColorBrush foregroundBrush = null)
 		{
 			object titleObj = null;
 			if (backgroundBrush == null)
@@ -3810,11 +3810,11 @@ namespace C1.Phone.PdfViewer
 			Point ptStart = new Point(srcRect.X, srcRect.Y);
 			TextAnnotation textAnnot = new TextAnnotation(canvs, annot, ptStart, this);
 
-			textAnnot.CreateStickyNode(canvs, true);
+			textAnnot.CreateStickyNote(canvs, true);
 			this._pageAnnotationDictionary[annot] = textAnnot;
 		}
 
-		private void AddHightlightStickyNote(BinaryReader br, Dictionary<string, object> annot)
+		private void AddHighlightStickyNote(BinaryReader br, Dictionary<string, object> annot)
 		{
 			// QuadPoints come in groups of 8 numbers, one group for each highlighted
 			// quadrilateral, relative to the Rect origin.

@@ -21,7 +21,7 @@ namespace C1.Phone.PdfViewer
         public const string commandSetLineJoin = "j";
         public const string commandSetMiterLimit = "M";
         public const string commandSetDashPattern = "d";
-        public const string commandExteneralGraphicsState = "gs";
+        public const string commandExternalGraphicsState = "gs";
         public const string commandSave = "q";
         public const string commandRestore = "Q";
         public const string commandConcatenate = "cm";
@@ -50,7 +50,7 @@ namespace C1.Phone.PdfViewer
         public const string commandSetWordSpacing = "Tw";
         public const string commandSetHorzScaling = "Tz";
         public const string commandSetTextLeading = "TL";
-        public const string commandSetfontAndSize = "Tf";
+        public const string commandSetFontAndSize = "Tf";
         public const string commandSetTextRendering = "Tr";
         public const string commandSetTextRise = "Ts";
         public const string commandMoveTextPosition = "Td";

@@ -35,7 +35,7 @@ namespace C1.Phone.PdfViewer
         /// <summary>
         /// Adds the note's text to the canvas at the anchor, upright in the page's flipped space.
         /// </summary>
-        public TextBlock CreateStickyNode(Canvas canvas, bool isText)
+        public TextBlock CreateStickyNote(Canvas canvas, bool isText)
         {
             var note = new TextBlock { Text = Contents ?? "", Tag = _annot };
             note.RenderTransform = new MatrixTransform { Matrix = new Matrix(1, 0, 0, -1, _anchor.X, _anchor.Y) };
