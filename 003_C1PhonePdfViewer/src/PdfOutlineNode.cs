@@ -19,9 +19,9 @@ namespace C1.Phone.PdfViewer
 
             while (obj != null)
             {
-                var c = new PdfOutlineNode(parser, obj.ID);
-                _children.Add(c);
-                obj = c.Next;
+                var child = new PdfOutlineNode(parser, obj.ID);
+                _children.Add(child);
+                obj = child.Next;
             }
 
             Next = PdfObject.GetPdfObject("/Next");
@@ -88,10 +88,10 @@ namespace C1.Phone.PdfViewer
         }
         PdfPage GetPage(string name)
         {
-            foreach (var objs in Parser.Objects.Values)
+            foreach (var pdfObject in Parser.Objects.Values)
             {
                 object objNames;
-                if (objs.Dictionary != null && objs.Dictionary.TryGetValue("/Names", out objNames))
+                if (pdfObject.Dictionary != null && pdfObject.Dictionary.TryGetValue("/Names", out objNames))
                 {
                     var listNames = objNames as List<object>;
                     if (listNames != null)
@@ -106,10 +106,10 @@ namespace C1.Phone.PdfViewer
 
                                 if (obj != null)
                                 {
-                                    var li = obj.GetValue("/D") as List<object>;
-                                    if (li != null && li.Count > 0)
+                                    var dest = obj.GetValue("/D") as List<object>;
+                                    if (dest != null && dest.Count > 0)
                                     {
-                                        return GetPage(li[0] as PdfObject);
+                                        return GetPage(dest[0] as PdfObject);
                                     }
                                 }
                                 return null;
@@ -135,12 +135,12 @@ namespace C1.Phone.PdfViewer
                 var targetList = target as List<object>;
                 if (targetList != null && targetList[0] is PdfObject)
                 {
-                    double off = 0;
+                    double offset = 0;
                     if (targetList.Count > 3)
                     {
-                        double.TryParse(targetList[3].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out off);
+                        double.TryParse(targetList[3].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out offset);
                     }
-                    return off;
+                    return offset;
                 }
                 return 0;
             }

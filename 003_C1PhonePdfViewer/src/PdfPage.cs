@@ -117,12 +117,12 @@ namespace C1.Phone.PdfViewer
 
         internal BinaryReader GetContent()
         {
-            object c = PdfObject.GetValue("/Contents");
+            object contents = PdfObject.GetValue("/Contents");
 
             byte[] data;
             try
             {
-                data = GetContentData(c);
+                data = GetContentData(contents);
             }
             catch (Exception e)
             {
@@ -160,11 +160,11 @@ namespace C1.Phone.PdfViewer
             return font as Dictionary<string, object>;
         }
 
-        private string GetPageText(BinaryReader _xObjectBr = null)
+        private string GetPageText(BinaryReader xObjectBr = null)
         {
-            if (_xObjectBr != null) // validate xObject's Page text
+            if (xObjectBr != null) // validate xObject's Page text
             {
-                return GetPageTextByBr(_xObjectBr).ToString();
+                return GetPageTextByBr(xObjectBr).ToString();
             }
             using (var br = GetContent())
             {
@@ -175,10 +175,10 @@ namespace C1.Phone.PdfViewer
         private StringBuilder GetPageTextByBr(BinaryReader br)
         {
             var pageText = new StringBuilder();
-            bool isNeedMeargeSpaceWords = false;
+            bool isNeedMergeSpaceWords = false;
             var pdfTokenStack = new Stack<object>();
-            var tjStack = new Stack<object>();
             var tcStack = new Stack<object>();
+            var twStack = new Stack<object>();
             object preToken = null;
             object token = null;
             var stackFonts = new Stack<PdfObject>();
@@ -198,7 +198,7 @@ namespace C1.Phone.PdfViewer
                     switch (obj.ToString())
                     {
                         case "TD":
-                            isNeedMeargeSpaceWords = true;
+                            isNeedMergeSpaceWords = true;
                             break;
                         case "q":
                             if (fontObject != null)
@@ -206,8 +206,8 @@ namespace C1.Phone.PdfViewer
                                 stackFonts.Push(fontObject);
                             }
 
-                            tjStack.Push(tc);
-                            tcStack.Push(tw);
+                            tcStack.Push(tc);
+                            twStack.Push(tw);
                             break;
                         case "Q":
                             if (stackFonts.Count > 0)
@@ -215,11 +215,11 @@ namespace C1.Phone.PdfViewer
                                 fontObject = stackFonts.Pop();
                             }
 
-                            if (tjStack.Count > 0)
+                            if (tcStack.Count > 0)
                             {
-                                tc = double.Parse(tjStack.Pop().ToString(),
+                                tc = double.Parse(tcStack.Pop().ToString(),
                                     CultureInfo.InvariantCulture);
-                                tw = double.Parse(tcStack.Pop().ToString(),
+                                tw = double.Parse(twStack.Pop().ToString(),
                                     CultureInfo.InvariantCulture);
                             }
                             break;
@@ -234,7 +234,7 @@ namespace C1.Phone.PdfViewer
                             break;
                         case "ET":
                             _isStartText = false;
-                            isNeedMeargeSpaceWords = false;
+                            isNeedMergeSpaceWords = false;
                             _prePdfObject = null;
                             _preToken = null;
                             break;
@@ -261,7 +261,7 @@ namespace C1.Phone.PdfViewer
                                 _prePdfObject == fontObject && _preToken is byte[] &&
                                 token is byte[] && IsEqualBytes(_preToken as byte[], token as byte[]))
                             {
-                                if (isNeedMeargeSpaceWords)
+                                if (isNeedMergeSpaceWords)
                                 {
                                     break;
                                 }
@@ -301,17 +301,17 @@ namespace C1.Phone.PdfViewer
                             if (object.Equals(xObject.GetValue("/Subtype"), "/Form"))
                             {
                                 var xObjectData = GetContentData(xObject);
-                                using (var xObject_stream = new MemoryStream(xObjectData))
-                                using (var xObjectBr = new BinaryReader(xObject_stream, Encoding.Default))
+                                using (var xObjectStream = new MemoryStream(xObjectData))
+                                using (var xObjectBr = new BinaryReader(xObjectStream, Encoding.Default))
                                 {
-                                    var _preObject = PdfObject;
-                                    var _preObjectParent = xObject.PageParentForXObject;
+                                    var preObject = PdfObject;
+                                    var preObjectParent = xObject.PageParentForXObject;
                                     PdfObject = xObject;
-                                    xObject.PageParentForXObject = _preObject;
+                                    xObject.PageParentForXObject = preObject;
                                     var text = GetPageText(xObjectBr);
                                     pageText.Append(text);
-                                    PdfObject = _preObject;
-                                    xObject.PageParentForXObject = _preObjectParent; // for many levels of xObject
+                                    PdfObject = preObject;
+                                    xObject.PageParentForXObject = preObjectParent; // for many levels of xObject
                                 }
                             }
                             break;
@@ -324,10 +324,10 @@ namespace C1.Phone.PdfViewer
                 preToken = token;
                 token = obj;
             }
-            var obj_annots = PdfObject.Dereference(PdfObject.GetValue("/Annots")) as List<Object>;
-            if (obj_annots != null)
+            var annots = PdfObject.Dereference(PdfObject.GetValue("/Annots")) as List<Object>;
+            if (annots != null)
             {
-                foreach (var annot in obj_annots)
+                foreach (var annot in annots)
                 {
                     var annotObject = annot as PdfObject;
                     if (annotObject != null)
@@ -367,8 +367,8 @@ namespace C1.Phone.PdfViewer
                 return null;
             }
             apDic.TryGetValue("/N", out appearance);
-            var pdfobject = appearance as PdfObject;
-            if (pdfobject == null)
+            var normalAppearance = appearance as PdfObject;
+            if (normalAppearance == null)
             {
                 return null;
             }
@@ -378,17 +378,17 @@ namespace C1.Phone.PdfViewer
                 var fieldType = AnnotationHelper.GetFieldType(annot);
                 if (fieldType == "/Sig")
                 {
-                    var data = GetContentData(pdfobject);
+                    var data = GetContentData(normalAppearance);
                     using (var ms = new MemoryStream(data))
                     using (var br = new BinaryReader(ms, Encoding.Default))
                     {
                         var oldObjRef = PdfObject;
-                        var oldPageRef = pdfobject.PageParentForXObject;
-                        this.PdfObject = pdfobject;
-                        pdfobject.PageParentForXObject = oldObjRef;
+                        var oldPageRef = normalAppearance.PageParentForXObject;
+                        this.PdfObject = normalAppearance;
+                        normalAppearance.PageParentForXObject = oldObjRef;
                         sb.Append(GetPageText(br));
                         this.PdfObject = oldObjRef;
-                        pdfobject.PageParentForXObject = oldPageRef;
+                        normalAppearance.PageParentForXObject = oldPageRef;
                     }
                 }
             }
@@ -419,7 +419,7 @@ namespace C1.Phone.PdfViewer
         public PdfObject ReadInlineImage(BinaryReader br)
         {
             var imgDictionary = new Dictionary<string, object>();
-            object xObject;
+            object value;
             string op;
             while (true)
             {
@@ -430,38 +430,38 @@ namespace C1.Phone.PdfViewer
                     break;
                 }
 
-                xObject = Parser.GetObject(br);
+                value = Parser.GetObject(br);
 
-                imgDictionary[op] = xObject;
+                imgDictionary[op] = value;
 
             }
 
             byte[] data = null;
 
-            if (!(imgDictionary.TryGetValue("/Filter", out xObject) || imgDictionary.TryGetValue("/F", out xObject)))
+            if (!(imgDictionary.TryGetValue("/Filter", out value) || imgDictionary.TryGetValue("/F", out value)))
             {
-                if (!imgDictionary.TryGetValue("/Width", out xObject))
+                if (!imgDictionary.TryGetValue("/Width", out value))
                 {
-                    imgDictionary.TryGetValue("/W", out xObject);
+                    imgDictionary.TryGetValue("/W", out value);
                 }
-                var Width = int.Parse((string)xObject);
+                var Width = int.Parse((string)value);
 
-                if (!imgDictionary.TryGetValue("/Height", out xObject))
+                if (!imgDictionary.TryGetValue("/Height", out value))
                 {
-                    imgDictionary.TryGetValue("/H", out xObject);
+                    imgDictionary.TryGetValue("/H", out value);
                 }
 
-                var Height = int.Parse((string)xObject);
+                var Height = int.Parse((string)value);
 
                 var BitsPerComponent = 8;
-                if (imgDictionary.TryGetValue("/BitsPerComponent", out xObject) || imgDictionary.TryGetValue("/BPC", out xObject))
+                if (imgDictionary.TryGetValue("/BitsPerComponent", out value) || imgDictionary.TryGetValue("/BPC", out value))
                 {
-                    BitsPerComponent = int.Parse((string)xObject);
+                    BitsPerComponent = int.Parse((string)value);
                 }
                 int components = 1;
-                if (imgDictionary.TryGetValue("/ColorSpace", out xObject) || imgDictionary.TryGetValue("/CS", out xObject))
+                if (imgDictionary.TryGetValue("/ColorSpace", out value) || imgDictionary.TryGetValue("/CS", out value))
                 {
-                    var colorSpace = (string)xObject;
+                    var colorSpace = (string)value;
                     if (colorSpace.EndsWith("RGB"))
                     {
                         components = 3;
@@ -489,15 +489,15 @@ namespace C1.Phone.PdfViewer
             }
             else
             {
-                var filters = xObject is string ? new string[] { xObject as string } : (IEnumerable<Object>)xObject;
+                var filters = value is string ? new string[] { value as string } : (IEnumerable<Object>)value;
 
                 data = Parser.GetBuffer(br, "EI");
 
                 Dictionary<string, object> parms = null;
 
-                if (imgDictionary.TryGetValue("/DecodeParms", out xObject) || imgDictionary.TryGetValue("/DP", out xObject))
+                if (imgDictionary.TryGetValue("/DecodeParms", out value) || imgDictionary.TryGetValue("/DP", out value))
                 {
-                    parms = xObject as Dictionary<string, object>;
+                    parms = value as Dictionary<string, object>;
                 }
 
                 foreach (string filter in filters)
@@ -633,7 +633,7 @@ namespace C1.Phone.PdfViewer
                     }
                 }
 
-                bool isNeedMeargeSpaceWords = Math.Abs(ttotal) > e || (tsingle >= _c * 1 / (Math.Max(0.001, Math.Abs(tw))));
+                bool isNeedMergeSpaceWords = Math.Abs(ttotal) > e || (tsingle >= _c * 1 / (Math.Max(0.001, Math.Abs(tw))));
 
                 foreach (var s in argList)
                 {
@@ -645,7 +645,7 @@ namespace C1.Phone.PdfViewer
                         {
                             temp += chars[i].UnicodeString;
                         }
-                        if (isNeedMeargeSpaceWords)
+                        if (isNeedMergeSpaceWords)
                         {
                             if (!ValidateNeedSplitChars(temp, tc, tw, fontObject) && !ValidateFont3(fontObject))
                             {
@@ -672,7 +672,7 @@ namespace C1.Phone.PdfViewer
                 {
                     lastText = sb1.ToString();
                 }
-                else if (isNeedMeargeSpaceWords)
+                else if (isNeedMergeSpaceWords)
                 {
                     lastText = sb1.ToString();
                 }
@@ -765,7 +765,7 @@ namespace C1.Phone.PdfViewer
 
         static byte[] GetContentDataFromList(List<object> refs)
         {
-            var cs = new byte[] { 32 };
+            var separator = new byte[] { 32 };
             var strm = new MemoryStream();
             foreach (PdfObject reference in refs)
             {
@@ -774,7 +774,7 @@ namespace C1.Phone.PdfViewer
                 {
                     if (strm.Position > 0)
                     {
-                        strm.Write(cs, 0, cs.Length);
+                        strm.Write(separator, 0, separator.Length);
                     }
                     strm.Write(data, 0, data.Length);
                 }

@@ -154,16 +154,16 @@ namespace C1.Phone.PdfViewer
 			this.RenderTransform = transform;
 
 			// Transform from the bottom-left corner to the top-left corner
-			ScaleTransform transform1 = new ScaleTransform();
-			transform1.ScaleX = transform1.ScaleY = PlatformIndependent.DPI;
+			ScaleTransform scaleTransform = new ScaleTransform();
+			scaleTransform.ScaleX = scaleTransform.ScaleY = PlatformIndependent.DPI;
 			// A negative Y scale flips PDF's bottom-up y axis, and the translate by Height that
 			// follows brings the flipped page back into view.
-			transform1.ScaleY = -transform1.ScaleY;
-			transform.Children.Add(transform1);
+			scaleTransform.ScaleY = -scaleTransform.ScaleY;
+			transform.Children.Add(scaleTransform);
 
 			// We need to get rid of the MediaBox, since we are handling that
-			TranslateTransform transform2 = new TranslateTransform();
-			transform2.Y = Height;
+			TranslateTransform translateTransform = new TranslateTransform();
+			translateTransform.Y = Height;
 
 			Rect pageRectangle = _page.PageRectangle;
 			if (pageRectangle.Height != _page.PageContentRectangle.Height)
@@ -172,7 +172,7 @@ namespace C1.Phone.PdfViewer
 				// box. For example, with a page height of 800, content height 700 and content y 50
 				// at page y 0, the shift is (50 - 50) = 0 times DPI. The content is therefore
 				// centred relative to its own offset.
-				transform2.Y += ((_page.PageRectangle.Height - _page.PageContentRectangle.Height) / 2 - (_page.PageRectangle.Height - _page.PageContentRectangle.Height - _page.PageContentRectangle.Y - _page.PageRectangle.Y)) * PlatformIndependent.DPI;
+				translateTransform.Y += ((_page.PageRectangle.Height - _page.PageContentRectangle.Height) / 2 - (_page.PageRectangle.Height - _page.PageContentRectangle.Height - _page.PageContentRectangle.Y - _page.PageRectangle.Y)) * PlatformIndependent.DPI;
 			}
 
 			Rect pageRect = _page.PageRectangle;
@@ -180,36 +180,36 @@ namespace C1.Phone.PdfViewer
 			{
 				// The same centring applies horizontally, using the content box's x offset from
 				// the page box.
-				transform2.X = ((_page.PageRectangle.Width - _page.PageContentRectangle.Width) / 2 - (_page.PageContentRectangle.X - _page.PageRectangle.X)) * PlatformIndependent.DPI;
+				translateTransform.X = ((_page.PageRectangle.Width - _page.PageContentRectangle.Width) / 2 - (_page.PageContentRectangle.X - _page.PageRectangle.X)) * PlatformIndependent.DPI;
 			}
 
-			transform.Children.Add(transform2);
+			transform.Children.Add(translateTransform);
 
 			if (_page.Rotate != 0)
 			{
-				RotateTransform transform3 = new RotateTransform();
-				transform3.Angle = (double)_page.Rotate;
-				transform.Children.Add(transform3);
+				RotateTransform rotateTransform = new RotateTransform();
+				rotateTransform.Angle = (double)_page.Rotate;
+				transform.Children.Add(rotateTransform);
 
-				TranslateTransform transform4 = new TranslateTransform();
+				TranslateTransform rotateTranslateTransform = new TranslateTransform();
 				switch ((int)_page.Rotate)
 				{
 				case 90:
-					transform4.X = Height;
+					rotateTranslateTransform.X = Height;
 					break;
 				case 180:
-					transform4.X = Width;
-					transform4.Y = Height;
+					rotateTranslateTransform.X = Width;
+					rotateTranslateTransform.Y = Height;
 					break;
 				case 270:
 					// After a 270 degree rotation the rotated box must be shifted by Width -
 					// Height horizontally and by Height vertically to land back at the origin.
-					transform4.X = Width - Height;
-					transform4.Y = Height;
+					rotateTranslateTransform.X = Width - Height;
+					rotateTranslateTransform.Y = Height;
 					break;
 				}
 
-				transform.Children.Add(transform4);
+				transform.Children.Add(rotateTranslateTransform);
 			}
 		}
 
@@ -236,23 +236,23 @@ namespace C1.Phone.PdfViewer
 
 		public void LoadAnnotations()
 		{
-			List<object> annoteots = PdfObject.Dereference(_page.PdfObject.GetValue(PdfObject.title_Annots)) as List<object>;
-			if (annoteots != null)
+			List<object> annots = PdfObject.Dereference(_page.PdfObject.GetValue(PdfObject.title_Annots)) as List<object>;
+			if (annots != null)
 			{
 				PdfObject pdfObject;
-				Dictionary<string, object> annoteot;
-				foreach (object tmpAnnoteot in annoteots)
+				Dictionary<string, object> annot;
+				foreach (object item in annots)
 				{
-					pdfObject = tmpAnnoteot as PdfObject;
+					pdfObject = item as PdfObject;
 					if (pdfObject != null)
 					{
 						ProcessAnnotation(pdfObject.Dictionary);
 					}
 
-					annoteot = tmpAnnoteot as Dictionary<string, object>;
-					if (annoteot != null)
+					annot = item as Dictionary<string, object>;
+					if (annot != null)
 					{
-						ProcessAnnotation(annoteot);
+						ProcessAnnotation(annot);
 					}
 				}
 			}
@@ -374,17 +374,17 @@ namespace C1.Phone.PdfViewer
 				return;
 			}
 
-			double x = Util.ParseDouble(rectGroup[0]);
+			double x1 = Util.ParseDouble(rectGroup[0]);
 			double y1 = Util.ParseDouble(rectGroup[1]);
 			double x2 = Util.ParseDouble(rectGroup[2]);
-			double y = Util.ParseDouble(rectGroup[3]);
+			double y2 = Util.ParseDouble(rectGroup[3]);
 			Rectangle internalRectangle = new Rectangle();
-			internalRectangle.SetValue(Canvas.LeftProperty, x);
-			internalRectangle.SetValue(Canvas.TopProperty, Math.Min(y1, y));
+			internalRectangle.SetValue(Canvas.LeftProperty, x1);
+			internalRectangle.SetValue(Canvas.TopProperty, Math.Min(y1, y2));
 			// Rect corners may come in either order, so width and height use absolute differences
 			// and the top uses the smaller y.
-			internalRectangle.Width = Math.Abs(x2 - x);
-			internalRectangle.Height = Math.Abs(y - y1);
+			internalRectangle.Width = Math.Abs(x2 - x1);
+			internalRectangle.Height = Math.Abs(y2 - y1);
 			internalRectangle.Fill = PdfPageElement._brBlack;
 			// The rectangle is fully transparent, so only its tap area matters. The annotation
 			// dictionary travels in Tag to the tap handler.
@@ -678,10 +678,10 @@ namespace C1.Phone.PdfViewer
 				case PdfParser.commandSetSpacingMoveToNextLineAndShowText:
 					// The ' and " operators take their string last. The string is held aside while
 					// Tc and Tw are popped off beneath it, then pushed back for ShowTj.
-					object objTemp = this._stack.Pop();
+					object str = this._stack.Pop();
 					this._tState.Tc = this.PopDouble();
 					this._tState.Tw = this.PopDouble();
-					this._stack.Push(objTemp);
+					this._stack.Push(str);
 					MoveTextPositionToNextLine();
 					ShowTj();
 					_prePdfObject = fontObject;
@@ -776,21 +776,21 @@ namespace C1.Phone.PdfViewer
 						break;
 					}
 
-					Dictionary<string, object> shadingG = _page.PdfObject.GetResource(PdfObject.title_Shading);
-					if (shadingG == null || shadingG == null)
+					Dictionary<string, object> shadings = _page.PdfObject.GetResource(PdfObject.title_Shading);
+					if (shadings == null || shadings == null)
 					{
 						break;
 					}
 
-					object currentShadingG = null;
-					if (!shadingG.TryGetValue(_stack.Pop().ToString(), out currentShadingG) || !(currentShadingG is PdfObject))
+					object shading = null;
+					if (!shadings.TryGetValue(_stack.Pop().ToString(), out shading) || !(shading is PdfObject))
 					{
 						break;
 					}
 
 					// sh paints the shading over the whole clip: a page-sized rectangle, with the
 					// gradient's points taken from user space to page space.
-					AddShadingPatterns(currentShadingG as PdfObject, delegate(Brush p)
+					AddShadingPatterns(shading as PdfObject, delegate(Brush p)
 					{
 						LinearGradientBrush linearBrush = p as LinearGradientBrush;
 						if (linearBrush != null)
@@ -910,57 +910,57 @@ namespace C1.Phone.PdfViewer
 
 		private void SetGraphicsState(string key, object value)
 		{
-			double num;
-			bool isDoubleParseWork = double.TryParse(value.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out num);
+			double number;
+			bool isNumber = double.TryParse(value.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out number);
 			switch (key)
 			{
 				// /SA is read but has no effect.
 				case "/SA":
 					break;
 				case PdfObject.title_StrokingAlpha:
-					if (isDoubleParseWork)
+					if (isNumber)
 					{
-						Color _nowStrockColor = _gState.Stroke.Color;
+						Color strokeColor = _gState.Stroke.Color;
 						// Alpha values of 0 to 1 map to a byte. For example, 0.5 gives 127.
-						byte Alpah_SD = (byte)(num * 255);
-						_gState.Stroke = new SolidColorBrush(Color.FromArgb(Alpah_SD, _nowStrockColor.R, _nowStrockColor.G, _nowStrockColor.B));
+						byte alpha = (byte)(number * 255);
+						_gState.Stroke = new SolidColorBrush(Color.FromArgb(alpha, strokeColor.R, strokeColor.G, strokeColor.B));
 					}
 
 					break;
 				case PdfObject.title_NonStrokingAlpha:
-					if (isDoubleParseWork && _gState.Fill != null)
+					if (isNumber && _gState.Fill != null)
 					{
-						Color _nowFillColor = _gState.Fill.Color;
-						byte Alpah_FD = (byte)(num * 255);
-						_gState.Fill = new SolidColorBrush(Color.FromArgb(Alpah_FD, _nowFillColor.R, _nowFillColor.G, _nowFillColor.B));
+						Color fillColor = _gState.Fill.Color;
+						byte alpha = (byte)(number * 255);
+						_gState.Fill = new SolidColorBrush(Color.FromArgb(alpha, fillColor.R, fillColor.G, fillColor.B));
 					}
 
 					break;
 				case PdfObject.title_LineWidth:
-					if (isDoubleParseWork)
+					if (isNumber)
 					{
-						_gState.StrokeThickness = num;
+						_gState.StrokeThickness = number;
 					}
 
 					break;
 				case PdfObject.title_LineCap:
-					if (isDoubleParseWork)
+					if (isNumber)
 					{
-						SetPenCap((int)num);
+						SetPenCap((int)number);
 					}
 
 					break;
 				case PdfObject.title_LineJoin:
-					if (isDoubleParseWork)
+					if (isNumber)
 					{
-						SetPenJoin((int)num);
+						SetPenJoin((int)number);
 					}
 
 					break;
 				case PdfObject.title_MiterLimit:
-					if (isDoubleParseWork)
+					if (isNumber)
 					{
-						SetMiterLimit(num);
+						SetMiterLimit(number);
 					}
 
 					break;
@@ -1064,13 +1064,13 @@ namespace C1.Phone.PdfViewer
 		{
 			if (_gState.Path.Count > 0)
 			{
-				int iNum = 10;
+				int segments = 10;
 				Point p0 = _gState.Path[_gState.Path.Count - 1];
 				// Each cubic Bezier is flattened into 10 straight segments. The start point is the
 				// last point already in the path, and nothing is added when the path is empty.
-				for (int i = 1; i <= iNum; i++)
+				for (int i = 1; i <= segments; i++)
 				{
-					double t = i / (double)iNum;
+					double t = i / (double)segments;
 					double a = 1 - t;
 					double x = a * a * a * p0.X + 3 * t * a * a * p1.X + 3 * t * t * a * p2.X + t * t * t * p3.X;
 					double y = a * a * a * p0.Y + 3 * t * a * a * p1.Y + 3 * t * t * a * p2.Y + t * t * t * p3.Y;
@@ -1356,8 +1356,8 @@ namespace C1.Phone.PdfViewer
 			// absolute value (one full text-space unit), or when any single adjustment reaches 0.1
 			// / |Tw|. |Tw| is floored at 0.001, so with Tw = 0 the per-item limit is 100. With Tw
 			// = 0.5 the limit is 0.2, so almost any kerning value splits the run.
-			bool isSplited = Math.Abs(totalDis) > maxDis || maxAbsDis >= 0.1 / Math.Max(0.001, Math.Abs(_tState.Tw));
-			if (isSplited)
+			bool isSplit = Math.Abs(totalDis) > maxDis || maxAbsDis >= 0.1 / Math.Max(0.001, Math.Abs(_tState.Tw));
+			if (isSplit)
 			{
 				ShowExactly(listObjects, listDistance);
 			}
@@ -1421,18 +1421,18 @@ namespace C1.Phone.PdfViewer
 					customDis = totalDis / charObjects.Length / 1000;
 				}
 
-				double controlWith = GetCharObjectsWidth(charObjs) / 1000;
-				double actualWidth = controlWith - charObjs.Length * customDis;
+				double controlWidth = GetCharObjectsWidth(charObjs) / 1000;
+				double actualWidth = controlWidth - charObjs.Length * customDis;
 				double actualEnd = actualWidth + detH;
 
-				Matrix FontMatrix;
+				Matrix fontMatrix;
 				// Type3 glyph widths are in glyph space, so they are scaled by the font matrix's
 				// horizontal factor instead of the usual divide by 1000.
 				if (_tState.FontObject.GetValue(PdfObject.title_Subtype).ToString() == PdfObject.title_Type3)
 				{
-					FontMatrix = PdfObject.AsMatrix(_tState.FontObject.GetValue(PdfObject.title_FontMatrix));
-					actualWidth = (controlWith) * FontMatrix.M11 * 1000;
-					actualEnd = (controlWith + detH) * FontMatrix.M11 * 1000;
+					fontMatrix = PdfObject.AsMatrix(_tState.FontObject.GetValue(PdfObject.title_FontMatrix));
+					actualWidth = (controlWidth) * fontMatrix.M11 * 1000;
+					actualEnd = (controlWidth + detH) * fontMatrix.M11 * 1000;
 				}
 
 				if (isChars)
@@ -1440,7 +1440,7 @@ namespace C1.Phone.PdfViewer
 					TextBlock tb = RenderTextBlock(charObjs);
 					double rw = GetTextBlockWidth(tb);
 
-					if (controlWith < 0)
+					if (controlWidth < 0)
 					{
 						actualWidth = rw / 1000;
 						actualEnd = actualWidth + detH;
@@ -1454,7 +1454,7 @@ namespace C1.Phone.PdfViewer
 					TextBlock tb = ShowCharObjectsCore(" ");
 
 					double rw = GetTextBlockWidth(tb);
-					if (controlWith < 0)
+					if (controlWidth < 0)
 					{
 						actualEnd = rw * charObjs.Length / 1000 + detH;
 					}
@@ -1525,7 +1525,7 @@ namespace C1.Phone.PdfViewer
 			return false;
 		}
 		
-		private void SplitCharObjects(CharObject[] charObjects, Action<bool, CharObject[]> onSplitedGroup, int mergeSpaceCount)
+		private void SplitCharObjects(CharObject[] charObjects, Action<bool, CharObject[]> onSplitGroup, int mergeSpaceCount)
 		{
 			List<CharObject> charList = new List<CharObject>();
 			List<CharObject> listSpaceChar = new List<CharObject>();
@@ -1539,7 +1539,7 @@ namespace C1.Phone.PdfViewer
 				{
 					if (charList.Count > 0)
 					{
-						onSplitedGroup(true, charList.ToArray());
+						onSplitGroup(true, charList.ToArray());
 						charList.Clear();
 					}
 
@@ -1548,7 +1548,7 @@ namespace C1.Phone.PdfViewer
 					i += spaceCount - 1;
 
 					//add space;
-					onSplitedGroup(false, listSpaceChar.ToArray());
+					onSplitGroup(false, listSpaceChar.ToArray());
 					listSpaceChar.Clear();
 				}
 				else if (spaceCount > 0)
@@ -1565,7 +1565,7 @@ namespace C1.Phone.PdfViewer
 
 			if (charList.Count > 0)
 			{
-				onSplitedGroup(true, charList.ToArray());
+				onSplitGroup(true, charList.ToArray());
 			}
 		}
 
@@ -1712,21 +1712,21 @@ namespace C1.Phone.PdfViewer
 
 		private MatrixTransform GenerateTransform(double actualWidth, double renderWidth)
 		{
-			MatrixTransform _t = (_tState.GetRenderTransform(0) as MatrixTransform);
-			Matrix _m = _t.Matrix;
-			double dis = 1;
+			MatrixTransform transform = (_tState.GetRenderTransform(0) as MatrixTransform);
+			Matrix m = transform.Matrix;
+			double scale = 1;
 			if (renderWidth != 0)
 			{
-				dis = actualWidth / renderWidth;
+				scale = actualWidth / renderWidth;
 			}
 
 			// Only M11 is stretched, so the rendered text takes exactly the width the PDF advance
 			// asks for. For example, a PDF width of 500 against a rendered width of 400 gives a
 			// scale of 1.25.
-			_m = new Matrix(_m.M11 * dis, _m.M12, _m.M21, _m.M22, _m.OffsetX, _m.OffsetY);
-			_t.Matrix = _m;
+			m = new Matrix(m.M11 * scale, m.M12, m.M21, m.M22, m.OffsetX, m.OffsetY);
+			transform.Matrix = m;
 
-			return _t;
+			return transform;
 		}
 
 		/// <summary>
@@ -1865,16 +1865,16 @@ namespace C1.Phone.PdfViewer
 		/// <param name="text"> The string will be display.</param>
 		private void ShowString(string text, double dxTotal = double.NaN, double fastModeSingleCharDx = double.NaN, CharIndexbase doubleCharIndex = null)
 		{
-			double _textblockTag;
+			double textblockTag;
 			if (_textBlock != null)
 			{
 				if (_tState.IsVerticalEncoding())
 				{
 					_tState.Offset += _textBlock.ActualHeight / 1000;
 				}
-				else if (_textBlock.Tag != null && double.TryParse(_textBlock.Tag.ToString(), out _textblockTag))
+				else if (_textBlock.Tag != null && double.TryParse(_textBlock.Tag.ToString(), out textblockTag))
 				{
-					_tState.Offset += (_textblockTag);
+					_tState.Offset += (textblockTag);
 					_textBlock.Tag = null;
 				}
 				else
@@ -1973,14 +1973,14 @@ namespace C1.Phone.PdfViewer
 						// Character spacing between 2.8 and 16 is imitated with runs of small
 						// spaces. For example, Tc = 5 against a 0.5 wide space gives 1 + 1000 =
 						// 1001 spaces per gap.
-						double Ratio = 100 * _tState.Tc / oriActualWidth;
-						int Ratio1 = 1 + (double.IsInfinity(Ratio) ? 0 : (int)Ratio);
-						string spaceAdd = new string(' ', Ratio1);
+						double ratio = 100 * _tState.Tc / oriActualWidth;
+						int spacesPerGap = 1 + (double.IsInfinity(ratio) ? 0 : (int)ratio);
+						string spaceAdd = new string(' ', spacesPerGap);
 						double spaceFontSize = _textBlock.FontSize / 100 / _tState.Tfs;
 						string spaceAdd1 = null;
 						if (_tState.Tw > 0.01 && text.Length > 1)
 						{
-							spaceAdd1 = new string(' ', Ratio1);
+							spaceAdd1 = new string(' ', spacesPerGap);
 						}
 
 						foreach (char item in text)
@@ -2049,14 +2049,14 @@ namespace C1.Phone.PdfViewer
 				_textBlock.Foreground = _gState.Fill;
 			}
 
-			double? tempWidth = SetTextblockWidth(_textBlock, dxTotal, fastModeSingleCharDx, doubleCharIndex);
+			double? scaleX = SetTextblockWidth(_textBlock, dxTotal, fastModeSingleCharDx, doubleCharIndex);
 			// For very large character spacing the width from SetTextblockWidth is dropped.
 			if (_tState.Tc > 16)
 			{
-				tempWidth = null;
+				scaleX = null;
 			}
 
-			_gState.ApplyTransforms(_textBlock, tempWidth);
+			_gState.ApplyTransforms(_textBlock, scaleX);
 
 			_page.Parser.OnTextBlockAdded(_textBlock);
 			_gState.Canvas.Children.Add(_textBlock);
@@ -2078,13 +2078,13 @@ namespace C1.Phone.PdfViewer
 
 		private void SplitShowString(string str, char c, double dxTotal = double.NaN, double fastModeSingleCharDx = double.NaN)
 		{
-			int iIndex_C = -1;
+			int separatorIndex = -1;
 			int index = 0;
 			while (true)
 			{
-				iIndex_C = str.IndexOf(c, index);
+				separatorIndex = str.IndexOf(c, index);
 				string subString = null;
-				if (iIndex_C == -1)
+				if (separatorIndex == -1)
 				{
 					if (str.Length - index > 0)
 					{
@@ -2096,7 +2096,7 @@ namespace C1.Phone.PdfViewer
 				}
 				else
 				{
-					subString = str.Substring(index, iIndex_C - index);
+					subString = str.Substring(index, separatorIndex - index);
 				}
 
 				if (subString != null && subString != "")
@@ -2104,7 +2104,7 @@ namespace C1.Phone.PdfViewer
 					ShowString(subString, dxTotal, fastModeSingleCharDx);
 				}
 
-				index = iIndex_C + 1;
+				index = separatorIndex + 1;
 				ShowString(c.ToString(), dxTotal, fastModeSingleCharDx);
 			}
 		}
@@ -2303,16 +2303,16 @@ namespace C1.Phone.PdfViewer
 								{
 									case 0:
 									case 2:
-										double[] temp = new[] { gray };
-										double[] res = new double[4];
+										double[] inputs = new[] { gray };
+										double[] outputs = new double[4];
 										// Type 0 and type 2 functions map the single tint to four
 										// CMYK outputs, which are converted just like a CMYK
 										// colour.
-										pdfFunction.calculate(temp, 0, res, 0);
-										black = res[3];
-										yellow = res[2];
-										magenta = res[1];
-										cyan = res[0];
+										pdfFunction.calculate(inputs, 0, outputs, 0);
+										black = outputs[3];
+										yellow = outputs[2];
+										magenta = outputs[1];
+										cyan = outputs[0];
 										color.R = (byte)((cyan * (black - 1) + 1 - black) * 255);
 										color.G = (byte)((magenta * (black - 1) + 1 - black) * 255);
 										color.B = (byte)((yellow * (black - 1) + 1 - black) * 255);
@@ -2397,9 +2397,9 @@ namespace C1.Phone.PdfViewer
 
 			SaveGraphicsState();
 
-			var patternType = xObject.GetValue(PdfObject.title_TilingType);
+			var tilingTypeObj = xObject.GetValue(PdfObject.title_TilingType);
 			double tilingType;
-			if (patternType != null && Util.TryParseDouble(patternType, out tilingType))
+			if (tilingTypeObj != null && Util.TryParseDouble(tilingTypeObj, out tilingType))
 			{
 				switch ((int)tilingType)
 				{
@@ -2424,42 +2424,40 @@ namespace C1.Phone.PdfViewer
 			var bbox = xObject.GetValue(PdfObject.title_BBox) as List<object>;
 			if (bbox != null)
 			{
-				double x = Util.ParseDouble(bbox[0]);
-				double y = Util.ParseDouble(bbox[1]);
-				double h = Util.ParseDouble(bbox[2]);
-				// h receives the right edge, bbox[2], and w the top edge, bbox[3]. The points
-				// below use them as coordinates, not as sizes.
-				double w = Util.ParseDouble(bbox[3]);
+				double left = Util.ParseDouble(bbox[0]);
+				double bottom = Util.ParseDouble(bbox[1]);
+				double right = Util.ParseDouble(bbox[2]);
+				double top = Util.ParseDouble(bbox[3]);
 
 				// Widget's width or height is invalid
-				if (annot != null && AnnotationHelper.IsWidget(annot) && (h == 0 || w == 0))
+				if (annot != null && AnnotationHelper.IsWidget(annot) && (right == 0 || top == 0))
 				{
 					// A widget whose BBox has a zero extent takes its size from the annotation
 					// Rect.
 					var size = GetSize(annot);
-					h = size.Width;
-					w = size.Height;
+					right = size.Width;
+					top = size.Height;
 				}
 
 				Point ptF1 = new Point
 				{
-					X = x,
-					Y = y
+					X = left,
+					Y = bottom
 				};
 				Point ptF2 = new Point
 				{
-					X = x,
-					Y = w
+					X = left,
+					Y = top
 				};
 				Point ptF3 = new Point
 				{
-					X = h,
-					Y = w
+					X = right,
+					Y = top
 				};
 				Point ptF4 = new Point
 				{
-					X = h,
-					Y = y
+					X = right,
+					Y = bottom
 				};
 				_gState.Path.Add(ptF1);
 				_gState.Path.Add(ptF2);
@@ -2477,7 +2475,7 @@ namespace C1.Phone.PdfViewer
 
 			// recursively make sure any pattern objects within this
 			// object reference the resources of this object
-			PdfObject p = xObject.PageParentForXObject;
+			PdfObject previousParent = xObject.PageParentForXObject;
 			// While the nested stream runs, the object being drawn becomes the page's resource
 			// source, and the previous parent is restored afterwards. Name lookups inside it
 			// therefore resolve against its own resources.
@@ -2511,7 +2509,7 @@ namespace C1.Phone.PdfViewer
 			}
 
 			_page.PdfObject = rootObject;
-			xObject.PageParentForXObject = p;
+			xObject.PageParentForXObject = previousParent;
 
 			RestoreGraphicsState();
 			_renderingXObjects.Remove(xObject);
@@ -2555,9 +2553,9 @@ namespace C1.Phone.PdfViewer
 
 			SaveGraphicsState();
 
-			var patternTypeO = xObject.GetValue(PdfObject.title_TilingType);
+			var tilingTypeObj = xObject.GetValue(PdfObject.title_TilingType);
 			double tilingType = 0;
-			if (patternTypeO != null && Util.TryParseDouble(patternTypeO, out tilingType))
+			if (tilingTypeObj != null && Util.TryParseDouble(tilingTypeObj, out tilingType))
 			{
 				switch ((int)tilingType)
 				{
@@ -2586,7 +2584,7 @@ namespace C1.Phone.PdfViewer
 
 			// recursively make sure any pattern objects within this
 			// object reference the resources of this object
-			PdfObject p = xObject.PageParentForXObject;
+			PdfObject previousParent = xObject.PageParentForXObject;
 			_page.PdfObject = xObject;
 			xObject.PageParentForXObject = rootObject;
 
@@ -2623,7 +2621,7 @@ namespace C1.Phone.PdfViewer
 			}
 
 			_page.PdfObject = rootObject;
-			xObject.PageParentForXObject = p;
+			xObject.PageParentForXObject = previousParent;
 
 			RestoreGraphicsState();
 			_renderingXObjects.Remove(xObject);
@@ -2637,7 +2635,7 @@ namespace C1.Phone.PdfViewer
 		private void InitialAcroForm(BinaryReader br, Dictionary<string, object> annot)
 		{
 			string fieldType = AnnotationHelper.GetFieldType(annot);
-			string FT = AnnotationHelper.GetFieldFullName(annot);
+			string fullName = AnnotationHelper.GetFieldFullName(annot);
 
 			PdfObject parent = AnnotationHelper.GetParent(annot);
 
@@ -2736,7 +2734,7 @@ namespace C1.Phone.PdfViewer
 					control.BorderThickness = new Thickness(0);
 
 					string chRenderString = "";
-					Func<string, bool> onExec = delegate(string tok)
+					Func<string, bool> onChoiceCommand = delegate(string tok)
 					{
 						if (tok == PdfParser.commandShowText)
 						{
@@ -2767,7 +2765,7 @@ namespace C1.Phone.PdfViewer
 						return true;
 					};
 
-					RunLoop(br, TimeSpan.Zero, onExec);
+					RunLoop(br, TimeSpan.Zero, onChoiceCommand);
 
 					break;
 
@@ -2809,7 +2807,7 @@ namespace C1.Phone.PdfViewer
 						SetAppearance(radioButton, annot, null, null, new SolidColorBrush(Colors.White), new SolidColorBrush(Colors.Black));
 						// Radio buttons are grouped by the full field name, so buttons of one
 						// field exclude each other.
-						radioButton.GroupName = FT;
+						radioButton.GroupName = fullName;
 						if (annot.ContainsKey(PdfObject.title_AS))
 						{
 							radioButton.IsChecked = annot[PdfObject.title_AS].ToString() != "/Off";
@@ -2824,7 +2822,7 @@ namespace C1.Phone.PdfViewer
 
 					// Retreive current button content rendering string
 					string btnRenderString = "";
-					Func<string, bool> onExecu = delegate(string tok)
+					Func<string, bool> onButtonCommand = delegate(string tok)
 					{
 						if (tok == "Tj" || tok == "TJ")
 						{
@@ -2841,7 +2839,7 @@ namespace C1.Phone.PdfViewer
 						return true;
 					};
 
-					RunLoop(br, TimeSpan.Zero, onExecu);
+					RunLoop(br, TimeSpan.Zero, onButtonCommand);
 					break;
 				default:
 					break;
@@ -2850,7 +2848,7 @@ namespace C1.Phone.PdfViewer
 
 		private void SetAppearance(Control control, Dictionary<string, object> annot, Action<string, object> mkCallback = null, SolidColorBrush borderBrush = null, SolidColorBrush backgroundBrush = null, SolidColorBrush foregroundBrush = null)
 		{
-			object titleObj = null;
+			object mkObj = null;
 			if (backgroundBrush == null)
 			{
 				backgroundBrush = new SolidColorBrush(Colors.Transparent);
@@ -2861,9 +2859,9 @@ namespace C1.Phone.PdfViewer
 				foregroundBrush = new SolidColorBrush(Colors.Black);
 			}
 
-			if (annot.TryGetValue(PdfObject.title_MK, out titleObj))
+			if (annot.TryGetValue(PdfObject.title_MK, out mkObj))
 			{
-				Dictionary<string, object> mkDict = titleObj as Dictionary<string, object>;
+				Dictionary<string, object> mkDict = mkObj as Dictionary<string, object>;
 				foreach (var item in mkDict)
 				{
 					switch (item.Key)
@@ -3007,10 +3005,10 @@ namespace C1.Phone.PdfViewer
 			{
 				// A leading FE FF marks UTF-16 big-endian text, and those two bytes are dropped
 				// before decoding.
-				byte[] newDta = new byte[data.Length - 2];
-				Array.Copy(data, 2, newDta, 0, newDta.Length);
-				data = newDta;
-				return Encoding.BigEndianUnicode.GetString(newDta, 0, newDta.Length);
+				byte[] newData = new byte[data.Length - 2];
+				Array.Copy(data, 2, newData, 0, newData.Length);
+				data = newData;
+				return Encoding.BigEndianUnicode.GetString(newData, 0, newData.Length);
 			}
 			else
 			{
@@ -3024,7 +3022,7 @@ namespace C1.Phone.PdfViewer
 		/// <param name="comboBox">ComboBox to be initial</param>
 		private void SetControlComboBoxTemplate(ComboBox comboBox)
 		{
-			ControlTemplate buttonStyle = null;
+			ControlTemplate template = null;
 			const string XAML = @"<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' 
 		 xmlns:System='clr-namespace:System;assembly=mscorlib' TargetType='ComboBox'>
 		<Grid>
@@ -3297,10 +3295,10 @@ namespace C1.Phone.PdfViewer
 							</Popup>
 						</Grid>
 		</ControlTemplate>";
-			buttonStyle = PlatformIndependent.C1LoadXaml<ControlTemplate>(XAML);
-			if (buttonStyle != null)
+			template = PlatformIndependent.C1LoadXaml<ControlTemplate>(XAML);
+			if (template != null)
 			{
-				comboBox.Template = buttonStyle;
+				comboBox.Template = template;
 			}
 		}
 
@@ -3418,7 +3416,7 @@ namespace C1.Phone.PdfViewer
 
 		private void SetControlPasswordBoxTemplate(PasswordBox passwordBox)
 		{
-			ControlTemplate buttonStyle = null;
+			ControlTemplate template = null;
 			const string XAML = @"<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'
 	xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'
 	xmlns:System='clr-namespace:System;assembly=mscorlib' TargetType='PasswordBox'>
@@ -3473,10 +3471,10 @@ namespace C1.Phone.PdfViewer
 						</Border>
 					</Grid>
 		</ControlTemplate>";
-			buttonStyle = PlatformIndependent.C1LoadXaml<ControlTemplate>(XAML);
-			if (buttonStyle != null)
+			template = PlatformIndependent.C1LoadXaml<ControlTemplate>(XAML);
+			if (template != null)
 			{
-				passwordBox.Template = buttonStyle;
+				passwordBox.Template = template;
 			}
 		}
 
@@ -3558,7 +3556,7 @@ namespace C1.Phone.PdfViewer
 
 		private void SetControlButtonTemplate(Button button)
 		{
-			ControlTemplate buttonStyle = null;
+			ControlTemplate template = null;
 			const string XAML = @"<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='Button'>
 		 <Grid>
 						<VisualStateManager.VisualStateGroups>
@@ -3619,16 +3617,16 @@ namespace C1.Phone.PdfViewer
 						<Rectangle x:Name='FocusVisualElement' IsHitTestVisible='false' Margin='1' Opacity='0' RadiusY='2' RadiusX='2' Stroke='#FF6DBDD1' StrokeThickness='1'/>
 					</Grid>
 		</ControlTemplate>";
-			buttonStyle = PlatformIndependent.C1LoadXaml<ControlTemplate>(XAML);
-			if (buttonStyle != null)
+			template = PlatformIndependent.C1LoadXaml<ControlTemplate>(XAML);
+			if (template != null)
 			{
-				button.Template = buttonStyle;
+				button.Template = template;
 			}
 		}
 
 		private void SetControlCheckBoxTemplate(CheckBox checkBox)
 		{
-			ControlTemplate buttonStyle = null;
+			ControlTemplate template = null;
 			const string XAML = @"<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='CheckBox'>
 		<Grid>
 				<VisualStateManager.VisualStateGroups>
@@ -3663,16 +3661,16 @@ namespace C1.Phone.PdfViewer
 				</Grid>
 			</Grid>
 		</ControlTemplate>";
-			buttonStyle = PlatformIndependent.C1LoadXaml<ControlTemplate>(XAML);
-			if (buttonStyle != null)
+			template = PlatformIndependent.C1LoadXaml<ControlTemplate>(XAML);
+			if (template != null)
 			{
-				checkBox.Template = buttonStyle;
+				checkBox.Template = template;
 			}
 		}
 
 		private void SetControlRadioButtonTemplate(RadioButton radioButton)
 		{
-			ControlTemplate buttonStyle = null;
+			ControlTemplate template = null;
 			const string XAML = @"<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='RadioButton'>
 			<Grid>
 				<VisualStateManager.VisualStateGroups>
@@ -3707,10 +3705,10 @@ namespace C1.Phone.PdfViewer
 				</Grid>
 			</Grid>
 		</ControlTemplate>";
-			buttonStyle = PlatformIndependent.C1LoadXaml<ControlTemplate>(XAML);
-			if (buttonStyle != null)
+			template = PlatformIndependent.C1LoadXaml<ControlTemplate>(XAML);
+			if (template != null)
 			{
-				radioButton.Template = buttonStyle;
+				radioButton.Template = template;
 			}
 		}
 
@@ -3748,12 +3746,12 @@ namespace C1.Phone.PdfViewer
 
 		private void AlignAtCenter(Control control, double squareSize)
 		{
-			var radioButtonPos = (control.RenderTransform as MatrixTransform).Matrix;
+			var position = (control.RenderTransform as MatrixTransform).Matrix;
 			// The check mark or dot is drawn in a fixed square of 12 or 20 units. For example, a
 			// 24 by 30 field with size 12 is scaled by 2.
 			double factor = Math.Min(control.Width, control.Height) / squareSize;
 			var fitMatrix = new Matrix(factor, 0, 0, factor, 0, 0);
-			var newPosition = Util.AppendMatrix(radioButtonPos, fitMatrix);
+			var newPosition = Util.AppendMatrix(position, fitMatrix);
 			control.RenderTransform = new MatrixTransform { Matrix = newPosition };
 		}
 
@@ -3788,29 +3786,29 @@ namespace C1.Phone.PdfViewer
 
 		private Rect GetInnerRect(Point startPoint, double[] quadPointsGroup)
 		{
-			Point[] ptg = new Point[4];
-			ptg[0] = new Point(quadPointsGroup[0] - startPoint.X, quadPointsGroup[1] - startPoint.Y);
-			ptg[1] = new Point(quadPointsGroup[2] - startPoint.X, quadPointsGroup[3] - startPoint.Y);
-			ptg[2] = new Point(quadPointsGroup[4] - startPoint.X, quadPointsGroup[5] - startPoint.Y);
-			ptg[3] = new Point(quadPointsGroup[6] - startPoint.X, quadPointsGroup[7] - startPoint.Y);
+			Point[] points = new Point[4];
+			points[0] = new Point(quadPointsGroup[0] - startPoint.X, quadPointsGroup[1] - startPoint.Y);
+			points[1] = new Point(quadPointsGroup[2] - startPoint.X, quadPointsGroup[3] - startPoint.Y);
+			points[2] = new Point(quadPointsGroup[4] - startPoint.X, quadPointsGroup[5] - startPoint.Y);
+			points[3] = new Point(quadPointsGroup[6] - startPoint.X, quadPointsGroup[7] - startPoint.Y);
 
-			return _gState.GetPointsRect(ptg.ToList());
+			return _gState.GetPointsRect(points.ToList());
 		}
 
 		private void AddTextStickyNote(BinaryReader br, Dictionary<string, object> annot)
 		{
 			((UIElement)this._gState.Canvas).Clip = null;
-			Canvas canvs = new Canvas();
-			this._gState.Canvas.Children.Add(canvs);
-			this._gState.Canvas = canvs;
+			Canvas noteCanvas = new Canvas();
+			this._gState.Canvas.Children.Add(noteCanvas);
+			this._gState.Canvas = noteCanvas;
 
 			RunLoop(br, TimeSpan.Zero);
 
 			Rect srcRect = AnnotationHelper.GetRect(annot);
 			Point ptStart = new Point(srcRect.X, srcRect.Y);
-			TextAnnotation textAnnot = new TextAnnotation(canvs, annot, ptStart, this);
+			TextAnnotation textAnnot = new TextAnnotation(noteCanvas, annot, ptStart, this);
 
-			textAnnot.CreateStickyNote(canvs, true);
+			textAnnot.CreateStickyNote(noteCanvas, true);
 			this._pageAnnotationDictionary[annot] = textAnnot;
 		}
 
@@ -3818,52 +3816,52 @@ namespace C1.Phone.PdfViewer
 		{
 			// QuadPoints come in groups of 8 numbers, one group for each highlighted
 			// quadrilateral, relative to the Rect origin.
-			List<string> lstPtg = (annot[AnnotationHelper.title_QuadPoints] as List<object>).Cast<string>().ToList();
-			Point ptTemp = GetStartPoint(annot);
+			List<string> quadPoints = (annot[AnnotationHelper.title_QuadPoints] as List<object>).Cast<string>().ToList();
+			Point startPoint = GetStartPoint(annot);
 			Rectangle highlightRect = null;
-			Point ptNew = new Point();
-			for (int i = 0; i < lstPtg.Count; i += 8)
+			Point anchor = new Point();
+			for (int i = 0; i < quadPoints.Count; i += 8)
 			{
-				double[] arrayPtgs = new double[8];
+				double[] quad = new double[8];
 				for (int j = 0; j < 8; j++)
 				{
-					arrayPtgs[j] = double.Parse(lstPtg[i + j], CultureInfo.InvariantCulture);
+					quad[j] = double.Parse(quadPoints[i + j], CultureInfo.InvariantCulture);
 				}
 
-				Rect internalRect = GetInnerRect(ptTemp, arrayPtgs);
+				Rect internalRect = GetInnerRect(startPoint, quad);
 				highlightRect = new Rectangle();
 
 				highlightRect.RenderTransform = new MatrixTransform { Matrix = new Matrix(1, 0, 0, 1, internalRect.X, internalRect.Y) };
 				highlightRect.Width = internalRect.Width;
 				highlightRect.Height = internalRect.Height;
-				object ctm = null;
-				if (annot.TryGetValue(PdfObject.title_C, out ctm))
+				object colorObj = null;
+				if (annot.TryGetValue(PdfObject.title_C, out colorObj))
 				{
-					Color cl = GetColorbyCount(ctm as List<object>);
-					highlightRect.Fill = new SolidColorBrush(cl);
+					Color color = GetColorbyCount(colorObj as List<object>);
+					highlightRect.Fill = new SolidColorBrush(color);
 				}
 
 				highlightRect.Opacity = 0.5d;
 				InitElementTransform(annot, highlightRect);
-				Matrix temp = (highlightRect.RenderTransform as MatrixTransform).Matrix;
+				Matrix matrix = (highlightRect.RenderTransform as MatrixTransform).Matrix;
 				// The note anchor is the quad with the largest y offset, with ties going to the
 				// smaller x.
 				if (i == 0)
 				{
-					ptNew = new Point(temp.OffsetX, temp.OffsetY);
+					anchor = new Point(matrix.OffsetX, matrix.OffsetY);
 				}
-				else if (temp.OffsetY > ptNew.Y)
+				else if (matrix.OffsetY > anchor.Y)
 				{
-					ptNew = new Point(temp.OffsetX, temp.OffsetY);
+					anchor = new Point(matrix.OffsetX, matrix.OffsetY);
 				}
-				else if (temp.OffsetY == ptNew.Y && temp.OffsetX < ptNew.X)
+				else if (matrix.OffsetY == anchor.Y && matrix.OffsetX < anchor.X)
 				{
-					ptNew = new Point(temp.OffsetX, temp.OffsetY);
+					anchor = new Point(matrix.OffsetX, matrix.OffsetY);
 				}
 			}
 
-			TextAnnotation _annot = new TextAnnotation(this._gState.Canvas, annot, ptNew, this);
-			this._pageAnnotationDictionary[annot] = _annot;
+			TextAnnotation textAnnot = new TextAnnotation(this._gState.Canvas, annot, anchor, this);
+			this._pageAnnotationDictionary[annot] = textAnnot;
 		}
 
 		private void InvokeXObject()
@@ -3878,10 +3876,10 @@ namespace C1.Phone.PdfViewer
 
 			PdfObject xObject = null;
 			string xObjectName = _stack.Pop() as string;
-			object objTemp = null;
-			if (xObjects.TryGetValue(xObjectName, out objTemp))
+			object value = null;
+			if (xObjects.TryGetValue(xObjectName, out value))
 			{
-				xObject = objTemp as PdfObject;
+				xObject = value as PdfObject;
 			}
 
 			if (xObject == null)
@@ -3904,13 +3902,13 @@ namespace C1.Phone.PdfViewer
 			FrameworkElement internalImage = null;
 			internalImage = InitialImageElement(Equals(xObject.GetValue(PdfObject.title_ImageMask) ?? xObject.GetValue(PdfObject.title_IM), PdfObject.title_true));
 
-			ImageSource sr = xObject.ImageSource;
-			if (sr == null)
+			ImageSource source = xObject.ImageSource;
+			if (source == null)
 			{
-				sr = PdfImageDecoder.GetImage(_page.PdfObject.GetResource(PdfObject.title_ColorSpace), xObject);
-				if (sr == null)
+				source = PdfImageDecoder.GetImage(_page.PdfObject.GetResource(PdfObject.title_ColorSpace), xObject);
+				if (source == null)
 				{
-					sr = PdfImageDecoder.ImageNotAvailable;
+					source = PdfImageDecoder.ImageNotAvailable;
 				}
 			}
 
@@ -3918,24 +3916,24 @@ namespace C1.Phone.PdfViewer
 			{
 				(internalImage as System.Windows.Shapes.Rectangle).OpacityMask = new ImageBrush
 					{
-						ImageSource = sr,
+						ImageSource = source,
 					};
 			}
 			else
 			{
-				(internalImage as Image).Source = sr;
+				(internalImage as Image).Source = source;
 			}
 
 			PdfObject sMask = xObject.GetPdfObject(PdfObject.title_SMask);
 			if (sMask != null)
 			{
-				var tempSrc = this.GetBitmapImageMask(sMask);
+				var mask = this.GetBitmapImageMask(sMask);
 
-				if (tempSrc != null)
+				if (mask != null)
 				{
 					internalImage.OpacityMask = new ImageBrush
 						{
-							ImageSource = tempSrc,
+							ImageSource = mask,
 						};
 				}
 			}

@@ -75,23 +75,23 @@ namespace C1.Phone.PdfViewer
 
                 if (cs is PdfObject)
                 {
-                    List<object> a = (cs as PdfObject).Content as List<object>;
+                    List<object> csArray = (cs as PdfObject).Content as List<object>;
                     // Only a two-element array of the form [/ICCBased, stream] is treated as an
                     // ICC profile; any other array keeps the ToString text.
-                    if (a != null && a.Count == 2 && a[0] is string && ((string)a[0]).Equals("/ICCBased"))
+                    if (csArray != null && csArray.Count == 2 && csArray[0] is string && ((string)csArray[0]).Equals("/ICCBased"))
                     {
-                        PdfObject obj = a[1] as PdfObject;
+                        PdfObject profile = csArray[1] as PdfObject;
 
-                        if (obj != null)
+                        if (profile != null)
                         {
-                            string alternate = obj.GetValue("/Alternate") as string;
-                            string num = obj.GetValue("/N") as string;
+                            string alternate = profile.GetValue("/Alternate") as string;
+                            string components = profile.GetValue("/N") as string;
 
                             int n;
                             // The ICC space is replaced by a device space only when /Alternate and
                             // /N are both non-empty strings. Any /N other than 1, 3 or 4 leaves
                             // csStr unchanged.
-                            if (!string.IsNullOrEmpty(alternate) && !string.IsNullOrEmpty(num) && int.TryParse(num, out n))
+                            if (!string.IsNullOrEmpty(alternate) && !string.IsNullOrEmpty(components) && int.TryParse(components, out n))
                             {
                                 switch (n)
                                 {
