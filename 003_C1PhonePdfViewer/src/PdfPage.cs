@@ -132,8 +132,7 @@ namespace C1.Phone.PdfViewer
                 }
                 data = new byte[0];
             }
-            var strm = new MemoryStream(data);
-            return new BinaryReader(strm, Encoding.Default);
+            return new BinaryReader(new MemoryStream(data), Encoding.Default);
         }
 
         internal PdfObject GetFont(string fontKey)
@@ -308,8 +307,7 @@ namespace C1.Phone.PdfViewer
                                     var preObjectParent = xObject.PageParentForXObject;
                                     PdfObject = xObject;
                                     xObject.PageParentForXObject = preObject;
-                                    var text = GetPageText(xObjectBr);
-                                    pageText.Append(text);
+                                    pageText.Append(GetPageText(xObjectBr));
                                     PdfObject = preObject;
                                     xObject.PageParentForXObject = preObjectParent; // for many levels of xObject
                                 }
@@ -730,8 +728,7 @@ namespace C1.Phone.PdfViewer
             {
                 return true;
             }
-            string text = str;
-            if (text.Any((x => x < ' ' || (x.ToString() == "_"))))
+            if (str.Any((x => x < ' ' || (x.ToString() == "_"))))
             {
                 return true;
             }

@@ -135,8 +135,7 @@ namespace C1.Phone.PdfViewer
 		internal void LoadHeader()
 		{
 			Rect pageContentRectangle = _page.PageContentRectangle;
-			int rotate = (int)_page.Rotate;
-			switch (rotate)
+			switch ((int)_page.Rotate)
 			{
 			case 0:
 			case 180:
@@ -165,8 +164,7 @@ namespace C1.Phone.PdfViewer
 			TranslateTransform translateTransform = new TranslateTransform();
 			translateTransform.Y = Height;
 
-			Rect pageRectangle = _page.PageRectangle;
-			if (pageRectangle.Height != _page.PageContentRectangle.Height)
+			if (_page.PageRectangle.Height != _page.PageContentRectangle.Height)
 			{
 				// This shifts the page vertically when the content box is smaller than the page
 				// box. For example, with a page height of 800, content height 700 and content y 50
@@ -175,8 +173,7 @@ namespace C1.Phone.PdfViewer
 				translateTransform.Y += ((_page.PageRectangle.Height - _page.PageContentRectangle.Height) / 2 - (_page.PageRectangle.Height - _page.PageContentRectangle.Height - _page.PageContentRectangle.Y - _page.PageRectangle.Y)) * PlatformIndependent.DPI;
 			}
 
-			Rect pageRect = _page.PageRectangle;
-			if (pageRect.Width != _page.PageContentRectangle.Width)
+			if (_page.PageRectangle.Width != _page.PageContentRectangle.Width)
 			{
 				// The same centring applies horizontally, using the content box's x offset from
 				// the page box.
@@ -188,7 +185,7 @@ namespace C1.Phone.PdfViewer
 			if (_page.Rotate != 0)
 			{
 				RotateTransform rotateTransform = new RotateTransform();
-				rotateTransform.Angle = (double)_page.Rotate;
+				rotateTransform.Angle = _page.Rotate;
 				transform.Children.Add(rotateTransform);
 
 				TranslateTransform rotateTranslateTransform = new TranslateTransform();
@@ -777,7 +774,7 @@ namespace C1.Phone.PdfViewer
 					}
 
 					Dictionary<string, object> shadings = _page.PdfObject.GetResource(PdfObject.title_Shading);
-					if (shadings == null || shadings == null)
+					if (shadings == null)
 					{
 						break;
 					}
@@ -990,11 +987,7 @@ namespace C1.Phone.PdfViewer
 		{
 			Matrix concatenateMatrix = PopMatrix();
 
-			Matrix gStateMatrix = this._gState.Matrix;
-
-			concatenateMatrix = Util.AppendMatrix(concatenateMatrix, gStateMatrix);
-
-			this._gState.Matrix = concatenateMatrix;
+			this._gState.Matrix = Util.AppendMatrix(concatenateMatrix, this._gState.Matrix);
 		}
 
 		private void ClosePath()
@@ -1138,9 +1131,9 @@ namespace C1.Phone.PdfViewer
 								LinearGradientBrush linearBrush = p as LinearGradientBrush;
 								try
 								{
-									GeneralTransform gsm = ((GeneralTransform)path.RenderTransform).Inverse;
-									linearBrush.StartPoint = gsm.Transform(linearBrush.StartPoint);
-									linearBrush.EndPoint = gsm.Transform(linearBrush.EndPoint);
+									GeneralTransform inverse = path.RenderTransform.Inverse;
+									linearBrush.StartPoint = inverse.Transform(linearBrush.StartPoint);
+									linearBrush.EndPoint = inverse.Transform(linearBrush.EndPoint);
 									path.Fill = linearBrush;
 								}
 								catch
@@ -1167,8 +1160,7 @@ namespace C1.Phone.PdfViewer
 			{
 				foreach (double dash in this._gState.StrokeDashArray)
 				{
-					double item = (double)dash;
-					path.StrokeDashArray.Add(item);
+					path.StrokeDashArray.Add(dash);
 				}
 
 				path.StrokeDashOffset = this._gState.StrokeDashOffset;
@@ -1290,9 +1282,7 @@ namespace C1.Phone.PdfViewer
 
 		private void SetTextMatrix()
 		{
-			Matrix txtArray = PopMatrix();
-
-			SetTextMatrix(txtArray);
+			SetTextMatrix(PopMatrix());
 		}
 
 		private void SetTextMatrix(Matrix m)
@@ -1306,8 +1296,7 @@ namespace C1.Phone.PdfViewer
 
 		private void ShowTj()
 		{
-			var a = _stack.Pop();
-			byte[] textArray = a as byte[];
+			byte[] textArray = _stack.Pop() as byte[];
 			if (textArray.Length < 1)
 			{
 				return;
@@ -1602,11 +1591,7 @@ namespace C1.Phone.PdfViewer
 
 		private double GetTextBlockWidth(TextBlock tb)
 		{
-			double resultWidth = 0;
-
-			resultWidth = tb.ActualWidth;
-
-			return resultWidth;
+			return tb.ActualWidth;
 		}
 
 		private void SetTextblockProperties(TextBlock tb, double actualWidth, double controlActualWidth)
@@ -1629,15 +1614,13 @@ namespace C1.Phone.PdfViewer
 				if (_gState.Fill.Color.A == 0 && _gState.FillColorSpace == ColorSpace.Unsupported)
 				{
 					Color fillColor = _gState.Fill.Color;
-					tb.Foreground = new SolidColorBrush(Color.FromArgb((byte)255, fillColor.R, fillColor.G, fillColor.B));
+					tb.Foreground = new SolidColorBrush(Color.FromArgb(255, fillColor.R, fillColor.G, fillColor.B));
 				}
 				else
 				{
 					tb.Foreground = _gState.Fill;
 				}
 			}
-
-			var tempTransform = (tb.RenderTransform as MatrixTransform).Matrix;
 
 			// This skips indexing when the same string is shown again with the same font and the
 			// same operand bytes after a TD. The drawn copy stays on the canvas, but search text
@@ -2060,8 +2043,6 @@ namespace C1.Phone.PdfViewer
 
 			_page.Parser.OnTextBlockAdded(_textBlock);
 			_gState.Canvas.Children.Add(_textBlock);
-
-			var tempTransform = (_textBlock.RenderTransform as MatrixTransform).Matrix;
 
 			if (_isStartText && _preText != null && _preText == _textBlock.Text && _hasTD && _prePdfObject == fontObject && _preToken != null && _preToken is Byte[] && preToken is Byte[] && _page.IsEqualBytes(_preToken as Byte[], preToken as Byte[]))
 			{
@@ -2636,8 +2617,6 @@ namespace C1.Phone.PdfViewer
 		{
 			string fieldType = AnnotationHelper.GetFieldType(annot);
 			string fullName = AnnotationHelper.GetFieldFullName(annot);
-
-			PdfObject parent = AnnotationHelper.GetParent(annot);
 
 			uint Ff = AnnotationHelper.GetFf(annot);
 			switch (fieldType)
@@ -3317,8 +3296,7 @@ namespace C1.Phone.PdfViewer
 			}
 
 			uint Ff = uint.Parse(obj.ToString());
-			var isCombobox = IsCombobox(Ff);
-			if (isCombobox)
+			if (IsCombobox(Ff))
 			{
 				return ShowFormComboBox(annot);
 			}
@@ -3797,7 +3775,7 @@ namespace C1.Phone.PdfViewer
 
 		private void AddTextStickyNote(BinaryReader br, Dictionary<string, object> annot)
 		{
-			((UIElement)this._gState.Canvas).Clip = null;
+			this._gState.Canvas.Clip = null;
 			Canvas noteCanvas = new Canvas();
 			this._gState.Canvas.Children.Add(noteCanvas);
 			this._gState.Canvas = noteCanvas;
@@ -3899,8 +3877,7 @@ namespace C1.Phone.PdfViewer
 
 		private void AddImage(PdfObject xObject)
 		{
-			FrameworkElement internalImage = null;
-			internalImage = InitialImageElement(Equals(xObject.GetValue(PdfObject.title_ImageMask) ?? xObject.GetValue(PdfObject.title_IM), PdfObject.title_true));
+			FrameworkElement internalImage = InitialImageElement(Equals(xObject.GetValue(PdfObject.title_ImageMask) ?? xObject.GetValue(PdfObject.title_IM), PdfObject.title_true));
 
 			ImageSource source = xObject.ImageSource;
 			if (source == null)
@@ -3960,8 +3937,7 @@ namespace C1.Phone.PdfViewer
 			// An image is drawn as a unit square flipped vertically, because image rows run
 			// top-down while PDF y runs upward. The current matrix then scales it to its real
 			// size.
-			Matrix imgMatrix = new Matrix(1, 0, 0, -1, 0, 1);
-			internalImage.RenderTransform = new MatrixTransform { Matrix = imgMatrix };
+			internalImage.RenderTransform = new MatrixTransform { Matrix = new Matrix(1, 0, 0, -1, 0, 1) };
 			_gState.ApplyTransforms(internalImage);
 
 			this._gState.Canvas.Children.Add(internalImage);
@@ -3988,8 +3964,7 @@ namespace C1.Phone.PdfViewer
 			internalImage.HorizontalAlignment = HorizontalAlignment.Left;
 			internalImage.VerticalAlignment = VerticalAlignment.Top;
 			internalImage.Width = internalImage.Height = 1;
-			Matrix imgMatrix = new Matrix(1, 0, 0, -1, 0, 1);
-			internalImage.RenderTransform = new MatrixTransform { Matrix = imgMatrix };
+			internalImage.RenderTransform = new MatrixTransform { Matrix = new Matrix(1, 0, 0, -1, 0, 1) };
 			_gState.ApplyTransforms(internalImage);
 
 			return internalImage;
@@ -4014,8 +3989,7 @@ namespace C1.Phone.PdfViewer
 
 		private double PopDouble()
 		{
-			object o = _stack.Pop();
-			return Util.ParseDouble(o);
+			return Util.ParseDouble(_stack.Pop());
 		}
 
 		private bool TryPopDouble(out double d)

@@ -52,8 +52,7 @@ namespace C1.Phone.PdfViewer
             if (dic.TryGetValue("/ShadingType", out type) && type != null && double.TryParse(type.ToString(), out shaderType))
             {
                 // The value is truncated, so "2" and "2.0" both select the axial shader.
-                int t = (int)shaderType;
-                switch (t)
+                switch ((int)shaderType)
                 {
                     case PdfShader.AXIAL_SHADING:
                         shader = new ShaderType2();
