@@ -2625,14 +2625,14 @@ namespace C1.Phone.PdfViewer
 					////列出所有显示的字符
 					string renderString = "";
 					double tfs = 0;
-					PdfObject dicFont = null;
+					PdfObject font = null;
 					Func<string, bool> onExecutingCommand = delegate(string tok)
 					{
 						if (tok == PdfParser.commandSetFontAndSize)
 						{
 							tfs = PopDouble();
 							var fontID = _stack.Pop();
-							dicFont = _tState.FontObject = _page.GetFont(fontID.ToString());
+							font = _tState.FontObject = _page.GetFont(fontID.ToString());
 							// Returning false stops the operator from drawing. The appearance text
 							// is collected into the form control instead of being painted.
 							return false;
@@ -2679,7 +2679,7 @@ namespace C1.Phone.PdfViewer
 					}
 					else
 					{
-						var textBox = ShowFormTextBox(annot, dicFont);
+						var textBox = ShowFormTextBox(annot, font);
 						SetAppearance(textBox, annot);
 						textBox.Text = renderString;
 						if (tfs > 0)
@@ -2725,7 +2725,7 @@ namespace C1.Phone.PdfViewer
 
 							return false;
 						}
-						else if (tok == "TJ") // Show text
+						else if (tok == PdfParser.commandShowTextArray)
 						{
 							byte[] txt = (_stack.Pop() as List<object> ?? new List<object>()).OfType<byte[]>().SelectMany(b => b).ToArray();
 							if (txt != null)
@@ -2735,7 +2735,7 @@ namespace C1.Phone.PdfViewer
 
 							return false;
 						}
-						else if (tok == "F" || tok == "f")
+						else if (tok == PdfParser.commandFillAlt || tok == PdfParser.commandFill)
 						{
 							// Fill operators are suppressed only for list boxes.
 							return !(control is ListBox);
@@ -2803,7 +2803,7 @@ namespace C1.Phone.PdfViewer
 					string btnRenderString = "";
 					Func<string, bool> onButtonCommand = delegate(string tok)
 					{
-						if (tok == "Tj" || tok == "TJ")
+						if (tok == PdfParser.commandShowText || tok == PdfParser.commandShowTextArray)
 						{
 							object btnOperand = _stack.Pop();
 							byte[] btnTxt = btnOperand as byte[] ?? (btnOperand as List<object> ?? new List<object>()).OfType<byte[]>().SelectMany(b => b).ToArray();
