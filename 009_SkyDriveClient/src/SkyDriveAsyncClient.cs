@@ -1388,7 +1388,7 @@ namespace SkyDriveClient
         /// gets 15 seconds. Every failure, including a failed renewal, comes back as Error with a
         /// null stream.
         /// </summary>
-        public Task<DownloadFileEnevtAgrs> DownloadFilesAsync(string fileID, object state, bool useBuffering)
+        public Task<DownloadFileEventArgs> DownloadFilesAsync(string fileID, object state, bool useBuffering)
         {
             return Task.Run(async () =>
             {
@@ -1399,10 +1399,10 @@ namespace SkyDriveClient
                     if (!result)
                     {
                         // The CannotRenewToken result built here is not the one returned.
-                        DownloadFileEnevtAgrs args2 = new DownloadFileEnevtAgrs(OperationResult.CannotRenewToken, state, "", null);
+                        DownloadFileEventArgs args2 = new DownloadFileEventArgs(OperationResult.CannotRenewToken, state, "", null);
                         this.resetOperation();
 
-                        return new DownloadFileEnevtAgrs(OperationResult.Error, state, "", null);
+                        return new DownloadFileEventArgs(OperationResult.Error, state, "", null);
                     }
                 }
 
@@ -1424,13 +1424,13 @@ namespace SkyDriveClient
                         HttpWebResponse resp1 = response1.Result as HttpWebResponse;
                         Stream nx = null;
                         nx = resp1.GetResponseStream();
-                        DownloadFileEnevtAgrs args1 = new DownloadFileEnevtAgrs(OperationResult.Done, state, "", nx);
+                        DownloadFileEventArgs args1 = new DownloadFileEventArgs(OperationResult.Done, state, "", nx);
 
                         return args1;
                     }
                     catch
                     {
-                        return new DownloadFileEnevtAgrs(OperationResult.Error, state, "", null);
+                        return new DownloadFileEventArgs(OperationResult.Error, state, "", null);
                     }
                 }
             }, _cancelProcess.Token);
@@ -1440,7 +1440,7 @@ namespace SkyDriveClient
         /// Fetches any URL, for example one from GetDirectUrl, with a 60-second wait. A failed
         /// renewal is returned as CannotRenewToken.
         /// </summary>
-        public Task<DownloadFileEnevtAgrs> DownloadUrlAsync(string url, bool useBuffering)
+        public Task<DownloadFileEventArgs> DownloadUrlAsync(string url, bool useBuffering)
         {
             return Task.Run(async () =>
             {
@@ -1450,7 +1450,7 @@ namespace SkyDriveClient
                     var result = await this.RenewToken(null);
                     if (!result)
                     {
-                        DownloadFileEnevtAgrs args2 = new DownloadFileEnevtAgrs(OperationResult.CannotRenewToken, null, "", null);
+                        DownloadFileEventArgs args2 = new DownloadFileEventArgs(OperationResult.CannotRenewToken, null, "", null);
                         this.resetOperation();
 
                         return args2;
@@ -1475,13 +1475,13 @@ namespace SkyDriveClient
                         HttpWebResponse resp1 = response1.Result as HttpWebResponse;
                         Stream nx = null;
                         nx = resp1.GetResponseStream();
-                        DownloadFileEnevtAgrs args1 = new DownloadFileEnevtAgrs(OperationResult.Done, null, "", nx);
+                        DownloadFileEventArgs args1 = new DownloadFileEventArgs(OperationResult.Done, null, "", nx);
 
                         return args1;
                     }
                     catch
                     {
-                        return new DownloadFileEnevtAgrs(OperationResult.Error, null, "", null);
+                        return new DownloadFileEventArgs(OperationResult.Error, null, "", null);
                     }
                 }
             }, _cancelProcess.Token);
@@ -1491,7 +1491,7 @@ namespace SkyDriveClient
         /// Fetches a photo's picture. size is passed as the type parameter. The format places
         /// photo_id at {0}, the token at {1} and size at {2}. The wait is 15 seconds.
         /// </summary>
-        public Task<DownloadFileEnevtAgrs> DownloadThumbnailAsync(string photo_id, string size, bool useBuffering)
+        public Task<DownloadFileEventArgs> DownloadThumbnailAsync(string photo_id, string size, bool useBuffering)
         {
             return Task.Run(async () =>
             {
@@ -1501,7 +1501,7 @@ namespace SkyDriveClient
                     var result = await this.RenewToken(null);
                     if (!result)
                     {
-                        DownloadFileEnevtAgrs args2 = new DownloadFileEnevtAgrs(OperationResult.CannotRenewToken, null, "", null);
+                        DownloadFileEventArgs args2 = new DownloadFileEventArgs(OperationResult.CannotRenewToken, null, "", null);
                         this.resetOperation();
 
                         return args2;
@@ -1526,13 +1526,13 @@ namespace SkyDriveClient
                         HttpWebResponse resp1 = response1.Result as HttpWebResponse;
                         Stream nx = null;
                         nx = resp1.GetResponseStream();
-                        DownloadFileEnevtAgrs args1 = new DownloadFileEnevtAgrs(OperationResult.Done, null, "", nx);
+                        DownloadFileEventArgs args1 = new DownloadFileEventArgs(OperationResult.Done, null, "", nx);
 
                         return args1;
                     }
                     catch
                     {
-                        return new DownloadFileEnevtAgrs(OperationResult.Error, null, "", null);
+                        return new DownloadFileEventArgs(OperationResult.Error, null, "", null);
                     }
                 }
             }, _cancelProcess.Token);

@@ -442,7 +442,7 @@ namespace SkyDriveClient
         {
             if (OnDownloadFileComplete != null)
             {
-                DownloadFileEnevtAgrs args = new DownloadFileEnevtAgrs(OperationResult.Canceled, null, "Canceled", null);
+                DownloadFileEventArgs args = new DownloadFileEventArgs(OperationResult.Canceled, null, "Canceled", null);
                 OnDownloadFileComplete.Invoke(this, args);
             }
         }
@@ -847,7 +847,7 @@ namespace SkyDriveClient
         public event OperationProgressEventHandler OnUploadProgressChanged;
         public delegate void GetFilesEventHandler(object sender, GetFilesEventArgs e);
         public event GetFilesEventHandler OnGetFilesComplete;
-        public delegate void DownloadFileEventHandler(object sender, DownloadFileEnevtAgrs e);
+        public delegate void DownloadFileEventHandler(object sender, DownloadFileEventArgs e);
         public event DownloadFileEventHandler OnDownloadFileComplete;
         public delegate void CreateFolderEventHandler(object sender, CreateFolderEventArgs e);
         public event CreateFolderEventHandler OnCreateFolderComplete;
@@ -1450,7 +1450,7 @@ namespace SkyDriveClient
             HttpWebRequest result = (HttpWebRequest)WebRequest.Create(GenerateDownloadFilesUrl(fileID));
             currentRequest = result;
             result.Method = "GET";
-            DownloadFileAgruments argument = new DownloadFileAgruments();
+            DownloadFileArguments argument = new DownloadFileArguments();
             argument.Request = result;
             argument.State = state;
             result.BeginGetResponse(new AsyncCallback(StartDownloadFilesAsync), argument);
@@ -1458,7 +1458,7 @@ namespace SkyDriveClient
 
         private void StartDownloadFilesAsync(IAsyncResult e)
         {
-            DownloadFileAgruments args = (DownloadFileAgruments)e.AsyncState;
+            DownloadFileArguments args = (DownloadFileArguments)e.AsyncState;
             HttpWebResponse result = null;
             Stream stream = null;
             try
@@ -1468,7 +1468,7 @@ namespace SkyDriveClient
 
                 if (OnDownloadFileComplete != null)
                 {
-                    DownloadFileEnevtAgrs eargs = new DownloadFileEnevtAgrs(OperationResult.Done, args.State, "", stream);
+                    DownloadFileEventArgs eargs = new DownloadFileEventArgs(OperationResult.Done, args.State, "", stream);
                     OnDownloadFileComplete.Invoke(this, eargs);
                 }
             }
@@ -1485,13 +1485,13 @@ namespace SkyDriveClient
 
                     if (OnDownloadFileComplete != null && error != "")
                     {
-                        DownloadFileEnevtAgrs eargs = new DownloadFileEnevtAgrs(OperationResult.Error, args.State, error, null);
+                        DownloadFileEventArgs eargs = new DownloadFileEventArgs(OperationResult.Error, args.State, error, null);
                         OnDownloadFileComplete.Invoke(this, eargs);
                     }
                 }
                 else if (OnDownloadFileComplete != null)
                 {
-                    DownloadFileEnevtAgrs eargs = new DownloadFileEnevtAgrs(OperationResult.Error, args.State, exc.Message, null);
+                    DownloadFileEventArgs eargs = new DownloadFileEventArgs(OperationResult.Error, args.State, exc.Message, null);
                     OnDownloadFileComplete.Invoke(this, eargs);
                 }
             }
