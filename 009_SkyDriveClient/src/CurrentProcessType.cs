@@ -12,7 +12,7 @@ namespace SkyDriveClient
         /// <summary>
         /// Logging in to SkyDrive
         /// </summary>
-        Logginin,
+        LoggingIn,
         /// <summary>
         /// Uploading file to server
         /// </summary>

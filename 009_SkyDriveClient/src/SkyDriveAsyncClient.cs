@@ -185,7 +185,7 @@ namespace SkyDriveClient
                     _isFirst = true;
                     GenerateLoginUrl();
 
-                    this._currentProcessType = CurrentProcessType.Logginin;
+                    this._currentProcessType = CurrentProcessType.LoggingIn;
                     try
                     {
                         var taskUILogin = doLogin();
@@ -441,7 +441,7 @@ namespace SkyDriveClient
         /// </summary>
         private void CancelProcess()
         {
-            if (this._currentProcessType == CurrentProcessType.Logginin)
+            if (this._currentProcessType == CurrentProcessType.LoggingIn)
             {
                 this._currentProcessType = CurrentProcessType.Idle;
                 ClosePopup();
@@ -1666,7 +1666,7 @@ namespace SkyDriveClient
         /// PUTs property to the item's URL as the whole request body. The caller must pass complete
         /// JSON. It is written unchanged.
         /// </summary>
-        public Task<UpdateFileEventArgs> UpdateFilePropertryAsync(object state, string file, string property)
+        public Task<UpdateFileEventArgs> UpdateFilePropertyAsync(object state, string file, string property)
         {
             var updateTaskCompl = new TaskCompletionSource<UpdateFileEventArgs>();
             _cancelProcess = new CancellationTokenSource();
@@ -1834,7 +1834,7 @@ namespace SkyDriveClient
         /// Returns the item's read-only link in the result. It is an empty string if the response
         /// has no "link" field. The token is renewed first if it has expired.
         /// </summary>
-        public Task<ShareLinkArgs> ShareLinkPropertryAsync(string file)
+        public Task<ShareLinkArgs> ShareLinkPropertyAsync(string file)
         {
 
             var shareLinkCompl = new TaskCompletionSource<ShareLinkArgs>();

@@ -156,7 +156,7 @@ namespace SkyDriveClient
             // again.
             _isFirst = true;
             GenerateLoginUrl();
-            _currentProcessType = CurrentProcessType.Logginin;
+            _currentProcessType = CurrentProcessType.LoggingIn;
 
             ShowLoginPage();
         }
@@ -311,7 +311,7 @@ namespace SkyDriveClient
         /// </summary>
         private void CancelProcess(string text)
         {
-            if (_currentProcessType == CurrentProcessType.Logginin)
+            if (_currentProcessType == CurrentProcessType.LoggingIn)
             {
                 ClosePopup();
                 if (OnLoginComplete != null)
@@ -725,7 +725,7 @@ namespace SkyDriveClient
         /// OnShareLinkComplete. It throws when no token is held and does not check whether another
         /// operation is running.
         /// </summary>
-        public void ShareLinkPropertryAsync(object state, string file)
+        public void ShareLinkPropertyAsync(object state, string file)
         {
             if (UserToken != null)
             {
@@ -856,7 +856,7 @@ namespace SkyDriveClient
         /// Sends the property JSON in a PUT to the file's URL. This blocks the calling thread for
         /// up to 60 seconds while it waits for the request stream.
         /// </summary>
-        public void UpdateFilePropertryAsync(object state, string file, string property)
+        public void UpdateFilePropertyAsync(object state, string file, string property)
         {
             if (UserToken != null)
             {
@@ -1608,10 +1608,10 @@ namespace SkyDriveClient
             args.FolderDescription = description;
             args.Request = result;
             args.State = state;
-            result.BeginGetRequestStream(new AsyncCallback(GetRequestStreamForFolderCreeation), args);
+            result.BeginGetRequestStream(new AsyncCallback(GetRequestStreamForFolderCreation), args);
         }
 
-        private void GetRequestStreamForFolderCreeation(IAsyncResult e)
+        private void GetRequestStreamForFolderCreation(IAsyncResult e)
         {
             var args = e.AsyncState as FolderCreateArguments;
 

@@ -430,7 +430,7 @@ namespace WPTcpConnections.FileSystemProviders
             {
                 // The new name is spliced into a JSON body as given, so a quote or backslash in
                 // toName changes the request. Any exception is reported as false.
-                var updateResult = _client.UpdateFilePropertryAsync(null, fromName, "{ \"name\":\"" + toName + "\" }").Result;
+                var updateResult = _client.UpdateFilePropertyAsync(null, fromName, "{ \"name\":\"" + toName + "\" }").Result;
                 return (updateResult.Result == OperationResult.Done);
             }
             catch
@@ -775,7 +775,7 @@ namespace WPTcpConnections.FileSystemProviders
             return Task.Run<string>(async () =>
             {
                 string link = null;
-                var result = await _client.ShareLinkPropertryAsync(file.NativeID);
+                var result = await _client.ShareLinkPropertyAsync(file.NativeID);
                 if (result.Result == OperationResult.Done)
                 {
                     link = result.Link;
