@@ -113,8 +113,7 @@ namespace SkyDriveClient
             if (Scope.Length > 0) Scope = Scope.Remove(Scope.Length - 3, 3);
             if (loadDefToken)
             {
-                var data = IsolatedStorageSettings.ApplicationSettings.Contains(IsoSettingsName);
-                if (data)
+                if (IsolatedStorageSettings.ApplicationSettings.Contains(IsoSettingsName))
                     this.UserToken = IsolatedStorageSettings.ApplicationSettings[IsoSettingsName] as LiveUserToken;
             }
             if (!string.IsNullOrEmpty(loginText)) LoginText = loginText;
@@ -151,8 +150,8 @@ namespace SkyDriveClient
                 if (this.UserToken != null && !string.IsNullOrEmpty(this.UserToken.RefreshToken) && this.UserToken.ExpiresIn < DateTime.Now)
                 {
                     //Attemp to renew token
-                    var r = await RenewToken(null);
-                    if(r)
+                    var renewed = await RenewToken(null);
+                    if(renewed)
                     {
                         var result1 = new LoginResultEventArgs(LoginResult.Logged, "");
                         if (OnTokenChanged != null) OnTokenChanged(this, new EventArgs());
@@ -161,8 +160,8 @@ namespace SkyDriveClient
                     }
                     else
                     {
-                        var result1x = new LoginResultEventArgs(LoginResult.CannotRenewToken, "");
-                        this.loginCompletionSource.SetResult(result1x);
+                        var result1 = new LoginResultEventArgs(LoginResult.CannotRenewToken, "");
+                        this.loginCompletionSource.SetResult(result1);
                         return;
                     }
 
@@ -188,9 +187,8 @@ namespace SkyDriveClient
                     this._currentProcessType = CurrentProcessType.LoggingIn;
                     try
                     {
-                        var taskUILogin = doLogin();
-                        var r = await taskUILogin;
-                        this.loginCompletionSource.SetResult(r);
+                        var loginResult = await doLogin();
+                        this.loginCompletionSource.SetResult(loginResult);
                     }
                     catch
                     {
@@ -238,12 +236,11 @@ namespace SkyDriveClient
                               {"refresh_token", UserToken.RefreshToken},
                               {"grant_type", "refresh_token"},
                          };
-                var args = taskArgs;
 
                 StringBuilder formBody = new StringBuilder();
                 // Each value is URL-encoded and the pairs are joined with '&'. The form is then
                 // sent as the query string of a GET to the token endpoint.
-                foreach (var arg in args)
+                foreach (var arg in taskArgs)
                 {
                     if (formBody.Length > 0) formBody.Append("&");
                     string encodedArg = HttpUtility.UrlEncode(arg.Value);
@@ -270,13 +267,13 @@ namespace SkyDriveClient
                                     using (Stream stream = response.GetResponseStream())
                                     {
                                         DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(WindowsLiveAuthorizationCode));
-                                        WindowsLiveAuthorizationCode win = ser.ReadObject(stream) as WindowsLiveAuthorizationCode;
+                                        WindowsLiveAuthorizationCode authCode = ser.ReadObject(stream) as WindowsLiveAuthorizationCode;
                                         // The server may issue a new refresh token, so both tokens
                                         // are replaced.
-                                        UserToken.RefreshToken = win.RefreshToken;
-                                        UserToken.Token = win.AccessToken;
+                                        UserToken.RefreshToken = authCode.RefreshToken;
+                                        UserToken.Token = authCode.AccessToken;
                                         int expires = 0;
-                                        if (int.TryParse(win.ExpiresIn, out expires))
+                                        if (int.TryParse(authCode.ExpiresIn, out expires))
                                         {
                                             // Sets the expiry 20 seconds early, so a token is
                                             // renewed before the server rejects it. expires_in
@@ -481,17 +478,17 @@ namespace SkyDriveClient
             }
             if (e.Uri.AbsoluteUri.ToLower().Contains(ServiceUrl.Of("https://oauth.live.com/desktop?code")))
             {
-                string d = e.Uri.AbsoluteUri.Remove(0, e.Uri.AbsoluteUri.IndexOf('?') + 1);
-                string[] param = d.Split('=', '&');
+                string query = e.Uri.AbsoluteUri.Remove(0, e.Uri.AbsoluteUri.IndexOf('?') + 1);
+                string[] param = query.Split('=', '&');
                 if (param[0] == "code")
                 {
                     this.TokenCode = param[1];
                     // Exchanges the authorization code for tokens. The redirect_uri must match the
                     // one in LoginUrl exactly, or the exchange is refused.
-                    string completeUrl = "client_id=" + AppID + "&redirect_uri=https%3A%2F%2Foauth.live.com%2Fdesktop&client_secret=" + SecretID + "&code=" + this.TokenCode + "&grant_type=authorization_code";
-                    string requestURL = ServiceUrl.Of("https://oauth.live.com/token?" + completeUrl);
-                    var _currentRequest = (HttpWebRequest)HttpWebRequest.Create(requestURL);
-                    _currentRequest.BeginGetResponse(new AsyncCallback((result) =>
+                    string content = "client_id=" + AppID + "&redirect_uri=https%3A%2F%2Foauth.live.com%2Fdesktop&client_secret=" + SecretID + "&code=" + this.TokenCode + "&grant_type=authorization_code";
+                    string requestURL = ServiceUrl.Of("https://oauth.live.com/token?" + content);
+                    var request = (HttpWebRequest)HttpWebRequest.Create(requestURL);
+                    request.BeginGetResponse(new AsyncCallback((result) =>
                     {
 
                         HttpWebRequest req = result.AsyncState as HttpWebRequest;
@@ -502,12 +499,11 @@ namespace SkyDriveClient
                                 using (Stream stream = resp.GetResponseStream())
                                 {
                                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(WindowsLiveAuthorizationCode));
-                                    WindowsLiveAuthorizationCode win = ser.ReadObject(stream) as WindowsLiveAuthorizationCode;
-                                    string token = win.AccessToken;
-                                    RefreshToken = win.RefreshToken;
+                                    WindowsLiveAuthorizationCode authCode = ser.ReadObject(stream) as WindowsLiveAuthorizationCode;
+                                    RefreshToken = authCode.RefreshToken;
                                     // The code itself is kept in the token alongside the access
                                     // and refresh tokens.
-                                    UserToken = new LiveUserToken(win.AccessToken, win.ExpiresIn, param[1], win.RefreshToken);
+                                    UserToken = new LiveUserToken(authCode.AccessToken, authCode.ExpiresIn, param[1], authCode.RefreshToken);
                                     LoginResultEventArgs login = new LoginResultEventArgs(LoginResult.Logged, "");
                                     SaveToIsolatedStorage();
                                     uiLoginCompletionSource.SetResult(login);
@@ -520,7 +516,7 @@ namespace SkyDriveClient
                             uiLoginCompletionSource.SetResult(loginResult);
                         }
 
-                    }), _currentRequest);
+                    }), request);
                     // The popup closes and the state goes Idle as soon as the code is seen. The
                     // login result arrives later from the token request callback, which completes
                     // uiLoginCompletionSource.
@@ -789,8 +785,7 @@ namespace SkyDriveClient
                                         // Cancellation is checked only after the whole body has
                                         // been read and parsed. A cancel during the read still
                                         // costs the full download.
-                                        bool ff = this._cancelProcess.Token.IsCancellationRequested;
-                                        if (ff)
+                                        if (this._cancelProcess.Token.IsCancellationRequested)
                                         {
                                             GetFilesEventArgs canceled = new GetFilesEventArgs(OperationResult.Canceled, null, null, "Canceled", folder);
                                             this._currentProcessType = CurrentProcessType.Idle;
@@ -972,15 +967,15 @@ namespace SkyDriveClient
                     AutoCloseStream = autoCloseStream,
                 };
                 string url = GenerateUploadUrl(args);
-                var _currentRequest = HttpWebRequest.Create(url) as HttpWebRequest;
-                _currentRequest.Method = "PUT";
+                var request = HttpWebRequest.Create(url) as HttpWebRequest;
+                request.Method = "PUT";
                 // With write buffering off, ContentLength must be set before the request stream is
                 // opened. Exactly streamSize bytes must then be written, or the request fails.
-                _currentRequest.AllowWriteStreamBuffering = false;
+                request.AllowWriteStreamBuffering = false;
 
-                _currentRequest.ContentLength = streamSize;
+                request.ContentLength = streamSize;
                        
-                Task<Stream> requestStreamTask = Task<Stream>.Factory.FromAsync(_currentRequest.BeginGetRequestStream, _currentRequest.EndGetRequestStream, _currentRequest);
+                Task<Stream> requestStreamTask = Task<Stream>.Factory.FromAsync(request.BeginGetRequestStream, request.EndGetRequestStream, request);
                 // Opening the request stream has 60 seconds. On timeout, cancel or a failed
                 // connection the file stream is closed only if the caller gave ownership with
                 // autoCloseStream.
@@ -1064,7 +1059,7 @@ namespace SkyDriveClient
                             args.FileStream.Close();
                         }
 
-                        Task<WebResponse> response = Task<WebResponse>.Factory.FromAsync(_currentRequest.BeginGetResponse, _currentRequest.EndGetResponse, _currentRequest);
+                        Task<WebResponse> response = Task<WebResponse>.Factory.FromAsync(request.BeginGetResponse, request.EndGetResponse, request);
                         // The server gets 60 seconds after the body is sent to answer with the new
                         // item's id and source.
                         if (!response.Wait(60000, _cancelProcess.Token))
@@ -1141,7 +1136,7 @@ namespace SkyDriveClient
                                 args.FileStream.Close();
                             }
                             requestStream.Close();
-                            _currentRequest.Abort();
+                            request.Abort();
                             // After aborting, a requested cancel turns the result into Canceled.
                             // Otherwise it stays Error.
                             if (_cancelProcess.IsCancellationRequested) res.Result = OperationResult.Canceled;
@@ -1240,11 +1235,11 @@ namespace SkyDriveClient
                 try
                 {
                     _currentProcessType = CurrentProcessType.CreatingFolder;
-                    var _currentRequest = (HttpWebRequest) HttpWebRequest.Create(GenerateCreateFolderUrl(destinationFolder, folderName));
-                    _currentRequest.Method = "POST";
-                    _currentRequest.ContentType = "application/json";
+                    var request = (HttpWebRequest) HttpWebRequest.Create(GenerateCreateFolderUrl(destinationFolder, folderName));
+                    request.Method = "POST";
+                    request.ContentType = "application/json";
                     var dataReady = new AutoResetEvent(false);
-                    Task<Stream> requestStreamTask = Task<Stream>.Factory.FromAsync(_currentRequest.BeginGetRequestStream, _currentRequest.EndGetRequestStream, _currentRequest);
+                    Task<Stream> requestStreamTask = Task<Stream>.Factory.FromAsync(request.BeginGetRequestStream, request.EndGetRequestStream, request);
 
                     // The request stream task is awaited through Result, with no timeout, unlike
                     // the response wait below.
@@ -1257,7 +1252,7 @@ namespace SkyDriveClient
                         writer.Flush();
                     }
                     {
-                        Task<WebResponse> response = Task<WebResponse>.Factory.FromAsync(_currentRequest.BeginGetResponse, _currentRequest.EndGetResponse, _currentRequest);
+                        Task<WebResponse> response = Task<WebResponse>.Factory.FromAsync(request.BeginGetResponse, request.EndGetResponse, request);
                         try
                         {
                             if (!response.Wait(60000))
@@ -1312,8 +1307,6 @@ namespace SkyDriveClient
                                 {
                                     var wex = ex as WebException;
 
-                                    // This status text is not used further.
-                                    string lol = wex.Status.ToString();
                                     if (expiredToken(wex))
                                     {
                                         args.Result = OperationResult.TokenExpired;
@@ -1409,24 +1402,21 @@ namespace SkyDriveClient
                 {
                     try
                     {
-                        HttpWebRequest _currentRequest = (HttpWebRequest)HttpWebRequest.Create(GenerateDownloadFilesUrl(fileID));
+                        HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(GenerateDownloadFilesUrl(fileID));
                         // With buffering off, the stream can be read while the body is still
                         // arriving, instead of after the whole file has been loaded into memory.
-                        _currentRequest.AllowReadStreamBuffering = useBuffering;
-                        _currentRequest.Method = "GET";
+                        request.AllowReadStreamBuffering = useBuffering;
+                        request.Method = "GET";
 
-                        Task<WebResponse> response1 = Task<WebResponse>.Factory.FromAsync(_currentRequest.BeginGetResponse, _currentRequest.EndGetResponse, _currentRequest);
-                        if (!response1.Wait(15000, this._cancelProcess.Token))
+                        Task<WebResponse> response = Task<WebResponse>.Factory.FromAsync(request.BeginGetResponse, request.EndGetResponse, request);
+                        if (!response.Wait(15000, this._cancelProcess.Token))
                         {
                             throw new Exception("Timeout");
                         }
 
-                        HttpWebResponse resp1 = response1.Result as HttpWebResponse;
-                        Stream nx = null;
-                        nx = resp1.GetResponseStream();
-                        DownloadFileEventArgs args1 = new DownloadFileEventArgs(OperationResult.Done, state, "", nx);
-
-                        return args1;
+                        HttpWebResponse resp = response.Result as HttpWebResponse;
+                        Stream stream = resp.GetResponseStream();
+                        return new DownloadFileEventArgs(OperationResult.Done, state, "", stream);
                     }
                     catch
                     {
@@ -1462,22 +1452,19 @@ namespace SkyDriveClient
                 {
                     try
                     {
-                        HttpWebRequest _currentRequest = (HttpWebRequest)HttpWebRequest.Create(url);
-                        _currentRequest.AllowReadStreamBuffering = useBuffering;
-                        _currentRequest.Method = "GET";
+                        HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(url);
+                        request.AllowReadStreamBuffering = useBuffering;
+                        request.Method = "GET";
 
-                        Task<WebResponse> response1 = Task<WebResponse>.Factory.FromAsync(_currentRequest.BeginGetResponse, _currentRequest.EndGetResponse, _currentRequest);
-                        if (!response1.Wait(60000, this._cancelProcess.Token))
+                        Task<WebResponse> response = Task<WebResponse>.Factory.FromAsync(request.BeginGetResponse, request.EndGetResponse, request);
+                        if (!response.Wait(60000, this._cancelProcess.Token))
                         {
                             throw new Exception("Timeout");
                         }
 
-                        HttpWebResponse resp1 = response1.Result as HttpWebResponse;
-                        Stream nx = null;
-                        nx = resp1.GetResponseStream();
-                        DownloadFileEventArgs args1 = new DownloadFileEventArgs(OperationResult.Done, null, "", nx);
-
-                        return args1;
+                        HttpWebResponse resp = response.Result as HttpWebResponse;
+                        Stream stream = resp.GetResponseStream();
+                        return new DownloadFileEventArgs(OperationResult.Done, null, "", stream);
                     }
                     catch
                     {
@@ -1513,22 +1500,19 @@ namespace SkyDriveClient
                 {
                     try
                     {
-                        HttpWebRequest _currentRequest = (HttpWebRequest)HttpWebRequest.Create(string.Format(ServiceUrl.Of("https://apis.live.net/v5.0/") + "{0}/picture?type={2}&access_token={1}",photo_id,UserToken.Token, size));
-                        _currentRequest.AllowReadStreamBuffering = useBuffering;
-                        _currentRequest.Method = "GET";
+                        HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(string.Format(ServiceUrl.Of("https://apis.live.net/v5.0/") + "{0}/picture?type={2}&access_token={1}",photo_id,UserToken.Token, size));
+                        request.AllowReadStreamBuffering = useBuffering;
+                        request.Method = "GET";
 
-                        Task<WebResponse> response1 = Task<WebResponse>.Factory.FromAsync(_currentRequest.BeginGetResponse, _currentRequest.EndGetResponse, _currentRequest);
-                        if (!response1.Wait(15000, this._cancelProcess.Token))
+                        Task<WebResponse> response = Task<WebResponse>.Factory.FromAsync(request.BeginGetResponse, request.EndGetResponse, request);
+                        if (!response.Wait(15000, this._cancelProcess.Token))
                         {
                             throw new Exception("Timeout");
                         }
 
-                        HttpWebResponse resp1 = response1.Result as HttpWebResponse;
-                        Stream nx = null;
-                        nx = resp1.GetResponseStream();
-                        DownloadFileEventArgs args1 = new DownloadFileEventArgs(OperationResult.Done, null, "", nx);
-
-                        return args1;
+                        HttpWebResponse resp = response.Result as HttpWebResponse;
+                        Stream stream = resp.GetResponseStream();
+                        return new DownloadFileEventArgs(OperationResult.Done, null, "", stream);
                     }
                     catch
                     {
@@ -1580,9 +1564,9 @@ namespace SkyDriveClient
 
 
                 string url = GenerateUpdateUrl(what);
-                var _currentRequest = HttpWebRequest.Create(url) as HttpWebRequest;
-                _currentRequest.Method = isCopy ? "COPY" : "MOVE";
-                _currentRequest.ContentType = "application/json";
+                var request = HttpWebRequest.Create(url) as HttpWebRequest;
+                request.Method = isCopy ? "COPY" : "MOVE";
+                request.ContentType = "application/json";
 
                 // The request stream is collected through a callback and a wait handle, so the
                 // pool thread waits at most 60 seconds. A failed EndGetRequestStream leaves stream
@@ -1593,7 +1577,7 @@ namespace SkyDriveClient
                 {
                     try
                     {
-                        stream = _currentRequest.EndGetRequestStream(asynchronousResult);
+                        stream = request.EndGetRequestStream(asynchronousResult);
                     }
                     catch
                     {
@@ -1601,7 +1585,7 @@ namespace SkyDriveClient
                     }
                     dataReady.Set();
                 };
-                _currentRequest.BeginGetRequestStream(gsCallback, null);
+                request.BeginGetRequestStream(gsCallback, null);
                 if (!dataReady.WaitOne(60000))
                 {
                     StandardOperationArgs result = new StandardOperationArgs(OperationResult.Timeout, "", null);
@@ -1616,12 +1600,12 @@ namespace SkyDriveClient
                         string content = "{ \"destination\" : \"" + toNameID + "\" }";
                         writer.Write(content);
                     }
-                    _currentRequest.BeginGetResponse(new AsyncCallback((e) =>
+                    request.BeginGetResponse(new AsyncCallback((e) =>
                     {
                         HttpWebResponse resp = null;
                         try
                         {
-                            resp = _currentRequest.EndGetResponse(e) as HttpWebResponse;
+                            resp = request.EndGetResponse(e) as HttpWebResponse;
                             if (resp == null)
                             {
                                 StandardOperationArgs result = new StandardOperationArgs(OperationResult.Error, "", null);
@@ -1694,9 +1678,9 @@ namespace SkyDriveClient
 
 
                 string url = GenerateUpdateUrl(file);
-                var _currentRequest = HttpWebRequest.Create(url) as HttpWebRequest;
-                _currentRequest.Method = "PUT";
-                _currentRequest.ContentType = "application/json";
+                var request = HttpWebRequest.Create(url) as HttpWebRequest;
+                request.Method = "PUT";
+                request.ContentType = "application/json";
                 
                 var dataReady = new AutoResetEvent(false);
                 Stream stream = null;
@@ -1704,7 +1688,7 @@ namespace SkyDriveClient
                 {
                     try
                     {
-                        stream = _currentRequest.EndGetRequestStream(asynchronousResult);
+                        stream = request.EndGetRequestStream(asynchronousResult);
                     }
                     catch
                     {
@@ -1712,7 +1696,7 @@ namespace SkyDriveClient
                     }
                     dataReady.Set();
                 };
-                _currentRequest.BeginGetRequestStream(gsCallback, null);
+                request.BeginGetRequestStream(gsCallback, null);
                 if (!dataReady.WaitOne(60000))
                 {
                     UpdateFileEventArgs result1 = new UpdateFileEventArgs(OperationResult.Timeout, "", state);
@@ -1731,7 +1715,7 @@ namespace SkyDriveClient
                 {
                     try
                     {
-                        _currentRequest.Abort();
+                        request.Abort();
                         stream.Close();
                         
                     }
@@ -1744,12 +1728,12 @@ namespace SkyDriveClient
                     updateTaskCompl.SetResult(result);
                     return;
                 }
-                _currentRequest.BeginGetResponse(new AsyncCallback((e) =>
+                request.BeginGetResponse(new AsyncCallback((e) =>
                 {
                     HttpWebResponse resp = null;
                     try
                     {
-                        resp = _currentRequest.EndGetResponse(e) as HttpWebResponse;
+                        resp = request.EndGetResponse(e) as HttpWebResponse;
                         if (resp == null)
                         {
                             UpdateFileEventArgs result = new UpdateFileEventArgs(OperationResult.Error, "", state);
@@ -1781,7 +1765,7 @@ namespace SkyDriveClient
                             }
                             else
                             {
-                                result = new UpdateFileEventArgs(OperationResult.Error, ((Exception)wex).Message, state);
+                                result = new UpdateFileEventArgs(OperationResult.Error, wex.Message, state);
                             }
 
                         }
@@ -1867,17 +1851,17 @@ namespace SkyDriveClient
 
 
                     string url = GenerateShareLink(file);
-                    var _currentRequest = HttpWebRequest.Create(url) as HttpWebRequest;
-                    _currentRequest.Method = "GET";
+                    var request = HttpWebRequest.Create(url) as HttpWebRequest;
+                    request.Method = "GET";
                     
 
-                _currentRequest.BeginGetResponse(new AsyncCallback((e) =>
+                request.BeginGetResponse(new AsyncCallback((e) =>
                     {
                         HttpWebResponse resp = null;
                         string output = "";
                         try
                         {
-                            resp = _currentRequest.EndGetResponse(e) as HttpWebResponse;
+                            resp = request.EndGetResponse(e) as HttpWebResponse;
                             if (resp == null)
                             {
                                 ShareLinkArgs result = new ShareLinkArgs(OperationResult.Error, "No response from server", null, null);
@@ -1890,10 +1874,10 @@ namespace SkyDriveClient
                             {
                                 outputResult = reader.ReadToEnd();
                             }
-                            JObject output2 = JObject.Parse(outputResult);
-                            if (output2["link"] != null)
+                            JObject data = JObject.Parse(outputResult);
+                            if (data["link"] != null)
                             {
-                                output = (string)output2["link"];
+                                output = (string)data["link"];
                             }
                             // The message text is passed unchanged even on success. Callers should
                             // look at the result code and the link.
@@ -1978,17 +1962,17 @@ namespace SkyDriveClient
 
 
                 string url = GenerateFileUrl(file);
-                var _currentRequest = HttpWebRequest.Create(url) as HttpWebRequest;
-                _currentRequest.Method = "DELETE";
+                var request = HttpWebRequest.Create(url) as HttpWebRequest;
+                request.Method = "DELETE";
 
 
 
-                _currentRequest.BeginGetResponse(new AsyncCallback((e) =>
+                request.BeginGetResponse(new AsyncCallback((e) =>
                 {
                     HttpWebResponse resp = null;
                     try
                     {
-                        resp = _currentRequest.EndGetResponse(e) as HttpWebResponse;
+                        resp = request.EndGetResponse(e) as HttpWebResponse;
                         if (resp == null)
                         {
                             StandardOperationArgs result = new StandardOperationArgs(OperationResult.Error, "", null);

@@ -235,12 +235,12 @@ namespace SkyDriveClient
             sp.Orientation = Orientation.Vertical;
             sp.VerticalAlignment = System.Windows.VerticalAlignment.Center;
 
-            TextBlock wb = new TextBlock();
-            wb.Text = RenewText;
-            wb.Foreground = new SolidColorBrush(Colors.White);
-            wb.FontSize = 30;
+            TextBlock textBlock = new TextBlock();
+            textBlock.Text = RenewText;
+            textBlock.Foreground = new SolidColorBrush(Colors.White);
+            textBlock.FontSize = 30;
 
-            sp.Children.Add(wb);
+            sp.Children.Add(textBlock);
             sp.Children.Add(pb);
 
 
@@ -316,8 +316,8 @@ namespace SkyDriveClient
                 ClosePopup();
                 if (OnLoginComplete != null)
                 {
-                    LoginResultEventArgs argss = new LoginResultEventArgs(LoginResult.Canceled, text);
-                    OnLoginComplete.Invoke(this, argss);
+                    LoginResultEventArgs args = new LoginResultEventArgs(LoginResult.Canceled, text);
+                    OnLoginComplete.Invoke(this, args);
                 }
             }
             else if (_currentProcessType == CurrentProcessType.Uploading)
@@ -413,8 +413,8 @@ namespace SkyDriveClient
                 ClosePopup();
                 if (OnLoginComplete != null)
                 {
-                    LoginResultEventArgs argss = new LoginResultEventArgs(LoginResult.Canceled, text);
-                    OnLoginComplete.Invoke(this, argss);
+                    LoginResultEventArgs args = new LoginResultEventArgs(LoginResult.Canceled, text);
+                    OnLoginComplete.Invoke(this, args);
                 }
             }
 
@@ -570,7 +570,6 @@ namespace SkyDriveClient
                                     WindowsLiveAuthorizationCode authCode = serializer.ReadObject(streamResult) as WindowsLiveAuthorizationCode;
 
                                     //now we have the token:
-                                    string token = authCode.AccessToken;
                                     RefreshToken = authCode.RefreshToken;
                                     // The code itself is stored in the token as well, next to the
                                     // access and refresh tokens.
@@ -599,7 +598,7 @@ namespace SkyDriveClient
                                 });
                             }
                         }
-                    }, (object)uploadRequest);
+                    }, uploadRequest);
 
                     // The popup closes and the state returns to Idle straight away, before the
                     // token response arrives. The result only comes later through OnLoginComplete.
@@ -1005,7 +1004,7 @@ namespace SkyDriveClient
         private void _startUploadAsync(object sender, DoWorkEventArgs e)
         {
             _currentProcessType = CurrentProcessType.Uploading;
-            BackgroundWorker wrkr = sender as BackgroundWorker;
+            BackgroundWorker worker = sender as BackgroundWorker;
             UploadFileArguments args = e.Argument as UploadFileArguments;
             string url = GenerateUploadUrl(e.Argument as UploadFileArguments);
             var uploadRequest = WebRequest.Create(url) as HttpWebRequest;
@@ -1065,7 +1064,7 @@ namespace SkyDriveClient
                     stream.Flush();
                     // On cancel the request is aborted and the method returns quietly.
                     // CancelProcess has already raised the Canceled event.
-                    if (wrkr.CancellationPending)
+                    if (worker.CancellationPending)
                     {
                         try
                         {
@@ -1101,10 +1100,10 @@ namespace SkyDriveClient
             // The request stream must be closed before BeginGetResponse, to end the body of the
             // PUT.
             stream.Close();
-            HttpRequestArguments ar = new HttpRequestArguments();
-            ar.request = uploadRequest;
-            ar.state = args.State;
-            uploadRequest.BeginGetResponse(new AsyncCallback(AsynUploadFileComplete), ar);
+            HttpRequestArguments argument = new HttpRequestArguments();
+            argument.request = uploadRequest;
+            argument.state = args.State;
+            uploadRequest.BeginGetResponse(new AsyncCallback(AsynUploadFileComplete), argument);
             return;
         }
 
@@ -1377,11 +1376,11 @@ namespace SkyDriveClient
 
                         UserToken.RefreshToken = authCode.RefreshToken;
                         UserToken.Token = authCode.AccessToken;
-                        int expireDays = 0;
+                        int expiresIn = 0;
                         // If ExpiresIn does not parse as a number, the old expiry time is kept.
-                        if (Int32.TryParse(authCode.ExpiresIn, out expireDays))
+                        if (Int32.TryParse(authCode.ExpiresIn, out expiresIn))
                         {
-                            UserToken.ExpiresIn = DateTime.Now.AddSeconds(expireDays - 20);
+                            UserToken.ExpiresIn = DateTime.Now.AddSeconds(expiresIn - 20);
                         }
                         _currentProcessType = CurrentProcessType.Idle;
 
@@ -1428,13 +1427,13 @@ namespace SkyDriveClient
                 return;
 
             _currentProcessType = CurrentProcessType.GettingFiles;
-            HttpWebRequest result = (HttpWebRequest)WebRequest.Create(GenerateGetFilesUrl(folder));
-            currentRequest = result;
-            result.Method = "GET";
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(GenerateGetFilesUrl(folder));
+            currentRequest = request;
+            request.Method = "GET";
             GetFilesArguments argument = new GetFilesArguments();
-            argument.Request = result;
+            argument.Request = request;
             argument.State = state;
-            result.BeginGetResponse(new AsyncCallback(StartGetFilesAsync), argument);
+            request.BeginGetResponse(new AsyncCallback(StartGetFilesAsync), argument);
         }
 
         /// <summary>
@@ -1447,13 +1446,13 @@ namespace SkyDriveClient
                 return;
 
             _currentProcessType = CurrentProcessType.Downloading;
-            HttpWebRequest result = (HttpWebRequest)WebRequest.Create(GenerateDownloadFilesUrl(fileID));
-            currentRequest = result;
-            result.Method = "GET";
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(GenerateDownloadFilesUrl(fileID));
+            currentRequest = request;
+            request.Method = "GET";
             DownloadFileArguments argument = new DownloadFileArguments();
-            argument.Request = result;
+            argument.Request = request;
             argument.State = state;
-            result.BeginGetResponse(new AsyncCallback(StartDownloadFilesAsync), argument);
+            request.BeginGetResponse(new AsyncCallback(StartDownloadFilesAsync), argument);
         }
 
         private void StartDownloadFilesAsync(IAsyncResult e)
@@ -1519,12 +1518,12 @@ namespace SkyDriveClient
                 if (result != null)
                 {
                     StreamReader reader = new StreamReader(result.GetResponseStream());
-                    string streRes = reader.ReadToEnd();
+                    string responseText = reader.ReadToEnd();
                     reader.Close();
-                    using (StringReader sr = new StringReader(streRes))
+                    using (StringReader sr = new StringReader(responseText))
                     {
-                        JsonReader reader2 = new JsonReader(sr);
-                        IDictionary<string, object> res = reader2.ReadValue() as IDictionary<string, object>;
+                        JsonReader jsonReader = new JsonReader(sr);
+                        IDictionary<string, object> res = jsonReader.ReadValue() as IDictionary<string, object>;
 
                         List<object> lstFiles = new List<object>();
                         if (res.ContainsKey("data"))
@@ -1599,16 +1598,16 @@ namespace SkyDriveClient
             if (_currentProcessType != CurrentProcessType.Idle)
                 return;
             _currentProcessType = CurrentProcessType.CreatingFolder;
-            HttpWebRequest result = (HttpWebRequest)WebRequest.Create(GenerateCreateFolderUrl(destinationFolder, folderName));
-            currentRequest = result;
-            result.Method = "POST";
-            result.ContentType = "application/json";
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(GenerateCreateFolderUrl(destinationFolder, folderName));
+            currentRequest = request;
+            request.Method = "POST";
+            request.ContentType = "application/json";
             FolderCreateArguments args = new FolderCreateArguments();
             args.FolderName = folderName;
             args.FolderDescription = description;
-            args.Request = result;
+            args.Request = request;
             args.State = state;
-            result.BeginGetRequestStream(new AsyncCallback(GetRequestStreamForFolderCreation), args);
+            request.BeginGetRequestStream(new AsyncCallback(GetRequestStreamForFolderCreation), args);
         }
 
         private void GetRequestStreamForFolderCreation(IAsyncResult e)
@@ -1646,11 +1645,11 @@ namespace SkyDriveClient
                 if (exp is System.Net.WebException)
                 {
                     var we = exp as System.Net.WebException;
-                    string ex = exp.Message;
+                    string error = exp.Message;
                     if (we.Status == WebExceptionStatus.RequestCanceled)
-                        ex = "";
-                    if (ex != "")
-                        ErrorCreateFolder(ex, args.State);
+                        error = "";
+                    if (error != "")
+                        ErrorCreateFolder(error, args.State);
                 }
                 else
                     ErrorCreateFolder(exp.Message, args.State);
@@ -1683,11 +1682,11 @@ namespace SkyDriveClient
                 if (exp is System.Net.WebException)
                 {
                     var we = exp as System.Net.WebException;
-                    string ex = we.Status.ToString();
+                    string error = we.Status.ToString();
                     if (we.Status == WebExceptionStatus.RequestCanceled)
-                        ex = "";
-                    if (ex != "")
-                        ErrorCreateFolder(ex, args.State);
+                        error = "";
+                    if (error != "")
+                        ErrorCreateFolder(error, args.State);
                 }
                 else
                     ErrorCreateFolder(exp.Message, args.State);
