@@ -622,9 +622,9 @@ namespace YandexDiskClient
         #endregion
 
         #region UploadFile
-        public Task<ItemOperationEventAgrs> UploadStreamAsync(string filePath, Stream stream, Int64 streamSize, IProgress<int> progressReporter, CancellationTokenSource globalCancel)
+        public Task<ItemOperationEventArgs> UploadStreamAsync(string filePath, Stream stream, Int64 streamSize, IProgress<int> progressReporter, CancellationTokenSource globalCancel)
         {
-            var compl = new TaskCompletionSource<ItemOperationEventAgrs>();
+            var compl = new TaskCompletionSource<ItemOperationEventArgs>();
             // A caller-supplied source replaces the shared _cancelProcess. CancelProcess then
             // cancels this upload, but any later call that creates a new source replaces it again.
             // The upload itself checks its own source, which no later call replaces.
@@ -636,7 +636,7 @@ namespace YandexDiskClient
 
             var task = new Task(() =>
                 {
-                    ItemOperationEventAgrs result = new ItemOperationEventAgrs();
+                    ItemOperationEventArgs result = new ItemOperationEventArgs();
                     try
                     {
                         var req = HttpWebRequest.CreateHttp(ServiceUrl.Of("https://webdav.yandex.ru/") + filePath);
@@ -986,13 +986,13 @@ namespace YandexDiskClient
             return compl.Task;
         }
 
-        public Task<ItemOperationEventAgrs> CreateFolderEx(string inFolder, string folder)
+        public Task<ItemOperationEventArgs> CreateFolderEx(string inFolder, string folder)
         {
-            var compl = new TaskCompletionSource<ItemOperationEventAgrs>();
+            var compl = new TaskCompletionSource<ItemOperationEventArgs>();
             _cancelProcess = new CancellationTokenSource();
             var task = new Task(() =>
             {
-                ItemOperationEventAgrs result = new ItemOperationEventAgrs();
+                ItemOperationEventArgs result = new ItemOperationEventArgs();
                 result.Result = OperationResult.Error;
 
                 try

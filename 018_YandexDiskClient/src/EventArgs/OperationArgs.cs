@@ -60,7 +60,7 @@ namespace YandexDiskClient.EventArgs
         #endregion
     }
 
-    public class ItemOperationEventAgrs : DefaultOperationArgs
+    public class ItemOperationEventArgs : DefaultOperationArgs
     {
         public YandexDiskitem File { get; set; }
     }
