@@ -155,7 +155,7 @@ namespace YandexDiskClient
             // A new completion source for each login attempt. Every handler that closes the popup
             // sets it exactly once; a second SetResult on the same source would throw.
             _loginUICompl = new TaskCompletionSource<bool>();
-            CancellationTokenSource _cancelProcess = new CancellationTokenSource();
+            CancellationTokenSource cancelProcess = new CancellationTokenSource();
             var task = new Task(() =>
                 {
                     // The popup and browser must be created on the UI thread, so the work is
@@ -167,7 +167,7 @@ namespace YandexDiskClient
                             _isFirst = true;
                             ShowLoginPage();
                         });
-                }, _cancelProcess.Token);
+                }, cancelProcess.Token);
             task.Start();
             return _loginUICompl.Task;
         }
@@ -343,12 +343,12 @@ namespace YandexDiskClient
                 {
                     // Everything after '#' is kept. Without a '#', IndexOf gives -1 and the whole
                     // URL is kept.
-                    string ss = e.Uri.AbsoluteUri.Remove(0, e.Uri.AbsoluteUri.IndexOf('#') + 1);
+                    string fragment = e.Uri.AbsoluteUri.Remove(0, e.Uri.AbsoluteUri.IndexOf('#') + 1);
                     // Splitting on both separators turns "a=1&b=2" into alternating names and
                     // values, so the value follows its name. A trailing "access_token" with no
                     // value makes i + 1 go out of range and ends up in the catch, which reports
                     // false.
-                    var paramsList = ss.Split('&', '=');
+                    var paramsList = fragment.Split('&', '=');
 
                     // A redirect without a token (access denied) must not find the one of an
                     // earlier login.
@@ -535,9 +535,7 @@ namespace YandexDiskClient
 
                                     if (resp != null)
                                     {
-                                        Stream fileStream = resp.GetResponseStream();
-
-                                        result.FileStream = fileStream;
+                                        result.FileStream = resp.GetResponseStream();
                                         result.Result = OperationResult.Done;
                                         // ContentLength is -1 when the server sends none. The
                                         // returned stream belongs to the caller.
@@ -592,9 +590,7 @@ namespace YandexDiskClient
 
                                     if (resp != null)
                                     {
-                                        Stream fileStream = resp.GetResponseStream();
-
-                                        result.FileStream = fileStream;
+                                        result.FileStream = resp.GetResponseStream();
                                         result.Result = OperationResult.Done;
                                         result.Size = resp.ContentLength;
                                     }
@@ -649,37 +645,37 @@ namespace YandexDiskClient
                         req.AllowWriteStreamBuffering = false;
                         req.Accept = "*/*";
 
-                        Stream s = null;
-                        AutoResetEvent r = new AutoResetEvent(false);
+                        Stream requestStream = null;
+                        AutoResetEvent dataReady = new AutoResetEvent(false);
 
                         req.BeginGetRequestStream((e) =>
                         {
                             try
                             {
-                                s = req.EndGetRequestStream(e);
+                                requestStream = req.EndGetRequestStream(e);
                             }
                             catch
                             {
                             }
                             finally
                             {
-                                r.Set();
+                                dataReady.Set();
                             }
                         }, null);
 
                         // This blocks the pool thread for up to 60 seconds while the request
-                        // stream opens. A timeout, or a failed EndGetRequestStream that leaves s
-                        // null, reports Timeout and never Error.
-                        bool opIsDone = r.WaitOne(60000);
-                        if (opIsDone && s != null)
+                        // stream opens. A timeout, or a failed EndGetRequestStream that leaves
+                        // requestStream null, reports Timeout and never Error.
+                        bool opIsDone = dataReady.WaitOne(60000);
+                        if (opIsDone && requestStream != null)
                         {
                             try
                             {
                                 byte[] buf = new byte[4096];
-                                int rs;
+                                int bytesRead;
                                 while (true)
                                 {
-                                    rs = stream.Read(buf, 0, 4096);
+                                    bytesRead = stream.Read(buf, 0, 4096);
 
                                     if (progressReporter != null)
                                     {
@@ -688,20 +684,20 @@ namespace YandexDiskClient
                                         // reports 25. The source stream must support Position, and
                                         // a streamSize of 0 makes the division give NaN or
                                         // infinity.
-                                        int percText = (int)((double)((double)stream.Position / (double)streamSize) * 100);
+                                        int percent = (int)(((double)stream.Position / (double)streamSize) * 100);
 
-                                        progressReporter.Report(percText);
+                                        progressReporter.Report(percent);
                                     }
 
-                                    if (rs == 0)
+                                    if (bytesRead == 0)
                                     {
                                         break;
                                     }
                                     else
                                     {
                                         // write file chunk
-                                        s.Write(buf, 0, rs);
-                                        s.Flush();
+                                        requestStream.Write(buf, 0, bytesRead);
+                                        requestStream.Flush();
                                     }
 
                                     // Check global cancellation
@@ -709,7 +705,7 @@ namespace YandexDiskClient
                                     {
                                         try
                                         {
-                                            s.Close();
+                                            requestStream.Close();
                                             req.Abort();
                                         }
                                         catch { }
@@ -717,7 +713,7 @@ namespace YandexDiskClient
                                     }
 
                                 }
-                                s.Close();
+                                requestStream.Close();
                                 // After a cancel the source stream is left open and no response is
                                 // read. The caller still owns it.
                                 if (!cancelUpload.Token.IsCancellationRequested)
@@ -1052,7 +1048,7 @@ namespace YandexDiskClient
 
                     try
                     {
-                        string ret = null;
+                        string cached = null;
                         string path = ServiceUrl.Of("https://webdav.yandex.ru/") + folder;
                         HttpWebRequest req = null;
                         HttpWebResponse resp = null;
@@ -1062,36 +1058,36 @@ namespace YandexDiskClient
                         // network request.
                         if (_UseCache && !isRefresh)
                         {
-                            ret = manager.GetCachedItem(path, path);
+                            cached = manager.GetCachedItem(path, path);
                         }
-                        if (ret == null)
+                        if (cached == null)
                         {
                             req = HttpWebRequest.CreateHttp(path);
                             req.Method = "PROPFIND";
                             req.Headers["Authorization"] = getAuthHeader();
                             req.Headers["Depth"] = "1";
                             req.Accept = "*/*";
-                            var task3 = Task<WebResponse>.Factory.FromAsync(req.BeginGetResponse, req.EndGetResponse, req);
+                            var responseTask = Task<WebResponse>.Factory.FromAsync(req.BeginGetResponse, req.EndGetResponse, req);
 
                             // The wait is capped at 15 seconds. A timeout throws and ends in
                             // Error. Cancelling the token makes Wait throw
                             // OperationCanceledException, which the outer catch also turns into
                             // Error.
-                            if (!task3.Wait(15000, cancelList.Token))
+                            if (!responseTask.Wait(15000, cancelList.Token))
                             {
                                 throw new Exception("Timeout");
                             }
-                            resp = task3.Result as HttpWebResponse;
+                            resp = responseTask.Result as HttpWebResponse;
                         }
 
                         try
                         {
-                            if (resp != null || ret != null)
+                            if (resp != null || cached != null)
                             {
                                 string readerStr = "";
                                 result.Result = OperationResult.Done;
                                 result.Files = new List<YandexDiskitem>();
-                                if (ret == null)
+                                if (cached == null)
                                 {
                                     Stream stream = resp.GetResponseStream();
 
@@ -1106,7 +1102,7 @@ namespace YandexDiskClient
                                     }
                                 }
                                 else
-                                    readerStr = ret;
+                                    readerStr = cached;
                                 {
                                     var document = XDocument.Parse(readerStr);
                                     {
