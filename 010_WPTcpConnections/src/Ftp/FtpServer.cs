@@ -96,7 +96,7 @@ namespace WPTcpConnections.Ftp
     /// </summary>
     public class FtpServer : IDisposable
     {
-        TcpListener FTPCommandListner;
+        TcpListener FTPCommandListener;
         bool _isActive = false;
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace WPTcpConnections.Ftp
         /// <summary>
         /// Throws if read before Start, since the listener is only created there.
         /// </summary>
-        public System.Net.EndPoint LocalEndpoint { get { return FTPCommandListner.LocalEndpoint; } }
+        public System.Net.EndPoint LocalEndpoint { get { return FTPCommandListener.LocalEndpoint; } }
 
         /// <summary>
         /// Calling Start twice does nothing. Each start builds a new connection list and a new
@@ -162,10 +162,10 @@ namespace WPTcpConnections.Ftp
 
                 _activeConnections = new List<ClientConnection>();
 
-                FTPCommandListner = new TcpListener(IPAddress.Any, _port, _maxConnections, 4096);
-                FTPCommandListner.Start();
-                FTPCommandListner.DataReceived += FTPCommandListner_DataReceived;
-                FTPCommandListner.ClientConnected += FTPCommandListner_ClientConnected;
+                FTPCommandListener = new TcpListener(IPAddress.Any, _port, _maxConnections, 4096);
+                FTPCommandListener.Start();
+                FTPCommandListener.DataReceived += FTPCommandListener_DataReceived;
+                FTPCommandListener.ClientConnected += FTPCommandListener_ClientConnected;
             }
         }
 
@@ -173,12 +173,12 @@ namespace WPTcpConnections.Ftp
         /// Wraps the accepted socket in a client connection, hooks its events and runs its session
         /// on a worker task so the listener can go on accepting.
         /// </summary>
-        void FTPCommandListner_ClientConnected(object sender, ClientConnectedArgs e)
+        void FTPCommandListener_ClientConnected(object sender, ClientConnectedArgs e)
         {
             WPTcpConnections.Client.TcpClient newClient = new WPTcpConnections.Client.TcpClient(e.e.AcceptSocket);
             ClientConnection newConnection = new ClientConnection(newClient);
             newConnection.MainEvent = e.e;
-            newConnection.MainListener = this.FTPCommandListner;
+            newConnection.MainListener = this.FTPCommandListener;
             newConnection.UserLogging += newConnection_UserLogging;
             newConnection.ClientDisconnected += newConnection_ClientDisconnected;
             newConnection.OnFtpAction += newConnection_OnFtpAction;
@@ -192,8 +192,7 @@ namespace WPTcpConnections.Ftp
 
             // Each session gets its own clone of the file system provider, so sessions share no
             // provider state.
-            Action action = new Action(() => { newConnection.HandleClient(newClient, _ftpCommands, _provider.Clone()); });
-            var tsk = Task.Factory.StartNew(action);
+            Task.Factory.StartNew(() => { newConnection.HandleClient(newClient, _ftpCommands, _provider.Clone()); });
 
             if (OnServerEvent != null)
             {
@@ -252,7 +251,7 @@ namespace WPTcpConnections.Ftp
                 try
                 {
                     _isActive = false;
-                    FTPCommandListner.CloseServer();
+                    FTPCommandListener.CloseServer();
                 }
                 catch
                 {
@@ -262,7 +261,7 @@ namespace WPTcpConnections.Ftp
             }
         }
 
-        void FTPCommandListner_DataReceived(object sender, Listener.DataReceivedEventArgs e)
+        void FTPCommandListener_DataReceived(object sender, Listener.DataReceivedEventArgs e)
         {
             if (DataReceived != null)
             {

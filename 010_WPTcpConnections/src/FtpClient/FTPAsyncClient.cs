@@ -17,7 +17,7 @@ namespace WPTcpConnections.FtpClient
     {
         Socket _cmdClient;
 
-        string _addres;
+        string _address;
         int _port;
         /// <summary>
         /// Defaults apply only when the two-argument constructor is used.
@@ -34,7 +34,7 @@ namespace WPTcpConnections.FtpClient
         /// </summary>
         public FTPAsyncClient(string address, int port)
         {
-            _addres = address;
+            _address = address;
             _port = port;
         }
 
@@ -58,7 +58,7 @@ namespace WPTcpConnections.FtpClient
             {
                 _cmdClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 // IPAddress.Parse accepts only a literal address, so a host name throws here.
-                IPEndPoint ep = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(_addres), _port);
+                IPEndPoint ep = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(_address), _port);
                 var autoResetEvent = new AutoResetEvent(false);
 
                 var connectArgs = new SocketAsyncEventArgs
@@ -89,7 +89,7 @@ namespace WPTcpConnections.FtpClient
                     // An empty command sends nothing and only reads, which picks up the greeting
                     // the server sends on connect. It must come before USER, or that greeting
                     // would be read as the USER reply.
-                    FTClientCmd res = await sendCmd("",     "", source);
+                    FTPClientCmd res = await sendCmd("",     "", source);
                     logResult(res.ResponseCode.ToString());
                     res = await sendCmd("USER",    _user, source);
                     logResult(res.Response);
@@ -191,9 +191,9 @@ namespace WPTcpConnections.FtpClient
                   writeBlock.Set();
               };
 
-            var completed = _cmdClient.SendAsync(writeArgs);
+            var pending = _cmdClient.SendAsync(writeArgs);
 
-            if (completed)
+            if (pending)
             {
                 if (!writeBlock.WaitOne(WriteTimeout))
                     return false;
@@ -208,13 +208,13 @@ namespace WPTcpConnections.FtpClient
         /// Never faults. Errors come back as crError with the message in Error. Reads one buffer of
         /// at most 1024 bytes, so a longer or split reply is cut at that point.
         /// </summary>
-        Task<FTClientCmd> sendCmd(string cmd, string additional, CancellationTokenSource _cancelation)
+        Task<FTPClientCmd> sendCmd(string cmd, string additional, CancellationTokenSource _cancelation)
         {
-            var _compl = new TaskCompletionSource<FTClientCmd>();
+            var _compl = new TaskCompletionSource<FTPClientCmd>();
 
             var task = new Task(() =>
             {
-                var res = new FTClientCmd();
+                var res = new FTPClientCmd();
 
                 // Sends "CMD argument" followed by CRLF, e.g. "USER anonymous" plus the line end.
                 res.CMD = cmd + " " + additional + "\r\n";
@@ -237,10 +237,10 @@ namespace WPTcpConnections.FtpClient
                           readBlock.Set();
                       };
 
-                    var completed = _cmdClient.ReceiveAsync(readArgs);
+                    var pending = _cmdClient.ReceiveAsync(readArgs);
                     // If ReceiveAsync returns false, the receive finished synchronously and the
                     // buffer is ready without waiting.
-                    if (completed && !readBlock.WaitOne(ReadTimeout))
+                    if (pending && !readBlock.WaitOne(ReadTimeout))
                         throw new IOException("Timeout.");
 
                     var response = Encoding.UTF8.GetString(buffer, 0, readArgs.BytesTransferred);

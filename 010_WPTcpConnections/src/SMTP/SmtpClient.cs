@@ -37,14 +37,14 @@ namespace WPTcpConnections.SMTP
             LOGIN_USERNAMEPASSWORD = 334
         }
 
-        public SmtpClient(string server, int port, string name, string userName, string password, bool useSll)
+        public SmtpClient(string server, int port, string name, string userName, string password, bool useSsl)
         {
             _server = server;
             _port = port;
             _name = name;
             _userName = userName;
             _password = password;
-            _useSSL = useSll;
+            _useSSL = useSsl;
         }
 
         public static string GetMimeType(string fileName)
@@ -70,25 +70,23 @@ namespace WPTcpConnections.SMTP
                       await _cmdClient.ConnectAsync(new HostName(_server), _port.ToString(),
                           _useSSL ? SocketProtectionLevel.Ssl : SocketProtectionLevel.PlainSocket);
 
-                      string respv = null;
                       await Check_Response(_cmdClient, SMTPResponse.CONNECT_SUCCESS);
                       await SendString(_cmdClient, string.Format("EHLO {0}\r\n", "192.168.1.34"));
-                      string resp = await ReadString(_cmdClient);
-                      respv = resp;
-                      if (respv.Contains("STARTTLS"))
+                      string ehloReply = await ReadString(_cmdClient);
+                      if (ehloReply.Contains("STARTTLS"))
                       {
                           await SendString(_cmdClient, "STARTTLS\r\n");
                           await Check_Response(_cmdClient, SMTPResponse.CONNECT_SUCCESS);
                           await _cmdClient.UpgradeToSslAsync(SocketProtectionLevel.Ssl, new HostName(_server));
                           await SendString(_cmdClient, string.Format("EHLO {0}\r\n", "192.168.1.34"));
-                          respv = await ReadString(_cmdClient);
+                          ehloReply = await ReadString(_cmdClient);
                       }
 
                       
                       checkCancel(token);
-                      if (respv != null)
+                      if (ehloReply != null)
                       {
-                          if (respv.Contains("AUTH") && respv.Contains("LOGIN"))
+                          if (ehloReply.Contains("AUTH") && ehloReply.Contains("LOGIN"))
                           {
                               await SendString(_cmdClient, string.Format("AUTH LOGIN\r\n"));
                               await Check_Response(_cmdClient, SMTPResponse.LOGIN_USERNAMEPASSWORD);
@@ -98,7 +96,7 @@ namespace WPTcpConnections.SMTP
                               await SendString(_cmdClient, string.Format("{0}\r\n", Convert.ToBase64String(Encoding.UTF8.GetBytes(_password))));
                               await Check_Response(_cmdClient, SMTPResponse.AUTH_SUCCESS);
                           }
-                          else if (respv.Contains("AUTH") && respv.Contains("PLAIN"))
+                          else if (ehloReply.Contains("AUTH") && ehloReply.Contains("PLAIN"))
                           {
                               //AUTH PLAIN base64(USER+NULL+PASSWORD)
                               await SendString(_cmdClient, string.Format("AUTH PLAIN {0}\r\n", Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("\0{0}\0{1}", _userName, _password)))));
@@ -107,7 +105,7 @@ namespace WPTcpConnections.SMTP
                       }
                       else
                       {
-                          if (!compareResponse(respv, SMTPResponse.GENERIC_SUCCESS))
+                          if (!compareResponse(ehloReply, SMTPResponse.GENERIC_SUCCESS))
                               throw new Exception("Login failed");
                       }
                       checkCancel(token);
@@ -185,7 +183,6 @@ namespace WPTcpConnections.SMTP
                           await SendString(_cmdClient, builder.ToString());
                           builder.Clear();
                           byte[] buff = new byte[0x39];
-                          int offs = 0;
                           while (true)
                           {
                               if (token.IsCancellationRequested)
@@ -193,15 +190,12 @@ namespace WPTcpConnections.SMTP
                                   throw new Exception("Canceled");
                               }
 
-                              int num = await message.Attachment.ReadAtLeastAsync(buff, buff.Length, false, token.Token);
-                              offs = num;
-                              int percent = (int)(((double)message.Attachment.Position / (double)message.Attachment.Length) * 100);
+                              int read = await message.Attachment.ReadAtLeastAsync(buff, buff.Length, false, token.Token);
+                              int percent = (int)(((double)message.Attachment.Position / message.Attachment.Length) * 100);
                               progress.Report(percent);
-                              if (num != 0)
+                              if (read != 0)
                               {
-                                  string output = Convert.ToBase64String(buff, 0, offs);
-                                
-                                  builder.Append(output + "\r\n");
+                                  builder.Append(Convert.ToBase64String(buff, 0, read) + "\r\n");
                                   if (builder.Length > 1000)
                                   {
                                       await SendString(_cmdClient, builder.ToString());
@@ -284,24 +278,23 @@ namespace WPTcpConnections.SMTP
             }
         }
 
-        private Task<bool> Check_Response(StreamSocket _cmdClient, SMTPResponse sMTPResponse)
+        private Task<bool> Check_Response(StreamSocket socket, SMTPResponse expected)
         {
-            return Check_Response(_cmdClient, new SMTPResponse[] {sMTPResponse});
+            return Check_Response(socket, new SMTPResponse[] {expected});
         }
-        private bool compareResponse(string resp, SMTPResponse sMTPResponse)
+        private bool compareResponse(string resp, SMTPResponse expected)
         {
-            return compareResponse(resp, new SMTPResponse[] { sMTPResponse });
+            return compareResponse(resp, new SMTPResponse[] { expected });
         }
 
-        private Task<bool> Check_Response(StreamSocket _cmdClient, SMTPResponse[] sMTPResponse)
+        private Task<bool> Check_Response(StreamSocket socket, SMTPResponse[] expectedResponses)
         {
             return Task.Run(async () =>
             {
-                string response = await ReadString(_cmdClient);
+                string response = await ReadString(socket);
                 if (response != null)
                 {
-                    bool done = compareResponse(response, sMTPResponse);
-                    if (done)
+                    if (compareResponse(response, expectedResponses))
                         return true;
                 }
 
@@ -311,19 +304,19 @@ namespace WPTcpConnections.SMTP
                 }
                 else
                 {
-                    throw new Exception(sMTPResponse[0].ToString() + " not received." + response);
+                    throw new Exception(expectedResponses[0].ToString() + " not received." + response);
                 }
             });
         }
 
 
-        private bool compareResponse(string response, SMTPResponse[] sMTPResponse)
+        private bool compareResponse(string response, SMTPResponse[] expectedResponses)
         {
             bool retVal = false;
             try
             {
                 int resp = Convert.ToInt32(response.Substring(0, 3));
-                foreach (SMTPResponse expected in sMTPResponse)
+                foreach (SMTPResponse expected in expectedResponses)
                     if (resp == (int)expected)
                     {
                         retVal = true;
@@ -339,8 +332,7 @@ namespace WPTcpConnections.SMTP
         private async Task<bool> SendString(StreamSocket socket, string data)
         {
 
-            int len = data.Length;
-            if (len == 0)
+            if (data.Length == 0)
                 return true;
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(data);
             DataWriter writer = new DataWriter(socket.OutputStream);
@@ -358,7 +350,7 @@ namespace WPTcpConnections.SMTP
                 string response = null;
                 var reader = new DataReader(socket.InputStream);
                 reader.InputStreamOptions = Windows.Storage.Streams.InputStreamOptions.Partial;
-                await reader.LoadAsync((uint)2048);
+                await reader.LoadAsync(2048);
                 response = reader.ReadString(reader.UnconsumedBufferLength);
                 reader.DetachStream();
                 return response;

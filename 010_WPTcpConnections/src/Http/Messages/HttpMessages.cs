@@ -63,92 +63,92 @@ namespace WPTcpConnections.Http.Messages
         /// Maps request header enum values to their wire names. A value with no case here sets
         /// nothing.
         /// </summary>
-        public void SetHeader(HttpRequestHeader item, string p)
+        public void SetHeader(HttpRequestHeader item, string value)
         {
             switch (item)
             {
                 case HttpRequestHeader.Accept:
-                    SetHeader("Accept", p); break;
+                    SetHeader("Accept", value); break;
                 case HttpRequestHeader.AcceptCharset:
-                    SetHeader("Accept-Charset", p); break;
+                    SetHeader("Accept-Charset", value); break;
                 case HttpRequestHeader.AcceptEncoding:
-                    SetHeader("Accept-Encoding", p); break;
+                    SetHeader("Accept-Encoding", value); break;
                 case HttpRequestHeader.AcceptLanguage:
-                    SetHeader("Accept-Language", p); break;
+                    SetHeader("Accept-Language", value); break;
                 case HttpRequestHeader.Allow:
-                    SetHeader("Allow", p); break;
+                    SetHeader("Allow", value); break;
                 case HttpRequestHeader.Authorization:
-                    SetHeader("Authorization", p); break;
+                    SetHeader("Authorization", value); break;
                 case HttpRequestHeader.CacheControl:
-                    SetHeader("Cache-Control", p); break;
+                    SetHeader("Cache-Control", value); break;
                 case HttpRequestHeader.Connection:
-                    SetHeader("Connection", p); break;
+                    SetHeader("Connection", value); break;
                 case HttpRequestHeader.ContentEncoding:
-                    SetHeader("Content-Encoding", p); break;
+                    SetHeader("Content-Encoding", value); break;
                 case HttpRequestHeader.ContentLanguage:
-                    SetHeader("Content-Language", p); break;
+                    SetHeader("Content-Language", value); break;
                 case HttpRequestHeader.ContentLength:
-                    SetHeader("Content-Length", p); break;
+                    SetHeader("Content-Length", value); break;
                 case HttpRequestHeader.ContentLocation:
-                    SetHeader("Content-Location", p); break;
+                    SetHeader("Content-Location", value); break;
                 case HttpRequestHeader.ContentMd5:
-                    SetHeader("Content-MD5", p); break;
+                    SetHeader("Content-MD5", value); break;
                 case HttpRequestHeader.ContentRange:
-                    SetHeader("Content-Range", p); break;
+                    SetHeader("Content-Range", value); break;
                 case HttpRequestHeader.ContentType:
-                    SetHeader("Content-Type", p); break;
+                    SetHeader("Content-Type", value); break;
                 case HttpRequestHeader.Cookie:
-                    SetHeader("Cookie", p); break;
+                    SetHeader("Cookie", value); break;
                 case HttpRequestHeader.Date:
-                    SetHeader("Date", p); break;
+                    SetHeader("Date", value); break;
                 case HttpRequestHeader.Expect:
-                    SetHeader("Expect", p); break;
+                    SetHeader("Expect", value); break;
                 case HttpRequestHeader.Expires:
-                    SetHeader("Expires", p); break;
+                    SetHeader("Expires", value); break;
                 case HttpRequestHeader.From:
-                    SetHeader("From", p); break;
+                    SetHeader("From", value); break;
                 case HttpRequestHeader.Host:
-                    SetHeader("Host", p); break;
+                    SetHeader("Host", value); break;
                 case HttpRequestHeader.IfMatch:
-                    SetHeader("If-Match", p); break;
+                    SetHeader("If-Match", value); break;
                 case HttpRequestHeader.IfModifiedSince:
-                    SetHeader("If-Modified-Since", p); break;
+                    SetHeader("If-Modified-Since", value); break;
                 case HttpRequestHeader.IfNoneMatch:
-                    SetHeader("If-None-Match", p); break;
+                    SetHeader("If-None-Match", value); break;
                 case HttpRequestHeader.IfRange:
-                    SetHeader("If-Range", p); break;
+                    SetHeader("If-Range", value); break;
                 case HttpRequestHeader.IfUnmodifiedSince:
-                    SetHeader("If-Unmodified-Since", p); break;
+                    SetHeader("If-Unmodified-Since", value); break;
                 case HttpRequestHeader.KeepAlive:
-                    SetHeader("Keep-Alive", p); break;
+                    SetHeader("Keep-Alive", value); break;
                 case HttpRequestHeader.LastModified:
-                    SetHeader("Last-Modified", p); break;
+                    SetHeader("Last-Modified", value); break;
                 case HttpRequestHeader.MaxForwards:
-                    SetHeader("Max-Forwards", p); break;
+                    SetHeader("Max-Forwards", value); break;
                 case HttpRequestHeader.Pragma:
-                    SetHeader("Pragma", p); break;
+                    SetHeader("Pragma", value); break;
                 case HttpRequestHeader.ProxyAuthorization:
-                    SetHeader("Proxy-Authorization", p); break;
+                    SetHeader("Proxy-Authorization", value); break;
                 case HttpRequestHeader.Range:
-                    SetHeader("Range", p); break;
+                    SetHeader("Range", value); break;
                 case HttpRequestHeader.Referer:
-                    SetHeader("Referer", p); break;
+                    SetHeader("Referer", value); break;
                 case HttpRequestHeader.Te:
-                    SetHeader("TE", p); break;
+                    SetHeader("TE", value); break;
                 case HttpRequestHeader.Trailer:
-                    SetHeader("Trailer", p); break;
+                    SetHeader("Trailer", value); break;
                 case HttpRequestHeader.TransferEncoding:
-                    SetHeader("Transfer-Encoding", p); break;
+                    SetHeader("Transfer-Encoding", value); break;
                 case HttpRequestHeader.Translate:
-                    SetHeader("Translate", p); break;
+                    SetHeader("Translate", value); break;
                 case HttpRequestHeader.Upgrade:
-                    SetHeader("Upgrade", p); break;
+                    SetHeader("Upgrade", value); break;
                 case HttpRequestHeader.UserAgent:
-                    SetHeader("User-Agent", p); break;
+                    SetHeader("User-Agent", value); break;
                 case HttpRequestHeader.Via:
-                    SetHeader("Via", p); break;
+                    SetHeader("Via", value); break;
                 case HttpRequestHeader.Warning:
-                    SetHeader("Warning", p); break;
+                    SetHeader("Warning", value); break;
             }
         }
 
@@ -249,7 +249,7 @@ namespace WPTcpConnections.Http.Messages
 
             SetHeader("SERVER_PROTOCOL", statusCode);
             // Assigning through Body also sets Content-Length and Content-Type.
-            Body = "<html><body>" + statusNumber + " " + statusCode + "</body></html>"; ;
+            Body = "<html><body>" + statusNumber + " " + statusCode + "</body></html>";
         }
 
         public override String GetMessageAsString()

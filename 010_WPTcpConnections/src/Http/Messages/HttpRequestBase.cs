@@ -16,7 +16,7 @@ namespace WPTcpConnections.Http.Messages
         /// <value>
         /// The state of the parser.
         /// </value>
-        private RState ParserState { get; set; }
+        private RequestParserState ParserState { get; set; }
 
         /// <summary>
         /// Method (GET,POST..)
@@ -85,7 +85,6 @@ namespace WPTcpConnections.Http.Messages
         /// </summary>
         public HttpRequestBase(String request)
         {
-            String sTmpParam = request;
             int ci = 0;
             String Val = "";
             String ValName = "";
@@ -97,60 +96,60 @@ namespace WPTcpConnections.Http.Messages
                 {
                     switch (ParserState)
                     {
-                        case RState.METHOD:
-                            if (sTmpParam[ci] == ' ')
+                        case RequestParserState.METHOD:
+                            if (request[ci] == ' ')
                             {
                                 ci++;
-                                ParserState = RState.URL;
+                                ParserState = RequestParserState.URL;
                             }
                             else
-                                Method += sTmpParam[ci++];
+                                Method += request[ci++];
                             break;
 
-                        case RState.URL:
-                            if (sTmpParam[ci] == '?')
+                        case RequestParserState.URL:
+                            if (request[ci] == '?')
                             {
                                 ci++;
                                 ValName = "";
                                 Args = new Dictionary<String, String>();
-                                ParserState = RState.URLPARM;
+                                ParserState = RequestParserState.URLPARM;
                             }
                             else
-                                if (sTmpParam[ci] == ' ')
+                                if (request[ci] == ' ')
                                 {
                                     ci++;
                                     // Decoded only when the space ends the path; a query string is
                                     // split out before decoding, so an encoded '?' in the path
                                     // stays part of the path.
                                     URL = HttpUtility.UrlDecode(URL);
-                                    ParserState = RState.VERSION;
+                                    ParserState = RequestParserState.VERSION;
                                 }
                                 else
-                                    URL += sTmpParam[ci++];
+                                    URL += request[ci++];
                             break;
 
                         // A parameter name with no '=' before the space is thrown away and not
                         // added to Args.
-                        case RState.URLPARM:
-                            if (sTmpParam[ci] == '=')
+                        case RequestParserState.URLPARM:
+                            if (request[ci] == '=')
                             {
                                 ci++;
                                 Val = "";
-                                ParserState = RState.URLVALUE;
+                                ParserState = RequestParserState.URLVALUE;
                             }
                             else
-                                if (sTmpParam[ci] == ' ')
+                                if (request[ci] == ' ')
                                 {
                                     ci++;
                                     URL = HttpUtility.UrlDecode(URL);
-                                    ParserState = RState.VERSION;
+                                    ParserState = RequestParserState.VERSION;
                                 }
                                 else
-                                    ValName += sTmpParam[ci++];
+                                    ValName += request[ci++];
                             break;
 
-                        case RState.URLVALUE:
-                            if (sTmpParam[ci] == '&')
+                        case RequestParserState.URLVALUE:
+                            if (request[ci] == '&')
                             {
                                 ci++;
                                 ValName = HttpUtility.UrlDecode(ValName);
@@ -159,49 +158,49 @@ namespace WPTcpConnections.Http.Messages
                                 // Example: "?a=1&a=2" gives a = "2".
                                 Args[ValName] = Val;
                                 ValName = "";
-                                ParserState = RState.URLPARM;
+                                ParserState = RequestParserState.URLPARM;
                             }
                             else
-                                if (sTmpParam[ci] == ' ')
+                                if (request[ci] == ' ')
                                 {
                                     ci++;
                                     ValName = HttpUtility.UrlDecode(ValName);
                                     Val = HttpUtility.UrlDecode(Val);
                                     Args[ValName] = Val;
                                     URL = HttpUtility.UrlDecode(URL);
-                                    ParserState = RState.VERSION;
+                                    ParserState = RequestParserState.VERSION;
                                 }
                                 else
-                                    Val += sTmpParam[ci++];
+                                    Val += request[ci++];
                             break;
 
                         // CR is skipped, so lines may end in CRLF or just LF.
-                        case RState.VERSION:
-                            if (sTmpParam[ci] == '\r')
+                        case RequestParserState.VERSION:
+                            if (request[ci] == '\r')
                             {
                                 ci++;
                                 continue;
                             }
-                            if (sTmpParam[ci] == '\n')
+                            if (request[ci] == '\n')
                             {
                                 ci++;
                                 ValName = "";
                                 Headers = new Dictionary<String, String>();
-                                ParserState = RState.HEADERKEY;
+                                ParserState = RequestParserState.HEADERKEY;
                             }
                             else
-                                HttpVer += sTmpParam[ci++];
+                                HttpVer += request[ci++];
                             break;
 
-                        case RState.HEADERKEY:
-                            if (sTmpParam[ci] == '\r')
+                        case RequestParserState.HEADERKEY:
+                            if (request[ci] == '\r')
                             {
                                 ci++;
                                 continue;
                             }
                             // A blank line ends the headers. Content-Length is then read, and a
                             // non-numeric value throws and stops parsing.
-                            if (sTmpParam[ci] == '\n')
+                            if (request[ci] == '\n')
                             {
                                 ci++;
                                 if (Headers.ContainsKey("Content-Length"))
@@ -211,49 +210,49 @@ namespace WPTcpConnections.Http.Messages
                                     // never overflows. Example: Content-Length 500 with 120
                                     // characters left gives a 120-slot buffer.
                                     BodyData = new byte[Math.Min(BodySize, len - ci)];
-                                    ParserState = RState.BODY;
+                                    ParserState = RequestParserState.BODY;
                                 }
                                 else
-                                    ParserState = RState.OK;
+                                    ParserState = RequestParserState.OK;
                                 continue;
                             }
                             // Every colon in the name part is dropped, and the name ends at the
                             // first space.
-                            if (sTmpParam[ci] == ':')
+                            if (request[ci] == ':')
                             {
                                 ci++;
                                 continue;
                             }
-                            if (sTmpParam[ci] == ' ')
+                            if (request[ci] == ' ')
                             {
                                 ci++;
                                 Val = "";
-                                ParserState = RState.HEADERVALUE;
+                                ParserState = RequestParserState.HEADERVALUE;
                             }
                             else
-                                ValName += sTmpParam[ci++];
+                                ValName += request[ci++];
                             break;
 
-                        case RState.HEADERVALUE:
-                            if (sTmpParam[ci] == '\r')
+                        case RequestParserState.HEADERVALUE:
+                            if (request[ci] == '\r')
                             {
                                 ci++;
                                 continue;
                             }
-                            if (sTmpParam[ci] == '\n')
+                            if (request[ci] == '\n')
                             {
                                 ci++;
                                 // Add throws on a repeated header name, which stops parsing at
                                 // that point.
                                 Headers.Add(ValName, Val);
                                 ValName = "";
-                                ParserState = RState.HEADERKEY;
+                                ParserState = RequestParserState.HEADERKEY;
                             }
                             else
-                                Val += sTmpParam[ci++];
+                                Val += request[ci++];
                             break;
 
-                        case RState.BODY:
+                        case RequestParserState.BODY:
                             // Each char of the body is one byte (the server decodes a request as
                             // Latin-1).
                             Array.Copy(Array.ConvertAll(request.ToCharArray(), c => (byte)c), ci, BodyData, pBody, len - ci);
@@ -262,7 +261,7 @@ namespace WPTcpConnections.Http.Messages
                             // When fewer bytes have come than Content-Length says, the state stays
                             // BODY, but the loop ends anyway since all input is used.
                             if (BodySize <= pBody)
-                                ParserState = RState.OK;
+                                ParserState = RequestParserState.OK;
                             break;
                     }
                 }

@@ -9,10 +9,10 @@ namespace WPTcpConnections.Http.Messages
     /// </summary>
     public class HttpStreamResponse : HttpResponseBase
     {
-        public HttpStreamResponse(Stream f, long length, string contentType)
+        public HttpStreamResponse(Stream stream, long length, string contentType)
             : base("HTTP/1.1", "200", "OK")
         {
-            this.FileStream = f;
+            this.FileStream = stream;
             this.ContentLength = length;   
             
             // The header repeats the length passed in, so it must match the bytes the stream will
@@ -21,10 +21,10 @@ namespace WPTcpConnections.Http.Messages
             this.SetContentType(contentType);
         }
 
-        public HttpStreamResponse(string code, string codeText, Stream f, long length, string contentType)
+        public HttpStreamResponse(string code, string codeText, Stream stream, long length, string contentType)
             : base("HTTP/1.1", code, codeText)
         {
-            this.FileStream = f;
+            this.FileStream = stream;
             this.ContentLength = length;   
             
             this.SetHeader("Content-Length", length.ToString());
@@ -44,9 +44,9 @@ namespace WPTcpConnections.Http.Messages
             // AppendLine uses Environment.NewLine.
             messageBuffer.AppendLine(_httpFirstLine);
 
-            foreach (HttpHeader _header in this.Headers)
+            foreach (HttpHeader header in this.Headers)
             {
-                messageBuffer.AppendLine(_header.GetHeader());
+                messageBuffer.AppendLine(header.GetHeader());
             }
 
             messageBuffer.AppendLine();

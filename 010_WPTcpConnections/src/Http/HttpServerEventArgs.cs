@@ -13,9 +13,9 @@ namespace WPTcpConnections.Http
         public HttpRequestBase HttpRequest;
         public SocketAsyncEventArgs e;
 
-        public HttpDataReceivedEventArgs(HttpRequestBase text, SocketAsyncEventArgs ev)
+        public HttpDataReceivedEventArgs(HttpRequestBase request, SocketAsyncEventArgs ev)
         {
-            HttpRequest = text;
+            HttpRequest = request;
             e = ev;
         }
     }

@@ -3,7 +3,7 @@ namespace WPTcpConnections.FtpClient
     /// <summary>
     /// One command sent on the command connection and the reply read for it.
     /// </summary>
-    public class FTClientCmd
+    public class FTPClientCmd
     {
         public string CMD { get; set; }
         public string Response { get; set; }
