@@ -25,7 +25,7 @@ namespace WPTcpConnections.FileSystemProviders {
         /// subclass can hide it with its own field.
         /// </summary>
         public static string StorageName = "Base";
-        public Guid UniqueID { get; set; } // Unique ID fot this provider, must be restored on LoadFromStream
+        public Guid UniqueID { get; set; } // Unique ID for this provider, must be restored on LoadFromStream
 
         // INTERFACE
 
