@@ -207,7 +207,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
 
         public bool HasProvider(string name)
         {
-            return _providers.ContainsKey(name); ;
+            return _providers.ContainsKey(name);
         }
 
         public void RemoveProvider(string name)
@@ -253,8 +253,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                         {
                             foreach (BaseFileSystemProvider prov in _providers.Values.OrderBy(x => x.Name).Select(x => x))
                             {
-                                FileSystemItem d = new FileSystemItem(this, FileSystemItemType.fsiFolder, prov.Name, "");
-                                fileSystemItems.Add(d);
+                                fileSystemItems.Add(new FileSystemItem(this, FileSystemItemType.fsiFolder, prov.Name, ""));
                             }
 
                             return fileSystemItems;
@@ -354,13 +353,11 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                 providerPath = tmpPath;
             }
 
-            Tuple<string, string> t = new Tuple<string, string>(providerName, providerPath);
-
-            return t;
+            return new Tuple<string, string>(providerName, providerPath);
         }
 
         /// <summary>
-        /// Cuts the n provider chunk.
+        /// Cuts the provider chunk.
         /// </summary>
         /// <param name="path">The path.</param>
         /// <returns>System.String.</returns>
@@ -378,14 +375,14 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
 
                 if (arParts.Count() > 0)
                 {
-                    s = String.Join(@"\", arParts.ToArray().Skip(1));
+                    s = String.Join(@"\", arParts.Skip(1));
                 }
             }
             return s;
         }
 
         /// <summary>
-        /// Gets the name of the n provider.
+        /// Gets the name of the provider.
         /// </summary>
         /// <param name="path">The path.</param>
         /// <returns>System.String.</returns>
@@ -420,7 +417,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
         /// <returns><c>true</c> if the folder was changed.</returns>
         public override bool ChangeFolder(string toFolder)
         {
-            bool b = false;
+            bool changed = false;
 
             try
             {
@@ -433,7 +430,7 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
 
                     _currentFolder = @"\";
                     _currentProvider = null;
-                    b = true;
+                    changed = true;
                 }
                 else if (toFolder.StartsWith("/") || toFolder.StartsWith("\\"))
                 {
@@ -511,10 +508,10 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
                     }
 
                     // make uri
-                    Uri tmpProdileFolder = new Uri("file:///" + currentFolderParsed.Replace(@"\", "/"));
+                    Uri currentFolderUri = new Uri("file:///" + currentFolderParsed.Replace(@"\", "/"));
 
                     // add the relative uri
-                    string wpPath = System.Uri.UnescapeDataString(new Uri(tmpProdileFolder, toFolder.Replace(@"\", "/")).AbsolutePath).Replace("/", @"\");
+                    string wpPath = System.Uri.UnescapeDataString(new Uri(currentFolderUri, toFolder.Replace(@"\", "/")).AbsolutePath).Replace("/", @"\");
 
                     // split the path parts
                     Tuple<string, string> pathParts = splitPath(wpPath);
@@ -615,10 +612,10 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
             }
             catch
             {
-                b = false;
+                changed = false;
             }
 
-            return b;
+            return changed;
         }
 
         /// <summary>
@@ -650,9 +647,9 @@ namespace WPTcpConnections.FileSystemProviders.MultiStorage
         /// prov.CurrentFolder "Docs" gives "\Docs\a.txt". Paths that already start with a separator
         /// only get their slashes converted.
         /// </summary>
-        private string NormalizePath(string s, BaseFileSystemProvider prov)
+        private string NormalizePath(string path, BaseFileSystemProvider prov)
         {
-            string norm = s.Replace("/", "\\");
+            string norm = path.Replace("/", "\\");
 
             if (!norm.StartsWith("\\"))
             {
