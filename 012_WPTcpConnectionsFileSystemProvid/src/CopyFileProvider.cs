@@ -340,12 +340,12 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
             }
             else
             {
-                var o = this._currentList.Where(x => x.name == toFolder).FirstOrDefault();
-                if (o != null)
+                var folder = this._currentList.Where(x => x.name == toFolder).FirstOrDefault();
+                if (folder != null)
                 {
                     // A separator is inserted only below the root, so the first level has no
                     // leading backslash.
-                    foundFolder = _currentFolder + (_currentFolder != "" ? "\\" : "") + o.name;
+                    foundFolder = _currentFolder + (_currentFolder != "" ? "\\" : "") + folder.name;
                 }
             }
 
@@ -363,8 +363,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
             try
             {
                 String path = NormalizeFilename(folderName);
-                var op = _client.DeleteFileAsyn(path.Replace("\\", "/")).Result;
-                res = op;
+                res = _client.DeleteFileAsyn(path.Replace("\\", "/")).Result;
             }
             catch
             {
@@ -380,8 +379,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
             {
                 // The folder is always created in CurrentFolder. A non-null result counts as
                 // success, and exceptions give false.
-                var op = _client.CreateFolder(createFolder, this.CurrentFolder.Replace("\\", "/")).Result;
-                res = op != null;
+                res = _client.CreateFolder(createFolder, this.CurrentFolder.Replace("\\", "/")).Result != null;
             }
             catch
             {
@@ -451,7 +449,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
         {
             return Task.Run<bool>(async () =>
             {
-                bool res = await this._client.UploadFileAsync(
+                return await this._client.UploadFileAsync(
                     this.CurrentFolder.Replace("\\", "/"),
                     fileName,
                     fileStream,
@@ -459,7 +457,6 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                     progressReporter,
                     _cancelProcess
                     );
-                return res;
             });
         }
 
@@ -512,8 +509,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
             try
             {
                 String path = NormalizeFilename(fileName);
-                var op = _client.DeleteFileAsyn(path.Replace("\\", "/")).Result;
-                res = op;
+                res = _client.DeleteFileAsyn(path.Replace("\\", "/")).Result;
             }
             catch
             {
@@ -531,8 +527,7 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
                 {
                     // Unlike DeleteFile, the full path is used without resolving it against the
                     // current folder.
-                    var op = _client.DeleteFileAsyn(file.FullPath.Replace("\\", "/")).Result;
-                    res = op;
+                    res = _client.DeleteFileAsyn(file.FullPath.Replace("\\", "/")).Result;
                 }
                 catch
                 {
@@ -580,14 +575,12 @@ namespace WPTcpConnections.FileSystemProviders.CopyProvider
 
         public override bool RenameFile(FileSystemItem file, string toName)
         {
-            var res = this._client.RenameFileAsyn(file.FullPath.Replace("\\", "/"), toName).Result;
-            return res;
+            return this._client.RenameFileAsyn(file.FullPath.Replace("\\", "/"), toName).Result;
         }
 
         public override bool MoveItem(FileSystemItem file, string toName)
         {
-            var res = this._client.MoveFileAsyn(file.FullPath.Replace("\\", "/"), NormalizeFilename(toName)).Result;
-            return res;
+            return this._client.MoveFileAsyn(file.FullPath.Replace("\\", "/"), NormalizeFilename(toName)).Result;
         }
 
         public override bool Rename(string fromName, string toName)
