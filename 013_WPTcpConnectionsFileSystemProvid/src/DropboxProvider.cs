@@ -139,7 +139,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
         {
             return Task.Run(() =>
                 {
-                    var _result = new List<FileSystemItem>();
+                    var items = new List<FileSystemItem>();
 
                     //check if the client has logged on and if not, login synchronously
                     if (this._client.UserToken == null || this._client.UserToken.OauthToken == "")
@@ -150,7 +150,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                         DefaultOperationArgs login = this._client.LoginAsync().Result;
                         if (login.Result != DropboxClient.Classes.OperationResult.Ok)
                         {
-                            return _result;
+                            return items;
                         }
                     }
 
@@ -171,7 +171,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                         DefaultOperationArgs login = this._client.LoginAsync().Result;
                         if (login.Result != DropboxClient.Classes.OperationResult.Ok)
                         {
-                            return _result;
+                            return items;
                         }
                         result = this._client.GetFilesAsync(folderName).Result;
                     }
@@ -191,7 +191,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                         newItem.FileSize = item.Size;
                         newItem.HasThumbnail = item.HasThumbnail;
                         newItem.Thumbnail = item.Thumbnail;
-                        _result.Add(newItem);
+                        items.Add(newItem);
                     }
 
                     //add a ".." if we are not at the root folder
@@ -201,10 +201,10 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                         // time is set to now because Dropbox provides no time for it.
                         var parentDir = new FileSystemItem(this, FileSystemItemType.fsiFolder, "..", this._currentFolder);
                         parentDir.CreateTime = DateTime.Now;
-                        _result.Add(parentDir);
+                        items.Add(parentDir);
                     }
 
-                    return _result;
+                    return items;
                 });
         }
 
@@ -218,9 +218,9 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
             string path = pathToNorm.Replace("/", "\\");
             // The current folder is kept with backslashes, for example "Docs\Photos". It is copied
             // here without a leading separator so that Combine does not treat it as rooted.
-            string _cf = _currentFolder.Replace("/", "\\");
-            if (_cf.StartsWith("\\"))
-                _cf = _cf.Remove(0, 1);
+            string currentFolder = _currentFolder.Replace("/", "\\");
+            if (currentFolder.StartsWith("\\"))
+                currentFolder = currentFolder.Remove(0, 1);
 
 
             // A lone separator means the account root, which the client addresses with an empty
@@ -237,11 +237,11 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
             {
                 if (path == "")
                 {
-                    path = _cf;
+                    path = currentFolder;
                 }
                 else
                 {
-                    path = System.IO.Path.Combine(_cf, path);
+                    path = System.IO.Path.Combine(currentFolder, path);
                 }
             }
 
@@ -359,22 +359,22 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                         //provide all files/folder in sub-one
                         if (!item.IsDir)
                         {
-                            var fitem2 = new FileSystemItem(this, FileSystemItemType.fsiFile, item.Name, item.Path);
-                            fitem2.CreateTime = item.modified;
-                            fitem2.FileSize = item.Size;
-                            fitem2.EnumRelativePath = enumFolderName + "\\";
-                            _res.Add(fitem2);
+                            var fitem = new FileSystemItem(this, FileSystemItemType.fsiFile, item.Name, item.Path);
+                            fitem.CreateTime = item.modified;
+                            fitem.FileSize = item.Size;
+                            fitem.EnumRelativePath = enumFolderName + "\\";
+                            _res.Add(fitem);
                         }
                         else
                         {
-                            var fitem2 = new FileSystemItem(this, FileSystemItemType.fsiFolder, item.Name, item.Path);
-                            fitem2.CreateTime = item.modified;
-                            fitem2.FileSize = item.Size;
-                            fitem2.EnumRelativePath = enumFolderName + "\\";
-                            _res.Add(fitem2);
+                            var fitem = new FileSystemItem(this, FileSystemItemType.fsiFolder, item.Name, item.Path);
+                            fitem.CreateTime = item.modified;
+                            fitem.FileSize = item.Size;
+                            fitem.EnumRelativePath = enumFolderName + "\\";
+                            _res.Add(fitem);
                             // Recursion depth follows the folder depth in the account, with one
                             // blocking request for every folder.
-                            _res.AddRange(scanFolder(fitem2.FullPath, _cancelProcess, enumFolderName + "\\" + fitem2.Name));
+                            _res.AddRange(scanFolder(fitem.FullPath, _cancelProcess, enumFolderName + "\\" + fitem.Name));
                         }
                     }
                 }
@@ -456,8 +456,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
             {
                 // The path only has its separators converted; it is not resolved against the
                 // current folder, so callers pass a full path.
-                var _r = this._client.DeleteItem(folderName.Replace("\\", "/")).Result;
-                _res = _r;
+                _res = this._client.DeleteItem(folderName.Replace("\\", "/")).Result;
 
 
             }
@@ -484,10 +483,9 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
             try
             {
                 var path = this.NormalizeFilename(createFolder);
-                var _r = this._client.CreateFolderAsync(path).Result;
                 // A null reply from the client counts as failure. Exceptions are swallowed and
                 // also reported as false.
-                _res = _r != null;
+                _res = this._client.CreateFolderAsync(path).Result != null;
             }
             catch 
             {
@@ -509,8 +507,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
             var _res = false;
             try
             {
-                var _r = this._client.DeleteItem(fileName.Replace("\\", "/")).Result;
-                _res = _r;
+                _res = this._client.DeleteItem(fileName.Replace("\\", "/")).Result;
             }
             catch
             {
@@ -684,8 +681,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                 {
                     // The stream is wrapped with the size known from the listing, which gives the
                     // reader a fixed length.
-                    var res = new ReadOnlyStream(this.OpenFile(file.FullPath, System.IO.FileMode.Open, System.IO.FileAccess.Read), file.FileSize);
-                    return (System.IO.Stream)res;
+                    return (System.IO.Stream)new ReadOnlyStream(this.OpenFile(file.FullPath, System.IO.FileMode.Open, System.IO.FileAccess.Read), file.FileSize);
                 });
         }
 
@@ -698,9 +694,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
         public override bool Rename(string fromName, string toName)
         {
             // This blocks on the rename request. A null reply counts as failure.
-            var _res = this._client.RenameItem(fromName, toName).Result;
-
-            return _res != null;
+            return this._client.RenameItem(fromName, toName).Result != null;
 
         }
 
@@ -779,8 +773,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
         {
 
             // The clone shares the same guid, so it reads and writes the same session file.
-            var _res = new DropboxProvider(this._appKey, this._appSecret, this._authtext, this._account, this.UniqueID);
-            return _res;
+            return new DropboxProvider(this._appKey, this._appSecret, this._authtext, this._account, this.UniqueID);
         }
 
         /// <summary>
@@ -819,8 +812,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
         /// <returns></returns>
         public override bool CopyItem(FileSystemItem file, string toName)
         {
-            var resp = this._client.CopyItem(NormalizeFilename(file.FullPath), NormalizeFilename(toName) + "/" + file.Name).Result;
-            return resp != null;
+            return this._client.CopyItem(NormalizeFilename(file.FullPath), NormalizeFilename(toName) + "/" + file.Name).Result != null;
         }
 
         /// <summary>
@@ -857,10 +849,10 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
             return Task.Run(async () =>
                 {
                     string res = null;
-                    var tmp = await this._client.ShareItemAsync(this.NormalizeFilename(file.FullPath));
-                    if (tmp != null)
+                    var link = await this._client.ShareItemAsync(this.NormalizeFilename(file.FullPath));
+                    if (link != null)
                     {
-                        res = tmp;
+                        res = link;
                     }
 
                     return res;
@@ -896,7 +888,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
                 {
                     DownloadFileArgs result = await this._client.DownloadThumbnailAsync(file.FullPath.Replace("\\", "/"), false);
                     if (result.Result == DropboxClient.Classes.OperationResult.Ok)
-                    { return new ReadOnlyStream(result.FileStream, result.DownloadedSize); ; }
+                    { return new ReadOnlyStream(result.FileStream, result.DownloadedSize); }
                     else
                     {
                         return null;
@@ -969,8 +961,7 @@ namespace WPTcpConnections.FileSystemProviders.Dropbox
         {
             return Task.Run(() =>
                 {
-                    var res = this._client.GetDirectLink(file.FullPath.Replace("\\", "/"));
-                    return res;
+                    return this._client.GetDirectLink(file.FullPath.Replace("\\", "/"));
                 });
         }
 
