@@ -142,9 +142,9 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                 else
                     if (_currentList != null)
                     {
-                        var fld = _currentList.Where(x => x.Name == realFolder).FirstOrDefault();
-                        if (fld != null)
-                            realFolder = fld.InternalID;
+                        var folder = _currentList.Where(x => x.Name == realFolder).FirstOrDefault();
+                        if (folder != null)
+                            realFolder = folder.InternalID;
                     }
 
                 GetFilesArgs args = _client.GetFilesAsync(realFolder, isRefresh).Result;
@@ -163,46 +163,46 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                     _currentList = new List<GoogleDriveItem>(args.Files);
                     foreach (GoogleDriveItem itm in args.Files)
                     {
-                        FileSystemItem litm;
+                        FileSystemItem newItem;
                         if (itm.IsFolder)
                         {
                             // Item paths use the display path _currentFolder, not folder IDs.
-                            litm = new FileSystemItem(this, FileSystemItemType.fsiFolder, itm.Name, _currentFolder, itm.CreationDate);
-                            litm.ChangeTime = itm.CreationDate;                            
-                            litm.NativeType = "folders";
+                            newItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, itm.Name, _currentFolder, itm.CreationDate);
+                            newItem.ChangeTime = itm.CreationDate;                            
+                            newItem.NativeType = "folders";
                         }
                         else
                             {
-                                litm = new FileSystemItem(this,FileSystemItemType.fsiFile, itm.Name, _currentFolder, itm.CreationDate);
-                                litm.NativeType = "files";
-                                litm.ChangeTime = itm.CreationDate;
-                                litm.SourceUrl = itm.DownloadURL;
+                                newItem = new FileSystemItem(this,FileSystemItemType.fsiFile, itm.Name, _currentFolder, itm.CreationDate);
+                                newItem.NativeType = "files";
+                                newItem.ChangeTime = itm.CreationDate;
+                                newItem.SourceUrl = itm.DownloadURL;
                                 // Treats both a null and an empty thumbnail string as no
                                 // thumbnail.
-                                litm.HasThumbnail = itm.Thumbnail != null && itm.Thumbnail != "";
-                                litm.Thumbnail = itm.Thumbnail;
-                                if (litm.HasThumbnail && itm.IsDirectThumbnail)
+                                newItem.HasThumbnail = itm.Thumbnail != null && itm.Thumbnail != "";
+                                newItem.Thumbnail = itm.Thumbnail;
+                                if (newItem.HasThumbnail && itm.IsDirectThumbnail)
                                 {
-                                    litm.IsDirectThumbnail = true;                                    
+                                    newItem.IsDirectThumbnail = true;                                    
                                 }
                             }
-                        litm.IsShared = itm.IsShared;
-                        litm.FileSize = itm.Size;
-                        litm.NativeID = itm.InternalID;                        
+                        newItem.IsShared = itm.IsShared;
+                        newItem.FileSize = itm.Size;
+                        newItem.NativeID = itm.InternalID;                        
                         
-                        res.Add(litm);
+                        res.Add(newItem);
                     }
                     // Adds a synthetic ".." entry everywhere except the root. Its NativeID is the
                     // current folder's own ID, not the parent's; going up is resolved by
                     // ChangeFolder through _parentId.
                     if (_currentFolderID != _rootFolderID)
                     {
-                        FileSystemItem litm = new FileSystemItem(this, FileSystemItemType.fsiFolder, "..", (_currentFolderID == "" ? _rootFolderID : _currentFolderID));
+                        FileSystemItem newItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, "..", (_currentFolderID == "" ? _rootFolderID : _currentFolderID));
 
-                        litm.NativeID = _currentFolderID;
-                        litm.NativeType = "folders";
-                        litm.CreateTime = DateTime.Now;                        
-                        res.Add(litm);
+                        newItem.NativeID = _currentFolderID;
+                        newItem.NativeType = "folders";
+                        newItem.CreateTime = DateTime.Now;                        
+                        res.Add(newItem);
                     }
                 }
 
@@ -239,30 +239,30 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                                 break;
                             }
 
-                            FileSystemItem litm;
+                            FileSystemItem newItem;
                             if (itm.IsFolder)
                             {
-                                litm = new FileSystemItem(this,FileSystemItemType.fsiFolder, itm.Name, itm.ParentID);
-                                litm.NativeType = "folders";                                
-                                litm.NativeID = itm.InternalID;
-                                litm.CreateTime = itm.CreationDate;
-                                litm.FileSize = 0;
-                                litm.EnumRelativePath = folderName.Name + "\\";
-                                _res.Add(litm);                                
+                                newItem = new FileSystemItem(this,FileSystemItemType.fsiFolder, itm.Name, itm.ParentID);
+                                newItem.NativeType = "folders";                                
+                                newItem.NativeID = itm.InternalID;
+                                newItem.CreateTime = itm.CreationDate;
+                                newItem.FileSize = 0;
+                                newItem.EnumRelativePath = folderName.Name + "\\";
+                                _res.Add(newItem);                                
                                 // Subfolder contents follow their folder entry, so a folder always
                                 // comes before its children in the result.
-                                _res.AddRange(scanFolder(litm.NativeID, _cancelProcess, folderName.Name + "\\" + litm.Name));
+                                _res.AddRange(scanFolder(newItem.NativeID, _cancelProcess, folderName.Name + "\\" + newItem.Name));
                                 
                             }
                             else
                             {
-                                litm = new FileSystemItem(this,FileSystemItemType.fsiFile, itm.Name, itm.ParentID);
-                                litm.NativeType = "files";
-                                litm.NativeID = itm.InternalID;                                
-                                litm.CreateTime = itm.CreationDate;                                
-                                litm.FileSize = itm.Size;
-                                litm.EnumRelativePath = folderName.Name + "\\";
-                                _res.Add(litm);                                                                 
+                                newItem = new FileSystemItem(this,FileSystemItemType.fsiFile, itm.Name, itm.ParentID);
+                                newItem.NativeType = "files";
+                                newItem.NativeID = itm.InternalID;                                
+                                newItem.CreateTime = itm.CreationDate;                                
+                                newItem.FileSize = itm.Size;
+                                newItem.EnumRelativePath = folderName.Name + "\\";
+                                _res.Add(newItem);                                                                 
                             }
                         }
                     }
@@ -304,27 +304,27 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                             break;
                         }
 
-                        FileSystemItem litm;
+                        FileSystemItem newItem;
                         if (itm.IsFolder)
                         {
-                            litm = new FileSystemItem(this,FileSystemItemType.fsiFolder, itm.Name, itm.ParentID);
-                            litm.NativeType = "folders";
-                            litm.NativeID = itm.InternalID;
-                            litm.CreateTime = itm.CreationDate;
-                            litm.FileSize = 0;
-                            litm.EnumRelativePath = enumFolderName + "\\";
-                            _res.Add(litm);
-                            _res.AddRange(scanFolder(litm.NativeID, _cancelProcess, enumFolderName + "\\" + litm.Name));
+                            newItem = new FileSystemItem(this,FileSystemItemType.fsiFolder, itm.Name, itm.ParentID);
+                            newItem.NativeType = "folders";
+                            newItem.NativeID = itm.InternalID;
+                            newItem.CreateTime = itm.CreationDate;
+                            newItem.FileSize = 0;
+                            newItem.EnumRelativePath = enumFolderName + "\\";
+                            _res.Add(newItem);
+                            _res.AddRange(scanFolder(newItem.NativeID, _cancelProcess, enumFolderName + "\\" + newItem.Name));
                         }
                         else
                         {
-                            litm = new FileSystemItem(this,FileSystemItemType.fsiFile, itm.Name, itm.ParentID);
-                            litm.NativeType = "files";
-                            litm.NativeID = itm.InternalID;
-                            litm.CreateTime = itm.CreationDate;
-                            litm.FileSize = itm.Size;
-                            litm.EnumRelativePath = enumFolderName + "\\";
-                            _res.Add(litm);                            
+                            newItem = new FileSystemItem(this,FileSystemItemType.fsiFile, itm.Name, itm.ParentID);
+                            newItem.NativeType = "files";
+                            newItem.NativeID = itm.InternalID;
+                            newItem.CreateTime = itm.CreationDate;
+                            newItem.FileSize = itm.Size;
+                            newItem.EnumRelativePath = enumFolderName + "\\";
+                            _res.Add(newItem);                            
                         }
                     }
                 }
@@ -439,8 +439,7 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                     GetFilesArgs args = _client.GetFilesAsync(parent.InternalID,false).Result;
                     if (args.Result == OperationResult.Done)
                     {
-                        var items = args.Files;
-                        var prevExists = (from x in items where x.FullPath == fullPath + "\\" + newName select x).FirstOrDefault();
+                        var prevExists = (from x in args.Files where x.FullPath == fullPath + "\\" + newName select x).FirstOrDefault();
                         // An existing folder with the same path is added to the cache and reported
                         // as false. A caller can treat false as "already there" and then find it
                         // via the cache.
@@ -471,15 +470,15 @@ namespace WPTcpConnections.FileSystemProviders.GoogleDrive
                     return false;
             }
 
-            GoogleDriveItem litm = _client.CreateFolder(newName, parentId).Result;            
-            if (litm != null)
+            GoogleDriveItem newFolder = _client.CreateFolder(newName, parentId).Result;            
+            if (newFolder != null)
             {                
-                litm.FullPath = fullNamePath;                
+                newFolder.FullPath = fullNamePath;                
                 // The new folder is added to the cache so a following nested CreateFolder or
                 // upload can find it as a parent by FullPath.
-                _currentList.Add(litm);
+                _currentList.Add(newFolder);
             }
-            return (litm == null ? false : true);
+            return (newFolder == null ? false : true);
         }
         public override bool IsConnected()
         {
