@@ -59,13 +59,13 @@ namespace WPTcpConnections.FileSystemProviders
             _logintext = loginText; 
             _renewText = renewText;
 
-            initSkydriveCLient();
+            initSkydriveClient();
         }
 
 
         public override bool CanReadFiles { get { return true; } }
         
-        private void initSkydriveCLient()
+        private void initSkydriveClient()
         {
             _client = new SkyDriveClient.SkyDriveAsyncClient(_appID, _secretID, _scope,
                 _logintext, _renewText, false, "cucu", true);
@@ -222,16 +222,16 @@ namespace WPTcpConnections.FileSystemProviders
                     // under the root, so the state resets to "me/skydrive".
                     if (System.Linq.Enumerable.Contains(_parentId, '!'))
                     {
-                        var specialResult = _client.GetFilesAsync(_parentId, true, false).Result;
-                        if (specialResult.Result == OperationResult.Done && specialResult.Files.Count > 0)
+                        var parentResult = _client.GetFilesAsync(_parentId, true, false).Result;
+                        if (parentResult.Result == OperationResult.Done && parentResult.Files.Count > 0)
                         {
                             // The last segment of the display path is dropped, for example
                             // "Docs\Photos" becomes "Docs".
                             _currentFolder = _currentFolder.Substring(0, Math.Max(0, _currentFolder.LastIndexOf('\\')));
-                            _currentFolderID = specialResult.Files[0].id;
+                            _currentFolderID = parentResult.Files[0].id;
                             // The new parent id is taken from the fetched folder so that the next
                             // ".." can climb again.
-                            _parentId = specialResult.Files[0].parent_id;
+                            _parentId = parentResult.Files[0].parent_id;
                             return true;
                         }
                         return false;
@@ -511,7 +511,7 @@ namespace WPTcpConnections.FileSystemProviders
             TaskCompletionSource<bool> compl = new TaskCompletionSource<bool>();
             // An async lambda passed to new Task becomes async void, so the outer task ends at the
             // first await. Completion is reported only through the completion source.
-            var sleepTask = new Task(async () =>
+            var task = new Task(async () =>
             {
                 try
                 {
@@ -555,7 +555,7 @@ namespace WPTcpConnections.FileSystemProviders
                 }
         });
 
-            sleepTask.Start();
+            task.Start();
             return compl.Task;
         }
 
@@ -576,12 +576,12 @@ namespace WPTcpConnections.FileSystemProviders
             TaskCompletionSource<bool> compl = new TaskCompletionSource<bool>();
             // Runs the blocking delete off the caller's thread and reports the result through the
             // completion source.
-            var sleepTask = new Task(() =>
+            var task = new Task(() =>
                 {        
                     compl.SetResult(DeleteFile(file.NativeID));
                 });
 
-            sleepTask.Start();
+            task.Start();
             return compl.Task;
         }
 
@@ -590,7 +590,7 @@ namespace WPTcpConnections.FileSystemProviders
             TaskCompletionSource<List<FileSystemItem>> taskCompl = new TaskCompletionSource<List<FileSystemItem>>();
             // Only the first level is awaited. Subfolders are scanned depth-first and
             // synchronously by scanFolder, with results in pre-order.
-            var sleepTask = new Task(async () =>
+            var task = new Task(async () =>
             {
                 List<FileSystemItem> _res;
                 _res = new List<FileSystemItem>();
@@ -598,10 +598,10 @@ namespace WPTcpConnections.FileSystemProviders
                 {
 
 
-                    var x = await _client.GetFilesAsync(folderName.NativeID, false, false);
-                    if (x.Result == OperationResult.Done)
+                    var getFilesResult = await _client.GetFilesAsync(folderName.NativeID, false, false);
+                    if (getFilesResult.Result == OperationResult.Done)
                     {
-                        foreach (var item in x.Files)
+                        foreach (var item in getFilesResult.Files)
                         {
                             // Cancellation is checked per item. A stopped scan returns whatever
                             // was collected so far, with no error.
@@ -646,7 +646,7 @@ namespace WPTcpConnections.FileSystemProviders
 
             });
 
-            sleepTask.Start();
+            task.Start();
             return taskCompl.Task;
         }
 
@@ -663,8 +663,8 @@ namespace WPTcpConnections.FileSystemProviders
                 {
 
 
-                    var x = _client.GetFilesAsync(folderName, false, false).Result;
-                    foreach (var item in x.Files)
+                    var getFilesResult = _client.GetFilesAsync(folderName, false, false).Result;
+                    foreach (var item in getFilesResult.Files)
                     {
                         if (_cancelProcess.IsCancellationRequested)
                         {
@@ -705,26 +705,26 @@ namespace WPTcpConnections.FileSystemProviders
         public override Task<bool> IsSubfolder(FileSystemItem file)
         {
             TaskCompletionSource<bool> compl = new TaskCompletionSource<bool>();
-            var sleepTask = new Task(() =>
+            var task = new Task(() =>
                 {
                     // This is a textual prefix test on display paths, so "Docs2" also counts as
                     // under "Docs".
                     compl.SetResult(_currentFolder.StartsWith(file.FullPath));
                 });
 
-            sleepTask.Start();
+            task.Start();
             return compl.Task;
         }
 
         public override Task<bool> IsSameFolder(FileSystemItem file)
         {
             TaskCompletionSource<bool> compl = new TaskCompletionSource<bool>();
-            var sleepTask = new Task(() =>
+            var task = new Task(() =>
                 {
                     compl.SetResult(_currentFolder == file.Path);
                 });
 
-            sleepTask.Start();
+            task.Start();
             return compl.Task;
         }
 
