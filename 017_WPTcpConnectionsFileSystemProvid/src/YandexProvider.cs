@@ -70,7 +70,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
         {
 
             // Runs on a worker thread because every client call below blocks on .Result.
-            var loginTask = Task.Run<List<FileSystemItem>>(() =>
+            return Task.Run<List<FileSystemItem>>(() =>
             {
                 List<FileSystemItem> res = new List<FileSystemItem>();
                 // Logs in lazily only while no token is held. A token restored by LoadFromStream
@@ -131,7 +131,6 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
 
                 return res;
             });
-            return loginTask;
 
             
         }
@@ -193,16 +192,16 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
                         var res = await _client.GetItemsAsync(folderName.FullPath.Replace("\\","/"), true);
                         if (res.Result == OperationResult.Done)
                         {
-                            foreach (var obui in res.Files)
+                            foreach (var yaItem in res.Files)
                             {
                                 // Cancellation stops adding entries at the current level, and the
                                 // items gathered so far are still returned.
                                 if(_cancelProcess.IsCancellationRequested)break;
-                                if (obui.ItemType != ItemType.itDirectory)
+                                if (yaItem.ItemType != ItemType.itDirectory)
                                 {
-                                    FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFile ,obui.Name, obui.Path);
-                                    cItem.CreateTime = obui.ModificationDate;
-                                    cItem.FileSize = obui.Size;
+                                    FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFile ,yaItem.Name, yaItem.Path);
+                                    cItem.CreateTime = yaItem.ModificationDate;
+                                    cItem.FileSize = yaItem.Size;
                                     // EnumRelativePath is the chain of folder names from the
                                     // enumerated folder down, ending in a backslash. For folder
                                     // "Docs", items directly inside get "Docs\" and items in its
@@ -212,9 +211,9 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
                                 }
                                 else
                                 {
-                                    FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, obui.Name, obui.Path);
-                                    cItem.CreateTime = obui.ModificationDate;
-                                    cItem.FileSize = obui.Size;
+                                    FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, yaItem.Name, yaItem.Path);
+                                    cItem.CreateTime = yaItem.ModificationDate;
+                                    cItem.FileSize = yaItem.Size;
                                     cItem.EnumRelativePath = folderName.Name + "\\";
                                     _res.Add(cItem);
 
@@ -253,28 +252,27 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             List<FileSystemItem> res = new List<FileSystemItem>();
             try
             {
-                var temp = _client.GetItemsAsync(folderName.Replace("\\","/"), true);
-                var items = temp.Result;
+                var items = _client.GetItemsAsync(folderName.Replace("\\","/"), true).Result;
                 if (items.Result == OperationResult.Done)
                 {
-                    foreach (var obui in items.Files)
+                    foreach (var yaItem in items.Files)
                     {
                         if (_cancelProcess.IsCancellationRequested)break;
                         // Only File items are treated as files here. Every other item type goes
                         // down the folder branch and is scanned.
-                        if (obui.ItemType == ItemType.itFile)
+                        if (yaItem.ItemType == ItemType.itFile)
                         {
-                            FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFile, obui.Name, obui.Path);
-                            cItem.CreateTime = obui.ModificationDate;
-                            cItem.FileSize = obui.Size;
+                            FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFile, yaItem.Name, yaItem.Path);
+                            cItem.CreateTime = yaItem.ModificationDate;
+                            cItem.FileSize = yaItem.Size;
                             cItem.EnumRelativePath = enumFolderName + "\\";
                             res.Add(cItem);
                         }
                         else
                         {
-                            FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, obui.Name, obui.Path);
-                            cItem.CreateTime = obui.ModificationDate;
-                            cItem.FileSize = obui.Size;
+                            FileSystemItem cItem = new FileSystemItem(this, FileSystemItemType.fsiFolder, yaItem.Name, yaItem.Path);
+                            cItem.CreateTime = yaItem.ModificationDate;
+                            cItem.FileSize = yaItem.Size;
                             cItem.EnumRelativePath = enumFolderName + "\\";
                             res.Add(cItem);
 
@@ -317,12 +315,12 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
                 // The target must appear in the last successful listing, using an exact,
                 // case-sensitive name match. Otherwise the folder stays unchanged and false is
                 // returned.
-                var infFold = _currentList.Where(x => x.Name == toFolder).FirstOrDefault();
-                if (infFold != null)
+                var folder = _currentList.Where(x => x.Name == toFolder).FirstOrDefault();
+                if (folder != null)
                 {
                     // No separator is added at the root, so entering "Photos" from the root stores
                     // "Photos" rather than "\Photos".
-                    useFolder = _currentFolder + (_currentFolder != "" ? "\\" : "") + infFold.Name;
+                    useFolder = _currentFolder + (_currentFolder != "" ? "\\" : "") + folder.Name;
                 }
             }
             if (useFolder != null)
@@ -338,8 +336,8 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             bool res = false;
             try
             {
-                var yaItem = _client.DeleteItem(folderName.Replace("\\", "/")).Result;
-                res = yaItem.Result == OperationResult.Done;
+                var deleteResult = _client.DeleteItem(folderName.Replace("\\", "/")).Result;
+                res = deleteResult.Result == OperationResult.Done;
             }
             catch
             {
@@ -416,10 +414,9 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             return Task.Run<bool>(async () =>
             {
 
-                var loadFolder = NormalizeFilename(fileName);
-                var yaItem = await _client.UploadStreamAsync(loadFolder, fileStream, streamLenght, progressReporter, _cancelProcess);
-                bool success = yaItem.Result == OperationResult.Done;
-                return success;
+                var filePath = NormalizeFilename(fileName);
+                var uploadResult = await _client.UploadStreamAsync(filePath, fileStream, streamLenght, progressReporter, _cancelProcess);
+                return uploadResult.Result == OperationResult.Done;
 
 
             });
@@ -428,11 +425,11 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
         public override Stream OpenFile(string fileName, FileMode mode, FileAccess access)
         {
             // Blocks until the download is ready. On failure it returns null instead of throwing.
-            var yaItem = _client.DownloadFileAsync(fileName.Replace("\\","/"), false);
+            var download = _client.DownloadFileAsync(fileName.Replace("\\","/"), false);
 
-            if (yaItem.Result.Result == OperationResult.Done)
+            if (download.Result.Result == OperationResult.Done)
             {
-                return yaItem.Result.FileStream;
+                return download.Result.FileStream;
             }
             return null;
 
@@ -449,8 +446,8 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             bool res = false;
             try
             {
-                var yaItem = _client.DeleteItem(fileName.Replace("\\", "/")).Result;
-                res = yaItem.Result == OperationResult.Done;
+                var deleteResult = _client.DeleteItem(fileName.Replace("\\", "/")).Result;
+                res = deleteResult.Result == OperationResult.Done;
             }
             catch
             {
@@ -498,8 +495,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
 
         public override bool Rename(string fromName, string toName)
         {
-            var res = _client.MoveItem(fromName.Replace("\\", "/"), toName.Replace("\\", "/"));
-            return res.Result;
+            return _client.MoveItem(fromName.Replace("\\", "/"), toName.Replace("\\", "/")).Result;
         }
 
         public override bool RenameFile(FileSystemItem file, string toName)
@@ -518,8 +514,7 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
             // The destination is the target folder, resolved like any other name, with the source
             // file name appended. For example, "Backup" from the root with file "a.jpg" gives
             // "Backup/a.jpg".
-            var res = _client.CopyItem(file.FullPath.Replace("\\", "/"), (NormalizeFilename(toName) + "/" + file.Name).Replace("\\", "/"));
-            return res.Result;
+            return _client.CopyItem(file.FullPath.Replace("\\", "/"), (NormalizeFilename(toName) + "/" + file.Name).Replace("\\", "/")).Result;
         }
 
         public override bool CanCopyItem(FileSystemItem file)
@@ -619,12 +614,12 @@ namespace WPTcpConnections.FileSystemProviders.Yandex
         {
             return Task.Run<Stream>(async () =>
             {
-                var yaItem = await _client.DownloadThumbAsync(file.FullPath.Replace("\\", "/"), false);
+                var downloadResult = await _client.DownloadThumbAsync(file.FullPath.Replace("\\", "/"), false);
 
-                if (yaItem.Result == OperationResult.Done)
+                if (downloadResult.Result == OperationResult.Done)
                 {
                     // Uses the full file's size as the stream length, not the thumbnail's.
-                    return new ReadOnlyStream(yaItem.FileStream,file.FileSize);
+                    return new ReadOnlyStream(downloadResult.FileStream,file.FileSize);
                 }
                 return null;
             });
