@@ -36,8 +36,7 @@ namespace AudioSourcesLib
                         int count = reader.ReadInt32();
                         for (int i = 0; i < count; ++i)
                         {
-                            AudioTrackItem entry = new AudioTrackItem(reader);
-                            AllTracks.Add(entry);
+                            AllTracks.Add(new AudioTrackItem(reader));
                         }
                     }
                 }

@@ -45,7 +45,7 @@ namespace AudioSourcesLib
 
         public AudioTrack AsTrack()
         {
-            var track = new AudioTrack(
+            return new AudioTrack(
                 new Uri("file://" + FilePath, UriKind.Absolute),
                 Title,
                 Artist,
@@ -54,7 +54,6 @@ namespace AudioSourcesLib
                 "",
                 EnabledPlayerControls.Pause | EnabledPlayerControls.FastForward | EnabledPlayerControls.SkipNext
                 | EnabledPlayerControls.Rewind | EnabledPlayerControls.SkipPrevious);
-            return track;
         }
     }
 }
