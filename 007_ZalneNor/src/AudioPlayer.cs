@@ -113,7 +113,7 @@ namespace ZalneNor
                 // AbsolutePath keeps URI escaping such as %20; relative sources are used as given.
                 string path = track.Source.IsAbsoluteUri ? track.Source.AbsolutePath : track.Source.OriginalString;
 
-                var discageImage = new System.IO.MemoryStream();
+                var albumArt = new System.IO.MemoryStream();
 
                 // Paths without a C: or D: drive prefix are treated as relative to the app's local
                 // folder.
@@ -122,13 +122,13 @@ namespace ZalneNor
 
                     path = Windows.Storage.ApplicationData.Current.LocalFolder.Path + "\\" + path;
                 }
-                if (discageImage.Length == 0)
+                if (albumArt.Length == 0)
                 {
                     using (var iso = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
                     {
                         using (var stream = iso.OpenFile("album.jpg", System.IO.FileMode.Open))
                         {
-                            stream.CopyTo(discageImage);
+                            stream.CopyTo(albumArt);
                         }
                     }
                 }
@@ -136,25 +136,25 @@ namespace ZalneNor
                 Microsoft.Devices.MediaHistoryItem mhi = new Microsoft.Devices.MediaHistoryItem();
 
                 mhi.Title = track.Title;
-                mhi.ImageStream = discageImage;
+                mhi.ImageStream = albumArt;
                 mhi.Source = "";
                 // The two entries use different PlayerContext keys, so the context passed back on
                 // launch shows which entry was tapped.
                 mhi.PlayerContext.Add("fileToPlay", track.Source.IsAbsoluteUri ? track.Source.AbsolutePath : track.Source.OriginalString);
                 // CopyTo left the position at the end of the image, so rewind before this write
                 // reads it.
-                discageImage.Seek(0, System.IO.SeekOrigin.Begin);
+                albumArt.Seek(0, System.IO.SeekOrigin.Begin);
                 Microsoft.Devices.MediaHistory.Instance.WriteRecentPlay(mhi);
 
                 mhi = new Microsoft.Devices.MediaHistoryItem();
 
                 mhi.Title = track.Title;
-                mhi.ImageStream = discageImage;
+                mhi.ImageStream = albumArt;
                 mhi.Source = "";
                 mhi.PlayerContext.Add("fileToPlayNP", track.Source.IsAbsoluteUri ? track.Source.AbsolutePath : track.Source.OriginalString);
                 // The previous write may have read the stream to its end, so rewind again for the
                 // shared stream.
-                discageImage.Seek(0, System.IO.SeekOrigin.Begin);
+                albumArt.Seek(0, System.IO.SeekOrigin.Begin);
                 Microsoft.Devices.MediaHistory.Instance.NowPlaying = mhi;
             }
             catch { }
@@ -236,7 +236,7 @@ namespace ZalneNor
 
         private AudioTrack GetPreviousTrack()
         {
-            AudioTrack NextTrack = null;
+            AudioTrack PreviousTrack = null;
             if (CurrentTrack != null && CurrentTrack.Source != null)
             {
                 AudioSourceManager sm = new AudioSourceManager();
@@ -249,10 +249,10 @@ namespace ZalneNor
                 {
                     CurrentTrackIndex = sm.AllTracks.Count - 1;
                 }
-                NextTrack = sm.AllTracks[CurrentTrackIndex].AsTrack();
-                CurrentTrack = NextTrack;
+                PreviousTrack = sm.AllTracks[CurrentTrackIndex].AsTrack();
+                CurrentTrack = PreviousTrack;
             }
-            return NextTrack;
+            return PreviousTrack;
         }
 
         protected override void OnError(BackgroundAudioPlayer player, AudioTrack track, Exception error, bool isFatal)
