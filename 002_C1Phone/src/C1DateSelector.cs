@@ -125,7 +125,7 @@ namespace C1.Phone
         {
             _dateFormat = Culture.DateTimeFormat.ShortDatePattern;
             SelectedDate = DateTime.Today;
-            Loaded += (param0, param1) =>
+            Loaded += (sender, e) =>
             {
                 UpdateCulture();
             };
@@ -365,12 +365,12 @@ namespace C1.Phone
                 throw new ArgumentException("Arrays must contain the same number of elements.");
             }
             #endregion
-            var aux = new List<KeyValuePair<int, FrameworkElement>>(patternCharacters.Length);
+            var positions = new List<KeyValuePair<int, FrameworkElement>>(patternCharacters.Length);
             for (var i = 0; i < patternCharacters.Length; i++)
 			{
-                aux.Add(new KeyValuePair<int, FrameworkElement>(pattern.IndexOf(patternCharacters[i]), selectors[i]));
+                positions.Add(new KeyValuePair<int, FrameworkElement>(pattern.IndexOf(patternCharacters[i]), selectors[i]));
 			}
-            return aux.Where(p => !(-1 == p.Key)).OrderBy(p => p.Key).Select(p => p.Value).Where(s => !(null == s));
+            return positions.Where(p => !(-1 == p.Key)).OrderBy(p => p.Key).Select(p => p.Value).Where(s => !(null == s));
         }
 
         /// <summary>
@@ -445,9 +445,9 @@ namespace C1.Phone
                 // aborting the refresh.
                 try
                 {
-                    var aux = new DateTime(_year, _month, d.Day);
+                    var date = new DateTime(_year, _month, d.Day);
                     d.Format = numberFormat;
-                    d.DayName = dtfi.GetDayName(aux.DayOfWeek);
+                    d.DayName = dtfi.GetDayName(date.DayOfWeek);
                 }
                 catch
                 {
@@ -613,7 +613,7 @@ namespace C1.Phone
         private static T GetTemplateChildResource<T>(FrameworkElement root, string resourceName, bool required, ref string errors) where T : class
         {
             // Looks only in the given root's own resources.
-            var resource = root.Resources[resourceName] as object;
+            var resource = root.Resources[resourceName];
             ApplyTemplateHelper.VerifyTemplateChild(typeof(T), 
                 "resource", resourceName, resource, required, ref errors);
             return resource as T;

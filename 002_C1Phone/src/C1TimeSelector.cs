@@ -193,7 +193,7 @@ namespace C1.Phone
 			SelectedTime = DateTime.Now.TimeOfDay;
 			
 			//Handling Culture Change
-			Loaded += (param0, param1) =>
+			Loaded += (sender, e) =>
 			{
 				UpdateCulture();
 			};
@@ -251,7 +251,7 @@ namespace C1.Phone
 		{
 			ManageInput(_elementAMPMList);
 
-			_elementAMPMList.SelectionChanged += OnDaysListSelectionChanged;
+			_elementAMPMList.SelectionChanged += OnAMPMListSelectionChanged;
 
 			UpdateAMPM();
 		}
@@ -298,7 +298,7 @@ namespace C1.Phone
 			UpdateSelectedTime();
 		}
 
-		void OnDaysListSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+		void OnAMPMListSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
 		{
 			if (_updatingSelection)
 			{
@@ -708,12 +708,12 @@ namespace C1.Phone
 			if (value == null)
 				throw new ArgumentNullException("value");
 			
-			string strageValue = value as string;
-			if (!string.IsNullOrEmpty(strageValue))
+			string stringValue = value as string;
+			if (!string.IsNullOrEmpty(stringValue))
 			{
 				// Strings parse with the invariant culture, not the culture argument, so text is
 				// read the same on every phone.
-				return DateTime.Parse(strageValue, CultureInfo.InvariantCulture);
+				return DateTime.Parse(stringValue, CultureInfo.InvariantCulture);
 			}
 			// An empty string converts to null.
 			return null;
@@ -734,7 +734,7 @@ namespace C1.Phone
 			var innerValue = (DateTime?)value;
 			if (destinationType == typeof(string))
 			{
-				if (innerValue.HasValue && innerValue.HasValue)			       
+				if (innerValue.HasValue)			       
 					return innerValue.Value.ToString("d", CultureInfo.InvariantCulture);
 				return "";
 			}
@@ -795,8 +795,8 @@ namespace C1.Phone
 		{
 			DateTime? nullable = (DateTime?)value;
 			// A null value falls through to the base converter instead of giving an empty string.
-			if (destinationType == typeof(string) && nullable.HasValue && nullable.HasValue)
-				return nullable.Value.ToString("d", (IFormatProvider)CultureInfo.InvariantCulture);
+			if (destinationType == typeof(string) && nullable.HasValue)
+				return nullable.Value.ToString("d", CultureInfo.InvariantCulture);
 			return base.ConvertTo(context, culture, value, destinationType);
 		}
 	}

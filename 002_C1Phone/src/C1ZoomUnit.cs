@@ -103,25 +103,25 @@ namespace C1.Phone
         /// <summary>
         /// Compares two <see cref="C1ZoomUnit"/> objects and determines whether the values are equal.
         /// </summary>
-        /// <param name="gl1">First instance to compare.</param>
-        /// <param name="gl2">Second instance to compare.</param>
+        /// <param name="unit1">First instance to compare.</param>
+        /// <param name="unit2">Second instance to compare.</param>
         /// <returns>True if the parameters are equal.</returns>
-        public static bool operator ==(C1ZoomUnit gl1, C1ZoomUnit gl2)
+        public static bool operator ==(C1ZoomUnit unit1, C1ZoomUnit unit2)
         {
             // Both type and value must match, and the doubles are compared exactly, so a Fill with
             // Value 2 is not equal to C1ZoomUnit.Fill, and 0.1 + 0.2 does not equal 0.3.
-            return gl1._type == gl2._type && gl1._value == gl2._value;
+            return unit1._type == unit2._type && unit1._value == unit2._value;
         }
 
         /// <summary>
         /// Compares two <see cref="C1ZoomUnit"/> objects and determines whether the values are different.
         /// </summary>
-        /// <param name="gl1">First instance to compare.</param>
-        /// <param name="gl2">Second instance to compare.</param>
+        /// <param name="unit1">First instance to compare.</param>
+        /// <param name="unit2">Second instance to compare.</param>
         /// <returns>True if the parameters are not equal.</returns>
-        public static bool operator !=(C1ZoomUnit gl1, C1ZoomUnit gl2)
+        public static bool operator !=(C1ZoomUnit unit1, C1ZoomUnit unit2)
         {
-            return !(gl1 == gl2);
+            return !(unit1 == unit2);
         }
 
         /// <summary>

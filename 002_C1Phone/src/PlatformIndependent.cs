@@ -11,7 +11,7 @@ namespace C1.Phone
     {
         /// <summary>
         /// Whether the control is hosted by a designer rather than run by an app. The controls here
-        /// always run in an app (the phone stand-in), never in a designer.
+        /// always run in an app, never in a designer.
         /// </summary>
         public static bool IsInDesignMode(Control control)
         {
@@ -28,7 +28,7 @@ namespace C1.Phone
 
         /// <summary>
         /// Loads a piece of XAML as an object of type T; null when the XAML can't be read.
-        /// The phone stand-in draws nothing, so a template's content is not built.
+        /// Nothing is drawn, so a template's content is not built.
         /// </summary>
         public static T C1LoadXaml<T>(string xaml) where T : class, new()
         {
