@@ -87,8 +87,7 @@ namespace HTTPCacher
             string result = null;
             try
             {
-                var list = GetCacheList();
-                HttpCacheItem item = list.Where(x => x.Key == key).FirstOrDefault();
+                HttpCacheItem item = GetCacheList().Where(x => x.Key == key).FirstOrDefault();
 
 
                 if (item != null)
@@ -259,8 +258,7 @@ namespace HTTPCacher
                             {
                                 try
                                 {
-                                    HttpCacheItem it = new HttpCacheItem(br);
-                                    result.Add(it);
+                                    result.Add(new HttpCacheItem(br));
                                 }
                                 catch
                                 {
