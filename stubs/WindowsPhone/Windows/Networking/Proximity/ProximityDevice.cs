@@ -2,7 +2,8 @@
 // MessageTransmittedHandler) of Windows Phone 8: the phone's NFC radio. Another NFC device is in range when the
 // setting PHONE_NFC_PEER names one (environment variable, any text): attaching a DeviceArrived handler then
 // raises it, as a tap would, queued on the UI loop so that the page attaching it has opened first. A published
-// message is recorded, told to the device ("nfc message ...") and reported transmitted while the peer is in range.
+// message is recorded, told to the device ("nfc message ...") and reported transmitted while the peer is in range,
+// after the UI loop's current work (the caller's own handling of the returned id).
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -51,8 +52,10 @@ namespace Windows.Networking.Proximity
                 _published.Add(id);
             }
             WindowsPhone.PhoneState.Notify("nfc message " + id + ": " + message);
+            // Reported from a worker thread once the UI loop's current work is done, as a transmission
+            // comes after the caller has taken the id that PublishUriMessage returns.
             if (!string.IsNullOrEmpty(Peer) && messageTransmittedHandler != null)
-                Task.Run(() => messageTransmittedHandler(this, id));
+                global::System.Windows.Deployment.Current.Dispatcher.BeginInvoke(() => Task.Run(() => messageTransmittedHandler(this, id)));
             return id;
         }
 
